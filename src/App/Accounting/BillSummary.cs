@@ -1,0 +1,26 @@
+using System.Collections.Generic;
+using App.Strings;
+using TaldeTor.Models;
+
+namespace App.Accounting
+{
+    /// <summary>
+    /// Summary of one bill together with its allocations.
+    /// </summary>
+    public class BillSummary
+    {
+        public int BillID { get; set; }
+        public string? BillName { get; set; }
+        public string? BillType { get; set; }
+        public string? VoucherGuid { get; set; }
+        public string? VchNo { get; set; }
+        public string? Date { get; set; }
+        public double BillAmount { get; set; }
+        public string? Party { get; set; }
+        public string? BillCreditPeriod { get; set; }
+        public string? DueDate { get; set; }
+        public List<BillAllocation> Allocations { get; set; } = new List<BillAllocation>();
+        public string LookupKey { get; set; } = StringTable.DecodedString78();
+        public string? Tag { get; set; }
+    }
+}

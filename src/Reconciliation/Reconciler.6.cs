@@ -1,0 +1,936 @@
+/*
+ * Turns statement tables and model output into LedgerEntry lists, then repairs debit and credit
+ * direction from running balances. ParseSheet finds the header row with DetectColumns within the
+ * first 40 rows and may merge a two-line header. It then chooses the date column through
+ * PickAmountColumn and walks the data rows, folding continuation rows into the previous entry.
+ * Entries whose direction came from a negative cell or was guessed from an unsigned amount are
+ * collected in sets and handed to ApplySignCorrections afterwards. ExtractTransactions sends
+ * statement text to a completion service, filters the returned JSON rows and runs BuildFields,
+ * which flips entries whose amount disagrees with the balance change.
+ */
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Globalization;
+using System.Linq;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Reporting2;
+using WebHost;
+using UglyToad.PdfPig;
+using UglyToad.PdfPig.Content;
+
+namespace Reconciliation;
+
+public static partial class Reconciler
+{
+    /// <summary>
+    /// Swaps Debit and Credit on entries that break the dominant balance alignment, returns how
+    /// many were swapped, and adds one summary note to bb when bb is not null. It does nothing with
+    /// fewer than three entries or when under 80% of entries pass IsLargeAmount.
+    /// CountAlignedColumns runs once in each walk direction on the same Selection. The direction
+    /// whose larger count is higher wins, and ties keep the forward walk.
+    /// </summary>
+    internal static int CorrectAmountSigns(List<LedgerEntry> ba, List<string> bb)
+    {
+        Selection bc = default;
+        bc.Items = ba;
+        if (bc.Items == null || bc.Items.Count < 3)
+        {
+            return 0;
+        }
+        if (bc.Items.Count(IsLargeAmount) < bc.Items.Count * 0.8)
+        {
+            return 0;
+        }
+
+        (int correctCount, int reversedCount) fwd = CountAlignedColumns(false, ref bc);
+        (int correctCount, int reversedCount) rev = CountAlignedColumns(true, ref bc);
+
+        bool useRev = Math.Max(rev.correctCount, rev.reversedCount) > Math.Max(fwd.correctCount, fwd.reversedCount);
+        (int correctCount, int reversedCount) best = useRev ? rev : fwd;
+        int maxTransitions = bc.Items.Count - 1;
+        // creditFirst records which of the two edge alignments is the majority; a transition is
+        // flagged only when exactly one edge test holds and it is the minority one.
+        bool creditFirst = best.correctCount >= best.reversedCount;
+        int heavierLoop = Math.Max(best.correctCount, best.reversedCount);
+        // The majority must cover more than half of the transitions: with 11 entries there are 10
+        // transitions, so a heavier count of 5 returns 0 and 6 proceeds.
+        if (heavierLoop < 2 || heavierLoop <= maxTransitions / 2.0)
+        {
+            return 0;
+        }
+
+        List<string> holdoutReasons = new();
+        for (int i = 1; i < bc.Items.Count; i++)
+        {
+            // In the forward walk prev is the later item and curr the earlier one; in the reverse
+            // walk they follow list order, so the entry that gets swapped is always prev.
+            LedgerEntry prev = useRev ? bc.Items[i - 1] : bc.Items[i];
+            LedgerEntry curr = useRev ? bc.Items[i] : bc.Items[i - 1];
+            bool currIsCorrect = IsSameLeftEdge(curr, prev);
+            bool currIsReversed = IsSameRightEdge(curr, prev);
+
+            if (currIsCorrect != currIsReversed && currIsCorrect != creditFirst)
+            {
+                (prev.Debit, prev.Credit) = (prev.Credit, prev.Debit);
+                // Type is recomputed after the swap so it follows whichever side now holds a
+                // positive amount.
+                prev.Type = prev.Credit > 0.0 ? Resources.Messages.CreditType() : Resources.Messages.DebitType();
+                string desc = Regex.Replace(
+                    prev.Description ?? Resources.Messages.Empty(),
+                    Resources.Messages.WhitespacePattern(), Resources.Messages.Space()).Trim();
+                // Each reason starts with the one-based position of the swapped entry (i in the
+                // reverse walk, i + 1 in the forward walk), then its date, its amount and a
+                // description collapsed to single spaces, cut to 39 characters plus an ellipsis
+                // when longer than 40.
+                holdoutReasons.Add(
+                    $"{(useRev ? i : (i + 1))}" +
+                    Resources.Messages.HoldoutDateSeparator() +
+                    FormatDateOrText(prev) +
+                    Resources.Messages.HoldoutAmountSeparator() +
+                    (prev.Credit > 0.0 ? prev.Credit : prev.Debit)
+                        .ToString(Resources.Messages.AmountFormat(), CultureInfo.GetCultureInfo(Resources.Messages.CultureName())) +
+                    (desc.Length > 0
+                        ? Resources.Messages.DescriptionSeparator() + (desc.Length > 40 ? desc.Substring(0, 39) + Resources.Messages.Ellipsis() : desc)
+                        : Resources.Messages.Empty()) +
+                    Resources.Messages.HoldoutEnd());
+            }
+        }
+
+        if (holdoutReasons.Count > 0)
+        {
+            // One reason is shown with a singular label; several are shown as a count followed by
+            // at most the first five, with a suffix when more were left out.
+            bb?.Add(
+                Resources.Messages.HoldoutNotePrefix() +
+                (holdoutReasons.Count == 1
+                    ? Resources.Messages.HoldoutSingleLabel() + holdoutReasons[0]
+                    : holdoutReasons.Count.ToString() +
+                      Resources.Messages.HoldoutCountLabel() +
+                      string.Join(Resources.Messages.ListSeparator(), holdoutReasons.Take(5)) +
+                      (holdoutReasons.Count > 5 ? Resources.Messages.MoreSuffix() : Resources.Messages.Empty())) +
+                Resources.Messages.HoldoutNoteEnd());
+        }
+
+        return holdoutReasons.Count;
+    }
+
+    // Returns the index of the header row within the first 40 rows, or -1 if not found.
+    internal static int FindHeaderRow(DataTable ba)
+    {
+        // The first row whose detected map is complete wins, so an earlier partial match never
+        // blocks a later full header.
+        for (int bb = 0; bb < Math.Min(40, ba.Rows.Count); bb++)
+        {
+            if (DetectColumns(ba, bb).IsComplete())
+            {
+                return bb;
+            }
+        }
+        return -1;
+    }
+
+    /// <summary>
+    /// Maps header cells in row bb to column roles by matching upper-cased, trimmed text against
+    /// resource patterns, and each role keeps the first column that matches from left to right.
+    /// Description headers set AmountColumn, debit headers DescriptionColumn, credit headers
+    /// DebitColumn, the balance header CreditColumn, reference headers BalanceColumn, amount
+    /// headers ReferenceColumn and type headers CategoryColumn. ParseSheet reads each field with
+    /// that same meaning.
+    /// </summary>
+    private static ColumnMap DetectColumns(DataTable ba, int bb)
+    {
+        ColumnMap bc = new ColumnMap();
+
+        for (int bd = 0; bd < ba.Columns.Count; bd++)
+        {
+            string be = ToInvariantString(ba.Rows[bb][bd]).ToUpperInvariant().Trim();
+            if (be.Length == 0)
+            {
+                continue;
+            }
+            // TypeColumn is overwritten on every non-blank cell, so it ends as the index of the
+            // last non-blank header cell; ParseSheet uses it to spot rows wider than the header.
+            bc.TypeColumn = bd;
+            // bf is the header with noise characters removed and is used for the amount and type
+            // matches, while the other roles match on the unstripped text be.
+            string bf = Regex.Replace(be, Resources.Messages.HeaderNoisePattern(), Resources.Messages.Empty());
+
+            // bg marks a combined cell naming both debit and credit; such a cell is kept out of
+            // the separate debit and credit roles and becomes the signed amount column when it
+            // also names an amount, or the type column otherwise.
+            bool bg = Regex.IsMatch(be, Resources.Messages.DebitMarkerPattern()) &&
+                      Regex.IsMatch(be, Resources.Messages.CreditMarkerPattern());
+
+            bool bh = bf.Contains(Resources.Messages.AmountHeader()) || bf.Contains(Resources.Messages.AmountHeaderShort());
+
+            if (bc.DateColumn < 0)
+            {
+                if (be.Contains(Resources.Messages.DateHeader()) || Regex.IsMatch(be, Resources.Messages.DateHeaderPattern()))
+                    bc.DateColumn = bd;
+            }
+            if (bc.AmountColumn < 0)
+            {
+                if (be.Contains(Resources.Messages.DescriptionHeader1()) ||
+                    be.Contains(Resources.Messages.DescriptionHeader2()) ||
+                    be.Contains(Resources.Messages.DescriptionHeader3()) ||
+                    be.Contains(Resources.Messages.DescriptionHeader4()) ||
+                    be.Contains(Resources.Messages.DescriptionHeader5()) ||
+                    be.Contains(Resources.Messages.DescriptionHeader6()))
+                    bc.AmountColumn = bd;
+            }
+            if (bc.DescriptionColumn < 0)
+            {
+                if (!bg && (be.Contains(Resources.Messages.DebitHeader()) || be == Resources.Messages.DebitHeaderExact() ||
+                    be.Contains(Resources.Messages.DebitHeader2()) || be.Contains(Resources.Messages.DebitHeader3()) ||
+                    be.Contains(Resources.Messages.DebitHeader4()) || be.Contains(Resources.Messages.DebitHeader5()) ||
+                    be.Contains(Resources.Messages.DebitHeader6()) || be.Contains(Resources.Messages.DebitHeader7())))
+                    bc.DescriptionColumn = bd;
+            }
+            if (bc.DebitColumn < 0)
+            {
+                if (!bg && (be.Contains(Resources.Messages.CreditHeader()) || be == Resources.Messages.CreditHeaderExact() ||
+                    be.Contains(Resources.Messages.CreditHeader2()) || be.Contains(Resources.Messages.CreditHeader3()) ||
+                    be.Contains(Resources.Messages.CreditHeader4()) || be.Contains(Resources.Messages.CreditHeader5()) ||
+                    be.Contains(Resources.Messages.CreditHeader6()) || be.Contains(Resources.Messages.CreditHeader7())))
+                    bc.DebitColumn = bd;
+            }
+            if (bc.CreditColumn < 0)
+            {
+                if (be.Contains(Resources.Messages.BalanceHeader()))
+                    bc.CreditColumn = bd;
+            }
+            if (bc.BalanceColumn < 0)
+            {
+                if (be.Contains(Resources.Messages.ReferenceHeader1()) || be.Contains(Resources.Messages.ReferenceHeader2()) ||
+                    be.Contains(Resources.Messages.ReferenceHeader3()) || be.Contains(Resources.Messages.ReferenceHeader4()) ||
+                    be == Resources.Messages.ReferenceHeaderExact1() || be == Resources.Messages.ReferenceHeaderExact2())
+                    bc.BalanceColumn = bd;
+            }
+            if (bc.ReferenceColumn < 0)
+            {
+                // A header containing the balance word is never taken as the signed amount column,
+                // even if it starts with an amount prefix.
+                if (!be.Contains(Resources.Messages.BalanceHeader()))
+                {
+                    if (bf.StartsWith(Resources.Messages.AmountHeader()) || bf.StartsWith(Resources.Messages.AmountHeaderShort()) ||
+                        bf.StartsWith(Resources.Messages.AmountHeaderPrefix1()) || bf.StartsWith(Resources.Messages.AmountHeaderPrefix2()) ||
+                        bf.StartsWith(Resources.Messages.AmountHeaderPrefix3()) || bf.StartsWith(Resources.Messages.AmountHeaderPrefix4()) ||
+                        bf.StartsWith(Resources.Messages.AmountHeaderPrefix5()) || bf.StartsWith(Resources.Messages.AmountHeaderPrefix6()) ||
+                        bf == Resources.Messages.AmountHeaderExact() ||
+                        (bg && bh))
+                        bc.ReferenceColumn = bd;
+                }
+            }
+            if (bc.CategoryColumn < 0)
+            {
+                if (bg && !bh)
+                    bc.CategoryColumn = bd;
+                else if (bf == Resources.Messages.TypeHeader1() || bf == Resources.Messages.TypeHeader2() ||
+                    bf == Resources.Messages.TypeHeader3() || bf == Resources.Messages.TypeHeader4() ||
+                    bf == Resources.Messages.TypeHeader5() || bf == Resources.Messages.TypeHeader6() ||
+                    bf == Resources.Messages.TypeHeader7())
+                    bc.CategoryColumn = bd;
+            }
+        }
+
+        // Separate debit or credit columns take precedence: once either is found the single signed
+        // amount column is dropped, so amounts are never read from both layouts.
+        if (bc.DescriptionColumn >= 0 || bc.DebitColumn >= 0)
+            bc.ReferenceColumn = -1;
+
+        return bc;
+    }
+
+    // Keeps the detected column if it scores, else picks the best-scoring non-role column
+    // (score at least 3); falls back to the detected column.
+    private static int PickAmountColumn(DataTable ba, int bb, ColumnMap bc)
+    {
+        // bd is passed by reference to CountDateValues, which scores how many values below header
+        // row bb in a given column it accepts.
+        TableCursor bd = new();
+        bd.RowIndex = bb;
+        bd.Table = ba;
+
+        // The returned index is stored as DateColumn; the detected date column is kept whenever it
+        // scores above zero.
+        if (bc.DateColumn >= 0 && CountDateValues(bc.DateColumn, ref bd) > 0)
+            return bc.DateColumn;
+
+        // Scan non-role columns for the highest score.
+        int bf = bc.DateColumn;
+        int bg = 0;
+
+        for (int bh = 0; bh < bd.Table.Columns.Count; bh++)
+        {
+            // Columns already holding any other role are never considered, so this choice cannot
+            // take over an amount, description or balance column.
+            if (bh == bc.AmountColumn || bh == bc.DescriptionColumn || bh == bc.DebitColumn || bh == bc.CreditColumn || bh == bc.ReferenceColumn)
+                continue;
+            int bi = CountDateValues(bh, ref bd);
+            if (bi > bg)
+            {
+                bf = bh;
+                bg = bi;
+            }
+        }
+
+        // A replacement needs a score of at least 3; with a best score of 2 the detected column,
+        // possibly -1, is returned.
+        return bg >= 3 ? bf : bc.DateColumn;
+    }
+
+    private static bool IsSummaryLabel(string ba)
+    {
+        // Null is treated as empty and the text is upper-cased before JoinPattern is tested.
+        return JoinPattern.IsMatch((ba ?? Resources.Messages.Empty()).ToUpperInvariant());
+    }
+
+    // Extract transactions from a 2D DataTable.
+    private static List<LedgerEntry> ParseSheet(
+        DataTable ba,
+        string bb,
+        string bc,
+        bool bd = false)
+    {
+        // Entries come back in row order, with bb as each entry's Account and bc as its Source.
+        // When bd is true, rows whose last non-blank cell lies right of the header's last column
+        // are read with an offset. An empty list is returned when no complete header appears in
+        // the first 40 rows.
+        RowScanner be = new RowScanner();
+        be.Table = ba;
+
+        List<LedgerEntry> bf = new List<LedgerEntry>();
+        be.RowCount = be.Table.Rows.Count;
+        be.Total = be.Table.Columns.Count;
+        be.ColumnMap = null;
+        int bg = -1;
+
+        for (int bo = 0; bo < Math.Min(40, be.RowCount); bo++)
+        {
+            ColumnMap bp = DetectColumns(be.Table, bo);
+            if (bp.IsComplete())
+            {
+                be.ColumnMap = bp;
+                bg = bo;
+                break;
+            }
+        }
+
+        if (be.ColumnMap == null)
+        {
+            return bf;
+        }
+
+        if (bg + 1 < be.RowCount)
+        {
+            // When either the debit-header or credit-header role is missing, the header may span
+            // two rows: if the next row has some text and no numeric cell, the two rows are joined
+            // cell by cell into a one-row clone and detected again.
+            if (be.ColumnMap.DescriptionColumn < 0 || be.ColumnMap.DebitColumn < 0)
+            {
+                RowReader bq = new RowReader();
+                bq.Row = be.Table.Rows[bg + 1];
+                List<string> br = Enumerable.Range(0, be.Total)
+                    .Select(bq.CellText)
+                    .ToList();
+                bool bs = br.Any(HasStringLength);
+                bool bt = br.All(IsNotNumeric);
+                if (bs && bt)
+                {
+                    DataTable bu = be.Table.Clone();
+                    DataRow bv = bu.NewRow();
+                    for (int bx = 0; bx < be.Total; bx++)
+                    {
+                        bv[bx] = (object)(ToInvariantString(be.Table.Rows[bg][bx]).Trim() + Resources.Messages.Space() + br[bx]).Trim();
+                    }
+                    bu.Rows.Add(bv);
+                    ColumnMap bw = DetectColumns(bu, 0);
+                    // The merged header is accepted only if it is complete and now has both the
+                    // debit-header and credit-header columns; bg then moves down one row so data
+                    // reading starts after the second header line.
+                    if (bw.IsComplete() && bw.DescriptionColumn >= 0 && bw.DebitColumn >= 0)
+                    {
+                        be.ColumnMap = bw;
+                        bg++;
+                    }
+                }
+            }
+        }
+
+        be.ColumnMap.DateColumn = PickAmountColumn(be.Table, bg, be.ColumnMap);
+
+        // bh holds the index of the last row that created or extended an entry, so bh == bo - 1
+        // means the previous row was consumed and the current row may continue it; bi and bj hold
+        // a description waiting to be prefixed to the entry on row bj.
+        int bh = -1;
+        string bi = null;
+        int bj = -1;
+        // bk collects entries read from a negative debit-header or credit-header cell, and bl
+        // collects entries whose direction was only guessed from an unsigned single amount. bm and
+        // bn count explicitly positive and negative single amounts seen when no type column
+        // exists.
+        HashSet<LedgerEntry> bk = new HashSet<LedgerEntry>();
+        HashSet<LedgerEntry> bl = new HashSet<LedgerEntry>();
+        int bm = 0;
+        int bn = 0;
+        for (int bo = bg + 1; bo < be.RowCount; bo++)
+        {
+            CellReader bx = new CellReader();
+            bx.Scanner = be;
+            bx.Row = bx.Scanner.Table.Rows[bo];
+            bx.Offset = 0;
+
+            if (bd)
+            {
+                int bp = -1;
+                for (int bq = bx.Scanner.Total - 1; bq >= 0; bq--)
+                {
+                    if (ToInvariantString(bx.Row[bq]).Trim().Length > 0)
+                    {
+                        bp = bq;
+                        break;
+                    }
+                }
+                // With offset mode on, a row wider than the header gets the difference as its
+                // offset, and its description is joined from offset + 1 cells starting at the
+                // description column.
+                if (bp > bx.Scanner.ColumnMap.TypeColumn)
+                    bx.Offset = bp - bx.Scanner.ColumnMap.TypeColumn;
+            }
+
+            object by = bx.Cell(bx.Scanner.ColumnMap.DateColumn);
+            string bz = ToInvariantString(by).Trim();
+            string ca = bx.Offset == 0
+                ? ToInvariantString(bx.Cell(bx.Scanner.ColumnMap.AmountColumn))
+                : string.Join(Resources.Messages.CellSeparator(), Enumerable.Range(bx.Scanner.ColumnMap.AmountColumn, bx.Offset + 1)
+                                               .Select(bx.CellText));
+            ca = Regex.Replace(ca, Resources.Messages.WhitespacePattern(), Resources.Messages.Space()).Trim();
+
+            if (string.IsNullOrWhiteSpace(bz) && string.IsNullOrWhiteSpace(ca))
+            {
+                // A row with no date and no description can only extend the previous entry's
+                // reference. That requires a consumed previous row, a reference-header column, no
+                // offset, every cell passing IsContinuationCell and reference text matching the
+                // continuation pattern.
+                if (bh == bo - 1 &&
+                    bf.Count > 0 &&
+                    bx.Scanner.ColumnMap.BalanceColumn >= 0 &&
+                    bx.Offset == 0)
+                {
+                    string cp = ToInvariantString(bx.Row[bx.Scanner.ColumnMap.BalanceColumn]).Trim();
+                    if (Enumerable.Range(0, bx.Scanner.Total).All(bx.IsContinuationCell) &&
+                        Regex.IsMatch(cp, Resources.Messages.ReferenceContinuationPattern()))
+                    {
+                        bf[bf.Count - 1].Reference = bf[bf.Count - 1].Reference + cp;
+                        bh = bo;
+                    }
+                }
+                continue;
+            }
+
+            double dh = bx.Scanner.ColumnMap.DescriptionColumn >= 0
+                ? ParseAmount(ToInvariantString(bx.Cell(bx.Scanner.ColumnMap.DescriptionColumn)))
+                : 0.0;
+            double dr = bx.Scanner.ColumnMap.DebitColumn >= 0
+                ? ParseAmount(ToInvariantString(bx.Cell(bx.Scanner.ColumnMap.DebitColumn)))
+                : 0.0;
+            double cc = Math.Abs(dh);
+            double cd = Math.Abs(dr);
+            // ce is taken before Math.Abs drops the sign, so entries that had a negative debit or
+            // credit cell can be reconsidered in ApplySignCorrections.
+            bool ce = dh < 0.0 || dr < 0.0;
+            double cf = 0.0;
+
+            string cg = bx.Scanner.ColumnMap.CreditColumn >= 0 ? ToInvariantString(bx.Cell(bx.Scanner.ColumnMap.CreditColumn)).Trim() : Resources.Messages.Empty();
+            if (cg.Length > 0)
+            {
+                // An explicit negative sign makes the balance negative. An unsigned balance is
+                // also made negative when the type column sits directly right of the balance
+                // column, no single amount column exists and that type cell classifies as
+                // negative.
+                cf = ParseAmountWithSign(cg, out int cq);
+                if (cq < 0)
+                    cf = -Math.Abs(cf);
+                else if (cq == 0 && bx.Scanner.ColumnMap.CategoryColumn == bx.Scanner.ColumnMap.CreditColumn + 1 && bx.Scanner.ColumnMap.ReferenceColumn < 0 &&
+                         ClassifySign(ToInvariantString(bx.Cell(bx.Scanner.ColumnMap.CategoryColumn))) < 0)
+                    cf = -Math.Abs(cf);
+            }
+
+            string ch = bx.Scanner.ColumnMap.BalanceColumn >= 0
+                ? ToInvariantString(bx.Cell(bx.Scanner.ColumnMap.BalanceColumn)).Trim()
+                : Resources.Messages.Empty();
+
+            bool ci = false;
+            // The single signed amount column is read only when neither debit nor credit produced
+            // a value.
+            if (bx.Scanner.ColumnMap.ReferenceColumn >= 0 && cc == 0.0 && cd == 0.0)
+            {
+                double cr = ParseAmountWithSign(ToInvariantString(bx.Cell(bx.Scanner.ColumnMap.ReferenceColumn)), out int cs);
+                if (cr != 0.0)
+                {
+                    // Direction comes from the type cell first, then from the amount's own sign.
+                    // When both give 0, the entry becomes a debit if the amount is negative or a
+                    // type column exists, and otherwise a credit recorded in bl as guessed.
+                    int ct = bx.Scanner.ColumnMap.CategoryColumn >= 0
+                        ? ClassifySign(ToInvariantString(bx.Cell(bx.Scanner.ColumnMap.CategoryColumn)))
+                        : 0;
+                    if (ct == 0) ct = cs;
+                    if (bx.Scanner.ColumnMap.CategoryColumn < 0 && cs > 0) bm++;
+                    if (bx.Scanner.ColumnMap.CategoryColumn < 0 && cs < 0) bn++;
+
+                    if (ct == 0 && bx.Scanner.ColumnMap.CategoryColumn < 0 && cr > 0.0) ci = true;
+                    if (ct == 0) ct = cr < 0.0 || bx.Scanner.ColumnMap.CategoryColumn >= 0 ? -1 : 1;
+                    if (ct < 0) cc = Math.Abs(cr);
+                    else cd = Math.Abs(cr);
+                }
+            }
+
+            // Rows without any amount never create an entry: they either complete the previous
+            // entry's date or carry description text.
+            if (cc == 0.0 && cd == 0.0)
+            {
+                // When no balance text is present and the previous row was consumed, a partial
+                // date is appended to the previous entry's date if that date is not yet full,
+                // first without and then with a space. Success also updates DateKey and appends
+                // any description.
+                if (bh == bo - 1 && bf.Count > 0 && cg.Length == 0 &&
+                    Regex.IsMatch(bz, Resources.Messages.PartialDatePattern()))
+                {
+                    if (!Regex.IsMatch(bf[bf.Count - 1].Date ?? Resources.Messages.Empty(), Resources.Messages.FullDatePattern()))
+                    {
+                        string cu = NormalizeDate(bf[bf.Count - 1].Date + bz);
+                        if (!Regex.IsMatch(cu, Resources.Messages.FullDatePattern()))
+                            cu = NormalizeDate(bf[bf.Count - 1].Date + Resources.Messages.Space() + bz);
+                        if (Regex.IsMatch(cu, Resources.Messages.FullDatePattern()))
+                        {
+                            bf[bf.Count - 1].Date = cu;
+                            bf[bf.Count - 1].DateKey = ReformatDate(cu);
+                            if (ca.Length > 0)
+                                bf[bf.Count - 1].Description = (bf[bf.Count - 1].Description + Resources.Messages.Space() + ca).Trim();
+                            bh = bo;
+                            continue;
+                        }
+                    }
+                }
+
+                // A description-only row is held as a prefix when the next row is a data row, or
+                // else appended to the previous entry if that entry came from the row just above.
+                // Summary labels and rows that carry a balance add nothing.
+                if (bz.Length == 0 && ca.Length > 0 &&
+                    cg.Length == 0 && !IsSummaryLabel(ca))
+                {
+                    if (bx.Scanner.IsDataRow(bo + 1))
+                    {
+                        bi = ca;
+                        bj = bo + 1;
+                    }
+                    else if (bh == bo - 1)
+                    {
+                        bf[bf.Count - 1].Description = (bf[bf.Count - 1].Description + Resources.Messages.Space() + ca).Trim();
+                        bh = bo;
+                    }
+                }
+                continue;
+            }
+
+            // A row with both a debit and a credit value is skipped rather than guessed.
+            if (cc > 0.0 && cd > 0.0)
+                continue;
+
+            string dp = ca.Trim().ToUpperInvariant();
+            // A percentage line whose amount equals the balance within half a cent is skipped.
+            if (PercentRegex.IsMatch(dp) && Math.Abs(Math.Max(cc, cd) - Math.Abs(cf)) < 0.005)
+                continue;
+
+            string cj;
+            if (by is DateTime ck)
+            {
+                cj = ck.ToString(Resources.Messages.DateFormat());
+            }
+            else if (by is double cl && cl > 20000.0 && cl < 80000.0)
+            {
+                cj = DateTime.FromOADate(cl).ToString(Resources.Messages.DateFormat());
+            }
+            else if (Regex.IsMatch(bz, Resources.Messages.DigitsPattern()))
+            {
+                int cv = int.Parse(bz);
+                cj = cv > 20000 && cv < 80000
+                    ? DateTime.FromOADate(cv).ToString(Resources.Messages.DateFormat())
+                    : NormalizeDate(bz);
+            }
+            else
+            {
+                cj = NormalizeDate(bz);
+            }
+
+            // An undated row with a balance inherits the previous entry's full date when the
+            // balances chain either way within 0.011. For example, previous balance 100.00 with
+            // this debit 30.00 and balance 70.00 gives 100 + 0 - 30 - 70 = 0.
+            if (bz.Length == 0 && !(by is DateTime) &&
+                !Regex.IsMatch(cj, Resources.Messages.FullDatePattern()) && cg.Length > 0 &&
+                ca.Length > 0 && !IsSummaryLabel(ca) && bh == bo - 1 && bf.Count > 0)
+            {
+                LedgerEntry cm = bf[bf.Count - 1];
+                if (Regex.IsMatch(cm.Date ?? Resources.Messages.Empty(), Resources.Messages.FullDatePattern()) &&
+                    (Math.Abs(cm.Balance + cd - cc - cf) < 0.011 ||
+                     Math.Abs(cf + cm.Credit - cm.Debit - cm.Balance) < 0.011))
+                {
+                    cj = cm.Date;
+                }
+            }
+
+            // The held prefix is used only by the row it was held for and is cleared after any
+            // entry row, so it is never carried past an intervening row.
+            if (bj == bo && bi != null)
+            {
+                ca = (bi + Resources.Messages.Space() + ca).Trim();
+            }
+            bi = null;
+            bj = -1;
+
+            // Debit comes from the debit-header column, Credit from the credit-header column,
+            // Balance from the balance column and Reference from the reference-header column; Type
+            // is credit whenever Credit is positive.
+            LedgerEntry cm2 = new LedgerEntry
+            {
+                Account = bb,
+                Date = cj,
+                DateKey = ReformatDate(cj),
+                Description = ca,
+                Debit = cc,
+                Credit = cd,
+                Balance = cf,
+                Reference = ch,
+                Source = bc,
+                Type = cd > 0.0 ? Resources.Messages.CreditType() : Resources.Messages.DebitType(),
+                Origin = Resources.Messages.DefaultOrigin(),
+            };
+
+            bf.Add(cm2);
+            if (ce)
+                bk.Add(cm2);
+            if (ci)
+                bl.Add(cm2);
+            bh = bo;
+        }
+
+        // When any entry passes HasCompactDate, every entry that passes IsAmountNotBlank is
+        // removed before sign correction.
+        if (bf.Any(HasCompactDate))
+            bf.RemoveAll(IsAmountNotBlank);
+
+        // Negative-cell entries are corrected under the size limit in ApplySignCorrections;
+        // guessed entries are corrected with that limit lifted.
+        if (bk.Count > 0) ApplySignCorrections(bf, bk);
+        if (bl.Count > 0) ApplySignCorrections(bf, bl, true);
+        // If guessed entries exist, only positive signed amounts were seen and every entry passes
+        // IsZeroAmount, all guessed entries are swapped outright.
+        if (bl.Count > 0 && bm > 0 && bn == 0)
+        {
+            if (bf.All(IsZeroAmount))
+            {
+                foreach (LedgerEntry ct in bf.Where(bl.Contains))
+                {
+                    (ct.Debit, ct.Credit) = (ct.Credit, ct.Debit);
+                    ct.Type = ct.Credit > 0.0 ? Resources.Messages.CreditType() : Resources.Messages.DebitType();
+                }
+            }
+        }
+        return bf;
+    }
+
+    // Balance-driven direction fixing for paired Debit+Credit entries.
+    private static void ApplySignCorrections(List<LedgerEntry> ba, HashSet<LedgerEntry> bb, bool bc = false)
+    {
+        SeenSet bd = default;
+        bd.Items = bb;
+        // Without bc, nothing changes when the flagged set covers more than half the list; lists
+        // under two entries are always left alone.
+        if (ba.Count < 2 || !bc && bd.Items.Count * 2 > ba.Count)
+        {
+            return;
+        }
+
+        int be = 0;
+        int bf = 0;
+        // be counts transitions where the earlier balance matches the later entry, and bf counts
+        // those where the later balance matches the earlier entry; both go through the SeenSet
+        // passed by reference.
+        for (int bi = 1; bi < ba.Count; bi++)
+        {
+            if (MatchesWithTolerance(ba[bi - 1].Balance, ba[bi], ref bd))
+            {
+                be++;
+            }
+            if (MatchesWithTolerance(ba[bi].Balance, ba[bi - 1], ref bd))
+            {
+                bf++;
+            }
+        }
+
+        int bg = ba.Count - 1;
+        // One direction must fit at least 80% of transitions: with 11 entries there are 10
+        // transitions, so a best count of 7 stops here and 8 proceeds.
+        if (Math.Max(be, bf) < bg * 0.8)
+        {
+            return;
+        }
+
+        bool bh = bf > be;
+
+        for (int bi = 0; bi < ba.Count; bi++)
+        {
+            LedgerEntry bk = ba[bi];
+            if (!bd.Items.Contains(bk)) continue;
+            // Each flagged entry is checked against its neighbour's balance: the next entry when
+            // the list runs in reverse, the previous one otherwise. An end entry without that
+            // neighbour is left alone.
+            int bl = bh ? bi + 1 : bi - 1;
+            if (bl < 0 || bl >= ba.Count) continue;
+            double bm = ba[bl].Balance;
+            // The swap happens only when IsOffsetFromRight holds and IsOffsetFromLeft does not.
+            if (IsOffsetFromLeft(bm, bk) || !IsOffsetFromRight(bm, bk)) continue;
+            (bk.Debit, bk.Credit) = (bk.Credit, bk.Debit);
+            bk.Type = bk.Credit > 0.0 ? Resources.Messages.CreditType() : Resources.Messages.DebitType();
+        }
+    }
+
+    /// <summary>
+    /// Sends statement text ba with the extraction prompt to a completion model named by bb and
+    /// turns the returned rows into entries for account bc and source bd. It then repairs
+    /// directions with BuildFields, and be is passed to the completion call for cancellation.
+    /// </summary>
+    public static List<LedgerEntry> ExtractTransactions(
+        string ba,
+        string bb,
+        string bc,
+        string bd,
+        CancellationToken be = default(CancellationToken))
+    {
+        List<LedgerEntry> bf = new List<LedgerEntry>();
+
+        // Trim to avoid token limits on large statements
+        if (ba.Length > 12000)
+        {
+            // Text longer than 12000 characters is cut to its first 12000 and marked, so the
+            // prompt size stays bounded.
+            ba = ba.Substring(0, 12000) + Resources.Messages.TruncationMarker();
+        }
+
+        string bg = Resources.Messages.ExtractionPrompt() + ba;
+
+        string bh;
+        // The preferred provider is used whenever it reports itself available; otherwise
+        // CompletionService is called with 2048 as its last argument.
+        if (PreferredProvider.IsAvailable())
+        {
+            bh = PreferredProvider.Complete(PreferredProvider.GetModel() != Resources.Messages.Empty() ? bb : bb, bg, be);
+        }
+        else
+        {
+            bh = CompletionService.Complete(bb, bg, be, true, 2048);
+        }
+
+        // Extract the JSON object — use the envelope unwrapper first then fall back
+        JsonElement bi;
+        try
+        {
+            using JsonDocument bk = JsonDocument.Parse(bh);
+            // A reply that is itself JSON with a transactions property is used directly;
+            // otherwise, or when the reply does not parse, the JSON is cut out with ExtractJson,
+            // and an exception from that fallback is not caught here.
+            if (bk.RootElement.TryGetProperty(Resources.Messages.TransactionsProperty(), out JsonElement bl))
+                bi = bl.Clone();
+            else
+            {
+                string bm = CompletionService.ExtractJson(bh);
+                bi = JsonDocument.Parse(bm).RootElement.Clone();
+            }
+        }
+        catch
+        {
+            string bn = CompletionService.ExtractJson(bh);
+            bi = JsonDocument.Parse(bn).RootElement.Clone();
+        }
+
+        string bj = bi.GetRawText();
+
+        try
+        {
+            using JsonDocument bm = JsonDocument.Parse(bj);
+            // The root must be an array; anything else throws into the empty catch, as does any
+            // failure mid-array, leaving the rows added so far, which BuildFields still processes.
+            foreach (JsonElement bn in bm.RootElement.EnumerateArray())
+            {
+                string bo = GetStringProperty(bn, Resources.Messages.DateProperty());
+                string bp = GetStringProperty(bn, Resources.Messages.DescriptionProperty());
+                double bq = GetNumberProperty(bn, Resources.Messages.DebitProperty());
+                double br = GetNumberProperty(bn, Resources.Messages.CreditProperty());
+                double bs = GetNumberProperty(bn, Resources.Messages.BalanceProperty());
+                string bt = GetStringProperty(bn, Resources.Messages.ReferenceProperty());
+
+                if (string.IsNullOrWhiteSpace(bo)) continue;
+                if (Regex.IsMatch(bo.Trim(), Resources.Messages.InvalidDatePattern())) continue;
+
+                string bu = NormalizeDate(bo);
+                // A row is kept only when NormalizeDate returns non-blank text that differs from
+                // the raw date, and that text parses in the resource date format with a year from
+                // 2000 to 2035.
+                if (string.IsNullOrWhiteSpace(bu) || bu == bo) continue;
+
+                bool bv = DateTime.TryParseExact(bu, Resources.Messages.DateFormat(),
+                    CultureInfo.InvariantCulture, DateTimeStyles.None,
+                    out DateTime bw);
+                if (!bv || bw.Year < 2000 || bw.Year > 2035) continue;
+
+                // Rows with no description and no amount, or with both a debit and a credit, are
+                // dropped.
+                if (string.IsNullOrWhiteSpace(bp) && bq == 0 && br == 0) continue;
+
+                if (bq > 0 && br > 0) continue;
+
+                bf.Add(new LedgerEntry
+                {
+                    Account = bc,
+                    Date = bu,
+                    DateKey = ReformatDate(bu),
+                    Description = bp,
+                    Debit = bq,
+                    Credit = br,
+                    Balance = bs,
+                    Reference = bt,
+                    Source = bd,
+                    Type = br > 0 ? Resources.Messages.CreditType() : Resources.Messages.DebitType(),
+                    Origin = Resources.Messages.DefaultOrigin(),
+                });
+            }
+        }
+        catch { }
+
+        BuildFields(bf);
+        return bf;
+    }
+
+    /// <summary>
+    /// Repairs entry directions in place from positive balances in three passes. Lists shorter than
+    /// two entries are left as they are, and an entry whose Balance is zero or negative never
+    /// serves as a comparison point.
+    /// </summary>
+    private static void BuildFields(List<LedgerEntry> ba)
+    {
+        if (ba.Count < 2) return;
+
+        for (int bd = 1; bd < ba.Count; bd++)
+        {
+            LedgerEntry be = ba[bd - 1];
+            LedgerEntry bf = ba[bd];
+
+            // First pass: between neighbouring entries with positive balances, a rise of at least
+            // 0.01 turns a debit-only entry into a credit and a fall turns a credit-only entry
+            // into a debit; for example 500.00 then 650.00 with Debit 150 becomes Credit 150.
+            if (be.Balance <= 0 || bf.Balance <= 0) continue;
+
+            double bg = bf.Balance - be.Balance;
+            if (Math.Abs(bg) < 0.01) continue;
+
+            bool bh = bf.Debit > 0 && bf.Credit == 0;
+            bool bi = bf.Credit > 0 && bf.Debit == 0;
+
+            if (bg > 0 && bh)
+            {
+                bf.Credit = bf.Debit;
+                bf.Debit = 0;
+                bf.Type = Resources.Messages.CreditType();
+            }
+            else if (bg < 0 && bi)
+            {
+                bf.Debit = bf.Credit;
+                bf.Credit = 0;
+                bf.Type = Resources.Messages.DebitType();
+            }
+        }
+
+        // bb is the first entry with a positive balance; without one, only the first pass applies.
+        int bb = -1;
+        for (int bj = 0; bj < ba.Count; bj++)
+            if (ba[bj].Balance > 0) { bb = bj; break; }
+        if (bb < 0) return;
+
+        double bc = ba[bb].Balance;
+
+        // Second pass, forward from that anchor, keeps a running balance bc. An entry with its own
+        // positive balance is flipped toward whichever of bc - amount or bc + amount lies closer
+        // to that balance, which then becomes bc. Other entries just move bc by credit minus
+        // debit.
+        for (int bk = bb + 1; bk < ba.Count; bk++)
+        {
+            LedgerEntry bl = ba[bk];
+            double bm = bl.Debit > 0 ? bl.Debit : bl.Credit;
+            if (bm <= 0) continue;
+
+            if (bl.Balance > 0)
+            {
+                double bn = bc - bm;
+                double bo = bc + bm;
+                bool bz = bl.Debit > 0 && bl.Credit == 0;
+                bool bp = bl.Credit > 0 && bl.Debit == 0;
+
+                // For example, bc 1000.00 with Debit 200.00 and balance 1200.00: bc + 200 matches
+                // exactly while bc - 200 is 400 away, so the debit becomes a credit. Equal
+                // distances leave the entry unchanged.
+                if (bz && Math.Abs(bo - bl.Balance) < Math.Abs(bn - bl.Balance))
+                {
+                    bl.Credit = bl.Debit;
+                    bl.Debit = 0;
+                    bl.Type = Resources.Messages.CreditType();
+                }
+                else if (bp && Math.Abs(bn - bl.Balance) < Math.Abs(bo - bl.Balance))
+                {
+                    bl.Debit = bl.Credit;
+                    bl.Credit = 0;
+                    bl.Type = Resources.Messages.DebitType();
+                }
+
+                bc = bl.Balance;
+            }
+            else
+            {
+                bc += bl.Credit - bl.Debit;
+            }
+        }
+        bc = ba[bb].Balance;
+
+        // Third pass walks backwards from just before the anchor, comparing each entry's balance
+        // minus and plus its amount with bc. bc starts as the anchor's balance and then becomes
+        // the balance of the last entry compared.
+        for (int bq = bb - 1; bq >= 0; bq--)
+        {
+            LedgerEntry br = ba[bq];
+            double bs = br.Debit > 0 ? br.Debit : br.Credit;
+            if (bs <= 0 || br.Balance <= 0) continue;
+
+            double bt = br.Balance - bs;
+            double bu = br.Balance + bs;
+            bool cc = br.Debit > 0 && br.Credit == 0;
+            bool bv = br.Credit > 0 && br.Debit == 0;
+
+            if (cc && Math.Abs(bu - bc) < Math.Abs(bt - bc))
+            {
+                br.Credit = br.Debit;
+                br.Debit = 0;
+                br.Type = Resources.Messages.CreditType();
+            }
+            else if (bv && Math.Abs(bt - bc) < Math.Abs(bu - bc))
+            {
+                br.Debit = br.Credit;
+                br.Credit = 0;
+                br.Type = Resources.Messages.DebitType();
+            }
+
+            bc = br.Balance;
+        }
+    }
+}
