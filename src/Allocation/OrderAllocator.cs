@@ -61,9 +61,9 @@ namespace Allocation {
             if (merged.Any((VoucherDetail x) => !string.IsNullOrWhiteSpace(x.Memo))) {
                 Dictionary<string, int> ledgerOrder = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
                 foreach (VoucherDetail item in merged) {
-                    ledgerOrder.TryAdd(item.LedgerName ?? StringTable.DecodedString35, ledgerOrder.Count);
+                    ledgerOrder.TryAdd(item.LedgerName ?? StringTable.DecodedString35(), ledgerOrder.Count);
                 }
-                merged = merged.OrderBy((VoucherDetail x) => ledgerOrder[x.LedgerName ?? StringTable.DecodedString35])
+                merged = merged.OrderBy((VoucherDetail x) => ledgerOrder[x.LedgerName ?? StringTable.DecodedString35()])
                     .ThenBy((VoucherDetail x) => string.IsNullOrWhiteSpace(x.Memo) ? 1 : 0)
                     .ToList();
             }
@@ -88,7 +88,7 @@ namespace Allocation {
                         continue;
                     }
                     double take = Math.Min(entry.Remaining, remaining);
-                    string spec = entry.Source.Region?.Trim() ?? StringTable.DecodedString35;
+                    string spec = entry.Source.Region?.Trim() ?? StringTable.DecodedString35();
                     if (spec.Contains(StringTable.GetString1211())) {
                         spec = spec.Split('_')[1];
                     }
@@ -172,7 +172,7 @@ namespace Allocation {
                     Tag = detail.Tag,
                     Quantity = ((detail.Quantity > 0.0) ? detail.Quantity : detail.LineQuantity),
                     LookupKey = StringTable.GetString1212(),
-                    Notes = StringTable.GetString1213() + DecimalRounding.FormatAmount(remaining, null) + StringTable.DecodedString37 + group.Note + ((memo != null) ? (StringTable.GetString1214() + memo) : StringTable.DecodedString35),
+                    Notes = StringTable.GetString1213() + DecimalRounding.FormatAmount(remaining, null) + StringTable.DecodedString37() + group.Note + ((memo != null) ? (StringTable.GetString1214() + memo) : StringTable.DecodedString35()),
                     Allocations = detail.Allocations
                 });
             }
@@ -193,7 +193,7 @@ namespace Allocation {
             }
             int slash = text.IndexOf('/');
             string number = ((slash >= 0) ? text.Substring(0, slash) : text);
-            number = number.Replace(StringTable.DecodedString282, StringTable.DecodedString35).Trim();
+            number = number.Replace(StringTable.DecodedString282(), StringTable.DecodedString35()).Trim();
             if (!double.TryParse(number, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var result)) {
                 return 0.0;
             }
@@ -204,7 +204,7 @@ namespace Allocation {
             if (string.IsNullOrWhiteSpace(text)) {
                 return 0.0;
             }
-            text = text.Replace(StringTable.GetString1215(), StringTable.DecodedString35).Replace(StringTable.GetString1216(), StringTable.DecodedString35).Replace(StringTable.CachedString593, StringTable.DecodedString35)
+            text = text.Replace(StringTable.GetString1215(), StringTable.DecodedString35()).Replace(StringTable.GetString1216(), StringTable.DecodedString35()).Replace(StringTable.CachedString593(), StringTable.DecodedString35())
                 .Trim();
             if (!double.TryParse(text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var result)) {
                 return 0.0;
@@ -273,7 +273,7 @@ namespace Allocation {
             if (!string.IsNullOrWhiteSpace(detail.Tag)) {
                 return detail.Tag;
             }
-            string key = string.Join(StringTable.DecodedString222, detail.VoucherType ?? StringTable.DecodedString35, detail.VoucherNumber ?? StringTable.DecodedString35, detail.ItemName ?? StringTable.DecodedString35, detail.TaxRate ?? StringTable.DecodedString35, detail.TaxCode ?? StringTable.DecodedString35, detail.LedgerName ?? StringTable.DecodedString35, detail.Currency ?? StringTable.DecodedString35, detail.Unit ?? StringTable.DecodedString35);
+            string key = string.Join(StringTable.DecodedString222(), detail.VoucherType ?? StringTable.DecodedString35(), detail.VoucherNumber ?? StringTable.DecodedString35(), detail.ItemName ?? StringTable.DecodedString35(), detail.TaxRate ?? StringTable.DecodedString35(), detail.TaxCode ?? StringTable.DecodedString35(), detail.LedgerName ?? StringTable.DecodedString35(), detail.Currency ?? StringTable.DecodedString35(), detail.Unit ?? StringTable.DecodedString35());
             if (!string.IsNullOrWhiteSpace(detail.Memo)) {
                 key = key + StringTable.GetString1217() + detail.Memo.Trim().ToUpperInvariant();
             }
@@ -283,9 +283,9 @@ namespace Allocation {
         }
 
         private sealed class AllocationGroup {
-            public string Title { get; set; } = StringTable.DecodedString35;
+            public string Title { get; set; } = StringTable.DecodedString35();
 
-            public string Note { get; set; } = StringTable.DecodedString35;
+            public string Note { get; set; } = StringTable.DecodedString35();
 
             public string Unit { get; set; } = StringTable.GetString1219();
 

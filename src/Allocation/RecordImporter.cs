@@ -97,7 +97,6 @@ namespace Allocation
 
             try
             {
-                ExcelPackage.LicenseContext = LicenseContext.Commercial;
 
                 var fileInfo = new FileInfo(filePath);
                 using (var package = new ExcelPackage(fileInfo))

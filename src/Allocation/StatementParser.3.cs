@@ -22,7 +22,6 @@ namespace Allocation
         /// </summary>
         private static DataTable LoadExcelSheet(string path)
         {
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
             DataTable table = new DataTable();
             CultureInfo previousCulture = CultureInfo.CurrentCulture;
             bool hasExpectedSeparator = previousCulture.NumberFormat.NumberDecimalSeparator == StringTable.CachedString362();

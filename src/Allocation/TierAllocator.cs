@@ -54,8 +54,8 @@ namespace Allocation {
                 Capacity = requested
             };
             List<TierEntry> tiers = new List<TierEntry>();
-            string currency = StringTable.DecodedString35;
-            string unit = StringTable.DecodedString35;
+            string currency = StringTable.DecodedString35();
+            string unit = StringTable.DecodedString35();
             string rateText = StringTable.GetString1219();
             double total = 0.0;
             double rate = 0.0;
@@ -69,7 +69,7 @@ namespace Allocation {
             foreach (LedgerEntry entry in matching) {
                 if (string.IsNullOrEmpty(entry.Region)) {
                     currency = entry.City ?? StringTable.GetString1220();
-                    unit = entry.Location ?? StringTable.DecodedString35;
+                    unit = entry.Location ?? StringTable.DecodedString35();
                     rateText = StringTable.GetString1219();
                     total += entry.Quantity;
                     continue;
@@ -117,7 +117,7 @@ namespace Allocation {
                     continue;
                 }
 
-                string spec = tier.Code?.Trim() ?? StringTable.DecodedString35;
+                string spec = tier.Code?.Trim() ?? StringTable.DecodedString35();
                 if (spec.Contains(StringTable.GetString1211())) {
                     spec = spec.Split('_')[1];
                 }
@@ -178,9 +178,9 @@ namespace Allocation {
         }
 
         private static double ParseRate(string text) {
-            text = (text ?? StringTable.DecodedString35).Trim().Replace(StringTable.DecodedString282, StringTable.DecodedString35);
+            text = (text ?? StringTable.DecodedString35()).Trim().Replace(StringTable.DecodedString282(), StringTable.DecodedString35());
             bool isPercent = text.Contains(StringTable.GetString1215());
-            text = text.Replace(StringTable.GetString1215(), StringTable.DecodedString35);
+            text = text.Replace(StringTable.GetString1215(), StringTable.DecodedString35());
             if (!NumberParser.TryParseDouble(text, out double result)) {
                 return 0.0;
             }

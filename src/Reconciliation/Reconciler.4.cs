@@ -468,7 +468,6 @@ namespace Reconciliation
 
         private static DataTable ReadExcelSheet(string filePath)
         {
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
             var result = new DataTable();
             var originalCulture = CultureInfo.CurrentCulture;
             // The current culture is switched only when its decimal separator differs from the

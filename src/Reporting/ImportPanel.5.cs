@@ -418,10 +418,6 @@ namespace Reporting
 
             try
             {
-                // EPPlus requires a license context to be set before a package is created, so this
-                // line has to come first.
-                ExcelPackage.LicenseContext = LicenseContext.Commercial;
-
                 using ExcelPackage package = new ExcelPackage();
 
                 // The cursor holds the sheet and the next row to write; WriteHeaderRow takes it by

@@ -18,7 +18,7 @@ using Bridge;
 using Reconciliation;
 using Reporting2;
 using WebHost;
-using static Resources;
+using Resources;
 
 namespace Reporting
 {

@@ -543,7 +543,7 @@ namespace Reporting2
                     return RowCount.ToString(Messages.CountFormat) + Messages.DescribeTablesText
                         + SizeFormat.Format(CompressedSize) + Messages.DescribeCompressedText + Messages.DescribeFromText
                         + SizeFormat.Format(DatabaseSize) + Messages.DescribeDatabaseText
-                        + ElapsedSeconds.ToString(Messages.SecondsFormat) + Messages.DescribeSecondsText;
+                        + ElapsedSeconds.ToString(Messages.SecondsFormat()) + Messages.DescribeSecondsText;
                 }
             }
         }

@@ -6,7 +6,7 @@
 using System;
 using System.Globalization;
 using Reconciliation;
-using static global::Resources;
+using global::Resources;
 
 namespace Reporting2 {
   public static class RoundingRules{

@@ -12,7 +12,7 @@ using System.Text.RegularExpressions;
 using System.Xml;
 using Reconciliation;
 using WebHost;
-using static global::Resources;
+using global::Resources;
 
 namespace Reporting2 {
   public static class SettingsResolver{
