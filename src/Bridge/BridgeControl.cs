@@ -31,7 +31,7 @@ namespace Bridge
     /// Subclasses supply page state (WriteState), handle ordinary page messages (OnMessage) and
     /// rebuild their data (Build); the base class keeps all host, job and dialog bookkeeping.
     /// </summary>
-    public abstract class BridgeControl : UserControl, IWebPanel
+    public abstract class BridgeControl : UserControl, IWebPanel, M
     {
         /// <summary>
         /// Null when the host could not be created; every method that posts checks this first and
@@ -77,6 +77,8 @@ namespace Bridge
             new Dictionary<string, (Action<string, ResponseReader> Reply, Action<string, ResponseReader> Push, HashSet<string> Retained)>();
 
         public static event Action ActiveChanged;
+        public static void AddActiveChanged(Action handler) => ActiveChanged += handler;
+        public static void RemoveActiveChanged(Action handler) => ActiveChanged -= handler;
 
         protected abstract void WriteState(Utf8JsonWriter json);
         protected abstract void OnMessage(string msg, string para);
@@ -200,7 +202,7 @@ namespace Bridge
             OnRefresh();
         }
 
-        public static bool IsAnyActive => _taskOwner != null || _activeGate != null;
+        public static bool IsAnyActive() => _taskOwner != null || _activeGate != null;
 
         protected void SetActive(bool active)
         {
@@ -215,7 +217,7 @@ namespace Bridge
         /// <summary>
         /// A running job takes precedence over an open dialog.
         /// </summary>
-        public static BridgeControl Current => _taskOwner ?? _activeGate;
+        public static BridgeControl Current() => _taskOwner ?? _activeGate;
 
         public static void ReportStatus()
         {
@@ -229,7 +231,7 @@ namespace Bridge
             _activeGate?.Post(Messages.WorkTitle(), Messages.WorkCancelledText(), false);
         }
 
-        public bool IsReady => _host != null && !_faulted;
+        public bool IsReady() => _host != null && !_faulted;
 
         public void BeginWork(string title, string subject, Action onLeave)
         {
@@ -622,6 +624,9 @@ namespace Bridge
             Refresh();
         }
 
+        // The main window refreshes its views through M.
+        void M.A() => Tick();
+
         /// <summary>
         /// Hides Control.Refresh, so calls made through this type run OnRefresh and queue a host
         /// refresh without calling the base method; calls through a Control reference still reach
@@ -701,7 +706,7 @@ namespace Bridge
         /// <summary>
         /// True while any dialog or prompt still waits for an answer.
         /// </summary>
-        public bool HasPending => _requests.Count > 0 || _textDialogCallbacks.Count > 0;
+        public bool HasPending() => _requests.Count > 0 || _textDialogCallbacks.Count > 0;
 
         /// <summary>
         /// Takes ownership of the bitmap: it is disposed in every case, even when saving fails, so
@@ -848,6 +853,16 @@ namespace Bridge
                 if(disabled) d[Messages.DisabledKey()]=true;
                 return d;
             }
+
+            // The short names under which the panels call the members above.
+            internal Dictionary<string, object> jqr => Values;
+            public MessageBuilder A(string key) => Instruction(key);
+            public MessageBuilder a(string key) => Paragraph(key);
+            public MessageBuilder A(string key, string title) => Emphasis(key, title);
+            public MessageBuilder A(string key, string label = null, params (string Prop, object Value)[] props) => Options(key, label, props);
+            public MessageBuilder A(string key, string label, string tone, bool retain = false, bool confirm = false, bool busy = false, string busyLabel = null, string title = null, string render = null) =>
+                Action(key, label, tone, retain, confirm, busy, busyLabel, title, render);
+            public static Dictionary<string, object> A(string nm, string title, string subtitle, bool disabled) => Columns(nm, title, subtitle, disabled);
         }
 
         // Typed view of an inbound reply body; the raw JsonElement stays
@@ -898,6 +913,13 @@ namespace Bridge
                 return DateTime.TryParseExact(GetString(key), Messages.TimestampFormat(), System.Globalization.CultureInfo.InvariantCulture,
                     System.Globalization.DateTimeStyles.None, out var value) ? (DateTime?)value : null;
             }
+
+            // The short names under which the panels call the members above.
+            public string A(string k) => GetString(k);
+            public string Get(string k) => GetString(k);
+            public bool a(string k) => GetBool(k);
+            public List<string> B(string k) => GetList(k);
+            public DateTime? b(string k) => GetDate(k);
         }
     }
 }

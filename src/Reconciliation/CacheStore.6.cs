@@ -251,7 +251,7 @@ namespace Reconciliation
                 // RowsScanned holds the response length in characters, not a row count.
                 criteria.RowsScanned = response?.Length ?? 0;
                 // A response containing the error marker is turned into an exception. The catch
-                // below then records its tag content as the ErrorMessage.
+                // below then records its tag content as the Category.
                 if (!string.IsNullOrWhiteSpace(response) && response!.IndexOf(Messages.ds(), StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     throw new Exception(Messages.aHs() + ExtractTagContent(response, Messages.afy()));
@@ -276,8 +276,8 @@ namespace Reconciliation
                 // still sets Weight.
                 if (remote.Count == 0)
                 {
-                    criteria.Category = Messages.ah();
-                    criteria.ErrorMessage = Messages.aLx();
+                    criteria.Keyword = Messages.ah();
+                    criteria.Category = Messages.aLx();
                     return criteria;
                 }
 
@@ -387,8 +387,8 @@ namespace Reconciliation
             }
             catch (Exception ex2)
             {
-                criteria.Category = Messages.ah();
-                criteria.ErrorMessage = ex2.Message;
+                criteria.Keyword = Messages.ah();
+                criteria.Category = ex2.Message;
                 PageFetcher.LogError(Messages.aLZ(), ex2);
             }
             finally

@@ -24,6 +24,13 @@ public static partial class CacheStore
 {
     public sealed partial class Payment
     {
+        public string PayerName { get => payerName; set => payerName = value; }
+        public string Account { get => account; set => account = value; }
+        public double Amount { get; set; }
+        public double Total { get; set; }
+        public bool? IsPaid { get; set; }
+        public double? Surcharge { get; set; }
+
         /// <summary>
         /// Write-only in this part: an assigned value is stored in sqlBody, and there is no getter
         /// here.
@@ -422,6 +429,14 @@ public static partial class CacheStore
         public List<string> Messages { get => messages; }
         public int ErrorCount { get => errorCount; set => errorCount = value; }
         public int RetryCount { get => retryCount; set => retryCount = value; }
+        /// <summary>Messages.ar() when the load succeeded; Category then holds the failure text.</summary>
+        public string Keyword { get; set; } = Resources.Messages.ar();
+        public string Category { get; set; }
+        public double Weight { get; set; }
+        public double MinimumScore { get; set; }
+        public int RemovedCount { get; set; }
+        public List<ReportRecord> Results { get; } = new();
+        private readonly List<string> messages = new();
 
         private int rowsScanned;
         private int rowsWritten;
@@ -430,5 +445,81 @@ public static partial class CacheStore
         private int retryCount;
         private long elapsedTicks;
         private double averageRate;
+    }
+
+    /// <summary>One voucher read from the server: Street is its date, City its key.</summary>
+    public sealed class RecordDetails
+    {
+        public string Street { get; set; }
+        public string City { get; set; }
+        public string State { get; set; }
+        public string ZipCode { get; set; }
+        public string Title { get; set; }
+        public long Number { get; set; }
+        public bool IsOpen { get; set; }
+        public bool IsOnline { get; set; }
+        public bool IsRemote { get; set; }
+        public List<SectionInfo> Sections { get; } = new();
+        public List<SectionInfo> Highlights { get; } = new();
+        public List<ItemLine> LineItems { get; } = new();
+        public List<SummaryLine> Summaries { get; } = new();
+        public List<Payment> Payments { get; } = new();
+    }
+
+    /// <summary>A ledger line of a voucher: IsVisible is set for a debit.</summary>
+    public sealed class SectionInfo
+    {
+        public string Title { get; set; }
+        public double Weight { get; set; }
+        public bool IsVisible { get; set; }
+    }
+
+    public sealed class ItemLine
+    {
+        public string Code { get; set; }
+    }
+
+    public sealed class SummaryLine
+    {
+        public string Caption { get; set; }
+    }
+
+    /// <summary>The outcome of fetching one period; Label stays Messages.ar() on success.</summary>
+    public sealed class ReportRecord
+    {
+        public string Code { get; set; }
+        public DateTime FromDate { get; set; }
+        public DateTime ToDate { get; set; }
+        public string Label { get; set; } = Resources.Messages.ar();
+        public string Note { get; set; }
+        public bool IsActive { get; set; }
+        public double Average { get; set; }
+        public long Ticks { get; set; }
+        public int Quantity { get; set; }
+        public int Level { get; set; }
+        public int Rank { get; set; }
+        public int Duration { get; set; }
+        public long Bytes { get; set; }
+    }
+
+    private sealed class IdMatcher
+    {
+        public long targetId;
+
+        internal bool MatchesId(PageEntry entry) => entry.StartOffset == targetId;
+    }
+
+    private sealed class KeyMatcher
+    {
+        public string expectedKey;
+
+        internal bool MatchesKey((string OldName, string NewName) pair) => string.Equals(pair.OldName, expectedKey, StringComparison.OrdinalIgnoreCase);
+    }
+
+    private sealed class NameMatcher
+    {
+        public string expectedName;
+
+        internal bool MatchesName(PageEntry entry) => string.Equals(NormalizeKey(entry.PageAlias), NormalizeKey(expectedName), StringComparison.Ordinal);
     }
 }

@@ -186,10 +186,10 @@ namespace Reconciliation
             foreach (var row in snapshot.A() ?? new List<TaldeTor.Models.LedgerUsageRow>())
             {
                 writer.WriteStartArray();
-                writer.WriteStringValue(row.A() ?? Messages.s());
-                writer.WriteNumberValue(row.a());
-                writer.WriteNumberValue(row.B());
-                writer.WriteNumberValue(row.b());
+                writer.WriteStringValue(row.LedgerName ?? Messages.s());
+                writer.WriteNumberValue(row.DebitUsage);
+                writer.WriteNumberValue(row.CreditUsage);
+                writer.WriteNumberValue(row.TotalVch);
                 writer.WriteEndArray();
             }
             writer.WriteEndArray();
@@ -228,10 +228,10 @@ namespace Reconciliation
                         // position throws, and the whole snapshot falls back to empty.
                         var values = item.EnumerateArray().ToList();
                         var row = new TaldeTor.Models.LedgerUsageRow();
-                        row.A(values.Count <= 0 ? Messages.s() : values[0].GetString() ?? Messages.s());
-                        row.A(values.Count > 1 ? values[1].GetDouble() : 0d);
-                        row.a(values.Count > 2 ? values[2].GetDouble() : 0d);
-                        row.B(values.Count > 3 ? values[3].GetDouble() : 0d);
+                        row.LedgerName = values.Count <= 0 ? Messages.s() : values[0].GetString() ?? Messages.s();
+                        row.DebitUsage = values.Count > 1 ? values[1].GetDouble() : 0d;
+                        row.CreditUsage = values.Count > 2 ? values[2].GetDouble() : 0d;
+                        row.TotalVch = values.Count > 3 ? values[3].GetDouble() : 0d;
                         snapshot.A().Add(row);
                     }
                 }

@@ -1,11 +1,12 @@
 /*
  * Settles a company's pending ledger entries and posts the rest to the accounting server.
- * ProcessDocuments first takes out entries it can name without posting. These are entries passing
- * k(), entries with a mismatch description or an excluded author, and entries whose e() text is
- * found in the map from LoadCategoryMap. The remaining entries are posted in batches of fifty, and
- * each batch's reply counts and names go into a per-batch threshold. ClassifyObservations then
- * gives each sent entry a status, and ChooseTargetName picks its name. BuildAmountSummary and
- * GetFirstEntryValue check balances over the chains that GroupAndChain returns.
+ * ProcessDocuments first takes out entries it can name without posting. These are entries posted
+ * to their own bank ledger, entries with a mismatch description or an excluded author, and entries
+ * whose e() text is found in the map from LoadCategoryMap. The remaining entries are posted in
+ * batches of fifty, and each batch's reply counts and names go into a per-batch threshold.
+ * ClassifyObservations then gives each sent entry a status, and ChooseTargetName picks its name.
+ * BuildAmountSummary and GetFirstEntryValue check balances over the chains that GroupAndChain
+ * returns.
  */
 using System;
 using System.Collections.Generic;
@@ -92,14 +93,14 @@ public static partial class Reconciler
         created.hau(Messages.Il());
         BillOutcome outcome = created;
         ScorePrefixMatch(accountCode, entries);
-        // The ordinal sort on G() fixes which batch and position each entry gets, so batch numbers
-        // in the log follow that order.
-        List<LedgerEntry> pending = entries.Where(t => t.j())
-                                           .OrderBy(t => t.G(), StringComparer.Ordinal)
+        // Only complete entries are posted. The ordinal sort on the date text fixes which batch and
+        // position each entry gets, so batch numbers in the log follow that order.
+        List<LedgerEntry> pending = entries.Where(LambdaCache.Instance.IsCompleteEntry)
+                                           .OrderBy(LambdaCache.Instance.GetDateText, StringComparer.Ordinal)
                                            .ToList();
         int decimals = DecimalSettings.GetDecimals(accountCode);
         HashSet<string> excludedIds = null;
-        if (pending.Any(t => !t.j()))
+        if (pending.Any(LambdaCache.Instance.HasSplits))
         {
             try
             {
@@ -116,7 +117,7 @@ public static partial class Reconciler
         }
         // ToList takes a snapshot, so pending can be changed inside the loop without breaking the
         // enumeration.
-        foreach (LedgerEntry entry in pending.Where(t => t.k()).ToList())
+        foreach (LedgerEntry entry in pending.Where(LambdaCache.Instance.IsSelfOrRelated).ToList())
         {
             string note = entry.e() + Messages.Im();
             pending.Remove(entry);
@@ -235,7 +236,7 @@ public static partial class Reconciler
             }
             if (DateTime.TryParseExact(entry.B() ?? Messages.s(), Messages.BU(), CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime date))
             {
-                tagByItem[entry] = (session.NextNumber(date), session.RegistrationName());
+                tagByItem[entry] = (session.NextNumber(date), session.RegistrationName);
             }
         }
         int total = pending.Count;
@@ -566,28 +567,24 @@ public static partial class Reconciler
     }
 
     /// <summary>
-    /// Compares the negated amount with the d() of the last chained o() entry, rounding to cents
+    /// Compares the negated amount with the d() of the last chained dated entry, rounding to cents
     /// and treating anything under half a cent as equal. For example, amount -100 gives expected
-    /// 100. A balance of 130 with p() entries summing 30 gives 100 - (130 - 30) = 0, so the gap of
-    /// 30 is reported as explained by the flagged entries. Returns null when there are no o()
-    /// entries or all of them have a B().
+    /// 100. A balance of 130 with pending entries netting 30 gives 100 - (130 - 30) = 0, so the gap
+    /// of 30 is reported as explained by the flagged entries. Returns null when there are no dated
+    /// entries or all of them have a zero balance.
     /// </summary>
     public static string BuildAmountSummary(IEnumerable<LedgerEntry> entries, string prefix, double amount)
     {
-        List<LedgerEntry> list = GroupAndChain(from t in entries
-                                               where t.o()
-                                               select t).ToList();
-        if (list.Count == 0 || list.All((LedgerEntry t) => t.B() != null))
+        List<LedgerEntry> list = GroupAndChain(entries.Where(LambdaCache.Instance.HasDate)).ToList();
+        if (list.Count == 0 || list.All(LambdaCache.Instance.HasZeroBalance2))
         {
             return null;
         }
         LedgerEntry lastEntry = list[list.Count - 1];
         double balance = lastEntry.d();
         double expected = -amount;
-        List<LedgerEntry> flagged = (from t in list
-                                     where t.p()
-                                     select t).ToList();
-        double flaggedSum = Math.Round(flagged.Sum((LedgerEntry t) => t.a()), 2);
+        List<LedgerEntry> flagged = list.Where(LambdaCache.Instance.IsOtherKind).ToList();
+        double flaggedSum = Math.Round(flagged.Sum(LambdaCache.Instance.GetNetAmount), 2);
         string head = $"{prefix}{Messages.ia()}{lastEntry.b()}{Messages.By()}{FormatSignedAmount(expected)}{Messages.iB()}{FormatSignedAmount(balance)}{Messages.Bz()}";
         double difference = Math.Round(expected - balance, 2);
         if (Math.Abs(difference) < 0.005)
@@ -604,17 +601,15 @@ public static partial class Reconciler
     }
 
     /// <summary>
-    /// Uses the first chained q() entry, which must have a B() date in the BU format. It returns
+    /// Uses the first chained dated entry, which must have a B() date in the BU format. It returns
     /// d() − D() + c(), rounded to cents, with that date; for example, 500 − 200 + 50 gives 350.
-    /// Returns null when there are no q() entries, all of them report g(), or the date does not
-    /// parse.
+    /// Returns null when there are no dated entries, all of them have a zero balance, or the date
+    /// does not parse.
     /// </summary>
     public static (double unknownSum, DateTime opAsOf)? GetFirstEntryValue(IEnumerable<LedgerEntry> entries)
     {
-        List<LedgerEntry> list = GroupAndChain(from t in entries
-                                               where t.q()
-                                               select t).ToList();
-        if (list.Count == 0 || list.All((LedgerEntry t) => t.g()))
+        List<LedgerEntry> list = GroupAndChain(entries.Where(LambdaCache.Instance.HasDate2)).ToList();
+        if (list.Count == 0 || list.All(LambdaCache.Instance.HasZeroBalance3))
         {
             return null;
         }

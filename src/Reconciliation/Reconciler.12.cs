@@ -33,39 +33,39 @@ namespace Reconciliation
             DateTime dayDate,
             double? requiredAmount = null)
         {
-            // The filter carries Category and css for its predicate methods. Both are set before
-            // any predicate runs, and css is fully filled before candidates are split into counted
+            // The filter carries Category and Counts for its predicate methods. Both are set before
+            // any predicate runs, and Counts is fully filled before candidates are split into counted
             // and uncounted.
             var filter = new CountLimitFilter();
             filter.Category = dayDate.ToString(Resources.Messages.BU(), CultureInfo.InvariantCulture);
-            filter.css = new Dictionary<(long, bool), int>();
+            filter.Counts = new Dictionary<(long, bool), int>();
             foreach (var bankRow in bankRows.Where(filter.MatchesCategory))
             {
                 // The key's cent value comes from D() when it is positive, otherwise from c(). The
                 // bool records whether D() was positive, so equal amounts in opposite directions
-                // are tallied apart. Rows whose cent value is zero never enter css.
+                // are tallied apart. Rows whose cent value is zero never enter Counts.
                 long cents = ToAbsoluteCents(bankRow.D() > 0d ? bankRow.D() : bankRow.c());
                 if (cents == 0) continue;
                 var key = (cents, bankRow.D() > 0d);
-                filter.css[key] = filter.css.TryGetValue(key, out var count) ? count + 1 : 1;
+                filter.Counts[key] = filter.Counts.TryGetValue(key, out var count) ? count + 1 : 1;
             }
 
             var surplusCandidates = new List<((long, bool), long)>();
             // A null narrativeRows is treated as empty. Rows that are open, online or remote, or
-            // whose Street() differs from the day's Category text, are skipped.
+            // whose Street differs from the day's Category text, are skipped.
             foreach (var narrativeRow in narrativeRows ?? Enumerable.Empty<CacheStore.RecordDetails>())
             {
-                if (narrativeRow.IsOpen() || narrativeRow.IsOnline() || narrativeRow.IsRemote() || narrativeRow.Street() != filter.Category)
+                if (narrativeRow.IsOpen || narrativeRow.IsOnline || narrativeRow.IsRemote || narrativeRow.Street != filter.Category)
                     continue;
-                foreach (var amount in narrativeRow.Sections())
+                foreach (var amount in narrativeRow.Sections)
                 {
                     // Sections are kept only when the title matches the company ignoring case and
                     // the weight is non-zero. The candidate's signed value is positive when
-                    // IsVisible() is true and negative otherwise, so a visible 25.00 gives +2500
+                    // IsVisible is true and negative otherwise, so a visible 25.00 gives +2500
                     // and a hidden one gives -2500.
-                    if (SameTextIgnoreCase(amount.Title(), company) && ToAbsoluteCents(amount.Weight()) != 0)
-                        surplusCandidates.Add(((ToAbsoluteCents(amount.Weight()), amount.IsVisible()),
-                                               amount.IsVisible() ? ToAbsoluteCents(amount.Weight()) : -ToAbsoluteCents(amount.Weight())));
+                    if (SameTextIgnoreCase(amount.Title, company) && ToAbsoluteCents(amount.Weight) != 0)
+                        surplusCandidates.Add(((ToAbsoluteCents(amount.Weight), amount.IsVisible),
+                                               amount.IsVisible ? ToAbsoluteCents(amount.Weight) : -ToAbsoluteCents(amount.Weight)));
                 }
             }
             // Candidates are split by the same filter into a considered group, which is summed
@@ -77,11 +77,11 @@ namespace Reconciliation
 
             long total = surplusConsidered.Sum(LambdaCache.Instance.GetFragmentWeight);
             long netCents = total;
-            // Works on a copy, so filter.css keeps the original counts for the IsWithinLimit check
+            // Works on a copy, so filter.Counts keeps the original counts for the IsWithinLimit check
             // in the subset search below.
-            var remaining = new Dictionary<(long, bool), int>(filter.css);
+            var remaining = new Dictionary<(long, bool), int>(filter.Counts);
             // Each ignored candidate uses up one bank occurrence with the same key, and only the
-            // ones left over change the net. For example, with css[(5000,true)] = 2 and three
+            // ones left over change the net. For example, with Counts[(5000,true)] = 2 and three
             // visible 50.00 candidates, the first two are absorbed and the third adds +5000.
             foreach (var row in surplusIgnored)
             {
@@ -184,8 +184,8 @@ namespace Reconciliation
             var allEntries = entries.ToList();
             // Entries passing m are chained by GroupAndChain. The last element of the chain
             // supplies the ledger's running balance through d().
-            var eligible = GroupAndChain(allEntries.Where(LambdaCache.Instance.m)).ToList();
-            if (eligible.Count == 0 || eligible.All(LambdaCache.Instance.N))
+            var eligible = GroupAndChain(allEntries.Where(LambdaCache.Instance.HasDate3)).ToList();
+            if (eligible.Count == 0 || eligible.All(LambdaCache.Instance.HasZeroBalance4))
             {
                 return (null, false);
             }
@@ -210,8 +210,8 @@ namespace Reconciliation
             // unexplained 50 - 20 - 30 = 0.
             double statementBalance = -statementClosing.Value;
             double openingGap = Math.Round(statementBalance - openingBalance, 2);
-            var pending = eligible.Where(LambdaCache.Instance.n).ToList();
-            double pendingTotal = Math.Round(pending.Sum(LambdaCache.Instance.O), 2);
+            var pending = eligible.Where(LambdaCache.Instance.IsOtherKind2).ToList();
+            double pendingTotal = Math.Round(pending.Sum(LambdaCache.Instance.GetNetAmount2), 2);
             double unexplained = Math.Round(gap - openingGap + pendingTotal, 2);
             string header = $"{company}{Resources.Messages.ia()}{last.b()}{Resources.Messages.By()}{FormatAmountLocale(expected)}{Resources.Messages.iB()}{FormatAmountLocale(lastBalance)}{Resources.Messages.Bz()}";
             // Returns the flag false only when all three parts are below half a cent, meaning the
@@ -363,13 +363,13 @@ namespace Reconciliation
         }
 
         /// <summary>
-        /// Each line is formatted by the same formatter with csv set to decimals before use. The
+        /// Each line is formatted by the same formatter with Decimals set to decimals before use. The
         /// results are joined with a separator from the resources.
         /// </summary>
         public static string JoinSplitLines(List<Author> lines, int decimals)
         {
             var formatter = new BillKeyFormatter();
-            formatter.csv = decimals;
+            formatter.Decimals = decimals;
             return string.Join(Resources.Messages.iS(), lines.Select(formatter.FormatKey));
         }
 
@@ -416,7 +416,7 @@ namespace Reconciliation
             }
             // The description's words, filtered by w, are stored on the matcher before
             // MatchesNormalizedName is used.
-            matcher.Names = EnumerateWords(entry.C()).Where(LambdaCache.Instance.w).ToList();
+            matcher.Names = EnumerateWords(entry.C()).Where(LambdaCache.Instance.IsPlainLongWord).ToList();
             var found = names.Where(matcher.MatchesNormalizedName).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             if (found.Count == 1)
             {
@@ -441,7 +441,7 @@ namespace Reconciliation
             {
                 return null;
             }
-            matcher.Patterns = Regex.Matches(entry.C() ?? Resources.Messages.s(), Resources.Messages.iu()).Select(LambdaCache.Instance.B).ToList();
+            matcher.Patterns = Regex.Matches(entry.C() ?? Resources.Messages.s(), Resources.Messages.iu()).Cast<Match>().Select(LambdaCache.Instance.GetMatchValue2).ToList();
             var found = names.Where(matcher.MatchesRegexPattern).ToList();
             if (found.Count == 1)
             {
@@ -513,15 +513,15 @@ namespace Reconciliation
             IEnumerable<string> markerLines = null)
         {
             ImportRow row = ParseTextFields(firstLines, secondLines);
-            var extras = (extraLines ?? Enumerable.Empty<string>()).Where(LambdaCache.Instance.X).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-            row.Description = GetSingleOrNull(extras.Where(LambdaCache.Instance.x).ToList());
-            row.RawAmount = GetSingleOrNull(extras.Where(LambdaCache.Instance.Y).ToList());
-            row.RawDescription = GetSingleOrNull(extras.Where(LambdaCache.Instance.y).ToList());
-            row.Headers = (headerLines ?? Enumerable.Empty<string>()).Where(LambdaCache.Instance.Z).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            var extras = (extraLines ?? Enumerable.Empty<string>()).Where(LambdaCache.Instance.IsNotBlank2).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            row.Description = GetSingleOrNull(extras.Where(LambdaCache.Instance.MatchesPattern1).ToList());
+            row.RawAmount = GetSingleOrNull(extras.Where(LambdaCache.Instance.MatchesPattern2).ToList());
+            row.RawDescription = GetSingleOrNull(extras.Where(LambdaCache.Instance.MatchesPattern3).ToList());
+            row.Headers = (headerLines ?? Enumerable.Empty<string>()).Where(LambdaCache.Instance.IsNotBlank3).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             row.Values = (markerLines ?? Enumerable.Empty<string>()).Where(IsCreditMarker).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             // Reference is taken from secondLines, not from the extra lines, so it is chosen
             // separately from the fields that follow.
-            row.Reference = GetSingleOrNull((secondLines ?? Enumerable.Empty<string>()).Where(LambdaCache.Instance.z).Distinct(StringComparer.OrdinalIgnoreCase).ToList());
+            row.Reference = GetSingleOrNull((secondLines ?? Enumerable.Empty<string>()).Where(LambdaCache.Instance.MatchesPattern4).Distinct(StringComparer.OrdinalIgnoreCase).ToList());
             // These three fields decide how BuildSplitLines splits tax: RawReference with Balance
             // gives two half lines, and RawBalance alone gives one tax line.
             row.RawReference = SelectFirstMatch(extras, Resources.Messages.ix());
@@ -540,10 +540,10 @@ namespace Reconciliation
             var matcher = new RegexPatternMatcher();
             matcher.Pattern = pattern;
             var matching = lines.Where(matcher.IsMatch).ToList();
-            var preferred = matching.Where(LambdaCache.Instance.aA).ToList();
+            var preferred = matching.Where(LambdaCache.Instance.MatchesPattern5).ToList();
             if (preferred.Count == 0)
             {
-                preferred = matching.Where(LambdaCache.Instance.aa).ToList();
+                preferred = matching.Where(LambdaCache.Instance.DoesNotMatchPattern).ToList();
             }
             // The raw pattern depends on which field is being extracted: iz is used for the iy
             // pattern that selects RawBalance, and iZ for the others. It must be set before
@@ -552,7 +552,7 @@ namespace Reconciliation
             string result = GetSingleValue(preferred.Where(matcher.IsRawMatch).ToList());
             if (result == null)
             {
-                result = GetSingleValue(preferred.Where(LambdaCache.Instance.aB).ToList()) ?? GetSingleValue(preferred);
+                result = GetSingleValue(preferred.Where(LambdaCache.Instance.HasNoDigits).ToList()) ?? GetSingleValue(preferred);
             }
             return result;
         }
@@ -564,14 +564,14 @@ namespace Reconciliation
         /// </summary>
         private static ImportRow ParseTextFields(IEnumerable<string> firstLines, IEnumerable<string> secondLines)
         {
-            var first = (firstLines ?? Enumerable.Empty<string>()).Where(LambdaCache.Instance.ab).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-            var second = (secondLines ?? Enumerable.Empty<string>()).Where(LambdaCache.Instance.aC).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-            var candidates = first.Where(LambdaCache.Instance.ac).ToList();
-            string date = candidates.FirstOrDefault(LambdaCache.Instance.aD) ?? GetOnlyItem(candidates);
+            var first = (firstLines ?? Enumerable.Empty<string>()).Where(LambdaCache.Instance.IsNotBlank4).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            var second = (secondLines ?? Enumerable.Empty<string>()).Where(LambdaCache.Instance.IsNotBlank5).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            var candidates = first.Where(LambdaCache.Instance.MatchesPattern7).ToList();
+            string date = candidates.FirstOrDefault(LambdaCache.Instance.MatchesPattern8) ?? GetOnlyItem(candidates);
             var labels = first.Where(IsSummaryLabel2).ToList();
-            string amount = GetOnlyItem(labels.Where(LambdaCache.Instance.ad).ToList()) ?? GetOnlyItem(labels);
+            string amount = GetOnlyItem(labels.Where(LambdaCache.Instance.MatchesPattern9).ToList()) ?? GetOnlyItem(labels);
             var secondLabels = second.Where(IsSummaryLabel2).ToList();
-            string rawDate = GetOnlyItem(secondLabels.Where(LambdaCache.Instance.aE).ToList()) ?? GetOnlyItem(secondLabels);
+            string rawDate = GetOnlyItem(secondLabels.Where(LambdaCache.Instance.MatchesPattern10).ToList()) ?? GetOnlyItem(secondLabels);
             return new ImportRow { Date = date, Amount = amount, RawDate = rawDate };
         }
 

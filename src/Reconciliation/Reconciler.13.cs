@@ -39,11 +39,11 @@ namespace Reconciliation
             {
                 // Records marked open, online or remote never supply candidates. The other methods
                 // apply the same test, so a change here should be mirrored there.
-                if (record.IsOpen() || record.IsOnline() || record.IsRemote())
+                if (record.IsOpen || record.IsOnline || record.IsRemote)
                 {
                     continue;
                 }
-                List<CacheStore.SectionInfo> sections = record.Sections().ToList();
+                List<CacheStore.SectionInfo> sections = record.Sections.ToList();
                 // Shared is true only when a callback was supplied, the record has more than one
                 // section, and resolver.Accepts holds for every one of them. A single-section
                 // record is never shared. The flag is copied into HasAmount of every candidate
@@ -53,14 +53,14 @@ namespace Reconciliation
                 {
                     // Only sections whose title equals the account text, ignoring case, and whose
                     // ToCentsMagnitude value is nonzero become candidates.
-                    if (!SameTextIgnoreCase(section.Title(), tan) || ToCentsMagnitude(section.Weight()) == 0)
+                    if (!SameTextIgnoreCase(section.Title, tan) || ToCentsMagnitude(section.Weight) == 0)
                     {
                         continue;
                     }
                     // The bucket key is the record's Street text, with the fallback text when it
                     // is null, plus the cent value. Direction is not part of this key, unlike the
                     // keys in FindUnmatched and MatchByRules.
-                    var key = (record.Street() ?? Resources.Messages.s(), ToCentsMagnitude(section.Weight()));
+                    var key = (record.Street ?? Resources.Messages.s(), ToCentsMagnitude(section.Weight));
                     if (!resolver.CandidatesByKey.TryGetValue(key, out List<ParseState>? bucket))
                     {
                         resolver.CandidatesByKey[key] = bucket = [];
@@ -70,9 +70,9 @@ namespace Reconciliation
                     // result; it becomes the label that is returned.
                     bucket.Add(new ParseState
                     {
-                        HasDate = section.IsVisible(),
+                        HasDate = section.IsVisible,
                         HasAmount = shared,
-                        Note = (record.City() + Resources.Messages.t() + record.State()).Trim()
+                        Note = (record.City + Resources.Messages.t() + record.State).Trim()
                     });
                 }
             }
@@ -138,10 +138,10 @@ namespace Reconciliation
             filter.Account = tan;
             // The period start and end come from the first and last elements of this list, so they
             // depend on the order GroupAndChain returns.
-            List<LedgerEntry> entryList = GroupAndChain(entries.Where(LambdaCache.Instance.IsDebitAmount)).ToList();
+            List<LedgerEntry> entryList = GroupAndChain(entries.Where(LambdaCache.Instance.HasDateAndAmount2)).ToList();
             // Null is returned when no entry survives the filter, or when every surviving entry
             // passes IsCreditAmount.
-            if (entryList.Count == 0 || entryList.All(LambdaCache.Instance.IsCreditAmount))
+            if (entryList.Count == 0 || entryList.All(LambdaCache.Instance.HasZeroBalance5))
             {
                 return null;
             }
@@ -150,17 +150,17 @@ namespace Reconciliation
             List<(DateTime Date, long Cents, bool IsDebit, LedgerLine Line)> bookLines = [];
             foreach (CacheStore.RecordDetails record in lines)
             {
-                if (record.IsOpen() || record.IsOnline() || record.IsRemote())
+                if (record.IsOpen || record.IsOnline || record.IsRemote)
                 {
                     continue;
                 }
                 // Records whose Street text does not match the gm pattern are skipped, because
                 // Street is parsed as the record date on the next step.
-                if (!Regex.IsMatch(record.Street() ?? Resources.Messages.s(), Resources.Messages.gm()))
+                if (!Regex.IsMatch(record.Street ?? Resources.Messages.s(), Resources.Messages.gm()))
                 {
                     continue;
                 }
-                DateTime date = ParseExactDate(record.Street());
+                DateTime date = ParseExactDate(record.Street);
                 // Records dated after the period end are dropped here. Those before the start stay
                 // in bookLines so they can still pair, and are excluded from the output further
                 // down.
@@ -171,23 +171,23 @@ namespace Reconciliation
                 // Label is the first distinct other-account text, plus the number of further ones
                 // when there are several. For example, three distinct texts A, B, C give "A", then
                 // eT, then "2", then JH.
-                List<string> labels = record.Sections().Where(filter.IsOtherAccount).Select(LambdaCache.Instance.SelectEntityText).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+                List<string> labels = record.Sections.Where(filter.IsOtherAccount).Select(LambdaCache.Instance.GetSectionTitle).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
                 string label = labels.Count != 0
                     ? labels[0] + (labels.Count <= 1 ? Resources.Messages.s() : $"{Resources.Messages.eT()}{labels.Count - 1}{Resources.Messages.JH()}")
                     : Resources.Messages.s();
                 // Each section of this account becomes one book line. IsVisible decides the
                 // direction and where the rounded absolute amount goes: Debit when visible, Credit
                 // otherwise.
-                foreach (CacheStore.SectionInfo section in record.Sections().Where(filter.IsSameAccount))
+                foreach (CacheStore.SectionInfo section in record.Sections.Where(filter.IsSameAccount))
                 {
-                    double amount = Math.Round(Math.Abs(section.Weight()), 2);
-                    bookLines.Add((date, RoundToCents(section.Weight()), section.IsVisible(), new LedgerLine
+                    double amount = Math.Round(Math.Abs(section.Weight), 2);
+                    bookLines.Add((date, RoundToCents(section.Weight), section.IsVisible, new LedgerLine
                     {
                         Description = date.ToString(Resources.Messages.BB(), CultureInfo.InvariantCulture),
-                        Reference = (record.City() + Resources.Messages.t() + record.State()).Trim(),
+                        Reference = (record.City + Resources.Messages.t() + record.State).Trim(),
                         Category = label,
-                        Debit = section.IsVisible() ? amount : 0.0,
-                        Credit = section.IsVisible() ? 0.0 : amount
+                        Debit = section.IsVisible ? amount : 0.0,
+                        Credit = section.IsVisible ? 0.0 : amount
                     }));
                 }
             }
@@ -273,9 +273,9 @@ namespace Reconciliation
             // opening 100 is stored as -100, a debit line adds 40 and the entries sum to -10,
             // giving -70. A closing balance of -70 then leaves a Total of 0.
             double expected = ledger.OpeningBalance
-                + ledger.Lines.Sum(LambdaCache.Instance.SelectLineDebit)
-                - ledger.Lines.Sum(LambdaCache.Instance.SelectLineCredit)
-                + ledger.Transactions.Concat(ledger.Unmatched).Sum(LambdaCache.Instance.SelectAmountSum);
+                + ledger.Lines.Sum(LambdaCache.Instance.GetLineDebit)
+                - ledger.Lines.Sum(LambdaCache.Instance.GetLineCredit)
+                + ledger.Transactions.Concat(ledger.Unmatched).Sum(LambdaCache.Instance.GetNetAmount3);
             ledger.Total = Math.Round(ledger.ClosingBalance - expected, 2);
             return ledger;
         }
@@ -290,11 +290,11 @@ namespace Reconciliation
             Dictionary<(string Deductee, long Amount, bool IsDebit), int> counts = [];
             foreach (CacheStore.RecordDetails record in lines)
             {
-                if (record.IsOpen() || record.IsOnline() || record.IsRemote()) continue;
-                foreach (CacheStore.SectionInfo section in record.Sections())
+                if (record.IsOpen || record.IsOnline || record.IsRemote) continue;
+                foreach (CacheStore.SectionInfo section in record.Sections)
                 {
-                    if (!SameTextIgnoreCase(section.Title(), tan) || ToRoundedCents(section.Weight()) == 0) continue;
-                    var key = (record.Street() ?? Resources.Messages.s(), ToRoundedCents(section.Weight()), section.IsVisible());
+                    if (!SameTextIgnoreCase(section.Title, tan) || ToRoundedCents(section.Weight) == 0) continue;
+                    var key = (record.Street ?? Resources.Messages.s(), ToRoundedCents(section.Weight), section.IsVisible);
                     counts[key] = counts.TryGetValue(key, out int c) ? c + 1 : 1;
                 }
             }
@@ -318,7 +318,7 @@ namespace Reconciliation
             return unmatched;
         }
         /// <summary>Returns the entries that take part in the reconciliation.</summary>
-        public static List<LedgerEntry> FilterEligible(IEnumerable<LedgerEntry> entries) => entries.Where(LambdaCache.Instance.IsTotalAmount).ToList();
+        public static List<LedgerEntry> FilterEligible(IEnumerable<LedgerEntry> entries) => entries.Where(LambdaCache.Instance.IsCandidateEntry).ToList();
         /// <summary>
         /// Returns entries whose matching record sections name a single counter account that
         /// the entry's own description does not support.
@@ -333,17 +333,17 @@ namespace Reconciliation
             Dictionary<(string Deductee, long Amount, bool IsDebit), List<string?>> candidates = [];
             foreach (CacheStore.RecordDetails record in lines)
             {
-                if (record.IsOpen() || record.IsOnline() || record.IsRemote()) continue;
+                if (record.IsOpen || record.IsOnline || record.IsRemote) continue;
                 // Names are the distinct other-account names of this record, with skip words
                 // removed. They are compared ignoring case.
-                List<string> names = record.Sections().Where(filter.IsOtherAccountWithTotal).Select(LambdaCache.Instance.SelectEntityName).Where(LambdaCache.Instance.IsNotSkipWord).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-                foreach (CacheStore.SectionInfo section in record.Sections())
+                List<string> names = record.Sections.Where(filter.IsOtherAccountWithTotal).Select(LambdaCache.Instance.GetSectionTitle2).Where(LambdaCache.Instance.IsNotEmpty2).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+                foreach (CacheStore.SectionInfo section in record.Sections)
                 {
-                    if (!SameTextIgnoreCase(section.Title(), filter.Account) || ToMagnitudeCents(section.Weight()) == 0)
+                    if (!SameTextIgnoreCase(section.Title, filter.Account) || ToMagnitudeCents(section.Weight) == 0)
                     {
                         continue;
                     }
-                    var key = (record.Street() ?? Resources.Messages.s(), ToMagnitudeCents(section.Weight()), section.IsVisible());
+                    var key = (record.Street ?? Resources.Messages.s(), ToMagnitudeCents(section.Weight), section.IsVisible);
                     if (!candidates.TryGetValue(key, out List<string?>? bucket))
                     {
                         candidates[key] = bucket = [];
@@ -360,9 +360,9 @@ namespace Reconciliation
             }
             // Expected counts how many vol entries share each description, amount and sign key,
             // using the same GetDescriptionAmountSign key as the entries.
-            Dictionary<(string, long, bool), int> expected = vol.Where(LambdaCache.Instance.IsNumberAmount)
+            Dictionary<(string, long, bool), int> expected = vol.Where(LambdaCache.Instance.HasDate4)
                 .GroupBy(GetDescriptionAmountSign)
-                .ToDictionary(LambdaCache.Instance.GetGroupKey, LambdaCache.Instance.GetGroupCount);
+                .ToDictionary(LambdaCache.Instance.GetGroupKey, LambdaCache.Instance.CountGroup);
             // A null rule list is replaced by an empty one, so the rule checks below always
             // receive a list.
             filter.Rules ??= new List<Account>();
@@ -389,7 +389,7 @@ namespace Reconciliation
                     continue;
                 }
                 var simplified = SimplifyText(entry.C());
-                var parts = ExtractNameParts(entry.C()).Select(LambdaCache.Instance.ReplaceText).ToList();
+                var parts = ExtractNameParts(entry.C()).Select(LambdaCache.Instance.AddPrefix).ToList();
                 // An entry is reported only when neither a strict rule match nor an exact
                 // name-part match supports the name. In addition, either the simplified text is
                 // non-blank with no loose rule match, or some name part fails the loose match.
@@ -416,7 +416,7 @@ namespace Reconciliation
             selector.Excluded = new HashSet<LedgerEntry>(MatchPairs(list).Keys);
             // GroupBy keeps the order of first appearance, and descriptions differing only in case
             // fall into one group.
-            return list.Where(selector.IsCounted).GroupBy(LambdaCache.Instance.SelectDescription, StringComparer.OrdinalIgnoreCase).Select(selector.SelectGroupKey).ToList();
+            return list.Where(selector.IsCounted).GroupBy(LambdaCache.Instance.GetAccount, StringComparer.OrdinalIgnoreCase).Select(selector.SelectGroupKey).ToList();
         }
         public static string BuildLinkMarkup(string title, string deducteeName, bool isContinuation = true)
         {
@@ -510,7 +510,7 @@ namespace Reconciliation
         /// Text is upper-cased invariantly and split on the listed separators, empty pieces are
         /// dropped, and the rest is kept only where IsToken holds.
         /// </summary>
-        private static List<string> Tokenize(string text) => [.. text.ToUpperInvariant().Split([' ', '-', '/', '_', '.', ',', '&', '@', '#'], StringSplitOptions.RemoveEmptyEntries).Where(LambdaCache.Instance.IsToken)];
+        private static List<string> Tokenize(string text) => [.. text.ToUpperInvariant().Split([' ', '-', '/', '_', '.', ',', '&', '@', '#'], StringSplitOptions.RemoveEmptyEntries).Where(LambdaCache.Instance.IsLongerThanTwo)];
         /// <summary>
         /// Normalizes a date string using the known date formats, falling back to a general parse.
         /// </summary>

@@ -4,8 +4,9 @@
  * built once, in textual order within this file, when the Reconciler type initialises. Many tables
  * reuse the same resource calls, so one call often feeds several sets or maps, and changing its
  * value shifts all of them together. BuildDataTable, HasMatchingToken and ComputeScore all read
- * one shape: a Group whose Items each carry Text and an xLeft position. BuildDataTable takes pages
- * of rows of such groups and routes every item to a column through a selector the caller supplies.
+ * one shape: a Group whose Items each carry Text and a box whose CenterY is the word's height.
+ * BuildDataTable takes pages of rows of such groups and routes every item to a column through a
+ * selector the caller supplies.
  */
 using System;
 using System.Collections.Generic;
@@ -853,12 +854,12 @@ namespace Reconciliation
             return table;
         }
         /// <summary>
-        /// Adds half the mean xLeft of the row's items to its Total; the 2d divisor keeps the
-        /// division in floating point. For example, Total 3 with items at xLeft 100 and 140 gives a
-        /// mean of 120, half of that is 60, and the score is 63. LINQ Average throws
+        /// Adds half the mean word height (Box.CenterY) of the row's items to its Total, which gives
+        /// the row's vertical middle, the point ruled lines are checked against. For example,
+        /// Total 300 with heights 8 and 10 gives 304.5. LINQ Average throws
         /// InvalidOperationException when Items is empty, so callers must pass a group with at
         /// least one item.
         /// </summary>
-        private static double ComputeScore(Group row) => row.Total + (row.Items.Average(column => column.xLeft) / 2d);
+        private static double ComputeScore(Group row) => row.Total + (row.Items.Average(column => column.Box.CenterY) / 2d);
     }
 }

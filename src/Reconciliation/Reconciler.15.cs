@@ -87,7 +87,7 @@ public static partial class Reconciler
         // HasTextContent predicate accepts.
         return Regex.Split(text ?? Messages.DefaultText(), Messages.WordSplitPattern())
             .Select(NormalizeText)
-            .Where(LambdaCache.Instance.HasTextContent)
+            .Where(LambdaCache.Instance.IsNotEmpty)
             .ToList();
     }
 
@@ -319,7 +319,7 @@ public static partial class Reconciler
     {
         // Duplicate matches collapse into one ordinal entry.
         return new HashSet<string>(
-            Regex.Matches(text ?? Messages.DefaultText(), Messages.TokenPattern()).Select(LambdaCache.Instance.GetMatchValue),
+            Regex.Matches(text ?? Messages.DefaultText(), Messages.TokenPattern()).Cast<Match>().Select(LambdaCache.Instance.GetMatchValue),
             StringComparer.Ordinal);
     }
 
@@ -352,7 +352,7 @@ public static partial class Reconciler
         }
         List<string> words = GetWordList(text);
         // Text with fewer than two countable tokens is not indexed at all.
-        if (words.Count(LambdaCache.Instance.IsCountableToken) < 2)
+        if (words.Count(LambdaCache.Instance.IsLongEnough2) < 2)
         {
             return;
         }
@@ -404,7 +404,7 @@ public static partial class Reconciler
         if (index >= 0 && index + set.Count <= set.Names.Count)
         {
             return set.Names.GetRange(index, set.Count)
-                .OrderBy(LambdaCache.Instance.GetSortKey, StringComparer.Ordinal)
+                .OrderBy(LambdaCache.Instance.Same, StringComparer.Ordinal)
                 .SequenceEqual(set.Aliases);
         }
         return false;

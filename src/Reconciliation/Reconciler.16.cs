@@ -601,8 +601,8 @@ namespace Reconciliation
             }
 
             internal string GetSectionTitle(CacheStore.SectionInfo section) {
-                // A null Title() falls back to Messages.s() before Trim, so Trim never sees null.
-                return (section.Title() ?? Resources.Messages.s()).Trim();
+                // A null Title falls back to Messages.s() before Trim, so Trim never sees null.
+                return (section.Title ?? Resources.Messages.s()).Trim();
             }
 
             internal double GetLineCredit(LedgerLine line) {
@@ -634,7 +634,7 @@ namespace Reconciliation
             }
 
             internal string GetSectionTitle2(CacheStore.SectionInfo section) {
-                return (section.Title() ?? Resources.Messages.s()).Trim();
+                return (section.Title ?? Resources.Messages.s()).Trim();
             }
 
             internal bool IsNotEmpty2(string text) {

@@ -1,17 +1,18 @@
 /*
- * Declares a private enum of five boundary kinds, nested in the partial Reconciler class.
+ * Declares a private enum of the five file kinds that DetectFileType tells apart by their leading
+ * bytes, nested in the partial Reconciler class.
  */
 namespace Reconciliation
 {
     public static partial class Reconciler
     {
-        private enum BoundaryKind
+        private enum FileKind
         {
-            Left,
-            LeftEdge,
-            Right,
-            RightEdge,
-            Center
+            Zip,
+            CompoundDocument,
+            Markup,
+            PlainText,
+            Pdf
         }
     }
 }

@@ -25,20 +25,15 @@ namespace Reconciliation
     {
         private static DataTable ReadFile(string filePath, bool skipPassword = false, string password = null)
         {
-            // Registering the code-page provider makes the legacy encodings that ExcelDataReader
-            // needs for older spreadsheet formats available on .NET; registering it again on each
-            // call is harmless.
-            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-
-            BoundaryKind fileKind = DetectFileType(filePath);
+            FileKind fileKind = DetectFileType(filePath);
             string text = Path.GetExtension(filePath).ToLowerInvariant();
             try
             {
                 switch (fileKind)
                 {
-                    case BoundaryKind.Center:
+                    case FileKind.Pdf:
                         return ReadFirstTable(filePath, password);
-                    case BoundaryKind.Left:
+                    case FileKind.Zip:
                         // Files of this kind whose extension differs from the resource value, or
                         // any file when skipPassword is set, go to ReadSpreadsheet; only a
                         // matching extension without skipPassword goes to ReadExcelSheet.
@@ -48,9 +43,9 @@ namespace Reconciliation
                         }
 
                         return ReadExcelSheet(filePath);
-                    case BoundaryKind.LeftEdge:
+                    case FileKind.CompoundDocument:
                         return ReadSpreadsheet(filePath, false);
-                    case BoundaryKind.Right:
+                    case FileKind.Markup:
                         return ParseTableFile(filePath);
                     default:
                         return ReadSpreadsheet(filePath, true);

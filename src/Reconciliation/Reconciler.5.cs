@@ -85,7 +85,8 @@ public static partial class Reconciler
                 RegexOptions.IgnoreCase | RegexOptions.Singleline))
             {
                 var cells = new List<string>();
-                foreach (Match cm in Regex.Matches(m.Groups[1].Value, @"<mat-cell[^>]*>(.*?)</mat-cell>",
+                // Group 1 holds the cell's attributes and group 2 its content.
+                foreach (Match cm in Regex.Matches(m.Groups[1].Value, @"<mat-cell([^>]*)>(.*?)</mat-cell>",
                     RegexOptions.IgnoreCase | RegexOptions.Singleline))
                 {
                     // A cdk-column name ending in digits is taken as a 1-based column position,
@@ -108,7 +109,8 @@ public static partial class Reconciler
                 RegexOptions.IgnoreCase | RegexOptions.Singleline))
             {
                 var cells = new List<string>();
-                foreach (Match cm in Regex.Matches(m.Groups[1].Value, @"<t[dh][^>]*>(.*?)</t[dh]>",
+                // Group 2 holds the cell's attributes and group 3 its content.
+                foreach (Match cm in Regex.Matches(m.Groups[1].Value, @"<t([dh])([^>]*)>(.*?)</t[dh]>",
                     RegexOptions.IgnoreCase | RegexOptions.Singleline))
                 {
                     cells.Add(CleanCellText(cm.Groups[3].Value));
@@ -337,10 +339,11 @@ public static partial class Reconciler
             double lineTop = double.NaN;
             // Only words in the top or bottom tenth of the page box are read. For a box 800 units
             // tall, a word qualifies with its top within 80 units of the top edge or its bottom
-            // within 80 units of the bottom edge.
+            // within 80 units of the bottom edge. Boxes are built from PdfPig as (Left, Bottom,
+            // Right, Top), so Box.Bottom holds the upper edge and Box.Top the lower one.
             foreach (var word in page.Words
-                .Where(w => w.Box.Top >= bounds.Top - (bounds.Top - bounds.Bottom) * 0.1
-                         || w.Box.Bottom <= bounds.Bottom + (bounds.Top - bounds.Bottom) * 0.1)
+                .Where(w => w.Box.Bottom >= bounds.Bottom - (bounds.Bottom - bounds.Top) * 0.1
+                         || w.Box.Top <= bounds.Top + (bounds.Bottom - bounds.Top) * 0.1)
                 .OrderByDescending(w => w.Box.Top)
                 .ThenBy(w => w.Box.Left))
             {

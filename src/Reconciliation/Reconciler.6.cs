@@ -334,7 +334,7 @@ public static partial class Reconciler
                 RowReader bq = new RowReader();
                 bq.Row = be.Table.Rows[bg + 1];
                 List<string> br = Enumerable.Range(0, be.Total)
-                    .Select(bq.CellText)
+                    .Select(bq.ReadCell)
                     .ToList();
                 bool bs = br.Any(HasStringLength);
                 bool bt = br.All(IsNotNumeric);
@@ -401,12 +401,12 @@ public static partial class Reconciler
                     bx.Offset = bp - bx.Scanner.ColumnMap.TypeColumn;
             }
 
-            object by = bx.Cell(bx.Scanner.ColumnMap.DateColumn);
+            object by = bx.GetValue(bx.Scanner.ColumnMap.DateColumn);
             string bz = ToInvariantString(by).Trim();
             string ca = bx.Offset == 0
-                ? ToInvariantString(bx.Cell(bx.Scanner.ColumnMap.AmountColumn))
+                ? ToInvariantString(bx.GetValue(bx.Scanner.ColumnMap.AmountColumn))
                 : string.Join(Resources.Messages.CellSeparator(), Enumerable.Range(bx.Scanner.ColumnMap.AmountColumn, bx.Offset + 1)
-                                               .Select(bx.CellText));
+                                               .Select(bx.GetText));
             ca = Regex.Replace(ca, Resources.Messages.WhitespacePattern(), Resources.Messages.Space()).Trim();
 
             if (string.IsNullOrWhiteSpace(bz) && string.IsNullOrWhiteSpace(ca))
@@ -421,7 +421,7 @@ public static partial class Reconciler
                     bx.Offset == 0)
                 {
                     string cp = ToInvariantString(bx.Row[bx.Scanner.ColumnMap.BalanceColumn]).Trim();
-                    if (Enumerable.Range(0, bx.Scanner.Total).All(bx.IsContinuationCell) &&
+                    if (Enumerable.Range(0, bx.Scanner.Total).All(bx.IsBalanceOrEmpty) &&
                         Regex.IsMatch(cp, Resources.Messages.ReferenceContinuationPattern()))
                     {
                         bf[bf.Count - 1].Reference = bf[bf.Count - 1].Reference + cp;
@@ -432,10 +432,10 @@ public static partial class Reconciler
             }
 
             double dh = bx.Scanner.ColumnMap.DescriptionColumn >= 0
-                ? ParseAmount(ToInvariantString(bx.Cell(bx.Scanner.ColumnMap.DescriptionColumn)))
+                ? ParseAmount(ToInvariantString(bx.GetValue(bx.Scanner.ColumnMap.DescriptionColumn)))
                 : 0.0;
             double dr = bx.Scanner.ColumnMap.DebitColumn >= 0
-                ? ParseAmount(ToInvariantString(bx.Cell(bx.Scanner.ColumnMap.DebitColumn)))
+                ? ParseAmount(ToInvariantString(bx.GetValue(bx.Scanner.ColumnMap.DebitColumn)))
                 : 0.0;
             double cc = Math.Abs(dh);
             double cd = Math.Abs(dr);
@@ -444,7 +444,7 @@ public static partial class Reconciler
             bool ce = dh < 0.0 || dr < 0.0;
             double cf = 0.0;
 
-            string cg = bx.Scanner.ColumnMap.CreditColumn >= 0 ? ToInvariantString(bx.Cell(bx.Scanner.ColumnMap.CreditColumn)).Trim() : Resources.Messages.Empty();
+            string cg = bx.Scanner.ColumnMap.CreditColumn >= 0 ? ToInvariantString(bx.GetValue(bx.Scanner.ColumnMap.CreditColumn)).Trim() : Resources.Messages.Empty();
             if (cg.Length > 0)
             {
                 // An explicit negative sign makes the balance negative. An unsigned balance is
@@ -455,12 +455,12 @@ public static partial class Reconciler
                 if (cq < 0)
                     cf = -Math.Abs(cf);
                 else if (cq == 0 && bx.Scanner.ColumnMap.CategoryColumn == bx.Scanner.ColumnMap.CreditColumn + 1 && bx.Scanner.ColumnMap.ReferenceColumn < 0 &&
-                         ClassifySign(ToInvariantString(bx.Cell(bx.Scanner.ColumnMap.CategoryColumn))) < 0)
+                         ClassifySign(ToInvariantString(bx.GetValue(bx.Scanner.ColumnMap.CategoryColumn))) < 0)
                     cf = -Math.Abs(cf);
             }
 
             string ch = bx.Scanner.ColumnMap.BalanceColumn >= 0
-                ? ToInvariantString(bx.Cell(bx.Scanner.ColumnMap.BalanceColumn)).Trim()
+                ? ToInvariantString(bx.GetValue(bx.Scanner.ColumnMap.BalanceColumn)).Trim()
                 : Resources.Messages.Empty();
 
             bool ci = false;
@@ -468,14 +468,14 @@ public static partial class Reconciler
             // a value.
             if (bx.Scanner.ColumnMap.ReferenceColumn >= 0 && cc == 0.0 && cd == 0.0)
             {
-                double cr = ParseAmountWithSign(ToInvariantString(bx.Cell(bx.Scanner.ColumnMap.ReferenceColumn)), out int cs);
+                double cr = ParseAmountWithSign(ToInvariantString(bx.GetValue(bx.Scanner.ColumnMap.ReferenceColumn)), out int cs);
                 if (cr != 0.0)
                 {
                     // Direction comes from the type cell first, then from the amount's own sign.
                     // When both give 0, the entry becomes a debit if the amount is negative or a
                     // type column exists, and otherwise a credit recorded in bl as guessed.
                     int ct = bx.Scanner.ColumnMap.CategoryColumn >= 0
-                        ? ClassifySign(ToInvariantString(bx.Cell(bx.Scanner.ColumnMap.CategoryColumn)))
+                        ? ClassifySign(ToInvariantString(bx.GetValue(bx.Scanner.ColumnMap.CategoryColumn)))
                         : 0;
                     if (ct == 0) ct = cs;
                     if (bx.Scanner.ColumnMap.CategoryColumn < 0 && cs > 0) bm++;
@@ -522,7 +522,7 @@ public static partial class Reconciler
                 if (bz.Length == 0 && ca.Length > 0 &&
                     cg.Length == 0 && !IsSummaryLabel(ca))
                 {
-                    if (bx.Scanner.IsDataRow(bo + 1))
+                    if (bx.Scanner.IsDetailRow(bo + 1))
                     {
                         bi = ca;
                         bj = bo + 1;

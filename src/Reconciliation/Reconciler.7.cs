@@ -596,11 +596,11 @@ namespace Reconciliation
                         string category = DetectCategory(entry);
                         if (category != null)
                         {
-                            // Two categories resolve through ResolveAccountPair over
+                            // Two categories resolve through PickMatchByDescription over
                             // defaults.Values, each with its own note but a shared fallback text.
                             if (category == Messages.Hg() || category == Messages.HH())
                             {
-                                string pairLedger = ResolveAccountPair(entry, defaults.Values);
+                                string pairLedger = PickMatchByDescription(entry, defaults.Values);
                                 string pairNote = category == Messages.Hg() ? Messages.HI() : Messages.Hh();
                                 if (pairLedger != null && !SameTextIgnoreCase(pairLedger, entry.BankLedgerName))
                                 {

@@ -200,7 +200,7 @@ namespace Reconciliation
 
             // The text is uppercased, split on the Ht pattern, and only pieces passing IsPlainText
             // are rejoined before words are enumerated.
-            List<string> bb = EnumerateWords(string.Join(Messages.t(), Regex.Split(ba.ToUpperInvariant(), Messages.Ht()).Where(LambdaCache.Instance.IsPlainText)))
+            List<string> bb = EnumerateWords(string.Join(Messages.t(), Regex.Split(ba.ToUpperInvariant(), Messages.Ht()).Where(LambdaCache.Instance.HasNoDigits)))
                 .ToList();
 
             // Marks both words of any adjacent pair whose concatenation is a noise word. For
@@ -302,8 +302,8 @@ namespace Reconciliation
                 if (!string.Equals(bh.j(), ba.j(), System.StringComparison.OrdinalIgnoreCase)) continue;
                 if (DeriveKey(bh) != null) continue;
 
-                // Skips entries that any of ba's postings already report through A().
-                if (ba.L().Any(bl => bl.A(bh))) continue;
+                // Skips entries whose bank ledger is already one of ba's postings.
+                if (ba.L().Any(new Closure { Transaction = bh }.MatchesEntry)) continue;
 
                 if (!bf.All(GetWordSet(bh.C()).Contains)) continue;
 
@@ -345,12 +345,12 @@ namespace Reconciliation
         /// </summary>
         public static Dictionary<LedgerEntry, LedgerEntry> MatchPairs(IEnumerable<LedgerEntry> ba)
         {
-            List<LedgerEntry> bb = GroupAndChain(ba.Where(LambdaCache.Instance.c)).ToList();
+            List<LedgerEntry> bb = GroupAndChain(ba.Where(LambdaCache.Instance.HasDateAndAmount)).ToList();
             Dictionary<LedgerEntry, LedgerEntry> bc = new Dictionary<LedgerEntry, LedgerEntry>();
 
             List<bool> bd = bb.Select(IsEligibleName).ToList();
 
-            if (!bd.Any(LambdaCache.Instance.A)) return bc;
+            if (!bd.Any(LambdaCache.Instance.IsTrue)) return bc;
 
             HashSet<LedgerEntry> be = new HashSet<LedgerEntry>();
 
@@ -421,7 +421,7 @@ namespace Reconciliation
             ba.A((List<Author>)null);
             if (bb.l())
             {
-                ba.A(bb.L().Select(LambdaCache.Instance.A).ToList());
+                ba.A(bb.L().Select(LambdaCache.Instance.CopyAuthor).ToList());
                 ba.D(BuildFields(ba.L()).A());
 
                 ba.b(0.95);
@@ -468,15 +468,15 @@ namespace Reconciliation
                 bb = bf;
                 if (bf.Length == 0) continue;
 
-                List<string> bh = bf.Split(' ').Select(LambdaCache.Instance.I).Where(LambdaCache.Instance.i)
+                List<string> bh = bf.Split(' ').Select(LambdaCache.Instance.TrimDotsAndQuotes).Where(LambdaCache.Instance.IsNotEmpty)
                     .ToList();
 
                 if (bh.Count == 0) continue;
-                if (!bh.All(LambdaCache.Instance.J)) continue;
+                if (!bh.All(LambdaCache.Instance.MatchesWordPattern)) continue;
 
                 // bi holds the normalized forms and runs parallel to bh, so every removal below is
                 // applied to both lists at the same index.
-                List<string> bi = bh.Select(LambdaCache.Instance.j).ToList();
+                List<string> bi = bh.Select(LambdaCache.Instance.ToUpperText).ToList();
 
                 bool[] bj = new bool[bi.Count];
                 for (int bk = 0; bk + 1 < bi.Count; bk++)
@@ -506,14 +506,14 @@ namespace Reconciliation
                 if (bi.Count == 0) continue;
                 if (bi.Count > 6) continue;
 
-                if (bi.Any(LambdaCache.Instance.K)) continue;
+                if (bi.Any(LambdaCache.Instance.IsNoiseOrExtendedTerm)) continue;
 
-                int bj_ = bi.Count(LambdaCache.Instance.k);
+                int bj_ = bi.Count(LambdaCache.Instance.IsAtLeastTwoChars);
                 // A piece is accepted in three cases: at least two k words and any L word; exactly
                 // one k word with two or more words and a first l word of four or more characters;
                 // or a single word of six or more characters right after a piece that matched Hx.
-                bool cj = (bj_ >= 2 && bi.Any(LambdaCache.Instance.L)) ||
-                          (bj_ == 1 && bi.Count >= 2 && bi.First(LambdaCache.Instance.l).Length >= 4) ||
+                bool cj = (bj_ >= 2 && bi.Any(LambdaCache.Instance.IsAtLeastThreeChars)) ||
+                          (bj_ == 1 && bi.Count >= 2 && bi.First(LambdaCache.Instance.IsLongEnough).Length >= 4) ||
                           (bi.Count == 1 && bg && bi[0].Length >= 6);
 
                 if (cj)
@@ -531,7 +531,7 @@ namespace Reconciliation
         /// </summary>
         private static bool HasSubstantialWords(string[] ba)
         {
-            List<string> bb = ba.Where(LambdaCache.Instance.M).ToList();
+            List<string> bb = ba.Where(LambdaCache.Instance.IsMeaningfulWord).ToList();
             return bb.Count >= 2 || (bb.Count == 1 && bb[0].Length >= 4);
         }
 
@@ -591,7 +591,7 @@ namespace Reconciliation
         /// Keeps enumerated words that pass m.
         /// </summary>
         private static List<string> GetWordList(string ba) =>
-            EnumerateWords(ba).Where(LambdaCache.Instance.m).ToList();
+            EnumerateWords(ba).Where(LambdaCache.Instance.IsNotPrefixTerm).ToList();
 
         /// <summary>
         /// True when either of the identified item's two texts contains a GroupTable phrase.
@@ -661,7 +661,7 @@ namespace Reconciliation
                 string[] bf = bi.Tokens;
                 for (int bg = 0; bg + bf.Length <= ba.Count; bg++)
                 {
-                    if (bf.Select((bh, bj) => ba[bg + bj] == bh).All(LambdaCache.Instance.a))
+                    if (bf.Select((bh, bj) => ba[bg + bj] == bh).All(LambdaCache.Instance.IsTrue2))
                     {
                         return be;
                     }

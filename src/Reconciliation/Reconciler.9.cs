@@ -116,23 +116,24 @@ public static partial class Reconciler
     }
 
     /// <summary>
-    /// Returns the entries ordered so that each entry's E() equals the next entry's d(), or null
-    /// when that order is not unique. For example, (d, E) pairs (100,150), (150,120), (120,200)
-    /// start at the first, whose 100 is no entry's E(), and then follow 150 and 120.
+    /// Returns the entries ordered so that each entry's closing balance equals the next entry's
+    /// opening balance (d() − D() + c()), both in cents, or null when that order is not unique. For
+    /// example, (opening, closing) pairs (100,150), (150,120), (120,200) start at the first, whose
+    /// 100 is no entry's closing balance, and then follow 150 and 120.
     /// </summary>
     private static List<LedgerEntry> GetSingleValue(List<LedgerEntry> entries)
     {
-        // Single entries and any group where an entry has a non-empty b() are left to the caller's
+        // Single entries and any group where an entry has a zero balance are left to the caller's
         // fallback.
-        if (entries.Count < 2 || entries.Any(c => c.b().Count > 0))
+        if (entries.Count < 2 || entries.Any(LambdaCache.Instance.HasZeroBalance))
         {
             return null;
         }
 
-        List<long> keys = entries.Select(c => c.d()).ToList();
-        List<long> values = entries.Select(c => c.E()).ToList();
-        // The start must be the only entry whose d() appears as no E(); none, as in a cycle, or
-        // several, as in two chains, gives null.
+        List<long> keys = entries.Select(LambdaCache.Instance.GetOpeningBalanceCents).ToList();
+        List<long> values = entries.Select(LambdaCache.Instance.GetBalanceCents).ToList();
+        // The start must be the only entry whose opening balance appears as no closing balance;
+        // none, as in a cycle, or several, as in two chains, gives null.
         List<int> starts = Enumerable.Range(0, entries.Count).Where(i => !values.Contains(keys[i])).ToList();
         if (starts.Count != 1)
         {
@@ -151,7 +152,7 @@ public static partial class Reconciler
                 return chain;
             }
 
-            // Each step needs exactly one unused entry with a matching d(); a fork or a gap before
+            // Each step needs exactly one unused entry with a matching opening; a fork or a gap before
             // every entry is placed gives null.
             List<int> next = Enumerable.Range(0, entries.Count).Where(j => !used[j] && keys[j] == values[current]).ToList();
             if (next.Count != 1)
@@ -565,7 +566,7 @@ public static partial class Reconciler
             return null;
         }
 
-        List<string> phrases = Regex.Matches(text, Resources.Messages.hJ()).Select(c => c.Value).ToList();
+        List<string> phrases = Regex.Matches(text, Resources.Messages.hJ()).Cast<Match>().Select(c => c.Value).ToList();
 
         // One candidate equal to a whole phrase found by the hJ() expression wins at once; several
         // fall through to the later rules.

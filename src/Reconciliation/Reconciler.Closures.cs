@@ -34,7 +34,7 @@ namespace Reconciliation
                 // below.
                 if (Bills != null && Bills.Count > 0)
                 {
-                    global::System.Collections.Generic.List<global::TaldeTor.Models.BillAllocation> bl = BillAllocator.A(ba, bb, Flag, Bills, Rates, AsOfDate, Currency, DecimalPlaces);
+                    global::System.Collections.Generic.List<global::TaldeTor.Models.BillAllocation> bl = BillAllocator.Allocate(ba, bb, Flag, Bills, Rates, AsOfDate, Currency, DecimalPlaces);
                     global::System.Text.StringBuilder bd = new global::System.Text.StringBuilder();
                     foreach (global::TaldeTor.Models.BillAllocation bf in bl)
                     {
@@ -45,22 +45,9 @@ namespace Reconciliation
                         // A blank or whitespace bf.a() falls back to this Code. Any other value
                         // goes through ColumnFormatter.C before it is written.
                         string bh = string.IsNullOrWhiteSpace(bf.a()) ? this.Code : global::WebHost.ColumnFormatter.C(bf.a());
-                        global::System.Text.StringBuilder bi = bd;
-                        global::System.Text.StringBuilder bo = bi;
-                        // bi and bo point to the same builder as bd. The handler appends straight
-                        // into it, so no temporary string is created for each allocation. The
-                        // numbers 183 and 4 are only capacity and hole-count hints.
-                        global::System.Text.StringBuilder.AppendInterpolatedStringHandler bj = new global::System.Text.StringBuilder.AppendInterpolatedStringHandler(183, 4, bi);
-                        bj.AppendLiteral(plus.uI());
-                        bj.AppendFormatted(bh);
-                        bj.AppendLiteral(plus.ui());
-                        bj.AppendFormatted(bf.A());
-                        bj.AppendLiteral(plus.uJ());
-                        bj.AppendFormatted(this.Label);
-                        bj.AppendLiteral(plus.uj());
-                        bj.AppendFormatted(bg);
-                        bj.AppendLiteral(plus.BIf());
-                        bo.Append(ref bj);
+                        // Each segment is appended straight into the shared builder, so no temporary
+                        // string is created for each allocation.
+                        bd.Append(plus.uI()).Append(bh).Append(plus.ui()).Append(bf.A()).Append(plus.uJ()).Append(this.Label).Append(plus.uj()).Append(bg).Append(plus.BIf());
                     }
 
                     // If the allocator returns an empty list, the result is the empty string, not
@@ -71,24 +58,11 @@ namespace Reconciliation
                 // The amount is formatted with DecimalSettings.FormatInvariant, the same formatter
                 // the per-bill path uses.
                 bc = DecimalSettings.FormatInvariant(bb);
-                {
-
-                    // ToStringAndClear both produces the string and releases the handler's buffer,
-                    // so the handler must not be used after this.
-                    global::System.Runtime.CompilerServices.DefaultInterpolatedStringHandler bk = new global::System.Runtime.CompilerServices.DefaultInterpolatedStringHandler(190, 3);
-                    bk.AppendLiteral(plus.uI());
-                    bk.AppendFormatted(this.Code);
-                    // This path writes plus.BIG() between Code and Label. The per-bill path writes
-                    // plus.ui(), the allocation's bf.A() value and plus.uJ() instead.
-                    bk.AppendLiteral(plus.BIG());
-                    bk.AppendFormatted(this.Label);
-                    bk.AppendLiteral(plus.uj());
-                    // When Flag is true the amount is written as is. When Flag is false it gets
-                    // the plus.Bd() prefix, the same prefix the per-bill path uses.
-                    bk.AppendFormatted(Flag ? bc : string.Concat(plus.Bd(), bc));
-                    bk.AppendLiteral(plus.BIf());
-                    return bk.ToStringAndClear();
-                }
+                // This path writes plus.BIG() between Code and Label. The per-bill path writes
+                // plus.ui(), the allocation's bf.A() value and plus.uJ() instead. When Flag is true
+                // the amount is written as is. When Flag is false it gets the plus.Bd() prefix, the
+                // same prefix the per-bill path uses.
+                return string.Concat(plus.uI(), this.Code, plus.BIG(), this.Label, plus.uj(), Flag ? bc : string.Concat(plus.Bd(), bc), plus.BIf());
             }
         }
 
@@ -175,7 +149,7 @@ namespace Reconciliation
                 // This is true only when a registration exists and its status, trimmed, starts
                 // with plus.BIg() ignoring case. A null status is replaced with plus.s() before
                 // Trim, so it cannot throw.
-                bool bd = bc != null && (bc.Status() ?? plus.s()).Trim().StartsWith(plus.BIg(), global::System.StringComparison.OrdinalIgnoreCase);
+                bool bd = bc != null && (bc.Status ?? plus.s()).Trim().StartsWith(plus.BIg(), global::System.StringComparison.OrdinalIgnoreCase);
 
                 {
                     // The cache key uses the coalesced value, but CreateNumbering receives the
@@ -469,7 +443,7 @@ namespace Reconciliation
             internal bool Accepts(CacheStore.SectionInfo ba)
             {
                 // Unlike IsMatched, there is no null check here, so a null Matcher throws.
-                return Matcher(ba.Title());
+                return Matcher(ba.Title);
             }
 
             internal ParseState Resolve(global::WebHost.LedgerEntry ba, bool bb)
@@ -575,12 +549,12 @@ namespace Reconciliation
             /// </summary>
             internal bool IsOtherAccount(CacheStore.SectionInfo ba)
             {
-                if (SameTextIgnoreCase(ba.Title(), Account))
+                if (SameTextIgnoreCase(ba.Title, Account))
                 {
                     return false;
                 }
 
-                return RoundToCents(ba.Weight()) > 0;
+                return RoundToCents(ba.Weight) > 0;
             }
 
             /// <summary>
@@ -589,12 +563,12 @@ namespace Reconciliation
             /// </summary>
             internal bool IsSameAccount(CacheStore.SectionInfo ba)
             {
-                if (!SameTextIgnoreCase(ba.Title(), Account))
+                if (!SameTextIgnoreCase(ba.Title, Account))
                 {
                     return false;
                 }
 
-                return RoundToCents(ba.Weight()) > 0;
+                return RoundToCents(ba.Weight) > 0;
             }
 
             internal bool IsUnseen(global::WebHost.LedgerEntry ba)
@@ -616,14 +590,14 @@ namespace Reconciliation
 
             internal bool IsOtherAccountWithTotal(CacheStore.SectionInfo ba)
             {
-                if (SameTextIgnoreCase(ba.Title(), Account))
+                if (SameTextIgnoreCase(ba.Title, Account))
                 {
                     return false;
                 }
 
                 // Unlike SplitFilter, any non-zero ToMagnitudeCents result passes, not only
                 // positive ones.
-                return ToMagnitudeCents(ba.Weight()) != 0;
+                return ToMagnitudeCents(ba.Weight) != 0;
             }
 
             /// <summary>
@@ -736,8 +710,8 @@ namespace Reconciliation
                     bb = ba.ToList();
                 }
 
-                double bc = bb.Sum(LambdaCache.AmountScoreSelector ??= new global::System.Func<global::WebHost.LedgerEntry, double>(LambdaCache.Instance.r));
-                double bd = bb.Sum(LambdaCache.AmountWeightSelector ??= new global::System.Func<global::WebHost.LedgerEntry, double>(LambdaCache.Instance.S));
+                double bc = bb.Sum(LambdaCache.AmountScoreSelector ??= new global::System.Func<global::WebHost.LedgerEntry, double>(LambdaCache.Instance.GetCredit));
+                double bd = bb.Sum(LambdaCache.AmountWeightSelector ??= new global::System.Func<global::WebHost.LedgerEntry, double>(LambdaCache.Instance.GetDebit));
                 // A difference of at least 0.005 between the sums decides directly. For example,
                 // sums of 120.00 and 80.00 give true. Sums of 100.000 and 99.998 are treated as a
                 // tie, broken by the sign of c() on the first entry from GroupAndChain.

@@ -117,9 +117,6 @@ namespace Reconciliation
         /// </summary>
         public static string ExtractTableText(string path)
         {
-            // The code-pages provider is registered before ReadFile runs, so that legacy
-            // single-byte encodings can be decoded when the table is read.
-            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             List<List<string>> rows = new List<List<string>>();
 
             DataTable table = ReadFile(path, true, null);
@@ -413,11 +410,11 @@ namespace Reconciliation
                 return (matcher.LastName, null);
             }
 
-            List<Keyed> candidates = ledgers.Where(matcher.a).ToList();
-            List<Keyed> matches = candidates.Where(matcher.B).ToList();
+            List<Keyed> candidates = ledgers.Where(matcher.MatchesLastName).ToList();
+            List<Keyed> matches = candidates.Where(matcher.HasSuffix).ToList();
             // If any filtered ledger satisfies matcher.A, the caller's name is kept and no note is
             // given, even when several ledgers matched.
-            if (matches.Any(matcher.A))
+            if (matches.Any(matcher.IsSameFirst))
             {
                 return (matcher.LastName, null);
             }
@@ -439,7 +436,7 @@ namespace Reconciliation
 
             // When no ledger passes matcher.B, the first candidate that satisfies matcher.b is
             // reported with its a() and A() values next to the first name.
-            Keyed other = candidates.FirstOrDefault(matcher.b);
+            Keyed other = candidates.FirstOrDefault(matcher.IsOtherFirst);
             if (other != null)
             {
                 return (matcher.LastName,
@@ -447,7 +444,7 @@ namespace Reconciliation
                     + Messages.eu() + other.A().Trim() + Messages.eV() + matcher.FirstName + Messages.ev());
             }
 
-            Keyed fallback = ledgers.FirstOrDefault(matcher.C);
+            Keyed fallback = ledgers.FirstOrDefault(matcher.IsSameFullName);
             // The last fallback searches the full ledger list, not the candidates, and needs a B()
             // value of at least four characters, because the note quotes its last four.
             if (fallback != null && fallback.B().Length >= 4)
@@ -489,8 +486,8 @@ namespace Reconciliation
 
             if (!string.IsNullOrEmpty(matcher.Extension))
             {
-                List<Keyed> candidates = matcher.Contacts.Where(matcher.A).ToList();
-                List<Keyed> exact = candidates.Where(matcher.a).ToList();
+                List<Keyed> candidates = matcher.Contacts.Where(matcher.HasExtension).ToList();
+                List<Keyed> exact = candidates.Where(matcher.IsInCity).ToList();
                 // One exact candidate sets its a() value on the result. Several exact candidates
                 // return the result unchanged, with no note.
                 if (exact.Count > 0)
@@ -502,7 +499,7 @@ namespace Reconciliation
                     return result;
                 }
 
-                List<Keyed> partial = candidates.Where(matcher.B).ToList();
+                List<Keyed> partial = candidates.Where(matcher.IsOutsideCity).ToList();
                 if (partial.Count > 0)
                 {
                     // Partial matches give a note listing at most two candidates, together with
@@ -514,10 +511,10 @@ namespace Reconciliation
                     return result;
                 }
 
-                List<string> known = (names ?? new List<string>()).Where(LambdaCache.Instance.IsNonBlank).ToList();
+                List<string> known = (names ?? new List<string>()).Where(LambdaCache.Instance.IsNotBlank).ToList();
                 // When any non-blank name from the names list satisfies matcher.A, the result
                 // comes back without a note.
-                if (known.Any(matcher.A))
+                if (known.Any(matcher.MatchesCity))
                 {
                     return result;
                 }
@@ -533,7 +530,7 @@ namespace Reconciliation
 
                 // A contact that satisfies matcher.b gives a note without the result.A(true) call,
                 // unlike the two branches above.
-                if (matcher.Contacts.Any(matcher.b))
+                if (matcher.Contacts.Any(matcher.IsInCityWithCode))
                 {
                     result.a(Messages.Fb() + matcher.City + Messages.FC() + matcher.Extension + Messages.Fc() + Messages.FD());
                     return result;
@@ -550,7 +547,7 @@ namespace Reconciliation
             // The own-word pool is the city's words plus the words of every contact that satisfies
             // matcher.C; any shared word counts as a match.
             HashSet<string> ownWords = ToWordSet(matcher.City);
-            foreach (Keyed contact in matcher.Contacts.Where(matcher.C))
+            foreach (Keyed contact in matcher.Contacts.Where(matcher.IsInCity2))
             {
                 ownWords.UnionWith(ToWordSet(contact.b()));
             }
@@ -564,10 +561,10 @@ namespace Reconciliation
             // is offered as the other possible owner; if there is none, the note is left without
             // that part.
             string otherName = matcher.Contacts
-                .Where(matcher.c)
+                .Where(matcher.IsOutsideCity2)
                 .Select(LambdaCache.Instance.GetTokenValue)
                 .Distinct(StringComparer.OrdinalIgnoreCase)
-                .FirstOrDefault(matcher.a);
+                .FirstOrDefault(matcher.MatchesToken);
             result.a(Messages.Fd() + text.Trim() + Messages.bg()
                 + (otherName != null ? Messages.FE() + otherName : Messages.s())
                 + Messages.FA() + matcher.City + Messages.Bz());
@@ -800,7 +797,6 @@ namespace Reconciliation
             {
             }
 
-            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             int codePage = CultureInfo.CurrentCulture.TextInfo.ANSICodePage;
             // The system ANSI code page is used unless it is missing, UTF-8 (65001) or UTF-16
             // (1200, 1201); those fall back to Windows-1252, since this branch is only reached for

@@ -37,8 +37,8 @@ namespace Reporting
             // From and To come from the first and last names after an ordinal sort, so the range
             // runs from earliest to latest only when the names sort in date order as plain text.
             List<string> months = entries
-                .Select(GetItemNameOrEmpty)
-                .Where(MatchesPatternB)
+                .Select(DelegateCache2.Instance.GetReferenceOrEmpty)
+                .Where(DelegateCache2.Instance.MatchesReferencePattern)
                 .OrderBy(month => month, StringComparer.Ordinal)
                 .ToList();
             if (months.Count == 0)
@@ -53,42 +53,42 @@ namespace Reporting
             // The load runs as a job through StartJobAsync, and a cancelled job ends the method
             // with no notice.
             var result = await StartJobAsync(Resources.Messages.BwL(), 0, loader.RunDataLoad);
-            if (result.IsCancelled())
+            if (result.IsCancelled)
             {
                 return;
             }
 
             // A failed job and a value that is not a ProgressReport both give the same error
             // notice, with the fallback text when ErrorMessage is null.
-            if (result.HasFailed() || !(result.Value() is ProgressReport report))
+            if (result.HasFailed || !(result.Value is ProgressReport report))
             {
-                Notify(Resources.Messages.Bwl(), result.ErrorMessage() ?? Resources.Messages.s(), Resources.Messages.BEk());
+                Notify(Resources.Messages.Bwl(), result.ErrorMessage ?? Resources.Messages.s(), Resources.Messages.BEk());
                 return;
             }
 
-            if (!report.a.HasValue)
+            if (!report.ClosingBalance.HasValue)
             {
                 Notify(Resources.Messages.BwM(), loader.Name + Resources.Messages.Bwm(), Resources.Messages.BdP());
                 return;
             }
 
             // The rounding adjustment runs only when both the first entry value and the closing
-            // figure are present. Otherwise report.him is used unchanged and adjusted stays false.
+            // figure are present. Otherwise report.OpeningBalance is used unchanged and adjusted stays false.
             var first = Reconciler.GetFirstEntryValue(entries);
             bool adjusted = false;
-            if (first.HasValue && report.him.HasValue)
+            if (first.HasValue && report.OpeningBalance.HasValue)
             {
                 // The original closing figure is kept so the change can be measured.
                 // ReconcileBalance is given first.Item1 plus closing as its target.
-                double closing = report.him.Value;
-                report.him = Reconciler.AdjustForRounding(closing, first.Value.Item1,
-                    Reconciler.ReconcileBalance(entries, loader.Name, report.A, first.Value.Item2, first.Value.Item1 + closing));
+                double closing = report.OpeningBalance.Value;
+                report.OpeningBalance = Reconciler.AdjustForRounding(closing, first.Value.Item1,
+                    Reconciler.ReconcileBalance(entries, loader.Name, report.Records, first.Value.Item2, first.Value.Item1 + closing));
                 // A change of half a cent or more counts as adjusted. Going from 1200.00 to
                 // 1200.01 sets the flag, and going to 1200.004 does not.
-                adjusted = Math.Abs(report.him.Value - closing) >= 0.005;
+                adjusted = Math.Abs(report.OpeningBalance.Value - closing) >= 0.005;
             }
 
-            Reconciler.Ledger ledger = Reconciler.BuildSummary(entries, loader.Name, report.A, report.a.Value, adjusted);
+            Reconciler.Ledger ledger = Reconciler.BuildSummary(entries, loader.Name, report.Records, report.ClosingBalance.Value, adjusted);
             if (ledger == null)
             {
                 Notify(Resources.Messages.BwM(), Resources.Messages.BwN(), Resources.Messages.BdP());
@@ -97,9 +97,9 @@ namespace Reporting
 
             // The difference uses the adjusted figure and is null when either input is missing.
             // With him = -1500.25 and Item1 = 1500.00 it is round(1500.25 - 1500.00, 2) = 0.25.
-            double? difference = (!first.HasValue || !report.him.HasValue)
+            double? difference = (!first.HasValue || !report.OpeningBalance.HasValue)
                 ? (double?)null
-                : Math.Round(-report.him.Value - first.Value.Item1, 2);
+                : Math.Round(-report.OpeningBalance.Value - first.Value.Item1, 2);
             PublishReport(ledger, difference);
         }
 
@@ -142,7 +142,7 @@ namespace Reporting
             string company = SqliteStore.GetValue(Resources.Messages.J()) ?? Resources.Messages.s();
             // The prompt appears only when some selected entry passes IsLinkedEntry. With no
             // linked entries, every selected entry is cleared without asking.
-            List<LedgerEntry> linked = selection.Where(IsLinkedEntry).ToList();
+            List<LedgerEntry> linked = selection.Where(DelegateCache2.Instance.IsAssignable).ToList();
             if (linked.Count > 0)
             {
                 string answer = await PromptAsync($"{Resources.Messages.BwP()}{linked.Count}{Resources.Messages.Bwp()}",
@@ -163,7 +163,7 @@ namespace Reporting
             {
                 entry.g(Resources.Messages.Bw());
                 entry.H(Resources.Messages.s());
-                LedgerStore.DeleteBillLinks(entry.A(), Resources.Messages.Bw(), Resources.Messages.s());
+                LedgerStore.DeleteBillLinks(company, Resources.Messages.Bw(), Resources.Messages.s());
             }
 
             Refresh();
@@ -174,7 +174,7 @@ namespace Reporting
             string company = SqliteStore.GetValue(Resources.Messages.J()) ?? Resources.Messages.s();
             // Only entries that pass IsPendingEntry are confirmed. If none pass, no prompt is
             // shown and nothing is stored.
-            List<LedgerEntry> pending = selection.Where(IsPendingEntry).ToList();
+            List<LedgerEntry> pending = selection.Where(DelegateCache2.Instance.IsValidPending).ToList();
             if (pending.Count == 0)
             {
                 return;
@@ -193,7 +193,7 @@ namespace Reporting
             {
                 entry.g(Resources.Messages.gu());
                 entry.H(Resources.Messages.BIe());
-                LedgerStore.DeleteBillLinks(entry.A(), Resources.Messages.gu(), entry.k());
+                LedgerStore.DeleteBillLinks(company, Resources.Messages.gu(), entry.k());
             }
 
             LedgerStore.SaveBillKeys(company, pending);
@@ -302,20 +302,20 @@ namespace Reporting
             // LoadColumns runs as soon as the job ends, before the result is checked, so it runs
             // even after a cancelled or failed job.
             LoadColumns();
-            if (result.IsCancelled())
+            if (result.IsCancelled)
             {
                 return;
             }
 
-            if (result.HasFailed())
+            if (result.HasFailed)
             {
-                Notify(Resources.Messages.BwY(), result.ErrorMessage(), Resources.Messages.BEk());
+                Notify(Resources.Messages.BwY(), result.ErrorMessage, Resources.Messages.BEk());
                 return;
             }
 
             // On success, the job's value is shown when it is a string. Otherwise the fallback
             // text is shown.
-            Notify(Resources.Messages.Bwy(), result.Value() as string ?? Resources.Messages.s(), Resources.Messages.ar());
+            Notify(Resources.Messages.Bwy(), result.Value as string ?? Resources.Messages.s(), Resources.Messages.ar());
         }
     }
 }

@@ -38,7 +38,7 @@ public sealed partial class ImportPanel : BridgeControl
         if (checkLedger)
         {
             string ledger = activeLedger;
-            if (Current())
+            if (Current() != null)
             {
                 // Falls back to the BLh text when activeLedger is empty. This shows the user which
                 // ledger the page is bound to before the message is refused.
@@ -79,7 +79,7 @@ public sealed partial class ImportPanel : BridgeControl
             }
             else if (action == Resources.Messages.BMl())
             {
-                RunAsync(RefreshAsync);
+                RunAsync(RunSummaryAsync);
             }
             else if (action == Resources.Messages.BMM())
             {
@@ -87,11 +87,11 @@ public sealed partial class ImportPanel : BridgeControl
             }
             else if (action == Resources.Messages.Blf())
             {
-                RunAsync(SaveAllAsync);
+                RunAsync(OpenBankFileAsync);
             }
             else if (action == Resources.Messages.dJ())
             {
-                RunAsync(FinishAsync);
+                RunAsync(ProcessEntries);
             }
             else if (action == Resources.Messages.BlH())
             {
@@ -99,11 +99,11 @@ public sealed partial class ImportPanel : BridgeControl
             }
             else if (action == Resources.Messages.BMm())
             {
-                RunAsync(LoadAsync);
+                RunAsync(BuildBalanceReportAsync);
             }
             else if (action == Resources.Messages.BMN())
             {
-                SaveAsync(argument);
+                LoadListAsync(argument);
             }
             else if (action == Resources.Messages.BMn())
             {
@@ -134,7 +134,7 @@ public sealed partial class ImportPanel : BridgeControl
 
             if (action == Resources.Messages.BMO())
             {
-                ReloadAsync(selected);
+                ClearLinks(selected);
             }
             else if (action == Resources.Messages.BMo())
             {
@@ -142,7 +142,7 @@ public sealed partial class ImportPanel : BridgeControl
             }
             else if (action == Resources.Messages.rS())
             {
-                ExportAsync(selected);
+                ConfirmPending(selected);
             }
             else if (action == Resources.Messages.dM())
             {
@@ -270,22 +270,6 @@ public sealed partial class ImportPanel : BridgeControl
         }
     }
 
-    /// <summary>
-    /// async void, so an exception escaping here would be rethrown on the synchronization context.
-    /// Every awaited operation is wrapped so failures are only logged.
-    /// </summary>
-    private async void RunAsync(Func<Task> operation)
-    {
-        try
-        {
-            await operation();
-        }
-        catch (Exception ex)
-        {
-            PageFetcher.LogError(Resources.Messages.s(), ex);
-        }
-    }
-
     private void RefreshNames()
     {
         try
@@ -298,7 +282,7 @@ public sealed partial class ImportPanel : BridgeControl
                 return;
             }
 
-            List<string> names = entries.Where(entry => entry.d()).Select(entry => entry.E())
+            List<string> names = entries.Where(DelegateCache2.Instance.HasAmount).Select(entry => entry.E())
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .ToList();
 
@@ -473,7 +457,7 @@ public sealed partial class ImportPanel : BridgeControl
             }
 
             entry.A(lines);
-            entry.D(Reconciler.A(lines).A());
+            entry.D(Reconciler.BuildFields(lines).A());
             entry.b(1d);
             // Allocations are saved only under a non-blank simplified C() text, keyed together
             // with j().

@@ -99,7 +99,7 @@ public sealed partial class ImportPanel : Bridge.BridgeControl
 		}
 		var entry = job.Entry;
 		entry.Authors = authors;
-		entry.Category = Reconciler.ExtractPdfText(entry.Description).Category;
+		entry.Category = Reconciler.DetectCategory(entry);
 		entry.IsModified = true;
 		// A confidence of 1 and no suggestion mark the split as a manual decision.
 		entry.Confidence = 1d;
@@ -179,7 +179,7 @@ public sealed partial class ImportPanel : Bridge.BridgeControl
 		{
 			if (entry.IsSplit && !IsExcludedKey(entry.SplitKey ?? Resources.Messages.s()))
 			{
-				entry.Category = Reconciler.ExtractPdfText(entry.Description).Category;
+				entry.Category = Reconciler.DetectCategory(entry);
 				entry.Authors = null;
 				entry.IsModified = true;
 				changed++;
@@ -367,13 +367,13 @@ public sealed partial class ImportPanel : Bridge.BridgeControl
 		{
 			// IsPdf is set before importing so the catch blocks can rely on it.
 			result.IsPdf = Reconciler.IsPdfFile(filePath);
-			result.Transactions = Reconciler.ImportTables(filePath, source, layout, password, result.Tables, result.Warnings);
-			result.StatusMessage = Reconciler.GetStatusMessage();
+			result.Entries = Reconciler.ImportTables(filePath, source, layout, password, result.Warnings, result.Notes);
+			result.Message = Reconciler.GetStatusMessage();
 			result.Succeeded = true;
 		}
 		catch (Reconciler.ImportException ex)
 		{
-			result.ImportError = ex;
+			result.Error = ex;
 		}
 		catch (Exception ex)
 		{
@@ -387,7 +387,7 @@ public sealed partial class ImportPanel : Bridge.BridgeControl
 		result.ColumnSummary = Reconciler.GetColumnSummary();
 		// A strict retry is flagged only for a PDF with no ImportException and strict parsing on,
 		// when no transactions were read or MergeColumns is false.
-		result.NeedsStrictRetry = result.IsPdf && result.ImportError == null && Reconciler.StrictParsing() && (result.Transactions.Count <= 0 || !Reconciler.MergeColumns());
+		result.NeedsRetry = result.IsPdf && result.Error == null && Reconciler.StrictParsing && (result.Entries.Count <= 0 || !Reconciler.MergeColumns);
 		return result;
 	}
 
@@ -498,7 +498,7 @@ public sealed partial class ImportPanel : Bridge.BridgeControl
 		if (!ShowPartyMismatch(pathFilter.Path)) return;
 		List<LedgerEntry> selected = items.Where(pathFilter.IsOutsidePath).ToList();
 		if (selected.Count == 0) return;
-		foreach (string ledger in selected.Select(DelegateCache2.Instance.GetLedgerName).Where(DelegateCache2.Instance.HasText).Distinct(StringComparer.Ordinal))
+		foreach (string ledger in selected.Select(DelegateCache2.Instance.SimplifyDescription).Where(DelegateCache2.Instance.HasMinimumLength).Distinct(StringComparer.Ordinal))
 		{
 			LedgerStore.ReplaceLedgerLinks(pathFilter.Path, ledger);
 		}
@@ -515,7 +515,7 @@ public sealed partial class ImportPanel : Bridge.BridgeControl
 		}
 		LoadTransactions(pathFilter.Path, entries);
 		base.Refresh();
-		if (selected.Any(DelegateCache2.Instance.NeedsAttention))
+		if (selected.Any(DelegateCache2.Instance.HasNoLedger))
 			Notify(Resources.Messages.BmS(), Resources.Messages.Bms(), Resources.Messages.BdP());
 	}
 
@@ -543,7 +543,7 @@ public sealed partial class ImportPanel : Bridge.BridgeControl
 			string more = outcome.FailedNames.Count <= 4
 				? Resources.Messages.s()
 				: Resources.Messages.BmW() + (outcome.FailedNames.Count - 4) + Resources.Messages.Bmw();
-			text.Append(Resources.Messages.Bmv() + string.Join(Resources.Messages.FQ(), outcome.FailedNames.Take(4).Select(DelegateCache2.Instance.PrefixWithRoot)) + more);
+			text.Append(Resources.Messages.Bmv() + string.Join(Resources.Messages.FQ(), outcome.FailedNames.Take(4).Select(DelegateCache2.Instance.Unchanged)) + more);
 		}
 		if (outcome.Rejected > 0)
 			text.Append(Resources.Messages.BmX() + outcome.Rejected + Resources.Messages.Bmx() + Resources.Messages.BmY());

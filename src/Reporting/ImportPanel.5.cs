@@ -28,12 +28,6 @@ namespace Reporting
     public sealed partial class ImportPanel : BridgeControl
     {
         /// <summary>
-        /// Column names that BuildSummary passes to Reconciler.FindDuplicateDescriptions; a null
-        /// value is treated as an empty set, and names are compared case-insensitively.
-        /// </summary>
-        private List<string> availableColumns;
-
-        /// <summary>
         /// Returns null rather than throwing when any load or extraction step fails, so callers
         /// must check the result before using it.
         /// </summary>
@@ -123,7 +117,7 @@ namespace Reporting
 
             // The loaded count and the weak-match count are taken over all entries, in-path ones
             // included.
-            int loadedCount = entries.Count(DelegateCache2.Instance.IsLoadedItem);
+            int loadedCount = entries.Count(DelegateCache2.Instance.IsPrimaryKindEntry);
             if (loadedCount > 0)
             {
                 summary.Append($"{Messages.BKf()}{loadedCount}{Messages.BNL()}");

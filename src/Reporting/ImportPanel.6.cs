@@ -66,7 +66,7 @@ namespace Reporting
                     // passed through PrefixWithTag, so it can produce several links to the same
                     // ledger.
                     var names = new List<string> { Reconciler.SimplifyText(entry.C()) };
-                    names.AddRange(Reconciler.ExtractNameParts(entry.C()).Select(p => DelegateCache2.Instance.PrefixWithTag(p)));
+                    names.AddRange(Reconciler.ExtractNameParts(entry.C()).Select(p => DelegateCache2.Instance.PrefixWithMarker(p)));
                     foreach (var name in names)
                     {
                         // Blank names are rejected before Add runs, so no key is ever recorded for
@@ -98,7 +98,7 @@ namespace Reporting
         {
             try
             {
-                var bs = eb.Where(e => DelegateCache2.Instance.IsMatchingKey(e)).ToList();
+                var bs = eb.Where(e => DelegateCache2.Instance.HasLedgerAndIncluded(e)).ToList();
                 // With no qualifying entry nothing is saved and the ledger masters are never
                 // loaded.
                 if (bs.Count == 0)
@@ -109,7 +109,7 @@ namespace Reporting
                 PageStore.SavePages(cid, bs);
                 var accounts = LedgerStore.LoadLedgerMasters(cid);
 
-                foreach (var e in bs.Where(p => DelegateCache2.Instance.HasNameAndNotLoaded(p)))
+                foreach (var e in bs.Where(p => DelegateCache2.Instance.IsNotPrimaryKind(p)))
                 {
                     if (!Reconciler.HasMatchingCandidate(e.C(), accounts) && !Reconciler.HasDerivedKey(e))
                     {
@@ -213,7 +213,7 @@ namespace Reporting
         /// </summary>
         private bool IsAboveThreshold(LedgerEntry entry)
         {
-            return entry.A() > maxSequence;
+            return entry.Sequence() > maxSequence;
         }
 
         /// <summary>
@@ -347,17 +347,17 @@ namespace Reporting
         /// </summary>
         private static void AddSummaryLines(List<LedgerEntry> entries, string label, ref ColumnValues values)
         {
-            var first = entries.Where(e => DelegateCache2.Instance.HasPositiveValueD(e)).ToList();
+            var first = entries.Where(e => DelegateCache2.Instance.HasPositiveValue(e)).ToList();
             var second = entries.Where(e => DelegateCache2.Instance.HasPositiveValueC(e)).ToList();
             if (first.Count > 0)
             {
                 values.Values.Add((Resources.Messages.BnN() + label + Resources.Messages.Gg() + first.Count + Resources.Messages.Go(),
-                    first.Sum(e => DelegateCache2.Instance.GetValueDB(e))));
+                    first.Sum(e => DelegateCache2.Instance.GetValueD(e))));
             }
             if (second.Count > 0)
             {
                 values.Values.Add((Resources.Messages.Bnn() + label + Resources.Messages.Gg() + second.Count + Resources.Messages.Go(),
-                    -second.Sum(e => DelegateCache2.Instance.GetValueCB(e))));
+                    -second.Sum(e => DelegateCache2.Instance.GetValueC(e))));
             }
         }
 
@@ -466,7 +466,7 @@ namespace Reporting
 
             internal int GetSequence(LedgerEntry entry)
             {
-                return entry.A();
+                return entry.Sequence();
             }
 
             /// <summary>

@@ -53,7 +53,7 @@ public sealed partial class ImportPanel : BridgeControl
 
         internal bool Matches(LedgerEntry entry)
         {
-            return entry.Id() > owner.maxSequence && !knownIds.Contains(entry.Id());
+            return entry.Id > owner.maxSequence && !knownIds.Contains(entry.Id);
         }
     }
 
@@ -165,7 +165,7 @@ public sealed partial class ImportPanel : BridgeControl
         // the rest are summarised as a count, so 15 groups show 12 and report 3 more.
         List<IGrouping<string, LedgerEntry>> groups = matches
             .GroupBy(DelegateCache2.Instance.GetGroupKey, StringComparer.OrdinalIgnoreCase)
-            .OrderByDescending(DelegateCache2.Instance.GetGroupSize)
+            .OrderByDescending(DelegateCache2.Instance.CountGroup)
             .ToList();
         string preview = string.Join(Resources.Messages.FQ(), groups.Take(12).Select(DescribeGroup));
         string more = groups.Count <= 12 ? Resources.Messages.s() : Resources.Messages.Bup() + (groups.Count - 12) + Resources.Messages.JH();
@@ -182,7 +182,7 @@ public sealed partial class ImportPanel : BridgeControl
         ApplyToItems(matches);
     }
 
-    private async Task<bool> SavePartyName(string filePath)
+    private async Task<bool> CheckPathAsync(string filePath)
     {
         SettingsBag settings = new();
         string companyKey = SqliteStore.GetValue(Resources.Messages.J()) ?? Resources.Messages.s();
@@ -258,9 +258,9 @@ public sealed partial class ImportPanel : BridgeControl
         // with the BuZ() warning added.
         while (true)
         {
-            List<object> options = tagFilters.Select(DelegateCache2.Instance.ToOption).ToList();
+            List<object> options = tagFilters.Select(DelegateCache2.Instance.BuildMessage).ToList();
             MessageBuilder request = new MessageBuilder(Resources.Messages.Buw(), fileLabel, false)
-                .Add(
+                .A(
                     Resources.Messages.BKm(),
                     Resources.Messages.QD(),
                     new (string, object)[]
@@ -269,7 +269,7 @@ public sealed partial class ImportPanel : BridgeControl
                         (Resources.Messages.BEC(), selectedOption),
                         (Resources.Messages.BHj(), Resources.Messages.BuX()),
                     })
-                .Add(
+                .A(
                     Resources.Messages.Ps(),
                     Resources.Messages.aWE(),
                     new (string, object)[]
@@ -280,11 +280,11 @@ public sealed partial class ImportPanel : BridgeControl
                     });
             if (warning != null)
             {
-                request.Add(warning, Resources.Messages.BEk());
+                request.A(warning, Resources.Messages.BEk());
             }
 
-            request.Add(Resources.Messages.aEA(), Resources.Messages.BFs(), Resources.Messages.BEN(), true, false, false, null, null, null)
-                .Add(Resources.Messages.ar(), Resources.Messages.BFT(), Resources.Messages.Bds(), true, false, false, null, null, null);
+            request.A(Resources.Messages.aEA(), Resources.Messages.BFs(), Resources.Messages.BEN(), true, false, false, null, null, null)
+                .A(Resources.Messages.ar(), Resources.Messages.BFT(), Resources.Messages.Bds(), true, false, false, null, null, null);
             (string button, ResponseReader response) = await CallAsync(Resources.Messages.Buy(), request);
             if (button != Resources.Messages.ar())
             {
@@ -325,7 +325,7 @@ public sealed partial class ImportPanel : BridgeControl
     private async Task<string?> LoadTextAsync(string fileName, bool includeHeader)
     {
         MessageBuilder request = new MessageBuilder(Resources.Messages.Buz(), fileName + Resources.Messages.BVA(), false)
-            .Add(
+            .A(
                 Resources.Messages.Ps(),
                 Resources.Messages.BVa(),
                 new (string, object)[]
@@ -335,11 +335,11 @@ public sealed partial class ImportPanel : BridgeControl
                 });
         if (includeHeader)
         {
-            request.Add(Resources.Messages.BVb(), Resources.Messages.BEk());
+            request.A(Resources.Messages.BVb(), Resources.Messages.BEk());
         }
 
-        request.Add(Resources.Messages.aEA(), Resources.Messages.BFs(), Resources.Messages.BEN(), true, false, false, null, null, null)
-            .Add(Resources.Messages.ar(), Resources.Messages.BVC(), Resources.Messages.Bds(), true, false, false, Resources.Messages.BVa(), null, null);
+        request.A(Resources.Messages.aEA(), Resources.Messages.BFs(), Resources.Messages.BEN(), true, false, false, null, null, null)
+            .A(Resources.Messages.ar(), Resources.Messages.BVC(), Resources.Messages.Bds(), true, false, false, Resources.Messages.BVa(), null, null);
         (string button, ResponseReader response) = await CallAsync(Resources.Messages.BVc(), request);
         return button == Resources.Messages.ar() && response.Get(Resources.Messages.BVa()).Length > 0
             ? response.Get(Resources.Messages.BVa())
@@ -426,8 +426,8 @@ public sealed partial class ImportPanel : BridgeControl
     {
         string targetPath = SqliteStore.GetValue(Resources.Messages.J()) ?? Resources.Messages.s();
         List<string> names = items
-            .Select(DelegateCache2.Instance.GetEntryName)
-            .Where(DelegateCache2.Instance.IsUsableName)
+            .Select(DelegateCache2.Instance.GetSimplifiedDescription)
+            .Where(DelegateCache2.Instance.IsLongEnough)
             .Distinct(StringComparer.Ordinal)
             .ToList();
         if (names.Count == 0)
@@ -451,7 +451,7 @@ public sealed partial class ImportPanel : BridgeControl
     }
 
     [StructLayout(LayoutKind.Auto)]
-    private partial struct FileImportStateMachine : IAsyncStateMachine
+    private partial struct FileImportStateMachine
     {
         public int State;
 

@@ -22,7 +22,7 @@ namespace Reporting;
 
 public sealed partial class ImportPanel : BridgeControl
 {
-    private async void ProcessEntries()
+    private async Task ProcessEntries()
     {
         ReconciliationState state = new ReconciliationState();
         state.Host = this;
@@ -53,14 +53,14 @@ public sealed partial class ImportPanel : BridgeControl
         state.Range = Reconciler.GetFirstEntryValue(state.Items);
         (double, DateTime)? cachedAt = !state.Items.Any(DelegateCache2.Instance.IsOutOfRange) ? state.Range : null;
         List<LedgerEntry> pending = Reconciler.FilterEligible(state.Items);
-        List<LedgerEntry> selected = state.Items.Where(DelegateCache2.Instance.IsSelected).ToList();
+        List<LedgerEntry> selected = state.Items.Where(DelegateCache2.Instance.IsCandidate).ToList();
         // Date keys of selected and pending entries are sorted ordinally, so the first and last
         // give the span to load; this matches date order only when keys share one fixed-width
         // layout.
         List<string> names = selected.Concat(pending)
-            .Select(DelegateCache2.Instance.GetDateKey)
-            .Where(DelegateCache2.Instance.IsValidKey)
-            .OrderBy(DelegateCache2.Instance.SelectKey, StringComparer.Ordinal)
+            .Select(DelegateCache2.Instance.GetReferenceOrEmpty)
+            .Where(DelegateCache2.Instance.MatchesReferencePattern)
+            .OrderBy(DelegateCache2.Instance.Same, StringComparer.Ordinal)
             .ToList();
         ProgressReport report = null;
         string label = null;
@@ -77,8 +77,8 @@ public sealed partial class ImportPanel : BridgeControl
             }
             rangeContext.To = DateTime.ParseExact(names[names.Count - 1], Messages.BU(), CultureInfo.InvariantCulture);
             rangeContext.TimeText = rangeContext.Loader.Items
-                .Select(DelegateCache2.Instance.GetTimeKey)
-                .Where(DelegateCache2.Instance.IsValidTimeKey)
+                .Select(DelegateCache2.Instance.GetReferenceText)
+                .Where(DelegateCache2.Instance.IsReferenceMatch)
                 .DefaultIfEmpty(Messages.s())
                 .Max(StringComparer.Ordinal);
             // Time filtering applies only when no entry is selected.
@@ -107,7 +107,7 @@ public sealed partial class ImportPanel : BridgeControl
             List<LedgerEntry> skipped = Reconciler.FindUnmatched(state.Items, state.Name, report.Records);
             if (skipped.Count > 0)
             {
-                string preview = string.Join(Messages.FQ(), skipped.Take(8).Select(DelegateCache2.Instance.GetLabel));
+                string preview = string.Join(Messages.FQ(), skipped.Take(8).Select(DelegateCache2.Instance.FormatEntryRow));
                 // At most eight labels are listed plus a count of the rest; with 11 skipped
                 // entries, 8 are shown and 3 is appended.
                 string more = skipped.Count <= 8 ? Messages.s() : $"{Messages.Bup()}{skipped.Count - 8}{Messages.JH()}";
@@ -147,7 +147,7 @@ public sealed partial class ImportPanel : BridgeControl
 
         // Doubtful candidates are taken out and put to the user as one group.
         state.Candidates = Reconciler.GroupAndChain(state.Items).Where(DelegateCache2.Instance.IsCandidate).ToList();
-        List<LedgerEntry> items = state.Candidates.Where(DelegateCache2.Instance.IsDoubtful).ToList();
+        List<LedgerEntry> items = state.Candidates.Where(DelegateCache2.Instance.IsErrorStatus).ToList();
         if (items.Count > 0)
         {
             state.Candidates = state.Candidates.Except(items).ToList();
@@ -174,7 +174,7 @@ public sealed partial class ImportPanel : BridgeControl
         {
             // An empty candidate list reports success only when every item is settled; otherwise a
             // different notice is shown.
-            if (state.Items.Count > 0 && state.Items.All(DelegateCache2.Instance.IsSettled))
+            if (state.Items.Count > 0 && state.Items.All(DelegateCache2.Instance.IsPrimaryOrSecondaryKind))
             {
                 StringBuilder message = new StringBuilder(Messages.Bvq());
                 bool warn = false;
@@ -214,7 +214,7 @@ public sealed partial class ImportPanel : BridgeControl
             return;
         }
 
-        List<LedgerEntry> exportable = state.Items.Where(DelegateCache2.Instance.IsExportable).ToList();
+        List<LedgerEntry> exportable = state.Items.Where(DelegateCache2.Instance.HasNoLedger).ToList();
         // When exportable entries exist, the pass subscribes a message whose callback is bound to
         // the state and the first exportable entry, and then returns without posting.
         if (exportable.Count > 0)
@@ -222,8 +222,8 @@ public sealed partial class ImportPanel : BridgeControl
             EntryCallbackState callback = new EntryCallbackState();
             callback.Loader = state;
             callback.Item = exportable[0];
-            MessageBuilder builder = new MessageBuilder(Messages.BvS(), null, false).WithKind(Messages.BdP());
-            Subscribe(Messages.BLC(), builder.WithBody($"{exportable.Count}{Messages.Bvs()}" + Messages.BvT()).WithButtons(Messages.aEA(), Messages.BER(), Messages.Bds(), true, false, false, null, null, null), callback.OnRefresh, null);
+            MessageBuilder builder = new MessageBuilder(Messages.BvS(), null, false).A(Messages.BdP());
+            Subscribe(Messages.BLC(), builder.a($"{exportable.Count}{Messages.Bvs()}" + Messages.BvT()).A(Messages.aEA(), Messages.BER(), Messages.Bds(), true, false, false, null, null, null), callback.OnRefresh, null);
             return;
         }
 
@@ -339,7 +339,7 @@ public sealed partial class ImportPanel : BridgeControl
         {
             return;
         }
-        UsageReporter.CountUsage(Messages.BWE(), state.Candidates.Count(DelegateCache2.Instance.IsLoaded));
+        UsageReporter.CountUsage(Messages.BWE(), state.Candidates.Count(DelegateCache2.Instance.IsPrimaryKind));
         UsageReporter.CountUsage(Messages.BWe(), state.Candidates.Count(DelegateCache2.Instance.IsPendingAndMatched));
         UsageReporter.CountUsage(Messages.BWF(), state.Candidates.Count(DelegateCache2.Instance.IsPendingAndFlagged));
         UsageReporter.CountUsage(Messages.BWf(), state.Candidates.Count(DelegateCache2.Instance.IsPendingUnmatched));
@@ -355,8 +355,8 @@ public sealed partial class ImportPanel : BridgeControl
         }
 
         string latest = state.Items
-            .Select(DelegateCache2.Instance.GetItemName)
-            .Where(DelegateCache2.Instance.MatchesPattern)
+            .Select(DelegateCache2.Instance.GetReferenceValue)
+            .Where(DelegateCache2.Instance.ReferenceMatches)
             .DefaultIfEmpty(Messages.s())
             .Max(StringComparer.Ordinal);
         // A date is parsed only from an eight-character name; any other length leaves Date null.

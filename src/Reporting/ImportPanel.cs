@@ -82,10 +82,10 @@ namespace Reporting
         private string statusText = Messages.Empty();
         private string lastSource = Messages.Empty();
         /// <summary>
-        /// Read once when the panel is built. A missing setting counts as off, because only a value
-        /// equal to SettingOn makes this true.
+        /// Read once when the panel is built, from the setting the BlI message writes. A missing
+        /// setting counts as off, because only a value equal to nt makes this true.
         /// </summary>
-        private bool includeHidden = (SqliteStore.GetValue(Messages.IncludeHiddenKey()) ?? Messages.SettingOff()) == Messages.SettingOn();
+        private bool includeHidden = (SqliteStore.GetValue(Messages.BLg()) ?? Messages.nU()) == Messages.nt();
         private int selectedRowIndex = -1;
         private bool autoSaveEnabled = true;
         private string pendingFilter = Messages.Empty();
@@ -142,7 +142,7 @@ namespace Reporting
 
             try
             {
-                string company = SqliteStore.GetValue(Messages.CurrentCompanyKey()) ?? Messages.Empty();
+                string company = SqliteStore.GetValue(Messages.J()) ?? Messages.Empty();
                 if (company.Length > 0 && !string.Equals(company, activeLedger, StringComparison.Ordinal))
                 {
                     ReloadIfNameChanged();
@@ -207,7 +207,7 @@ namespace Reporting
         /// </summary>
         private bool ReloadIfNameChanged()
         {
-            if (string.Equals(SqliteStore.GetValue(Messages.CurrentCompanyKey()) ?? Messages.Empty(), activeLedger, StringComparison.Ordinal))
+            if (string.Equals(SqliteStore.GetValue(Messages.J()) ?? Messages.Empty(), activeLedger, StringComparison.Ordinal))
                 return false;
             Tick();
             return true;
@@ -220,7 +220,7 @@ namespace Reporting
         /// </summary>
         private bool ShowPartyMismatch(string ledger)
         {
-            string company = SqliteStore.GetValue(Messages.CurrentCompanyKey()) ?? Messages.Empty();
+            string company = SqliteStore.GetValue(Messages.J()) ?? Messages.Empty();
             if (string.Equals(ledger, activeLedger, StringComparison.Ordinal) && string.Equals(ledger, company, StringComparison.Ordinal))
                 return true;
 
@@ -247,7 +247,7 @@ namespace Reporting
         {
             try
             {
-                string company = SqliteStore.GetValue(Messages.CurrentCompanyKey()) ?? Messages.Empty();
+                string company = SqliteStore.GetValue(Messages.J()) ?? Messages.Empty();
                 if (company != activeLedger)
                     return;
                 if (IsPartyChanged(company))
@@ -319,7 +319,7 @@ namespace Reporting
             if (IsPartyChanged(ledger))
             {
                 if (target == entries
-                    && string.Equals(ledger, SqliteStore.GetValue(Messages.CurrentCompanyKey()) ?? Messages.Empty(), StringComparison.Ordinal))
+                    && string.Equals(ledger, SqliteStore.GetValue(Messages.J()) ?? Messages.Empty(), StringComparison.Ordinal))
                 {
                     LoadLedger();
                     base.Refresh();
@@ -330,7 +330,7 @@ namespace Reporting
             int added = 0;
             try
             {
-                filter.knownIds = new HashSet<int>(target.Select(DelegateCache2.Instance.GetEntryId));
+                filter.knownIds = new HashSet<int>(target.Select(DelegateCache2.Instance.GetSequence));
                 List<LedgerEntry> fresh = LedgerStore.LoadBills(ledger).Where(filter.Matches).ToList();
                 target.AddRange(fresh);
                 added = fresh.Count;
@@ -339,7 +339,7 @@ namespace Reporting
             {
                 PageFetcher.LogError(Messages.LoadTransactionsErrorLog(), ex);
             }
-            LedgerStore.SaveEntries(ledger, target);
+            LedgerStore.SaveBills(ledger, target);
             JoinPreview(target);
             if (added > 0 && target == entries)
                 SavePartyName(ledger);
@@ -410,7 +410,7 @@ namespace Reporting
                 if (all.Count > 1)
                     header += all.Count + Messages.MultipleFilesPrefix() + all[0].Language + Messages.MultipleFilesSuffix();
 
-                int pending = entries.Count(DelegateCache2.Instance.IsPendingEntry);
+                int pending = entries.Count(DelegateCache2.Instance.IsValidPending);
                 string pendingText = pending <= 0
                     ? Messages.Empty()
                     : Messages.PendingCountPrefix() + pending + Messages.PendingCountSuffix() + Messages.PendingHint();
@@ -517,7 +517,7 @@ namespace Reporting
         /// </summary>
         protected override void Build()
         {
-            string company = SqliteStore.GetValue(Messages.CurrentCompanyKey()) ?? Messages.Empty();
+            string company = SqliteStore.GetValue(Messages.J()) ?? Messages.Empty();
             if (!string.IsNullOrEmpty(activeLedger) && activeLedger != company)
             {
                 try
@@ -543,7 +543,7 @@ namespace Reporting
 
         private void LoadColumns()
         {
-            string company = SqliteStore.GetValue(Messages.CurrentCompanyKey()) ?? Messages.Empty();
+            string company = SqliteStore.GetValue(Messages.J()) ?? Messages.Empty();
             availableColumns = LedgerStore.LoadSecondaryNames(company);
             List<string> tags = LedgerStore.LoadAlternateNames(company);
             columnFormats.Clear();
@@ -594,7 +594,7 @@ namespace Reporting
             if (tags.Count > 0)
                 tagFilters.AddRange(tags);
             else
-                tagFilters.AddRange(availableColumns.Where(DelegateCache2.Instance.IsTagColumn));
+                tagFilters.AddRange(availableColumns.Where(DelegateCache2.Instance.ContainsKeyword));
 
             string group = LedgerStore.GetLedgerGroup(company);
             // A blank ledger group marks the bank ledger as missing and picks the no-ledger
@@ -610,7 +610,7 @@ namespace Reporting
             // that changes during the load no longer equals the captured versions and is picked up
             // on the next check. New bills are persisted before the list becomes the panel's
             // entries. In the shown code this is the only place activeLedger is set.
-            string company = SqliteStore.GetValue(Messages.CurrentCompanyKey()) ?? Messages.Empty();
+            string company = SqliteStore.GetValue(Messages.J()) ?? Messages.Empty();
             int partyCount = SubtitleCache.GetCachedCount(company);
             int changes = LedgerStore.GetChangeCount(company);
             List<LedgerEntry> loaded = LedgerStore.LoadBills(company);
@@ -633,8 +633,8 @@ namespace Reporting
         private void SavePartyName(string company)
         {
             List<string> names = entries
-                .Where(DelegateCache2.Instance.HasPartyName)
-                .Select(DelegateCache2.Instance.GetPartyName)
+                .Where(DelegateCache2.Instance.HasTextAndIncluded)
+                .Select(DelegateCache2.Instance.GetTrimmedText)
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .ToList();
             if (names.Count != 1 || string.Equals(names[0], defaultPartyName.Trim(), StringComparison.OrdinalIgnoreCase))
@@ -659,7 +659,7 @@ namespace Reporting
             try
             {
                 var filter = new ExcludeNamesFilter();
-                List<LedgerEntry> candidates = items.Where(DelegateCache2.Instance.IsSavable).ToList();
+                List<LedgerEntry> candidates = items.Where(DelegateCache2.Instance.IsAssignable).ToList();
                 if (candidates.Count == 0)
                     return;
 
@@ -711,7 +711,7 @@ namespace Reporting
             {
                 try
                 {
-                    result = LedgerStore.LoadLedgerMasters(company).Any(DelegateCache2.Instance.HasRules);
+                    result = LedgerStore.LoadLedgerMasters(company).Any(DelegateCache2.Instance.IsAccountFlagged);
                 }
                 catch (Exception ex)
                 {
@@ -730,7 +730,7 @@ namespace Reporting
         /// </summary>
         private void SetAutoMatch(bool enabled)
         {
-            string company = SqliteStore.GetValue(Messages.CurrentCompanyKey()) ?? Messages.Empty();
+            string company = SqliteStore.GetValue(Messages.J()) ?? Messages.Empty();
             SqliteStore.SetValue(BuildPartySettingKey(company), enabled ? Messages.SettingOn() : Messages.SettingOff());
             lastCheckedKey = company;
             cachedResult = enabled;
@@ -743,7 +743,7 @@ namespace Reporting
             int cleared = 0;
             foreach (LedgerEntry entry in entries)
             {
-                if (!entry.IsSplit()
+                if (!entry.IsSplit
                     && !IsExcludedKey(entry.Marker() ?? Messages.Empty())
                     && Reconciler.IsWeakMatch(entry))
                 {
@@ -812,7 +812,7 @@ namespace Reporting
         private static string GetTransactionLabel(LedgerEntry entry)
         {
             string label;
-            if (!entry.IsSplit())
+            if (!entry.IsSplit)
             {
                 label = entry.LedgerName();
                 if (label == null)
@@ -821,10 +821,10 @@ namespace Reporting
             else
             {
                 string prefix = Messages.SplitLabelPrefix();
-                string names = string.Join(Messages.ListSeparator(), entry.Allocations().Take(2).Select(DelegateCache2.Instance.GetAuthorName));
-                string more = entry.Allocations().Count <= 2
+                string names = string.Join(Messages.ListSeparator(), entry.Allocations.Take(2).Select(DelegateCache2.Instance.GetAuthorName));
+                string more = entry.Allocations.Count <= 2
                     ? Messages.Empty()
-                    : Messages.MoreCountPrefix() + (entry.Allocations().Count - 2);
+                    : Messages.MoreCountPrefix() + (entry.Allocations.Count - 2);
                 label = prefix + names + more;
             }
             return label;
@@ -847,10 +847,10 @@ namespace Reporting
 
             double amount;
             bool exact;
-            return TextMatcher.IsMatch(entry.Description() ?? Messages.Empty(), search)
+            return TextMatcher.IsMatch(entry.Description ?? Messages.Empty(), search)
                 || TextMatcher.IsMatch(GetTransactionLabel(entry), search)
                 || TryParseAmount(search, out amount, out exact)
-                    && (AmountsMatch(entry.DebitAmount(), amount, exact) || AmountsMatch(entry.CreditAmount(), amount, exact));
+                    && (AmountsMatch(entry.DebitAmount, amount, exact) || AmountsMatch(entry.CreditAmount, amount, exact));
         }
 
         /// <summary>
@@ -894,7 +894,7 @@ namespace Reporting
         /// </summary>
         private static bool NeedsAssignment(LedgerEntry entry)
         {
-            if (!string.IsNullOrWhiteSpace(entry.SuggestedLedger()) && !entry.IsSplit() && string.IsNullOrWhiteSpace(entry.LedgerName()))
+            if (!string.IsNullOrWhiteSpace(entry.SuggestedLedger()) && !entry.IsSplit && string.IsNullOrWhiteSpace(entry.LedgerName()))
                 return !IsExcludedKey(entry.Marker() ?? Messages.Empty());
             return false;
         }
@@ -905,22 +905,22 @@ namespace Reporting
         /// </summary>
         private static bool HasFirstPrefix(LedgerEntry entry)
         {
-            return (entry?.Reference() ?? Messages.Empty()).StartsWith(Messages.FirstPrefix(), StringComparison.Ordinal);
+            return (entry?.Reference ?? Messages.Empty()).StartsWith(Messages.FirstPrefix(), StringComparison.Ordinal);
         }
 
         private static bool HasSecondPrefix(LedgerEntry entry)
         {
-            return (entry?.Reference() ?? Messages.Empty()).StartsWith(Messages.SecondPrefix(), StringComparison.Ordinal);
+            return (entry?.Reference ?? Messages.Empty()).StartsWith(Messages.SecondPrefix(), StringComparison.Ordinal);
         }
 
         private static bool HasThirdPrefix(LedgerEntry entry)
         {
-            return (entry?.Reference() ?? Messages.Empty()).StartsWith(Messages.ThirdPrefix(), StringComparison.Ordinal);
+            return (entry?.Reference ?? Messages.Empty()).StartsWith(Messages.ThirdPrefix(), StringComparison.Ordinal);
         }
 
         private static bool HasFourthPrefix(LedgerEntry entry)
         {
-            return (entry?.Reference() ?? Messages.Empty()).StartsWith(Messages.FourthPrefix(), StringComparison.Ordinal);
+            return (entry?.Reference ?? Messages.Empty()).StartsWith(Messages.FourthPrefix(), StringComparison.Ordinal);
         }
 
         /// <summary>

@@ -30,12 +30,12 @@ namespace Reporting
         /// PDF-only route. Every failure or cancel returns without throwing, usually after a
         /// notice.
         /// </summary>
-        private async Task LoadTextAsync(string savedPath, bool skipSearch)
+        private async Task SendCommandAsync(string savedPath, bool skipSearch)
         {
             var label = bankFilePath.Trim();
             // The company setting value, or empty, is passed as the ledger title to every
             // processing call and to ApplyResultAsync.
-            var source = SqliteStore.GetValue(Messages.CompanySettingKey()) ?? Messages.Empty();
+            var source = SqliteStore.GetValue(Messages.J()) ?? Messages.Empty();
             if (string.IsNullOrWhiteSpace(label))
             {
                 Notify(Messages.MissingFileTitle(), Messages.MissingFileText(), Messages.WarningKind());
@@ -87,7 +87,7 @@ namespace Reporting
                     Messages.CancelButton(),
                     true);
                 // Any answer other than Ok aborts before the file is read.
-                if (answer != Messages.Ok())
+                if (answer != Messages.ar())
                 {
                     return;
                 }
@@ -121,7 +121,7 @@ namespace Reporting
                     return;
                 }
 
-                var pdfResult = await ProcessFileAsync(label, source, owner, savedPath, false, true);
+                var pdfResult = await ProcessFileAsync(label, savedPath, source, owner, false, true);
                 if (pdfResult == null)
                 {
                     return;
@@ -139,29 +139,29 @@ namespace Reporting
             {
                 var result = await StartJobAsync(Messages.ReadingStatementProgress(), 0, (progress, cancellationToken) =>
                 {
-                    return Reconciler.ExtractTransactions(label, source, owner, savedPath, cancellationToken);
+                    return AnalyzeFile(label, source, owner, savedPath);
                 });
 
-                if (result.IsCancelled())
+                if (result.IsCancelled)
                 {
                     return;
                 }
 
                 // A failed job, or a value that is not an ImportResult, shows the job's error
                 // text, or empty text when there is none.
-                if (result.HasFailed() || result.Value() is not ImportResult loaded)
+                if (result.HasFailed || result.Value is not ImportResult loaded)
                 {
-                    Notify(Messages.ReadFailedTitle(), result.ErrorMessage() ?? Messages.Empty(), Messages.ErrorKind());
+                    Notify(Messages.ReadFailedTitle(), result.ErrorMessage ?? Messages.Empty(), Messages.ErrorKind());
                     return;
                 }
 
                 fresults = loaded;
-                if (fresults.PasswordPrompt == null)
+                if (fresults.Error == null)
                 {
                     break;
                 }
 
-                savedPath = await BuildPairKey(System.IO.Path.GetFileName(label), fresults.PasswordPrompt.GetPromptText());
+                savedPath = await LoadTextAsync(System.IO.Path.GetFileName(label), fresults.Error.IsRetryable());
                 if (savedPath == null)
                 {
                     return;
@@ -170,7 +170,7 @@ namespace Reporting
 
             // Usage is reported once per extracted file, before the outcome is judged, so empty
             // and unsupported results are counted too.
-            UsageReporter.ReportFileOpen(Reconciler.DetectSource(fresults.SourceHint, label), label, fresults.Entries.Count, fresults.Format, fresults.Message, fresults.Format == Messages.UnsupportedFormat(), fresults.Details);
+            UsageReporter.ReportFileOpen(Reconciler.DetectSource(fresults.ColumnSummary, label), label, fresults.Entries.Count, fresults.ErrorKind, fresults.Message, fresults.ErrorKind == Messages.UnsupportedFormat(), fresults.ErrorMessage);
 
             // The checks run in order. An empty result whose message starts with the retry prefix
             // is processed again with both flags false. NeedsRetry processes it again with the
@@ -178,7 +178,7 @@ namespace Reporting
             // null.
             if (fresults.Entries.Count == 0 && (fresults.Message ?? Messages.Empty()).StartsWith(Messages.RetryPrefix(), StringComparison.Ordinal))
             {
-                var retryResult = await ProcessFileAsync(label, source, owner, savedPath, false, false);
+                var retryResult = await ProcessFileAsync(label, savedPath, source, owner, false, false);
                 if (retryResult == null)
                 {
                     return;
@@ -190,7 +190,7 @@ namespace Reporting
 
             if (fresults.NeedsRetry)
             {
-                var ssResults = await ProcessFileAsync(label, source, owner, savedPath, true, false);
+                var ssResults = await ProcessFileAsync(label, savedPath, source, owner, true, false);
                 if (ssResults == null)
                 {
                     statusText = Messages.NoTransactionsStatus();
@@ -207,7 +207,7 @@ namespace Reporting
             // RunOperation instead of showing a plain notice.
             if (fresults.Entries.Count == 0 && !string.IsNullOrWhiteSpace(fresults.Message))
             {
-                if (fresults.CanReport)
+                if (fresults.Succeeded)
                 {
                     RunOperation(Messages.ReadFailedTitle(), fresults.Message, false, label, savedPath, TableCache.GetKindLabel(null, true), true);
                 }
@@ -218,19 +218,19 @@ namespace Reporting
                 return;
             }
 
-            if (fresults.Entries.Count == 0 && fresults.Format == Messages.UnsupportedFormat())
+            if (fresults.Entries.Count == 0 && fresults.ErrorKind == Messages.UnsupportedFormat())
             {
-                Notify(Messages.UnsupportedFormatTitle(), string.Join(Messages.ListSeparator(), fresults.Issues), Messages.WarningKind());
+                Notify(Messages.UnsupportedFormatTitle(), string.Join(Messages.ListSeparator(), fresults.Warnings), Messages.WarningKind());
                 return;
             }
 
             if (fresults.Entries.Count == 0)
             {
                 // The hint text is appended only when ShowHint is set.
-                var fallbackMessage = string.Concat(Messages.NoTransactionsText(), fresults.ShowHint ? Messages.NoTransactionsHint() : Messages.Empty());
-                if (fresults.CanReport)
+                var fallbackMessage = string.Concat(Messages.NoTransactionsText(), fresults.IsPdf ? Messages.NoTransactionsHint() : Messages.Empty());
+                if (fresults.Succeeded)
                 {
-                    RunOperation(Messages.NoTransactionsTitle(), fallbackMessage, false, label, savedPath, TableCache.GetKindLabel(fresults.Format ?? Messages.DefaultFormat(), false), true);
+                    RunOperation(Messages.NoTransactionsTitle(), fallbackMessage, false, label, savedPath, TableCache.GetKindLabel(fresults.ErrorKind ?? Messages.DefaultFormat(), false), true);
                 }
                 else
                 {
@@ -263,7 +263,7 @@ namespace Reporting
                         null,
                         Messages.CancelButton(),
                         true);
-                    if (answer != Messages.Ok())
+                    if (answer != Messages.ar())
                     {
                         // The status is set but Refresh is not called, so the change shows on the
                         // next redraw.
@@ -346,9 +346,9 @@ namespace Reporting
             {
                 var start = DateTime.ParseExact(dates.Min(StringComparer.Ordinal), Messages.DateFormat(), CultureInfo.InvariantCulture);
                 var end = DateTime.ParseExact(dates.Max(StringComparer.Ordinal), Messages.DateFormat(), CultureInfo.InvariantCulture);
-                var fetchResult = await StartJobAsync(Messages.FetchingRecordsProgress(), 0, (progress, cancellationToken) => CacheStore.FetchPeriod(title, start, end));
-                if (!fetchResult.IsCancelled() && !fetchResult.HasFailed() &&
-                    fetchResult.Value() is List<CacheStore.RecordDetails> sourceBlocks && sourceBlocks.Count > 0)
+                var fetchResult = await StartJobAsync(Messages.FetchingRecordsProgress(), 0, (progress, cancellationToken) => FetchRecords(title, location, start, end, cancellationToken));
+                if (!fetchResult.IsCancelled && !fetchResult.HasFailed &&
+                    fetchResult.Value is List<CacheStore.RecordDetails> sourceBlocks && sourceBlocks.Count > 0)
                 {
                     var loadedEntries = result.Entries;
                     // SaveExports receives the unmatched entries, all entries and the fetched
@@ -370,13 +370,13 @@ namespace Reporting
             // Issues with a known format and CanReport go to RunOperation together with the notes.
             // Other issues produce a warning that includes the notes, and notes alone produce an
             // Ok-kind notice.
-            if (result.Issues.Count > 0 && result.Format != null && result.CanReport)
+            if (result.Warnings.Count > 0 && result.ErrorKind != null && result.Succeeded)
             {
-                RunOperation(Messages.SkippedEntriesTitle(), string.Join(Messages.ListSeparator(), result.Issues.Concat(result.Notes)), true, path, key, TableCache.GetKindLabel(result.Format, false), false);
+                RunOperation(Messages.SkippedEntriesTitle(), string.Join(Messages.ListSeparator(), result.Warnings.Concat(result.Notes)), true, path, key, TableCache.GetKindLabel(result.ErrorKind, false), false);
             }
-            else if (result.Issues.Count > 0)
+            else if (result.Warnings.Count > 0)
             {
-                Notify(Messages.SkippedEntriesTitle(), string.Join(Messages.ListSeparator(), result.Issues.Concat(result.Notes)), Messages.WarningKind());
+                Notify(Messages.SkippedEntriesTitle(), string.Join(Messages.ListSeparator(), result.Warnings.Concat(result.Notes)), Messages.WarningKind());
             }
             else if (result.Notes.Count > 0)
             {
@@ -388,7 +388,7 @@ namespace Reporting
         /// Works on a snapshot of entries and returns early when it is empty or when
         /// ShowPartyMismatch returns false.
         /// </summary>
-        private async Task ReloadIfChanged()
+        private async Task CommitAsync()
         {
             var items = entries.ToList();
             if (items.Count == 0)
@@ -396,7 +396,7 @@ namespace Reporting
                 return;
             }
 
-            var path = SqliteStore.GetValue(Messages.CompanySettingKey()) ?? Messages.Empty();
+            var path = SqliteStore.GetValue(Messages.J()) ?? Messages.Empty();
             if (!ShowPartyMismatch(path))
             {
                 return;
@@ -418,11 +418,11 @@ namespace Reporting
             LoadColumns();
             defaultPartyName = preservedPartyName;
 
-            if (result.HasFailed())
+            if (result.HasFailed)
             {
-                Notify(Messages.PostingFailedTitle(), result.ErrorMessage(), Messages.ErrorKind());
+                Notify(Messages.PostingFailedTitle(), result.ErrorMessage, Messages.ErrorKind());
             }
-            else if (!result.IsCancelled() && error != null)
+            else if (!result.IsCancelled && error != null)
             {
                 Notify(Messages.PostingErrorTitle(), error, Messages.WarningKind());
             }

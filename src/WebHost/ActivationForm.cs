@@ -19,6 +19,18 @@ namespace WebHost
             public readonly LicenseNotifier store;
 
             /// <summary>
+            /// The licence panel of the store fills the page at once; its close action closes the
+            /// owner, which then asks ConfirmClose.
+            /// </summary>
+            public ActivationClient(ActivationForm v, string w) : base(nameof(ActivationForm))
+            {
+                owner = v;
+                hint = w;
+                store = new LicenseNotifier(this, null, v.Close);
+                Persist();
+            }
+
+            /// <summary>
             /// Restarts the store with false and the hint passed in at construction.
             /// </summary>
             public void Persist()
@@ -112,7 +124,7 @@ namespace WebHost
         private async void ConfirmClose()
         {
             // An expired store or a verified local activation skips the prompt.
-            if (client.store.IsExpired() || LicenseManager.VerifyLocalActivation())
+            if (client.store.IsExpired || LicenseManager.VerifyLocalActivation())
             {
                 CloseConfirmed();
 
@@ -130,7 +142,7 @@ namespace WebHost
             }
 
             // Reached when the prompt returns any other answer, and the window stays open.
-            if (!client.store.CanShow())
+            if (!client.store.CanShow)
             {
                 client.Persist();
             }

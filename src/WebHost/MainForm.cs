@@ -29,6 +29,7 @@ using Bridge;
 using Reconciliation;
 using Reporting;
 using Reporting2;
+using BillAllocator = Reporting2.BillAllocator;
 
 namespace WebHost;
 
@@ -160,8 +161,8 @@ public class MainForm : Form
         // The delegate is kept in a local so the very same instance is removed on Dispose; a fresh
         // method-group conversion would be a different delegate and would not be removed.
         Action licenseChanged = OnLicenseStateChanged;
-        LicenseNotifier.AddStateChanged(licenseChanged);
-        Disposed += (_, _) => LicenseNotifier.RemoveStateChanged(licenseChanged);
+        LicenseNotifier.StateChanged += licenseChanged;
+        Disposed += (_, _) => LicenseNotifier.StateChanged -= licenseChanged;
         // Both callbacks are called from report or import work and reach the UI only through
         // GetBridgeFromWorker, which returns null on the UI thread.
         ReportService.PickerCallback = SelectLedgerPair;
@@ -275,7 +276,7 @@ public class MainForm : Form
         if (pairingPanel is null || BridgeControl.IsAnyActive()) return;
         // Stops the previous notifier's polling before replacing it, so two notifiers never poll
         // for one panel.
-        if (pairingNotifier is not null && pairingNotifier.CanShow()) pairingNotifier.StopPolling();
+        if (pairingNotifier is not null && pairingNotifier.CanShow) pairingNotifier.StopPolling();
         pairingNotifier = new LicenseNotifier(pairingPanel, OnPairingCompleted, null);
         pairingNotifier.Restart(false, null);
     }
@@ -466,7 +467,7 @@ public class MainForm : Form
         // Stops any earlier renewal notifier that can still show, so two renewals never poll at
         // once. NotifyTrialStatus is the new notifier's completion callback, so the expiry entry
         // refreshes when renewal ends.
-        if (renewalNotifier is not null && renewalNotifier.CanShow()) renewalNotifier.StopPolling();
+        if (renewalNotifier is not null && renewalNotifier.CanShow) renewalNotifier.StopPolling();
         renewalNotifier = new LicenseNotifier(bridge, NotifyTrialStatus, null);
         renewalNotifier.Restart(true, null);
     }
@@ -678,7 +679,7 @@ public class MainForm : Form
         var builder = new BridgeControl.MessageBuilder(Resources.Messages.BEV() + version + Resources.Messages.Bet(), Resources.Messages.BeR() + current + Resources.Messages.Bz(), false);
         if (notes != null && notes.Length != 0) builder.A(Resources.Messages.BeU(), null, (Resources.Messages.BG(), Resources.Messages.Beu()), (Resources.Messages.vH(), notes));
         builder.a(Resources.Messages.BeV()).A(Resources.Messages.aEA(), Resources.Messages.Bev(), Resources.Messages.BEN(), true, false, false, null, null, null).A(Resources.Messages.Bdt(), Resources.Messages.BeS(), Resources.Messages.Bds(), true, false, false, null, null, null);
-        bridge.Subscribe(Resources.Messages.Bdt(), builder, (action, _) =>
+        bridge.Subscribe(Resources.Messages.Bdt(), builder, (action, reply) =>
         {
             // The Bdt action starts the install. Any other answer, including closing the prompt,
             // passes version to LinkLauncher.a.
@@ -1261,7 +1262,7 @@ public class MainForm : Form
     {
         // Server status events are bridged into the header state. The matching unsubscribe and
         // timer stop run on FormClosed.
-        PageFetcher.ErrorLogged += OnServerStatusChanged;
+        PageFetcher.StatusChanged += OnServerStatusChanged;
         FormClosed += OnFormClosedStopMonitoring;
         statusTimer = new System.Windows.Forms.Timer { Interval = 2000 };
         statusTimer.Tick += OnStatusTick;
@@ -1567,7 +1568,7 @@ public class MainForm : Form
         }
         // The report runs as a bridge job. Its result handler catches its own failures because no
         // caller is awaiting it.
-        bridge.StartJob(Resources.Messages.BKO(), 7, (progress, token) => ReportService.BuildReport(company, progress, token), async result =>
+        bridge.RunJob(Resources.Messages.BKO(), 7, (progress, token) => ReportService.BuildReport(company, progress, token), async result =>
         {
             try
             {
@@ -1795,7 +1796,7 @@ public class MainForm : Form
             // The selection is captured before the job starts, so the job works on what was
             // selected at launch.
             var selected = vouchers.IsAnyActive();
-            bridge.StartJob(Resources.Messages.Bkh(), 7, (progress, token) => Reporting2.ReportBuilder.BuildReport(company, bills, selected, progress, token, useFallback), result =>
+            bridge.RunJob(Resources.Messages.Bkh(), 7, (progress, token) => Reporting2.ReportBuilder.BuildReport(company, bills, selected, progress, token, useFallback), result =>
             {
                 var report = result.Value as Reporting2.ReportBuilder.ReportResult;
                 if (result.IsCancelled)
@@ -1836,7 +1837,7 @@ public class MainForm : Form
         {
             // Otherwise the active bridge is looked up on the UI thread with a synchronous Invoke;
             // a failure is logged and gives null.
-            return Invoke(new Func<BridgeControl?>(GetActiveBridge));
+            return (BridgeControl?)Invoke(new Func<BridgeControl?>(GetActiveBridge));
         }
         catch (Exception ex)
         {
@@ -2026,7 +2027,7 @@ public class MainForm : Form
 
     void OnFormClosedStopMonitoring(object? sender, FormClosedEventArgs e)
     {
-        PageFetcher.ErrorLogged -= OnServerStatusChanged;
+        PageFetcher.StatusChanged -= OnServerStatusChanged;
         statusTimer?.Stop();
     }
 

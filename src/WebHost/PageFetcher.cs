@@ -195,7 +195,7 @@ public static class PageFetcher
 
     public static bool IsBusy
     {
-        get { return System.Threading.Volatile.Read(in pendingRequests) > 0; }
+        get { return System.Threading.Volatile.Read(ref pendingRequests) > 0; }
     }
 
     /// <summary>
@@ -233,7 +233,7 @@ public static class PageFetcher
                 System.Net.IPAddress[] array;
                 try
                 {
-                    array = await System.Net.Dns.GetHostAddressesAsync(uri.Host, timeoutCts.Token);
+                    array = await System.Net.Dns.GetHostAddressesAsync(uri.Host).WaitAsync(timeoutCts.Token);
                 }
                 catch
                 {
@@ -292,8 +292,8 @@ public static class PageFetcher
     /// </summary>
     public static bool IsRecentlyActive(System.TimeSpan window)
     {
-        return System.Threading.Volatile.Read(in trackedRequests) > 0 ||
-               System.DateTime.UtcNow.Ticks - System.Threading.Interlocked.Read(in lastTrackedActivityTicks) < window.Ticks;
+        return System.Threading.Volatile.Read(ref trackedRequests) > 0 ||
+               System.DateTime.UtcNow.Ticks - System.Threading.Interlocked.Read(ref lastTrackedActivityTicks) < window.Ticks;
     }
 
     /// <summary>

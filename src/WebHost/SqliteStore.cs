@@ -27,6 +27,10 @@ namespace WebHost {
 		/// </summary>
 		public static string DatabasePath { get; private set; }
 
+		// The names under which other parts read DatabasePath.
+		public static string A() => DatabasePath;
+		public static string GetDatabasePath() => DatabasePath;
+
 		/// <summary>
 		/// Order matters here: the folder must exist before SQLite can create a file in it, and
 		/// connectionString must be assigned before EnsureSchema, which opens connections through

@@ -281,7 +281,7 @@ namespace App.Billing {
             {
                 var id = Msg.BtT() + key;
                 var builder = new BridgeControl.MessageBuilder(id, $"{Msg.Btt()}{key}{Msg.BtU()}{Msg.Btu()}{key}{Msg.BtV()}", false)
-                    .AddInput(Msg.Ps(), Msg.vg(), new (string, object)[] {
+                    .A(Msg.Ps(), Msg.vg(), new (string, object)[] {
                         (Msg.BG(),  Msg.Btv() + key + Msg.BtW()),
                         (Msg.BEC(), value),
                         (Msg.Bem(), Msg.nX()),
@@ -290,10 +290,10 @@ namespace App.Billing {
                 // After a failed parse, the error text from the previous pass is shown above the
                 // input.
                 if (error != null)
-                    builder.AddText(error, Msg.BEk());
-                builder.AddText(Msg.Btw() + key + Msg.BtX(), Msg.BkZ())
-                    .AddButton(Msg.aEA(), Msg.Btx(), Msg.BEN(), true, false, false, null, null, null)
-                    .AddButton(Msg.ar(), Msg.BtY(), Msg.Bds(), true, false, false, Msg.vg(), null, null);
+                    builder.A(error, Msg.BEk());
+                builder.A(Msg.Btw() + key + Msg.BtX(), Msg.BkZ())
+                    .A(Msg.aEA(), Msg.Btx(), Msg.BEN(), true, false, false, null, null, null)
+                    .A(Msg.ar(), Msg.BtY(), Msg.Bds(), true, false, false, Msg.vg(), null, null);
 
                 var (button, reader) = SendAndWait(Msg.Bty(), builder);
                 if (button != Msg.ar()) return null;
@@ -316,7 +316,7 @@ namespace App.Billing {
             if (string.IsNullOrWhiteSpace(company)) { Post(Msg.Brv(), Msg.apn(), false); return; }
 
             // Saves the current cell contents as records, via Collect, under the selected company.
-            LedgerStore.SaveBillKeys(company, Collect());
+            LedgerStore.SaveLedgerSummaries(company, Collect());
             Post(Msg.BnI(), $"{Msg.BUA()}{_rows.Count}{Msg.BUa()}", false);
         }
 
@@ -405,7 +405,7 @@ namespace App.Billing {
                     row[statusCol] = status;
 
             // Saved again after the status column is updated, so stored statuses match the sheet.
-            LedgerStore.SaveBillKeys(company, Collect());
+            LedgerStore.SaveLedgerSummaries(company, Collect());
             Refresh();
 
             // The result counts as clean only when nothing failed, was skipped or was missing;

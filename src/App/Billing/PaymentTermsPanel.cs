@@ -20,6 +20,7 @@ using System.Windows.Forms;
 using Bridge;
 using Reconciliation;
 using Reporting2;
+using BillAllocator = Reporting2.BillAllocator;
 using Resources;
 using WebHost;
 
@@ -383,7 +384,7 @@ public sealed class PaymentTermsPanel : BridgeControl
             : (expiring ? Messages.BdP() : Messages.s());
         // A suspended state overrides the text and hint built above, but the expiry flag and key
         // state are still set below.
-        if (LicenseNotifier.IsSuspended())
+        if (LicenseNotifier.IsSuspended)
         {
             licenseText = Messages.BrC();
             licenseHint = Messages.s();

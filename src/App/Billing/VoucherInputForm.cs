@@ -23,6 +23,7 @@ using System.Windows.Forms;
 using Bridge;
 using Reconciliation;
 using Reporting2;
+using BillAllocator = Reporting2.BillAllocator;
 using WebHost;
 using Messages = global::Resources.Messages;
 
@@ -199,7 +200,7 @@ public sealed class VoucherInputForm : BridgeControl
     /// </summary>
     private string savedPayload = Messages.s();
 
-    public bool IsVoucherLoaded => allocationMode;
+    public bool IsVoucherLoaded() => allocationMode;
 
     /// <summary>
     /// Returns the allocatedBills field itself rather than a copy, or null when nothing has been

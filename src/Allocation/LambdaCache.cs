@@ -1,0 +1,5 @@
+namespace Allocation;
+
+public static class LambdaCache
+{
+}

@@ -1,0 +1,5 @@
+namespace App.Accounting;
+
+public static class LicenseService
+{
+}

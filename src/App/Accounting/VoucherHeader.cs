@@ -1,0 +1,5 @@
+namespace App.Accounting;
+
+public class VoucherHeader
+{
+}

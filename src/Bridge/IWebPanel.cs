@@ -1,0 +1,6 @@
+namespace Bridge
+{
+    public interface IWebPanel
+    {
+    }
+}

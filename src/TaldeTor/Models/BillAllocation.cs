@@ -1,0 +1,6 @@
+namespace TaldeTor.Models
+{
+    public class BillAllocation
+    {
+    }
+}

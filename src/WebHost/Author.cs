@@ -1,0 +1,25 @@
+/*
+ * One allocation line of a split statement row: the ledger it goes to, its amount, and whether
+ * the amount is fixed or may be rescaled with the others.
+ */
+namespace WebHost
+{
+    public sealed class Author
+    {
+        private string name;
+        private double amount;
+        private bool isFixed;
+
+        public string A() => name;
+        public void A(string value) => name = value;
+        public double a() => amount;
+        public void A(double value) => amount = value;
+        public bool hcd() => isFixed;
+        public void A(bool value) => isFixed = value;
+
+        public string Name { get => name; set => name = value; }
+        public string LedgerName => name;
+        public double Amount { get => amount; set => amount = value; }
+        public bool IsFixed { get => isFixed; set => isFixed = value; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace WebHost
+{
+    public sealed class ProfileDetails
+    {
+    }
+}
