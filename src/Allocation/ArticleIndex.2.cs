@@ -184,7 +184,7 @@ namespace Allocation
             SyncEntries(string company, long runId = -1)
         {
             // Resolve run label before try-catch (needed for error path).
-            var (runName, runLabel) = ResolveRunLabels(runId, StringTable.mW());
+            var (runName, runLabel) = BuildIdFilter(runId, StringTable.mW());
 
             var startedAt = DateTime.UtcNow;
             try

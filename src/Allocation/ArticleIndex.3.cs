@@ -20,7 +20,7 @@ public static partial class ArticleIndex
         DateTime start = from ?? FiscalYearService.GetFinancialYearStart(DateTime.Today, company).AddYears(-10), end = to ?? FiscalYearService.GetFinancialYearEnd(DateTime.Today, company), startedAt = DateTime.UtcNow;
         try
         {
-            string response = global::Ledger.ServiceGateway.SendWithDefaultTimeout($"{StringTable.DecodedString1447()}{global::Ledger.TextHelper.EncodePlaceholders(company)}{StringTable.DecodedString1235()}{start.ToString(StringTable.DecodedString55())}{StringTable.DecodedString1236()}{end.ToString(StringTable.DecodedString55())}{StringTable.DecodedString1448()}{StringTable.DecodedString1449()}{StringTable.DecodedString1450()}{filterHead}{StringTable.DecodedString1348()}{filterTail}{StringTable.DecodedString1349()}");
+            string response = global::Ledger.ServiceGateway.SendWithDefaultTimeout($"{StringTable.DecodedString1447()}{(global::Ledger.TextHelper.EncodePlaceholders(company))}{StringTable.DecodedString1235()}{start.ToString(StringTable.DecodedString55())}{StringTable.DecodedString1236()}{end.ToString(StringTable.DecodedString55())}{StringTable.DecodedString1448()}{StringTable.DecodedString1449()}{StringTable.DecodedString1450()}{filterHead}{StringTable.DecodedString1348()}{filterTail}{StringTable.DecodedString1349()}");
             if (!string.IsNullOrWhiteSpace(response) && response.IndexOf(StringTable.DecodedString254(), StringComparison.OrdinalIgnoreCase) >= 0)
                 return (0, 0d, $"{StringTable.DecodedString1230()}{ExtractTagValue(response, StringTable.DecodedString1117())}");
             List <(string Name, string TextA, string TextB, long Id, int Limit, int Flag)> entries = ParseEntries2(response);
@@ -105,7 +105,7 @@ public static partial class ArticleIndex
         {
             foreach ((string collection, string tag) in masterTypes)
             {
-                string response = global::Ledger.ServiceGateway.SendWithDefaultTimeout($"{StringTable.DecodedString1476()}{global::Ledger.TextHelper.EncodePlaceholders(company)}{StringTable.DecodedString1477()}{collection}{StringTable.DecodedString1478()}");
+                string response = global::Ledger.ServiceGateway.SendWithDefaultTimeout($"{StringTable.DecodedString1476()}{(global::Ledger.TextHelper.EncodePlaceholders(company))}{StringTable.DecodedString1477()}{collection}{StringTable.DecodedString1478()}");
                 if (string.IsNullOrWhiteSpace(response)) return (0, 0, StringTable.DecodedString1479());
                 if (response.IndexOf(StringTable.DecodedString254(), StringComparison.OrdinalIgnoreCase) >= 0) return (0, 0, $"{StringTable.DecodedString1313()}{ExtractTagValue(response, StringTable.DecodedString1117())}");
                 Regex tagPattern = new(StringTable.DecodedString1118() + tag + StringTable.DecodedString1480() + tag + StringTable.DecodedString1297(), RegexOptions.IgnoreCase | RegexOptions.Singleline);
@@ -152,7 +152,7 @@ public static partial class ArticleIndex
     private static List<(string, int)> FetchLevels(string company, string collection, string tag, bool common)
     {
         string filterHead = common ? StringTable.DecodedString1498() : StringTable.DecodedString35(), filterTail = common ? StringTable.DecodedString1499() : StringTable.DecodedString35();
-        string response = global::Ledger.ServiceGateway.SendWithDefaultTimeout($"{StringTable.DecodedString1500()}{global::Ledger.TextHelper.EncodePlaceholders(company)}{StringTable.DecodedString1501()}{collection}{StringTable.DecodedString1502()}{filterHead}{StringTable.DecodedString1348()}{filterTail}{StringTable.DecodedString1349()}");
+        string response = global::Ledger.ServiceGateway.SendWithDefaultTimeout($"{StringTable.DecodedString1500()}{(global::Ledger.TextHelper.EncodePlaceholders(company))}{StringTable.DecodedString1501()}{collection}{StringTable.DecodedString1502()}{filterHead}{StringTable.DecodedString1348()}{filterTail}{StringTable.DecodedString1349()}");
         if (string.IsNullOrWhiteSpace(response)) throw new Exception(StringTable.DecodedString1503());
         if (response.IndexOf(StringTable.DecodedString254(), StringComparison.OrdinalIgnoreCase) >= 0) throw new Exception($"{StringTable.DecodedString1313()}{ExtractTagValue(response, StringTable.DecodedString1117())}");
         List<(string, int)> levels = new();
@@ -162,7 +162,7 @@ public static partial class ArticleIndex
 
     private static FilterOptions? FetchDetail(string company)
     {
-        string response = global::Ledger.ServiceGateway.SendWithDefaultTimeout($"{StringTable.DecodedString1505()}{global::Ledger.TextHelper.EncodePlaceholders(company)}{StringTable.DecodedString1506()}");
+        string response = global::Ledger.ServiceGateway.SendWithDefaultTimeout($"{StringTable.DecodedString1505()}{(global::Ledger.TextHelper.EncodePlaceholders(company))}{StringTable.DecodedString1506()}");
         if (string.IsNullOrWhiteSpace(response)) throw new Exception(StringTable.DecodedString1503());
         if (response.IndexOf(StringTable.DecodedString254(), StringComparison.OrdinalIgnoreCase) >= 0) throw new Exception($"{StringTable.DecodedString1313()}{ExtractTagValue(response, StringTable.DecodedString1117())}");
         System.Xml.XmlElement? selected = null;
@@ -190,7 +190,7 @@ public static partial class ArticleIndex
                 if (reader.Read() && !reader.IsDBNull(0)) { fromText = reader.GetString(0); toText = reader.IsDBNull(1) ? fromText : reader.GetString(1); }
             }
             if (fromText.Length != 8) { fromText = StringTable.DecodedString1516(); toText = DateTime.Today.ToString(StringTable.DecodedString167()); }
-            string? response = global::Ledger.ServiceGateway.SendWithDefaultTimeout($"{StringTable.DecodedString1517()}{global::Ledger.TextHelper.EncodePlaceholders(company)}{StringTable.DecodedString1235()}{fromText}{StringTable.DecodedString1236()}{toText}{StringTable.DecodedString1518()}");
+            string? response = global::Ledger.ServiceGateway.SendWithDefaultTimeout($"{StringTable.DecodedString1517()}{(global::Ledger.TextHelper.EncodePlaceholders(company))}{StringTable.DecodedString1235()}{fromText}{StringTable.DecodedString1236()}{toText}{StringTable.DecodedString1518()}");
             if (string.IsNullOrWhiteSpace(response)) return (0, ElapsedSeconds(startedAt), StringTable.DecodedString1519());
             if (response.IndexOf(StringTable.DecodedString254(), StringComparison.OrdinalIgnoreCase) >= 0) return (0, ElapsedSeconds(startedAt), $"{StringTable.DecodedString1313()}{ExtractTagValue(response, StringTable.DecodedString1117())}");
             List <ReportLayout> layouts = ParseArticles(response); if (layouts.Count == 0) return (0, ElapsedSeconds(startedAt), $"{StringTable.DecodedString1520()}{company}{StringTable.DecodedString1330()}");

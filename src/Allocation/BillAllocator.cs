@@ -37,7 +37,7 @@ public static class BillAllocator
             if (open <= threshold)
                 continue;
 
-            var billSide = string.Equals(bill.Notes(), StringTable.DecodedString350(), StringComparison.OrdinalIgnoreCase) ? StringTable.GetString945() : StringTable.GetString944();
+            var billSide = string.Equals(bill.Notes, StringTable.DecodedString350(), StringComparison.OrdinalIgnoreCase) ? StringTable.GetString945() : StringTable.GetString944();
             double applied;
             if (string.Equals(billSide, side, StringComparison.OrdinalIgnoreCase))
             {
@@ -82,7 +82,7 @@ public static class BillAllocator
     public static double TotalAllocated(string partyName, IEnumerable<AccountRecord>? bills, DateTime? cutoffDate, int decimals = 2)
     {
         double threshold = AmountRounding.HalfUnitFor(decimals);
-        return AmountRounding.RoundAmount(FilterBills(partyName, bills, cutoffDate, threshold).Sum(bill => string.Equals(bill.Notes(), StringTable.DecodedString350(), StringComparison.OrdinalIgnoreCase) ? bill.C() : -bill.C()), decimals);
+        return AmountRounding.RoundAmount(FilterBills(partyName, bills, cutoffDate, threshold).Sum(bill => string.Equals(bill.Notes, StringTable.DecodedString350(), StringComparison.OrdinalIgnoreCase) ? bill.C() : -bill.C()), decimals);
     }
 
     private static IEnumerable<AccountRecord> FilterBills(string partyName, IEnumerable<AccountRecord>? bills, DateTime? cutoffDate, double minimumAmount)
@@ -101,7 +101,7 @@ public static class BillAllocator
 
     private static bool IsOnSide(AccountRecord bill, string side)
     {
-        return string.Equals(string.Equals(bill.Notes(), StringTable.DecodedString350(), StringComparison.OrdinalIgnoreCase) ? StringTable.GetString945() : StringTable.GetString944(), side, StringComparison.OrdinalIgnoreCase);
+        return string.Equals(string.Equals(bill.Notes, StringTable.DecodedString350(), StringComparison.OrdinalIgnoreCase) ? StringTable.GetString945() : StringTable.GetString944(), side, StringComparison.OrdinalIgnoreCase);
     }
 
     private static bool IsAfterCutoff(AccountRecord bill, DateTime? cutoffDate)
@@ -115,7 +115,7 @@ public static class BillAllocator
 
     private static bool IsPlaceholderBill(AccountRecord bill)
     {
-        return string.Equals(bill.Category(), StringTable.GetString947(), StringComparison.OrdinalIgnoreCase) ||
+        return string.Equals(bill.Category, StringTable.GetString947(), StringComparison.OrdinalIgnoreCase) ||
                string.Equals(bill.B(), StringTable.GetString947(), StringComparison.OrdinalIgnoreCase);
     }
 
@@ -125,8 +125,8 @@ public static class BillAllocator
         {
             partyName ?? StringTable.DecodedString35(),
             bill.B() ?? StringTable.DecodedString35(),
-            bill.Category() ?? StringTable.DecodedString35(),
-            bill.Notes() ?? StringTable.DecodedString35(),
+            bill.Category ?? StringTable.DecodedString35(),
+            bill.Notes ?? StringTable.DecodedString35(),
             bill.b() ?? StringTable.DecodedString35(),
             bill.C().ToString(StringTable.GetString949(), CultureInfo.InvariantCulture)
         });

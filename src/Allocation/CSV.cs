@@ -22,9 +22,9 @@ namespace Allocation
         }
         public static WordEntry Build(string company)
         {
-            string cgst = GstLedgerHelper.GetCgstLedger(null) ?? LedgerQueries.GetLedgerNamesByGroupAndParent(company, StringTable.CgstName()).FirstOrDefault() ?? StringTable.CgstName();
-            string sgst = GstLedgerHelper.GetSgstLedger(null) ?? LedgerQueries.GetLedgerNamesByGroupAndParent(company, StringTable.SgstName()).FirstOrDefault() ?? StringTable.SgstName();
-            string roundOff = GstLedgerHelper.GetRoundOffLedger(null) ?? LedgerQueries.GetLedgerNamesByGroupAndParent(company, StringTable.RoundOffName()).FirstOrDefault() ?? StringTable.RoundOffDefault();
+            string cgst = NullIfBlank(GstLedgerHelper.GetCgstLedger(null)) ?? LedgerQueries.GetLedgerNamesByGroupAndParent(company, StringTable.CgstName()).FirstOrDefault() ?? StringTable.CgstName();
+            string sgst = NullIfBlank(GstLedgerHelper.GetSgstLedger(null)) ?? LedgerQueries.GetLedgerNamesByGroupAndParent(company, StringTable.SgstName()).FirstOrDefault() ?? StringTable.SgstName();
+            string roundOff = NullIfBlank(GstLedgerHelper.GetRoundOffLedger(null)) ?? LedgerQueries.GetLedgerNamesByGroupAndParent(company, StringTable.RoundOffName()).FirstOrDefault() ?? StringTable.RoundOffDefault();
             string positiveLedger = PickCandidate(company, StringTable.PositiveAmountKey(), StringTable.PositiveAmountDefault());
             string otherLedger = PickCandidate(company, StringTable.OtherAmountKey(), StringTable.OtherAmountDefault());
             string positiveSetting = KeyValueStore.GetSetting(positiveLedger, company);
@@ -86,6 +86,11 @@ namespace Allocation
             if (DateTime.TryParseExact(text, StringTable.DecodedString106(), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out value))
                 return value;
             return default(DateTime);
+        }
+        /// <summary>A saved ledger is "" when none is saved; null lets the lookups after it run.</summary>
+        private static string NullIfBlank(string value)
+        {
+            return string.IsNullOrWhiteSpace(value) ? null : value;
         }
         private static string FindMatch(string target, List<string> candidates)
         {

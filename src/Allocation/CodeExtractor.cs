@@ -88,16 +88,16 @@ public static class CodeExtractor
         var relevant = CollectKnownValues(company);
         foreach (var t in txn ?? Enumerable.Empty<UsageReport>())
         {
-            if (string.IsNullOrWhiteSpace(t.Description())) continue;
-            if (!relevant.Contains(t.Description().Trim())) continue;
-            foreach (var pan in ExtractCodes(t.Owner()))
+            if (string.IsNullOrWhiteSpace(t.Description)) continue;
+            if (!relevant.Contains(t.Description.Trim())) continue;
+            foreach (var pan in ExtractCodes(t.Owner))
             {
                 using var cmd = con.CreateCommand();
                 cmd.CommandText = StringTable.Xc();
                 cmd.Parameters.AddWithValue(StringTable.DecodedString185(), company ?? StringTable.DecodedString35());
                 cmd.Parameters.AddWithValue(StringTable.XD(), pan);
-                cmd.Parameters.AddWithValue(StringTable.DecodedString232(), t.Description() ?? StringTable.DecodedString35());
-                cmd.Parameters.AddWithValue(StringTable.pk(), t.Reference() ?? StringTable.DecodedString35());
+                cmd.Parameters.AddWithValue(StringTable.DecodedString232(), t.Description ?? StringTable.DecodedString35());
+                cmd.Parameters.AddWithValue(StringTable.pk(), t.Reference ?? StringTable.DecodedString35());
                 cmd.ExecuteNonQuery();
             }
         }
@@ -125,7 +125,7 @@ public static class CodeExtractor
         using var tx = con.BeginTransaction();
         foreach (var t in txn ?? Enumerable.Empty<UsageReport>())
         {
-            foreach (var pan in ExtractCodes(t.Owner()))
+            foreach (var pan in ExtractCodes(t.Owner))
             {
                 using var cmd = con.CreateCommand();
                 cmd.CommandText = StringTable.XE();
@@ -159,27 +159,27 @@ public static class CodeExtractor
         var unresolved = new List<UsageReport>();
         foreach (var t in txn)
         {
-            if (t.Token() == StringTable.CachedString497()
-                || t.Token() == StringTable.DecodedString224()) continue;
-            var pansHere = ExtractCodes(t.Owner());
+            if (t.Token == StringTable.CachedString497()
+                || t.Token == StringTable.DecodedString224()) continue;
+            var pansHere = ExtractCodes(t.Owner);
             if (pansHere.Count == 0) continue;
             if (!pansHere.Any(pans.Contains)) continue;
 
-            t.Token(StringTable.DecodedString224());
-            if (string.IsNullOrWhiteSpace(t.Description()))
+            t.Token = StringTable.DecodedString224();
+            if (string.IsNullOrWhiteSpace(t.Description))
             {
                 string? resolved = pansHere
                     .Select(p => ledgerByPan.TryGetValue(p, out var l) ? l : StringTable.DecodedString35())
                     .FirstOrDefault(l => l.Length > 0
-                        && !string.Equals(l, t.Reference(), StringComparison.OrdinalIgnoreCase));
-                if (resolved != null) t.Description(resolved);
+                        && !string.Equals(l, t.Reference, StringComparison.OrdinalIgnoreCase));
+                if (resolved != null) t.Description = resolved;
                 else unresolved.Add(t);
             }
             n++;
         }
         LedgerQueries.ApplyBillMatches(company, unresolved);
-        foreach (var t in unresolved.Where(x => string.IsNullOrWhiteSpace(x.Description())))
-            t.Description(StringTable.XF());
+        foreach (var t in unresolved.Where(x => string.IsNullOrWhiteSpace(x.Description)))
+            t.Description = StringTable.XF();
         return n;
     }
 }

@@ -30,7 +30,7 @@ public static class DatabasePackager
 
         DateTime startedAt = DateTime.UtcNow;
         PackageResult result = new PackageResult();
-        string folder = Path.Combine(Path.GetDirectoryName(LocalDatabase.DatabasePath()) ?? StringTable.CachedString362(), StringTable.SB());
+        string folder = Path.Combine(Path.GetDirectoryName(LocalDatabase.DatabasePath) ?? StringTable.CachedString362(), StringTable.SB());
         Directory.CreateDirectory(folder);
 
         string serial = StringTable.DecodedString35();
@@ -145,7 +145,7 @@ public static class DatabasePackager
             using (SqliteCommand attachCommand = connection.CreateCommand())
             {
                 attachCommand.CommandText = StringTable.SJ();
-                attachCommand.Parameters.AddWithValue(StringTable.DecodedString236(), LocalDatabase.DatabasePath());
+                attachCommand.Parameters.AddWithValue(StringTable.DecodedString236(), LocalDatabase.DatabasePath);
                 attachCommand.ExecuteNonQuery();
             }
 
@@ -371,7 +371,7 @@ public static class DatabasePackager
             return null;
         }
 
-        string path = Path.Combine(Path.GetDirectoryName(LocalDatabase.DatabasePath()) ?? StringTable.CachedString362(), StringTable.SB());
+        string path = Path.Combine(Path.GetDirectoryName(LocalDatabase.DatabasePath) ?? StringTable.CachedString362(), StringTable.SB());
         string[] candidates = new string[2]
         {
             (string.IsNullOrWhiteSpace(serial) ? null : (serial + StringTable.DecodedString335() + ToSlug(companyName))),

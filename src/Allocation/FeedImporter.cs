@@ -204,32 +204,32 @@ public static class FeedImporter
 
             // The chosen names and the full candidate lists go onto the profile, and the three
             // lists are also saved as candidates under the same key.
-            result.SheetName(singleName);
-            result.DateColumn(pluralName);
-            result.AmountColumn(shortName);
-            result.IncludedLedgers(namesSing);
-            result.ExcludedLedgers(namesPlur);
-            result.IncludedTaxCodes(namesSingShort);
-            result.ExcludedTaxCodes(restrictedNames);
-            result.CurrencyCode(localeName);
+            result.SheetName = singleName;
+            result.DateColumn = pluralName;
+            result.AmountColumn = shortName;
+            result.IncludedLedgers = namesSing;
+            result.ExcludedLedgers = namesPlur;
+            result.IncludedTaxCodes = namesSingShort;
+            result.ExcludedTaxCodes = restrictedNames;
+            result.CurrencyCode = localeName;
             GstCandidates.SaveCandidates(electionGuid, namesSing, namesPlur, namesSingShort);
-            result.IncludedVouchers(specialNameRules.Select(r => r.name).ToList());
-            result.ExcludedVouchers(GetVisibleRuleNames(xLocaleRuleDoc));
+            result.IncludedVouchers = specialNameRules.Select(r => r.name).ToList();
+            result.ExcludedVouchers = GetVisibleRuleNames(xLocaleRuleDoc);
             // Builds two maps from the special-name rules: one of vote dates and one of response
             // texts, skipping blank names. GetSpecialNameRules already drops names that repeat
             // ignoring case, so ToDictionary never meets a duplicate key.
-            result.ColumnAliases(specialNameRules.Where(v => !string.IsNullOrWhiteSpace(v.name) && v.VoteDate.HasValue).ToDictionary(v => v.name, v => v.VoteDate.Value, StringComparer.OrdinalIgnoreCase));
-            result.ColumnAliases(specialNameRules.Where(v => !string.IsNullOrWhiteSpace(v.name) && !string.IsNullOrWhiteSpace(v.Response)).ToDictionary(v => v.name, v => v.Response, StringComparer.OrdinalIgnoreCase));
+            result.ImportTimestamps = specialNameRules.Where(v => !string.IsNullOrWhiteSpace(v.name) && v.VoteDate.HasValue).ToDictionary(v => v.name, v => v.VoteDate.Value, StringComparer.OrdinalIgnoreCase);
+            result.ColumnAliases = specialNameRules.Where(v => !string.IsNullOrWhiteSpace(v.name) && !string.IsNullOrWhiteSpace(v.Response)).ToDictionary(v => v.name, v => v.Response, StringComparer.OrdinalIgnoreCase);
             // Set last, so any exception above reaches the catch and leaves the profile disabled.
-            result.IsEnabled(true);
+            result.IsEnabled = true;
         }
         catch (Exception ex)
         {
             // Any exception after the key check is logged and its message goes onto the disabled
             // profile. Writes made before the exception stay in place.
             ServiceGateway.LogError(StringTable.LookupString1678(), ex);
-            result.IsEnabled(false);
-            result.SourceFile(ex.Message);
+            result.IsEnabled = false;
+            result.SourceFile = ex.Message;
         }
 
         return result;
@@ -676,8 +676,8 @@ public static class FeedImporter
     /// </summary>
     private static ImportProfile FailElectionRuleUpdate(ImportProfile result, string error)
     {
-        result.IsEnabled(false);
-        result.SourceFile(error);
+        result.IsEnabled = false;
+        result.SourceFile = error;
         ServiceGateway.LogError(StringTable.LookupString1678(), new InvalidOperationException(error));
         return result;
     }

@@ -137,10 +137,10 @@ public static class LedgerQueries
             foreach (LedgerUsageRow row in snapshot.Rows ?? new List<LedgerUsageRow>())
             {
                 writer.WriteStartArray();
-                writer.WriteStringValue(row.Name ?? StringTable.DecodedString35());
-                writer.WriteNumberValue(row.Frequency);
-                writer.WriteNumberValue(row.Amount);
-                writer.WriteNumberValue(row.Weight);
+                writer.WriteStringValue(row.LedgerName ?? StringTable.DecodedString35());
+                writer.WriteNumberValue(row.DebitUsage);
+                writer.WriteNumberValue(row.CreditUsage);
+                writer.WriteNumberValue(row.TotalVch);
                 writer.WriteEndArray();
             }
             writer.WriteEndArray();
@@ -180,10 +180,10 @@ public static class LedgerQueries
                         }
                         snapshot.Rows.Add(new LedgerUsageRow
                         {
-                            Name = values.Count <= 0 ? StringTable.DecodedString35() : values[0].GetString() ?? StringTable.DecodedString35(),
-                            Frequency = values.Count > 1 ? values[1].GetDouble() : 0d,
-                            Amount = values.Count > 2 ? values[2].GetDouble() : 0d,
-                            Weight = values.Count > 3 ? values[3].GetDouble() : 0d
+                            LedgerName = values.Count <= 0 ? StringTable.DecodedString35() : values[0].GetString() ?? StringTable.DecodedString35(),
+                            DebitUsage = values.Count > 1 ? values[1].GetDouble() : 0d,
+                            CreditUsage = values.Count > 2 ? values[2].GetDouble() : 0d,
+                            TotalVch = values.Count > 3 ? values[3].GetDouble() : 0d
                         });
                     }
                 }
@@ -326,7 +326,7 @@ public static class LedgerQueries
                         Id = Convert.ToInt32(reader[StringTable.DecodedString54()]),
                         Date = rawDate,
                         DisplayDate = TextHelper.ParseDate(rawDate)?.ToString(StringTable.DecodedString55()) ?? StringTable.DecodedString35(),
-                        VoucherType = reader[StringTable.DecodedString56()]?.ToString(),
+                        Party = reader[StringTable.DecodedString56()]?.ToString(),
                         VoucherNumber = reader[StringTable.DecodedString57()]?.ToString(),
                         LedgerName = reader[StringTable.DecodedString108()]?.ToString(),
                         Amount = Convert.ToDouble(reader[StringTable.DecodedString62()]),
@@ -361,7 +361,7 @@ public static class LedgerQueries
                     insert.CommandText = StringTable.DecodedString111();
                     insert.Parameters.AddWithValue(StringTable.DecodedString44(), companyId);
                     insert.Parameters.AddWithValue(StringTable.DecodedString82(), item.Date ?? StringTable.DecodedString35());
-                    insert.Parameters.AddWithValue(StringTable.DecodedString83(), item.VoucherType ?? StringTable.DecodedString35());
+                    insert.Parameters.AddWithValue(StringTable.DecodedString83(), item.Party ?? StringTable.DecodedString35());
                     insert.Parameters.AddWithValue(StringTable.DecodedString84(), item.VoucherNumber ?? StringTable.DecodedString112());
                     insert.Parameters.AddWithValue(StringTable.DecodedString113(), string.IsNullOrWhiteSpace(item.LedgerName) ? CashLedger.GetPrimaryLedger(null) : item.LedgerName.Trim());
                     insert.Parameters.AddWithValue(StringTable.DecodedString89(), item.Amount);
@@ -404,8 +404,8 @@ public static class LedgerQueries
                         LedgerName = reader[StringTable.DecodedString58()]?.ToString(),
                         Address = reader[StringTable.DecodedString119()]?.ToString(),
                         State = reader[StringTable.DecodedString120()]?.ToString(),
-                        CreditDays = reader[StringTable.DecodedString121()] is DBNull ? (int?)null : Convert.ToInt32(reader[StringTable.DecodedString121()]),
-                        Debit = Convert.ToDouble(reader[StringTable.DecodedString122()]),
+                        AmountDecimals = reader[StringTable.DecodedString121()] is DBNull ? (int?)null : Convert.ToInt32(reader[StringTable.DecodedString121()]),
+                        Amount = Convert.ToDouble(reader[StringTable.DecodedString122()]),
                         Credit = Convert.ToDouble(reader[StringTable.DecodedString123()]),
                         Balance = Convert.ToDouble(reader[StringTable.DecodedString124()]),
                         Email = reader[StringTable.DecodedString125()]?.ToString(),
@@ -439,10 +439,10 @@ public static class LedgerQueries
                     records.Add(new LedgerSummary
                     {
                         Id = Convert.ToInt32(reader[StringTable.DecodedString54()]),
-                        Name = reader[StringTable.DecodedString128()]?.ToString(),
-                        GroupName = reader[StringTable.DecodedString117()]?.ToString(),
-                        Unit = reader[StringTable.DecodedString129()]?.ToString(),
-                        Category = reader[StringTable.DecodedString130()]?.ToString(),
+                        PartyName = reader[StringTable.DecodedString128()]?.ToString(),
+                        Source = reader[StringTable.DecodedString117()]?.ToString(),
+                        State = reader[StringTable.DecodedString129()]?.ToString(),
+                        Gstin = reader[StringTable.DecodedString130()]?.ToString(),
                         Quantity = Convert.ToDouble(reader[StringTable.DecodedString131()]),
                         UnitPrice = Convert.ToDouble(reader[StringTable.DecodedString132()]),
                         Total = Convert.ToDouble(reader[StringTable.DecodedString122()]),
@@ -473,8 +473,8 @@ public static class LedgerQueries
                     records.Add(new AccountRecord
                     {
                         Id = Convert.ToInt32(reader[StringTable.DecodedString54()]),
-                        VoucherType = reader[StringTable.DecodedString56()]?.ToString(),
-                        Unit = reader[StringTable.DecodedString69()]?.ToString(),
+                        PartyName = reader[StringTable.DecodedString56()]?.ToString(),
+                        LedgerName = reader[StringTable.DecodedString69()]?.ToString(),
                         GroupName = reader[StringTable.DecodedString135()]?.ToString(),
                         Amount = Convert.ToDouble(reader[StringTable.DecodedString62()]),
                         Category = reader[StringTable.DecodedString136()]?.ToString(),
@@ -702,7 +702,7 @@ public static class LedgerQueries
                     Name = values.Length != 0 ? values[0] : StringTable.DecodedString35(),
                     BillType = values.Length > 1 ? values[1] : StringTable.DecodedString35(),
                     Amount = values.Length > 2 && double.TryParse(values[2], NumberStyles.Any, CultureInfo.InvariantCulture, out double amount) ? amount : 0d,
-                    CostCentreName = values.Length > 3 ? values[3] : StringTable.DecodedString35()
+                    Side = values.Length > 3 ? values[3] : StringTable.DecodedString35()
                 });
             }
             return new List<BillAllocation>();
@@ -724,7 +724,7 @@ public static class LedgerQueries
             allocation.Name ?? StringTable.DecodedString35(),
             allocation.BillType ?? StringTable.DecodedString35(),
             allocation.Amount.ToString(CultureInfo.InvariantCulture),
-            allocation.CostCentreName ?? StringTable.DecodedString35()
+            allocation.Side ?? StringTable.DecodedString35()
         }));
     }
 

@@ -40,28 +40,28 @@ namespace Allocation
                         try
                         {
                             var tx = new VoucherDetail();
-                            tx.A(PrepareTally(csv.GetField(StringTable.DecodedString53())));
-                            tx.a(csv.GetField(StringTable.qL()));
-                            tx.B(csv.GetField(StringTable.DecodedString56()));
-                            tx.b(csv.GetField(StringTable.DecodedString57()));
-                            tx.C(csv.GetField(StringTable.DecodedString58()));
-                            tx.c(csv.GetField(StringTable.DecodedString59()));
-                            tx.A(SafeDouble(csv.GetField(StringTable.DecodedString60())));
-                            tx.a(SafeDouble(csv.GetField(StringTable.DecodedString61())));
-                            tx.b(SafeDouble(csv.GetField(StringTable.DecodedString62())));
-                            tx.C(SafeDouble(csv.GetField(StringTable.DecodedString63())));
-                            tx.c(SafeDouble(csv.GetField(StringTable.DecodedString64())));
-                            tx.D(SafeDouble(csv.GetField(StringTable.DecodedString65())));
-                            tx.d(SafeDouble(csv.GetField(StringTable.DecodedString66())));
-                            tx.E(SafeDouble(csv.GetField(StringTable.DecodedString67())));
-                            tx.D(csv.GetField(StringTable.DecodedString68()));
-                            tx.d(csv.GetField(StringTable.DecodedString69()));
-                            tx.E(csv.GetField(StringTable.DecodedString70()));
-                            tx.e(csv.GetField(StringTable.DecodedString71()));
-                            tx.g(StringTable.DecodedString78());
+                            tx.Date = PrepareTally(csv.GetField(StringTable.DecodedString53()));
+                            tx.DisplayDate = csv.GetField(StringTable.qL());
+                            tx.VoucherType = csv.GetField(StringTable.DecodedString56());
+                            tx.VoucherNumber = csv.GetField(StringTable.DecodedString57());
+                            tx.LedgerName = csv.GetField(StringTable.DecodedString58());
+                            tx.ItemName = csv.GetField(StringTable.DecodedString59());
+                            tx.Amount = SafeDouble(csv.GetField(StringTable.DecodedString60()));
+                            tx.Rate = SafeDouble(csv.GetField(StringTable.DecodedString61()));
+                            tx.Discount = SafeDouble(csv.GetField(StringTable.DecodedString62()));
+                            tx.NetAmount = SafeDouble(csv.GetField(StringTable.DecodedString63()));
+                            tx.Freight = SafeDouble(csv.GetField(StringTable.DecodedString64()));
+                            tx.Penalty = SafeDouble(csv.GetField(StringTable.DecodedString65()));
+                            tx.Interest = SafeDouble(csv.GetField(StringTable.DecodedString66()));
+                            tx.Tax = SafeDouble(csv.GetField(StringTable.DecodedString67()));
+                            tx.Currency = csv.GetField(StringTable.DecodedString68());
+                            tx.Unit = csv.GetField(StringTable.DecodedString69());
+                            tx.Godown = csv.GetField(StringTable.DecodedString70());
+                            tx.Batch = csv.GetField(StringTable.DecodedString71());
+                            tx.LookupKey = StringTable.DecodedString78();
 
-                            if (!string.IsNullOrWhiteSpace(tx.a()) &&
-                                !string.IsNullOrWhiteSpace(tx.b()))
+                            if (!string.IsNullOrWhiteSpace(tx.DisplayDate) &&
+                                !string.IsNullOrWhiteSpace(tx.VoucherNumber))
                             {
                                 allTransactions.Add(tx);
                             }
@@ -120,28 +120,28 @@ namespace Allocation
                         try
                         {
                             var tx = new VoucherDetail();
-                            tx.A(GetExcelDateValue(worksheet, row, headers, StringTable.DecodedString53()));
-                            tx.a(GetExcelValue(worksheet, row, headers, StringTable.qL()));
-                            tx.B(GetExcelValue(worksheet, row, headers, StringTable.DecodedString56()));
-                            tx.b(GetExcelValue(worksheet, row, headers, StringTable.DecodedString57()));
-                            tx.C(GetExcelValue(worksheet, row, headers, StringTable.DecodedString58()));
-                            tx.c(GetExcelValue(worksheet, row, headers, StringTable.DecodedString59()));
-                            tx.A(GetExcelDoubleValue(worksheet, row, headers, StringTable.DecodedString60()));
-                            tx.a(GetExcelDoubleValue(worksheet, row, headers, StringTable.DecodedString61()));
-                            tx.b(GetExcelDoubleValue(worksheet, row, headers, StringTable.DecodedString62()));
-                            tx.C(GetExcelDoubleValue(worksheet, row, headers, StringTable.DecodedString63()));
-                            tx.c(GetExcelDoubleValue(worksheet, row, headers, StringTable.DecodedString64()));
-                            tx.D(GetExcelDoubleValue(worksheet, row, headers, StringTable.DecodedString65()));
-                            tx.d(GetExcelDoubleValue(worksheet, row, headers, StringTable.DecodedString66()));
-                            tx.E(GetExcelDoubleValue(worksheet, row, headers, StringTable.DecodedString67()));
-                            tx.D(GetExcelValue(worksheet, row, headers, StringTable.DecodedString68()));
-                            tx.d(GetExcelValue(worksheet, row, headers, StringTable.DecodedString69()));
-                            tx.E(GetExcelValue(worksheet, row, headers, StringTable.DecodedString70()));
-                            tx.e(GetExcelValue(worksheet, row, headers, StringTable.DecodedString71()));
-                            tx.g(StringTable.DecodedString78());
+                            tx.Date = GetExcelDateValue(worksheet, row, headers, StringTable.DecodedString53());
+                            tx.DisplayDate = GetExcelValue(worksheet, row, headers, StringTable.qL());
+                            tx.VoucherType = GetExcelValue(worksheet, row, headers, StringTable.DecodedString56());
+                            tx.VoucherNumber = GetExcelValue(worksheet, row, headers, StringTable.DecodedString57());
+                            tx.LedgerName = GetExcelValue(worksheet, row, headers, StringTable.DecodedString58());
+                            tx.ItemName = GetExcelValue(worksheet, row, headers, StringTable.DecodedString59());
+                            tx.Amount = GetExcelDoubleValue(worksheet, row, headers, StringTable.DecodedString60());
+                            tx.Rate = GetExcelDoubleValue(worksheet, row, headers, StringTable.DecodedString61());
+                            tx.Discount = GetExcelDoubleValue(worksheet, row, headers, StringTable.DecodedString62());
+                            tx.NetAmount = GetExcelDoubleValue(worksheet, row, headers, StringTable.DecodedString63());
+                            tx.Freight = GetExcelDoubleValue(worksheet, row, headers, StringTable.DecodedString64());
+                            tx.Penalty = GetExcelDoubleValue(worksheet, row, headers, StringTable.DecodedString65());
+                            tx.Interest = GetExcelDoubleValue(worksheet, row, headers, StringTable.DecodedString66());
+                            tx.Tax = GetExcelDoubleValue(worksheet, row, headers, StringTable.DecodedString67());
+                            tx.Currency = GetExcelValue(worksheet, row, headers, StringTable.DecodedString68());
+                            tx.Unit = GetExcelValue(worksheet, row, headers, StringTable.DecodedString69());
+                            tx.Godown = GetExcelValue(worksheet, row, headers, StringTable.DecodedString70());
+                            tx.Batch = GetExcelValue(worksheet, row, headers, StringTable.DecodedString71());
+                            tx.LookupKey = StringTable.DecodedString78();
 
-                            if (!string.IsNullOrWhiteSpace(tx.a()) &&
-                                !string.IsNullOrWhiteSpace(tx.b()))
+                            if (!string.IsNullOrWhiteSpace(tx.DisplayDate) &&
+                                !string.IsNullOrWhiteSpace(tx.VoucherNumber))
                             {
                                 allTransactions.Add(tx);
                             }

@@ -13,8 +13,8 @@ public static class ReportPeriods
 
     public static (DateTime From, DateTime To) GetDefaultPeriod(string company)
     {
-        string firstEntry = SettingsStore.GetSetting(StringTable.FirstEntryNameKey(), "", null) ?? StringTable.FirstEntryNameDefault();
-        string secondEntry = SettingsStore.GetSetting(StringTable.SecondEntryNameKey(), "", null) ?? StringTable.SecondEntryNameDefault();
+        string firstEntry = SettingsStore.GetSetting(StringTable.FirstEntryNameKey(), StringTable.FirstEntryNameDefault(), null);
+        string secondEntry = SettingsStore.GetSetting(StringTable.SecondEntryNameKey(), StringTable.SecondEntryNameDefault(), null);
         return ResolvePeriod(company, firstEntry, secondEntry);
     }
 

@@ -111,7 +111,7 @@ namespace Allocation
 
                     _ = probe.Rows.Add(spans.Select(LambdaCache.Instance.LineTextOf).ToArray());
 
-                    if (DetectColumnMap(probe, 0).A())
+                    if (DetectColumnMap(probe, 0).IsComplete)
                     {
                         state.Lines = spans;
                         headerPage = pageIndex;
@@ -195,8 +195,8 @@ namespace Allocation
 
                     if (to <= from)
                     {
-                        from = (int)inside[0].Midpoint();
-                        to = (int)inside[1].Midpoint();
+                        from = (int)inside[0].Midpoint;
+                        to = (int)inside[1].Midpoint;
                     }
 
                     int split = from;
@@ -286,16 +286,16 @@ namespace Allocation
 
                 List<Group> chosen = [.. Enumerable.Range(0, blocks.Count).Where(grouper.IsFlagged).Select(selector.GetBlock)];
 
-                grouper.Current = [];
+                grouper.Pending = [];
 
                 for (int i = 0; i < chosen.Count; i++)
                 {
-                    if (!hasBreaks || (grouper.Current.Count > 0 && grouper.Current[^1].score - chosen[i].score > limit))
+                    if (!hasBreaks || (grouper.Pending.Count > 0 && grouper.Pending[^1].score - chosen[i].score > limit))
                     {
                         grouper.GroupBlocks();
                     }
 
-                    grouper.Current.Add(chosen[i]);
+                    grouper.Pending.Add(chosen[i]);
                 }
 
                 grouper.GroupBlocks();
@@ -305,7 +305,7 @@ namespace Allocation
 
             DataTable? summaryTable = null;
 
-            SetCurrentSource(StringTable.CachedString380());
+            CurrentSource = StringTable.CachedString380();
 
             List<(int PageIndex, double OffsetX)> anchors = [];
 
@@ -388,7 +388,7 @@ namespace Allocation
 
                 int detailPages = Enumerable.Range(0, state.Groups.Count).Count(spanCoverage.IsGroupChanged);
 
-                SetCurrentSource($"{state.ColumnRanges.Count}{StringTable.CachedString381()}{string.Join(StringTable.CachedString382(), rangeNames)}{StringTable.CachedString383()}{detailPages}{StringTable.CachedString384()}{state.Groups.Count(state.AnyBlockMatches)}{StringTable.CachedString385()}");
+                CurrentSource = $"{state.ColumnRanges.Count}{StringTable.CachedString381()}{string.Join(StringTable.CachedString382(), rangeNames)}{StringTable.CachedString383()}{detailPages}{StringTable.CachedString384()}{state.Groups.Count(state.AnyBlockMatches)}{StringTable.CachedString385()}";
             }
 
             return (

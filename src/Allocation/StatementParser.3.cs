@@ -352,11 +352,11 @@ namespace Allocation
             {
                 UsageReport main = mainRecords[index], alt = altRecords[index];
 
-                if (main.Title() != alt.Title() || Math.Abs(main.Total() - alt.Total()) > 0.005 || Math.Abs(main.Tax() - alt.Tax()) > 0.005 || Math.Abs(main.Discount() - alt.Discount()) > 0.005)
+                if (main.Title != alt.Title || Math.Abs(main.Total - alt.Total) > 0.005 || Math.Abs(main.Tax - alt.Tax) > 0.005 || Math.Abs(main.Discount - alt.Discount) > 0.005)
                 {
                     valueMismatches.Add(index + 1);
                 }
-                else if (NormalizeText(main.Owner()) != NormalizeText(alt.Owner()))
+                else if (NormalizeText(main.Owner) != NormalizeText(alt.Owner))
                 {
                     textMismatches.Add(index + 1);
                 }
@@ -426,11 +426,11 @@ namespace Allocation
             {
                 foreach (UsageReport record in records)
                 {
-                    double tax = record.Tax();
-                    double total = record.Total();
-                    record.Total(tax);
-                    record.Tax(total);
-                    record.Region(record.Tax() > 0d ? StringTable.DecodedString112() : StringTable.CachedString430());
+                    double tax = record.Tax;
+                    double total = record.Total;
+                    record.Total = tax;
+                    record.Tax = total;
+                    record.Region = record.Tax > 0d ? StringTable.DecodedString112() : StringTable.CachedString430();
                 }
 
                 issues?.Add(StringTable.CachedString431());
@@ -444,9 +444,9 @@ namespace Allocation
             for (int index = 1; index < records.Count; index++)
             {
                 UsageReport current = isReversed ? records[index - 1] : records[index], previous = records[isReversed ? index : index - 1];
-                double expected = previous.Discount() + direction * (current.Tax() - current.Total());
+                double expected = previous.Discount + direction * (current.Tax - current.Total);
 
-                if (Math.Abs(expected - current.Discount()) >= 0.011)
+                if (Math.Abs(expected - current.Discount) >= 0.011)
                 {
                     breakRows.Add(isReversed ? index : index + 1);
                 }
@@ -464,7 +464,7 @@ namespace Allocation
         {
             for (int row = 0; row < Math.Min(40, table.Rows.Count); row++)
             {
-                if (DetectColumnMap(table, row).IsComplete())
+                if (DetectColumnMap(table, row).IsComplete)
                 {
                     return row;
                 } // ends: if (DetectColumnMap (table, row).IsComplete ())

@@ -29,7 +29,7 @@ namespace Allocation
             for (int i = 0; i < Math.Min(40, rowCount); i++)
             {
                 var result = DetectColumnMap(table, i);
-                if (result.IsComplete())
+                if (result.IsComplete)
                 {
                     mapping = (result, i);
                     startRow = i;

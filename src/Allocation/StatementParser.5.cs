@@ -26,8 +26,8 @@ namespace Allocation
                 {
                     if (account.C() <= 0) continue;
                     if (!filterKeys.Contains(account.a() ?? StringTable.DecodedString35())) continue;
-                    var bucket = string.Equals(account.Notes(), StringTable.DecodedString350(), StringComparison.OrdinalIgnoreCase) ? primaryByAmount
-                           : string.Equals(account.Notes(), StringTable.CachedString354(), StringComparison.OrdinalIgnoreCase) ? secondaryByAmount
+                    var bucket = string.Equals(account.Notes, StringTable.DecodedString350(), StringComparison.OrdinalIgnoreCase) ? primaryByAmount
+                           : string.Equals(account.Notes, StringTable.CachedString354(), StringComparison.OrdinalIgnoreCase) ? secondaryByAmount
                            : null;
                     if (bucket == null) continue;
                     var amountKey = (long)Math.Round(account.C() * 100);
@@ -44,7 +44,7 @@ namespace Allocation
             {
             foreach (var txn in records)
             {
-                if (txn.IsPosted() || txn.Token() == StringTable.CachedString497() || txn.Token() == StringTable.DecodedString224()) continue;
+                if (txn.IsPosted || txn.Token == StringTable.CachedString497() || txn.Token == StringTable.DecodedString224()) continue;
                 var depBucket = MatchByCode(txn, primaryByAmount, secondaryByAmount);
                 if (depBucket == null) continue;
                 var key = depBucket.Value.Item1 + StringTable.CachedString498() + depBucket.Value.Item2;
@@ -57,13 +57,13 @@ namespace Allocation
             {
                 foreach (var sc in sections)
                 {
-                    var toks = (sc.Heading() ?? StringTable.DecodedString35()).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                    var toks = (sc.Heading ?? StringTable.DecodedString35()).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                     if (toks.Length >= 2 || (toks.Length == 1 && toks[0].Length >= 4))
                         _cardSources.Add((sc, toks));
                 }
             }
 
-            var firstCode = records.FirstOrDefault()?.Code();
+            var firstCode = records.FirstOrDefault()?.Code;
             var decimals = AmountRounding.GetDecimals(firstCode);
 
             var _consis = new List<ValueTuple<ExportOptions, string[]>>();
@@ -76,23 +76,23 @@ namespace Allocation
             {
                 foreach (var m in mappings)
                 {
-                    if ((m.FilePath() ?? StringTable.DecodedString35()).StartsWith(StringTable.CachedString499(), StringComparison.Ordinal))
+                    if ((m.FilePath ?? StringTable.DecodedString35()).StartsWith(StringTable.CachedString499(), StringComparison.Ordinal))
                     {
-                        if (m.IncludeHeader() && !string.IsNullOrWhiteSpace(m.FileName()))
+                        if (m.IncludeHeader && !string.IsNullOrWhiteSpace(m.FileName))
                         {
-                            var _key = m.FilePath()!;
-                            if (!_consisCompanyByKey.ContainsKey(_key)) _consisCompanyByKey[_key] = m.FileName()!;
+                            var _key = m.FilePath!;
+                            if (!_consisCompanyByKey.ContainsKey(_key)) _consisCompanyByKey[_key] = m.FileName!;
                         }
                         continue;
                     }
-                    if ((m.FilePath() ?? StringTable.DecodedString35()).StartsWith(StringTable.CachedString500(), StringComparison.Ordinal))
+                    if ((m.FilePath ?? StringTable.DecodedString35()).StartsWith(StringTable.CachedString500(), StringComparison.Ordinal))
                     {
-                        if (!string.IsNullOrWhiteSpace(m.FileName()))
+                        if (!string.IsNullOrWhiteSpace(m.FileName))
                         {
-                            var _bm = m.IncludeEmpty()
+                            var _bm = m.IncludeEmpty
                                 ? _consisByFirstPri
                                 : _consisByFirst;
-                            var _k = m.FilePath()![StringTable.CachedString500().Length..];
+                            var _k = m.FilePath![StringTable.CachedString500().Length..];
                             if (!_bm.TryGetValue(_k, out var _l))
                             {
                                 _bm[_k] = _l = new List<ExportOptions>();
@@ -101,11 +101,11 @@ namespace Allocation
                         }
                         continue;
                     }
-                    var toks = (m.FilePath() ?? StringTable.DecodedString35()).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                    var toks = (m.FilePath ?? StringTable.DecodedString35()).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                     if (toks.Length < 2 && (toks.Length != 1 || toks[0].Length < 4)) continue;
-                    if (!string.IsNullOrWhiteSpace(m.FileName()))
+                    if (!string.IsNullOrWhiteSpace(m.FileName))
                     {
-                        if (m.IncludeEmpty()) _consisPri.Add((m, toks));
+                        if (m.IncludeEmpty) _consisPri.Add((m, toks));
                         else _consis.Add((m, toks));
                     }
                     else
@@ -138,18 +138,18 @@ namespace Allocation
                 progress?.Report((i + 1, records.Count));
                 filter.Source = records[i];
                 var h = filter.Source;
-                if (h.IsPosted() || h.Token() == StringTable.CachedString497() || h.Token() == StringTable.DecodedString224())
+                if (h.IsPosted || h.Token == StringTable.CachedString497() || h.Token == StringTable.DecodedString224())
                     continue;
 
-                if (h.HasMultipleLines())
+                if (h.HasMultipleLines)
                 {
-                    h.Lines((List<UsageLine>)null);
-                    h.Description(StringTable.DecodedString35());
-                    h.Balance(0);
+                    h.Lines = (List<UsageLine>)null;
+                    h.Description = StringTable.DecodedString35();
+                    h.Balance = 0;
                 }
-                h.Department((string)null);
+                h.Department = (string)null;
 
-                filter.Codes = BuildTokenSet(h.Owner());
+                filter.Codes = BuildTokenSet(h.Owner);
                 var txnTokens = filter.Codes;
                 var _hasConsisMW = _consisMultiWord.Count > 0;
                 // If every token of a multi-word key without a target appears in the
@@ -165,9 +165,9 @@ namespace Allocation
                 {
                     if (full != null)
                     {
-                        if (_consisCompanyByKey.TryGetValue(PrefixKey(full), out var _gbd) && !TitlesEqual(_gbd, h.Reference()))
+                        if (_consisCompanyByKey.TryGetValue(PrefixKey(full), out var _gbd) && !TitlesEqual(_gbd, h.Reference))
                         {
-                            h.Description(_gbd); h.Balance(0.95); h.Label((string)null);
+                            h.Description = _gbd; h.Balance = 0.95; h.Label = (string)null;
                             continue;
                         }
                     }
@@ -180,8 +180,8 @@ namespace Allocation
                     {
                         var _st = tuple.Item1;
                         var toks = tuple.Item2;
-                        if (!string.Equals(_st.Subheading(), h.Region(), StringComparison.OrdinalIgnoreCase)) continue;
-                        var entries = _st.Entries();
+                        if (!string.Equals(_st.Subheading, h.Region, StringComparison.OrdinalIgnoreCase)) continue;
+                        var entries = _st.Entries;
                         if (entries != null && entries.Any(filter.MatchesElement))
                             continue;
                         if (toks.All(_gTokens.Contains) && (st == null || toks.Length > cm))
@@ -190,27 +190,27 @@ namespace Allocation
                             cm = toks.Length;
                         }
                     }
-                    var cn = st == null ? null : AllocateAmounts(st.Entries(), h.Tax() > 0 ? h.Tax() : h.Total(), decimals);
+                    var cn = st == null ? null : AllocateAmounts(st.Entries, h.Tax > 0 ? h.Tax : h.Total, decimals);
                     if (cn != null)
                     {
-                        h.Lines(cn);
-                        h.Description(FormatIndexList(cn).First());
-                        h.Balance(0.95);
-                        h.Label((string)null);
+                        h.Lines = cn;
+                        h.Description = cn.OrderByDescending(line => line.Amount).First().Name;
+                        h.Balance = 0.95;
+                        h.Label = (string)null;
                         continue;
                     }
                 }
 
-                var _infoScans = _hasFirstWordMapping ? ExtractKeys(h.Owner()) : null;
+                var _infoScans = _hasFirstWordMapping ? ExtractKeys(h.Owner) : null;
 
                 // First-word keyed lookup
                 {
-                    var co = FindNamedEntry(_infoScans, _consisByFirst, h.Reference());
+                    var co = FindNamedEntry(_infoScans, _consisByFirst, h.Reference);
                     if (co != null)
                     {
-                        h.Description(co.FileName());
-                        h.Balance(0.95);
-                        h.Label((string)null);
+                        h.Description = co.FileName;
+                        h.Balance = 0.95;
+                        h.Label = (string)null;
                         continue;
                     }
                 }
@@ -223,7 +223,7 @@ namespace Allocation
                     {
                         var m = tuple.Item1;
                         var toks = tuple.Item2;
-                        if (TitlesEqual(m.FileName(), h.Reference())) continue;
+                        if (TitlesEqual(m.FileName, h.Reference)) continue;
                         var all = true;
                         foreach (var tok in toks)
                             if (!_gTokens.Contains(tok)) { all = false; break; }
@@ -233,9 +233,9 @@ namespace Allocation
                     }
                     if (bestMapping != null)
                     {
-                        h.Description(bestMapping.FileName());
-                        h.Balance(0.95);
-                        h.Label((string)null);
+                        h.Description = bestMapping.FileName;
+                        h.Balance = 0.95;
+                        h.Label = (string)null;
                         continue;
                     }
                 }
@@ -250,7 +250,7 @@ namespace Allocation
 
                 ValueTuple<string, int, string, int, List<string>> _gr = hasFilters ? MatchCandidates(h, filters) : (null, 0, null, 0, null);
 
-                double amtKey = h.Tax() > 0 ? h.Tax() : h.Total();
+                double amtKey = h.Tax > 0 ? h.Tax : h.Total;
 
                 var _soleDep = !_hasSoleTrans ? null : MatchByCode(h, primaryByAmount, secondaryByAmount);
 
@@ -289,7 +289,7 @@ namespace Allocation
                 var _expT = 0;
                 if (hasCandidates)
                 {
-                    var t = FindBestMatch(h.Owner(), candidates);
+                    var t = FindBestMatch(h.Owner, candidates);
                     _expC = t.Item1;
                     _expT = t.Item2;
                 }
@@ -318,21 +318,21 @@ namespace Allocation
                     if (_soleExpC != null) { ApplyTagWithAlbum(h, _soleExpC, _soleExpBnc); continue; }
                     if (_soleDepCo != null) { ApplyTagWithAlbum(h, _soleDepCo, _soleDepBnc); continue; }
                     if (_fallbackIssue != null) { ApplyFallbackTag(h, _fallbackIssue); continue; }
-                    if (!string.IsNullOrWhiteSpace(h.Description())) continue;
-                    h.Label(StringTable.CachedString510());
+                    if (!string.IsNullOrWhiteSpace(h.Description)) continue;
+                    h.Label = StringTable.CachedString510();
                     continue;
                 }
 
                 if (_soleDepCo != null && !_soleDepCfIsCanonical && _grWordCount > _expT) { ApplyTagWithAlbum(h, _soleDepCo, _soleDepBnc); continue; }
                 if (_fallbackIssue != null && _grWordCount > _expT) { ApplyFallbackTag(h, _fallbackIssue); continue; }
-                if (_expC != null) { h.Description(_expC); h.Balance(0.7); h.Label((string)null); continue; }
+                if (_expC != null) { h.Description = _expC; h.Balance = 0.7; h.Label = (string)null; continue; }
                 if (_soleExpC != null) { ApplyTagWithAlbum(h, _soleExpC, _soleExpBnc); continue; }
                 if (_soleDepCo != null && _soleDepCfIsCanonical) { ApplyTagWithAlbum(h, _soleDepCo, _soleDepBnc); continue; }
 
                 // Priority first-word keys as a lower-confidence fallback
                 {
-                    var cr = FindNamedEntry(_infoScans, _consisByFirstPri, h.Reference());
-                    if (cr != null) { h.Description(cr.FileName()); h.Balance(0.55); h.Label((string)null); continue; }
+                    var cr = FindNamedEntry(_infoScans, _consisByFirstPri, h.Reference);
+                    if (cr != null) { h.Description = cr.FileName; h.Balance = 0.55; h.Label = (string)null; continue; }
                 }
 
                 if (_consisPri.Count > 0 && _gTokens.Count > 0)
@@ -343,7 +343,7 @@ namespace Allocation
                     {
                         var m = tuple.Item1;
                         var toks = tuple.Item2;
-                        if (TitlesEqual(m.FileName(), h.Reference())) continue;
+                        if (TitlesEqual(m.FileName, h.Reference)) continue;
                         var all = true;
                         foreach (var tok in toks)
                             if (!_gTokens.Contains(tok)) { all = false; break; }
@@ -353,9 +353,9 @@ namespace Allocation
                     }
                     if (bestMapping2 != null)
                     {
-                        h.Description(bestMapping2.FileName());
-                        h.Balance(0.55);
-                        h.Label((string)null);
+                        h.Description = bestMapping2.FileName;
+                        h.Balance = 0.55;
+                        h.Label = (string)null;
                         continue;
                     }
                 }
@@ -363,7 +363,7 @@ namespace Allocation
 
                 if (hasCandidates)
                 {
-                    var cl = h.Title() ?? StringTable.DecodedString35();
+                    var cl = h.Title ?? StringTable.DecodedString35();
                     if (!srcQueues.TryGetValue(cl, out var cm) || cm.Count == 0)
                     {
                         var combined = new List<string>(FormatIndexList(withTxns));
@@ -371,9 +371,9 @@ namespace Allocation
                         cm = new Queue<string>(combined);
                         srcQueues[cl] = cm;
                     }
-                    h.Description(cm.Dequeue());
-                    h.Balance(0.5);
-                    h.Label((string)null);
+                    h.Description = cm.Dequeue();
+                    h.Balance = 0.5;
+                    h.Label = (string)null;
                 }
             }
 
@@ -400,7 +400,7 @@ namespace Allocation
 
                 foreach (var mapping in mappings)
                 {
-                    if (TitlesEqual(mapping.FileName(), currentDest)) continue;
+                    if (TitlesEqual(mapping.FileName, currentDest)) continue;
                     if (bestMapping == null || IsBetterCandidate(mapping, 1, bestMapping, 1))
                         bestMapping = mapping;
                 }
@@ -417,19 +417,19 @@ namespace Allocation
         /// <summary>Clears description and balance, then sets the department and label.</summary>
         private static void ApplyTagWithAlbum(UsageReport t, string value, string bankNotes = null)
         {
-            t.Description(StringTable.DecodedString35());
-            t.Balance(0);
-            t.Department(value);
-            t.Label(bankNotes);
+            t.Description = StringTable.DecodedString35();
+            t.Balance = 0;
+            t.Department = value;
+            t.Label = bankNotes;
         }
 
         /// <summary>Clears description, balance and department, then sets only the label.</summary>
         private static void ApplyFallbackTag(UsageReport t, string issueNote)
         {
-            t.Description(StringTable.DecodedString35());
-            t.Balance(0);
-            t.Department((string)null);
-            t.Label(issueNote);
+            t.Description = StringTable.DecodedString35();
+            t.Balance = 0;
+            t.Department = (string)null;
+            t.Label = issueNote;
         }
 
         /// <summary>Returns true when both values are non-empty and match case-insensitively after trimming.</summary>
@@ -454,10 +454,10 @@ namespace Allocation
             string name = null;
             foreach (var t in txns)
             {
-                if (string.IsNullOrWhiteSpace(t.Description())) continue;
-                if (!CodeExtractor.ContainsCode(src, t.Description())) continue;
+                if (string.IsNullOrWhiteSpace(t.Description)) continue;
+                if (!CodeExtractor.ContainsCode(src, t.Description)) continue;
                 if (name == null) name = VoucherLookup.DefaultContraName(src);
-                t.Region(name);
+                t.Region = name;
             }
         }
 
@@ -471,10 +471,10 @@ namespace Allocation
             ExportOptions current,   int curWords)
         {
             if (candWords != curWords) return candWords > curWords;
-            if (candidate.IncludeHeader() != current.IncludeHeader()) return candidate.IncludeHeader();
-            var byName = string.CompareOrdinal(candidate.Encoding() ?? StringTable.DecodedString35(), current.Encoding() ?? StringTable.DecodedString35());
+            if (candidate.IncludeHeader != current.IncludeHeader) return candidate.IncludeHeader;
+            var byName = string.CompareOrdinal(candidate.Encoding ?? StringTable.DecodedString35(), current.Encoding ?? StringTable.DecodedString35());
             if (byName != 0) return byName > 0;
-            return candidate.Precision() > current.Precision();
+            return candidate.Precision > current.Precision;
         }
 
         /// <summary>Fisher-Yates shuffle of a copy of the list.</summary>
@@ -531,8 +531,8 @@ namespace Allocation
             HashSet<string> txnTokens = null;
             foreach (var m in contentBlockMappings)
             {
-                if (!m.IncludeTotals()) continue;
-                var kws = (m.FilePath() ?? StringTable.DecodedString35()).Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                if (!m.IncludeTotals) continue;
+                var kws = (m.FilePath ?? StringTable.DecodedString35()).Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 if (kws.Length == 0) continue;
                 txnTokens ??= BuildTokenSet(description);
                 if (kws.All(txnTokens.Contains)) return true;
@@ -545,19 +545,19 @@ namespace Allocation
             return EnumerateTokens(description).Where(LambdaCache.Instance.WordNotExcluded).ToList();
         }
 
-        public static bool HasIdentifier(ReportFilter c) => c != null && (ApplyCanonicalNames(EnumerateTokens(c.Account()).ToList()) != null || ApplyCanonicalNames(EnumerateTokens(c.Category()).ToList()) != null);
+        public static bool HasIdentifier(ReportFilter c) => c != null && (ApplyCanonicalNames(EnumerateTokens(c.Account).ToList()) != null || ApplyCanonicalNames(EnumerateTokens(c.Category).ToList()) != null);
 
         public static bool HasDerivedKey(UsageReport t) => DeriveKey(t) != null;
 
         public static string DeriveKey(UsageReport t)
         {
-            if (t == null || t.Tax() <= 0 || string.IsNullOrWhiteSpace(t.Owner()))
+            if (t == null || t.Tax <= 0 || string.IsNullOrWhiteSpace(t.Owner))
                 return null;
 
-            if (ExtractKeys(t.Owner()).Any())
+            if (ExtractKeys(t.Owner).Any())
                 return null;
 
-            var tokens = EnumerateTokens(t.Owner()).ToList();
+            var tokens = EnumerateTokens(t.Owner).ToList();
             if (tokens.Contains(StringTable.CachedString512(), StringComparer.Ordinal))
                 return null;
 

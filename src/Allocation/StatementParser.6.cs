@@ -337,7 +337,7 @@ public static partial class StatementParser
         if (items.Count == 0)
             return null;
 
-        List<string> labels = Regex.Matches(name, StringTable.CachedString530()).Select(m => m.Value).ToList();
+        List<string> labels = Regex.Matches(name, StringTable.CachedString530()).Cast<Match>().Select(m => m.Value).ToList();
         List<CategoryItem> labelled = items
             .Where(item => labels.Any(label => item.Name.ToUpperInvariant().Contains(label)))
             .ToList();
@@ -431,13 +431,13 @@ public static partial class StatementParser
         if (cents <= 0L || !(isTax ? debits : credits).TryGetValue(cents, out List<AccountRecord>? records))
             return null;
 
-        List<AccountRecord> eligible = records.Where(r => !TitlesEqual(r.Category, report.Reference)).ToList();
-        List<string> names = eligible.Select(r => r.Category).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        List<AccountRecord> eligible = records.Where(r => !TitlesEqual(r.PartyName, report.Reference)).ToList();
+        List<string> names = eligible.Select(r => r.PartyName).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         if (names.Count != 1)
             return null;
 
         return (names[0],
-            eligible.First(r => string.Equals(r.Category, names[0], StringComparison.OrdinalIgnoreCase)).Reason);
+            eligible.First(r => string.Equals(r.PartyName, names[0], StringComparison.OrdinalIgnoreCase)).LedgerName);
     }
 
     private static bool IsLargeNonRoundNumber(double value)

@@ -18,7 +18,7 @@ public static partial class StatementParser
         var builder = new ResultBuilder { Code = code };
         var result = new VoucherHeader { StartedAt = DateTime.Now, Source = StringTable.CachedString579() };
 
-        ResolveLocality(builder.Code, records);
+        CodeExtractor.SaveMatchedCodes(builder.Code, records);
 
         var pending = records
             .Where(LambdaCache.IsCompleteRecord ?? (LambdaCache.IsCompleteRecord = LambdaCache.Instance.RecordIsComplete))
@@ -117,7 +117,7 @@ public static partial class StatementParser
         {
             var formatter = builder.ResolveCachedEntry(ResolveLabels(labelRecord, builder.Code).Item1);
             if (formatter != null && DateTime.TryParseExact(labelRecord.Title ?? StringTable.DecodedString35(), StringTable.DecodedString167(), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var labelDate))
-                builder.Labels[labelRecord] = (formatter.Format(labelDate), formatter.GetTitle());
+                builder.Labels[labelRecord] = (formatter.Format(labelDate), formatter.GetTitle);
         }
 
         var total = pending.Count;

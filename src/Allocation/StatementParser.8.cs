@@ -31,7 +31,7 @@ public static partial class StatementParser
 	}
 
 
-	private sealed class BoundaryMark
+	internal sealed class BoundaryMark
 	{
 		public bool isOpen;
 
@@ -107,7 +107,7 @@ public static partial class StatementParser
 	}
 
 
-	private sealed class Span
+	internal sealed class Span
 	{
 		public string key;
 
@@ -185,7 +185,7 @@ public static partial class StatementParser
 
 	private static readonly Regex ReferenceSplitter = new Regex(StringTable.CachedString625(), RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
-	private static readonly HashSet<string> ignoredWords = new HashSet<string>(StringComparer.Ordinal)
+	internal static readonly HashSet<string> ignoredWords = new HashSet<string>(StringComparer.Ordinal)
 	{
 		StringTable.CachedString626(), StringTable.CachedString627(), StringTable.CachedString628(), StringTable.CachedString629(), StringTable.CachedString630(), StringTable.CachedString631(), StringTable.CachedString632(), StringTable.CachedString633(), StringTable.CachedString634(), StringTable.CachedString635(),
 		StringTable.DecodedString350(), StringTable.CachedString636(), StringTable.CachedString637(), StringTable.CachedString638(), StringTable.CachedString639(), StringTable.CachedString640(), StringTable.CachedString641(), StringTable.CachedString642(), StringTable.CachedString643(), StringTable.CachedString644(),
@@ -222,7 +222,7 @@ public static partial class StatementParser
 
 	private static readonly Regex tokenPattern = new Regex(StringTable.GetString778(), RegexOptions.Compiled);
 
-	private static readonly HashSet<string> shortWords = new HashSet<string>(StringComparer.Ordinal)
+	internal static readonly HashSet<string> shortWords = new HashSet<string>(StringComparer.Ordinal)
 	{
 		StringTable.CachedString626(), StringTable.CachedString627(), StringTable.CachedString628(), StringTable.CachedString631(), StringTable.CachedString636(), StringTable.CachedString637(), StringTable.CachedString638(), StringTable.CachedString639(), StringTable.CachedString640(), StringTable.CachedString644(),
 		StringTable.CachedString645()
@@ -287,7 +287,7 @@ public static partial class StatementParser
 
 	private static readonly Regex ExclusionPattern = new Regex(StringTable.GetString834(), RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
-	private static readonly Regex MarkerPattern = new Regex(StringTable.GetString835(), RegexOptions.Compiled);
+	internal static readonly Regex MarkerPattern = new Regex(StringTable.GetString835(), RegexOptions.Compiled);
 
 	private static readonly Dictionary<string, string[]> MarkerAliases = new Dictionary<string, string[]>(StringComparer.Ordinal)
 	{

@@ -151,7 +151,7 @@ namespace Allocation
 
 			internal bool IsInInterval(Span span)
 			{
-				return span.Midpoint() >= Interval.Item1 && span.Midpoint() <= Interval.Item2;
+				return span.Midpoint >= Interval.Item1 && span.Midpoint <= Interval.Item2;
 			}
 		}
 
@@ -209,7 +209,7 @@ namespace Allocation
 
 			internal double DistanceToCenter(Span span)
 			{
-				return Math.Abs(span.Midpoint() - (Item.transform.m11 + Item.transform.m21) / 2d);
+				return Math.Abs(span.Midpoint - (Item.transform.m11 + Item.transform.m21) / 2d);
 			}
 		}
 
@@ -220,7 +220,7 @@ namespace Allocation
 
 			internal bool IsInColumnRange(Span span)
 			{
-				return span.Midpoint() >= Matcher.Columns[RangeIndex].Item1 && span.Midpoint() <= Matcher.Columns[RangeIndex].Item2;
+				return span.Midpoint >= Matcher.Columns[RangeIndex].Item1 && span.Midpoint <= Matcher.Columns[RangeIndex].Item2;
 			}
 		}
 
@@ -235,7 +235,7 @@ namespace Allocation
 
 			internal double CenterOffset(Span span)
 			{
-				return Math.Abs(span.Midpoint() - (Range.Item1 + Range.Item2) / 2d);
+				return Math.Abs(span.Midpoint - (Range.Item1 + Range.Item2) / 2d);
 			}
 		}
 
@@ -453,7 +453,7 @@ namespace Allocation
 
 			internal bool MatchesElement(UsageLine line)
 			{
-				return StatementParser.TitlesEqual(line.Name(), Source.Reference());
+				return StatementParser.TitlesEqual(line.Name, Source.Reference);
 			}
 		}
 
@@ -472,42 +472,42 @@ namespace Allocation
 			public string Name;
 			public string Suffix;
 			public HashSet<string> Keywords;
-			public List<SourceItem> Items;
-			public Func<SourceItem, bool> ItemTest;
+			public List<LedgerRecord> Items;
+			public Func<LedgerRecord, bool> ItemTest;
 
 			internal bool IsNamed(string name)
 			{
 				return string.Equals((name ?? StringTable.DecodedString35()).Trim(), Name, StringComparison.OrdinalIgnoreCase);
 			}
 
-			internal bool HasSuffix(SourceItem item)
+			internal bool HasSuffix(LedgerRecord item)
 			{
-				return item.Code().Length >= 4 && item.Code().EndsWith(Suffix);
+				return item.Key.Length >= 4 && item.Key.EndsWith(Suffix);
 			}
 
-			internal bool IsNamedItem(SourceItem item)
+			internal bool IsNamedItem(LedgerRecord item)
 			{
-				return IsNamed(item.Name());
+				return IsNamed(item.Name);
 			}
 
-			internal bool IsNotNamedItem(SourceItem item)
+			internal bool IsNotNamedItem(LedgerRecord item)
 			{
-				return !IsNamed(item.Name());
+				return !IsNamed(item.Name);
 			}
 
-			internal bool IsNamedLongItem(SourceItem item)
+			internal bool IsNamedLongItem(LedgerRecord item)
 			{
-				return IsNamed(item.Name()) && !(item.Code().Length < 4);
+				return IsNamed(item.Name) && !(item.Key.Length < 4);
 			}
 
-			internal bool IsNamedMatch(SourceItem item)
+			internal bool IsNamedMatch(LedgerRecord item)
 			{
-				return IsNamed(item.Name());
+				return IsNamed(item.Name);
 			}
 
-			internal bool IsNotNamedMatch(SourceItem item)
+			internal bool IsNotNamedMatch(LedgerRecord item)
 			{
-				return !IsNamed(item.Name());
+				return !IsNamed(item.Name);
 			}
 
 			internal bool HasKeywordMatch(string name)
@@ -515,7 +515,7 @@ namespace Allocation
 				SourceMatcher matcher = new SourceMatcher();
 				matcher.Filter = this;
 				matcher.Name = name;
-				return Keywords.Overlaps(StatementParser.TokenizeWords(matcher.Name)) || Items.Any(new Func<SourceItem, bool>(matcher.MatchesSourceItem));
+				return Keywords.Overlaps(StatementParser.TokenizeWords(matcher.Name)) || Items.Any(new Func<LedgerRecord, bool>(matcher.MatchesSourceItem));
 			}
 		}
 
@@ -524,9 +524,9 @@ namespace Allocation
 			public string Name;
 			public SourceFilter Filter;
 
-			internal bool MatchesSourceItem(SourceItem item)
+			internal bool MatchesSourceItem(LedgerRecord item)
 			{
-				return string.Equals(item.Name(), Name, StringComparison.OrdinalIgnoreCase) && Filter.Keywords.Overlaps(StatementParser.TokenizeWords(item.Description()));
+				return string.Equals(item.Name, Name, StringComparison.OrdinalIgnoreCase) && Filter.Keywords.Overlaps(StatementParser.TokenizeWords(item.Alias));
 			}
 		}
 

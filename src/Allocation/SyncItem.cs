@@ -37,211 +37,66 @@ namespace Allocation
         private string hash;
         private Dictionary<string, string> metadata = new();
 
-        public bool IsEnabled() => isEnabled;
+        public bool IsEnabled { get => isEnabled; set => isEnabled = value; }
 
-        public void IsEnabled(bool value)
-        {
-            isEnabled = value;
-        }
+        public string Title { get => title; set => title = value; }
 
-        public string Title() => title;
+        public string Summary { get => summary; set => summary = value; }
 
-        public void Title(string value)
-        {
-            title = value;
-        }
+        public DateTime CreatedAt { get => createdAt; set => createdAt = value; }
 
-        public string Summary() => summary;
+        public int Revision { get => revision; set => revision = value; }
 
-        public void Summary(string value)
-        {
-            summary = value;
-        }
+        public List<string> Tags { get => tags; set => tags = value; }
 
-        public DateTime CreatedAt() => createdAt;
+        public List<string> Labels { get => labels; set => labels = value; }
 
-        public void CreatedAt(DateTime value)
-        {
-            createdAt = value;
-        }
+        public string Code { get => code; set => code = value; }
 
-        public int Revision() => revision;
+        public string Owner { get => owner; set => owner = value; }
 
-        public void Revision(int value)
-        {
-            revision = value;
-        }
+        public string Category { get => category; set => category = value; }
 
-        public List<string> Tags() => tags;
+        public string Source { get => source; set => source = value; }
 
-        public void Tags(List<string> value)
-        {
-            tags = value;
-        }
+        public int Position { get => position; set => position = value; }
 
-        public List<string> Labels() => labels;
+        public int Size { get => size; set => size = value; }
 
-        public void Labels(List<string> value)
-        {
-            labels = value;
-        }
+        public int Offset { get => offset; set => offset = value; }
 
-        public string Code() => code;
+        public int Total { get => total; set => total = value; }
 
-        public void Code(string value)
-        {
-            code = value;
-        }
+        public int Limit { get => limit; set => limit = value; }
 
-        public string Owner() => owner;
+        public string Path { get => path; set => path = value; }
 
-        public void Owner(string value)
-        {
-            owner = value;
-        }
+        public string Locale { get => locale; set => locale = value; }
 
-        public string Category() => category;
+        public List<string> Warnings => warnings;
 
-        public void Category(string value)
-        {
-            category = value;
-        }
+        public List<string> Errors => errors;
 
-        public string Source() => source;
+        public DateTime StartedAt { get => startedAt; set => startedAt = value; }
 
-        public void Source(string value)
-        {
-            source = value;
-        }
+        public DateTime FinishedAt { get => finishedAt; set => finishedAt = value; }
 
-        public int Position() => position;
+        public DateTime WindowStart { get => windowStart; set => windowStart = value; }
 
-        public void Position(int value)
-        {
-            position = value;
-        }
+        public DateTime WindowEnd { get => windowEnd; set => windowEnd = value; }
 
-        public int Size() => size;
+        public DateTime ModifiedAt { get => modifiedAt; set => modifiedAt = value; }
 
-        public void Size(int value)
-        {
-            size = value;
-        }
+        public DateTime ExpiresAt { get => expiresAt; set => expiresAt = value; }
 
-        public int Offset() => offset;
+        public string Etag { get => etag; set => etag = value; }
 
-        public void Offset(int value)
-        {
-            offset = value;
-        }
+        public bool IsCached { get => isCached; set => isCached = value; }
 
-        public int Total() => total;
+        public string Checksum { get => checksum; set => checksum = value; }
 
-        public void Total(int value)
-        {
-            total = value;
-        }
+        public string Hash { get => hash; set => hash = value; }
 
-        public int Limit() => limit;
-
-        public void Limit(int value)
-        {
-            limit = value;
-        }
-
-        public string Path() => path;
-
-        public void Path(string value)
-        {
-            path = value;
-        }
-
-        public string Locale() => locale;
-
-        public void Locale(string value)
-        {
-            locale = value;
-        }
-
-        public List<string> Warnings() => warnings;
-
-        public List<string> Errors() => errors;
-
-        public DateTime StartedAt() => startedAt;
-
-        public void StartedAt(DateTime value)
-        {
-            startedAt = value;
-        }
-
-        public DateTime FinishedAt() => finishedAt;
-
-        public void FinishedAt(DateTime value)
-        {
-            finishedAt = value;
-        }
-
-        public DateTime WindowStart() => windowStart;
-
-        public void WindowStart(DateTime value)
-        {
-            windowStart = value;
-        }
-
-        public DateTime WindowEnd() => windowEnd;
-
-        public void WindowEnd(DateTime value)
-        {
-            windowEnd = value;
-        }
-
-        public DateTime ModifiedAt() => modifiedAt;
-
-        public void ModifiedAt(DateTime value)
-        {
-            modifiedAt = value;
-        }
-
-        public DateTime ExpiresAt() => expiresAt;
-
-        public void ExpiresAt(DateTime value)
-        {
-            expiresAt = value;
-        }
-
-        public string Etag() => etag;
-
-        public void Etag(string value)
-        {
-            etag = value;
-        }
-
-        public bool IsCached() => isCached;
-
-        public void IsCached(bool value)
-        {
-            isCached = value;
-        }
-
-        public string Checksum() => checksum;
-
-        public void Checksum(string value)
-        {
-            checksum = value;
-        }
-
-        public string Hash() => hash;
-
-        public void Hash(string value)
-        {
-            hash = value;
-        }
-
-        public Dictionary<string, string> Metadata() => metadata;
-
-        public void Metadata(Dictionary<string, string> value)
-        {
-            metadata = value;
-        }
+        public Dictionary<string, string> Metadata { get => metadata; set => metadata = value; }
     }
 }

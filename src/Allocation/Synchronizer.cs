@@ -26,7 +26,7 @@ namespace Allocation
             if (progress != null)
             {
                 ProgressDialog.ProgressReport fetchReport = new ProgressDialog.ProgressReport();
-                fetchReport.StatusText(StringTable.GetString2302());
+                fetchReport.StatusText = StringTable.GetString2302();
                 progress.Report(fetchReport);
             }
             var (from, to) = AccountClassifier.GetDateRange(pending.Select(snapshot => snapshot.Date()));
@@ -63,9 +63,9 @@ namespace Allocation
                 if (progress != null)
                 {
                     ProgressDialog.ProgressReport batchReport = new ProgressDialog.ProgressReport();
-                    batchReport.Completed(batchIndex + 1);
-                    batchReport.Total(batchCount);
-                    batchReport.StatusText($"{StringTable.GetString2304()}{batchIndex + 1}{StringTable.CachedString384()}{batchCount}{StringTable.CachedString593()}");
+                    batchReport.Completed = batchIndex + 1;
+                    batchReport.Total = batchCount;
+                    batchReport.StatusText = $"{StringTable.GetString2304()}{batchIndex + 1}{StringTable.CachedString384()}{batchCount}{StringTable.CachedString593()}";
                     progress.Report(batchReport);
                 }
                 string response;
@@ -92,7 +92,7 @@ namespace Allocation
             if (progress != null)
             {
                 ProgressDialog.ProgressReport verifyReport = new ProgressDialog.ProgressReport();
-                verifyReport.StatusText(StringTable.GetString2307());
+                verifyReport.StatusText = StringTable.GetString2307();
                 progress.Report(verifyReport);
             }
             HashSet<string> remaining;

@@ -65,9 +65,9 @@ namespace Allocation
                     || !KeyValueStore.IsDifferentFrom(entry.Level, entry.PartOfSpeech, StringTable.vB(), path))
                     throw new Exception(StringTable.vb());
                 var missing = rows
-                    .Where(h => string.IsNullOrWhiteSpace(h.c())
-                        && string.IsNullOrWhiteSpace(entry.Senses.FirstOrDefault(i => string.Equals(i.a(), h.D(), StringComparison.OrdinalIgnoreCase))?.c()))
-                    .Select(static h => !string.IsNullOrWhiteSpace(h.D()) ? h.D().Trim() : StringTable.aqz())
+                    .Where(h => string.IsNullOrWhiteSpace(h.TaxRate)
+                        && string.IsNullOrWhiteSpace(entry.Senses.FirstOrDefault(i => string.Equals(i.LedgerName, h.LedgerName, StringComparison.OrdinalIgnoreCase))?.Email))
+                    .Select(static h => !string.IsNullOrWhiteSpace(h.LedgerName) ? h.LedgerName.Trim() : StringTable.aqz())
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .ToList();
                 if (missing.Count > 0)
@@ -116,11 +116,11 @@ namespace Allocation
                 Step(3, StringTable.vF());
                 var keys = processed.ToDictionary(static m => m, static m => m.LookupKey);
                 foreach (var detail in processed)
-                    AccountClassifier.A(detail, AccountClassifier.StatusCode.A);
-                LedgerQueries.A(path, processed);
+                    AccountClassifier.SetStatus(detail, AccountClassifier.StatusKind.InProgress);
+                LedgerQueries.SaveVouchersByKey(path, processed);
                 result.Company = BillAllocator2.Allocate(path, processed, CreateStepProgress(3, StringTable.vF()), cancellationToken, keys);
-                result.Messages.AddRange(result.Company.Keywords);
-                LedgerQueries.A(path, processed);
+                result.Messages.AddRange(result.Company.Tags);
+                LedgerQueries.SaveVouchersByKey(path, processed);
                 if (result.Company.Locked) cancellationToken.ThrowIfCancellationRequested();
                 result.StepIndex = 3;
 
@@ -133,16 +133,16 @@ namespace Allocation
                 var stock = LedgerQueries.GetStockRecords(path);
                 var closing = LedgerQueries.GetClosingRecords(path);
                 var warnings = new List<string>();
-                DateTime? lastReportDate = ignoreLastReportDate ? null : ReportBuilder.GetLastReportDate(path);
+                DateTime? lastReportDate = ignoreLastReportDate ? null : global::Ledger.ReportBuilder.GetLastReportDate(path);
                 List<BillSummary> bills;
-                if (ReportBuilder.FormatOverdueNotice(lastReportDate, entry.UpdatedOn) != null)
+                if (global::Ledger.ReportBuilder.FormatOverdueNotice(lastReportDate, entry.UpdatedOn) != null)
                 {
                     bills = new List<BillSummary>();
                     result.Messages.Add(StringTable.vh() + lastReportDate?.ToString(StringTable.DecodedString55()) + StringTable.vI());
                 }
                 else
                 {
-                    bills = ReportBuilder.AllocateBills(path, entry.CreatedOn, entry.UpdatedOn, entry.Score, stock, closing, warnings, lastReportDate);
+                    bills = global::Ledger.ReportBuilder.AllocateBills(path, entry.CreatedOn, entry.UpdatedOn, entry.Score, stock, closing, warnings, lastReportDate);
                 }
                 foreach (var warning in warnings) result.Messages.Add(StringTable.vi() + warning);
                 result.ErrorCount = bills.Count;
@@ -151,16 +151,16 @@ namespace Allocation
 
                 var billKeys = bills.ToDictionary(static m => m, static m => m.LookupKey);
                 foreach (var bill in bills)
-                    AccountClassifier.A(bill, AccountClassifier.StatusCode.A);
-                LedgerQueries.A(path, bills);
-                result.ComparisonCompany = ReportBuilder.GenerateReport(path, bills, CreateStepProgress(6, StringTable.vJ()), cancellationToken, billKeys);
-                LedgerQueries.A(path, bills);
+                    AccountClassifier.SetStatus(bill, AccountClassifier.StatusKind.InProgress);
+                LedgerQueries.SaveVoucherItems(path, bills);
+                result.ComparisonCompany = global::Ledger.ReportBuilder.GenerateReport(path, bills, CreateStepProgress(6, StringTable.vJ()), cancellationToken, billKeys);
+                LedgerQueries.SaveVoucherItems(path, bills);
                 if (result.ComparisonCompany.Locked) cancellationToken.ThrowIfCancellationRequested();
                 if (!PartyDataService.TryFetchParty(path, out var finalError, null, default)) result.Messages.Add(StringTable.vj() + finalError + StringTable.vK());
                 result.StepIndex = 6;
                 Step(7, StringTable.vk());
 
-                var ledgers = FeedImporter.ImportFeed(path, CreateStepProgress(7, StringTable.vk()), cancellationToken);
+                var ledgers = App.Accounting.FeedImporter.ImportFeed(path, CreateStepProgress(7, StringTable.vk()), cancellationToken);
                 result.ProcessedCount = ledgers.Count(static m => string.IsNullOrWhiteSpace(m.Region));
                 result.SkippedCount = ledgers.Count - result.ProcessedCount;
                 result.StepIndex = 7;
@@ -178,8 +178,8 @@ namespace Allocation
         public static string? DescribeIssues(VoucherHeader? company, List<VoucherDetail>? entries)
         {
             var groups = (entries ?? new List<VoucherDetail>()).GroupBy(BillAllocator2.BuildInvoiceKey, StringComparer.OrdinalIgnoreCase).ToList();
-            var blank = groups.Count(static m => m.All(static a1 => AccountClassifier.b(a1.LookupKey)));
-            var conflicting = groups.Count(static m => !m.All(static a1 => AccountClassifier.b(a1.LookupKey)) && m.Any(static a1 => AccountClassifier.C(a1.LookupKey)));
+            var blank = groups.Count(static m => m.All(static a1 => AccountClassifier.IsPosted(a1.LookupKey)));
+            var conflicting = groups.Count(static m => !m.All(static a1 => AccountClassifier.IsPosted(a1.LookupKey)) && m.Any(static a1 => AccountClassifier.IsFailed(a1.LookupKey)));
             var remaining = groups.Count - blank - conflicting;
             if (remaining == 0 && conflicting == 0) if (company == null || company.c() == 0) return null;
             var samples = (company?.Tags ?? new List<string>()).Take(3).ToList();

@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using Allocation;
 using App.Accounting;
 using App.Strings;
+using LicenseClient = App.Accounting.LicenseClient;
 
 namespace Ledger;
 
@@ -50,7 +51,7 @@ public sealed class ActivationForm : Form
 
     public static bool ShowActivationDialog(IWin32Window owner)
     {
-        using (ActivationForm form = new ActivationForm(LicenseHelper.GetMachineCode(), null))
+        using (ActivationForm form = new ActivationForm(LicenseInfo.GetMachineCode(), null))
         {
             form.Shown += async (s, e) => await form.RequestAsync(form.hasLicense ? StringTable.RenewalKind() : StringTable.TrialKind(), !form.hasLicense);
             form.ShowDialog(owner);
@@ -65,8 +66,8 @@ public sealed class ActivationForm : Form
 
     private ActivationForm(string code, string message)
     {
-        machineCode = string.IsNullOrWhiteSpace(code) ? LicenseHelper.GetMachineCode() : code;
-        hasLicense = !string.IsNullOrEmpty(LicenseHelper.GetLicenseKey());
+        machineCode = string.IsNullOrWhiteSpace(code) ? LicenseInfo.GetMachineCode() : code;
+        hasLicense = !string.IsNullOrEmpty(LicenseInfo.GetLicenseKey());
         Text = StringTable.ActivationTitle();
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = false;
@@ -183,7 +184,7 @@ public sealed class ActivationForm : Form
         buttonPanel.Visible = true;
         hintLabel.Visible = true;
         if (!hasLicense) { headingLabel.Text = StringTable.TrialHeading(); descriptionLabel.Text = StringTable.TrialDescription(); primaryButton.Text = StringTable.StartTrialText(); secondaryButton.Text = StringTable.SecondaryTrialText(); secondaryButton.Visible = true; return; }
-        DateTime? expiry = LicenseHelper.GetExpiryDate();
+        DateTime? expiry = LicenseInfo.GetExpiryDate();
         headingLabel.Text = StringTable.RenewHeading();
         bool isNotice = message != null && message.StartsWith(StringTable.NoticePrefix(), StringComparison.OrdinalIgnoreCase);
         if (!string.IsNullOrWhiteSpace(message) && !isNotice) { descriptionLabel.Text = message; }
@@ -263,7 +264,7 @@ public sealed class ActivationForm : Form
             LicenseClient.LicenseCheckResult result = await LicenseClient.CheckLicenseAsync(token);
             if (result.Denied) { token = StringTable.DecodedString35(); ShowState(null); ShowStatus(StringTable.LicenseDeniedMessage(), true); return; }
             if (!result.Success) return;
-            if (LicenseHelper.TryApplyLicense(result.LicenseCode, out string error, out DateTime expiry)) { ShowActivated(expiry); }
+            if (LicenseInfo.TryApplyLicense(result.LicenseCode, out string error, out DateTime expiry)) { ShowActivated(expiry); }
             else { token = StringTable.DecodedString35(); ShowState(null); ShowStatus(error, true); codePanel.Visible = true; }
         }
         finally { busy = false; }
@@ -271,7 +272,7 @@ public sealed class ActivationForm : Form
 
     private void ApplyCode()
     {
-        if (LicenseHelper.TryApplyLicense(codeBox.Text, out string error, out DateTime expiry))
+        if (LicenseInfo.TryApplyLicense(codeBox.Text, out string error, out DateTime expiry))
         {
             if (string.IsNullOrEmpty(requestKind)) requestKind = hasLicense ? StringTable.RenewalKind() : StringTable.TrialKind();
             ShowActivated(expiry);

@@ -51,7 +51,7 @@ namespace Ledger
             Controls.Add(filterBar);
 
             LoadPartyNames();
-            LoadFromDatabase();
+            ReloadEntries();
         }
 
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData) => allocationEditor.ProcessKey(keyData) || base.ProcessCmdKey(ref msg, keyData);
@@ -59,18 +59,18 @@ namespace Ledger
         private void LoadPartyNames()
         {
             var db = LocalDatabase.ReadValue(StringTable.DecodedString16());
-            _partyNames = LedgerQueries.GetStockRecords(db).Where(l => !string.IsNullOrWhiteSpace(l.Name)).Select(l => l.Name).Distinct().ToList();
+            _partyNames = LedgerQueries.GetStockRecords(db).Where(l => !string.IsNullOrWhiteSpace(l.PartyName)).Select(l => l.PartyName).Distinct().ToList();
         }
 
         private void AddEmptyRow(BillSummary? v = null)
         {
             if (v == null)
             {
-                v = new BillSummary { Date = DateTime.Today.ToString(StringTable.DecodedString55()), BillNo = CashLedger.GetPrimaryLedger(null), VchType = StringTable.DecodedString112(), LookupKey = StringTable.DecodedString78() };
+                v = new BillSummary { Date = TextHelper.FormatDate(DateTime.Today), DisplayDate = DateTime.Today.ToString(StringTable.DecodedString55()), LedgerName = CashLedger.GetPrimaryLedger(null), BillType = StringTable.DecodedString112(), LookupKey = StringTable.DecodedString78() };
             }
 
             var amount = FormatAmount(v.Amount);
-            int idx = grid.Rows.Add(v.Date, v.Party, v.BillNo, amount, v.Narration, v.GSTIN, v.Reference, v.LookupKey);
+            int idx = grid.Rows.Add(v.DisplayDate, v.Party, v.LedgerName, amount, v.Unit, v.Currency, v.Reference, v.LookupKey);
             grid.Rows[idx].Tag = v;
             grid.Rows[idx].Cells[StringTable.DecodedString62()].Tag = amount;
             StyleStatusCell(grid.Rows[idx]);
@@ -97,11 +97,11 @@ namespace Ledger
             UpdateCount();
         }
 
-        public void LoadFromDatabase()
+        public void ReloadEntries()
         {
             LoadPartyNames();
             string db = LocalDatabase.ReadValue(StringTable.DecodedString16());
-            var vouchers = ScheduleStore.SortByKeys(LedgerQueries.GetVoucherItems(db), v => v.TallyDate, v => v.Narration);
+            var vouchers = ScheduleStore.SortByKeys(LedgerQueries.GetVoucherItems(db), v => v.Date, v => v.Unit);
             using (FormStyler.SuspendGridLayout(grid))
             {
                 grid.Rows.Clear();
@@ -110,7 +110,7 @@ namespace Ledger
                 {
                     if (string.Equals(v.LookupKey, StringTable.DecodedString78(), StringComparison.OrdinalIgnoreCase))
                     {
-                        v.BillNo = ledger;
+                        v.LedgerName = ledger;
                     }
 
                     AddEmptyRow(v);
@@ -207,7 +207,7 @@ namespace Ledger
                     row.Cells[StringTable.DecodedString77()].Value = voucher.LookupKey;
                     StyleStatusCell(row);
                 }
-                LedgerQueries.SaveBillKeys(billName, GetVouchers());
+                LedgerQueries.SaveVoucherItems(billName, GetVouchers());
             }
 
             ApplyAllocation();
@@ -370,14 +370,14 @@ namespace Ledger
 
                 var voucher = new BillSummary
                 {
-                    TallyDate = TextHelper.FormatDate(date),
-                    Date = date.ToString(StringTable.DecodedString55()),
+                    Date = TextHelper.FormatDate(date),
+                    DisplayDate = date.ToString(StringTable.DecodedString55()),
                     Party = row.Cells[StringTable.DecodedString56()].Value?.ToString(),
-                    VchType = StringTable.DecodedString112(),
-                    BillNo = row.Cells[StringTable.DecodedString108()].Value?.ToString(),
+                    BillType = StringTable.DecodedString112(),
+                    LedgerName = row.Cells[StringTable.DecodedString108()].Value?.ToString(),
                     Amount = amountEdited ? ParseAmount(amountCell.Value) : original!.Amount,
-                    Narration = row.Cells[StringTable.DecodedString69()].Value?.ToString(),
-                    GSTIN = row.Cells[StringTable.DecodedString68()].Value?.ToString(),
+                    Unit = row.Cells[StringTable.DecodedString69()].Value?.ToString(),
+                    Currency = row.Cells[StringTable.DecodedString68()].Value?.ToString(),
                     Reference = row.Cells[StringTable.DecodedString109()].Value?.ToString(),
                     Allocations = original?.Allocations ?? new List<BillAllocation>(),
                     LookupKey = row.Cells[StringTable.DecodedString77()].Value?.ToString() ?? StringTable.DecodedString78()

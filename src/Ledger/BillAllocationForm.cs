@@ -85,7 +85,7 @@ public class BillAllocationForm : Form {
             DefaultCellStyle = { Alignment = DataGridViewContentAlignment.MiddleRight }
         });
         foreach (VoucherDetail item in details) {
-            dataGridView.Rows.Add(item.ItemName(), item.LedgerName(), item.Batch(), item.Party() ?? StringTable.DecodedString35(), DecimalRounding.FormatAmount(item.Quantity()), item.Rate().ToString(StringTable.AmountFormat()), item.Amount().ToString(StringTable.AmountFormat()), item.Discount().ToString(StringTable.AmountFormat()), item.OtherCharges().ToString(StringTable.AmountFormat()), item.Interest().ToString(StringTable.AmountFormat()));
+            dataGridView.Rows.Add(item.ItemName, item.LedgerName, item.Batch, item.Party ?? StringTable.DecodedString35(), DecimalRounding.FormatAmount(item.Quantity), item.Rate.ToString(StringTable.AmountFormat()), item.Amount.ToString(StringTable.AmountFormat()), item.Discount.ToString(StringTable.AmountFormat()), item.OtherCharges.ToString(StringTable.AmountFormat()), item.Interest.ToString(StringTable.AmountFormat()));
         }
 
         Label label = BuildSectionLabel(StringTable.TransactionsCaption());
@@ -118,8 +118,8 @@ public class BillAllocationForm : Form {
             HeaderText = StringTable.CostCentreHeader(),
             FillWeight = 10f
         });
-        foreach (BillAllocation item2 in details.SelectMany((VoucherDetail detail) => detail.Allocations() ?? new List<BillAllocation>())) {
-            dataGridView2.Rows.Add(item2.BillType(), item2.BillName(), item2.Amount().ToString(StringTable.AmountFormat()), item2.CostCentreName());
+        foreach (BillAllocation item2 in details.SelectMany((VoucherDetail detail) => detail.Allocations ?? new List<BillAllocation>())) {
+            dataGridView2.Rows.Add(item2.BillType, item2.Name, item2.Amount.ToString(StringTable.AmountFormat()), item2.Side);
         }
 
         Label label2 = BuildSectionLabel(StringTable.AllocationsCaption());

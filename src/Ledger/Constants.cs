@@ -46,12 +46,8 @@ public static class ServiceEndpoints
     public static HttpClient CreateHttpClient(TimeSpan timeout)
     {
 
-        // Short connect timeout so a dead host fails fast and the fallback kicks in quickly;
-        // request timeout still applies for the whole exchange once connected.
-        var handler = new ThrottleRetryHandler(new SocketsHttpHandler
-        {
-            ConnectTimeout = TimeSpan.FromSeconds(Math.Min(4, Math.Max(1, timeout.TotalSeconds / 2))),
-        });
+        // The request timeout applies to the whole exchange (net48's handler has no separate connect timeout).
+        var handler = new ThrottleRetryHandler(new HttpClientHandler());
         var client = new HttpClient(handler);
 
         client.Timeout = timeout;
@@ -144,7 +140,6 @@ internal sealed class ThrottleRetryHandler : DelegatingHandler
         var clone = new HttpRequestMessage(request.Method, requestUri)
         {
             Version = request.Version,
-            VersionPolicy = request.VersionPolicy,
         };
 
         foreach (var header in request.Headers)
@@ -164,9 +159,9 @@ internal sealed class ThrottleRetryHandler : DelegatingHandler
             }
         }
 
-        foreach (var option in request.Options)
+        foreach (var option in request.Properties)
         {
-            ((IDictionary<string, object>)clone.Options)[option.Key] = option.Value;
+            clone.Properties[option.Key] = option.Value;
         }
 
         return clone;

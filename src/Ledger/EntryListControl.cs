@@ -267,10 +267,10 @@ public class EntryListControl : UserControl
 			FormStyler.ShowMessageDialog(StringTable.aFj(), $"{((alreadyExact > 0) ? $"{alreadyExact}{StringTable.alC()}" : StringTable.alb())}{(skippedDuplicates ? $"{StringTable.akO()}{num}{StringTable.ako()}" : StringTable.DecodedString35())}{StringTable.akP()}", true, false);
 			return;
 		}
-		Dictionary<VoucherDetail, string> labels = toSave.ToDictionary((VoucherDetail bill) => bill, (VoucherDetail bill) => bill.LookupKey());
+		Dictionary<VoucherDetail, string> labels = toSave.ToDictionary((VoucherDetail bill) => bill, (VoucherDetail bill) => bill.LookupKey);
 		foreach (VoucherDetail item in toSave)
 		{
-			AccountClassifier.A(item, AccountClassifier.awz.A);
+			AccountClassifier.SetStatus(item, AccountClassifier.StatusKind.InProgress);
 		}
 		PersistEntries();
 		VoucherHeader? summary = null;
@@ -291,9 +291,9 @@ public class EntryListControl : UserControl
 		{
 			return;
 		}
-		bool flag = summary.c() == 0 && summary.d() == 0 && !summary.Locked();
-		string caption = (summary.Locked() ? StringTable.aFr() : (flag ? StringTable.akQ() : StringTable.aFq()));
-		string text = string.Concat(summary.Locked() ? $"{StringTable.aFp()}{summary.Weight()}{StringTable.CachedString384()}{summary.Position()}{StringTable.alD()}{StringTable.akR()}" : StringTable.DecodedString35(), $"{StringTable.akr()}{summary.B()}{StringTable.akS()}{summary.b()}{StringTable.ald()}{summary.C()}{StringTable.aks()}{summary.c()}{StringTable.alE()}{summary.D()}", (alreadyExact > 0) ? (StringTable.akT() + alreadyExact + StringTable.ale()) : StringTable.DecodedString35(), (summary.d() > 0) ? (StringTable.vn() + summary.d() + StringTable.alF() + StringTable.aku()) : StringTable.DecodedString35(), (summary.c() > 0) ? StringTable.alf() : StringTable.DecodedString35(), string.Concat(summary.Keywords().Select((string msg) => StringTable.vn() + msg)));
+		bool flag = summary.c() == 0 && summary.d() == 0 && !summary.Locked;
+		string caption = (summary.Locked ? StringTable.aFr() : (flag ? StringTable.akQ() : StringTable.aFq()));
+		string text = string.Concat(summary.Locked ? $"{StringTable.aFp()}{summary.Weight}{StringTable.CachedString384()}{summary.Position}{StringTable.alD()}{StringTable.akR()}" : StringTable.DecodedString35(), $"{StringTable.akr()}{summary.B()}{StringTable.akS()}{summary.b()}{StringTable.ald()}{summary.C()}{StringTable.aks()}{summary.c()}{StringTable.alE()}{summary.D()}", (alreadyExact > 0) ? (StringTable.akT() + alreadyExact + StringTable.ale()) : StringTable.DecodedString35(), (summary.d() > 0) ? (StringTable.vn() + summary.d() + StringTable.alF() + StringTable.aku()) : StringTable.DecodedString35(), (summary.c() > 0) ? StringTable.alf() : StringTable.DecodedString35(), string.Concat(summary.Tags.Select((string msg) => StringTable.vn() + msg)));
 		FormStyler.ShowMessageDialog(caption, text, flag, false);
 	}
 
@@ -308,11 +308,11 @@ public class EntryListControl : UserControl
 		alreadyExact = 0;
 		foreach (IGrouping<string, VoucherDetail> item in bills.GroupBy((VoucherDetail bill) => BillAllocator2.BuildInvoiceKey(bill), StringComparer.OrdinalIgnoreCase))
 		{
-			if (item.All((VoucherDetail bill) => AccountClassifier.b(bill.LookupKey())))
+			if (item.All((VoucherDetail bill) => AccountClassifier.IsPosted(bill.LookupKey)))
 			{
 				alreadyExact++;
 			}
-			else if (item.Any((VoucherDetail bill) => AccountClassifier.b(bill.LookupKey()) || AccountClassifier.C(bill.LookupKey())))
+			else if (item.Any((VoucherDetail bill) => AccountClassifier.IsPosted(bill.LookupKey) || AccountClassifier.IsFailed(bill.LookupKey)))
 			{
 				duplicates.AddRange(item);
 			}
@@ -365,7 +365,7 @@ public class EntryListControl : UserControl
 		string companyDbKey = LocalDatabase.ReadValue(StringTable.DecodedString16());
 		if (!string.IsNullOrWhiteSpace(companyDbKey))
 		{
-			LedgerQueries.SaveBillKeys(companyDbKey, GetEntries());
+			LedgerQueries.SaveVouchers(companyDbKey, GetEntries());
 		}
 	}
 
@@ -384,7 +384,7 @@ public class EntryListControl : UserControl
 	{
 		List<VoucherDetail> source = GetVisibleEntries();
 		int num = source.Select((VoucherDetail bill) => GetEntryKey(bill)).Distinct<string>(StringComparer.OrdinalIgnoreCase).Count();
-		double num2 = source.GroupBy((VoucherDetail bill) => GetEntryKey(bill), StringComparer.OrdinalIgnoreCase).Sum((IGrouping<string, VoucherDetail> group) => group.Sum((VoucherDetail bill) => bill.G() + bill.g() + bill.dms() + bill.Interest()));
+		double num2 = source.GroupBy((VoucherDetail bill) => GetEntryKey(bill), StringComparer.OrdinalIgnoreCase).Sum((IGrouping<string, VoucherDetail> group) => group.Sum((VoucherDetail bill) => bill.G() + bill.g() + bill.dms() + bill.Interest));
 		List<string> list = source.GroupBy((VoucherDetail bill) => bill.C() ?? StringTable.rl(), StringComparer.OrdinalIgnoreCase).OrderBy((IGrouping<string, VoucherDetail> group) => group.Key).Select((IGrouping<string, VoucherDetail> group) => $"{group.Key}{StringTable.CachedString583()}{group.Select((VoucherDetail bill) => GetEntryKey(bill)).Distinct(StringComparer.OrdinalIgnoreCase).Count()}").ToList();
 		string text = ((list.Count <= 0) ? StringTable.DecodedString35() : (StringTable.alL() + string.Join(StringTable.alL(), list)));
 		footerLabel.Text = StringTable.DecodedString19() + num + StringTable.all() + source.Count + StringTable.alM() + num2.ToString(StringTable.aeQ()) + text;
@@ -453,15 +453,15 @@ public class EntryListControl : UserControl
 		foreach (IGrouping<string, VoucherDetail> item in GetVisibleEntries()
 			.GroupBy((VoucherDetail bill) => GetEntryKey(bill), StringComparer.OrdinalIgnoreCase)
 			.OrderBy((IGrouping<string, VoucherDetail> g) => ParseSortDate(g.FirstOrDefault()?.B()))
-			.ThenBy((IGrouping<string, VoucherDetail> g) => g.FirstOrDefault()?.Unit()))
+			.ThenBy((IGrouping<string, VoucherDetail> g) => g.FirstOrDefault()?.Unit))
 		{
 			VoucherDetail h2 = item.First();
 			double valueOrDefault = item.Sum((VoucherDetail bill) => bill.G());
 			double num = item.Sum((VoucherDetail bill) => bill.g());
 			double num2 = item.Sum((VoucherDetail bill) => bill.dms());
-			double num3 = item.Sum((VoucherDetail bill) => bill.Interest());
+			double num3 = item.Sum((VoucherDetail bill) => bill.Interest);
 			double num4 = valueOrDefault + num + num2 + num3;
-			int index = grid.Rows.Add(h2.B(), h2.C(), h2.Unit(), h2.b(), GetDefaultGroupLabel(), $"{item.Count()}{StringTable.alm()}", StringTable.DecodedString35(), StringTable.DecodedString35(), (valueOrDefault == 0.0) ? StringTable.DecodedString35() : valueOrDefault.ToString(StringTable.aeQ()), (num == 0.0) ? StringTable.DecodedString35() : num.ToString(StringTable.aeQ()), (num2 == 0.0) ? StringTable.DecodedString35() : num2.ToString(StringTable.aeQ()), (num3 == 0.0) ? StringTable.DecodedString35() : num3.ToString(StringTable.aeQ()), (num4 == 0.0) ? StringTable.DecodedString35() : num4.ToString(StringTable.aeQ()), h2.LookupKey());
+			int index = grid.Rows.Add(h2.B(), h2.C(), h2.Unit, h2.b(), GetDefaultGroupLabel(), $"{item.Count()}{StringTable.alm()}", StringTable.DecodedString35(), StringTable.DecodedString35(), (valueOrDefault == 0.0) ? StringTable.DecodedString35() : valueOrDefault.ToString(StringTable.aeQ()), (num == 0.0) ? StringTable.DecodedString35() : num.ToString(StringTable.aeQ()), (num2 == 0.0) ? StringTable.DecodedString35() : num2.ToString(StringTable.aeQ()), (num3 == 0.0) ? StringTable.DecodedString35() : num3.ToString(StringTable.aeQ()), (num4 == 0.0) ? StringTable.DecodedString35() : num4.ToString(StringTable.aeQ()), h2.LookupKey);
 			DataGridViewRow dataGridViewRow = grid.Rows[index];
 			dataGridViewRow.Tag = new RowTag
 			{
@@ -471,7 +471,7 @@ public class EntryListControl : UserControl
 			};
 			((DataGridViewBand)dataGridViewRow).DefaultCellStyle.BackColor = FormStyler.SandColor;
 			((DataGridViewBand)dataGridViewRow).DefaultCellStyle.Font = groupRowFont;
-			ColorStatusCell(dataGridViewRow, h2.LookupKey());
+			ColorStatusCell(dataGridViewRow, h2.LookupKey);
 		}
 	}
 
@@ -489,7 +489,7 @@ public class EntryListControl : UserControl
 		string? text = searchBox?.Text?.Trim();
 		if (!string.IsNullOrWhiteSpace(text))
 		{
-			HashSet<string> billKeys = list.Where((VoucherDetail bill) => TextNormalizer.ContainsNormalized(bill.b(), text) || TextNormalizer.ContainsNormalized(bill.Unit(), text) || TextNormalizer.ContainsNormalized(bill.D(), text) || TextNormalizer.ContainsNormalized(bill.C(), text) || TextNormalizer.ContainsNormalized(bill.B(), text) || TextNormalizer.ContainsNormalized(bill.c(), text) || TextNormalizer.ContainsNormalized(bill.Batch(), text) || TextNormalizer.ContainsNormalized(bill.Currency(), text) || TextNormalizer.ContainsNormalized(bill.LookupKey(), text)).Select((VoucherDetail bill) => GetEntryKey(bill)).ToHashSet(StringComparer.OrdinalIgnoreCase);
+			HashSet<string> billKeys = list.Where((VoucherDetail bill) => TextNormalizer.ContainsNormalized(bill.b(), text) || TextNormalizer.ContainsNormalized(bill.Unit, text) || TextNormalizer.ContainsNormalized(bill.D(), text) || TextNormalizer.ContainsNormalized(bill.C(), text) || TextNormalizer.ContainsNormalized(bill.B(), text) || TextNormalizer.ContainsNormalized(bill.c(), text) || TextNormalizer.ContainsNormalized(bill.Batch, text) || TextNormalizer.ContainsNormalized(bill.Currency, text) || TextNormalizer.ContainsNormalized(bill.LookupKey, text)).Select((VoucherDetail bill) => GetEntryKey(bill)).ToHashSet(StringComparer.OrdinalIgnoreCase);
 			list = list.Where((VoucherDetail bill) => billKeys.Contains(GetEntryKey(bill))).ToList();
 		}
 		return list;
@@ -545,11 +545,11 @@ public class EntryListControl : UserControl
 		{
 			return string.Empty;
 		}
-		if (!string.IsNullOrWhiteSpace(bill.Tag()))
+		if (!string.IsNullOrWhiteSpace(bill.Tag))
 		{
-			return bill.Tag();
+			return bill.Tag;
 		}
-		return string.Join(StringTable.DecodedString222(), bill.Unit() ?? StringTable.DecodedString35(), bill.a() ?? StringTable.DecodedString35(), bill.b() ?? StringTable.DecodedString35(), bill.C() ?? StringTable.DecodedString35());
+		return string.Join(StringTable.DecodedString222(), bill.Unit ?? StringTable.DecodedString35(), bill.a() ?? StringTable.DecodedString35(), bill.b() ?? StringTable.DecodedString35(), bill.C() ?? StringTable.DecodedString35());
 	}
 
 	/// <summary>

@@ -114,7 +114,7 @@ public class GroupedSelectionPanel : UserControl
         }
         ProgressDialog.ProgressOutcome syncResult = ProgressDialog.ShowProgress(this, StringTable.SyncProgressTitle(), 3, (pr, ct) =>
         {
-            List<LedgerEntry> entries = FeedImporter.ImportFeed(workFolderRaw, pr, ct);
+            List<LedgerEntry> entries = App.Accounting.FeedImporter.ImportFeed(workFolderRaw, pr, ct);
             int mainCount = entries.Count(e => string.IsNullOrWhiteSpace(e.Region));
             int childCount = entries.Count - mainCount;
             return (mainCount, childCount);
@@ -142,13 +142,7 @@ public class GroupedSelectionPanel : UserControl
 
             var (mainCount, childCount) = s3;
             string afu = StringTable.SyncDoneTitle();
-            var stN = new DefaultInterpolatedStringHandler(52, 2);
-            stN.AppendLiteral(StringTable.SyncSummaryPrefix());
-            stN.AppendFormatted(mainCount);
-            stN.AppendLiteral(StringTable.SyncSummaryMiddle());
-            stN.AppendFormatted(childCount);
-            stN.AppendLiteral(StringTable.SyncSummarySuffix());
-            FormStyler.ShowMessageDialog(afu, stN.ToStringAndClear(), true, false);
+            FormStyler.ShowMessageDialog(afu, StringTable.SyncSummaryPrefix() + mainCount + StringTable.SyncSummaryMiddle() + childCount + StringTable.SyncSummarySuffix(), true, false);
         }
 
         ApplyFilter();

@@ -4,6 +4,7 @@ using System;
 using System.Drawing;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using LicenseClient = Allocation.LicenseClient;
 
 namespace Ledger
 {

@@ -137,23 +137,23 @@ namespace Ledger
             var recordTotals = new System.Collections.Generic.Dictionary<string, double>(System.StringComparer.OrdinalIgnoreCase);
             foreach (var record in records)
             {
-                if (string.IsNullOrWhiteSpace(record.Key)) continue;
+                if (string.IsNullOrWhiteSpace(record.PartyName)) continue;
                 var isPositive = System.String.Equals(record.Notes, StringTable.CachedString354(), System.StringComparison.OrdinalIgnoreCase);
-                recordTotals.TryGetValue(record.Key, out var signed);
-                recordTotals[record.Key] = signed + (isPositive ? record.Amount : -record.Amount);
+                recordTotals.TryGetValue(record.PartyName, out var signed);
+                recordTotals[record.PartyName] = signed + (isPositive ? record.Amount : -record.Amount);
             }
 
             differences = new System.Collections.Generic.Dictionary<string, double>(System.StringComparer.OrdinalIgnoreCase);
             foreach (var entry in entries)
             {
-                recordTotals.TryGetValue(entry.Key, out var recorded);
+                recordTotals.TryGetValue(entry.PartyName, out var recorded);
                 var delta = entry.Total - recorded;
-                if (System.Math.Abs(delta) > 0.005) differences[entry.Key] = delta;
+                if (System.Math.Abs(delta) > 0.005) differences[entry.PartyName] = delta;
             }
 
             recordKeys.Clear();
             foreach (var record in records)
-                if (!string.IsNullOrWhiteSpace(record.Key)) recordKeys.Add(record.Key);
+                if (!string.IsNullOrWhiteSpace(record.PartyName)) recordKeys.Add(record.PartyName);
 
             RenderRows();
         }
@@ -161,7 +161,7 @@ namespace Ledger
         private void AcceptAll()
         {
             foreach (var entry in entries.Where(HasRecords))
-                expandedKeys.Add(entry.Key);
+                expandedKeys.Add(entry.PartyName);
             RenderRows();
         }
 
@@ -172,10 +172,10 @@ namespace Ledger
         }
 
         // Строку можно отметить, только если по её счёту есть операции
-        private bool HasRecords(LedgerSummary entry) => entry != null && recordKeys.Contains(entry.Key ?? StringTable.DecodedString35());
+        private bool HasRecords(LedgerSummary entry) => entry != null && recordKeys.Contains(entry.PartyName ?? StringTable.DecodedString35());
 
         private static bool IsHighlighted(LedgerSummary entry)
-            => System.String.Equals(entry.Note, StringTable.HighlightStatus(), System.StringComparison.OrdinalIgnoreCase);
+            => System.String.Equals(entry.Status, StringTable.HighlightStatus(), System.StringComparison.OrdinalIgnoreCase);
 
         // Задать веса колонок заранее, без автоподбора ширины по строкам
         private void ApplyColumnWidths()
@@ -205,11 +205,11 @@ namespace Ledger
         {
             System.Comparison<LedgerSummary> comparison = sortColumn switch
             {
-                LabelColumn => (x, y) => string.Compare(x.Label ?? StringTable.DecodedString35(), y.Label ?? StringTable.DecodedString35(), System.StringComparison.OrdinalIgnoreCase),
-                KeyColumn => (x, y) => string.Compare(x.Key ?? StringTable.DecodedString35(), y.Key ?? StringTable.DecodedString35(), System.StringComparison.OrdinalIgnoreCase),
+                LabelColumn => (x, y) => string.Compare(x.Source ?? StringTable.DecodedString35(), y.Source ?? StringTable.DecodedString35(), System.StringComparison.OrdinalIgnoreCase),
+                KeyColumn => (x, y) => string.Compare(x.PartyName ?? StringTable.DecodedString35(), y.PartyName ?? StringTable.DecodedString35(), System.StringComparison.OrdinalIgnoreCase),
                 QuantityColumn => (x, y) => x.Quantity.CompareTo(y.Quantity),
                 PriceColumn => (x, y) => x.UnitPrice.CompareTo(y.UnitPrice),
-                NoteColumn => (x, y) => string.Compare(x.Note ?? StringTable.DecodedString35(), y.Note ?? StringTable.DecodedString35(), System.StringComparison.OrdinalIgnoreCase),
+                NoteColumn => (x, y) => string.Compare(x.Status ?? StringTable.DecodedString35(), y.Status ?? StringTable.DecodedString35(), System.StringComparison.OrdinalIgnoreCase),
                 _ => (x, y) => 0
             };
             entries.Sort((x, y) => sortAscending ? comparison(x, y) : -comparison(x, y));
@@ -236,14 +236,14 @@ namespace Ledger
                 grid.Rows.Clear();
                 int highlightedCount = 0, markableCount = 0;
                 var filter = filterBox?.Text?.Trim() ?? StringTable.DecodedString35();
-                var visible = string.IsNullOrEmpty(filter) ? entries : entries.Where(m => Matches(m.Key, filter) || Matches(m.Label, filter) || Matches(m.Note, filter)).ToList();
+                var visible = string.IsNullOrEmpty(filter) ? entries : entries.Where(m => Matches(m.PartyName, filter) || Matches(m.Source, filter) || Matches(m.Status, filter)).ToList();
                 foreach (var entry in visible)
                 {
-                    bool markable = HasRecords(entry), highlighted = IsHighlighted(entry), hasDelta = differences.TryGetValue(entry.Key, out var delta);
-                    bool expanded = markable && expandedKeys.Contains(entry.Key);
-                    int index = grid.Rows.Add(new object[] { markable ? (expanded ? StringTable.AcceptedMark() : StringTable.PendingMark()) : StringTable.DecodedString35(), entry.Label, entry.Key, System.Math.Abs(entry.Quantity) > 0.005 ? (object)entry.Quantity : StringTable.DecodedString35(), System.Math.Abs(entry.UnitPrice) > 0.005 ? (object)entry.UnitPrice : StringTable.DecodedString35(), entry.Note ?? StringTable.EmptyNoteText() });
+                    bool markable = HasRecords(entry), highlighted = IsHighlighted(entry), hasDelta = differences.TryGetValue(entry.PartyName, out var delta);
+                    bool expanded = markable && expandedKeys.Contains(entry.PartyName);
+                    int index = grid.Rows.Add(new object[] { markable ? (expanded ? StringTable.AcceptedMark() : StringTable.PendingMark()) : StringTable.DecodedString35(), entry.Source, entry.PartyName, System.Math.Abs(entry.Quantity) > 0.005 ? (object)entry.Quantity : StringTable.DecodedString35(), System.Math.Abs(entry.UnitPrice) > 0.005 ? (object)entry.UnitPrice : StringTable.DecodedString35(), entry.Status ?? StringTable.EmptyNoteText() });
                     var row = grid.Rows[index];
-                    row.Tag = new RowTag { Kind = RowKind.Item, Key = entry.Key, Entry = entry };
+                    row.Tag = new RowTag { Kind = RowKind.Item, Key = entry.PartyName, Entry = entry };
                     if (highlighted) { highlightedCount++; row.DefaultCellStyle.BackColor = FormStyler.GridBackground; row.DefaultCellStyle.ForeColor = FormStyler.TextColor; row.Cells[StringTable.KeyColumnName()].Style.Font = boldFont; row.Cells[StringTable.KeyColumnName()].Style.ForeColor = FormStyler.TextColor; }
                     else { row.DefaultCellStyle.BackColor = index % 2 == 0 ? FormStyler.AlternateRowColor : FormStyler.WhiteColor; row.DefaultCellStyle.ForeColor = FormStyler.TextColor; }
                     if (hasDelta) { row.DefaultCellStyle.BackColor = FormStyler.WarningTint; row.Cells[StringTable.KeyColumnName()].Style.ForeColor = FormStyler.TextColor; row.Cells[StringTable.KeyColumnName()].Style.Font = boldFont; row.Cells[StringTable.KeyColumnName()].ToolTipText = $"{StringTable.DifferenceTooltipPrefix()}{System.Math.Abs(delta).ToString(StringTable.AmountFormat())}{StringTable.DecodedString37()}{(delta > 0 ? StringTable.GetString945() : StringTable.GetString944())}{StringTable.DifferenceTooltipSuffix()}"; }
@@ -263,19 +263,19 @@ namespace Ledger
         private void AddDetailRows(LedgerSummary entry)
         {
             var total = entry.Total;
-            var entryRecords = records.Where(m => System.String.Equals(m.Key, entry.Key, System.StringComparison.OrdinalIgnoreCase)).ToList();
+            var entryRecords = records.Where(m => System.String.Equals(m.PartyName, entry.PartyName, System.StringComparison.OrdinalIgnoreCase)).ToList();
 
             double recordedSum = 0;
             var added = false;
-            AddDetailHeader(entry.Key);
+            AddDetailHeader(entry.PartyName);
             foreach (var record in entryRecords)
             {
                 var amount = record.Amount;
                 var sign = System.String.Equals(record.Notes, StringTable.CachedString354(), System.StringComparison.OrdinalIgnoreCase) ? StringTable.GetString945() : StringTable.GetString944();
                 recordedSum += sign == StringTable.GetString945() ? amount : -amount;
-                int index = grid.Rows.Add(new object[] { StringTable.DecodedString35(), StringTable.DecodedString35(), record.Reference, FormatDate(record.Date), amount, sign });
+                int index = grid.Rows.Add(new object[] { StringTable.DecodedString35(), StringTable.DecodedString35(), record.LedgerName, FormatDate(record.GroupName), amount, sign });
                 var row = grid.Rows[index];
-                row.Tag = new RowTag { Kind = RowKind.Detail, Key = entry.Key };
+                row.Tag = new RowTag { Kind = RowKind.Detail, Key = entry.PartyName };
                 StyleDetailRow(row, StringTable.DetailRowStyle(), sign);
                 added = true;
             }
@@ -287,7 +287,7 @@ namespace Ledger
                 var sign = difference > 0 ? StringTable.GetString945() : StringTable.GetString944();
                 int index = grid.Rows.Add(new object[] { StringTable.DecodedString35(), StringTable.DecodedString35(), StringTable.GetString947(), StringTable.DecodedString35(), System.Math.Abs(difference), sign });
                 var row = grid.Rows[index];
-                row.Tag = new RowTag { Kind = RowKind.Detail, Key = entry.Key };
+                row.Tag = new RowTag { Kind = RowKind.Detail, Key = entry.PartyName };
                 StyleDetailRow(row, StringTable.DifferenceRowStyle(), sign);
                 added = true;
             }
@@ -296,7 +296,7 @@ namespace Ledger
                 var sign = total > 0 ? StringTable.GetString945() : total < 0 ? StringTable.GetString944() : StringTable.ZeroSign();
                 int index = grid.Rows.Add(new object[] { StringTable.DecodedString35(), StringTable.DecodedString35(), StringTable.TotalRowText(), StringTable.DecodedString35(), System.Math.Abs(total), sign });
                 var row = grid.Rows[index];
-                row.Tag = new RowTag { Kind = RowKind.Total, Key = entry.Key };
+                row.Tag = new RowTag { Kind = RowKind.Total, Key = entry.PartyName };
                 StyleDetailRow(row, StringTable.TotalRowStyle(), sign);
             }
         }
@@ -394,7 +394,7 @@ namespace Ledger
 
         private bool HasDifference(LedgerSummary entry)
         {
-            return differences.ContainsKey(entry.Key);
+            return differences.ContainsKey(entry.PartyName);
         }
     }
 }

@@ -89,13 +89,13 @@ public class LedgerUsageView : System.Windows.Forms.UserControl
         List<UsageSummaryRow> list = ((from row in ledgerUsageSnapshot.Rows
             select new UsageSummaryRow
             {
-                Name = (row.Name ?? StringTable.DecodedString35()),
-                Allotted = row.Allotted,
-                Capacity = row.Capacity,
-                Used = row.Used,
-                Remaining = System.Math.Max(row.Allotted - row.Used, 0.0),
-                Overage = ((row.Used > row.Allotted) ? (row.Used - row.Allotted) : 0.0),
-                UsagePercent = ((row.Capacity <= 0.0) ? 0.0 : System.Math.Round(row.Used / row.Capacity * 100.0, 2))
+                Name = (row.LedgerName ?? StringTable.DecodedString35()),
+                Allotted = row.DebitUsage,
+                Capacity = row.CreditUsage,
+                Used = row.TotalVch,
+                Remaining = System.Math.Max(row.DebitUsage - row.TotalVch, 0.0),
+                Overage = ((row.TotalVch > row.DebitUsage) ? (row.TotalVch - row.DebitUsage) : 0.0),
+                UsagePercent = ((row.CreditUsage <= 0.0) ? 0.0 : System.Math.Round(row.TotalVch / row.CreditUsage * 100.0, 2))
             }).OrderByDescending((UsageSummaryRow row) => row.Overage).ThenBy((UsageSummaryRow row) => row.Remaining)).ToList();
         using (FormStyler.SuspendGridLayout(grid))
         {
@@ -143,8 +143,8 @@ public class LedgerUsageView : System.Windows.Forms.UserControl
             warningLabel.Height = 0;
             warningLabel.Visible = false;
         }
-        int totalCount = ledgerUsageSnapshot.UsageCount + ledgerUsageSnapshot.MaxUsage;
-        statusLabel.Text = string.Format("{0}{1}{2}{3}{4}{5}", StringTable.SummaryPrefix(), ledgerUsageSnapshot.UsageCount, StringTable.SummaryMiddle(), ledgerUsageSnapshot.MaxUsage, StringTable.SummarySuffix(), totalCount);
+        int totalCount = ledgerUsageSnapshot.TotalCount + ledgerUsageSnapshot.MaxUsage;
+        statusLabel.Text = string.Format("{0}{1}{2}{3}{4}{5}", StringTable.SummaryPrefix(), ledgerUsageSnapshot.TotalCount, StringTable.SummaryMiddle(), ledgerUsageSnapshot.MaxUsage, StringTable.SummarySuffix(), totalCount);
     }
 
     void OnRowPrePaint(object? sender, System.Windows.Forms.DataGridViewRowPrePaintEventArgs e)

@@ -410,7 +410,7 @@ namespace Ledger
             Controls.Add(sidebar);
 
             DataLoader.SymbolPicker = PickPair;
-            FeedImporter.NameResolver = PickTriple;
+            Allocation.FeedImporter.NameResolver = PickTriple;
             FormClosing += OnFormClosing;
 
             LoadCompanies();

@@ -23,7 +23,7 @@ namespace Ledger
             var flow = new FlowLayoutPanel{Dock=DockStyle.Top,AutoSize=true,FlowDirection=FlowDirection.TopDown,WrapContents=false,Width=960};
             var servicePanel = FormStyler.CreateCardPanel(StringTable.aln(), 920, 208);
             _txtCp = AddTextBox(servicePanel, StringTable.alO(), SecureSettings.LoadPrimaryValue(), 0);
-            _lastBackupLabel = new Label { Text = global::App.Accounting.r.e(), AutoSize = false, Width = 860, Height = 28, Location = new Point(24, 78), ForeColor = FormStyler.SubtextColor, Font = FormStyler.CaptionFont };
+            _lastBackupLabel = new Label { Text = LicenseInfo.GetStatusText(), AutoSize = false, Width = 860, Height = 28, Location = new Point(24, 78), ForeColor = FormStyler.SubtextColor, Font = FormStyler.CaptionFont };
             servicePanel.Controls.Add(_lastBackupLabel);
             _btnBackupNow = CreateButton(StringTable.alo(), new Point(24, 110), OnActivateClicked, FormStyler.AccentColor); servicePanel.Controls.Add(_btnBackupNow);
             servicePanel.Controls.Add(CreateButton(StringTable.alP(), new Point(170, 110), OnRefreshLicenseClicked, FormStyler.AccentColor));
@@ -62,7 +62,7 @@ namespace Ledger
             for (int hw = rh; hw < _heavenPanel.Controls.Count; hw++) _heavenUiControls.Add(_heavenPanel.Controls[hw]);
             UpdateHeavenPanel();
             var togglePanel = FormStyler.CreateCardPanel(StringTable.aMA(), 920, 150);
-            _watchFolderCheck=new CheckBox{Text=StringTable.aMa(), Location=new Point(24,48), AutoSize=true, ForeColor=FormStyler.TextColor, Font=FormStyler.BodyFont, Checked=global::App.Accounting.A.dcr()};
+            _watchFolderCheck=new CheckBox{Text=StringTable.aMa(), Location=new Point(24,48), AutoSize=true, ForeColor=FormStyler.TextColor, Font=FormStyler.BodyFont, Checked=AutoSyncScheduler.Enabled};
             togglePanel.Controls.Add(_watchFolderCheck);
             togglePanel.Controls.Add(new Label{Text=StringTable.aMB(),Location=new Point(24,80),Size=new Size(860,44),ForeColor=FormStyler.DisabledTextColor,Font=FormStyler.CaptionFont});
             var saveButton=FormStyler.CreateSecondaryButton(StringTable.aMb(),OnSaveClicked);
@@ -80,7 +80,7 @@ namespace Ledger
                 if(!Visible)return;
                 UpdateMcpStatus();
                 _txtCp.Text=SecureSettings.LoadPrimaryValue();
-                _watchFolderCheck.Checked=global::App.Accounting.A.dcr();
+                _watchFolderCheck.Checked=AutoSyncScheduler.Enabled;
                 CaptureOriginalValues();
             };
             _mcpPanel=mcpPanel;
@@ -198,7 +198,7 @@ namespace Ledger
 
         private void UpdateMcpStatus()
         {
-            bool m=McpInstaller.IsStorageReady();bool p=McpInstaller.ExecutableExists();if(!p){_mcpStatusLabel.Text=StringTable.GetString987();_mcpStatusLabel.ForeColor=FormStyler.DangerColor;}else if(!m){_mcpStatusLabel.Text=StringTable.aME();_mcpStatusLabel.ForeColor=FormStyler.SubtextColor;}else{_mcpStatusLabel.Text=StringTable.aMe();_mcpStatusLabel.ForeColor=FormStyler.SubtextColor;}
+            bool m=McpInstaller.IsStorageReady;bool p=McpInstaller.ExecutableExists;if(!p){_mcpStatusLabel.Text=StringTable.GetString987();_mcpStatusLabel.ForeColor=FormStyler.DangerColor;}else if(!m){_mcpStatusLabel.Text=StringTable.aME();_mcpStatusLabel.ForeColor=FormStyler.SubtextColor;}else{_mcpStatusLabel.Text=StringTable.aMe();_mcpStatusLabel.ForeColor=FormStyler.SubtextColor;}
             _btnMcpSetup.Enabled=p;
             var status=McpInstaller.GetStatus();
             bool canRemove=status==McpInstaller.InstallState.Registered||status==McpInstaller.InstallState.Unregistered||McpInstaller.IsRegistered();
@@ -229,11 +229,11 @@ namespace Ledger
 
         private void UpdateLicenseStatus()
         {
-            if(_lastBackupLabel==null)return;string text=global::App.Accounting.r.e();DateTime? expiry=global::App.Accounting.r.g();int? daysLeft=expiry.HasValue?(int?)(expiry.Value-DateTime.Today).Days:null;bool tooClose=daysLeft.HasValue&&daysLeft.Value<=30;
+            if(_lastBackupLabel==null)return;string text=LicenseInfo.GetStatusText();DateTime? expiry=LicenseInfo.GetExpiryDate();int? daysLeft=expiry.HasValue?(int?)(expiry.Value-DateTime.Today).Days:null;bool tooClose=daysLeft.HasValue&&daysLeft.Value<=30;
             if(tooClose)text=text+(daysLeft.Value<0?StringTable.aMF():StringTable.aEw()+daysLeft+StringTable.aCp()+(daysLeft.GetValueOrDefault()==1?StringTable.DecodedString35():StringTable.DecodedString50())+StringTable.aMf());
-            var state=global::App.Accounting.r.E();_lastBackupLabel.Text=text;
-            _lastBackupLabel.ForeColor=state.A()?(state.b()<=TimeSpan.FromDays(1)?FormStyler.DangerColor:FormStyler.WarningColor):tooClose?FormStyler.WarningColor:FormStyler.SubtextColor;
-            if(_btnBackupNow!=null){bool backupFolder=!string.IsNullOrEmpty(global::App.Accounting.r.G());_btnBackupNow.Text=backupFolder?StringTable.alo():StringTable.aMG();_btnBackupNow.BackColor=tooClose?FormStyler.WarningColor:FormStyler.AccentColor;}
+            var state=LicenseInfo.GetTrialStatus();_lastBackupLabel.Text=text;
+            _lastBackupLabel.ForeColor=state.IsActive?(state.Remaining<=TimeSpan.FromDays(1)?FormStyler.DangerColor:FormStyler.WarningColor):tooClose?FormStyler.WarningColor:FormStyler.SubtextColor;
+            if(_btnBackupNow!=null){bool backupFolder=!string.IsNullOrEmpty(LicenseInfo.GetLicenseKey());_btnBackupNow.Text=backupFolder?StringTable.alo():StringTable.aMG();_btnBackupNow.BackColor=tooClose?FormStyler.WarningColor:FormStyler.AccentColor;}
         }
 
         private Button CreateButton(string t, Point p, EventHandler h, Color c)
@@ -250,7 +250,7 @@ namespace Ledger
         {
             if(_heavenEnabledCheck!=null&&_heavenEnabledCheck.Checked!=WageSettings.IsWagesEnabled(null))WageSettings.SetWagesEnabled(_heavenEnabledCheck.Checked,null);
             if(_chkCod!=null&&_chkCod.Checked!=BillAllocator2.IsTraceEnabled(null))BillAllocator2.SetTraceEnabled(_chkCod.Checked,null);
-            if(_watchFolderCheck!=null&&_watchFolderCheck.Checked!=global::App.Accounting.A.dcr())global::App.Accounting.A.dcr(_watchFolderCheck.Checked);
+            if(_watchFolderCheck!=null&&_watchFolderCheck.Checked!=AutoSyncScheduler.Enabled)AutoSyncScheduler.Enabled=_watchFolderCheck.Checked;
             SecureSettings.SavePrimaryValue(_txtCp.Text.Trim());ServiceGateway.ServiceUrl=SecureSettings.LoadPrimaryValue();SVal(StringTable.DecodedString8(),_nudVat.Value.ToString(CultureInfo.InvariantCulture));SVal(StringTable.Wa(),_nudCeiling.Value.ToString(CultureInfo.InvariantCulture));
             if(_cmbTimeZone!=null)CashLedger.SetLedger(_cmbTimeZone.Text,null);
             SaveV(StringTable.qJ(),_accountOwnerCombo);SaveV(StringTable.qj(),_assetOwnerCombo);SaveV(StringTable.qK(),_liabilityOwnerCombo);
@@ -295,7 +295,7 @@ namespace Ledger
         public void RevertChanges()
         {
             _suppressDirtyEvents=true;
-            try{ReloadSettings();_txtCp.Text=SecureSettings.LoadPrimaryValue();if(_watchFolderCheck!=null)_watchFolderCheck.Checked=global::App.Accounting.A.dcr();}
+            try{ReloadSettings();_txtCp.Text=SecureSettings.LoadPrimaryValue();if(_watchFolderCheck!=null)_watchFolderCheck.Checked=AutoSyncScheduler.Enabled;}
             finally{_suppressDirtyEvents=false;}UpdateHeavenPanel();
             CaptureOriginalValues();
         }
@@ -323,7 +323,7 @@ namespace Ledger
 
         private void OnRefreshLicenseClicked(object s, EventArgs e)
         {
-            global::App.Accounting.r.d();(FindForm() as MainForm)?.UpdateExpiryBar();UpdateLicenseStatus();
+            LicenseInfo.Refresh();(FindForm() as MainForm)?.UpdateExpiryBar();UpdateLicenseStatus();
         }
 
         private void OnSaveServiceUrlClicked(object s,EventArgs e)
@@ -340,7 +340,7 @@ namespace Ledger
             if(string.IsNullOrWhiteSpace(csv)){MessageBox.Show(StringTable.aML(),StringTable.aen(),MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}
             try
             {
-                var inf=FeedImporter.Import(csv);if(!inf.IsEnabled){MessageBox.Show(StringTable.aMl()+inf.SourceFile,StringTable.CachedString582(),MessageBoxButtons.OK,MessageBoxIcon.Error);return;}
+                var inf=Allocation.FeedImporter.Import(csv);if(!inf.IsEnabled){MessageBox.Show(StringTable.aMl()+inf.SourceFile,StringTable.CachedString582(),MessageBoxButtons.OK,MessageBoxIcon.Error);return;}
                 bool multiple=inf.IncludedLedgers.Count>1||inf.ExcludedLedgers.Count>1||inf.IncludedTaxCodes.Count>1;
                 string acc=inf.SheetName,ast=inf.DateColumn,lia=inf.AmountColumn;
                 if(multiple){var picked=SelectionDialog.Show(this,inf.IncludedLedgers.Count>0?inf.IncludedLedgers:new List<string>{inf.SheetName??StringTable.DecodedString35()},inf.ExcludedLedgers.Count>0?inf.ExcludedLedgers:new List<string>{inf.DateColumn??StringTable.DecodedString35()},inf.IncludedTaxCodes.Count>0?inf.IncludedTaxCodes:new List<string>{inf.AmountColumn??StringTable.DecodedString35()},acc,ast,lia);if(!string.IsNullOrWhiteSpace(picked.Item1))acc=picked.Item1;if(!string.IsNullOrWhiteSpace(picked.Item2))ast=picked.Item2;if(!string.IsNullOrWhiteSpace(picked.Item3))lia=picked.Item3;}

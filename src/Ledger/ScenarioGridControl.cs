@@ -178,11 +178,11 @@ namespace Ledger
             SortedSet<string> currencies = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (TrialBalance row in rows)
             {
-                foreach (string key in row.Balances().Keys)
+                foreach (string key in row.Balances.Keys)
                 {
                     currencies.Add(key);
                 }
-                foreach (string key in row.Totals().Keys)
+                foreach (string key in row.Totals.Keys)
                 {
                     currencies.Add(key);
                 }
@@ -221,8 +221,8 @@ namespace Ledger
                 grid.Rows.Clear();
                 foreach (TrialBalance row in rows)
                 {
-                    row.D(RoundToTens(SumWithRates(row.B(), row.b(), row.C(), row.Balances(), rates)));
-                    row.d(RoundToTens(SumWithRates(row.c(), row.D(), row.d(), row.Totals(), rates)));
+                    row.D(RoundToTens(SumWithRates(row.B(), row.b(), row.C(), row.Balances, rates)));
+                    row.d(RoundToTens(SumWithRates(row.c(), row.D(), row.d(), row.Totals, rates)));
                     AddRow(row, currencies);
                 }
             }
@@ -254,20 +254,20 @@ namespace Ledger
             gridRow.Cells[index++].Value = FormatCell(row.C());
             foreach (string currency in currencies)
             {
-                gridRow.Cells[index++].Value = row.Balances().TryGetValue(currency, out double amount) ? FormatCell(amount) : StringTable.DecodedString35();
+                gridRow.Cells[index++].Value = row.Balances.TryGetValue(currency, out double amount) ? FormatCell(amount) : StringTable.DecodedString35();
             }
-            gridRow.Cells[index++].Value = FormatTotal(row.Rate());
+            gridRow.Cells[index++].Value = FormatTotal(row.Rate);
             gridRow.Cells[index++].Value = FormatCell(row.c());
             gridRow.Cells[index++].Value = FormatCell(row.D());
             gridRow.Cells[index++].Value = FormatCell(row.d());
             foreach (string currency in currencies)
             {
-                gridRow.Cells[index++].Value = row.Totals().TryGetValue(currency, out double amount) ? FormatCell(amount) : StringTable.DecodedString35();
+                gridRow.Cells[index++].Value = row.Totals.TryGetValue(currency, out double amount) ? FormatCell(amount) : StringTable.DecodedString35();
             }
-            gridRow.Cells[index++].Value = FormatTotal(row.Tax());
-            gridRow.Cells[index++].Value = row.Currency();
+            gridRow.Cells[index++].Value = FormatTotal(row.Tax);
+            gridRow.Cells[index++].Value = row.Currency;
             grid.Rows.Add(gridRow);
-            if (row.Currency() == StringTable.CachedString497())
+            if (row.Currency == StringTable.CachedString497())
             {
                 grid.Rows[grid.Rows.Count - 1].Cells[StringTable.DecodedString77()].Style.ForeColor = FormStyler.AccentColor;
             }
@@ -292,17 +292,17 @@ namespace Ledger
             }
             var weights = ReadRates();
             var outcome = ProgressDialog.ShowIndeterminateProgress(this, $"{StringTable.aOu()}{monthName}{StringTable.DecodedString37()}{year}",
-                (progress, token) => ReportBuilder.BuildMonthReport(scenario, month, year, weights));
-            if (outcome.Cancelled())
+                (progress, token) => App.Accounting.ReportBuilder.BuildMonthReport(scenario, month, year, weights));
+            if (outcome.Cancelled)
             {
                 return;
             }
-            if (outcome.IsFaulted())
+            if (outcome.IsFaulted)
             {
-                FormStyler.ShowMessageDialog(StringTable.aOV(), outcome.ErrorMessage(), false, false);
+                FormStyler.ShowMessageDialog(StringTable.aOV(), outcome.ErrorMessage, false, false);
                 return;
             }
-            if (outcome.Result() is not List<TrialBalance> rows)
+            if (outcome.Result is not List<TrialBalance> rows)
             {
                 return;
             }
@@ -320,7 +320,7 @@ namespace Ledger
                 MessageBox.Show(StringTable.SA());
                 return;
             }
-            LedgerQueries.SaveBillKeys(scenario, ReadRows());
+            LedgerQueries.SaveValuations(scenario, ReadRows());
             FormStyler.ShowMessageDialog(StringTable.aMK(), $"{StringTable.aOX()}{grid.Rows.Count}{StringTable.aOx()}", true, false);
         }
 
@@ -353,9 +353,9 @@ namespace Ledger
                 MessageBox.Show(StringTable.aOZ());
                 return;
             }
-            int skippedCount = rows.Count(row => AccountClassifier.b(row.Currency()));
-            var flagged = rows.Where(row => AccountClassifier.C(row.Currency())).ToList();
-            var activeItems = rows.Where(row => !AccountClassifier.b(row.Currency()) && !AccountClassifier.C(row.Currency())).ToList();
+            int skippedCount = rows.Count(row => AccountClassifier.IsPosted(row.Currency));
+            var flagged = rows.Where(row => AccountClassifier.IsFailed(row.Currency)).ToList();
+            var activeItems = rows.Where(row => !AccountClassifier.IsPosted(row.Currency) && !AccountClassifier.IsFailed(row.Currency)).ToList();
             if (flagged.Count > 0)
             {
                 DialogResult answer = MessageBox.Show(this,
@@ -384,22 +384,22 @@ namespace Ledger
                 return;
             }
             var outcome = ProgressDialog.ShowIndeterminateProgress(this, StringTable.aof(),
-                (progress, token) => ReportBuilder.CreateMonthResult(scenario, sourceOne, sourceOneKey, sourceTwo, sourceTwoKey, activeItems, weights));
-            if (outcome.Cancelled())
+                (progress, token) => App.Accounting.ReportBuilder.CreateMonthResult(scenario, sourceOne, sourceOneKey, sourceTwo, sourceTwoKey, activeItems, weights));
+            if (outcome.Cancelled)
             {
                 return;
             }
-            if (outcome.IsFaulted())
+            if (outcome.IsFaulted)
             {
-                FormStyler.ShowMessageDialog(StringTable.aFU(), outcome.ErrorMessage(), false, false);
+                FormStyler.ShowMessageDialog(StringTable.aFU(), outcome.ErrorMessage, false, false);
                 return;
             }
-            if (outcome.Result() is not VoucherHeader header)
+            if (outcome.Result is not VoucherHeader header)
             {
                 return;
             }
             var statusByName = activeItems.GroupBy(item => item.a() ?? StringTable.DecodedString35())
-                .ToDictionary(g => g.Key, g => g.First().Currency(), StringComparer.Ordinal);
+                .ToDictionary(g => g.Key, g => g.First().Currency, StringComparer.Ordinal);
             foreach (DataGridViewRow row in grid.Rows)
             {
                 if (row.IsNewRow)
@@ -411,11 +411,11 @@ namespace Ledger
                 {
                     row.Cells[StringTable.DecodedString77()].Value = status;
                     row.Cells[StringTable.DecodedString77()].Style.ForeColor = status == StringTable.CachedString497() ? FormStyler.AccentColor
-                        : AccountClassifier.C(status) ? FormStyler.WarningColor : FormStyler.MutedTextColor;
+                        : AccountClassifier.IsFailed(status) ? FormStyler.WarningColor : FormStyler.MutedTextColor;
                 }
             }
 
-            LedgerQueries.SaveBillKeys(scenario, ReadRows());
+            LedgerQueries.SaveValuations(scenario, ReadRows());
 
             bool clean = header.c() == 0 && header.d() == 0;
             FormStyler.ShowMessageDialog(clean ? StringTable.akQ() : StringTable.aFq(),
@@ -496,11 +496,11 @@ namespace Ledger
                     }
                     if (column.Name.StartsWith(StringTable.aOr()))
                     {
-                        balance.Balances()[column.Name.Substring(5)] = amount;
+                        balance.Balances[column.Name.Substring(5)] = amount;
                     }
                     else if (column.Name.StartsWith(StringTable.aOT()))
                     {
-                        balance.Totals()[column.Name.Substring(4)] = amount;
+                        balance.Totals[column.Name.Substring(4)] = amount;
                     }
                 }
                 result.Add(balance);

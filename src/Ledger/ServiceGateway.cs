@@ -71,7 +71,7 @@ namespace Ledger
                         IPAddress[] addresses;
                         try
                         {
-                            addresses = await Dns.GetHostAddressesAsync(endpoint.Host, cancellation.Token);
+                            addresses = await Dns.GetHostAddressesAsync(endpoint.Host);
                         }
                         catch
                         {

@@ -6,12 +6,12 @@ namespace Ledger
 {
     internal sealed class SpanHelper
     {
-        internal static ReadOnlySpan<TElement> ViewAsReadOnlySpan<TSource, TElement>(
+        internal static unsafe ReadOnlySpan<TElement> ViewAsReadOnlySpan<TSource, TElement>(
             in TSource                              buffer,
             int                                     length)
         {
-            return MemoryMarshal.CreateReadOnlySpan(
-                ref Unsafe.As<TSource, TElement>(ref Unsafe.AsRef(in buffer)),
+            return new ReadOnlySpan<TElement>(
+                Unsafe.AsPointer(ref Unsafe.As<TSource, TElement>(ref Unsafe.AsRef(in buffer))),
                 length);
         }
 

@@ -37,8 +37,8 @@ public sealed class SplitDialog : Form
         FormStyler.ClampFormToScreen(this);
         _currency = LocalDatabase.ReadValue(StringTable.DecodedString16()) ?? StringTable.DecodedString35();
         _decimals = AmountRounding.GetDecimals(_currency);
-        _totalAmt = AmountRounding.RoundAmount(hdr.Tax() > 0 ? hdr.Tax() : hdr.Total(), _decimals);
-        _tarji = hdr.Reference() ?? StringTable.DecodedString35();
+        _totalAmt = AmountRounding.RoundAmount(hdr.Tax > 0 ? hdr.Tax : hdr.Total, _decimals);
+        _tarji = hdr.Reference ?? StringTable.DecodedString35();
         _allowedSet = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (var raw in allowedCodes ?? Enumerable.Empty<string>())
         {
@@ -56,11 +56,11 @@ public sealed class SplitDialog : Form
         MaximizeBox = false;
         ShowInTaskbar = false;
 
-        string summary = hdr.Tax() > 0 ? StringTable.BasisWithTax() : StringTable.BasisTotal();
-        string infoText = (hdr.Owner() ?? StringTable.DecodedString35()).Replace('\n', ' ');
+        string summary = hdr.Tax > 0 ? StringTable.BasisWithTax() : StringTable.BasisTotal();
+        string infoText = (hdr.Owner ?? StringTable.DecodedString35()).Replace('\n', ' ');
         if (infoText.Length > 80) infoText = infoText[..77] + StringTable.CachedString488();
         var accent = FormStyler.CreateHeaderPanel(StringTable.SplitDialogTitle(),
-            $"{hdr.Period()}{StringTable.FieldSeparator()}{summary}{StringTable.DecodedString37()}{FmtAmtDisplay(_totalAmt)}{StringTable.FieldSeparator()}{infoText}",
+            $"{hdr.Period}{StringTable.FieldSeparator()}{summary}{StringTable.DecodedString37()}{FmtAmtDisplay(_totalAmt)}{StringTable.FieldSeparator()}{infoText}",
             null);
         var noteLabel = new Label
         {
@@ -106,7 +106,7 @@ public sealed class SplitDialog : Form
         _chkNeed = new CheckBox
         {
             AutoSize = true,
-            Checked = !hdr.HasMultipleLines() || allowManual,
+            Checked = !hdr.HasMultipleLines || allowManual,
             Text = StringTable.RequireFlagText(),
             ForeColor = FormStyler.MutedTextColor,
             Margin = new Padding(0, 0, 0, 10),
@@ -147,15 +147,15 @@ public sealed class SplitDialog : Form
 
         // 预填已有明细
         _loading = true;
-        if (hdr.HasMultipleLines())
+        if (hdr.HasMultipleLines)
         {
-            foreach (var p in hdr.Lines()) AddPrefill(p.Name(), p.Amount(), p.IsApproved());
+            foreach (var p in hdr.Lines) AddPrefill(p.Name, p.Amount, p.IsApproved);
         }
-        else if (!string.IsNullOrWhiteSpace(hdr.Description())
-                 && !CodeExtractor.ContainsCode(_currency, hdr.Description()))
+        else if (!string.IsNullOrWhiteSpace(hdr.Description)
+                 && !CodeExtractor.ContainsCode(_currency, hdr.Description))
         {
             // 默认预填单据原编码,金额 = 全额。
-            AddPrefill(hdr.Description(), _totalAmt, false);
+            AddPrefill(hdr.Description, _totalAmt, false);
         }
         _loading = false;
         Refresh();
@@ -269,9 +269,9 @@ public sealed class SplitDialog : Form
     private UsageLine ToEntry(DataGridViewRow r)
     {
         var entry = new UsageLine();
-        entry.Name((r.Cells[ColCode].Value as string ?? StringTable.DecodedString35()).Trim());
-        entry.Amount(AmountRounding.RoundAmount(Parse(r.Cells[ColAmt].Value), _decimals));
-        entry.IsApproved(r.Cells[ColManual].Value is bool manual && manual);
+        entry.Name = (r.Cells[ColCode].Value as string ?? StringTable.DecodedString35()).Trim();
+        entry.Amount = AmountRounding.RoundAmount(Parse(r.Cells[ColAmt].Value), _decimals);
+        entry.IsApproved = r.Cells[ColManual].Value is bool manual && manual;
         return entry;
     }
 
@@ -280,21 +280,21 @@ public sealed class SplitDialog : Form
         if (entries.Count < 2) return StringTable.TooFewRowsMessage();
         foreach (var e in entries)
         {
-            if (e.Name().Length == 0) return StringTable.EmptyCodeMessage();
-            if (_allowedSet.Count > 0 && !_allowedSet.ContainsKey(e.Name()))
-                return StringTable.CachedString370() + e.Name() + StringTable.CodeNotListedMiddle() + _currency + StringTable.CodeNotListedSuffix();
-            double v = e.Amount();
-            if (string.Equals(e.Name(), _tarji, StringComparison.OrdinalIgnoreCase))
-                return e.Name() + StringTable.SameAsSourceSuffix();
-            if (CodeExtractor.ContainsCode(_currency, e.Name()))
-                return e.Name() + StringTable.ExcludedCodeSuffix();
-            if (v <= AmountRounding.HalfUnitFor(_decimals)) return e.Name() + StringTable.NonPositiveSuffix(); // 0 或负
+            if (e.Name.Length == 0) return StringTable.EmptyCodeMessage();
+            if (_allowedSet.Count > 0 && !_allowedSet.ContainsKey(e.Name))
+                return StringTable.CachedString370() + e.Name + StringTable.CodeNotListedMiddle() + _currency + StringTable.CodeNotListedSuffix();
+            double v = e.Amount;
+            if (string.Equals(e.Name, _tarji, StringComparison.OrdinalIgnoreCase))
+                return e.Name + StringTable.SameAsSourceSuffix();
+            if (CodeExtractor.ContainsCode(_currency, e.Name))
+                return e.Name + StringTable.ExcludedCodeSuffix();
+            if (v <= AmountRounding.HalfUnitFor(_decimals)) return e.Name + StringTable.NonPositiveSuffix(); // 0 或负
         }
         // 编码不得重复
-        var dup = entries.GroupBy(e => e.Name(), StringComparer.OrdinalIgnoreCase).FirstOrDefault(g => g.Count() > 1);
+        var dup = entries.GroupBy(e => e.Name, StringComparer.OrdinalIgnoreCase).FirstOrDefault(g => g.Count() > 1);
         if (dup != null) return dup.Key + StringTable.DuplicateCodeSuffix();
 
-        double diff = AmountRounding.RoundAmount(_totalAmt - entries.Sum(e => e.Amount()), _decimals);
+        double diff = AmountRounding.RoundAmount(_totalAmt - entries.Sum(e => e.Amount), _decimals);
         if (diff > AmountRounding.HalfUnitFor(_decimals)) return FmtAmtDisplay(diff) + StringTable.UnallocatedSuffix();
         if (diff < -AmountRounding.HalfUnitFor(_decimals)) return StringTable.OverAllocatedPrefix() + FmtAmtDisplay(-diff) + StringTable.OverAllocatedSuffix();
         return null; // 为零
@@ -304,7 +304,7 @@ public sealed class SplitDialog : Form
     {
         if (_lblDiff == null) return;
         var entries = BuildEntries();
-        double sum = AmountRounding.RoundAmount(entries.Sum(r => r.Amount()), _decimals);
+        double sum = AmountRounding.RoundAmount(entries.Sum(r => r.Amount), _decimals);
         double diff = AmountRounding.RoundAmount(_totalAmt - sum, _decimals);
         _lblDiff.Text = StringTable.TotalPrefix() + FmtAmtDisplay(_totalAmt) + StringTable.AllocatedPrefix() + FmtAmtDisplay(sum)
             + StringTable.RemainingPrefix() + FmtAmtDisplay(diff);
@@ -322,7 +322,7 @@ public sealed class SplitDialog : Form
         var entries = BuildEntries();
         if (ValidateSet(entries) != null) { Refresh(); return; }
         foreach (var e in entries)
-            if (_allowedSet.TryGetValue(e.Name(), out string? canonical)) e.Name(canonical); // 统一为列表中的写法
+            if (_allowedSet.TryGetValue(e.Name, out string? canonical)) e.Name = canonical; // 统一为列表中的写法
         ChosenEntries = entries;
         DialogResult = DialogResult.OK;
         Close();

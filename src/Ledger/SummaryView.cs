@@ -78,9 +78,9 @@ public class SummaryView : UserControl
         int failW = sync
             .Where(s => !string.IsNullOrWhiteSpace(s.b()))
             .Select(s =>
-                string.IsNullOrWhiteSpace(s.Tag())
-                    ? string.Join(StringTable.DecodedString222(), [s.Unit() ?? StringTable.DecodedString35(), s.a() ?? StringTable.DecodedString35(), s.b() ?? StringTable.DecodedString35(), s.C() ?? StringTable.DecodedString35()])
-                    : s.Tag())
+                string.IsNullOrWhiteSpace(s.Tag)
+                    ? string.Join(StringTable.DecodedString222(), [s.Unit ?? StringTable.DecodedString35(), s.a() ?? StringTable.DecodedString35(), s.b() ?? StringTable.DecodedString35(), s.C() ?? StringTable.DecodedString35()])
+                    : s.Tag)
             .Distinct(System.StringComparer.OrdinalIgnoreCase)
             .Count();
 

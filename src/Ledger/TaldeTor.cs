@@ -158,7 +158,7 @@ namespace Ledger {
         graphics.DrawLines(pen, new[] { new PointF(14.5f, 21), new PointF(21.5f, 28), new PointF(28.5f, 21) });
         graphics.DrawLine(pen, 13, 32, 30, 32);
       };
-      var headingLabel = new Label {
+      Label headingLabel = new Label {
         Text = StringTable.ConfirmHeadingPrefix() + heading + StringTable.ConfirmHeadingSuffix(),
         UseMnemonic = false,
         Font = FormStyler.SubheadingFont,

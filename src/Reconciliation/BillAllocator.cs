@@ -97,10 +97,10 @@ public static class BillAllocator
             availableBalances[key] = allocated + use;
             result.Add(new BillAllocation
             {
-                RefType = IsOnAccount(bill) ? Resources.Messages.OnAccountBillType() : Resources.Messages.AgainstReferenceBillType(),
+                BillType = IsOnAccount(bill) ? Resources.Messages.OnAccountBillType() : Resources.Messages.AgainstReferenceBillType(),
                 Name = IsOnAccount(bill) ? Resources.Messages.EmptyValue() : bill.Name,
                 Amount = use,
-                BillType = allocationType
+                Side = allocationType
             });
         }
 
@@ -111,10 +111,10 @@ public static class BillAllocator
             bool usesResidualName = !string.IsNullOrWhiteSpace(onAccountName);
             result.Add(new BillAllocation
             {
-                RefType = usesResidualName ? Resources.Messages.NewReferenceBillType() : Resources.Messages.OnAccountBillType(),
+                BillType = usesResidualName ? Resources.Messages.NewReferenceBillType() : Resources.Messages.OnAccountBillType(),
                 Name = usesResidualName ? onAccountName!.Trim() : Resources.Messages.EmptyValue(),
                 Amount = remaining,
-                BillType = billTypeName
+                Side = billTypeName
             });
         }
 
@@ -156,7 +156,7 @@ public static class BillAllocator
             if (use <= tolerance) continue;
             availableBalances[key] = allocated + use;
             remaining = R(remaining - use);
-            result.Add(new BillAllocation { RefType = Resources.Messages.AgainstReferenceBillType(), Name = bill.Name, Amount = use, BillType = billTypeName });
+            result.Add(new BillAllocation { BillType = Resources.Messages.AgainstReferenceBillType(), Name = bill.Name, Amount = use, Side = billTypeName });
         }
 
         if (remaining > tolerance)
@@ -164,10 +164,10 @@ public static class BillAllocator
             bool usesResidualName = !string.IsNullOrWhiteSpace(onAccountName);
             result.Add(new BillAllocation
             {
-                RefType = usesResidualName ? Resources.Messages.NewReferenceBillType() : Resources.Messages.OnAccountBillType(),
+                BillType = usesResidualName ? Resources.Messages.NewReferenceBillType() : Resources.Messages.OnAccountBillType(),
                 Name = usesResidualName ? onAccountName!.Trim() : Resources.Messages.EmptyValue(),
                 Amount = remaining,
-                BillType = billTypeName
+                Side = billTypeName
             });
         }
 

@@ -124,7 +124,7 @@ public static partial class CacheStore
 
     internal static bool HasXmlFlag(XmlElement element, string tag) => element != null && IsAffirmative(element[tag]?.InnerText);
 
-    /// <summary>Reads the debit flag of a bill line; a line without it keeps IsPaid null.</summary>
+    /// <summary>Reads the inward flag of an inventory line; a line without it keeps IsPaid null.</summary>
     private static void ApplyFlagFields(Payment payment, string entry)
     {
         string flag = ExtractTagContent(entry, "ISDEEMEDPOSITIVE");
@@ -198,18 +198,20 @@ public static partial class CacheStore
                     record.Sections.Add(new SectionInfo { Title = ledger, Weight = ParseNumber(ExtractTagContent(line, "AMOUNT")), IsVisible = IsAffirmative(ExtractTagContent(line, "ISDEEMEDPOSITIVE")) });
                     foreach (string bill in ExtractNestedBlocks(line, "BILLALLOCATIONS.LIST"))
                     {
-                        var payment = new Payment { PayerName = DecodeEntities(ExtractTagContent(bill, "NAME")), Account = ledger, Amount = ParseNumber(ExtractTagContent(bill, "AMOUNT")) };
-                        if (payment.PayerName.Length == 0) continue;
-                        ApplyFlagFields(payment, line);
-                        record.Payments.Add(payment);
+                        string billName = DecodeEntities(ExtractTagContent(bill, "NAME"));
+                        if (billName.Length > 0) record.LineItems.Add(new ItemLine { Code = billName });
                     }
                 }
             }
+            // Inventory lines: item, actual quantity, amount, direction and the free quantity.
             foreach (string item in ExtractNestedBlocks(block, "ALLINVENTORYENTRIES.LIST"))
             {
                 string name = DecodeEntities(ExtractTagContent(item, "STOCKITEMNAME"));
                 if (name.Length == 0) continue;
-                record.LineItems.Add(new ItemLine { Code = name });
+                double quantity = ParseDouble2(ExtractTagContent(item, "ACTUALQTY"));
+                var payment = new Payment { PayerName = name, Amount = quantity, Total = ParseNumber(ExtractTagContent(item, "AMOUNT")), Surcharge = CalculateShippingCost(item, quantity) };
+                ApplyFlagFields(payment, item);
+                record.Payments.Add(payment);
                 foreach (string allocation in ExtractNestedBlocks(item, "ACCOUNTINGALLOCATIONS.LIST"))
                 {
                     record.Highlights.Add(new SectionInfo { Title = DecodeEntities(ExtractTagContent(allocation, "LEDGERNAME")), Weight = ParseNumber(ExtractTagContent(allocation, "AMOUNT")), IsVisible = IsAffirmative(ExtractTagContent(allocation, "ISDEEMEDPOSITIVE")) });
@@ -312,8 +314,8 @@ public static partial class CacheStore
             }
             var lines = detail.Sections.Select(s => ("ledger", s.Title, "", s.Weight, (bool?)s.IsVisible))
                 .Concat(detail.Highlights.Select(s => ("allocation", s.Title, "", s.Weight, (bool?)s.IsVisible)))
-                .Concat(detail.LineItems.Select(i => ("item", i.Code, "", 0d, (bool?)null)))
-                .Concat(detail.Payments.Select(p => ("bill", p.PayerName, p.Account, p.Amount, p.IsPaid)));
+                .Concat(detail.LineItems.Select(i => ("bill", i.Code, "", 0d, (bool?)null)))
+                .Concat(detail.Payments.Select(p => ("item", p.PayerName, p.Account, p.Amount, p.IsPaid)));
             int index = 0;
             foreach (var (kind, name, account, amount, debit) in lines)
             {
@@ -333,7 +335,7 @@ public static partial class CacheStore
         }
     }
 
-    /// <summary>Rewrites the bill lines of each voucher at their index; returns the lines written.</summary>
+    /// <summary>Rewrites the inventory lines of each voucher at their index; returns the lines written.</summary>
     private static int InsertFills(string company, List<(string Key, int Index, Payment Payment)> fills)
     {
         if (fills.Count == 0) return 0;
@@ -346,7 +348,7 @@ public static partial class CacheStore
             using SqliteCommand command = connection.CreateCommand();
             command.Transaction = transaction;
             command.CommandText = "UPDATE cache_voucher_line SET name = $name, amount = $amount, debit = $debit WHERE rowid = "
-                + "(SELECT rowid FROM cache_voucher_line WHERE company = $company AND id = $id AND kind = 'bill' ORDER BY line LIMIT 1 OFFSET $index)";
+                + "(SELECT rowid FROM cache_voucher_line WHERE company = $company AND id = $id AND kind = 'item' ORDER BY line LIMIT 1 OFFSET $index)";
             command.Parameters.AddWithValue("$company", company);
             command.Parameters.AddWithValue("$id", key);
             command.Parameters.AddWithValue("$index", index);
@@ -361,6 +363,188 @@ public static partial class CacheStore
 
     /// <summary>Drops the company's cached replies once its stock masters were read again.</summary>
     private static void RefreshStation(string company) => ResponseCache.Evict(company);
+
+    /// <summary>The free quantity of an inventory line: its actual quantity beyond the billed one.</summary>
+    internal static double CalculateShippingCost(string block, double quantity)
+    {
+        string billed = ExtractTagContent(block, "BILLEDQTY");
+        return billed.Length == 0 ? 0d : Math.Max(0d, quantity - ParseDouble2(billed));
+    }
+
+    internal static bool HasMeaningfulText(string text) => EmptyIfOk(CleanText(text)).Length > 0;
+
+    /// <summary>Stock items of a summary reply: opening quantity (LineSpacing), value (MarginLeft), unit and group.</summary>
+    internal static List<ProfileSettings> ParseObservations(string xml)
+    {
+        var items = new List<ProfileSettings>();
+        foreach (Match match in EntryPattern2.Matches(xml ?? ""))
+        {
+            string name = ResolveTitle(match.Groups["value"].Value, match.Groups["inner"].Value);
+            if (name.Length == 0) continue;
+            string inner = match.Groups["inner"].Value;
+            items.Add(new ProfileSettings
+            {
+                ProfileName = name,
+                LineSpacing = ParseDouble2(ExtractTagContent(inner, "OPENINGBALANCE")),
+                MarginLeft = ParseNumber(ExtractTagContent(inner, "OPENINGVALUE")),
+                HeaderText = CleanText(ExtractTagContent(inner, "BASEUNITS")),
+                TemplateName = CleanText(ExtractTagContent(inner, "PARENT")),
+            });
+        }
+        return items;
+    }
+
+    /// <summary>Reads the company's stock items with their opening balances into the cache; returns the count, seconds and an error text.</summary>
+    public static (int Count, double ElapsedSeconds, string Error) ImportObservations(string company)
+    {
+        DateTime started = DateTime.UtcNow;
+        try
+        {
+            string response = PageFetcher.GetPage("<ENVELOPE><HEADER><VERSION>1</VERSION><TALLYREQUEST>Export</TALLYREQUEST><TYPE>Collection</TYPE><ID>Stock Observations</ID></HEADER><BODY><DESC>"
+                + "<STATICVARIABLES><SVCURRENTCOMPANY>" + WebUtility.HtmlEncode(company) + "</SVCURRENTCOMPANY><SVEXPORTFORMAT>$$SysName:XML</SVEXPORTFORMAT></STATICVARIABLES>"
+                + "<TDL><TDLMESSAGE><COLLECTION NAME='Stock Observations' ISMODIFY='No'><TYPE>StockItem</TYPE><NATIVEMETHOD>Name, Parent, BaseUnits, OpeningBalance, OpeningValue</NATIVEMETHOD></COLLECTION></TDLMESSAGE></TDL>"
+                + "</DESC></BODY></ENVELOPE>");
+            if (string.IsNullOrWhiteSpace(response)) return (0, (DateTime.UtcNow - started).TotalSeconds, Messages.EmptyResponseError());
+            if (response.IndexOf(Messages.ds(), StringComparison.OrdinalIgnoreCase) >= 0)
+                return (0, (DateTime.UtcNow - started).TotalSeconds, Messages.aHs() + ExtractTagContent(response, Messages.afy()));
+            List<ProfileSettings> items = ParseObservations(response);
+            using SqliteConnection connection = SqliteStore.OpenConnection();
+            using SqliteTransaction transaction = connection.BeginTransaction();
+            using (SqliteCommand command = connection.CreateCommand())
+            {
+                command.Transaction = transaction;
+                command.CommandText = "CREATE TABLE IF NOT EXISTS cache_stock_observation (company TEXT, item TEXT, quantity REAL, value REAL, unit TEXT, parent TEXT);"
+                    + "DELETE FROM cache_stock_observation WHERE company = $company";
+                command.Parameters.AddWithValue("$company", company);
+                command.ExecuteNonQuery();
+            }
+            foreach (ProfileSettings item in items)
+            {
+                using SqliteCommand insert = connection.CreateCommand();
+                insert.Transaction = transaction;
+                insert.CommandText = "INSERT INTO cache_stock_observation VALUES ($company, $item, $quantity, $value, $unit, $parent)";
+                insert.Parameters.AddWithValue("$company", company);
+                insert.Parameters.AddWithValue("$item", item.ProfileName);
+                insert.Parameters.AddWithValue("$quantity", item.LineSpacing);
+                insert.Parameters.AddWithValue("$value", item.MarginLeft);
+                insert.Parameters.AddWithValue("$unit", item.HeaderText ?? "");
+                insert.Parameters.AddWithValue("$parent", item.TemplateName ?? "");
+                insert.ExecuteNonQuery();
+            }
+            transaction.Commit();
+            if (items.Count > 0) MarkUpdated(company);
+            return (items.Count, (DateTime.UtcNow - started).TotalSeconds, Messages.s());
+        }
+        catch (Exception ex)
+        {
+            PageFetcher.LogError(Messages.StockItemSyncFailed(), ex);
+            return (0, (DateTime.UtcNow - started).TotalSeconds, ex.Message);
+        }
+    }
+
+    /// <summary>Months of the company's date window with a good fetch, months without one, and the share missing.</summary>
+    public static (int Months, int Gaps, double Ratio) ComputeStatistics(string company)
+    {
+        (DateTime from, DateTime to) = GetDateWindow(company);
+        var months = SplitByMonth(from, to).Select(period => period.Start.ToString("yyyyMM", CultureInfo.InvariantCulture)).ToList();
+        var fetched = new HashSet<string>(StringComparer.Ordinal);
+        try
+        {
+            using SqliteConnection connection = SqliteStore.OpenConnection();
+            EnsureCacheTables(connection);
+            using SqliteCommand command = connection.CreateCommand();
+            command.CommandText = "SELECT DISTINCT substr(from_date, 1, 6) FROM cache_fetch_log WHERE company = $company AND label = $ok";
+            command.Parameters.AddWithValue("$company", company);
+            command.Parameters.AddWithValue("$ok", Messages.ar());
+            using SqliteDataReader reader = command.ExecuteReader();
+            while (reader.Read()) fetched.Add(reader.GetString(0));
+        }
+        catch (Exception ex)
+        {
+            PageFetcher.LogError(Messages.aHU(), ex);
+        }
+        int gaps = months.Count(month => !fetched.Contains(month));
+        return (months.Count - gaps, gaps, months.Count == 0 ? 0d : (double)gaps / months.Count);
+    }
+
+    /// <summary>
+    /// Brings the voucher history up to date: the whole date window when a recheck is due, else
+    /// only the stored ranges older than maxAge. FilePath stays Messages.ar() when every period was
+    /// fetched; otherwise it is Messages.ah() and JournalMode holds the first failure.
+    /// </summary>
+    public static DatabaseInfo LoadHistory(string company, bool recheck, TimeSpan maxAge)
+    {
+        var info = new DatabaseInfo();
+        List<ReportRecord> records;
+        try
+        {
+            if (recheck)
+            {
+                (DateTime from, DateTime to) = GetDateWindow(company);
+                records = FetchVouchersInRange(company, from, to);
+            }
+            else
+            {
+                records = RefreshCachedRanges(company, maxAge);
+            }
+        }
+        catch (Exception ex)
+        {
+            info.FilePath = Messages.ah();
+            info.JournalMode = ex.Message;
+            return info;
+        }
+        info.Constraints.AddRange(records.Where(record => record.Label == Messages.ar() && record.Quantity > 0));
+        info.Suggestions.AddRange(records.Where(record => record.Label != Messages.ar()));
+        info.TableCount = records.Sum(record => record.Quantity);
+        info.SchemaVersion = records.Sum(record => record.Level + record.Rank + record.Duration);
+        info.ModifiedAt = DateTime.UtcNow;
+        if (info.Suggestions.Count > 0)
+        {
+            info.FilePath = Messages.ah();
+            info.JournalMode = info.Suggestions[0].Note;
+        }
+        return info;
+    }
+
+    /// <summary>
+    /// Fetches the vouchers of start..end and keeps those altered after the highest alter id
+    /// stored. Nothing is fetched when the source's mark is not above it. Returns null with the
+    /// error set when the fetch fails.
+    /// </summary>
+    public static List<RecordDetails> FetchMissingRecords(string company, DateTime start, DateTime end, long mark, out string error)
+    {
+        error = null;
+        try
+        {
+            long stored;
+            using (SqliteConnection connection = SqliteStore.OpenConnection())
+            {
+                EnsureCacheTables(connection);
+                using SqliteCommand command = connection.CreateCommand();
+                command.CommandText = "SELECT COALESCE(MAX(alter_id), 0) FROM cache_voucher WHERE company = $company";
+                command.Parameters.AddWithValue("$company", company);
+                stored = Convert.ToInt64(command.ExecuteScalar(), CultureInfo.InvariantCulture);
+            }
+            if (mark <= stored) return new List<RecordDetails>();
+            string response = PageFetcher.GetPage(BuildInvoiceQuery(company, start, end));
+            if (!string.IsNullOrWhiteSpace(response) && response.IndexOf(Messages.ds(), StringComparison.OrdinalIgnoreCase) >= 0)
+                throw new Exception(Messages.aHs() + ExtractTagContent(response, Messages.afy()));
+            List<RecordDetails> missing = ParseListings(response, company).Where(record => record.Number > stored).ToList();
+            if (missing.Count > 0)
+            {
+                InsertFills(company, missing);
+                MarkUpdated(company);
+            }
+            return missing;
+        }
+        catch (Exception ex)
+        {
+            PageFetcher.LogError(Messages.aHq(), ex);
+            error = ex.Message;
+            return null;
+        }
+    }
 
     private sealed class KeyPairFactory
     {

@@ -75,7 +75,7 @@ public static class CompanyCatalog
     }
 
     /// <summary>
-    /// DateMath.Reset runs only when at least one name came back, so an empty listing leaves it
+    /// DataRefresher.Reset runs only when at least one name came back, so an empty listing leaves it
     /// untouched. Each name serves as both Name and DisplayName.
     /// </summary>
     public static List<ProfileInfo> LoadCompanyList()
@@ -83,7 +83,7 @@ public static class CompanyCatalog
         List<string> names = FetchCompanyNames(PageFetcher.LongTimeout);
         if (names.Count > 0)
         {
-            DateMath.Reset();
+            DataRefresher.Reset();
         }
 
         return names.Select(name => new ProfileInfo

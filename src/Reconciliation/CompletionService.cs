@@ -1,10 +1,11 @@
 /*
  * The language-model client that the statement reader's extraction path calls. CompletionService
- * posts one chat-completion request (JSON over HTTP) to the hosted service whose address is a
- * hidden string, with the key kept in the settings store, and returns the first choice's text.
- * PreferredProvider sends the same request to a provider the user set in the settings store, and
- * is available only when one is set. GroqAiService tells the chunked reader to pause between
- * chunks when the rate-limited hosted service is the one in use.
+ * posts one chat-completion request (JSON over HTTP) to the hosted service whose address and key
+ * are settings in the settings store, and returns the first choice's text. PreferredProvider sends
+ * the same request to a provider the user set up (its address and model are settings too), and is
+ * available only when its address is set. GroqAiService tells the chunked reader to pause between
+ * chunks when the rate-limited hosted service is the one in use. A setting that cannot be read
+ * counts as unset, so the request then fails and the caller's fallback runs.
  */
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -20,7 +21,19 @@ namespace Reconciliation
 
         internal static string Complete(string model, string prompt, CancellationToken cancellationToken, bool jsonReply = false, int maxTokens = 2048)
         {
-            return Post(Resources.Messages.CompletionEndpoint(), SqliteStore.GetValue(Resources.Messages.CompletionKeySetting()), model, prompt, jsonReply, maxTokens, cancellationToken);
+            return Post(Setting("LanguageModel.Url"), Setting("LanguageModel.Key"), model, prompt, jsonReply, maxTokens, cancellationToken);
+        }
+
+        internal static string Setting(string key)
+        {
+            try
+            {
+                return SqliteStore.GetValue(key);
+            }
+            catch (Exception)
+            {
+                return null;
+            }
         }
 
         internal static string Post(string url, string apiKey, string model, string prompt, bool jsonReply, int maxTokens, CancellationToken cancellationToken)
@@ -76,13 +89,13 @@ namespace Reconciliation
 
     internal static class PreferredProvider
     {
-        internal static bool IsAvailable() => !string.IsNullOrWhiteSpace(SqliteStore.GetValue(Resources.Messages.PreferredEndpointSetting()));
+        internal static bool IsAvailable() => !string.IsNullOrWhiteSpace(CompletionService.Setting("LanguageModel.PreferredUrl"));
 
-        internal static string GetModel() => SqliteStore.GetValue(Resources.Messages.PreferredModelSetting()) ?? string.Empty;
+        internal static string GetModel() => CompletionService.Setting("LanguageModel.PreferredModel") ?? string.Empty;
 
         internal static string Complete(string model, string prompt, CancellationToken cancellationToken)
         {
-            return CompletionService.Post(SqliteStore.GetValue(Resources.Messages.PreferredEndpointSetting()), null, model, prompt, false, 2048, cancellationToken);
+            return CompletionService.Post(CompletionService.Setting("LanguageModel.PreferredUrl"), null, model, prompt, false, 2048, cancellationToken);
         }
     }
 

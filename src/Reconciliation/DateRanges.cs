@@ -87,14 +87,14 @@ namespace Reconciliation
       }
 
       /// <summary>
-      /// Uses the later of DateMath.A's result and the date from DateMath.a, both taken as dates,
+      /// Uses the later of DataRefresher.A's result and the date from DataRefresher.a, both taken as dates,
       /// but never returns a day after today.
       /// </summary>
       public static DateTime ClampDate(string company, DateTime today)
       {
          today = today.Date;
-         DateTime monthFloor = DateMath.A(today, company);
-         DateTime? retention = DateMath.a(company);
+         DateTime monthFloor = DataRefresher.A(today, company);
+         DateTime? retention = DataRefresher.a(company);
          if (retention.HasValue && retention.Value.Date > monthFloor)
             monthFloor = retention.Value.Date;
          return monthFloor <= today ? monthFloor : today;

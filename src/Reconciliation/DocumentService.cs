@@ -10,6 +10,7 @@
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Net;
+using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -394,18 +395,18 @@ internal static class DocumentService
                 Balance = Num(node[Resources.Messages.BalanceFieldName()]),
                 TransactionType = Txt(node[Resources.Messages.TypeFieldName()]),
                 Source = Resources.Messages.SourceLabel(),
-                Confidence = credit > 0 ? Resources.Messages.ReceiptLabel() : Resources.Messages.PaymentLabel()
+                VoucherType = credit > 0 ? Resources.Messages.ReceiptLabel() : Resources.Messages.PaymentLabel()
             });
         }
 
         if (result.Items.Count > 0) Reconciler.CorrectAmountSigns(result.Items, result.Errors);
 
-        // When no running balance could be checked, a separate message reports that none of the
-        // entries were checked.
-        int balancesChecked = result.Items.Count > 0 ? Reconciler.CheckRunningBalances(result.Items, result.Errors) : 0;
+        // When no running balance could be checked (BuildIndex gives -1), a separate message
+        // reports that none of the entries were checked.
+        int mismatches = result.Items.Count > 0 ? Reconciler.BuildIndex(result.Items, result.Errors) : 0;
 
         result.Messages.Add($"{Resources.Messages.PagesSummaryPrefix()}{result.PageTotal}{Resources.Messages.PageWord()}{(result.PageTotal == 1 ? Resources.Messages.Empty() : Resources.Messages.PluralSuffix())}{Resources.Messages.EntriesSummaryInfix()}{result.Items.Count}{Resources.Messages.EntryWord()}{(result.Items.Count == 1 ? Resources.Messages.Empty() : Resources.Messages.PluralSuffix())}{Resources.Messages.SentenceEnd()}" + Resources.Messages.SummaryNote());
-        if (result.Items.Count > 0 && balancesChecked == 0)
+        if (result.Items.Count > 0 && mismatches < 0)
             result.Messages.Add($"{Resources.Messages.UncheckedBalancesPrefix()}{result.Items.Count}{Resources.Messages.UncheckedBalancesSuffix()}");
 
         double? opening = NumNullable(body[Resources.Messages.OpeningBalanceFieldName()]);

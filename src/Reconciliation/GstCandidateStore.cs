@@ -11,7 +11,7 @@ public static class GstCandidateStore
 {
     private static string ScopedKey(string key, string company) => key + Resources.Messages.CompanyKeySeparator() + company;
 
-    private static string CurrentCompany => (SqliteStore.GetValue(Resources.Messages.CurrentCompanyKey()) ?? Resources.Messages.EmptyValue()).Trim();
+    private static string CurrentCompany => (SqliteStore.GetValue(Resources.Messages.J()) ?? Resources.Messages.EmptyValue()).Trim();
 
     public static void SaveCandidates(string company, List<string> cgst, List<string> sgst, List<string> roundOff)
     {

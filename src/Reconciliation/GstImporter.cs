@@ -114,10 +114,10 @@ namespace Reconciliation
                 if (decimals.HasValue) DecimalSettings.SetDecimals(company, decimals.Value);
 
                 // The loop body ends with break, so only the first element returned by
-                // ColumnFormatter.A is passed to DateMath.A.
+                // ColumnFormatter.A is passed to DataRefresher.A.
                 foreach (var element in ColumnFormatter.A(companyDoc, Resources.Messages.jC()))
                 {
-                    DateMath.A(company, ColumnFormatter.A(element, Resources.Messages.aHO()), ColumnFormatter.A(element, Resources.Messages.aHo()));
+                    DataRefresher.A(company, ColumnFormatter.A(element, Resources.Messages.aHO()), ColumnFormatter.A(element, Resources.Messages.aHo()));
                     break;
                 }
 
@@ -243,7 +243,7 @@ namespace Reconciliation
                 // duplicate keys, but ReadItems already keeps only one row per name under the same
                 // comparison. Items with a blank name, or with no date or no key, are left out of
                 // the first and second map respectively.
-                result.SetAliasMap(itemRows
+                result.SetLastRunTimes(itemRows
                     .Where(r => !string.IsNullOrWhiteSpace(r.ItemName) && r.EffectiveFrom.HasValue)
                     .ToDictionary(r => r.ItemName, r => r.EffectiveFrom!.Value, StringComparer.OrdinalIgnoreCase));
                 result.SetAliasMap(itemRows
@@ -307,8 +307,8 @@ namespace Reconciliation
                     var record = RecordCodec.LoadRecord(company, name) ?? new RecordCodec.Document();
                     // UpdateOccurrences runs later in ImportGstData and replaces or clears this
                     // list, so what is stored in the end comes from that pass.
-                    record.Occurrences(RecordCodec.ReadXmlRegistrations(element));
-                    record.Author(ColumnFormatter.A(element, Resources.Messages.aNL()));
+                    record.Registrations = RecordCodec.ReadXmlRegistrations(element);
+                    record.Author = ColumnFormatter.A(element, Resources.Messages.aNL());
                     RecordCodec.SaveRecord(company, name, record);
                 }
             }
@@ -352,13 +352,13 @@ namespace Reconciliation
                 // the record is not locked.
                 var parsed = int.TryParse(ColumnFormatter.A(element, Resources.Messages.aNO()).Replace(Resources.Messages.Eg(), Resources.Messages.s()).Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var count);
                 var record = RecordCodec.LoadRecord(company, name) ?? new RecordCodec.Document();
-                record.Occurrences(RecordCodec.ReadXmlRegistrations(element));
-                record.Author(ColumnFormatter.A(element, Resources.Messages.aNL()));
-                record.Title(count > 0 ? ColumnFormatter.A(element, Resources.Messages.aNo()) : Resources.Messages.s());
-                record.IsLocked(parsed && count == 0);
+                record.Registrations = RecordCodec.ReadXmlRegistrations(element);
+                record.Author = ColumnFormatter.A(element, Resources.Messages.aNL());
+                record.Title = count > 0 ? ColumnFormatter.A(element, Resources.Messages.aNo()) : Resources.Messages.s();
+                record.IsLocked = parsed && count == 0;
                 // The date is set only when the count is positive and TryParseDate succeeds. In
                 // every other case the stored date becomes null.
-                record.Date(count > 0 && RecordCodec.TryParseDate(ColumnFormatter.A(element, Resources.Messages.aNP()), out var date) ? date : (DateTime?)null);
+                record.Date = count > 0 && RecordCodec.TryParseDate(ColumnFormatter.A(element, Resources.Messages.aNP()), out var date) ? date : (DateTime?)null;
 
                 RecordCodec.SaveRecord(company, name, record);
 
@@ -429,7 +429,7 @@ namespace Reconciliation
                     // has a date, the name has no double quote and the title contains at least one
                     // digit. Example: a title with a digit and an expired registration goes to
                     // UpdateReferenceFromPattern.
-                    if ((registration == null || !registration.IsCurrent()) && record.Date() != null && !name.Contains('"') && record.Title().Any(char.IsDigit))
+                    if ((registration == null || !registration.IsCurrent) && record.Date != null && !name.Contains('"') && record.Title.Any(char.IsDigit))
                     {
                         UpdateReferenceFromPattern(company, name, record);
                         continue;
@@ -439,12 +439,12 @@ namespace Reconciliation
                     // date. Otherwise Reference and Modified are cleared, and the record is saved
                     // only if one of them actually held something, which avoids writing records
                     // that do not change.
-                    if (!(RecordCodec.HasMarker(registration) && record.Date() != null && !name.Contains('"')))
+                    if (!(RecordCodec.HasMarker(registration) && record.Date != null && !name.Contains('"')))
                     {
-                        if (record.Reference().Length > 0 || record.Modified() != null)
+                        if (record.Reference.Length > 0 || record.Modified != null)
                         {
-                            record.Reference(Resources.Messages.s());
-                            record.Modified(null);
+                            record.Reference = Resources.Messages.s();
+                            record.Modified = null;
                             RecordCodec.SaveRecord(company, name, record);
                         }
 
@@ -454,7 +454,7 @@ namespace Reconciliation
                     // The search window ends on the record's date and starts where ResolveDate
                     // says, but never more than one year back. Example: a resolved start eighteen
                     // months before the end becomes exactly one year before it.
-                    var end = record.Date()!.Value.Date;
+                    var end = record.Date!.Value.Date;
                     var start = RecordCodec.ResolveDate(registration, end);
                     if (start < end.AddYears(-1))
                         start = end.AddYears(-1);
@@ -495,8 +495,8 @@ namespace Reconciliation
 
                         // If no node qualified, the stored Reference and Modified are replaced
                         // with the initial values, so an earlier reference is overwritten.
-                        record.Reference(reference);
-                        record.Modified(modified);
+                        record.Reference = reference;
+                        record.Modified = modified;
                         RecordCodec.SaveRecord(company, name, record);
                     }
                 }
@@ -508,13 +508,13 @@ namespace Reconciliation
 
         /// <summary>
         /// Finds the history entry with the highest number that fits the record's title pattern and
-        /// stores it as the reference. The window runs from the date DateMath.A returns for the
+        /// stores it as the reference. The window runs from the date DataRefresher.A returns for the
         /// record's date up to that date.
         /// </summary>
         private static void UpdateReferenceFromPattern(string company, string name, RecordCodec.Document record)
         {
-            var end = record.Date()!.Value.Date;
-            var start = DateMath.A(end, company);
+            var end = record.Date!.Value.Date;
+            var start = DataRefresher.A(end, company);
             var history = FetchDocument(BuildHistoryQuery(company, name, start, end), Resources.Messages.aNs(), out var error);
 
             if (history == null)
@@ -525,13 +525,13 @@ namespace Reconciliation
 
             // Title is non-null here because UpdateReferences only calls this method after
             // checking that the title contains a digit.
-            RecordCodec.NumberPattern pattern = RecordCodec.NumberPattern.Parse(record.Title()!);
+            RecordCodec.NumberPattern pattern = RecordCodec.NumberPattern.Parse(record.Title!);
             string reference = Resources.Messages.s();
             DateTime? modified = null;
             // Starting from the title's own number means only history values with a higher number
             // of the same pattern count. Example: title number 41 and history values 40, 42 and 45
             // of the same pattern give 45.
-            int best = pattern.Number();
+            int best = pattern.Number;
 
             foreach (XmlNode node in history.SelectNodes(Resources.Messages.aNt())!)
             {
@@ -543,18 +543,18 @@ namespace Reconciliation
 
                 // Values whose pattern differs from the title's are skipped, whatever their
                 // number.
-                if (!candidate.IsSameAs(pattern) || candidate.Number() <= best)
+                if (!candidate.IsSameAs(pattern) || candidate.Number <= best)
                     continue;
 
-                best = candidate.Number();
+                best = candidate.Number;
                 reference = value;
                 modified = date;
             }
 
             // If nothing beat the title's number, Reference and Modified get the initial values
             // and the record is saved anyway, which overwrites any earlier reference.
-            record.Reference(reference);
-            record.Modified(modified);
+            record.Reference = reference;
+            record.Modified = modified;
             RecordCodec.SaveRecord(company, name, record);
         }
 
@@ -574,27 +574,27 @@ namespace Reconciliation
                     var registration = RecordCodec.FirstRegistration(record);
                     // A record is tracked only when its first registration is current and at least
                     // one revision title, trimmed and lowercased, equals Bba or BiZ.
-                    var tracked = registration != null && registration.IsCurrent() && registration.Revisions().Any(revision =>
+                    var tracked = registration != null && registration.IsCurrent && registration.Revisions.Any(revision =>
                     {
-                        var title = (revision.Title() ?? Resources.Messages.s()).Trim().ToLowerInvariant();
+                        var title = (revision.Title ?? Resources.Messages.s()).Trim().ToLowerInvariant();
                         return title == Resources.Messages.Bba() || title == Resources.Messages.BiZ();
                     });
 
                     // Untracked records, records without a date and quoted names lose any
                     // occurrences, including those ImportItemDetails read from XML. A save happens
                     // only when the list was not already empty.
-                    if (!tracked || record.Date() == null || name.Contains('"'))
+                    if (!tracked || record.Date == null || name.Contains('"'))
                     {
-                        if (record.Occurrences().Count > 0)
+                        if (record.Occurrences.Count > 0)
                         {
-                            record.Occurrences().Clear();
+                            record.Occurrences.Clear();
                             RecordCodec.SaveRecord(company, name, record);
                         }
 
                         continue;
                     }
 
-                    var end = record.Date()!.Value.Date;
+                    var end = record.Date!.Value.Date;
                     // The window reaches 34 days before the record's date and is passed to
                     // BuildHistoryQuery together with that date.
                     var start = end.AddDays(-34);
@@ -624,13 +624,13 @@ namespace Reconciliation
                     }
 
                     // The whole list is replaced. Days with no history entries are not stored.
-                    record.Occurrences(counts.Select(entry =>
+                    record.Occurrences = counts.Select(entry =>
                     {
                         var occurrence = new RecordCodec.Occurrence();
-                        occurrence.Date(entry.Key);
-                        occurrence.Count(entry.Value);
+                        occurrence.Date = entry.Key;
+                        occurrence.Count = entry.Value;
                         return occurrence;
-                    }).ToList());
+                    }).ToList();
                     RecordCodec.SaveRecord(company, name, record);
                 }
                 catch (Exception ex)
@@ -671,9 +671,9 @@ namespace Reconciliation
 
                     // When the count is not positive, the title is set to the s resource. This
                     // replaces whatever title the record held before.
-                    record.Title(count > 0 ? ColumnFormatter.A(element, Resources.Messages.aNo()) : Resources.Messages.s());
-                    record.IsLocked(parsed && count == 0);
-                    record.Date(count > 0 && RecordCodec.TryParseDate(ColumnFormatter.A(element, Resources.Messages.aNP()), out var date) ? date : (DateTime?)null);
+                    record.Title = count > 0 ? ColumnFormatter.A(element, Resources.Messages.aNo()) : Resources.Messages.s();
+                    record.IsLocked = parsed && count == 0;
+                    record.Date = count > 0 && RecordCodec.TryParseDate(ColumnFormatter.A(element, Resources.Messages.aNP()), out var date) ? date : (DateTime?)null;
 
                     RecordCodec.SaveRecord(company, name, record);
                 }
@@ -1092,7 +1092,7 @@ namespace Reconciliation
                     FeeSchedule schedule = FeeSchedule.Create(ColumnFormatter.A(element, Resources.Messages.aOa()), ColumnFormatter.A(element, Resources.Messages.aOB()), ColumnFormatter.A(element, Resources.Messages.aOb()));
                     // A schedule that is not positive is stored as the s resource, not as a
                     // formatted zero.
-                    feeText = schedule.IsPositive() ? FeeSchedule.Format(schedule) : Resources.Messages.s();
+                    feeText = schedule.IsPositive ? FeeSchedule.Format(schedule) : Resources.Messages.s();
 
                     break;
                 }
@@ -1206,8 +1206,8 @@ namespace Reconciliation
                             command.Parameters.AddWithValue(Resources.Messages.aIw(), row.Rate.HasValue ? (object)row.Rate.Value : DBNull.Value);
                             command.Parameters.AddWithValue(Resources.Messages.agS(), row.Taxability ?? Resources.Messages.s());
                             command.Parameters.AddWithValue(Resources.Messages.afN(), row.IsApplicable.HasValue ? (object)(row.IsApplicable.Value ? 1 : 0) : DBNull.Value);
-                            command.Parameters.AddWithValue(Resources.Messages.aNe(), row.Fee.HasValue ? (object)row.Fee.Value.Percent() : DBNull.Value);
-                            command.Parameters.AddWithValue(Resources.Messages.akT(), row.Fee.HasValue ? (object)row.Fee.Value.Fixed() : DBNull.Value);
+                            command.Parameters.AddWithValue(Resources.Messages.aNe(), row.Fee.HasValue ? (object)row.Fee.Value.Percent : DBNull.Value);
+                            command.Parameters.AddWithValue(Resources.Messages.akT(), row.Fee.HasValue ? (object)row.Fee.Value.Fixed : DBNull.Value);
                             command.ExecuteNonQuery();
                         }
 
@@ -1400,7 +1400,7 @@ namespace Reconciliation
         /// Removes every control character, including tabs and line breaks inside the text, and
         /// then trims. Null input is treated as the s resource.
         /// </summary>
-        private static string Clean(string? text) => new(((text ?? Resources.Messages.s()).Where(c => !char.IsControl(c))).ToArray()).Trim();
+        private static string Clean(string? text) => new string(((text ?? Resources.Messages.s()).Where(c => !char.IsControl(c))).ToArray()).Trim();
 
         /// <summary>
         /// A single pass over the ledger elements that adds names to the given lists. The optional

@@ -48,15 +48,6 @@ public static class LiveConnection
     /// </summary>
     private static readonly byte[] pingBytes = System.Text.Encoding.ASCII.GetBytes(Resources.Messages.ST());
 
-    /// <summary>
-    /// One shared invoker for every connect; ConnectTimeout limits the TCP connect to 5 s, while
-    /// ConnectSocketAsync applies a separate 15 s limit to the whole handshake.
-    /// </summary>
-    private static readonly System.Net.Http.HttpMessageInvoker httpInvoker = new System.Net.Http.HttpMessageInvoker(new System.Net.Http.SocketsHttpHandler
-    {
-        ConnectTimeout = System.TimeSpan.FromSeconds(5)
-    });
-
     /// <summary>Whether the live socket is currently open.</summary>
     public static bool IsConnected => isConnected;
 
@@ -216,9 +207,6 @@ public static class LiveConnection
             // Zero turns off the built-in keep-alive, so RunKeepAliveAsync's text pings are the
             // only ones sent.
             attempt.Options.KeepAliveInterval = System.TimeSpan.Zero;
-            // Needed so HttpStatusCode is filled in when the handshake fails, which the catch
-            // filter below relies on.
-            attempt.Options.CollectHttpResponseDetails = true;
             System.Uri target = new System.UriBuilder(candidate)
             {
                 Scheme = candidate.Scheme == Resources.Messages.BIS() ? Resources.Messages.BIT() : Resources.Messages.BIs()
@@ -228,13 +216,14 @@ public static class LiveConnection
             {
                 using (System.Threading.CancellationTokenSource timeout = new System.Threading.CancellationTokenSource(System.TimeSpan.FromSeconds(15)))
                 {
-                    await attempt.ConnectAsync(target, httpInvoker, timeout.Token);
+                    await attempt.ConnectAsync(target, timeout.Token);
                 }
 
                 socket = attempt;
                 break;
             }
-            catch when ((int)attempt.HttpStatusCode != 0)
+            // On net48 a handshake the server answered with an HTTP status fails with the response inside.
+            catch (System.Net.WebSockets.WebSocketException ex) when (ex.InnerException is System.Net.WebException { Response: System.Net.HttpWebResponse })
             {
                 attempt.Dispose();
                 return (System.TimeSpan.Zero, true);

@@ -129,7 +129,7 @@ public static class OrderAllocator
             // positive, and otherwise stay FeeSchedule.Zero.
             var taxRate = formatter.ffx(group.Code(), group.Active(), code, group.Notes()) / 100d;
             var fees = taxRate > 0 ? formatter.ffx(group.Terms(), group.Code(), group.Active(), code, group.Notes()) : FeeSchedule.Zero;
-            var totalRate = taxRate + fees.Percent() / 100d;
+            var totalRate = taxRate + fees.Percent / 100d;
             // The bill's own e() is used as a percentage when F() is set or e() is positive; e() =
             // 20 gives 0.2. Otherwise the markup comes from RateSettings.GetPercent.
             var markup = bill.F() || bill.e() > 0 ? bill.e() / 100d : RateSettings.GetPercent(taxRate);
@@ -185,7 +185,7 @@ public static class OrderAllocator
                 var tax = taxRate == 0 ? 0 : Round(amount * taxRate / 2);
                 // The fee comes from the schedule only when it is positive, then goes through the
                 // same rounding.
-                var fee = fees.IsPositive() ? Round(fees.CalculateFee(amount, quantity)) : 0;
+                var fee = fees.IsPositive ? Round(fees.CalculateFee(amount, quantity)) : 0;
 
                 // The allocated bill copies the source bill's identifying fields. It takes
                 // quantity, price, tax and fee from this line, and records the line's i(), J() and

@@ -243,7 +243,7 @@ public static partial class Reconciler
         // Rounds up: with 120 entries, (120 + 49) / 50 = 3 batches. The early return above means
         // total is at least one.
         int batchCount = (total + 50 - 1) / 50;
-        Reporting2.H log = new Reporting2.H(Messages.IR());
+        Reporting2.ImportLog log = new Reporting2.ImportLog(Messages.IR());
         Dictionary<LedgerEntry, int> countByItem = new Dictionary<LedgerEntry, int>();
         List<RecordStore.Threshold> thresholds = new List<RecordStore.Threshold>();
         List<List<string>> batchNames = new List<List<string>>();

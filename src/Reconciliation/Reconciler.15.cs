@@ -149,10 +149,11 @@ public static partial class Reconciler
 
     /// <summary>
     /// For each neighbouring pair, counts whether current.Balance equals previous.Balance plus
-    /// previous.Credit minus previous.Debit (left) or previous.Balance minus Credit plus Debit
+    /// previous.Debit minus previous.Credit (left) or previous.Balance minus Debit plus Credit
     /// (right), within 0.011. When forward is false the roles swap so that Members[i] is the
-    /// earlier entry, for lists in reverse order. Example: previous Balance 100, Credit 20, Debit 0
-    /// and current Balance 120 counts left only.
+    /// earlier entry, for lists in reverse order. Left is then the count of rows where credit
+    /// raises the balance, which BuildIndex takes as the usual direction. Example: previous Balance
+    /// 100, Debit 20, Credit 0 and current Balance 120 counts left only.
     /// </summary>
     private static (int, int) CountAlignedBoxes(bool forward, ref BlockSet blocks)
     {
@@ -162,11 +163,11 @@ public static partial class Reconciler
         {
             LedgerEntry previous = forward ? blocks.Members[i - 1] : blocks.Members[i];
             LedgerEntry current = forward ? blocks.Members[i] : blocks.Members[i - 1];
-            if (Math.Abs(current.GetBalance() - previous.GetCredit() + previous.GetDebit() - previous.GetBalance()) < 0.011)
+            if (Math.Abs(current.GetBalance() - previous.GetDebit() + previous.GetCredit() - previous.GetBalance()) < 0.011)
             {
                 leftCount++;
             }
-            if (Math.Abs(current.GetBalance() + previous.GetCredit() - previous.GetDebit() - previous.GetBalance()) < 0.011)
+            if (Math.Abs(current.GetBalance() + previous.GetDebit() - previous.GetCredit() - previous.GetBalance()) < 0.011)
             {
                 rightCount++;
             }

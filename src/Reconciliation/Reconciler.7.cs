@@ -171,7 +171,7 @@ namespace Reconciliation
             List<CatalogEntry> splitRules = null,
             List<Identified> partyLedgers = null,
             List<Transaction> tallyVouchers = null,
-            SpecialPurposeConfig specialPurposeConfig = null,
+            MatchSetup specialPurposeConfig = null,
             bool allowLowConfidenceRules = true,
             ImportRow defaults = null)
         {

@@ -536,7 +536,7 @@ public static partial class Reconciler
         return edits > limit ? -1 : edits;
     }
 
-    public static (string, string)? ResolveAddress(LedgerEntry entry, WebHost.D lexicon, IReadOnlyList<string> patternGroups = null)
+    public static (string, string)? ResolveAddress(LedgerEntry entry, MatchSetup lexicon, IReadOnlyList<string> patternGroups = null)
     {
         if (lexicon == null || entry == null || string.IsNullOrWhiteSpace(entry.C()))
         {
@@ -551,16 +551,16 @@ public static partial class Reconciler
         if ((isCredit ? PrimaryPattern.IsMatch(text) : PunctuationPattern.IsMatch(text) && !ElisionPattern.IsMatch(text)) && !text.Contains(Resources.Messages.Hy())
         && !BreakPattern.IsMatch(text) && !ExcludedPattern.IsMatch(text))
         {
-            // A single B() element is taken as it is; otherwise the first non-blank one is used,
+            // A single GroupNames element is taken as it is; otherwise the first non-blank one is used,
             // and a null name still returns a message.
-            string name = lexicon.B().Count == 1 ? lexicon.B()[0] : lexicon.B().FirstOrDefault(c => !string.IsNullOrWhiteSpace(c));
+            string name = lexicon.GroupNames.Count == 1 ? lexicon.GroupNames[0] : lexicon.GroupNames.FirstOrDefault(c => !string.IsNullOrWhiteSpace(c));
             string kind = isCredit ? Resources.Messages.hg() : Resources.Messages.hG();
             return name != null
                 ? (name, Resources.Messages.hI() + kind + Resources.Messages.hi() + name)
                 : ((string)null, Resources.Messages.hH() + kind + Resources.Messages.hh());
         }
 
-        List<Keyed> candidates = lexicon.a().Where(c => !SameTextIgnoreCase(c.a(), entry.e())).ToList();
+        List<Keyed> candidates = lexicon.CodedNames.Where(c => !SameTextIgnoreCase(c.a(), entry.e())).ToList();
         if (candidates.Count == 0)
         {
             return null;
@@ -576,9 +576,9 @@ public static partial class Reconciler
             return (exact[0].a(), Resources.Messages.hj() + exact[0].a() + Resources.Messages.hK());
         }
 
-        List<string> ownWords = GetWordList(lexicon.A()).Where(c => c.Length > 1).ToList();
+        List<string> ownWords = GetWordList(lexicon.Company).Where(c => c.Length > 1).ToList();
         List<string> tokens = GetWordList(entry.C()).Where(c => c.Length > 1).ToList();
-        // namesSelf requires at least two words of four or more characters from lexicon.A() to
+        // namesSelf requires at least two words of four or more characters from lexicon.Company to
         // appear consecutively in the entry. For example, tokens X ALPHA BETA Y contain own words
         // ALPHA BETA at position 1. Math.Max keeps the range empty when the entry has fewer
         // tokens.

@@ -144,7 +144,7 @@ public static partial class ReportBuilder2
     {
         // Both sides of the pattern use the escaped tag, so regex characters in a tag are matched
         // literally. Matches without content are dropped, and the rest keep document order.
-        return [.. Regex.Matches(text, Resources.Messages.ug() + Regex.Escape(tag) + Resources.Messages.ZY() + Regex.Escape(tag) + Resources.Messages.uH(), RegexOptions.Singleline).Where(Predicates.Shared.MatchHasContent).Select(Predicates.Shared.MatchText)];
+        return [.. Regex.Matches(text, Resources.Messages.ug() + Regex.Escape(tag) + Resources.Messages.ZY() + Regex.Escape(tag) + Resources.Messages.uH(), RegexOptions.Singleline).Cast<Match>().Where(Predicates.Shared.MatchHasContent).Select(Predicates.Shared.MatchText)];
     }
 
     public static List<InvoiceRecord> QueryRecords(string company, string party, string reference, int limit)
@@ -259,7 +259,7 @@ public static partial class ReportBuilder2
         // text.
         if (RecordCodec.ResolveStatus(company, party) != RecordCodec.ResolutionKind.Incomplete) return Resources.Messages.s();
         return RecordCodec.CreateNumbering(company, party, null)
-            .A(date) ?? Resources.Messages.s();
+            .NextNumber(date) ?? Resources.Messages.s();
     }
 
     public static List<InvoiceRecord> QueryPageRecords(string company, string party, string reference, bool includeAll, int limit)

@@ -531,8 +531,8 @@ public static partial class ReportBuilder2
             return header.Title;
         }
         string anomarlyCode = QueryStationName(source, key);
-        // A null result from A(date) becomes the s() value.
-        return RecordCodec.CreateNumbering(source, key, string.IsNullOrWhiteSpace(anomarlyCode) ? null : anomarlyCode).A(date) ?? Resources.Messages.s();
+        // A null result from NextNumber(date) becomes the s() value.
+        return RecordCodec.CreateNumbering(source, key, string.IsNullOrWhiteSpace(anomarlyCode) ? null : anomarlyCode).NextNumber(date) ?? Resources.Messages.s();
     }
     private static void RefreshSource(string source)
     {
@@ -547,7 +547,7 @@ public static partial class ReportBuilder2
                 if (id.Length != 0)
                 {
                     RecordCodec.Document document = RecordCodec.LoadRecord(source, id) ?? new RecordCodec.Document();
-                    document.Occurrences(RecordCodec.ReadXmlRegistrations(item));
+                    document.Registrations = RecordCodec.ReadXmlRegistrations(item);
                     RecordCodec.SaveRecord(source, id, document);
                 }
             }

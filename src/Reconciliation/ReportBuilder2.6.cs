@@ -241,7 +241,7 @@ namespace Reconciliation
             // The base URL must parse and point to a loopback address. A malformed URL gives false
             // instead of throwing.
             try { if (!new Uri(PageFetcher.BaseUrl).IsLoopback) return false; } catch { return false; }
-            var match = Regex.Match(UsageReporter.ProcessPath() ?? Resources.Messages.s(), Resources.Messages.aaH());
+            var match = Regex.Match(UsageReporter.ProcessPath ?? Resources.Messages.s(), Resources.Messages.aaH());
             if (!match.Success) return false;
             var major = int.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture);
             var minor = int.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture);

@@ -536,7 +536,7 @@ namespace Reconciliation
             {
                 // True only when the formatted Type lies within 0.001 of Threshold on either side:
                 // with Threshold 5, the value 5.0005 passes and 6 does not.
-                return Math.Abs(ValueFormatter.D(account.Type) - Threshold) < 0.001;
+                return Math.Abs(ValueFormatter.ToNumber(account.Type) - Threshold) < 0.001;
             }
 
             internal bool HasSelectableKey(ResolvedAccount account)

@@ -330,9 +330,9 @@ namespace Reconciliation
                     // The created, altered and deleted counts are read from the import response
                     // and logged together with the raw response and the request text.
                     var (created, altered, deleted, _) = ColumnFormatter.e(validationXml);
-                    H log = new H(isTurbo ? Messages.aEN() : Messages.aEm());
-                    log.A(0, 1, 1, created, altered, deleted, 0, null, validationXml, row.Status);
-                    log.D();
+                    ImportLog log = new ImportLog(isTurbo ? Messages.aEN() : Messages.aEm());
+                    log.Record(0, 1, 1, created, altered, deleted, 0, null, validationXml, row.Status);
+                    log.Save();
 
                     Match statusMatch = Regex.Match(validationXml ?? Messages.s(), Messages.Iw(), RegexOptions.Singleline);
 
@@ -1298,10 +1298,10 @@ namespace Reconciliation
                 // above the cutoff date, or a Status count above the voucher's number.
                 return ListingScraper.FetchListings(company, date, fiscalYearEnd)
                     .Where(x => !x.IsFeatured && string.Equals(x.Category, category, StringComparison.OrdinalIgnoreCase)
-                            && !excludedSet.Contains(x.Reference ?? Messages.s()))
+                            && !excludedSet.Contains(x.Reference() ?? Messages.s()))
                     .Where(x => string.CompareOrdinal(x.Condition ?? Messages.s(), cutoffDate) > 0
-                            || ParseCountValue(x.Status) > cutoffNumber)
-                    .Select(x => x.Status ?? Messages.s()).ToList();
+                            || ParseCountValue(x.Status()) > cutoffNumber)
+                    .Select(x => x.Status() ?? Messages.s()).ToList();
             }
 
             private List<(string Code, DateTime Date)> QueryRecentEntries(string source, string? key, int limit)

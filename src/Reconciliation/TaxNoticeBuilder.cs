@@ -329,11 +329,11 @@ namespace Reconciliation
         // Reads the created, altered and error counts from the response page. The fourth value is
         // not used.
         var (created, altered, errors, _) = global::WebHost.ColumnFormatter.e(page);
-        var renderer = new global::Reporting2.H(Resources.Messages.QS());
-        // The outcome is recorded through the renderer whether or not anything was created, and
-        // D() is called after A().
-        renderer.A(0, 1, 1, created, altered, errors, 0, null, page, computation.HtmlBody);
-        renderer.D();
+        var renderer = new global::Reporting2.ImportLog(Resources.Messages.QS());
+        // The outcome is recorded in the import log whether or not anything was created, and
+        // Save() is called after Record().
+        renderer.Record(0, 1, 1, created, altered, errors, 0, null, page, computation.HtmlBody);
+        renderer.Save();
         // Nothing created counts as a rejection. The message is taken from the first group of the
         // Iw() pattern in the page, HTML-decoded, or falls back to the Qs() text when the pattern
         // is absent.
@@ -502,8 +502,8 @@ namespace Reconciliation
           // A second duplicate check runs against listings for the notice date. A listing matches
           // if it is not featured, its absolute price is within 0.01 of the voucher amount, and
           // its seller is the taxpayer name or one of the charge codes.
-          var listing = global::Reporting2.ListingScraper.FetchListings(company, noticeDate, noticeDate).FirstOrDefault(entry => !entry.IsFeatured() && entry.Price().HasValue && Math.Abs(Math.Abs(entry.Price()!.Value) - record.Amount) < 0.01 && (SameText(entry.Seller(), record.BillName) || records.Any(code => SameText(entry.Seller(), code.Code))));
-          if (listing != null) return BillSyncService.MarkRejected(result, $"{Resources.Messages.QR()}{listing.Category()}{Resources.Messages.t()}{listing.Status()}{Resources.Messages.Qr()}");
+          var listing = global::Reporting2.ListingScraper.FetchListings(company, noticeDate, noticeDate).FirstOrDefault(entry => !entry.IsFeatured && entry.Price.HasValue && Math.Abs(Math.Abs(entry.Price!.Value) - record.Amount) < 0.01 && (SameText(entry.Seller, record.BillName) || records.Any(code => SameText(entry.Seller, code.Code))));
+          if (listing != null) return BillSyncService.MarkRejected(result, $"{Resources.Messages.QR()}{listing.Category}{Resources.Messages.t()}{listing.Status()}{Resources.Messages.Qr()}");
         }
 
         // Only the unfiltered path can switch to a filed record.

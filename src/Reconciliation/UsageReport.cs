@@ -1,6 +1,6 @@
 /*
  * Turns cached voucher records into usage amounts. BuildUsageReport picks names from
- * VoucherSettings, pulls each name's records through Reconciler.ExtractTransactions and hands them
+ * VoucherSettings, pulls each name's records through Reconciler.FetchStatementsByMonth and hands them
  * to BuildUsageEntries. That method works in whole cents via ToCents, pooling credit sections and
  * applying the pool to dated amounts oldest first.
  */
@@ -68,7 +68,7 @@ public static class UsageReport
         foreach (string name in names.Where(allowed.Contains).OrderBy(n => n, StringComparer.OrdinalIgnoreCase))
         {
             cancellationToken.ThrowIfCancellationRequested();
-            List<CacheStore.RecordDetails> records = Reconciler.ExtractTransactions(company, name, from, to, cancellationToken);
+            List<CacheStore.RecordDetails> records = Reconciler.FetchStatementsByMonth(company, name, from, to, cancellationToken);
             report[name] = BuildUsageEntries(records, name);
         }
         return report;

@@ -91,7 +91,7 @@ public static class VoucherSettings
         string cashAccount = CashAccounts.SelectAccount(company) ?? Resources.Messages.EmptyValue();
         HashSet<string> configured = new((LedgerStore.LoadLedgerDetails(company) ?? new List<ColumnDefinition>())
             .Where(detail => HasNonBlankValue(detail.Field, detail.Value))
-            .Select(detail => (detail.Name ?? Resources.Messages.EmptyValue()).Trim()), StringComparer.OrdinalIgnoreCase);
+            .Select(detail => (detail.Name() ?? Resources.Messages.EmptyValue()).Trim()), StringComparer.OrdinalIgnoreCase);
         return LedgerStore.LoadNamesInGroups(company, ExcludedNames)
             .Where(name => !string.IsNullOrWhiteSpace(name)
                            && !string.Equals(name.Trim(), cashAccount.Trim(), StringComparison.OrdinalIgnoreCase)

@@ -504,7 +504,7 @@ namespace Reconciliation
 
                     // BillAllocator.Allocate spreads the voucher amount over this ledger's
                     // outstanding entries, and is passed partyName only when it is not empty.
-                    return BillAllocator.Allocate(ledgerName, voucherAmount, side, entries, amounts, asOfDate, (partyName.Length > 0) ? partyName : null, decimalPlaces);
+                    return BillAllocator.Allocate(ledgerName, voucherAmount, side == Messages.nv(), entries, amounts, asOfDate, (partyName.Length > 0) ? partyName : null, decimalPlaces);
                 }
             }
             catch (PageFetcher.RetryExhaustedException)

@@ -194,7 +194,7 @@ return items.Where((BillItem item) => !string.IsNullOrWhiteSpace(item.b())).ToLi
 private void SaveBills(string path)
 {
 // Only the subset kept by PrepareBills is written to the store.
-LedgerStore.SaveBillKeys(path, PrepareBills());
+LedgerStore.SaveBillItems(path, PrepareBills());
 }
 
 private void ShowAllocations(BillItem bill)

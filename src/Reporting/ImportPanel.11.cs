@@ -66,29 +66,29 @@ namespace Reporting
                 return;
             }
 
-            if (!report.ClosingBalance.HasValue)
+            if (!report.OpeningBalance.HasValue)
             {
                 Notify(Resources.Messages.BwM(), loader.Name + Resources.Messages.Bwm(), Resources.Messages.BdP());
                 return;
             }
 
             // The rounding adjustment runs only when both the first entry value and the closing
-            // figure are present. Otherwise report.OpeningBalance is used unchanged and adjusted stays false.
+            // figure are present. Otherwise report.ClosingBalance is used unchanged and adjusted stays false.
             var first = Reconciler.GetFirstEntryValue(entries);
             bool adjusted = false;
-            if (first.HasValue && report.OpeningBalance.HasValue)
+            if (first.HasValue && report.ClosingBalance.HasValue)
             {
                 // The original closing figure is kept so the change can be measured.
                 // ReconcileBalance is given first.Item1 plus closing as its target.
-                double closing = report.OpeningBalance.Value;
-                report.OpeningBalance = Reconciler.AdjustForRounding(closing, first.Value.Item1,
+                double closing = report.ClosingBalance.Value;
+                report.ClosingBalance = Reconciler.AdjustForRounding(closing, first.Value.Item1,
                     Reconciler.ReconcileBalance(entries, loader.Name, report.Records, first.Value.Item2, first.Value.Item1 + closing));
                 // A change of half a cent or more counts as adjusted. Going from 1200.00 to
                 // 1200.01 sets the flag, and going to 1200.004 does not.
-                adjusted = Math.Abs(report.OpeningBalance.Value - closing) >= 0.005;
+                adjusted = Math.Abs(report.ClosingBalance.Value - closing) >= 0.005;
             }
 
-            Reconciler.Ledger ledger = Reconciler.BuildSummary(entries, loader.Name, report.Records, report.ClosingBalance.Value, adjusted);
+            Reconciler.Ledger ledger = Reconciler.BuildSummary(entries, loader.Name, report.Records, report.OpeningBalance.Value, adjusted);
             if (ledger == null)
             {
                 Notify(Resources.Messages.BwM(), Resources.Messages.BwN(), Resources.Messages.BdP());
@@ -96,10 +96,10 @@ namespace Reporting
             }
 
             // The difference uses the adjusted figure and is null when either input is missing.
-            // With him = -1500.25 and Item1 = 1500.00 it is round(1500.25 - 1500.00, 2) = 0.25.
-            double? difference = (!first.HasValue || !report.OpeningBalance.HasValue)
+            // With ClosingBalance = -1500.25 and Item1 = 1500.00 it is round(1500.25 - 1500.00, 2) = 0.25.
+            double? difference = (!first.HasValue || !report.ClosingBalance.HasValue)
                 ? (double?)null
-                : Math.Round(-report.OpeningBalance.Value - first.Value.Item1, 2);
+                : Math.Round(-report.ClosingBalance.Value - first.Value.Item1, 2);
             PublishReport(ledger, difference);
         }
 
@@ -163,7 +163,7 @@ namespace Reporting
             {
                 entry.g(Resources.Messages.Bw());
                 entry.H(Resources.Messages.s());
-                LedgerStore.DeleteBillLinks(company, Resources.Messages.Bw(), Resources.Messages.s());
+                LedgerStore.DeleteBillLinks(entry.A(), Resources.Messages.Bw(), Resources.Messages.s());
             }
 
             Refresh();
@@ -193,7 +193,7 @@ namespace Reporting
             {
                 entry.g(Resources.Messages.gu());
                 entry.H(Resources.Messages.BIe());
-                LedgerStore.DeleteBillLinks(company, Resources.Messages.gu(), entry.k());
+                LedgerStore.DeleteBillLinks(entry.A(), Resources.Messages.gu(), entry.k());
             }
 
             LedgerStore.SaveBillKeys(company, pending);

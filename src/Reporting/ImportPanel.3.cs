@@ -275,7 +275,7 @@ public sealed partial class ImportPanel : BridgeControl
         try
         {
             // Stops when there are no recent files. Otherwise a refresh is requested only if a
-            // recent file name matches, ignoring case, the E() of an entry whose d() is true.
+            // recent file name matches, ignoring case, the E() of an entry whose d() is not zero.
             List<(string Name, string Version)> recent = SubtitleCache.GetRecentFiles(activeLedger);
             if (recent.Count == 0)
             {
@@ -547,7 +547,7 @@ public sealed partial class ImportPanel : BridgeControl
             {
                 if (!bulkUpdating)
                 {
-                    ReportAsync(company, entry, derivedKey, entry.F());
+                    ConfirmLedgerRename(entry, derivedKey, entry.F(), company);
                 }
             }
             else if (!Reconciler.HasMatchingCandidate(entry.C(), accounts ?? LedgerStore.LoadLedgerMasters(company)))

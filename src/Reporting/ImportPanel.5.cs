@@ -143,7 +143,7 @@ namespace Reporting
                                               .ToList();
                 List<string> flaggedNames = duplicates
                                                 .Where(DelegateCache2.Instance.IsFlagged)
-                                                .Select(DelegateCache2.Instance.GetTupleNameB)
+                                                .Select(DelegateCache2.Instance.GetTupleName)
                                                 .ToList();
 
                 // The duplicate count reported here is the number of tuples, whether or not any of

@@ -208,7 +208,7 @@ namespace Reporting
         }
 
         /// <summary>
-        /// Compares the A() value, which GetSequence also returns, with maxSequence; an equal value
+        /// Compares the entry id, which GetSequence also returns, with maxSequence; an equal value
         /// is not above.
         /// </summary>
         private bool IsAboveThreshold(LedgerEntry entry)
@@ -403,6 +403,11 @@ namespace Reporting
             public bool Include;
             public bool IsCredit;
             public string Note = Resources.Messages.s();
+            public string RequestId;
+            public string Error;
+            public string BillKey;
+            public bool CanRemember;
+            public string PreviousKey;
         }
 
         /// <summary>
@@ -423,6 +428,12 @@ namespace Reporting
             public string Message = Resources.Messages.s();
             public readonly List<string> Warnings = new List<string>();
             public readonly List<string> Notes = new List<string>();
+            public bool IsPdf;
+            public bool Succeeded;
+            public string ErrorMessage;
+            public string ErrorKind;
+            public string ColumnSummary;
+            public bool NeedsRetry;
         }
 
         /// <summary>

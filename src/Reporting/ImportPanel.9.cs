@@ -277,8 +277,8 @@ public sealed partial class ImportPanel : BridgeControl
                             entry.Note = Messages.Bvy() + match;
                             LedgerStore.SaveIndexedSetting(entry.Id, entry.Status, entry.Note);
                         }
-                        LedgerStore.SaveBillKeys(state.Path, pairs.Select(DelegateCache2.Instance.IsFlagged).ToList());
-                        filter.Excluded = new HashSet<LedgerEntry>(pairs.Select(DelegateCache2.Instance.GetTupleNameB));
+                        LedgerStore.SaveBillKeys(state.Path, pairs.Select(DelegateCache2.Instance.GetTupleName).ToList());
+                        filter.Excluded = new HashSet<LedgerEntry>(pairs.Select(DelegateCache2.Instance.GetTupleName));
                         state.Candidates = state.Candidates.Where(filter.IsNotExcludedItem).ToList();
                         // If nothing is left to post, the status line reports the matched count
                         // and the pass ends.

@@ -91,7 +91,7 @@ namespace Reporting
             if (state == Resources.Messages.BMN()) { journalRows.Clear(); Refresh(); }
         }
 
-        private static string BuildReason(string prefix, double first, double second, double third, Dictionary<string, double> extras = null)
+        internal static string BuildReason(string prefix, double first, double second, double third, Dictionary<string, double> extras = null)
         {
             List<string> list = new();
             // Only positive inputs are listed; each gets its own suffix, and interpolation formats
@@ -110,7 +110,7 @@ namespace Reporting
             return list.Count > 0 ? prefix + Resources.Messages.By() + string.Join(Resources.Messages.fp(), list) : prefix;
         }
 
-        private static double ComputeAmount(double first, double second, double third, Dictionary<string, double> extras, double firstRate, double secondRate, double thirdRate, Dictionary<string, double> extraRates)
+        internal static double ComputeAmount(double first, double second, double third, Dictionary<string, double> extras, double firstRate, double secondRate, double thirdRate, Dictionary<string, double> extraRates)
         {
             double total = first * firstRate + second * secondRate + third * thirdRate;
             if (extras != null)
@@ -129,7 +129,7 @@ namespace Reporting
         /// Rounds to the nearest ten, with halves away from zero: 1234 gives 1230, 1235 gives 1240
         /// and -15 gives -20.
         /// </summary>
-        private static double RoundToTen(double amount) => Math.Round(amount / 10.0, MidpointRounding.AwayFromZero) * 10.0;
+        internal static double RoundToTen(double amount) => Math.Round(amount / 10.0, MidpointRounding.AwayFromZero) * 10.0;
         /// <summary>
         /// Parses with the invariant culture and any number style, so a missing or malformed
         /// setting yields the fallback.

@@ -210,8 +210,8 @@ public sealed class ListenerForm : BridgeControl
     {
         Tick();
         // Registers OnSyncCompleted with AutoSync for the life of the control. OnDestroyed passes
-        // the same handler to SyncCompleted2 when the handle is destroyed.
-        AutoSync.SyncCompleted(OnSyncCompleted);
+        // the same handler off again when the handle is destroyed.
+        AutoSync.SyncCompleted += OnSyncCompleted;
         HandleDestroyed += OnDestroyed;
     }
 
@@ -2328,7 +2328,7 @@ public sealed class ListenerForm : BridgeControl
                         _shareResults = results;
                         if (results.Count == 1)
                         {
-                            _shareSummary = results[0].Item2.Describe();
+                            _shareSummary = results[0].Item2.Describe;
                         }
                         else
                         {
@@ -2627,7 +2627,7 @@ public sealed class ListenerForm : BridgeControl
 
     private void OnDestroyed(object sender, EventArgs e)
     {
-        AutoSync.SyncCompleted2(OnSyncCompleted);
+        AutoSync.SyncCompleted -= OnSyncCompleted;
     }
 
     /// <summary>

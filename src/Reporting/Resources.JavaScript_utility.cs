@@ -1,12 +1,12 @@
 /*
  * Loads a statement file into the import panel and later posts the reviewed entries back.
- * LoadTextAsync checks the file, asks before replacing entries already held for the party, then
+ * SendCommandAsync checks the file, asks before replacing entries already held for the party, then
  * picks a route: a file list or single image, a PDF-only pass, or a background extraction that is
  * repeated with a new key while a password prompt comes back. Every route that succeeds ends in
  * ApplyResultAsync. That method checks for earlier imports, links the entries to ledger records,
  * replaces the panel's entries and active ledger, fetches records for the entries' date range and
  * reports problems. The two methods share panel state: entries, defaultPartyName,
- * previousSourcePath, contactInfo, reference, pendingFilter and statusText. ReloadIfChanged posts
+ * previousSourcePath, contactInfo, reference, pendingFilter and statusText. CommitAsync posts
  * a snapshot of the entries in a background job and then puts that snapshot back in place.
  */
 using System;
@@ -132,8 +132,8 @@ namespace Reporting
             }
 
             ImportResult fresults;
-            // Extraction runs as a cancellable job. If the result carries PasswordPrompt, the key
-            // from BuildPairKey replaces savedPath and extraction runs again. A null key ends the
+            // Extraction runs as a cancellable job. If the result carries a password error, the
+            // password asked for replaces savedPath and extraction runs again. A null answer ends the
             // import, so the loop only leaves with a result that has no prompt.
             while (true)
             {
@@ -203,7 +203,7 @@ namespace Reporting
             }
 
             // For results that are still empty, a message takes priority over the
-            // unsupported-format and generic texts. CanReport sends the file path and key to
+            // unsupported-format and generic texts. Succeeded sends the file path and key to
             // RunOperation instead of showing a plain notice.
             if (fresults.Entries.Count == 0 && !string.IsNullOrWhiteSpace(fresults.Message))
             {
@@ -226,7 +226,7 @@ namespace Reporting
 
             if (fresults.Entries.Count == 0)
             {
-                // The hint text is appended only when ShowHint is set.
+                // The hint text is appended only for a PDF.
                 var fallbackMessage = string.Concat(Messages.NoTransactionsText(), fresults.IsPdf ? Messages.NoTransactionsHint() : Messages.Empty());
                 if (fresults.Succeeded)
                 {
@@ -367,7 +367,7 @@ namespace Reporting
                 Post(Messages.ImportNoticeTitle(), result.Message, false);
             }
 
-            // Issues with a known format and CanReport go to RunOperation together with the notes.
+            // Warnings with a known error kind and Succeeded go to RunOperation together with the notes.
             // Other issues produce a warning that includes the notes, and notes alone produce an
             // Ok-kind notice.
             if (result.Warnings.Count > 0 && result.ErrorKind != null && result.Succeeded)
@@ -410,7 +410,10 @@ namespace Reporting
             string error = null;
 
             var result = await StartJobAsync(Messages.PostingProgress(), 0, (progress, cancellationToken) =>
-                ApplyChanges(items, path, filter, keys, flag, progress, cancellationToken));
+            {
+                ApplyChanges(items, path, filter, keys, flag, new CallbackProgress<(int, int)>(step => progress.Report(new TaskModels.ProgressReport { Current = step.Item1, Total = step.Item2 })), cancellationToken);
+                return items;
+            });
 
             // defaultPartyName is restored after LoadColumns, so reloading columns cannot change
             // the party.

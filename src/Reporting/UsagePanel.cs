@@ -428,7 +428,7 @@ public sealed class UsagePanel : BridgeControl
         // give BXf 100.5, BXG 40 and both counts 1.
         List<ReportService2.ReportLine> list2 = list.Where((ReportService2.ReportLine c) => c.Amount < 0.0).ToList();
         List<ReportService2.ReportLine> list3 = list.Where((ReportService2.ReportLine c) => c.Amount > 0.0).ToList();
-        return AddActiveChanged(delegate(Utf8JsonWriter d)
+        return JsonRoot(delegate(Utf8JsonWriter d)
         {
             d.WriteString(Resources.Messages.Oc(), Resources.Messages.dK());
             d.WriteString(Resources.Messages.Qz(), k);
@@ -518,7 +518,7 @@ public sealed class UsagePanel : BridgeControl
             return Resources.Messages.s();
         }
 
-        return AddActiveChanged(delegate(Utf8JsonWriter q)
+        return JsonRoot(delegate(Utf8JsonWriter q)
         {
             q.WriteString(Resources.Messages.Oc(), Resources.Messages.BOH());
             DateTime now = DateTime.Now;

@@ -334,7 +334,7 @@ public static class AutoSync
       {
         // A pending refresh aborts the remaining companies. runAborted keeps the due timestamps
         // from advancing, so the pass repeats next tick.
-        if (RefreshScheduler.IsRefreshPending()) { runAborted = true; break; }
+        if (RefreshScheduler.IsRefreshPending) { runAborted = true; break; }
         if (!EntryStore.IsCompanyOpen(company)) continue;
         // Companies missing from the allowed list are counted. Their visit time and back-off are
         // left untouched.
@@ -348,15 +348,15 @@ public static class AutoSync
         var companyToSync = company;
         // A heartbeat pass uses the local cache and no sample dates. A change pass takes due dates
         // from BillSyncService. CancelRequested passes the same pending-refresh check into the
-        // engine, and ProgressReporter routes its text to PendingReason.
+        // engine, and StatusReporter routes its text to PendingReason.
         var options = new SyncEngine.SyncOptions
         {
           AllowNetwork = false,
           CacheDuration = TimeSpan.FromHours(1),
           UseLocalCache = heartbeatDue,
           SampleDates = heartbeatDue ? null : BillSyncService.LoadDueDates(company),
-          CancelRequested = RefreshScheduler.IsRefreshPending,
-          ProgressReporter = ReportProgress,
+          CancelRequested = () => RefreshScheduler.IsRefreshPending,
+          StatusReporter = ReportProgress,
         };
         var result = SyncEngine.SyncFull(companyToSync, options, default);
         totalPushed += result.ItemCount;

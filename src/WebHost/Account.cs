@@ -39,12 +39,12 @@ namespace WebHost
         public string Key => key;
         public string LedgerName => ledgerName;
         public string Caption => ledgerName;
-        public string Alias => alias;
+        public string Alias { get => alias; set => alias = value; }
         public bool IsLocked => isLocked;
         public bool IsConfirmed => isConfirmed;
         public bool IsVerified => isConfirmed;
-        public bool IsEdited => isEdited;
-        public bool IsSuggested => isSuggested;
+        public bool IsEdited { get => isEdited; set => isEdited = value; }
+        public bool IsSuggested { get => isSuggested; set => isSuggested = value; }
         public int UsageCount => usageCount;
         public string LastUsed => lastUsed;
         public bool IsLowPriority { get; set; }

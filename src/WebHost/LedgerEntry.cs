@@ -164,6 +164,7 @@ namespace WebHost
 
         public string Source { get; set; }
         public void SetSource(string value) => Source = value;
+        public string VoucherType { get => voucherType; set => voucherType = value; }
         public string Type { get; set; }
         public string TransactionType { get => Type; set => Type = value; }
         public string DateKey { get; set; }

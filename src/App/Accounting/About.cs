@@ -145,7 +145,7 @@ namespace App.Accounting {
             foreach (var item in rows ?? new System.Collections.Generic.List<TaldeTor.Models.BillAllocation>()) {
                 // Amount is turned into text with two decimals and no grouping in the current
                 // culture, e.g. 1234.5 becomes "1234.50".
-                grid.Rows.Add(item.BillDate(), item.BillName(), item.Amount().ToString("0.00"), item.CostCentreName());
+                grid.Rows.Add(item.BillType, item.Name, item.Amount.ToString("0.00"), item.Side);
             }
             var lbl = new Label() { Text = "Bill-wise pending allocations for " + title, Dock = DockStyle.Top, Height = 40, Font = FormStyler.SubheadingFont, ForeColor = FormStyler.TextColor, BackColor = FormStyler.WhiteColor, TextAlign = System.Drawing.ContentAlignment.MiddleLeft };
             // Docking lays out the last added control first, so the label takes the top strip and

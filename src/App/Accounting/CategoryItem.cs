@@ -1,5 +1,7 @@
-namespace App.Accounting;
-
-public class CategoryItem
+namespace App.Accounting
 {
+    public class CategoryItem
+    {
+        public string Name { get; set; }
+    }
 }

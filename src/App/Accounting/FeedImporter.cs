@@ -202,7 +202,7 @@ public static class FeedImporter
                 TypeCode = TextHelper.GetChildText(aaMatchDiv, StringTable.TypeCodeTag()),
                 MethodCode = TextHelper.GetChildText(aaMatchDiv, StringTable.MethodCodeTag()),
                 LookupKey = aaGvKe_Cal,
-                Quantity = sndQty,
+                Quantity = sndQty ?? 0,
                 Amount = ParseQuantity(saCallKey),
                 Credit = ParseQuantity(TextHelper.GetChildText(aaMatchDiv, StringTable.CreditTag())),
                 Balance = ParseQuantity(TextHelper.GetChildText(aaMatchDiv, StringTable.BalanceTag())),

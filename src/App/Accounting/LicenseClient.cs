@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
+using System.Threading.Tasks;
 using App.Strings;
 using Ledger;
 using TaldeTor.Licensing;
@@ -160,6 +161,71 @@ namespace App.Accounting
                 Company = af, Payload = ah, Signature = ai, ExpiryText = ag, ValidatedAt = DateTime.UtcNow
             };
         }
+
+        public sealed class ActivationResult
+        {
+            public bool Success { get; set; }
+            public string Message { get; set; } = string.Empty;
+            public string Token { get; set; } = string.Empty;
+            public string Reference { get; set; } = string.Empty;
+            public int GraceSeconds { get; set; }
+        }
+
+        public sealed class LicenseCheckResult
+        {
+            public bool Denied { get; set; }
+            public bool Success { get; set; }
+            public string LicenseCode { get; set; } = string.Empty;
+        }
+
+        /// <summary>Asks the licence server for a trial or renewal licence for this machine; it answers with a request token to poll.</summary>
+        public static async Task<ActivationResult> RequestActivationAsync(string kind, bool trial)
+        {
+            try
+            {
+                string body = JsonSerializer.Serialize(new Dictionary<string, object>
+                {
+                    ["kind"] = kind ?? string.Empty, ["trial"] = trial,
+                    ["machineCode"] = LicenseService.CheckLicense().AppSerial, ["version"] = AppVersion.ShortVersion ?? string.Empty
+                });
+                using var content = new StringContent(body, Encoding.UTF8, "application/json");
+                using var response = await httpClient.PostAsync(ServerUrl("request"), content).ConfigureAwait(true);
+                var reply = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(await response.Content.ReadAsStringAsync().ConfigureAwait(true));
+                return new ActivationResult
+                {
+                    Success = response.IsSuccessStatusCode && ReadBool(reply, "success"),
+                    Message = GetField(reply, "message"), Token = GetField(reply, "token"), Reference = GetField(reply, "reference"),
+                    GraceSeconds = int.TryParse(GetField(reply, "graceSeconds"), out int grace) ? grace : 0
+                };
+            }
+            catch (Exception exception)
+            {
+                return new ActivationResult { Message = exception.Message };
+            }
+        }
+
+        /// <summary>Polls a licence request: granted (with the signed licence code), denied, or still pending.</summary>
+        public static async Task<LicenseCheckResult> CheckLicenseAsync(string token)
+        {
+            try
+            {
+                using var response = await httpClient.GetAsync(ServerUrl("status") + "?token=" + Uri.EscapeDataString(token ?? string.Empty)).ConfigureAwait(true);
+                var reply = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(await response.Content.ReadAsStringAsync().ConfigureAwait(true));
+                return new LicenseCheckResult { Denied = ReadBool(reply, "denied"), Success = response.IsSuccessStatusCode && ReadBool(reply, "success"), LicenseCode = GetField(reply, "licenseCode") };
+            }
+            catch (Exception)
+            {
+                return new LicenseCheckResult();
+            }
+        }
+
+        /// <summary>True when the server gave no reference for the user to quote.</summary>
+        public static bool IsBlankReference(string reference) => string.IsNullOrWhiteSpace(reference);
+
+        private static string ServerUrl(string action) => ValidationUrl.Substring(0, ValidationUrl.LastIndexOf('/') + 1) + action;
+
+        private static bool ReadBool(Dictionary<string, JsonElement> fields, string name) =>
+            fields != null && fields.TryGetValue(name, out JsonElement value) && value.ValueKind == JsonValueKind.True;
 
         private static string GetField(Dictionary<string, JsonElement> aa, string ab)
         {

@@ -113,7 +113,7 @@ namespace App.Accounting
             BuildVoucherTypeRequest(company));
          EnsureValidResponse(voucherTypeResponse, App.Strings.StringTable.zs());
          System.Collections.Generic.Dictionary<string, string> voucherTypes =
-            ResolveVoucherTypes(global::Allocation.ArticleIndex.h(voucherTypeResponse));
+            ResolveVoucherTypes(global::Allocation.ArticleIndex.ParseArchiveEntries(voucherTypeResponse));
 
          cancellationToken.ThrowIfCancellationRequested();
 

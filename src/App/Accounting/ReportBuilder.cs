@@ -531,18 +531,18 @@ namespace App.Accounting
 
                 foreach (var row in rows)
                 {
-                    if (!TryParseDate(row.Period, out DateTime day))
+                    if (!TryParseDate(row.ItemName, out DateTime day))
                     {
-                        invalidDates.Add(string.IsNullOrWhiteSpace(row.Period)
+                        invalidDates.Add(string.IsNullOrWhiteSpace(row.ItemName)
                             ? StringTable.MissingDateLabel()
-                            : row.Period);
+                            : row.ItemName);
                         continue;
                     }
 
                     double n11Amount = RoundToTens(CalculateAmount(
-                        row.N11Qty1,
-                        row.N11Qty2,
-                        row.N11Qty3,
+                        row.OpeningValue,
+                        row.InwardValue,
+                        row.OutwardValue,
                         row.Balances,
                         unitPrices));
 
@@ -550,9 +550,9 @@ namespace App.Accounting
                     {
                         string narration = DescribeQuantities(
                             StringTable.N11VoucherLabel(),
-                            row.N11Qty1,
-                            row.N11Qty2,
-                            row.N11Qty3,
+                            row.OpeningValue,
+                            row.InwardValue,
+                            row.OutwardValue,
                             row.Balances);
 
                         xml.AppendLine(BuildVoucherXml(
@@ -568,9 +568,9 @@ namespace App.Accounting
                     }
 
                     double n12Amount = RoundToTens(CalculateAmount(
-                        row.N12Qty1,
-                        row.N12Qty2,
-                        row.N12Qty3,
+                        row.ClosingValue,
+                        row.OpeningQuantity,
+                        row.ClosingQuantity,
                         row.Totals,
                         unitPrices));
 
@@ -578,9 +578,9 @@ namespace App.Accounting
                     {
                         string narration = DescribeQuantities(
                             StringTable.N12VoucherLabel(),
-                            row.N12Qty1,
-                            row.N12Qty2,
-                            row.N12Qty3,
+                            row.ClosingValue,
+                            row.OpeningQuantity,
+                            row.ClosingQuantity,
                             row.Totals);
 
                         xml.AppendLine(BuildVoucherXml(
@@ -616,7 +616,7 @@ namespace App.Accounting
                 }
 
                 var (fromDate, toDate) = AccountClassifier.GetDateRange(
-                    (rows ?? new List<TrialBalance>()).Select(item => item.Period));
+                    (rows ?? new List<TrialBalance>()).Select(item => item.ItemName));
 
                 HashSet<string> existingKeys =
                     AccountClassifier.GetExistingKeys(companyName, fromDate, toDate);
@@ -661,14 +661,14 @@ namespace App.Accounting
                     postedRow.Currency = status;
                 }
 
-                if (AccountClassifier.IsPostedStatus(status))
+                if (AccountClassifier.IsPosted(status))
                 {
                     header.SyncedCount = postedRows.Count;
                 }
 
                 try
                 {
-                    AccountClassifier.RecordSync(
+                    AccountClassifier.SaveRun(
                         companyName,
                         existingKeys,
                         fromDate,
@@ -799,7 +799,7 @@ namespace App.Accounting
 
             var statusByDate = LedgerQueries
                 .GetValuations(soDangKy)
-                .GroupBy(item => item.Period ?? "")
+                .GroupBy(item => item.ItemName ?? "")
                 .ToDictionary(
                     g => g.Key,
                     g =>
@@ -824,15 +824,15 @@ namespace App.Accounting
 
                 var row = new TrialBalance
                 {
-                    Period = date.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture)
+                    ItemName = date.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture)
                 };
 
-                row.N11Qty1 = col1 != null && col1.TryGetValue(StringTable.FirstUnit(), out var q11) ? q11 : 0;
-                row.N11Qty2 = col1 != null && col1.TryGetValue(StringTable.SecondUnit(), out var q12) ? q12 : 0;
-                row.N11Qty3 = col1 != null && col1.TryGetValue(StringTable.ThirdUnit(), out var q13) ? q13 : 0;
-                row.N12Qty1 = col2 != null && col2.TryGetValue(StringTable.FirstUnit(), out var q21) ? q21 : 0;
-                row.N12Qty2 = col2 != null && col2.TryGetValue(StringTable.SecondUnit(), out var q22) ? q22 : 0;
-                row.N12Qty3 = col2 != null && col2.TryGetValue(StringTable.ThirdUnit(), out var q23) ? q23 : 0;
+                row.OpeningValue = col1 != null && col1.TryGetValue(StringTable.FirstUnit(), out var q11) ? q11 : 0;
+                row.InwardValue = col1 != null && col1.TryGetValue(StringTable.SecondUnit(), out var q12) ? q12 : 0;
+                row.OutwardValue = col1 != null && col1.TryGetValue(StringTable.ThirdUnit(), out var q13) ? q13 : 0;
+                row.ClosingValue = col2 != null && col2.TryGetValue(StringTable.FirstUnit(), out var q21) ? q21 : 0;
+                row.OpeningQuantity = col2 != null && col2.TryGetValue(StringTable.SecondUnit(), out var q22) ? q22 : 0;
+                row.ClosingQuantity = col2 != null && col2.TryGetValue(StringTable.ThirdUnit(), out var q23) ? q23 : 0;
                 row.Currency = ResolveStatus(date);
 
                 if (col1 != null)
@@ -857,24 +857,24 @@ namespace App.Accounting
                     }
                 }
 
-                row.N11Amount = RoundToTens(CalculateAmount(
-                    row.N11Qty1,
-                    row.N11Qty2,
-                    row.N11Qty3,
+                row.Rate = RoundToTens(CalculateAmount(
+                    row.OpeningValue,
+                    row.InwardValue,
+                    row.OutwardValue,
                     row.Balances,
                     congTangThem));
 
-                row.N12Amount = RoundToTens(CalculateAmount(
-                    row.N12Qty1,
-                    row.N12Qty2,
-                    row.N12Qty3,
+                row.Tax = RoundToTens(CalculateAmount(
+                    row.ClosingValue,
+                    row.OpeningQuantity,
+                    row.ClosingQuantity,
                     row.Totals,
                     congTangThem));
 
                 reportData.Add(row);
             }
 
-            LedgerQueries.SaveBillKeys(soDangKy, reportData);
+            LedgerQueries.SaveValuations(soDangKy, reportData);
 
             return reportData;
 
@@ -897,7 +897,7 @@ namespace App.Accounting
                     out string state);
 
                 if (state != StringTable.CachedString497() &&
-                    !AccountClassifier.IsPostedStatus(state))
+                    !AccountClassifier.IsPosted(state))
                 {
                     return StringTable.DecodedString78();
                 }

@@ -15,6 +15,10 @@ namespace App.Accounting
     {
         public static readonly IComparer<string> NaturalComparer = Comparer<string>.Create(CompareNatural);
 
+        /// <summary>The items ordered by one key and then another, both compared naturally ("2" before "10").</summary>
+        public static List<T> SortByKeys<T>(IEnumerable<T> items, Func<T, string> firstKey, Func<T, string> secondKey) =>
+            (items ?? Enumerable.Empty<T>()).OrderBy(item => firstKey(item) ?? "", NaturalComparer).ThenBy(item => secondKey(item) ?? "", NaturalComparer).ToList();
+
         public static ScheduleItem SelectItem(Schedule schedule)
         {
             return ResolveItem(schedule);

@@ -145,7 +145,7 @@ namespace App.Accounting
 
                                 changedCount += record.Version;
                                 if (record.Version > 0) needsUpload=true;
-                                var watermark = ArticleIndex.GetSyncWatermark(name);
+                                var watermark = ArticleIndex.CountArticles(name);
                                 var revision = ArticleIndex.GetRevision(name);
                                 var masters = ArticleIndex.RefreshMasters(name);
                                 if (!string.IsNullOrWhiteSpace(masters.Item3)) errors.Add(name + StringTable.MastersErrorSeparator() + masters.Item3);

@@ -10,10 +10,10 @@ namespace App.Accounting
     /// </summary>
     public class LedgerMaster
     {
-        public int LID { get; set; }
+        public int Id { get; set; }
         public string? Guid { get; set; }
         public string? Name { get; set; }
-        public string? Parent { get; set; }
+        public string? ParentGroup { get; set; }
         public string? Parent_A { get; set; }
         public string? Parent_P { get; set; }
         public string? Parent_R { get; set; }
@@ -22,20 +22,32 @@ namespace App.Accounting
         public string? GSTApplicability { get; set; }
         public string? TaxClassification { get; set; }
         public string? TaxType { get; set; }
-        public string? GSTRegType { get; set; }
+        public string? GstType { get; set; }
         public double OpeningBalance { get; set; }
         public bool IsRevenue { get; set; }
         public string? CountryOfResidence { get; set; }
-        public string? LedGSTIN { get; set; }
-        public string? IsBillwise { get; set; }
-        public string? LedAddress { get; set; }
-        public string? LedState { get; set; }
-        public string? LedCountry { get; set; }
-        public string? LedMobile { get; set; }
-        public string? LedEmail { get; set; }
+        public string? Gstin { get; set; }
+        public bool IsBillWise { get; set; }
+        public string? Address { get; set; }
+        public string? State { get; set; }
+        public string? Country { get; set; }
+        public string? Mobile { get; set; }
+        public string? Email { get; set; }
         public string? Website { get; set; }
         public string? Remarks { get; set; }
         public string? Alias { get; set; }
+        public string? CompanyId { get; set; }
+        public string? BuiltInGroup { get; set; }
+        public string? Pincode { get; set; }
+        public string? Pan { get; set; }
+        public string? Phone { get; set; }
+        public string? MailingName { get; set; }
+        public string? Fax { get; set; }
+        public string? ContactPerson { get; set; }
+        public string? CreditPeriod { get; set; }
+        public string? BankName { get; set; }
+        public string? AccountNumber { get; set; }
+        public string? ImportedAt { get; set; }
 
         /// <summary>True when the primary group (or, if blank, the parent) is one of the debtor groups.</summary>
         public bool IsDebtorGroup
@@ -55,11 +67,11 @@ namespace App.Accounting
     /// </summary>
     public class VoucherDetail
     {
-        public int VchID { get; set; }
+        public int Id { get; set; }
         public string? Date { get; set; }
-        public string? VchType { get; set; }
+        public string? VoucherType { get; set; }
         public string? VchTypeRaw { get; set; }
-        public string? VchNo { get; set; }
+        public string? VoucherNumber { get; set; }
         public string? Narration { get; set; }
         public string? VoucherGuid { get; set; }
         public double Amount { get; set; }
@@ -88,5 +100,33 @@ namespace App.Accounting
 
         public string LookupKey { get; set; } = StringTable.DecodedString78();
         public string? Notes { get; set; }
+
+        public string? DisplayDate { get; set; }
+        public string? Name { get; set; }
+        public string? LedgerName { get; set; }
+        public string? ItemName { get; set; }
+        public double Freight { get; set; }
+        public double OtherCharges { get; set; }
+        public string? TaxRate { get; set; }
+        public string? TaxCode { get; set; }
+        public double TaxPercent { get; set; }
+        public bool HasTaxPercent { get; set; }
+        public double LineQuantity { get; set; }
+        public double Price { get; set; }
+        public bool ManualPrice { get; set; }
+        public double LineAmount { get; set; }
+        public double CentralTax { get; set; }
+        public double StateTax { get; set; }
+
+        public string? a() => Date;
+        public string? B() => DisplayDate;
+        public string? b() => VoucherType;
+        public string? C() => VoucherNumber;
+        public string? c() => TaxRate;
+        public string? D() => LedgerName;
+        public double d() => LineQuantity;
+        public double G() => Discount;
+        public double g() => Freight;
+        public double dms() => Penalty;
     }
 }

@@ -27,6 +27,8 @@ using Reconciliation;
 using Reporting2;
 using WebHost;
 using Messages = global::Resources.Messages;
+using BillResult = Reconciliation.BillSyncService.BillResult;
+using VoucherRecord = Reconciliation.BillSyncService.VoucherRecord;
 
 namespace App.Billing
 {
@@ -262,7 +264,7 @@ namespace App.Billing
                 if (generation != _localGeneration || !string.Equals(company, _company, StringComparison.Ordinal)) return;
                 // If the task faulted, the previous local data stays in place, but the price and
                 // signature loads below still run.
-                if (t.IsCompletedSuccessfully)
+                if (t.Status == TaskStatus.RanToCompletion)
                 {
                     LoadResult result = t.Result;
                     _purchases = result.Purchases;
@@ -555,7 +557,7 @@ namespace App.Billing
                 if (generation != _loadGeneration) return;
                 _loading = false;
                 _lastFetch = DateTime.UtcNow;
-                if (t.IsCompletedSuccessfully && t.Result.Item1 != null)
+                if (t.Status == TaskStatus.RanToCompletion && t.Result.Item1 != null)
                 {
                     _rows = t.Result.Item1;
                     _loadError = null;
@@ -564,7 +566,7 @@ namespace App.Billing
                 {
                     // On failure the previous _rows stay, so the last good list is shown together
                     // with the error.
-                    _loadError = t.IsCompletedSuccessfully ? t.Result.Item2 : Messages.aL();
+                    _loadError = t.Status == TaskStatus.RanToCompletion ? t.Result.Item2 : Messages.aL();
                 }
                 Refresh();
                 // Details are filled only when _rows is the array this fetch returned.
@@ -587,7 +589,7 @@ namespace App.Billing
             {
                 // Skipped when a newer fetch started or _rows was replaced, because the ids would
                 // belong to a different list.
-                if (generation != _loadGeneration || !t.IsCompletedSuccessfully || !ReferenceEquals(_rows, rows)) return;
+                if (generation != _loadGeneration || t.Status != TaskStatus.RanToCompletion || !ReferenceEquals(_rows, rows)) return;
                 var details = new Dictionary<string, JsonNode>();
                 // Details from the copy are indexed by row id; rows without an id cannot be
                 // matched.
@@ -989,7 +991,7 @@ namespace App.Billing
                 if (!string.Equals(company, _company, StringComparison.Ordinal)) return;
                 // A failed fetch stores an empty array, so the front end still gets an answer for
                 // that party. With several requests in flight, the last to finish wins.
-                _partyBills[party] = t.IsCompletedSuccessfully ? t.Result : new JsonArray();
+                _partyBills[party] = t.Status == TaskStatus.RanToCompletion ? t.Result : new JsonArray();
                 Refresh();
             }));
         }
@@ -1055,12 +1057,34 @@ namespace App.Billing
                 _resolving = false;
                 // A faulted task becomes an error reply for the same id, and the exception is
                 // logged below.
-                _resolveResult = t.IsCompletedSuccessfully
+                _resolveResult = t.Status == TaskStatus.RanToCompletion
                     ? t.Result
                     : new JsonObject { [Messages.am()] = id, [Messages.ah()] = Messages.BZh() };
-                if (!t.IsCompletedSuccessfully) PageFetcher.LogError(Messages.BZI(), t.Exception);
+                if (t.Status != TaskStatus.RanToCompletion) PageFetcher.LogError(Messages.BZI(), t.Exception);
                 Refresh();
             }));
+        }
+
+        /// <summary>
+        /// The builder runs in preview mode and leaves its output in the static PreviewReport. The
+        /// finally block resets both, so an exception cannot leave preview mode switched on for
+        /// later real postings.
+        /// </summary>
+        private static BillResult Preview(Func<BillResult> build, out string xml)
+        {
+            BillSyncService.PreviewMode = true;
+            BillSyncService.PreviewReport = null;
+            try
+            {
+                BillResult result = build();
+                xml = BillSyncService.PreviewReport;
+                return result;
+            }
+            finally
+            {
+                BillSyncService.PreviewMode = false;
+                BillSyncService.PreviewReport = null;
+            }
         }
 
         /// <summary>Builds the voucher for one row without posting it and returns its preview or the reason it failed.</summary>
@@ -1093,15 +1117,14 @@ namespace App.Billing
             }
             else if (type == Messages.qQ())
             {
-                result = Reconciliation.p.A(record, out Reconciliation.p.bgh document);
-                xml = document?.A;
-                if (!string.IsNullOrEmpty(document?.C))
-                    notes.Add(Messages.BSW() + document.c + Messages.aCg());
+                result = Preview(() => BillStatementBuilder.BuildBillReport(record, new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase)), out xml);
+                // The builder notes in Comment a ledger that posting would create.
+                if (!string.IsNullOrEmpty(result?.Comment))
+                    notes.Add(Messages.BSW() + result.Comment + Messages.aCg());
             }
             else if (type == Messages.gX())
             {
-                result = Reconciliation.Q.A(record, out Reconciliation.Q.D document);
-                xml = document?.A;
+                result = Preview(() => Reconciliation.ReportBuilder.BuildReport(record), out xml);
             }
             else if (type == Messages.gx())
             {
@@ -1127,7 +1150,7 @@ namespace App.Billing
                     items.Add(new JsonObject
                     {
                         [Messages.rn()] = reportRow.Number,
-                        [Messages.BS()] = reportRow.Source.PartyName,
+                        [Messages.BS()] = reportRow.Source.Text,
                         [Messages.pi()] = reportRow.Label,
                         [Messages.BSx()] = string.Join(Messages.fp(), reportRow.Changes),
                         [Messages.ah()] = reportRow.Error
@@ -1145,21 +1168,7 @@ namespace App.Billing
             }
             else if (type == Messages.qp() || type == Messages.hc() || type == Messages.hC() || type == Messages.qP())
             {
-                // BuildResult runs in preview mode and leaves its output in the static
-                // PreviewReport. The finally block resets both, so an exception cannot leave
-                // preview mode switched on for later real postings.
-                BillSyncService.PreviewMode = true;
-                BillSyncService.PreviewReport = null;
-                try
-                {
-                    result = BillSyncService.BuildResult(record, new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase));
-                    xml = BillSyncService.PreviewReport;
-                }
-                finally
-                {
-                    BillSyncService.PreviewMode = false;
-                    BillSyncService.PreviewReport = null;
-                }
+                result = Preview(() => BillSyncService.BuildResult(record, new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase)), out xml);
             }
             else
             {
@@ -1353,7 +1362,7 @@ namespace App.Billing
                 _busy = false;
                 int done;
                 List<string> failures;
-                if (t.IsCompletedSuccessfully)
+                if (t.Status == TaskStatus.RanToCompletion)
                 {
                     (done, failures) = t.Result;
                 }
@@ -1477,7 +1486,7 @@ namespace App.Billing
                 _busy = false;
                 JsonNode reply;
                 string error;
-                if (t.IsCompletedSuccessfully)
+                if (t.Status == TaskStatus.RanToCompletion)
                 {
                     (reply, error) = t.Result;
                 }

@@ -276,9 +276,9 @@ public sealed class BillExporter : Bridge.BridgeControl
         Refresh();
         // A cancelled or failed job still has its results saved by the calls above before
         // returning.
-        if (bulk.IsCancelled()) return;
-        if (bulk.HasFailed()) { Notify(Resources.Messages.BWJ(), bulk.ErrorMessage(), Resources.Messages.BEk()); return; }
-        if (bulk.Value() is not WebHost.BillOutcome result) return;
+        if (bulk.IsCancelled) return;
+        if (bulk.HasFailed) { Notify(Resources.Messages.BWJ(), bulk.ErrorMessage, Resources.Messages.BEk()); return; }
+        if (bulk.Value is not WebHost.BillOutcome result) return;
         // A result with zero c(), zero d() and E() false is treated as a separate outcome and gets
         // its own title and severity.
         var noGstRecord = result.c() == 0 && result.d() == 0 && !result.E();

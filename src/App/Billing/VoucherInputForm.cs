@@ -1334,7 +1334,7 @@ public sealed class VoucherInputForm : BridgeControl
 
     /// <summary>
     /// Checks in order: blank company, Cancelled status (with a side-specific suffix), a non-blank
-    /// setting, and finally a preview built by RecordCodec.CreateNumbering(...).A(date). Any
+    /// setting, and finally a preview built by RecordCodec.CreateNumbering(...).NextNumber(date). Any
     /// exception from the preview becomes Messages.BTh() instead of propagating into WriteState.
     /// </summary>
     private static string DescribeNumbering(string company, DateTime date, bool secondary)
@@ -1354,7 +1354,7 @@ public sealed class VoucherInputForm : BridgeControl
         }
         try
         {
-            return Messages.BTH() + RecordCodec.CreateNumbering(settings, company.Trim(), Messages.s()).A(date);
+            return Messages.BTH() + RecordCodec.CreateNumbering(settings, company.Trim(), Messages.s()).NextNumber(date);
         }
         catch
         {
@@ -2240,14 +2240,15 @@ public sealed class VoucherInputForm : BridgeControl
             .ToDictionary(k => k, k => FindDiscountedPrice(k), StringComparer.OrdinalIgnoreCase);
         // Compares records by reference and is shared across all items, so stock taken from a
         // record by one allocation is not offered again to the next.
-        Dictionary<FileRecord, double> used = new Dictionary<FileRecord, double>(ReferenceEqualityComparer.Instance);
+        Dictionary<FileRecord, double> used = new Dictionary<FileRecord, double>();
         lines = new List<VoucherLine>();
         foreach (var allocation in list)
         {
             ledgerByItem.TryGetValue((allocation.Item1 ?? Messages.s()).Trim(), out var ledger);
             lockedMarkups.TryGetValue(allocation.Item1 ?? Messages.s(), out var markup);
             discountedPrices.TryGetValue(allocation.Item1 ?? Messages.s(), out var price);
-            foreach (ReportRow row in AllocateItem(allocation.Item1, allocation.Item3, out var shortfall, ledger, allocation.Item2, used, markup, price))
+            List<ReportRow> allocated = AllocateItem(allocation.Item1, allocation.Item3, out var shortfall, ledger, allocation.Item2, used, markup, price);
+            foreach (ReportRow row in allocated)
             {
                 VoucherLine line = new VoucherLine { Note = new LineNote { Text = row.Owner ?? Messages.s() } };
                 line.Cells[0] = row.Account ?? Messages.s();
@@ -2537,7 +2538,7 @@ public sealed class VoucherInputForm : BridgeControl
         // Captures the bill list before starting the job, so the job works on the list as
         // allocated at this point.
         List<Bill> sourceBills = allocatedBills;
-        var result = await StartJobAsync(Messages.BZR(), 0, (progress, token) => BillAllocator.Allocate(profile.A(), profile.a(), profile.B(), profile.b(), profile.C(), profile.c(), profile.D(), profile.d(), sourceBills, profile.h(), profile.I(), LedgerStore.SaveBillKeys(profile.i(), profile.I()), profile.F(), profile.f(), profile.G(), profile.g(), profile.H(), profile.E(), profile.e(), valuation, warnings, usage));
+        var result = await StartJobAsync(Messages.BZR(), 0, (progress, token) => BillAllocator.Allocate(profile.A(), profile.a(), profile.B(), profile.b(), profile.C(), profile.c(), profile.D(), profile.d(), sourceBills, profile.h(), profile.I(), LedgerStore.ReconcileBills(profile.i(), profile.I()), profile.F(), profile.f(), profile.G(), profile.g(), profile.H(), profile.E(), profile.e(), valuation, warnings, usage));
         if (result.IsCancelled)
         {
             return;

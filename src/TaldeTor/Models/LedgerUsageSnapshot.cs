@@ -1,6 +1,21 @@
+using System.Collections.Generic;
+
 namespace TaldeTor.Models
 {
+    /// <summary>
+    /// Per-ledger usage rows of a company together with its two record counts.
+    /// </summary>
     public class LedgerUsageSnapshot
     {
+        public List<LedgerUsageRow> Rows { get; set; } = new List<LedgerUsageRow>();
+        public int TotalCount { get; set; }
+        public int MaxUsage { get; set; }
+
+        public List<LedgerUsageRow> A() => Rows;
+        public void A(List<LedgerUsageRow> rows) => Rows = rows ?? new List<LedgerUsageRow>();
+        public int a() => TotalCount;
+        public void A(int count) => TotalCount = count;
+        public int B() => MaxUsage;
+        public void a(int count) => MaxUsage = count;
     }
 }

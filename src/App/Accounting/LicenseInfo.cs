@@ -1,5 +1,0 @@
-namespace App.Accounting;
-
-public static class LicenseInfo
-{
-}

@@ -1,0 +1,132 @@
+/*
+ * The receipts to collect against a company's open bills. Loading turns each open bill dated in
+ * the period into a receipt item for its party; posting sends each item to the accounting package
+ * as a receipt settled against its bills and records how each one went. The date up to which
+ * items were last loaded is kept, so a period already covered is not loaded twice.
+ */
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Threading;
+using Reconciliation;
+using Reporting2;
+using TaldeTor.Models;
+
+namespace WebHost
+{
+    public static class BillRepository
+    {
+        private const string FetchedKey = "bill_items.fetched.";
+
+        public static DateTime? GetLastSyncedAt(string company)
+            => DateTime.TryParseExact(SqliteStore.GetValue(FetchedKey + company), "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime date) ? date : (DateTime?)null;
+
+        public static DateTime? A(string company) => GetLastSyncedAt(company);
+
+        // Why loading up to periodEnd would repeat work, or null when it would not.
+        public static string GetSkipReason(DateTime? lastSync, DateTime periodEnd)
+            => lastSync.HasValue && lastSync.Value.Date >= periodEnd.Date
+                ? "Items were already loaded up to " + lastSync.Value.ToString("d MMM yyyy", CultureInfo.InvariantCulture) + "."
+                : null;
+
+        public static string A(DateTime? lastSync, DateTime periodEnd) => GetSkipReason(lastSync, periodEnd);
+
+        // One receipt item per open debit bill dated from the later of from and the day after the
+        // last load, up to to. A positive limit caps each item's amount. Bills whose date cannot be
+        // read are named in warnings.
+        public static List<BillItem> LoadItems(string company, DateTime from, DateTime to, double limit, List<AccountBalance> balances, List<Transaction> pending, List<string> warnings, DateTime? lastSync)
+        {
+            DateTime start = lastSync.HasValue && lastSync.Value.Date >= from.Date ? lastSync.Value.Date.AddDays(1) : from.Date;
+            var parties = new HashSet<string>((balances ?? new List<AccountBalance>()).Select(b => b.a()).Where(n => !string.IsNullOrWhiteSpace(n)), StringComparer.OrdinalIgnoreCase);
+            string receiptType = VoucherLookup.ReceiptAccountName(company);
+            string account = CashAccounts.SelectAccount(company);
+            var items = new List<BillItem>();
+            foreach (Transaction bill in LedgerStore.ReconcileBills(pending, balances))
+            {
+                if (bill.D() != Resources.Messages.eO() || !parties.Contains(bill.a() ?? string.Empty) || bill.C() <= 0) continue;
+                DateTime? date = ColumnFormatter.E(bill.b());
+                if (!date.HasValue)
+                {
+                    warnings?.Add((bill.a() ?? string.Empty) + ": " + (bill.B() ?? string.Empty));
+                    continue;
+                }
+                if (date.Value < start || date.Value > to.Date) continue;
+                double amount = limit > 0 ? Math.Min(bill.C(), limit) : bill.C();
+                var item = new BillItem();
+                item.A(ColumnFormatter.A(date.Value));
+                item.a(date.Value.ToString(Resources.Messages.BB(), CultureInfo.InvariantCulture));
+                item.B(bill.a());
+                item.b(receiptType);
+                item.C(account);
+                item.A(amount);
+                item.c(bill.B());
+                var allocation = new BillAllocation();
+                allocation.A(Resources.Messages.nW());
+                allocation.a(bill.B());
+                allocation.A(amount);
+                item.A(new List<BillAllocation> { allocation });
+                RecordStore.ApplyStatus(item, RecordStore.MatchStatus.Pending);
+                items.Add(item);
+            }
+            SqliteStore.SetValue(FetchedKey + company, to.ToString("yyyyMMdd", CultureInfo.InvariantCulture));
+            return items;
+        }
+
+        public static List<BillItem> A(string company, DateTime from, DateTime to, double limit, List<AccountBalance> balances, List<Transaction> pending, List<string> warnings, DateTime? lastSync)
+            => LoadItems(company, from, to, limit, balances, pending, warnings, lastSync);
+
+        // Posts each item not yet pushed as a receipt; a cancel stops between items and marks the
+        // outcome partial.
+        public static BillOutcome AllocateItems(string company, List<BillItem> items, IProgress<TaskModels.ProgressReport> progress, CancellationToken cancellation, Dictionary<BillItem, string> previousStatus)
+        {
+            var outcome = new BillOutcome();
+            outcome.hau(DateTime.Now);
+            outcome.hau(company);
+            List<BillItem> toPost = (items ?? new List<BillItem>()).Where(i => !RecordStore.IsPushedValue(i.f())).ToList();
+            outcome.d(toPost.Count);
+            for (int index = 0; index < toPost.Count; index++)
+            {
+                if (cancellation.IsCancellationRequested)
+                {
+                    outcome.hau(true);
+                    break;
+                }
+                BillItem item = toPost[index];
+                progress?.Report(new TaskModels.ProgressReport { Current = index + 1, Total = toPost.Count, Message = item.b() });
+                outcome.hau(outcome.B() + 1);
+                try
+                {
+                    DateTime date = ColumnFormatter.E(item.a()) ?? DateTime.Today;
+                    string xml = BillStatementBuilder.BuildVoucherXml(item.C(), date, string.Empty, item.c(), item.b(), item.D(), item.d() ?? string.Empty, new List<BillAllocation>(), item.F() ?? new List<BillAllocation>());
+                    (int created, int altered, int errors, int exceptions) = ColumnFormatter.e(PageFetcher.GetPage(ColumnFormatter.B(company, xml)));
+                    outcome.a(outcome.b() + created);
+                    outcome.B(outcome.C() + altered);
+                    outcome.b(outcome.c() + errors);
+                    outcome.C(outcome.D() + exceptions);
+                    bool posted = created + altered > 0 && errors == 0;
+                    RecordStore.ApplyStatus(item, posted ? RecordStore.MatchStatus.Pushed : RecordStore.MatchStatus.Processed);
+                    if (!posted) outcome.G().Add(item.b());
+                }
+                catch (PageFetcher.RetryExhaustedException)
+                {
+                    if (previousStatus != null && previousStatus.TryGetValue(item, out string status)) item.Status = status;
+                    outcome.c(outcome.d() + 1);
+                }
+                catch (Exception ex)
+                {
+                    PageFetcher.LogError("Posting a receipt item failed", ex);
+                    RecordStore.ApplyStatus(item, RecordStore.MatchStatus.Processed);
+                    outcome.b(outcome.c() + 1);
+                    outcome.f().Add(item.b() + ": " + ex.Message);
+                }
+                outcome.D(index + 1);
+            }
+            LedgerStore.SaveBillItems(company, items ?? new List<BillItem>());
+            return outcome;
+        }
+
+        public static BillOutcome A(string company, List<BillItem> items, IProgress<TaskModels.ProgressReport> progress, CancellationToken cancellation, Dictionary<BillItem, string> previousStatus)
+            => AllocateItems(company, items, progress, cancellation, previousStatus);
+    }
+}

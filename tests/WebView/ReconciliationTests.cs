@@ -1,0 +1,120 @@
+extern alias webview;
+
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using webview::Reconciliation;
+using webview::Reporting2;
+using Xunit;
+using BillAllocator = webview::Reconciliation.BillAllocator;
+
+namespace Tests.WebView
+{
+    /// <summary>
+    /// The allocation, lot and rule code of src/Reconciliation that decides without a hidden
+    /// string or the SQLite store: bill allocation, the lot split, weight solving, name resolution
+    /// and amount rounding.
+    /// </summary>
+    public class ReconciliationTests
+    {
+        private static Transaction Bill(string party, string name, string date, double amount)
+        {
+            var bill = new Transaction();
+            bill.A(party);
+            bill.a(name);
+            bill.B(date);
+            bill.A(amount);
+            return bill;
+        }
+
+        private static readonly List<Transaction> Bills = new List<Transaction>
+        {
+            Bill("Acme", "B2", "2024-04-02", 50),
+            Bill("Acme", "B1", "2024-04-01", 100),
+            Bill("Other", "X1", "2024-03-01", 500),
+        };
+
+        [Fact]
+        public void PaymentTakesThePartysOpenBillsOldestFirst()
+        {
+            var used = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
+            var lines = BillAllocator.Allocate("acme", 120, false, Bills, used);
+
+            Assert.Equal(new[] { "B1", "B2" }, lines.Select(line => line.Name));
+            Assert.Equal(new[] { 100d, 20d }, lines.Select(line => line.Amount));
+
+            // The tracked use carries over: B2 has 30 left, and the rest of a second payment goes
+            // to one line under the given name.
+            var second = BillAllocator.Allocate("Acme", 45, false, Bills, used, null, " Advance ");
+            Assert.Equal(new[] { "B2", "Advance" }, second.Select(line => line.Name));
+            Assert.Equal(new[] { 30d, 15d }, second.Select(line => line.Amount));
+        }
+
+        [Fact]
+        public void AllocationLeavesOutLaterBillsAndIgnoresTinyPayments()
+        {
+            var lines = BillAllocator.Allocate("Acme", 150, false, Bills, null, new DateTime(2024, 4, 1));
+            Assert.Equal(new[] { "B1", "" }, lines.Select(line => line.Name));
+            Assert.Equal(new[] { 100d, 50d }, lines.Select(line => line.Amount));
+
+            Assert.Empty(BillAllocator.Allocate("Acme", 0.004, false, Bills, null));
+            Assert.Empty(BillAllocator.Allocate(" ", 100, false, Bills, null));
+        }
+
+        [Fact]
+        public void LotSplitLeavesTheRequestUnallocatedWithoutLots()
+        {
+            var settings = new FileRecord { Name = "Rice", ClosingQuantity = 12 };
+            var result = LotCalculator.BuildLots("Rice", 5, new List<FileRecord> { settings });
+            Assert.Equal(12, result.Total());
+            Assert.Equal(5, result.Unallocated());
+            Assert.Empty(result.Allocations());
+
+            Assert.Equal(5, LotCalculator.BuildLots("rice", 5, new List<FileRecord> { settings }).Unallocated());
+            Assert.Throws<ArgumentException>(() => LotCalculator.BuildLots(" ", 5, new List<FileRecord>()));
+        }
+
+        [Fact]
+        public void WeightsAreSolvedOnlyForOneFittingSetOfAdjustments()
+        {
+            var lines = new List<ReportBuilder2.ChargeLine> { new ReportBuilder2.ChargeLine { ItemWeight = 1000, ItemDiscount = 18 } };
+            var adjustments = new List<ReportBuilder2.Adjustment> { new ReportBuilder2.Adjustment { Amount = 100 }, new ReportBuilder2.Adjustment { Amount = -50 } };
+            Assert.True(ReportBuilder2.TrySolveWeights(adjustments, lines, 198));
+            Assert.Equal(new[] { false, true }, adjustments.Select(adjustment => adjustment.IsPercent));
+
+            // Two subsets fit 198, so nothing is decided and the defaults (Amount < 0) stay.
+            var twice = new List<ReportBuilder2.Adjustment> { new ReportBuilder2.Adjustment { Amount = 100 }, new ReportBuilder2.Adjustment { Amount = 100 } };
+            Assert.False(ReportBuilder2.TrySolveWeights(twice, lines, 198));
+            Assert.All(twice, adjustment => Assert.False(adjustment.IsPercent));
+
+            var unrated = new List<ReportBuilder2.ChargeLine> { new ReportBuilder2.ChargeLine { ItemWeight = 1000 } };
+            Assert.False(ReportBuilder2.TrySolveWeights(adjustments, unrated, 198));
+        }
+
+        [Fact]
+        public void NamesResolveToTheOneStoredSpellingUnlessTwoCollide()
+        {
+            var resolver = new CacheStore.NameResolver(new[]
+            {
+                ("ledger", "Purchase (Local)"),
+                ("ledger", "A.B"),
+                ("ledger", "AB"),
+                ("party", "Sales Account"),
+            });
+            Assert.Equal("Purchase (Local)", resolver.Resolve("ledger", "purchase local"));
+            Assert.Equal("a b", resolver.Resolve("ledger", "a b"));
+            Assert.Equal("sales account", resolver.Resolve("ledger", "sales account"));
+            Assert.Equal("Sales Account", resolver.Resolve("party", "SALES  account."));
+        }
+
+        [Fact]
+        public void AmountsRoundHalfAwayFromZeroWithinFourPlaces()
+        {
+            Assert.Equal(2.35, DecimalSettings.RoundAmount(2.345, 2));
+            Assert.Equal(-2.35, DecimalSettings.RoundAmount(-2.345, 2));
+            Assert.Equal(1.2346, DecimalSettings.RoundAmount(1.234567, 9));
+            Assert.Equal(3, DecimalSettings.RoundAmount(2.5, -1));
+            Assert.Equal(0.005, DecimalSettings.RoundingTolerance(2), 10);
+        }
+    }
+}
