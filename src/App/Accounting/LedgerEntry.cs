@@ -39,6 +39,5 @@ namespace App.Accounting
         public string LookupKey { get; set; }
 
         public string a() => LedgerName;
-        public string c() => Email;
     }
 }

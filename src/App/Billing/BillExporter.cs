@@ -33,7 +33,7 @@ public sealed class BillExporter : Bridge.BridgeControl
     protected override void Build()
     {
         // The J setting is read here as a data location and later, by StartSync and
-        // SaveAndRefresh, as the key passed to the portal and to SaveBillKeys.
+        // SaveAndRefresh, as the key passed to the portal and to SaveLedgers.
         var dataDir = WebHost.SqliteStore.GetValue(Resources.Messages.J());
         bills.Clear();
         bills.AddRange(Reconciliation.LedgerStore.LoadLedgers(dataDir).Where(v => v != null));
@@ -178,7 +178,7 @@ public sealed class BillExporter : Bridge.BridgeControl
 
     private void SaveBills(string companyName)
     {
-        Reconciliation.LedgerStore.SaveBillKeys(companyName, GetActiveBills());
+        Reconciliation.LedgerStore.SaveLedgers(companyName, GetActiveBills());
     }
 
     private void ShowDetails(System.Collections.Generic.List<Reporting2.Bill> group)
