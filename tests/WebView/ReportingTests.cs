@@ -91,6 +91,17 @@ namespace Tests.WebView
         }
 
         [Fact]
+        public void SharingKeyMustBeLongAndNotAPattern()
+        {
+            string Check(string key) => (string)Call(typeof(ListenerForm), "CheckKeyStrength", key);
+            Assert.NotNull(Check("Xq7#pL2!"));
+            Assert.NotNull(Check("aaaaaaaaaaaaaa"));
+            Assert.NotNull(Check("90210468135790"));
+            Assert.NotNull(Check("Kq9#abcdefZ!x2"));
+            Assert.Null(Check("Kq9#abcdeZ!x2w"));
+        }
+
+        [Fact]
         public void ProfitAndLossTotalsSplitBySignAndKeepTheFirstOfEachName()
         {
             var result = new ReportService2.ReportResult

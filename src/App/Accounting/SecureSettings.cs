@@ -166,7 +166,19 @@ namespace App.Accounting
 
         private static byte[] GetKey(string machineId)
         {
-            return KeyCache.GetOrAdd(machineId ?? StringTable.DecodedString35(), (string id) => Rfc2898DeriveBytes.Pbkdf2(id, KeySalt, 10000, HashAlgorithmName.SHA256, 32));
+            return KeyCache.GetOrAdd(machineId ?? StringTable.DecodedString35(), (string id) =>
+            {
+                // net48 has no Rfc2898DeriveBytes.Pbkdf2 (and its constructor refuses salts under 8 bytes):
+                // PBKDF2-HMAC-SHA256 over the UTF-8 id, 10000 iterations, one 32-byte block.
+                using var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(id));
+                byte[] block = hmac.ComputeHash([.. KeySalt, 0, 0, 0, 1]), key = (byte[])block.Clone();
+                for (int i = 1; i < 10000; i++)
+                {
+                    block = hmac.ComputeHash(block);
+                    for (int j = 0; j < key.Length; j++) key[j] ^= block[j];
+                }
+                return key;
+            });
         }
 
         private static IReadOnlyList<string> GetMachineIdCandidates()
