@@ -91,7 +91,7 @@ public static class UsageReporter
         // creates new timers.
         PageFetcher.ErrorLogged += OnError;
         PageFetcher.StatusChanged += OnServerStatus;
-        PageFetcher.MessageLogged += OnMessage;
+        PageFetcher.ResponseReceived += OnMessage;
         HookLifecycle();
 
         CountUsage(Messages.BAC(), 1);
