@@ -26,6 +26,7 @@ namespace Ledger
             var form = new MainForm();
             Run(nameof(MainForm.InitializeState), form.InitializeState);
             form.Shown += (_, _) => _ = UpdateChecker.CheckAsync(form);
+            Run(nameof(LicenseClient.StoreLocalKey), LicenseClient.StoreLocalKey);
             Run(nameof(AutoSyncScheduler.Start), AutoSyncScheduler.Start);
             Application.Run(form);
         }

@@ -1,3 +1,4 @@
+using App.Accounting;
 using System;
 using System.Windows.Forms;
 using Allocation;
@@ -92,7 +93,7 @@ public class RecordGridPanel : UserControl
 
     private void OnBrowseClick(object? sender, EventArgs e)
     {
-        EntryBrowserDialog.ShowFor(this, LocalDatabase.ReadValue(StringTable.DecodedString16()) ?? StringTable.DecodedString35());
+        RecordBrowserForm.ShowBrowser(this, LocalDatabase.ReadValue(StringTable.DecodedString16()) ?? StringTable.DecodedString35());
     }
 
     private void OnClearAllClick(object? sender, EventArgs e)

@@ -21,6 +21,7 @@ public class SyncPanel : UserControl
         enabled = new CheckBox { Text = "Sync automatically", AutoSize = true, Checked = AutoSyncScheduler.Enabled, Font = FormStyler.BodyFont };
         enabled.CheckedChanged += (s, e) => AutoSyncScheduler.Enabled = enabled.Checked;
         toolbar.Controls.Add(FormStyler.CreateOutlineButton("Reset selected", (s, e) => ResetSelected()));
+        toolbar.Controls.Add(FormStyler.CreateOutlineButton("Add companies", (s, e) => AddCompanies()));
         toolbar.Controls.Add(FormStyler.CreateOutlineButton("Refresh", (s, e) => Reload()));
         toolbar.Controls.Add(enabled);
         grid = new DataGridView { Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false };
@@ -52,6 +53,16 @@ public class SyncPanel : UserControl
         foreach (var item in SyncStateStore.GetSyncItems())
             grid.Rows.Add(item.Name, item.Count, item.IsLocal ? "Yes" : "No");
         ShowStatus();
+    }
+
+    // The company picker offers the companies not kept yet; each one picked is kept from its start month.
+    private void AddCompanies()
+    {
+        using var picker = new App.Accounting.ActivationForm();
+        if (picker.ShowDialog(this) != DialogResult.OK) return;
+        foreach (string name in picker.SelectedCompanies)
+            SyncStateStore.MarkCached(name, picker.SelectedDate, picker.IsUsingSavedPeriod);
+        Reload();
     }
 
     private void ResetSelected()

@@ -560,7 +560,7 @@ public sealed class UsagePanel : BridgeControl
             }
 
             // Alerts when no named vouchers exist but CacheStore still holds data for the company.
-            if (distinctNames == 0 && CacheStore.HasStoredData(k))
+            if (distinctNames == 0 && CacheStore.HasCachedData(k))
             {
                 WriteAlert(q, Resources.Messages.BXO(), Resources.Messages.BXo(), Resources.Messages.BFg());
             }

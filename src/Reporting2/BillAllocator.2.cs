@@ -31,31 +31,31 @@ public static partial class BillAllocator
             if (string.IsNullOrWhiteSpace(name)) continue;
             // An exact name-and-alias match wins over a name-only match. A null records list
             // leaves record null, and every later step then falls back to bill values or zeros.
-            var record = records?.FirstOrDefault(l => string.Equals(l.ItemName(), bill.ItemName(), StringComparison.OrdinalIgnoreCase) && string.Equals(l.Alias(), bill.Alias(), StringComparison.OrdinalIgnoreCase)) ?? records?.FirstOrDefault(l => string.Equals(l.ItemName(), bill.ItemName(), StringComparison.OrdinalIgnoreCase));
-            var rate = DateFormatter.ResolveRate(bill.RateText(), record?.DefaultRate());
+            var record = records?.FirstOrDefault(l => string.Equals(l.ItemName(), bill.ItemName, StringComparison.OrdinalIgnoreCase) && string.Equals(l.Alias, bill.Alias(), StringComparison.OrdinalIgnoreCase)) ?? records?.FirstOrDefault(l => string.Equals(l.ItemName(), bill.ItemName, StringComparison.OrdinalIgnoreCase));
+            var rate = DateFormatter.ResolveRate(bill.RateText(), record?.ClosingQuantity);
             if (rate <= 0)
                 continue;
             // This first evaluation passes no code. It only decides whether the taxable or the
             // exempt class is used when the bill has no code of its own. It stays zero when there
             // is no record or the engine is disabled.
-            var percent = record != null && !engine.IsDisabled() ? (engine.Evaluate((DateTime)(date ?? DateTime.Today), name, record.ItemName(), record.Alias(), new FeeSchedule(record.FeePercent(), record.FeeFixed()), null, record.Group()).RatePercent() ?? 0d) / 100d : 0d;
-            var narration = string.IsNullOrWhiteSpace(bill.Narration()) ? record?.Narration() ?? Messages.DefaultNarration() : bill.Narration();
+            var percent = record != null && !engine.IsDisabled() ? (engine.Evaluate((DateTime)(date ?? DateTime.Today), name, record.ItemName(), record.Alias, new FeeSchedule(record.FeePercent, record.FeeFixed), null, record.Group()).RatePercent() ?? 0d) / 100d : 0d;
+            var narration = string.IsNullOrWhiteSpace(bill.Narration) ? Messages.DefaultNarration() : bill.Narration;
             var code = !string.IsNullOrWhiteSpace(bill.Code())
                 ? bill.Code().Trim()
                 : CodeResolver.Resolve(percent > 0 ? taxableClass : exemptClass, name, record?.Code(), company).Value();
             // The second evaluation runs even without a record, using a zero fee schedule. Its
             // percent replaces the one above, so IsCredit, Quantity and Rule all follow this
             // result.
-            var flags = engine.Evaluate((DateTime)(date ?? DateTime.Today), name, record?.ItemName(), record?.Alias(), new FeeSchedule(record?.FeePercent() ?? 0d, record?.FeeFixed() ?? 0d), code, record?.Group());
+            var flags = engine.Evaluate((DateTime)(date ?? DateTime.Today), name, record?.ItemName(), record?.Alias, new FeeSchedule(record?.FeePercent ?? 0d, record?.FeeFixed ?? 0d), code, record?.Group());
             percent = (flags.RatePercent() ?? 0d) / 100d;
             // A bill amount of zero or less falls back to the record amount, and a negative record
             // amount is clamped to zero.
-            var amount = bill.Amount() > 0 ? bill.Amount() : Math.Max(record?.Amount() ?? 0d, 0d);
+            var amount = bill.Amount() > 0 ? bill.Amount() : Math.Max(record?.ClosingRate ?? 0d, 0d);
             rows.Add(new BillItem
             {
                 Name = name,
-                Ledger = bill.Ledger() ?? Messages.Empty(),
-                Group = bill.Group() ?? Messages.Empty(),
+                Ledger = bill.Ledger ?? Messages.Empty(),
+                Group = bill.Group ?? Messages.Empty(),
                 Date = bill.Date(),
                 Amount = amount,
                 Tax = bill.IsExempt() || amount <= 0 ? 0 : Math.Round(amount / (1d + (bill.HasTaxPercent() || bill.TaxPercent() > 0 ? bill.TaxPercent() / 100d : RateSettings.GetPercent(percent))), 2, MidpointRounding.AwayFromZero),
@@ -104,7 +104,7 @@ public static partial class BillAllocator
         // Collects item names with no code, without duplicates (ignoring case), sorted for a
         // stable message. The message shows at most 15 names. For example, 20 missing names show
         // 15 plus a count of 5 more.
-        var missing = (bills ?? new List<Bill>()).Where(i => !i.HasCode()).Select(i => i.ItemName()).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(e => e, StringComparer.OrdinalIgnoreCase).ToList();
+        var missing = (bills ?? new List<Bill>()).Where(i => !i.HasCode()).Select(i => i.ItemName).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(e => e, StringComparer.OrdinalIgnoreCase).ToList();
         if (missing.Count == 0) return;
         var header = Messages.UnmappedItemsHeader();
         var shown = string.Join(Messages.ListSeparator(), missing.Take(15));
@@ -177,7 +177,7 @@ public static partial class BillAllocator
             // the record's.
             var record = records?.FirstOrDefault(l => string.Equals(l.ItemName(), name, StringComparison.OrdinalIgnoreCase));
             var code = string.IsNullOrWhiteSpace(bill?.Code()) ? record?.Code() : bill.Code();
-            var rate = engine.ConfiguredRate(record?.ItemName(), record?.Alias(), code, record?.Group());
+            var rate = engine.ConfiguredRate(record?.ItemName(), record?.Alias, code, record?.Group()) ?? 0d;
             if (rate <= 0)
                 continue;
             if (rateTable.FindLedgerNameByRate(Messages.CentralTaxKey(), rate).Length > 0 && rateTable.FindLedgerNameByRate(Messages.StateTaxKey(), rate).Length > 0)
@@ -257,10 +257,10 @@ public static partial class BillAllocator
         foreach (var items in (bills ?? Enumerable.Empty<Bill>()).Where(i => !string.IsNullOrWhiteSpace(i.Name())).GroupBy(i => (i.Name().Trim(), (i.Code() ?? Messages.Empty()).Trim())))
         {
             var name = items.Key.Item1;
-            var entry = records?.FirstOrDefault(l => string.Equals(l.ItemName(), items.Key.Item1, StringComparison.OrdinalIgnoreCase) && string.Equals(l.Alias(), items.Key.Item2, StringComparison.OrdinalIgnoreCase)) ?? records?.FirstOrDefault(l => string.Equals(l.ItemName(), items.Key.Item1, StringComparison.OrdinalIgnoreCase));
+            var entry = records?.FirstOrDefault(l => string.Equals(l.ItemName(), items.Key.Item1, StringComparison.OrdinalIgnoreCase) && string.Equals(l.Alias, items.Key.Item2, StringComparison.OrdinalIgnoreCase)) ?? records?.FirstOrDefault(l => string.Equals(l.ItemName(), items.Key.Item1, StringComparison.OrdinalIgnoreCase));
             var code = items.Key.Item2.Length > 0 ? items.Key.Item2 : entry?.Code();
-            var fees = new FeeSchedule(entry?.FeePercent() ?? 0d, entry?.FeeFixed() ?? 0d);
-            LedgerFlags Evaluate(DateTime date) => engine.Evaluate(date, name, entry?.ItemName(), entry?.Alias(), fees, code, entry?.Group());
+            var fees = new FeeSchedule(entry?.FeePercent ?? 0d, entry?.FeeFixed ?? 0d);
+            LedgerFlags Evaluate(DateTime date) => engine.Evaluate(date, name, entry?.ItemName(), entry?.Alias, fees, code, entry?.Group());
             // Walks the change dates in order and files the name under the first date where the
             // predicate holds, then stops. Each item therefore appears at most once per map.
             void Place(SortedDictionary<DateTime, List<string>> target, Func<LedgerFlags, bool> predicate)
@@ -281,7 +281,7 @@ public static partial class BillAllocator
             // positive configured rate for it. The rate-change check is skipped for that item.
             if (flags.RatePercent() is null)
             {
-                if (engine.ConfiguredRate(entry?.ItemName(), entry?.Alias(), code, entry?.Group()) > 0) noRate.Add(name);
+                if (engine.ConfiguredRate(entry?.ItemName(), entry?.Alias, code, entry?.Group()) > 0) noRate.Add(name);
                 continue;
             }
             // Records the first change date where the item's rate differs from the rate at the
@@ -294,16 +294,16 @@ public static partial class BillAllocator
                 break;
             }
         }
-        if (noRate.Count > 0) issues.Add($"{Messages.NoRatePrefix()}{start.ToString(Messages.DateFormat())}{Messages.ItemsLabel()}{FormatNames(noRate)}{Messages.NoRateSuffix()}{Messages.NoRateHint()}");
+        if (noRate.Count > 0) issues.Add($"{Messages.NoRatePrefix()}{start.ToString(Messages.DateFormat())}{Messages.ItemsLabel()}{DescribeList(noRate)}{Messages.NoRateSuffix()}{Messages.NoRateHint()}");
         // Each flag issue names only the earliest date, but it lists the distinct names found on
         // every date.
-        if (firstFlag.Count > 0) { var first = firstFlag.Keys.First(); issues.Add($"{Messages.FirstFlagPrefix()}{first.ToString(Messages.DateFormat())}{Messages.ItemsLabel()}{FormatNames(firstFlag.Values.SelectMany(i => i).Distinct().ToList())}{Messages.FlagItemsSuffix()}{Messages.FirstFlagHint()}"); }
-        if (secondFlag.Count > 0) { var first = secondFlag.Keys.First(); issues.Add($"{Messages.SecondFlagPrefix()}{first.ToString(Messages.DateFormat())}{Messages.ItemsLabel()}{FormatNames(secondFlag.Values.SelectMany(i => i).Distinct().ToList())}{Messages.FlagItemsSuffix()}{Messages.SecondFlagHint()}"); }
-        if (thirdFlag.Count > 0) { var first = thirdFlag.Keys.First(); issues.Add($"{Messages.ThirdFlagPrefix()}{first.ToString(Messages.DateFormat())}{Messages.ItemsLabel()}{FormatNames(thirdFlag.Values.SelectMany(i => i).Distinct().ToList())}{Messages.FlagItemsSuffix()}{Messages.ThirdFlagHint()}"); }
+        if (firstFlag.Count > 0) { var first = firstFlag.Keys.First(); issues.Add($"{Messages.FirstFlagPrefix()}{first.ToString(Messages.DateFormat())}{Messages.ItemsLabel()}{DescribeList(firstFlag.Values.SelectMany(i => i).Distinct().ToList())}{Messages.FlagItemsSuffix()}{Messages.FirstFlagHint()}"); }
+        if (secondFlag.Count > 0) { var first = secondFlag.Keys.First(); issues.Add($"{Messages.SecondFlagPrefix()}{first.ToString(Messages.DateFormat())}{Messages.ItemsLabel()}{DescribeList(secondFlag.Values.SelectMany(i => i).Distinct().ToList())}{Messages.FlagItemsSuffix()}{Messages.SecondFlagHint()}"); }
+        if (thirdFlag.Count > 0) { var first = thirdFlag.Keys.First(); issues.Add($"{Messages.ThirdFlagPrefix()}{first.ToString(Messages.DateFormat())}{Messages.ItemsLabel()}{DescribeList(thirdFlag.Values.SelectMany(i => i).Distinct().ToList())}{Messages.FlagItemsSuffix()}{Messages.ThirdFlagHint()}"); }
         // Lists only the items at the earliest change and suggests splitting there. For example, a
         // change on the 1st gives one period ending the day before and a second starting on the
         // 1st.
-        if (rateChanges.Count > 0) { var first = rateChanges.Keys.First(); issues.Add($"{Messages.RateChangePrefix()}{first.ToString(Messages.DateFormat())}{Messages.ItemsLabel()}{FormatNames(rateChanges[first])}{Messages.RateChangeSuffix()}{Messages.SplitPeriodPrefix()}{first.AddDays(-1).ToString(Messages.DateFormat())}{Messages.SplitPeriodMiddle()}{first.ToString(Messages.DateFormat())}{Messages.SplitPeriodSuffix()}"); }
+        if (rateChanges.Count > 0) { var first = rateChanges.Keys.First(); issues.Add($"{Messages.RateChangePrefix()}{first.ToString(Messages.DateFormat())}{Messages.ItemsLabel()}{DescribeList(rateChanges[first])}{Messages.RateChangeSuffix()}{Messages.SplitPeriodPrefix()}{first.AddDays(-1).ToString(Messages.DateFormat())}{Messages.SplitPeriodMiddle()}{first.ToString(Messages.DateFormat())}{Messages.SplitPeriodSuffix()}"); }
         return issues;
     }
 
@@ -329,9 +329,9 @@ public static partial class BillAllocator
             var code = string.IsNullOrWhiteSpace(bill?.Code()) ? record?.Code() : bill.Code();
             // Only items with a positive configured rate are checked. An item counts as invalid
             // when its resolved fees come out positive.
-            if (engine.ConfiguredRate(record?.ItemName(), record?.Alias(), code, record?.Group()) <= 0) continue;
-            var fees = engine.ResolveFees(new FeeSchedule(record?.FeePercent() ?? 0d, record?.FeeFixed() ?? 0d), record?.ItemName(), record?.Alias(), code, record?.Group());
-            if (fees.IsPositive()) invalid.Add(name);
+            if (engine.ConfiguredRate(record?.ItemName(), record?.Alias, code, record?.Group()) <= 0) continue;
+            var fees = engine.ResolveFees(new FeeSchedule(record?.FeePercent ?? 0d, record?.FeeFixed ?? 0d), record?.ItemName(), record?.Alias, code, record?.Group());
+            if (fees.IsPositive) invalid.Add(name);
         }
         return invalid;
     }

@@ -225,7 +225,7 @@ namespace Reporting2
             double[] prices = null;
             if(set.Options != null){
                 PageMetrics metrics;
-                metrics.Spread = Math.Max(0.0, set.Options.Tolerance);
+                metrics.value = Math.Max(0.0, set.Options.Tolerance);
                 prices = new double[set.Indexes.Count];
                 for(int i = 0; i < set.Indexes.Count; i++){
                     prices[i] = set.LineOf(set.Indexes[i]).Amount;
@@ -237,12 +237,12 @@ namespace Reporting2
                 // The final total may miss Factor by at most half the rounding increment, but
                 // never by less than the default rounding amount.
                 double allowance = Math.Max(RoundToDefaultDigits(), (cachedPeriod ?? RoundingRules.DefaultRule).GetIncrement() / 2.0);
-                if(metrics.Spread > 0.0){
+                if(metrics.value > 0.0){
                     // First pass: every used slot is scaled by one ratio, kept within the
                     // tolerance. For example, with Factor 1100, a base of 1000 and a tolerance of
                     // 0.05, the wanted ratio of 1.1 is clamped to 1.05. Prices are rounded to
                     // cents and kept within each slot's minimum and maximum.
-                    double ratio = Math.Clamp(set.Options.Factor / baseTotal, 1.0 - metrics.Spread, 1.0 + metrics.Spread);
+                    double ratio = Math.Clamp(set.Options.Factor / baseTotal, 1.0 - metrics.value, 1.0 + metrics.value);
                     for(int i = 0; i < set.Indexes.Count; i++){
                         if(set.Remaining[i] > 0.0){
                             prices[i] = Math.Clamp(Math.Round(set.LineOf(set.Indexes[i]).Amount * ratio, 2, MidpointRounding.AwayFromZero), set.MinimumPrice(i, ref metrics), set.MaximumPrice(i, ref metrics));
@@ -645,7 +645,7 @@ namespace Reporting2
         /// </summary>
         public static string VoucherKey(Bill bill)
         {
-            return string.Join(Resources.Messages.VoucherKeySeparator(), bill.Code ?? Resources.Messages.DefaultText(), bill.PeriodText ?? Resources.Messages.DefaultText(), bill.Memo ?? Resources.Messages.DefaultText(),
+            return string.Join(Resources.Messages.VoucherKeySeparator(), bill.Code() ?? Resources.Messages.DefaultText(), bill.PeriodText ?? Resources.Messages.DefaultText(), bill.Memo ?? Resources.Messages.DefaultText(),
                                bill.ItemReference ?? Resources.Messages.DefaultText());
         }
 

@@ -5,7 +5,7 @@
  * entries, a tax line, an optional discount adjustment and a closing balancing entry.
  * GroupAmounts, FormatAllocations, AppendSummaryLine and AppendAccountSection either feed amounts
  * to that path or write into the same builder. Shared state lives in the PageRecord passed by
- * reference to ApplyFactorAdjustment. Its ggq field is zeroed before the adjustments and
+ * reference to ApplyFactorAdjustment. Its amount field is zeroed before the adjustments and
  * subtracted from the round-off sum at the end. AllocateBills, CloneBills and ParseRate stand
  * apart: they split an amount over a party's bills, copy a bill list, and turn a percentage text
  * into a fraction.
@@ -29,7 +29,7 @@ public static partial class BillAllocator
     {
         // PageRecord must be a value type here, since its fields are assigned right after default
         // without a constructor; passing it by ref lets ApplyFactorAdjustment change this same
-        // copy's ggr and ggq.
+        // copy's builder and amount.
         PageRecord report;
         string groupName;
         double firstAmount;
@@ -38,153 +38,153 @@ public static partial class BillAllocator
         double roundOffTotal;
         string itemName;
         report = default(PageRecord);
-        report.A = line;
-        if (report.A == null || report.A.Vouchers().Count == 0 || string.IsNullOrWhiteSpace(report.A.Narration()))
+        report.line = line;
+        if (report.line == null || report.line.Vouchers.Count == 0 || string.IsNullOrWhiteSpace(report.line.Narration))
         {
             return null;
         }
-        report.ggr = new StringBuilder();
+        report.builder = new StringBuilder();
         // With no group name, today's date is used, formatted with a message format string under
         // the invariant culture so the text does not vary with machine settings.
-        groupName = report.A.GroupName() ?? DateTime.Today.ToString(Resources.Messages.BU(), CultureInfo.InvariantCulture);
+        groupName = report.line.GroupName ?? DateTime.Today.ToString(Resources.Messages.BU(), CultureInfo.InvariantCulture);
         // First() cannot throw here because the guard above already rejected an empty voucher
         // list.
-        firstAmount = report.A.Vouchers().First().J();
+        firstAmount = report.line.Vouchers.First().J();
         // Tax, discount and round-off totals are summed once over all vouchers and reused by the
         // closing steps below.
-        taxTotal = report.A.Vouchers().Sum(DelegateCache.Instance.SelectAmountTax);
-        discountTotal = report.A.Vouchers().Sum(DelegateCache.Instance.SelectAmountDiscount);
-        roundOffTotal = report.A.Vouchers().Sum(DelegateCache.Instance.SelectAmountRoundOff);
-        itemName = report.A.ItemName() ?? Resources.Messages.s();
-        report.ggr.AppendLine(Resources.Messages.ass());
+        taxTotal = report.line.Vouchers.Sum(DelegateCache.Instance.SelectAmountTax);
+        discountTotal = report.line.Vouchers.Sum(DelegateCache.Instance.SelectAmountDiscount);
+        roundOffTotal = report.line.Vouchers.Sum(DelegateCache.Instance.SelectAmountRoundOff);
+        itemName = report.line.ItemName ?? Resources.Messages.s();
+        report.builder.AppendLine(Resources.Messages.ass());
         // Free text always passes through ColumnFormatter.C before insertion, while amounts go
         // through FormatInvariant, so number formatting is culture independent.
-        report.ggr.AppendLine($"{Resources.Messages.asT()}{global::WebHost.ColumnFormatter.C(report.A.Narration())}{Resources.Messages.ast()}");
-        report.ggr.AppendLine($"{Resources.Messages.Xq()}{groupName}{Resources.Messages.uF()}");
-        report.ggr.AppendLine($"{Resources.Messages.auS()}{groupName}{Resources.Messages.aus()}");
+        report.builder.AppendLine($"{Resources.Messages.asT()}{WebHost.ColumnFormatter.C(report.line.Narration)}{Resources.Messages.ast()}");
+        report.builder.AppendLine($"{Resources.Messages.Xq()}{groupName}{Resources.Messages.uF()}");
+        report.builder.AppendLine($"{Resources.Messages.auS()}{groupName}{Resources.Messages.aus()}");
         // IsExcluded selects which pair of fragments wraps the ledger name; the unit line is
         // written only on the other branch and only when Unit() is not blank.
-        if (report.A.IsExcluded())
+        if (report.line.IsExcluded)
         {
-            report.ggr.AppendLine($"{Resources.Messages.xa()}{global::WebHost.ColumnFormatter.C(report.A.LedgerName() ?? Resources.Messages.s())}{Resources.Messages.Qv()}");
+            report.builder.AppendLine($"{Resources.Messages.xa()}{WebHost.ColumnFormatter.C(report.line.LedgerName ?? Resources.Messages.s())}{Resources.Messages.Qv()}");
         }
         else
         {
-            report.ggr.AppendLine($"{Resources.Messages.Xu()}{global::WebHost.ColumnFormatter.C(report.A.LedgerName() ?? Resources.Messages.s())}{Resources.Messages.hR()}");
-            if (!string.IsNullOrWhiteSpace(report.A.Unit()))
+            report.builder.AppendLine($"{Resources.Messages.Xu()}{WebHost.ColumnFormatter.C(report.line.LedgerName ?? Resources.Messages.s())}{Resources.Messages.hR()}");
+            if (!string.IsNullOrWhiteSpace(report.line.Unit))
             {
-                report.ggr.AppendLine($"{Resources.Messages.auT()}{global::WebHost.ColumnFormatter.C(report.A.Unit())}{Resources.Messages.hS()}");
+                report.builder.AppendLine($"{Resources.Messages.auT()}{WebHost.ColumnFormatter.C(report.line.Unit)}{Resources.Messages.hS()}");
             }
         }
-        report.ggr.AppendLine($"{Resources.Messages.Xt()}{global::WebHost.ColumnFormatter.C(report.A.Narration())}{Resources.Messages.hV()}");
-        report.ggr.AppendLine(Resources.Messages.aut());
-        report.ggr.AppendLine(Resources.Messages.auU());
-        report.ggr.AppendLine(Resources.Messages.auu());
-        report.ggr.AppendLine(Resources.Messages.auV());
-        report.ggr.AppendLine($"{Resources.Messages.Xy()}{global::WebHost.ColumnFormatter.C(itemName)}{Resources.Messages.auv()}");
-        report.ggr.AppendLine($"{Resources.Messages.Xw()}{global::WebHost.ColumnFormatter.C(itemName)}{Resources.Messages.tW()}");
-        report.ggr.AppendLine($"{Resources.Messages.auW()}{global::WebHost.ColumnFormatter.C(report.A.Currency() ?? Resources.Messages.s())}{Resources.Messages.zO()}");
-        report.ggr.AppendLine(Resources.Messages.auw());
-        report.ggr.AppendLine(Resources.Messages.auX());
-        report.ggr.AppendLine($"{Resources.Messages.XT()}{global::WebHost.ColumnFormatter.C(report.A.Currency() ?? Resources.Messages.s())}{Resources.Messages.Jj()}");
-        report.ggr.AppendLine($"{Resources.Messages.aux()}{global::WebHost.ColumnFormatter.C(itemName)}{Resources.Messages.auY()}");
-        report.ggr.AppendLine($"{Resources.Messages.auy()}{global::WebHost.ColumnFormatter.C(itemName)}{Resources.Messages.auZ()}");
-        report.ggr.AppendLine($"{Resources.Messages.auz()}{global::WebHost.ColumnFormatter.C(report.A.Currency() ?? Resources.Messages.s())}{Resources.Messages.aVA()}");
-        report.ggr.AppendLine(Resources.Messages.aVa());
-        report.ggr.AppendLine(Resources.Messages.aVB());
-        report.ggr.AppendLine(Resources.Messages.aVb());
-        report.ggr.AppendLine($"{Resources.Messages.xY()}{global::WebHost.ColumnFormatter.C(itemName)}{Resources.Messages.asu()}");
-        report.ggr.AppendLine(Resources.Messages.asX());
-        report.ggr.AppendLine(Resources.Messages.asv());
-        report.ggr.AppendLine(Resources.Messages.aVC());
+        report.builder.AppendLine($"{Resources.Messages.Xt()}{WebHost.ColumnFormatter.C(report.line.Narration)}{Resources.Messages.hV()}");
+        report.builder.AppendLine(Resources.Messages.aut());
+        report.builder.AppendLine(Resources.Messages.auU());
+        report.builder.AppendLine(Resources.Messages.auu());
+        report.builder.AppendLine(Resources.Messages.auV());
+        report.builder.AppendLine($"{Resources.Messages.Xy()}{WebHost.ColumnFormatter.C(itemName)}{Resources.Messages.auv()}");
+        report.builder.AppendLine($"{Resources.Messages.Xw()}{WebHost.ColumnFormatter.C(itemName)}{Resources.Messages.tW()}");
+        report.builder.AppendLine($"{Resources.Messages.auW()}{WebHost.ColumnFormatter.C(report.line.Currency ?? Resources.Messages.s())}{Resources.Messages.zO()}");
+        report.builder.AppendLine(Resources.Messages.auw());
+        report.builder.AppendLine(Resources.Messages.auX());
+        report.builder.AppendLine($"{Resources.Messages.XT()}{WebHost.ColumnFormatter.C(report.line.Currency ?? Resources.Messages.s())}{Resources.Messages.Jj()}");
+        report.builder.AppendLine($"{Resources.Messages.aux()}{WebHost.ColumnFormatter.C(itemName)}{Resources.Messages.auY()}");
+        report.builder.AppendLine($"{Resources.Messages.auy()}{WebHost.ColumnFormatter.C(itemName)}{Resources.Messages.auZ()}");
+        report.builder.AppendLine($"{Resources.Messages.auz()}{WebHost.ColumnFormatter.C(report.line.Currency ?? Resources.Messages.s())}{Resources.Messages.aVA()}");
+        report.builder.AppendLine(Resources.Messages.aVa());
+        report.builder.AppendLine(Resources.Messages.aVB());
+        report.builder.AppendLine(Resources.Messages.aVb());
+        report.builder.AppendLine($"{Resources.Messages.xY()}{WebHost.ColumnFormatter.C(itemName)}{Resources.Messages.asu()}");
+        report.builder.AppendLine(Resources.Messages.asX());
+        report.builder.AppendLine(Resources.Messages.asv());
+        report.builder.AppendLine(Resources.Messages.aVC());
         // Only the first voucher's amount is written at this point, and it is also the fallback
         // amount FormatAllocations uses when no allocation entry qualifies.
-        report.ggr.AppendLine($"{Resources.Messages.acR()}{global::Reconciliation.DecimalSettings.FormatInvariant(firstAmount)}{Resources.Messages.Ro()}");
+        report.builder.AppendLine($"{Resources.Messages.acR()}{Reconciliation.DecimalSettings.FormatInvariant(firstAmount)}{Resources.Messages.Ro()}");
         // Append rather than AppendLine, because FormatAllocations always returns at least one
         // block and every block ends with a line break.
-        report.ggr.Append(FormatAllocations(report.A.Allocations(), report.A.LedgerName(), firstAmount));
-        report.ggr.AppendLine(Resources.Messages.aVc());
-        foreach (Bill bill in report.A.Vouchers())
+        report.builder.Append(FormatAllocations(report.line.Allocations, report.line.LedgerName, firstAmount));
+        report.builder.AppendLine(Resources.Messages.aVc());
+        foreach (Bill bill in report.line.Vouchers)
         {
             // A voucher with a blank k() gets a fixed label, which is then reused in both date
             // lines of its block.
             string label = (string.IsNullOrWhiteSpace(bill.k()) ? Resources.Messages.aUZ() : bill.k());
-            report.ggr.AppendLine(Resources.Messages.aVD());
-            report.ggr.AppendLine($"{Resources.Messages.xh()}{global::WebHost.ColumnFormatter.C(bill.D())}{Resources.Messages.aVd()}");
-            report.ggr.AppendLine(Resources.Messages.asV());
-            report.ggr.AppendLine($"{Resources.Messages.xi()}{bill.E().ToString(Resources.Messages.db(), CultureInfo.InvariantCulture)}{Resources.Messages.gr()}{global::WebHost.ColumnFormatter.C(label)}{Resources.Messages.aVE()}");
-            report.ggr.AppendLine($"{Resources.Messages.xZ()}{global::Reconciliation.DecimalSettings.FormatInvariant(bill.G())}{Resources.Messages.Ro()}");
-            report.ggr.AppendLine($"{Resources.Messages.xj()}{global::WebHost.DateFormatter.B(bill.d())}{Resources.Messages.t()}{global::WebHost.ColumnFormatter.C(label)}{Resources.Messages.aVe()}");
-            report.ggr.AppendLine($"{Resources.Messages.aVF()}{global::WebHost.DateFormatter.B(bill.d())}{Resources.Messages.t()}{global::WebHost.ColumnFormatter.C(label)}{Resources.Messages.aVf()}");
+            report.builder.AppendLine(Resources.Messages.aVD());
+            report.builder.AppendLine($"{Resources.Messages.xh()}{WebHost.ColumnFormatter.C(bill.D())}{Resources.Messages.aVd()}");
+            report.builder.AppendLine(Resources.Messages.asV());
+            report.builder.AppendLine($"{Resources.Messages.xi()}{bill.E().ToString(Resources.Messages.db(), CultureInfo.InvariantCulture)}{Resources.Messages.gr()}{WebHost.ColumnFormatter.C(label)}{Resources.Messages.aVE()}");
+            report.builder.AppendLine($"{Resources.Messages.xZ()}{Reconciliation.DecimalSettings.FormatInvariant(bill.G())}{Resources.Messages.Ro()}");
+            report.builder.AppendLine($"{Resources.Messages.xj()}{WebHost.DateFormatter.B(bill.d())}{Resources.Messages.t()}{WebHost.ColumnFormatter.C(label)}{Resources.Messages.aVe()}");
+            report.builder.AppendLine($"{Resources.Messages.aVF()}{WebHost.DateFormatter.B(bill.d())}{Resources.Messages.t()}{WebHost.ColumnFormatter.C(label)}{Resources.Messages.aVf()}");
             // The reference sub-block is written only when L() is not blank; its reference text
             // comes from FirstNonEmpty over l() and a fixed fallback.
             if (!string.IsNullOrWhiteSpace(bill.L()))
             {
                 string reference = global::WebHost.ColumnFormatter.C(FirstNonEmpty(new string[2]
                 { bill.l(), Resources.Messages.Wp() }));
-                report.ggr.AppendLine(Resources.Messages.aVG());
-                report.ggr.AppendLine($"{Resources.Messages.xl()}{reference}{Resources.Messages.aVg()}");
-                report.ggr.AppendLine($"{Resources.Messages.aVH()}{global::WebHost.ColumnFormatter.C(bill.L())}{Resources.Messages.aVh()}");
+                report.builder.AppendLine(Resources.Messages.aVG());
+                report.builder.AppendLine($"{Resources.Messages.xl()}{reference}{Resources.Messages.aVg()}");
+                report.builder.AppendLine($"{Resources.Messages.aVH()}{WebHost.ColumnFormatter.C(bill.L())}{Resources.Messages.aVh()}");
                 // The m() line is optional inside the sub-block and is skipped when m() has no
                 // value.
                 if (bill.m().HasValue)
                 {
-                    report.ggr.AppendLine($"{Resources.Messages.aVI()}{bill.m().Value.ToString(Resources.Messages.BU())}{Resources.Messages.aVi()}");
+                    report.builder.AppendLine($"{Resources.Messages.aVI()}{bill.m().Value.ToString(Resources.Messages.BU())}{Resources.Messages.aVi()}");
                 }
-                report.ggr.AppendLine($"{Resources.Messages.aVJ()}{reference}{Resources.Messages.aVj()}");
-                report.ggr.AppendLine($"{Resources.Messages.xN()}{global::Reconciliation.DecimalSettings.FormatInvariant(bill.G())}{Resources.Messages.Ro()}");
-                report.ggr.AppendLine($"{Resources.Messages.aVK()}{global::WebHost.DateFormatter.B(bill.d())}{Resources.Messages.t()}{global::WebHost.ColumnFormatter.C(label)}{Resources.Messages.aVe()}");
-                report.ggr.AppendLine($"{Resources.Messages.aVk()}{global::WebHost.DateFormatter.B(bill.d())}{Resources.Messages.t()}{global::WebHost.ColumnFormatter.C(label)}{Resources.Messages.aVf()}");
-                report.ggr.AppendLine(Resources.Messages.aVL());
+                report.builder.AppendLine($"{Resources.Messages.aVJ()}{reference}{Resources.Messages.aVj()}");
+                report.builder.AppendLine($"{Resources.Messages.xN()}{Reconciliation.DecimalSettings.FormatInvariant(bill.G())}{Resources.Messages.Ro()}");
+                report.builder.AppendLine($"{Resources.Messages.aVK()}{WebHost.DateFormatter.B(bill.d())}{Resources.Messages.t()}{WebHost.ColumnFormatter.C(label)}{Resources.Messages.aVe()}");
+                report.builder.AppendLine($"{Resources.Messages.aVk()}{WebHost.DateFormatter.B(bill.d())}{Resources.Messages.t()}{WebHost.ColumnFormatter.C(label)}{Resources.Messages.aVf()}");
+                report.builder.AppendLine(Resources.Messages.aVL());
             }
-            report.ggr.AppendLine(Resources.Messages.aVl());
+            report.builder.AppendLine(Resources.Messages.aVl());
             // The account for each voucher comes from FirstNonEmpty over the voucher's c() and the
             // line's Category().
             string account = FirstNonEmpty(new string[2]
-            { bill.c(), report.A.Category() });
-            report.ggr.AppendLine($"{Resources.Messages.xT()}{global::WebHost.ColumnFormatter.C(account)}{Resources.Messages.asu()}");
-            report.ggr.AppendLine(Resources.Messages.aTA());
-            report.ggr.AppendLine($"{Resources.Messages.xN()}{global::Reconciliation.DecimalSettings.FormatInvariant(bill.G())}{Resources.Messages.Ro()}");
-            report.ggr.AppendLine(Resources.Messages.aVM());
-            report.ggr.AppendLine(Resources.Messages.aVm());
+            { bill.c(), report.line.Category });
+            report.builder.AppendLine($"{Resources.Messages.xT()}{WebHost.ColumnFormatter.C(account)}{Resources.Messages.asu()}");
+            report.builder.AppendLine(Resources.Messages.aTA());
+            report.builder.AppendLine($"{Resources.Messages.xN()}{Reconciliation.DecimalSettings.FormatInvariant(bill.G())}{Resources.Messages.Ro()}");
+            report.builder.AppendLine(Resources.Messages.aVM());
+            report.builder.AppendLine(Resources.Messages.aVm());
         }
-        // ggq starts at zero so the closing balancing amount reflects only the adjustments applied
+        // amount starts at zero so the closing balancing amount reflects only the adjustments applied
         // below.
-        report.ggq = 0.0;
+        report.amount = 0.0;
         // GroupAmounts yields one pair per group, or a single pair when no rates apply, and each
-        // pair is passed with the report by ref so the adjustment can append to ggr and update
-        // ggq.
-        foreach (var (grossName, grossAmount) in GroupAmounts(report.A, Resources.Messages.lv(), DelegateCache.Instance.SelectAmountGrossCopy, FirstNonEmpty(new string[2]
+        // pair is passed with the report by ref so the adjustment can append to builder and update
+        // amount.
+        foreach (var (grossName, grossAmount) in GroupAmounts(report.line, Resources.Messages.lv(), DelegateCache.Instance.SelectAmountGrossCopy, FirstNonEmpty(new string[2]
                  {
-                                report.A.Subgroup(),
+                                report.line.Subgroup,
                                      Resources.Messages.lv()
                  })))
         {
             ApplyFactorAdjustment(grossName, grossAmount, ref report);
         }
-        foreach (var (netName, netAmount) in GroupAmounts(report.A, Resources.Messages.ix(), DelegateCache.Instance.SelectAmountNetCopy, FirstNonEmpty(new string[2]
+        foreach (var (netName, netAmount) in GroupAmounts(report.line, Resources.Messages.ix(), DelegateCache.Instance.SelectAmountNetCopy, FirstNonEmpty(new string[2]
                  {
-                                report.A.Remarks(),
+                                report.line.Remarks,
                      Resources.Messages.ix()
                  })))
         {
             ApplyFactorAdjustment(netName, netAmount, ref report);
         }
         // The tax line is skipped when its total is within RoundingEpsilon of zero.
-        AppendSummaryLine(report.ggr, Resources.Messages.iy(), taxTotal);
+        AppendSummaryLine(report.builder, Resources.Messages.iy(), taxTotal);
         // The discount adjustment runs only when the line has a non-blank Code().
-        if (!string.IsNullOrWhiteSpace(report.A.Code()))
+        if (!string.IsNullOrWhiteSpace(report.line.Code))
         {
-            ApplyFactorAdjustment(report.A.Code(), discountTotal, ref report);
+            ApplyFactorAdjustment(report.line.Code, discountTotal, ref report);
         }
         // The balancing amount is the round-off total minus the adjusted sum, rounded to six
-        // places; for example a round-off total of 0.5 with ggq 0.2 gives 0.3, while a result
+        // places; for example a round-off total of 0.5 with amount 0.2 gives 0.3, while a result
         // within RoundingEpsilon writes nothing.
-        AppendAccountSection(report.ggr, FirstNonEmpty(new string[2]
-        { report.A.Label(), Resources.Messages.aUi() }), Math.Round(roundOffTotal - report.ggq, 6));
-        report.ggr.AppendLine(Resources.Messages.asx());
-        report.ggr.AppendLine(Resources.Messages.aEl());
-        return report.ggr.ToString();
+        AppendAccountSection(report.builder, FirstNonEmpty(new string[2]
+        { report.line.Label, Resources.Messages.aUi() }), Math.Round(roundOffTotal - report.amount, 6));
+        report.builder.AppendLine(Resources.Messages.asx());
+        report.builder.AppendLine(Resources.Messages.aEl());
+        return report.builder.ToString();
     }
 
     /// <summary>
@@ -201,15 +201,15 @@ public static partial class BillAllocator
         context.Suffix = suffix;
         context.Amount = amount;
         // A null Summary() leaves Rates null, which takes the single-pair path.
-        context.Rates = line.Summary()?.b();
-        if (context.Rates == null || !context.Rates.A(context.Key))
+        context.Rates = line.Summary?.Ledger;
+        if (context.Rates == null || !context.Rates.ContainsLedger(context.Key))
         {
             return new List<(string, double)>
             {
-                (context.Suffix, line.Vouchers().Sum(context.Amount))
+                (context.Suffix, line.Vouchers.Sum(context.Amount))
             };
         }
-        return line.Vouchers()
+        return line.Vouchers
             .Select(context.ToKeyedItem)
             .GroupBy(context.BuildKey, StringComparer.OrdinalIgnoreCase)
             .Select(context.Summarize)
@@ -230,9 +230,9 @@ public static partial class BillAllocator
         if (!(Math.Abs(amount) <= global::Reconciliation.DecimalSettings.RoundingEpsilon))
         {
             builder.AppendLine(Resources.Messages.aVb());
-            builder.AppendLine($"{Resources.Messages.xY()}{global::WebHost.ColumnFormatter.C(account)}{Resources.Messages.asu()}");
+            builder.AppendLine($"{Resources.Messages.xY()}{WebHost.ColumnFormatter.C(account)}{Resources.Messages.asu()}");
             builder.AppendLine($"{Resources.Messages.aVN()}{((amount < 0.0) ? Resources.Messages.Ef() : Resources.Messages.hs())}{Resources.Messages.aVn()}");
-            builder.AppendLine($"{Resources.Messages.xZ()}{global::Reconciliation.DecimalSettings.FormatInvariant(amount)}{Resources.Messages.Ro()}");
+            builder.AppendLine($"{Resources.Messages.xZ()}{Reconciliation.DecimalSettings.FormatInvariant(amount)}{Resources.Messages.Ro()}");
             builder.AppendLine(Resources.Messages.aVc());
         }
     }
@@ -248,17 +248,17 @@ public static partial class BillAllocator
         {
             global::Reporting2.RoundingRules.RoundingRule rule = global::Reporting2.RoundingRules.LoadRoundingRule(account, null);
             builder.AppendLine(Resources.Messages.aVb());
-            builder.AppendLine($"{Resources.Messages.Yg()}{global::WebHost.ColumnFormatter.C(rule.GetMode())}{Resources.Messages.aVO()}");
-            builder.AppendLine($"{Resources.Messages.xY()}{global::WebHost.ColumnFormatter.C(account)}{Resources.Messages.asu()}");
+            builder.AppendLine($"{Resources.Messages.Yg()}{WebHost.ColumnFormatter.C(rule.GetMode())}{Resources.Messages.aVO()}");
+            builder.AppendLine($"{Resources.Messages.xY()}{WebHost.ColumnFormatter.C(account)}{Resources.Messages.asu()}");
             builder.AppendLine(Resources.Messages.aVo());
             builder.AppendLine(Resources.Messages.aVP());
             builder.AppendLine(Resources.Messages.asV());
             builder.AppendLine(Resources.Messages.aVp());
             builder.AppendLine(Resources.Messages.aVQ());
             builder.AppendLine(Resources.Messages.aVq());
-            builder.AppendLine($"{Resources.Messages.Yh()}{global::Reporting2.RoundingRules.FormatRule(rule)}{Resources.Messages.aVR()}");
-            builder.AppendLine($"{Resources.Messages.xZ()}{global::Reconciliation.DecimalSettings.FormatInvariant(amount)}{Resources.Messages.Ro()}");
-            builder.AppendLine($"{Resources.Messages.aVr()}{global::Reconciliation.DecimalSettings.FormatInvariant(amount)}{Resources.Messages.aVS()}");
+            builder.AppendLine($"{Resources.Messages.Yh()}{RoundingRules.FormatRule(rule)}{Resources.Messages.aVR()}");
+            builder.AppendLine($"{Resources.Messages.xZ()}{Reconciliation.DecimalSettings.FormatInvariant(amount)}{Resources.Messages.Ro()}");
+            builder.AppendLine($"{Resources.Messages.aVr()}{Reconciliation.DecimalSettings.FormatInvariant(amount)}{Resources.Messages.aVS()}");
             builder.AppendLine(Resources.Messages.aVc());
         }
     }
@@ -288,10 +288,10 @@ public static partial class BillAllocator
                 type = (string.IsNullOrWhiteSpace(allocation.A()) ? Resources.Messages.nw() : allocation.A());
                 side = (string.Equals(allocation.b(), Resources.Messages.nV(), StringComparison.OrdinalIgnoreCase) ? Resources.Messages.Ef() : Resources.Messages.hs());
                 builder.AppendLine(Resources.Messages.asY());
-                builder.AppendLine($"{Resources.Messages.YA()}{global::WebHost.ColumnFormatter.C(name)}{Resources.Messages.asy()}");
-                builder.AppendLine($"{Resources.Messages.asZ()}{global::WebHost.ColumnFormatter.C(type)}{Resources.Messages.asz()}");
+                builder.AppendLine($"{Resources.Messages.YA()}{WebHost.ColumnFormatter.C(name)}{Resources.Messages.asy()}");
+                builder.AppendLine($"{Resources.Messages.asZ()}{WebHost.ColumnFormatter.C(type)}{Resources.Messages.asz()}");
                 builder.AppendLine($"{Resources.Messages.aVs()}{side}{Resources.Messages.aVn()}");
-                builder.AppendLine($"{Resources.Messages.aVT()}{global::Reconciliation.DecimalSettings.FormatInvariant(allocation.B())}{Resources.Messages.Ro()}");
+                builder.AppendLine($"{Resources.Messages.aVT()}{Reconciliation.DecimalSettings.FormatInvariant(allocation.B())}{Resources.Messages.Ro()}");
                 builder.AppendLine(Resources.Messages.aTa());
                 written = true;
             }
@@ -302,10 +302,10 @@ public static partial class BillAllocator
         if (!written)
         {
             builder.AppendLine(Resources.Messages.asY());
-            builder.AppendLine($"{Resources.Messages.YA()}{global::WebHost.ColumnFormatter.C(ledger ?? Resources.Messages.s())}{Resources.Messages.asy()}");
+            builder.AppendLine($"{Resources.Messages.YA()}{WebHost.ColumnFormatter.C(ledger ?? Resources.Messages.s())}{Resources.Messages.asy()}");
             builder.AppendLine(Resources.Messages.aVt());
             builder.AppendLine(Resources.Messages.aVU());
-            builder.AppendLine($"{Resources.Messages.aVT()}{global::Reconciliation.DecimalSettings.FormatInvariant(amount)}{Resources.Messages.Ro()}");
+            builder.AppendLine($"{Resources.Messages.aVT()}{Reconciliation.DecimalSettings.FormatInvariant(amount)}{Resources.Messages.Ro()}");
             builder.AppendLine(Resources.Messages.aTa());
         }
 

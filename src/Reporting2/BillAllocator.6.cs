@@ -55,19 +55,19 @@ namespace Reporting2
             }
             double adjustment = 0d;
             string[] keys = new string[] { Resources.Messages.lv(), Resources.Messages.ix() };
-            // Each of the two keys is put into a fresh PageRenderer through ghe. The renderer's A
-            // then serves as the grouping key and its a as the summed value, so the same entries
+            // Each of the two keys is put into a fresh PageRenderer as its column. The renderer's
+            // Format then serves as the grouping key and its Select as the summed value, so the same entries
             // are grouped once per key.
             for (int i = 0; i < keys.Length; i++)
             {
                 PageRenderer renderer = new PageRenderer();
-                renderer.ghe = keys[i];
+                renderer.column = keys[i];
                 // The filter is lazy and runs again on every pass of the outer loop, so entries
                 // are re-tested for each key.
                 IEnumerable<AllocationEntry> active = entries.Where(new Func<AllocationEntry, bool>(DelegateCache.Instance.IsPartyNotActive));
-                foreach (IGrouping<string, AllocationEntry> group in active.GroupBy(new Func<AllocationEntry, string>(renderer.A), StringComparer.OrdinalIgnoreCase))
+                foreach (IGrouping<string, AllocationEntry> group in active.GroupBy(new Func<AllocationEntry, string>(renderer.Format), StringComparer.OrdinalIgnoreCase))
                 {
-                    double sum = group.Sum(new Func<AllocationEntry, double>(renderer.a));
+                    double sum = group.Sum(new Func<AllocationEntry, double>(renderer.Select));
                     // Only the difference the rule set makes to each group's sum is added. A group
                     // whose GetAmount returns its own sum contributes 0.
                     adjustment += cachedRuleSet.GetAmount(group.Key, sum) - sum;
@@ -75,9 +75,9 @@ namespace Reporting2
             }
             // A non-blank currency on the rule set adds one more adjustment, measured against the
             // whole amount passed in rather than any group sum.
-            if (!string.IsNullOrWhiteSpace(cachedRuleSet.Currency()))
+            if (!string.IsNullOrWhiteSpace(cachedRuleSet.Currency))
             {
-                adjustment += cachedRuleSet.GetAmount(cachedRuleSet.Currency(), amount) - amount;
+                adjustment += cachedRuleSet.GetAmount(cachedRuleSet.Currency, amount) - amount;
             }
             return adjustment;
         }
@@ -87,12 +87,12 @@ namespace Reporting2
             // The price, exemption, rate, fee and limit are packed once into the snapshot, which
             // FitsWithinLimits reads by ref on every try.
             PageSnapshot snapshot = default;
-            snapshot.A = unitPrice;
-            snapshot.ghh = exempt;
-            snapshot.a = rate;
-            snapshot.ghi = fee;
-            snapshot.B = limit;
-            int whole = DateFormatter.a(quantity);
+            snapshot.amount = unitPrice;
+            snapshot.roundUp = exempt;
+            snapshot.minimum = rate;
+            snapshot.schedule = fee;
+            snapshot.maximum = limit;
+            int whole = (int)Math.Floor(quantity);
             double fraction = DateFormatter.A(quantity - whole);
             // A quantity below one whole unit is either taken entirely, if its fraction is
             // positive and fits, or not at all.
@@ -106,7 +106,7 @@ namespace Reporting2
             }
             // Yields the largest whole count whose rounded cost, tax and fee fit the limit. It is
             // then clamped to the whole units actually available.
-            int maxUnits = PickUnitCount(snapshot.A, snapshot.ghh, snapshot.B, snapshot.a, snapshot.ghi);
+            int maxUnits = PickUnitCount(snapshot.amount, snapshot.roundUp, snapshot.maximum, snapshot.minimum, snapshot.schedule);
             if (maxUnits < 1)
             {
                 return 0d;
@@ -142,12 +142,12 @@ namespace Reporting2
             // Same packing as ComputeRoundedAmount, but into a PageState for ComputeTotalCost and
             // FitsCostLimit.
             PageState state = default;
-            state.A = unitPrice;
-            state.ghj = exempt;
-            state.a = rate;
-            state.ghk = fee;
-            state.B = limit;
-            int whole = DateFormatter.a(quantity);
+            state.amount = unitPrice;
+            state.roundUp = exempt;
+            state.minimum = rate;
+            state.schedule = fee;
+            state.maximum = limit;
+            int whole = (int)Math.Floor(quantity);
             double fraction = DateFormatter.A(quantity - whole);
             if (whole == 0)
             {
@@ -191,7 +191,7 @@ namespace Reporting2
             }
             // Caps the count at one above the limit-based estimate, allowing a cent of margin. The
             // fit loop below then only has to step down a few times.
-            units = Math.Min(units, (int)Math.Floor((state.B + 0.01) / unitCost) + 1);
+            units = Math.Min(units, (int)Math.Floor((state.maximum + 0.01) / unitCost) + 1);
             while (units >= 1 && !FitsCostLimit(units, ref state))
             {
                 units--;
@@ -216,7 +216,7 @@ namespace Reporting2
             {
                 return 0;
             }
-            bool applyFee = !exempt && fee.IsPositive();
+            bool applyFee = !exempt && fee.IsPositive;
             // The starting guess divides the limit by one unit's price plus fee, with the divisor
             // floored at 1. It ignores tax, so the loop counts down from there. Example: limit
             // 100, price 30, rate 0.1, no fee starts at 3; cost 90 plus tax 9 is 99, which is
@@ -240,11 +240,11 @@ namespace Reporting2
         {
             // Null items, credit items and items without a positive fee rule yield 0. Otherwise
             // the rule's fee for the amount and units is rounded.
-            if (item != null && !item.IsCredit())
+            if (item != null && !item.IsCredit)
             {
-                if (item.Rule().IsPositive())
+                if (item.Rule.IsPositive)
                 {
-                    return RoundWithDigits(item.Rule().CalculateFee(amount, units));
+                    return RoundWithDigits(item.Rule.CalculateFee(amount, units));
                 }
             }
             return 0d;
@@ -291,10 +291,10 @@ namespace Reporting2
             // Keys are compared ignoring case, so names differing only in case add into the same
             // total.
             Dictionary<string, double> index = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
-            foreach (AllocationEntry entry in record.Entries())
+            foreach (AllocationEntry entry in record.Entries)
             {
                 // An entry with no item is indexed under Messages.s() after trimming.
-                string name = (entry.Item()?.Name() ?? Resources.Messages.s()).Trim();
+                string name = (entry.Item?.Name ?? Resources.Messages.s()).Trim();
                 if (!index.TryGetValue(name, out double nameTotal))
                 {
                     nameTotal = 0d;
@@ -302,25 +302,25 @@ namespace Reporting2
                 // Each entry adds its value to the name total, the name-and-group total, and the
                 // ledger total when a ledger is set. A single value is therefore counted under up
                 // to three keys.
-                index[name] = nameTotal + entry.Value();
+                index[name] = nameTotal + entry.Value;
                 // These keys are built by PortfolioReportBuilder's JoinKey and JoinCompositeKey,
                 // not by this class's JoinKey.
-                string groupKey = PortfolioReportBuilder.JoinKey(name, entry.Item()?.Group());
+                string groupKey = PortfolioReportBuilder.JoinKey(name, entry.Item?.Group);
                 if (!index.TryGetValue(groupKey, out double groupTotal))
                 {
                     groupTotal = 0d;
                 }
-                index[groupKey] = groupTotal + entry.Value();
+                index[groupKey] = groupTotal + entry.Value;
                 // Entries with a blank ledger get no three-part key, so their values appear only
                 // in the name and name-and-group totals.
-                if (!string.IsNullOrWhiteSpace(entry.Item()?.Ledger()))
+                if (!string.IsNullOrWhiteSpace(entry.Item?.Ledger))
                 {
-                    string ledgerKey = PortfolioReportBuilder.JoinCompositeKey(name, entry.Item().Group(), entry.Item().Ledger());
+                    string ledgerKey = PortfolioReportBuilder.JoinCompositeKey(name, entry.Item.Group, entry.Item.Ledger);
                     if (!index.TryGetValue(ledgerKey, out double ledgerTotal))
                     {
                         ledgerTotal = 0d;
                     }
-                    index[ledgerKey] = ledgerTotal + entry.Value();
+                    index[ledgerKey] = ledgerTotal + entry.Value;
                 }
             }
             return index;
@@ -339,13 +339,9 @@ namespace Reporting2
             }
             else
             {
-                // Capacity hints of 10 literal characters and 1 hole. Example: 11 items give the
-                // first 8 joined, then 3 placed between the eT and JH literals.
-                DefaultInterpolatedStringHandler handler = new DefaultInterpolatedStringHandler(10, 1);
-                handler.AppendLiteral(Resources.Messages.eT());
-                handler.AppendFormatted(items.Count - 8);
-                handler.AppendLiteral(Resources.Messages.JH());
-                tail = handler.ToStringAndClear();
+                // Example: 11 items give the first 8 joined, then 3 placed between the eT and JH
+                // literals.
+                tail = Resources.Messages.eT() + (items.Count - 8) + Resources.Messages.JH();
             }
             return head + tail;
         }
@@ -354,11 +350,11 @@ namespace Reporting2
         {
             // The record's summary may change the amount for this key. Without a summary the
             // amount stays as given.
-            double adjusted = record.A.Summary()?.GetAmount(key, amount) ?? amount;
-            // Only the difference is accumulated into ggq, while the summary line records the
+            double adjusted = record.line.Summary?.GetAmount(key, amount) ?? amount;
+            // Only the difference is accumulated into amount, while the summary line records the
             // adjusted amount. The record is taken by ref so the increment reaches the caller.
-            record.ggq += adjusted - amount;
-            AppendSummaryLine(record.ggr, key, adjusted);
+            record.amount += adjusted - amount;
+            AppendSummaryLine(record.builder, key, adjusted);
         }
 
         /// <summary>
@@ -366,7 +362,7 @@ namespace Reporting2
         /// out from the rounded cost. An exempt item pays neither tax nor fee. The sum may exceed
         /// the limit by up to one cent, so totals pushed over by rounding still fit.
         /// </summary>
-        private static bool FitsWithinLimits(double units, ref PageSnapshot snapshot) => RoundWithDigits(units * snapshot.A) + (snapshot.ghh ? 0d : RoundWithDigits(RoundWithDigits(units * snapshot.A) * snapshot.a)) + (snapshot.ghh || !snapshot.ghi.IsPositive() ? 0d : RoundWithDigits(snapshot.ghi.CalculateFee(RoundWithDigits(units * snapshot.A), units))) <= snapshot.B + 0.01;
+        private static bool FitsWithinLimits(double units, ref PageSnapshot snapshot) => RoundWithDigits(units * snapshot.amount) + (snapshot.roundUp ? 0d : RoundWithDigits(RoundWithDigits(units * snapshot.amount) * snapshot.minimum)) + (snapshot.roundUp || !snapshot.schedule.IsPositive ? 0d : RoundWithDigits(snapshot.schedule.CalculateFee(RoundWithDigits(units * snapshot.amount), units))) <= snapshot.maximum + 0.01;
 
         /// <summary>
         /// Same formula as FitsWithinLimits, applied to a PageState. The fee is inside the
@@ -374,34 +370,24 @@ namespace Reporting2
         /// </summary>
         private static double ComputeTotalCost(double units, ref PageState state)
         {
-            double cost = RoundWithDigits(units * state.A);
-            return cost + (state.ghj ? 0d : RoundWithDigits(cost * state.a) + (state.ghk.IsPositive() ? RoundWithDigits(state.ghk.CalculateFee(cost, units)) : 0d));
+            double cost = RoundWithDigits(units * state.amount);
+            return cost + (state.roundUp ? 0d : RoundWithDigits(cost * state.minimum) + (state.schedule.IsPositive ? RoundWithDigits(state.schedule.CalculateFee(cost, units)) : 0d));
         }
 
         /// <summary>
         /// Allows the same one-cent margin over the limit as FitsWithinLimits and PickUnitCount.
         /// </summary>
-        private static bool FitsCostLimit(double units, ref PageState state) => ComputeTotalCost(units, ref state) <= state.B + 0.01;
+        private static bool FitsCostLimit(double units, ref PageState state) => ComputeTotalCost(units, ref state) <= state.maximum + 0.01;
 
         /// <summary>
-        /// Holds a key with a ratio and a minimum and maximum, each read and written through a
-        /// same-named getter and setter pair.
+        /// Holds a key with a ratio and a minimum and maximum.
         /// </summary>
         private sealed class RateParameters
         {
-            private string key;
-            private double ratio;
-            private double minimum;
-            private double maximum;
-
-            public string Key() => key;
-            public void Key(string value) => key = value;
-            public double Ratio() => ratio;
-            public void Ratio(double value) => ratio = value;
-            public double Minimum() => minimum;
-            public void Minimum(double value) => minimum = value;
-            public double Maximum() => maximum;
-            public void Maximum(double value) => maximum = value;
+            public string Key { get; set; }
+            public double Ratio { get; set; }
+            public double Minimum { get; set; }
+            public double Maximum { get; set; }
         }
 
         /// <summary>
@@ -427,74 +413,31 @@ namespace Reporting2
         /// </summary>
         private sealed class BillItem
         {
-            private string name;
-            private string ledger;
-            private string group;
-            private DateTime? date;
-            private double amount;
-            private string narration;
-            private string reference;
-            private double rate;
-            private bool isCredit;
-            private double quantity;
-            private FeeSchedule rule;
-            private double tax;
-
-            public string Name() => name;
-            public void Name(string value) => name = value;
-            public string Ledger() => ledger;
-            public void Ledger(string value) => ledger = value;
-            public string Group() => group;
-            public void Group(string value) => group = value;
-            public DateTime? Date() => date;
-            public void Date(DateTime? value) => date = value;
-            public double Amount() => amount;
-            public void Amount(double value) => amount = value;
-            public string Narration() => narration;
-            public void Narration(string value) => narration = value;
-            public string Reference() => reference;
-            public void Reference(string value) => reference = value;
-            public double Rate() => rate;
-            public void Rate(double value) => rate = value;
-            public bool IsCredit() => isCredit;
-            public void IsCredit(bool value) => isCredit = value;
-            public double Quantity() => quantity;
-            public void Quantity(double value) => quantity = value;
-            public FeeSchedule Rule() => rule;
-            public void Rule(FeeSchedule value) => rule = value;
-            public double Tax() => tax;
-            public void Tax(double value) => tax = value;
+            public string Name { get; set; }
+            public string Ledger { get; set; }
+            public string Group { get; set; }
+            public DateTime? Date { get; set; }
+            public double Amount { get; set; }
+            public string Narration { get; set; }
+            public string Reference { get; set; }
+            public double Rate { get; set; }
+            public bool IsCredit { get; set; }
+            public double Quantity { get; set; }
+            public FeeSchedule Rule { get; set; }
+            public double Tax { get; set; }
         }
 
         /// <summary>
-        /// Settings for a calculation run. Filter is a property, unlike the method pairs used for
-        /// the other members.
+        /// Settings for a calculation run.
         /// </summary>
         private sealed class CalcOptions
         {
-            private double factor;
-            private DateTime? cutoff;
-            private double tolerance;
-            private bool useCeiling;
-            private Func<BillItem, double> selector;
-            private Func<List<(BillItem, double)>, bool> filter;
-
-            public double Factor() => factor;
-            public void Factor(double value) => factor = value;
-            public DateTime? Cutoff() => cutoff;
-            public void Cutoff(DateTime? value) => cutoff = value;
-            public double Tolerance() => tolerance;
-            public void Tolerance(double value) => tolerance = value;
-            public bool UseCeiling() => useCeiling;
-            public void UseCeiling(bool value) => useCeiling = value;
-            public Func<BillItem, double> Selector() => selector;
-            public void Selector(Func<BillItem, double> value) => selector = value;
-
-            public Func<List<(BillItem, double)>, bool> Filter
-            {
-                get => filter;
-                set => filter = value;
-            }
+            public double Factor { get; set; }
+            public DateTime? Cutoff { get; set; }
+            public double Tolerance { get; set; }
+            public bool UseCeiling { get; set; }
+            public Func<BillItem, double> Selector { get; set; }
+            public Func<List<(BillItem, double)>, bool> Filter { get; set; }
         }
 
         /// <summary>
@@ -504,28 +447,13 @@ namespace Reporting2
         /// </summary>
         private sealed class AllocationEntry
         {
-            private BillItem item;
-            private double value;
-            private double? overrideAmount;
-            private double share;
-            private double adjustment;
-            private double total;
-            private double balance;
-
-            public BillItem Item() => item;
-            public void Item(BillItem newItem) => item = newItem;
-            public double Value() => value;
-            public void Value(double newValue) => value = newValue;
-            public double? Override() => overrideAmount;
-            public void Override(double? newValue) => overrideAmount = newValue;
-            public double Share() => share;
-            public void Share(double newValue) => share = newValue;
-            public double Adjustment() => adjustment;
-            public void Adjustment(double newValue) => adjustment = newValue;
-            public double Total() => total;
-            public void Total(double newValue) => total = newValue;
-            public double Balance() => balance;
-            public void Balance(double newValue) => balance = newValue;
+            public BillItem Item { get; set; }
+            public double Value { get; set; }
+            public double? Override { get; set; }
+            public double Share { get; set; }
+            public double Adjustment { get; set; }
+            public double Total { get; set; }
+            public double Balance { get; set; }
         }
 
         /// <summary>
@@ -533,68 +461,29 @@ namespace Reporting2
         /// </summary>
         private sealed class BillRecord
         {
-            private int number;
-            private DateTime date;
-            private DateTime dueDate;
-            private bool isPaid;
-            private string party;
-            private string memo;
-            private bool isCancelled;
-            private string currency;
-            private string reference;
-            private double total;
-            private double paid;
-            private List<AllocationEntry> entries = new List<AllocationEntry>();
-            private List<BillAllocation> allocations = new List<BillAllocation>();
-
-            public int Number() => number;
-            public void Number(int value) => number = value;
-            public DateTime Date() => date;
-            public void Date(DateTime value) => date = value;
-            public DateTime DueDate() => dueDate;
-            public void DueDate(DateTime value) => dueDate = value;
-            public bool IsPaid() => isPaid;
-            public void IsPaid(bool value) => isPaid = value;
-            public string Party() => party;
-            public void Party(string value) => party = value;
-            public string Memo() => memo;
-            public void Memo(string value) => memo = value;
-            public bool IsCancelled() => isCancelled;
-            public void IsCancelled(bool value) => isCancelled = value;
-            public string Currency() => currency;
-            public void Currency(string value) => currency = value;
-            public string Reference() => reference;
-            public void Reference(string value) => reference = value;
-            public double Total() => total;
-            public void Total(double value) => total = value;
-            public double Paid() => paid;
-            public void Paid(double value) => paid = value;
-            public List<AllocationEntry> Entries() => entries;
-            /// <summary>
-            /// This overload of Allocations, taking entries, replaces the entry list that Entries
-            /// returns, not the allocation list.
-            /// </summary>
-            public void Allocations(List<AllocationEntry> value) => entries = value;
-            public List<BillAllocation> Allocations() => allocations;
-            public void Allocations(List<BillAllocation> value) => allocations = value;
+            public int Number { get; set; }
+            public DateTime Date { get; set; }
+            public DateTime DueDate { get; set; }
+            public bool IsPaid { get; set; }
+            public string Party { get; set; }
+            public string Memo { get; set; }
+            public bool IsCancelled { get; set; }
+            public string Currency { get; set; }
+            public string Reference { get; set; }
+            public double Total { get; set; }
+            public double Paid { get; set; }
+            public List<AllocationEntry> Entries { get; set; } = new List<AllocationEntry>();
+            public List<BillAllocation> Allocations { get; set; } = new List<BillAllocation>();
         }
 
         private sealed partial class LedgerContext
         {
-            private string companyName;
-            private string period;
-            private string currency;
-            private RateCalculator.GstRateTable ledger;
             private int precision;
 
-            public string CompanyName() => companyName;
-            private void CompanyName(string value) => companyName = value;
-            public string Period() => period;
-            private void Period(string value) => period = value;
-            public string Currency() => currency;
-            private void Currency(string value) => currency = value;
-            public RateCalculator.GstRateTable Ledger() => ledger;
-            private void Ledger(RateCalculator.GstRateTable value) => ledger = value;
+            public string CompanyName { get; private set; }
+            public string Period { get; private set; }
+            public string Currency { get; private set; }
+            public RateCalculator.GstRateTable Ledger { get; private set; }
             public Dictionary<string, RoundingRules.RoundingRule> Categories() => categories;
         }
     }

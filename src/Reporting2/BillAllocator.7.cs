@@ -36,8 +36,8 @@ namespace Reporting2
                 // The rate-table names are added to the three base names. Blanks are dropped and
                 // duplicates are removed ignoring case, so each rule loads once.
                 IEnumerable<string> names = new string[] { context.CompanyName, context.Period, context.Currency }
-                    .Concat(context.Ledger.a(Messages.ix()).Select(entry => entry.Item2))
-                    .Concat(context.Ledger.a(Messages.lv()).Select(entry => entry.Item2))
+                    .Concat(context.Ledger.GetEntriesFor(Messages.ix()).Select(entry => entry.Item2))
+                    .Concat(context.Ledger.GetEntriesFor(Messages.lv()).Select(entry => entry.Item2))
                     .Where(name => !string.IsNullOrWhiteSpace(name))
                     .Distinct(StringComparer.OrdinalIgnoreCase);
 
@@ -55,7 +55,7 @@ namespace Reporting2
 
             public string FormatLine(string kind, double? amount)
             {
-                return FirstNonEmpty(new string[] { Ledger.A(kind, amount), kind == Messages.ix() ? CompanyName : Period, kind });
+                return FirstNonEmpty(new string[] { Ledger.FindLedgerNameByRate(kind, amount), kind == Messages.ix() ? CompanyName : Period, kind });
             }
 
             public double GetAmount(string name, double amount)
@@ -126,7 +126,7 @@ namespace Reporting2
             /// Both lists start empty rather than null, so callers can add to them without
             /// checking.
             /// </summary>
-            public List<Voucher> Vouchers { get; set; } = new List<Voucher>();
+            public List<Bill> Vouchers { get; set; } = new List<Bill>();
 
             public List<TaldeTor.Models.BillAllocation> Allocations { get; set; } = new List<TaldeTor.Models.BillAllocation>();
         }

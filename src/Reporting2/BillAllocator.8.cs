@@ -11,6 +11,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Reconciliation;
+using TaldeTor.Models;
 
 namespace Reporting2;
 
@@ -48,16 +50,16 @@ public static partial class BillAllocator
                 // A new filter is made for each group, because MatchesParty reads its PartyName
                 // when Invoices is searched below.
                 var filter = new PartyNameFilter();
-                if (Schedule.DailySeries().TryGetValue(group.Key, out var series) && series.Length != 0)
+                if (Schedule.DailySeries.TryGetValue(group.Key, out var series) && series.Length != 0)
                 {
-                    filter.PartyName = (group.First().Name() ?? Resources.Messages.s()).Trim();
+                    filter.PartyName = (group.First().Name ?? Resources.Messages.s()).Trim();
                     // Only the group's first line decides the date: credit lines use PrimaryDate
                     // and all others use SecondaryDate.
-                    var date = group.First().IsCredit() ? PrimaryDate : SecondaryDate;
-                    // The day offset from Schedule.A() is clamped into the series, so a date 10
+                    var date = group.First().IsCredit ? PrimaryDate : SecondaryDate;
+                    // The day offset from Schedule.FromDate is clamped into the series, so a date 10
                     // days before the start reads index 0 and a date past the end reads the last
                     // index.
-                    var dayIndex = Math.Min(Math.Max((date.Date - Schedule.A()).Days, 0), series.Length - 1);
+                    var dayIndex = Math.Min(Math.Max((date.Date - Schedule.FromDate).Days, 0), series.Length - 1);
                     // Null when Invoices is null or when no matching invoice yields a value that
                     // passes the HasQuantity test.
                     var digits = Invoices?.Where(filter.MatchesParty).Select(DelegateCache.Instance.SelectItemQuantity).FirstOrDefault(DelegateCache.Instance.HasQuantity);
@@ -75,12 +77,12 @@ public static partial class BillAllocator
                     TotalsByParty[filter.PartyName] = (TotalsByParty.TryGetValue(filter.PartyName, out var partyTotal) ? partyTotal : 0) + excess;
                     if (byItem)
                     {
-                        var itemKey = (filter.PartyName, PortfolioReportBuilder.CleanText(group.First().Ledger()));
+                        var itemKey = (filter.PartyName, PortfolioReportBuilder.CleanText(group.First().Ledger));
                         TotalsByPartyAndItem[itemKey] = (TotalsByPartyAndItem.TryGetValue(itemKey, out var itemTotal) ? itemTotal : 0) + excess;
                     }
                     else if (byBill)
                     {
-                        var billKey = (filter.PartyName, PortfolioReportBuilder.NormalizeText(group.First().Group()));
+                        var billKey = (filter.PartyName, PortfolioReportBuilder.NormalizeText(group.First().Group));
                         TotalsByPartyAndBill[billKey] = (TotalsByPartyAndBill.TryGetValue(billKey, out var billTotal) ? billTotal : 0) + excess;
                     }
                     // Lines are walked from last to first, and each gives up at most its own rate.
@@ -88,8 +90,8 @@ public static partial class BillAllocator
                     // and then 1 from the first, leaving 0 and 2.
                     foreach (var line in Enumerable.Reverse(group))
                     {
-                        var taken = Math.Min(line.Rate(), excess);
-                        line.Rate(WebHost.DateFormatter.A(line.Rate() - taken)); excess = WebHost.DateFormatter.A(excess - taken); if (excess <= 0) break;
+                        var taken = Math.Min(line.Rate, excess);
+                        line.Rate = WebHost.DateFormatter.A(line.Rate - taken); excess = WebHost.DateFormatter.A(excess - taken); if (excess <= 0) break;
                     }
                 }
             }
@@ -98,25 +100,25 @@ public static partial class BillAllocator
         /// <summary>
         /// These accessors use the list's own bounds checking, so an index outside Lines throws.
         /// </summary>
-        internal bool IsSettled(int index) => Lines[index].IsCredit();
-        internal bool IsOpen(int index) => !Lines[index].IsCredit();
-        internal double GetOutstanding(int index) => Lines[index].Rate();
-        internal double GetOutstandingValue(int index) => Lines[index].Rate();
+        internal bool IsSettled(int index) => Lines[index].IsCredit;
+        internal bool IsOpen(int index) => !Lines[index].IsCredit;
+        internal double GetOutstanding(int index) => Lines[index].Rate;
+        internal double GetOutstandingValue(int index) => Lines[index].Rate;
         /// <summary>
         /// Both comparisons ignore case, and a null PartyName matches only a null key.
         /// </summary>
-        internal bool NameDiffers(RateParameters candidate) => !string.Equals(candidate.Key(), PartyName, StringComparison.OrdinalIgnoreCase);
-        internal bool NameMatches(RateParameters candidate) => string.Equals(candidate.Key(), PartyName, StringComparison.OrdinalIgnoreCase);
+        internal bool NameDiffers(RateParameters candidate) => !string.Equals(candidate.Key, PartyName, StringComparison.OrdinalIgnoreCase);
+        internal bool NameMatches(RateParameters candidate) => string.Equals(candidate.Key, PartyName, StringComparison.OrdinalIgnoreCase);
         /// <summary>
         /// Returns the first candidate whose key matches the name, ignoring case, or null when
         /// there is none.
         /// </summary>
-        internal RateParameters? FindCandidate(string name) => Candidates.FirstOrDefault(candidate => string.Equals(candidate.Key(), name, StringComparison.OrdinalIgnoreCase));
+        internal RateParameters? FindCandidate(string name) => Candidates.FirstOrDefault(candidate => string.Equals(candidate.Key, name, StringComparison.OrdinalIgnoreCase));
         /// <summary>
         /// Uses Resources.Messages.t() followed by the symbol only when Schedule maps the currency
         /// to a non-empty symbol; otherwise it returns Resources.Messages.s().
         /// </summary>
-        internal string PartyLabel(string currency) => Schedule != null && Schedule.Currencies().TryGetValue(currency, out var symbol) && symbol.Length > 0 ? Resources.Messages.t() + symbol : Resources.Messages.s();
+        internal string PartyLabel(string currency) => Schedule != null && Schedule.Currencies.TryGetValue(currency, out var symbol) && symbol.Length > 0 ? Resources.Messages.t() + symbol : Resources.Messages.s();
     }
 
     private sealed class PartyNameFilter
@@ -126,7 +128,7 @@ public static partial class BillAllocator
     }
 
     /// <summary>
-    /// DailyBalances arrays are indexed by day from Owner.Schedule.A(), so Owner must be set
+    /// DailyBalances arrays are indexed by day from Owner.Schedule.FromDate, so Owner must be set
     /// whenever a key is found.
     /// </summary>
     private sealed class CreditTracker
@@ -144,7 +146,7 @@ public static partial class BillAllocator
         {
             if (DailyBalances == null || !DailyBalances.TryGetValue(key, out var balances) || balances.Length == 0) return double.MaxValue;
             var minimum = double.MaxValue;
-            for (var day = Math.Clamp((date.Date - Owner.Schedule.A().Date).Days, 0, balances.Length - 1); day < balances.Length; day++)
+            for (var day = Math.Clamp((date.Date - Owner.Schedule.FromDate.Date).Days, 0, balances.Length - 1); day < balances.Length; day++)
                 minimum = Math.Min(minimum, balances[day]);
             return minimum;
         }
@@ -173,7 +175,7 @@ public static partial class BillAllocator
             // the stock now taken.
             foreach (var (key, quantity) in needed)
                 if (DailyBalances.TryGetValue(key, out var balances))
-                    for (var day = Math.Max((date.Date - Owner.Schedule.A().Date).Days, 0); day < balances.Length; day++) balances[day] -= quantity;
+                    for (var day = Math.Max((date.Date - Owner.Schedule.FromDate.Date).Days, 0); day < balances.Length; day++) balances[day] -= quantity;
             return true;
         }
     }
@@ -188,7 +190,7 @@ public static partial class BillAllocator
         internal double MinimumBalance(string key) => Tracker.MinimumBalanceFrom(key, Date);
     }
 
-    private sealed class NameMatcher { public string? Name; internal bool MatchesName(RateParameters candidate) => string.Equals(candidate.Key(), Name, StringComparison.OrdinalIgnoreCase); }
+    private sealed class NameMatcher { public string? Name; internal bool MatchesName(RateParameters candidate) => string.Equals(candidate.Key, Name, StringComparison.OrdinalIgnoreCase); }
     /// <summary>
     /// Both methods apply the same test: the Inum matches ItemName, ignoring case, and the value is
     /// strictly positive.
@@ -200,7 +202,7 @@ public static partial class BillAllocator
         internal bool HasPositiveAmountAlt(KeyValuePair<(string Inum, string Dc), double> x) => string.Equals(x.Key.Inum, ItemName, StringComparison.OrdinalIgnoreCase) && x.Value > 0;
     }
     /// <summary>
-    /// Balances arrays start at Period.A(). ByKey and UsedKeys are keyed by BuildDatedKey(party,
+    /// Balances arrays start at Period.FromDate. ByKey and UsedKeys are keyed by BuildDatedKey(party,
     /// date), and Reschedule updates both of them together with the balances.
     /// </summary>
     private sealed class SlotScheduler
@@ -223,9 +225,9 @@ public static partial class BillAllocator
         /// </summary>
         internal DateTime? EarliestFreeDate(Dictionary<string, double> needed)
         {
-            // Starts at Period.A(), or at DateTime.MinValue when Period is null; keys without
+            // Starts at Period.FromDate, or at DateTime.MinValue when Period is null; keys without
             // balances never move it.
-            DateTime? earliest = Period?.A() ?? DateTime.MinValue;
+            DateTime? earliest = Period?.FromDate ?? DateTime.MinValue;
             foreach (var (key, quantity) in needed)
             {
                 if (!Balances.TryGetValue(key, out var balances) || balances.Length == 0) continue;
@@ -237,7 +239,7 @@ public static partial class BillAllocator
                 if (firstDay < 0) return null;
                 // Reaching this line needs Period to be non-null, because the key was found in
                 // Balances.
-                var candidate = Period!.A().AddDays(firstDay); if (candidate > earliest) earliest = candidate;
+                var candidate = Period!.FromDate.AddDays(firstDay); if (candidate > earliest) earliest = candidate;
             }
             return earliest;
         }
@@ -261,7 +263,7 @@ public static partial class BillAllocator
             if (Period == null) return;
             foreach (var (key, amount) in amounts)
                 if (Balances.TryGetValue(key, out var balances))
-                    for (var day = Math.Max((date - Period!.A()).Days, 0); day < balances.Length; day++) balances[day] -= factor * amount;
+                    for (var day = Math.Max((date - Period!.FromDate).Days, 0); day < balances.Length; day++) balances[day] -= factor * amount;
         }
 
         /// <summary>
@@ -274,7 +276,7 @@ public static partial class BillAllocator
             if (Period == null || from >= until) return true;
             foreach (var (key, amount) in amounts)
                 if (Balances.TryGetValue(key, out var balances))
-                    for (var day = Math.Max((from - Period.A()).Days, 0); day < Math.Min((until - Period.A()).Days, balances.Length); day++) if (balances[day] + 1e-9 < amount) return false;
+                    for (var day = Math.Max((from - Period.FromDate).Days, 0); day < Math.Min((until - Period.FromDate).Days, balances.Length); day++) if (balances[day] + 1e-9 < amount) return false;
             return true;
         }
 
@@ -288,17 +290,17 @@ public static partial class BillAllocator
         {
             for (var day = from; day <= to; day = day.AddDays(1))
             {
-                if (ByKey.TryGetValue(BillAllocator.BuildDatedKey(bill.Party(), day), out var booked))
+                if (ByKey.TryGetValue(BillAllocator.BuildDatedKey(bill.Party, day), out var booked))
                 {
                     // Cancelled bookings use the window FirstDate..EndDateForward and the others
                     // use SecondDate..EndDateBackward. The search starts at the later of the
                     // window start and the due date.
-                    var start = (booked.IsCancelled() ? FirstDate : SecondDate).Date; var end = (booked.IsCancelled() ? EndDateForward : EndDateBackward).Date; var first = booked.DueDate() < start ? start : booked.DueDate().Date; var amounts = BillAllocator.BuildAmountIndex(booked);
+                    var start = (booked.IsCancelled ? FirstDate : SecondDate).Date; var end = (booked.IsCancelled ? EndDateForward : EndDateBackward).Date; var first = booked.DueDate < start ? start : booked.DueDate.Date; var amounts = BillAllocator.BuildAmountIndex(booked);
                     // A move returns stock to the old day, takes it from the target, points both
                     // dated keys at the target and sets the booking's date, all before returning,
                     // so the indexes and balances stay consistent.
                     for (var target = first; target <= end; target = target.AddDays(1))
-                        if (target != day && !UsedKeys.Contains(BillAllocator.BuildDatedKey(bill.Party(), target)) && HasCapacity(amounts, day, target)) { Consume(amounts, day, -1); Consume(amounts, target, 1); UsedKeys.Remove(BillAllocator.BuildDatedKey(bill.Party(), day)); ByKey.Remove(BillAllocator.BuildDatedKey(bill.Party(), day)); UsedKeys.Add(BillAllocator.BuildDatedKey(bill.Party(), target)); ByKey[BillAllocator.BuildDatedKey(bill.Party(), target)] = booked; booked.Date(target); return day; }
+                        if (target != day && !UsedKeys.Contains(BillAllocator.BuildDatedKey(bill.Party, target)) && HasCapacity(amounts, day, target)) { Consume(amounts, day, -1); Consume(amounts, target, 1); UsedKeys.Remove(BillAllocator.BuildDatedKey(bill.Party, day)); ByKey.Remove(BillAllocator.BuildDatedKey(bill.Party, day)); UsedKeys.Add(BillAllocator.BuildDatedKey(bill.Party, target)); ByKey[BillAllocator.BuildDatedKey(bill.Party, target)] = booked; booked.Date = target; return day; }
                 }
             }
             return default;
@@ -308,7 +310,7 @@ public static partial class BillAllocator
     /// <summary>
     /// Matches bills whose cancelled flag equals ExpectedFlag and which are not paid.
     /// </summary>
-    private sealed class SlotFilter { public bool ExpectedFlag; public SlotScheduler? Slots; internal bool MatchesFlag(BillRecord bill) => bill.IsCancelled() == ExpectedFlag && !bill.IsPaid(); }
+    private sealed class SlotFilter { public bool ExpectedFlag; public SlotScheduler? Slots; internal bool MatchesFlag(BillRecord bill) => bill.IsCancelled == ExpectedFlag && !bill.IsPaid; }
     private sealed class SlotAssigner
     {
         public DateTime MinDate; public SlotFilter? Filter;
@@ -318,7 +320,7 @@ public static partial class BillAllocator
         internal (BillRecord Inv, DateTime Min, int Tie) Schedule(BillRecord bill)
         {
             // The bill's due date is raised to MinDate when it falls earlier.
-            var earliest = bill.DueDate() < MinDate ? MinDate : bill.DueDate().Date;
+            var earliest = bill.DueDate < MinDate ? MinDate : bill.DueDate.Date;
             // When a Period exists, the date moves to the earliest free date if that is later.
             // DateTime.MaxValue marks a bill that never fits, so it sorts last.
             if (Filter.Slots.Period != null) { var free = Filter.Slots.EarliestFreeDate(BillAllocator.BuildAmountIndex(bill)); earliest = !free.HasValue ? DateTime.MaxValue : free.Value > earliest ? free.Value : earliest; }
@@ -355,15 +357,15 @@ public static partial class BillAllocator
         /// </summary>
         internal bool MatchesOpenEntry(FileRecord record) => string.Equals((record.a() ?? Resources.Messages.s()).Trim(), Name, StringComparison.OrdinalIgnoreCase) && string.IsNullOrEmpty(record.i());
         internal bool MatchesName(FileRecord record) => string.Equals((record.a() ?? Resources.Messages.s()).Trim(), Name, StringComparison.OrdinalIgnoreCase);
-        internal global::Reconciliation.LedgerFlags Evaluate(DateTime date, ref PageInfo info) => info.A.ffx(date, Name, Entry?.G(), Entry?.g(), Calendar, Group, Entry?.b());
+        internal global::Reconciliation.LedgerFlags Evaluate(DateTime date, ref PageInfo info) => info.formatter.ffx(date, Name, Entry?.G(), Entry?.g(), Calendar, Group, Entry?.b());
         /// <summary>
-        /// Tries info.gfk's date first and then each date in info.gfl in order. The name is added
+        /// Tries info.date first and then each date in info.dates in order. The name is added
         /// once, to the first date whose flags are accepted, and that date's list is created if
         /// needed. If no date is accepted, nothing is added.
         /// </summary>
         internal void Place(SortedDictionary<DateTime, List<string>> calendar, Func<global::Reconciliation.LedgerFlags, bool> accept, ref PageInfo info)
         {
-            foreach (var day in new[] { info.gfk.Date }.Concat(info.gfl))
+            foreach (var day in new[] { info.date.Date }.Concat(info.dates))
                 if (accept(Evaluate(day, ref info))) { if (!calendar.TryGetValue(day, out var names)) calendar[day] = names = new(); names.Add(Name); return; }
         }
     }
@@ -388,13 +390,13 @@ public static partial class BillAllocator
         internal RateParameters ToLineItem(AccountBalance balance)
         {
             var parameters = new RateParameters();
-            parameters.Key(balance.a());
-            parameters.Ratio(balance.D());
-            parameters.Minimum(balance.D() + Offset);
-            parameters.Maximum(0);
+            parameters.Key = balance.a();
+            parameters.Ratio = balance.D();
+            parameters.Minimum = balance.D() + Offset;
+            parameters.Maximum = 0;
             return parameters;
         }
-        internal bool HasName(RateParameters candidate) => string.Equals(candidate.Key(), ExpectedName, StringComparison.OrdinalIgnoreCase);
+        internal bool HasName(RateParameters candidate) => string.Equals(candidate.Key, ExpectedName, StringComparison.OrdinalIgnoreCase);
     }
     private sealed class CostFunctions
     {
@@ -440,7 +442,7 @@ public static partial class BillAllocator
         /// is floored at 0 first. For example, cap 10 with selector 7 gives 7, and selector -2
         /// gives 0.
         /// </summary>
-        internal double CostOfItem((int[] Lines, double[] End, int Idx) slot) => Options?.Selector() != null ? Math.Min(slot.End[slot.Idx], WebHost.DateFormatter.A(Math.Max(0, Options.Selector()!(LineOf(slot))))) : slot.End[slot.Idx];
+        internal double CostOfItem((int[] Lines, double[] End, int Idx) slot) => Options?.Selector != null ? Math.Min(slot.End[slot.Idx], WebHost.DateFormatter.A(Math.Max(0, Options.Selector(LineOf(slot))))) : slot.End[slot.Idx];
         /// <summary>
         /// Collects distinct names from lines that still have a positive cost, in first-seen order.
         /// A null credit keeps every line; otherwise only lines whose credit flag equals it are
@@ -453,12 +455,12 @@ public static partial class BillAllocator
             {
                 if (CostOfItem(slot) <= 0) continue;
                 var line = LineOf(slot);
-                if (credit.HasValue && line.IsCredit() != credit.Value) continue;
-                if (!names.Contains(line.Name())) names.Add(line.Name());
+                if (credit.HasValue && line.IsCredit != credit.Value) continue;
+                if (!names.Contains(line.Name)) names.Add(line.Name);
             }
             return names;
         }
-        internal bool IsPaidLine((int[] Lines, double[] End, int Idx) slot) => LineOf(slot).IsCredit();
+        internal bool IsPaidLine((int[] Lines, double[] End, int Idx) slot) => LineOf(slot).IsCredit;
         /// <summary>
         /// Returns 0 for a quantity of zero or less. Otherwise, for example, quantity 2 at Amount
         /// 50 gives 100; a non-credit line with Quantity() 0.18 adds 18, and ComputeItemAmount adds
@@ -467,15 +469,15 @@ public static partial class BillAllocator
         internal double CostToCover(int index, double quantity)
         {
             if (quantity <= 0) return 0;
-            var line = LineOf(Indexes[index]); var amount = BillAllocator.RoundWithDigits(quantity * line.Amount()); return amount + (line.IsCredit() ? 0 : BillAllocator.RoundWithDigits(amount * line.Quantity())) + BillAllocator.ComputeItemAmount(line, quantity, amount);
+            var line = LineOf(Indexes[index]); var amount = BillAllocator.RoundWithDigits(quantity * line.Amount); return amount + (line.IsCredit ? 0 : BillAllocator.RoundWithDigits(amount * line.Quantity)) + BillAllocator.ComputeItemAmount(line, quantity, amount);
         }
         /// <summary>
         /// The slot's cost must still exceed Remaining, and the line must have no date or a date on
         /// or before Today.
         /// </summary>
-        internal bool IsDueNotAfterToday(int index) => WebHost.DateFormatter.A(CostOfItem(Indexes[index]) - Remaining[index]) > 0 && (LineOf(Indexes[index]).Date() is not { } due || due.Date <= Today.Date);
-        internal bool HasRemainingAndOpen(int index) => Remaining[index] > 0 && !LineOf(Indexes[index]).IsCredit();
-        internal bool IsDueAfterToday(int index) => Remaining[index] > 0 && LineOf(Indexes[index]).Date() is { } due && due.Date > Today.Date;
+        internal bool IsDueNotAfterToday(int index) => WebHost.DateFormatter.A(CostOfItem(Indexes[index]) - Remaining[index]) > 0 && (LineOf(Indexes[index]).Date is not { } due || due.Date <= Today.Date);
+        internal bool HasRemainingAndOpen(int index) => Remaining[index] > 0 && !LineOf(Indexes[index]).IsCredit;
+        internal bool IsDueAfterToday(int index) => Remaining[index] > 0 && LineOf(Indexes[index]).Date is { } due && due.Date > Today.Date;
         /// <summary>
         /// Only slots with positive Remaining produce entries. The share uses the override rate
         /// when given, otherwise the line's Amount. Non-credit lines split Quantity() into two
@@ -488,11 +490,11 @@ public static partial class BillAllocator
             for (var i = 0; i < Indexes.Count; i++)
             {
                 if (Remaining[i] <= 0) continue;
-                var line = LineOf(Indexes[i]); var share = BillAllocator.RoundWithDigits(Remaining[i] * (rates?[i] ?? line.Amount())); double first = 0, second = 0;
-                if (!line.IsCredit()) { var half = line.Quantity() / 2; first = BillAllocator.RoundWithDigits(share * half); second = BillAllocator.RoundWithDigits(share * half); firstTax += first; secondTax += second; }
+                var line = LineOf(Indexes[i]); var share = BillAllocator.RoundWithDigits(Remaining[i] * (rates?[i] ?? line.Amount)); double first = 0, second = 0;
+                if (!line.IsCredit) { var half = line.Quantity / 2; first = BillAllocator.RoundWithDigits(share * half); second = BillAllocator.RoundWithDigits(share * half); firstTax += first; secondTax += second; }
                 var extra = BillAllocator.ComputeItemAmount(line, Remaining[i], share); extras += extra; net += share;
                 var entry = new AllocationEntry();
-                entry.Item(line); entry.Value(Remaining[i]); entry.Override(rates?[i]); entry.Share(share); entry.Adjustment(first); entry.Total(second); entry.Balance(extra);
+                entry.Item = line; entry.Value = Remaining[i]; entry.Override = rates?[i]; entry.Share = share; entry.Adjustment = first; entry.Total = second; entry.Balance = extra;
                 entries.Add(entry);
             }
             var subtotal = net + firstTax + secondTax + extras; var adjusted = subtotal + BillAllocator.CalculateGroupAdjustment(entries, extras);
@@ -504,28 +506,28 @@ public static partial class BillAllocator
         }
 
         /// <summary>
-        /// The price is reduced by the fraction metrics.A and rounded up to cents. It is no lower
-        /// than Tax() but never above Amount. For example, Amount 100 with A 0.1 gives 90, or 95
-        /// when Tax() is 95, and 100 when Tax() is 120.
+        /// The price is reduced by the fraction metrics.value and rounded up to cents. It is no lower
+        /// than Tax but never above Amount. For example, Amount 100 with value 0.1 gives 90, or 95
+        /// when Tax is 95, and 100 when Tax is 120.
         /// </summary>
         internal double MinimumPrice(int index, ref PageMetrics metrics)
         {
             var line = LineOf(Indexes[index]);
-            return Math.Min(line.Amount(), Math.Max(Math.Ceiling(line.Amount() * (1 - metrics.A) * 100 - 1e-6) / 100, line.Tax()));
+            return Math.Min(line.Amount, Math.Max(Math.Ceiling(line.Amount * (1 - metrics.value) * 100 - 1e-6) / 100, line.Tax));
         }
 
         /// <summary>
-        /// The price is raised by metrics.A and rounded down to cents, never below Amount; for
-        /// example, 100 with A 0.1 gives 110.
+        /// The price is raised by metrics.value and rounded down to cents, never below Amount; for
+        /// example, 100 with value 0.1 gives 110.
         /// </summary>
-        internal double MaximumPrice(int index, ref PageMetrics metrics) => Math.Max(LineOf(Indexes[index]).Amount(), Math.Floor(LineOf(Indexes[index]).Amount() * (1 + metrics.A) * 100 + 1e-6) / 100);
+        internal double MaximumPrice(int index, ref PageMetrics metrics) => Math.Max(LineOf(Indexes[index]).Amount, Math.Floor(LineOf(Indexes[index]).Amount * (1 + metrics.value) * 100 + 1e-6) / 100);
         internal bool HasRemaining(int index) => Remaining[index] > 0;
         internal (BillItem, double) LineWithAmount(int index) => (LineOf(Indexes[index]), Remaining[index]);
         /// <summary>
         /// True when some item falls on the same calendar day and its party matches VoucherKey,
         /// ignoring case.
         /// </summary>
-        internal bool HasItemOn(DateTime day) => Items.Any(item => item.Date().Date == day.Date && string.Equals(item.Party(), VoucherKey, StringComparison.OrdinalIgnoreCase));
+        internal bool HasItemOn(DateTime day) => Items.Any(item => item.Date.Date == day.Date && string.Equals(item.Party, VoucherKey, StringComparison.OrdinalIgnoreCase));
     }
     /// <summary>
     /// A name passes only when it is in neither list.
@@ -538,7 +540,7 @@ public static partial class BillAllocator
         /// <summary>
         /// Compares calendar days only, so the time of day is ignored.
         /// </summary>
-        internal bool MatchesDayAndKey(BillRecord bill) => bill.Date().Date == Day.Date && string.Equals(bill.Party(), Owner.VoucherKey, StringComparison.OrdinalIgnoreCase);
+        internal bool MatchesDayAndKey(BillRecord bill) => bill.Date.Date == Day.Date && string.Equals(bill.Party, Owner.VoucherKey, StringComparison.OrdinalIgnoreCase);
     }
     /// <summary>
     /// IsExactMatch is true only when ResolveStatus reports Cancelled. IsCounted requires the line
@@ -549,9 +551,9 @@ public static partial class BillAllocator
         public string? Name;
         public Dictionary<CartLine, int> Counts;
         public Func<CartLine, bool> Filter;
-        internal string Resolve(string value) => RecordCodec.CreateNumbering(Name, value, null).a();
+        internal string Resolve(string value) => RecordCodec.CreateNumbering(Name, value, null).RegistrationName;
         internal bool IsExactMatch(string value) => RecordCodec.ResolveStatus(Name, value) == RecordCodec.ResolutionKind.Cancelled;
-        internal bool IsCounted(CartLine line) => line.IsExcluded() && Counts.ContainsKey(line);
+        internal bool IsCounted(CartLine line) => line.IsExcluded && Counts.ContainsKey(line);
     }
     /// <summary>
     /// The name must match, B() must be non-blank and different from Resources.Messages.BIJ(), and
@@ -569,20 +571,20 @@ public static partial class BillAllocator
         internal CartLine Build(IGrouping<global::Reconciliation.Quad<string, string, string, string>, Bill> group)
         {
             var line = new CartLine();
-            line.LedgerName(group.Key.GetFirst());
-            line.GroupName(group.Key.GetSecond());
-            line.ItemName(group.Key.GetThird());
-            line.Narration(group.Key.GetFourth());
-            line.Reference(group.First().j());
-            line.Category(group.First().c());
-            line.Currency(Source);
-            line.Subgroup(Narration);
-            line.Remarks(Party);
-            line.Label(Place);
-            line.Code(Reference);
-            line.Summary(Ledger);
-            line.Allocations(group.OrderBy(DelegateCache.Instance.SelectVoucherNameOnly).ToList());
-            line.Allocations(group.SelectMany(DelegateCache.Instance.SelectAllocations).ToList());
+            line.LedgerName = group.Key.GetFirst();
+            line.GroupName = group.Key.GetSecond();
+            line.ItemName = group.Key.GetThird();
+            line.Narration = group.Key.GetFourth();
+            line.Reference = group.First().j();
+            line.Category = group.First().c();
+            line.Currency = Source;
+            line.Subgroup = Narration;
+            line.Remarks = Party;
+            line.Label = Place;
+            line.Code = Reference;
+            line.Summary = Ledger;
+            line.Vouchers = group.OrderBy(DelegateCache.Instance.SelectVoucherNameOnly).ToList();
+            line.Allocations = group.SelectMany(DelegateCache.Instance.SelectAllocations).ToList();
             return line;
         }
     }
@@ -599,6 +601,109 @@ public static partial class BillAllocator
         public Func<(double? Paras, Bill Line), double>? Weight;
         internal (double? Paras, Bill Line) ToKeyedItem(Bill bill) => (Rates.ComputeRatePercent(bill.G(), bill.H() + bill.g(), 2), bill);
         internal string BuildKey((double? Paras, Bill Line) x) => BillAllocator.FirstNonEmpty(new[] { Rates!.FindLedgerNameByRate(Key, x.Paras), Suffix });
-        internal (string Key, double Qty, double Val) Summarize(IGrouping<string, (double? Paras, Bill Line)> g) => (g.Key, g.Sum(Weight ?? (Weight = a)), g.Min(DelegateCache.Instance.NextRandomIndex));
+        internal (string Key, double Qty, double Val) Summarize(IGrouping<string, (double? Paras, Bill Line)> g) => (g.Key, g.Sum(Weight ?? (Weight = AmountOf)), g.Min(DelegateCache.Instance.NextRandomIndex));
+    }
+
+    /// <summary>
+    /// The code a bill line is filed under: the ledger hint when there is one, else the class
+    /// (taxable or exempt) the caller names.
+    /// </summary>
+    private sealed class CodeResolver
+    {
+        private readonly string value;
+        private CodeResolver(string value) => this.value = value;
+        internal string Value() => value;
+        internal static CodeResolver Resolve(string kind, string name, string ledgerHint, string company) => new CodeResolver(FirstNonEmpty(ledgerHint, kind));
+    }
+
+    /// <summary>
+    /// The selectors and predicates the allocation hands to LINQ, made once; the static fields
+    /// hold the delegates that are cached on first use.
+    /// </summary>
+    private sealed class DelegateCache
+    {
+        public static readonly DelegateCache Instance = new DelegateCache();
+        public static Func<Transaction, string> BillLabelSelector;
+        public static Func<BillRecord, DateTime> GroupDateValueSelector;
+        public static Func<BillRecord, int> GroupIndexValueSelector;
+        public static Func<BillAllocation, bool> BlankAllocationPredicate;
+        public static Func<BillAllocation, BillAllocation> AllocationCopySelector;
+        public static Func<double, bool> NonPositivePredicate;
+        public static Func<Bill, global::Reconciliation.Quad<string, string, string, string>> KeyedTupleSelector;
+
+        // Random sort keys, drawn from the allocator's one shared sequence.
+        internal int NextRandomIndex((bool, bool) option) => random.Next();
+        internal int NextRandomSeed((bool, bool) option) => random.Next();
+        internal int NextRandomText(string name) => random.Next();
+        internal int NextRandomTextAlt(string name) => random.Next();
+        internal int NextRandomTextSeed(string name) => random.Next();
+        internal int NextRandomNumber(int index) => random.Next();
+        // Tax groups: the rate of an item, a group's rate as its sort key, and the group without it.
+        internal double NextRandomIndex((double? Paras, Bill Line) item) => item.Paras ?? 0d;
+        internal double NextRandomIndex((string Key, double Qty, double Val) group) => group.Val;
+        internal (string, double) NextRandomSeed((string Key, double Qty, double Val) group) => (group.Key, group.Qty);
+
+        internal double SelectUsageAmount(RateParameters candidate) => candidate.Ratio;
+        internal LedgerUsageRow ToLedgerUsageRow(RateParameters candidate) => new LedgerUsageRow { LedgerName = candidate.Key, DebitUsage = candidate.Ratio, CreditUsage = candidate.Minimum, TotalVch = candidate.Maximum };
+        internal bool HasPositiveBillAmount(UsageReport.UsageEntry entry) => entry.Hours > 0d;
+        internal DateTime SelectBillDate(UsageReport.UsageEntry entry) => entry.Date;
+        internal double SelectBillAmount(UsageReport.UsageEntry entry) => entry.Hours;
+
+        // Entries: the item name tells bills of one item from bills of several, and the credit
+        // flag tells exempt items from taxed ones.
+        internal string SelectPartyCode(AllocationEntry entry) => entry.Item.Name;
+        internal string SelectPartyCodeOrBlank(AllocationEntry entry) => entry.Item?.Name ?? Resources.Messages.s();
+        internal bool IsPartyActive(AllocationEntry entry) => entry.Item.IsCredit;
+        internal bool IsPartyInactive(AllocationEntry entry) => !entry.Item.IsCredit;
+        internal bool IsPartyNotActive(AllocationEntry entry) => !entry.Item.IsCredit;
+
+        // Lines against the schedule's keys: name, name with group, name with group and ledger.
+        internal bool HasPeriodLabel(BillItem line) => !string.IsNullOrWhiteSpace(line.Ledger);
+        internal string FormatPeriodFull(BillItem line) => PortfolioReportBuilder.JoinCompositeKey(SelectPeriodTrimmed(line), line.Group, line.Ledger);
+        internal string FormatPeriodShort(BillItem line) => PortfolioReportBuilder.JoinKey(SelectPeriodTrimmed(line), line.Group);
+        internal string SelectPeriodTrimmed(BillItem line) => (line.Name ?? Resources.Messages.s()).Trim();
+        internal double SelectPeriodAmount(BillItem line) => line.Rate;
+        internal bool IsPeriodNonPositive(BillItem line) => line.Rate <= 0d;
+        internal int? SelectItemQuantity(FileRecord record) => record.ReorderLevel;
+        internal bool HasQuantity(int? digits) => digits.HasValue;
+
+        internal double[] CloneValues(KeyValuePair<string, double[]> series) => (double[])series.Value.Clone();
+        internal double[] CloneSeriesValues(KeyValuePair<string, double[]> series) => (double[])series.Value.Clone();
+        // Debug log: positive totals, the second key part as sort key, and one line per detail.
+        internal bool HasPositiveAmount(KeyValuePair<string, double> total) => total.Value > 0d;
+        internal bool FormatPartyAmountLine(KeyValuePair<string, double> total) => total.Value > 0d;
+        internal string HasPositiveAmount(KeyValuePair<(string, string), double> total) => total.Key.Item2;
+        internal string CloneValues(KeyValuePair<(string, string), double> total) => total.Key.Item2;
+        internal string FormatPartyAmountLine(KeyValuePair<(string, string), double> total) => $"{total.Key.Item2}{Resources.Messages.By()}{WebHost.DateFormatter.a(total.Value, null)}";
+        internal string CloneSeriesValues(KeyValuePair<(string, string), double> total) => FormatPartyAmountLine(total);
+
+        internal bool HasSingleItem(BillRecord record) => record.Entries.Count == 1;
+        internal bool HasMultipleItems(BillRecord record) => record.Entries.Count > 1;
+        internal bool IsDatedGroupFlagged(BillRecord record) => record.IsPaid;
+        internal DateTime SelectGroupDateValue(BillRecord record) => record.Date;
+        internal int SelectGroupIndexValue(BillRecord record) => record.Number;
+        internal bool IsZeroOrNegative(double value) => value <= 0d;
+
+        internal string SelectBillLabel(Transaction transaction) => transaction.BillName;
+        internal bool IsSettled(Transaction transaction) => transaction.C() <= 0.005;
+        internal Transaction CopyBill(Transaction transaction)
+        {
+            var copy = new Transaction();
+            copy.A(transaction.a()); copy.a(transaction.B()); copy.B(transaction.b()); copy.A(transaction.C()); copy.b(transaction.c()); copy.C(transaction.D());
+            return copy;
+        }
+        // The placeholder bill of a new reference takes the voucher number as its name.
+        internal bool IsBlankAllocation(BillAllocation allocation) => string.IsNullOrWhiteSpace(allocation.Name) || allocation.Name == Resources.Messages.FallbackReference();
+        internal BillAllocation CopyAllocation(BillAllocation allocation) => new BillAllocation { BillType = allocation.BillType, Name = allocation.Name, Amount = allocation.Amount, Side = allocation.Side };
+
+        // Bills as voucher lines: the key is the voucher number, date, party and voucher type.
+        internal global::Reconciliation.Quad<string, string, string, string> BuildKeyedVoucherRow(Bill bill) => new global::Reconciliation.Quad<string, string, string, string>(bill.b(), bill.a(), bill.C(), bill.M());
+        internal string SelectVoucherNameOnly(Bill bill) => bill.D();
+        internal IEnumerable<BillAllocation> SelectAllocations(Bill bill) => bill.O() ?? new List<BillAllocation>();
+        internal double SelectAmountNetCopy(Bill bill) => bill.g();
+        internal double SelectAmountGrossCopy(Bill bill) => bill.H();
+        internal double SelectAmountDiscount(Bill bill) => bill.h();
+        internal double SelectAmountTax(Bill bill) => bill.I();
+        internal double SelectAmountRoundOff(Bill bill) => bill.i();
     }
 }

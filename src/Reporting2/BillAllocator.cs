@@ -1,8 +1,8 @@
 /*
  * Turns validated ledger rows into dated, numbered sales bills for one company. Allocate resets
  * static per-company settings, validates and builds the rows, and optionally pre-allocates them
- * against a valuation schedule. It then runs the helper A for recorded ledger usage, every
- * non-cash candidate and, when needed, the cash candidate. These calls share the
+ * against a valuation schedule. It then runs FillCandidateByUsage for recorded ledger usage and
+ * FillCandidate for every non-cash candidate and, when needed, the cash candidate. These calls share the
  * outstanding-amount arrays and the record list. SpreadBills then dates the records within the
  * period, moving bills it cannot place to the cash account. Allocate adjusts the candidate
  * maximums, writes the debug log, saves ledger usage and returns the numbered vouchers.
@@ -124,7 +124,7 @@ namespace Reporting2
 
             amountLimit = amountLimit <= 0d ? double.MaxValue : amountLimit;
             bool mixExempt = IsMixExempt(company);
-            // The index and amount arrays are built once and passed to every call of A. Because
+            // The index and amount arrays are built once and passed to every fill call. Because
             // arrays are references, each call works on the state left by the earlier ones.
             int[] settledIndexes = Enumerable.Range(0, context.Lines.Count).Where(context.IsSettled).ToArray();
             int[] openIndexes = Enumerable.Range(0, context.Lines.Count).Where(context.IsOpen).ToArray();
@@ -142,7 +142,7 @@ namespace Reporting2
             {
                 CreditTracker tracker = new CreditTracker();
                 tracker.Owner = context;
-                tracker.DailyBalances = tracker.Owner.Schedule?.DailySeries().ToDictionary(entry => entry.Key, DelegateCache.Instance.CloneValues, StringComparer.OrdinalIgnoreCase);
+                tracker.DailyBalances = tracker.Owner.Schedule?.DailySeries.ToDictionary(entry => entry.Key, DelegateCache.Instance.CloneValues, StringComparer.OrdinalIgnoreCase);
                 // The usage pass treats very large limits as zero. For example, amountLimit 0
                 // becomes double.MaxValue, which passes 0 as the cap here.
                 double cap = amountLimit >= 1e12 ? 0d : amountLimit;
@@ -171,24 +171,24 @@ namespace Reporting2
                         Func<BillItem, DateTime, double> costFunction = tracker.Owner.Schedule != null ? tracker.MinimumCost : null;
                         Func<List<(BillItem, double)>, DateTime, bool> capacityCheck = tracker.Owner.Schedule != null ? tracker.CanApply : null;
 
-                        A(usage, entries, cap, ratePercent, fromDate, tracker.Owner.SecondaryDate, expandedFrom, tracker.Owner.PrimaryDate, primaryVoucherType, secondaryVoucherType, formatLabel, tracker.Owner.Lines, settledIndexes, openIndexes, settledAmounts, openAmounts, transactions, usedAmounts, records, ref recordCount, mixExempt, costFunction, capacityCheck, debugLog);
+                        FillCandidateByUsage(usage, entries, cap, ratePercent, fromDate, tracker.Owner.SecondaryDate, expandedFrom, tracker.Owner.PrimaryDate, primaryVoucherType, secondaryVoucherType, formatLabel, tracker.Owner.Lines, settledIndexes, openIndexes, settledAmounts, openAmounts, transactions, usedAmounts, records, ref recordCount, mixExempt, costFunction, capacityCheck, debugLog);
                     }
                 }
             }
 
             foreach (RateParameters candidate in context.Candidates.Where(context.NameDiffers))
             {
-                A(candidate, amountLimit, fromDate, context.SecondaryDate, expandedFrom, context.PrimaryDate, primaryVoucherType, secondaryVoucherType, formatLabel, context.Lines, settledIndexes, openIndexes, settledAmounts, openAmounts, transactions, usedAmounts, records, true, ref recordCount, false, mixExempt, ratePercent);
+                FillCandidate(candidate, amountLimit, fromDate, context.SecondaryDate, expandedFrom, context.PrimaryDate, primaryVoucherType, secondaryVoucherType, formatLabel, context.Lines, settledIndexes, openIndexes, settledAmounts, openAmounts, transactions, usedAmounts, records, true, ref recordCount, false, mixExempt, ratePercent);
             }
 
             RateParameters cashCandidate = context.Candidates.FirstOrDefault(context.NameMatches);
             if (cashCandidate != null)
             {
                 // The cash candidate runs only when AllPositive is false for either shared amount
-                // array, judged after all earlier calls to A.
+                // array, judged after all earlier fill calls.
                 if (!AllPositive(settledAmounts) || !AllPositive(openAmounts))
                 {
-                    A(cashCandidate, amountLimit, fromDate, context.SecondaryDate, expandedFrom, context.PrimaryDate, primaryVoucherType, secondaryVoucherType, formatLabel, context.Lines, settledIndexes, openIndexes, settledAmounts, openAmounts, transactions, usedAmounts, records, false, ref recordCount, true, mixExempt, 0d);
+                    FillCandidate(cashCandidate, amountLimit, fromDate, context.SecondaryDate, expandedFrom, context.PrimaryDate, primaryVoucherType, secondaryVoucherType, formatLabel, context.Lines, settledIndexes, openIndexes, settledAmounts, openAmounts, transactions, usedAmounts, records, false, ref recordCount, true, mixExempt, 0d);
                 }
             }
 
@@ -296,7 +296,7 @@ namespace Reporting2
             scheduler.ByKey = new Dictionary<string, BillRecord>(StringComparer.OrdinalIgnoreCase);
             // Without a report, Balances is an empty dictionary, so the balance lookups below find
             // nothing and change nothing.
-            scheduler.Balances = scheduler.Period?.DailySeries().ToDictionary(entry => entry.Key, DelegateCache.Instance.CloneSeriesValues, StringComparer.OrdinalIgnoreCase) ?? new Dictionary<string, double[]>(StringComparer.OrdinalIgnoreCase);
+            scheduler.Balances = scheduler.Period?.DailySeries.ToDictionary(entry => entry.Key, DelegateCache.Instance.CloneSeriesValues, StringComparer.OrdinalIgnoreCase) ?? new Dictionary<string, double[]>(StringComparer.OrdinalIgnoreCase);
             scheduler.Allocated = new List<BillRecord>();
 
             // Defaults make sure Assign always receives a dictionary even when the caller passes
@@ -470,7 +470,7 @@ namespace Reporting2
                                     // Each ledger's amount is taken from the chosen day's offset
                                     // to the end of the series, so every later day sees the lower
                                     // balance. The offset never goes below zero.
-                                    for (int j = Math.Max((chosenDate - scheduler.Period.A()).Days, 0); j < values.Length; j++)
+                                    for (int j = Math.Max((chosenDate - scheduler.Period.FromDate).Days, 0); j < values.Length; j++)
                                     {
                                         values[j] -= amount;
                                     }
@@ -482,6 +482,170 @@ namespace Reporting2
             }
 
             return scheduler.Allocated;
+        }
+
+        // Per-company settings and counters shared by every step of one Allocate run; Allocate
+        // resets them at its start.
+        private static int? cachedLimit;
+        private static double? cachedRatio;
+        private static double cachedAmount;
+        private static int cachedIndex;
+        private static int cachedTotal;
+        private static int cachedOffset;
+        private static int cachedLength;
+        private static RoundingRules.RoundingRule? cachedPeriod;
+        private static LedgerContext cachedRuleSet;
+
+        private const string MixExemptKey = "BillAllocator.MixExempt";
+
+        /// <summary>
+        /// The share, in percent, of bills that may carry more than one item: the stored setting
+        /// that the payment terms screen shows, 50 when unset, capped at 100.
+        /// </summary>
+        private static double GetMaxDiscountPercent(string company) => (double)Math.Min(100m, SettingStore.GetDecimalSetting(Resources.Messages.aUt(), 50m, company));
+
+        /// <summary>
+        /// Whether one bill may mix exempt and taxable items, kept per company like the wages switch.
+        /// </summary>
+        public static bool IsMixExempt(string company = null) => SettingStore.GetSetting(MixExemptKey, Resources.Messages.s(), company).Trim() == Resources.Messages.nt();
+
+        public static void SetMixExempt(bool enabled, string company = null) => SettingStore.SetSetting(MixExemptKey, enabled ? Resources.Messages.nt() : Resources.Messages.nU(), company);
+
+        /// <summary>
+        /// The schedule keys an item draws its daily balance from: its name, its name with group,
+        /// and, when it has a ledger, its name with group and ledger, as BuildAmountIndex keys them.
+        /// </summary>
+        private static IEnumerable<string> EnumerateItemKeys(BillItem item)
+        {
+            string name = (item.Name ?? Resources.Messages.s()).Trim();
+            yield return name;
+            yield return PortfolioReportBuilder.JoinKey(name, item.Group);
+            if (!string.IsNullOrWhiteSpace(item.Ledger))
+            {
+                yield return PortfolioReportBuilder.JoinCompositeKey(name, item.Group, item.Ledger);
+            }
+        }
+
+        /// <summary>
+        /// True when some named bill's item has a positive configured tax rate, so the tax ledger
+        /// checks apply to the selection.
+        /// </summary>
+        public static bool HasEligibleItem(List<Bill> bills, List<FileRecord> records, string company)
+        {
+            if (string.IsNullOrWhiteSpace(company)) return false;
+            ValueFormatter engine = ValueFormatter.ForCompany(company);
+            foreach (Bill bill in bills ?? new List<Bill>())
+            {
+                TrimmedNameMatcher matcher = new TrimmedNameMatcher { TrimmedName = (bill?.Name() ?? Resources.Messages.s()).Trim() };
+                if (matcher.TrimmedName.Length == 0) continue;
+                FileRecord record = records?.FirstOrDefault(matcher.MatchesTrimmedName);
+                string code = string.IsNullOrWhiteSpace(bill.Code()) ? record?.Code() : bill.Code();
+                if (engine.ConfiguredRate(record?.ItemName(), record?.Alias, code, record?.Group()) > 0) return true;
+            }
+            return false;
+        }
+
+        private const string PostingSource = "Sales bills";
+
+        /// <summary>
+        /// Posts the bills that are not pushed yet to the accounting package, one voucher per
+        /// group of lines, 50 vouchers a request, and sets each bill's status from what the
+        /// package then holds. Bills of vouchers that were not sent get their earlier status back
+        /// after a cancel, else Processed. Cancellation is checked between requests.
+        /// </summary>
+        public static BillOutcome AllocateVouchers(string company, List<Bill> bills, IProgress<TaskModels.ProgressReport> progress, CancellationToken cancellation, Dictionary<Bill, string> previousStatus)
+        {
+            BillOutcome outcome = new BillOutcome();
+            outcome.hau(DateTime.Now);
+            outcome.hau(company);
+            bills = bills ?? new List<Bill>();
+            PageUpdater updater = new PageUpdater { outcome = outcome, overrides = previousStatus, indexes = new Dictionary<CartLine, int>() };
+            updater.excluded = new HashSet<Bill>(bills.Where(bill => RecordStore.IsPushedValue(bill.StatusText())));
+            List<CartLine> lines = GroupVouchersByLedger(bills.Where(updater.IsIncluded).ToList());
+            if (lines.Count == 0) return outcome;
+            (DateTime from, DateTime to) = RecordStore.GetDateRange(lines.Select(line => line.GroupName ?? Resources.Messages.s()));
+            HashSet<string> knownKeys = RecordStore.LoadKeys(company, from, to);
+            List<RecordStore.Threshold> thresholds = new List<RecordStore.Threshold>();
+            ImportLog log = new ImportLog(PostingSource);
+            int batchCount = (lines.Count + 49) / 50;
+            outcome.d(batchCount);
+            for (int batch = 0; batch < batchCount; batch++)
+            {
+                if (cancellation.IsCancellationRequested)
+                {
+                    outcome.hau(true);
+                    break;
+                }
+                int first = batch * 50, last = Math.Min(first + 49, lines.Count - 1);
+                progress?.Report(new TaskModels.ProgressReport { Current = batch + 1, Total = batchCount, Message = $"{first + 1}-{last + 1} / {lines.Count}" });
+                System.Text.StringBuilder body = new System.Text.StringBuilder();
+                RecordStore.Threshold threshold = new RecordStore.Threshold();
+                thresholds.Add(threshold);
+                for (int index = first; index <= last; index++)
+                {
+                    string voucher = BuildReport(lines[index]);
+                    if (voucher == null) continue;
+                    body.Append(voucher);
+                    updater.indexes[lines[index]] = batch;
+                    threshold.SetCount(threshold.GetCount() + 1);
+                }
+                if (threshold.GetCount() == 0) continue;
+                string request = ColumnFormatter.B(company, body.ToString());
+                outcome.hau(outcome.B() + threshold.GetCount());
+                try
+                {
+                    string response = PageFetcher.GetPage(request);
+                    (int created, int altered, int errors, int exceptions) = ColumnFormatter.e(response);
+                    threshold.SetHasLimit(RecordStore.IsPlaceKnown(response));
+                    threshold.SetLimit(created + altered);
+                    outcome.a(outcome.b() + created);
+                    outcome.B(outcome.C() + altered);
+                    outcome.b(outcome.c() + errors);
+                    outcome.C(outcome.D() + exceptions);
+                    log.Record(batch, first + 1, last + 1, created, altered, errors, exceptions, null, response, request);
+                }
+                catch (Exception ex)
+                {
+                    threshold.SetAllowExtra(ex is PageFetcher.RetryExhaustedException);
+                    outcome.b(outcome.c() + threshold.GetCount());
+                    outcome.f().Add($"{batch + 1}: {ex.Message}");
+                    log.A(batch, first + 1, last + 1, ex.Message, null, request);
+                }
+                outcome.D(batch + 1);
+            }
+            log.Save();
+            string stamp = DateTime.Now.ToString(Resources.Messages.Iu(), System.Globalization.CultureInfo.InvariantCulture);
+            int imported = -1;
+            try
+            {
+                imported = RecordStore.ImportRecords(company, knownKeys, from, to, PostingSource, stamp);
+            }
+            catch (Exception ex)
+            {
+                PageFetcher.LogError(PostingSource, ex);
+            }
+            // Each sent voucher is matched against what the package now holds, and all its bills
+            // take the voucher's status.
+            List<CartLine> sent = lines.Where(updater.indexes.ContainsKey).ToList();
+            List<RecordStore.Observation> observations = sent.Select(updater.ToObservation).ToList();
+            RecordStore.ClassifyObservations(observations, thresholds, imported >= 0 ? RecordStore.LoadReportRows(company, stamp) : null);
+            for (int index = 0; index < sent.Count; index++)
+            {
+                foreach (Bill bill in sent[index].Vouchers)
+                {
+                    RecordStore.ApplyStatus(bill, observations[index].GetStatus());
+                }
+            }
+            outcome.c(observations.Count(observation => observation.GetStatus() == RecordStore.MatchStatus.Processed));
+            foreach (Bill bill in lines.Where(line => !updater.indexes.ContainsKey(line)).SelectMany(line => line.Vouchers))
+            {
+                updater.Apply(bill);
+            }
+            if (outcome.b() > 0 || outcome.C() > 0)
+            {
+                PartyImporter.ClearFetchedAt(company);
+            }
+            return outcome;
         }
     }
 }

@@ -124,7 +124,7 @@ namespace Reporting2
 
             // Keeps listings whose reference is not in existingKeys and that are not featured.
             // With 50 fetched, 45 known and 2 featured among the rest, 3 remain.
-            var fresh = listings.Where(listing => !existingKeys.Contains(listing.Reference) && !listing.IsFeatured).ToList();
+            var fresh = listings.Where(listing => !existingKeys.Contains(listing.Reference()) && !listing.IsFeatured).ToList();
             // Logs the known, fetched and fresh counts through the error logger even when the
             // import succeeds.
             PageFetcher.LogError(Messages.arq(), new Exception(Messages.arT() + range + Messages.arr() + source + Messages.art() + existingKeys.Count + Messages.fp() + Messages.arU() + listings.Count + Messages.aru() + fresh.Count));
@@ -164,7 +164,7 @@ namespace Reporting2
                     deleteCommand.Transaction = transaction;
                     deleteCommand.CommandText = Messages.arV();
                     deleteCommand.Parameters.AddWithValue(Messages.Dm(), company ?? Messages.s());
-                    deleteCommand.Parameters.AddWithValue(Messages.arv(), listing.Reference ?? Messages.s());
+                    deleteCommand.Parameters.AddWithValue(Messages.arv(), listing.Reference() ?? Messages.s());
                     deleteCommand.ExecuteNonQuery();
                 }
 
@@ -173,12 +173,12 @@ namespace Reporting2
                 insertCommand.CommandText = Messages.arW();
                 insertCommand.Parameters.AddWithValue(Messages.Dm(), company ?? Messages.s());
                 insertCommand.Parameters.AddWithValue(Messages.Cj(), stamp);
-                insertCommand.Parameters.AddWithValue(Messages.arv(), listing.Reference ?? Messages.s());
+                insertCommand.Parameters.AddWithValue(Messages.arv(), listing.Reference() ?? Messages.s());
                 insertCommand.Parameters.AddWithValue(Messages.arw(), listing.Title ?? Messages.s());
                 // Category falls back to Location and then to the empty text, so the column is
                 // never bound to null.
                 insertCommand.Parameters.AddWithValue(Messages.Ds(), listing.Category ?? listing.Location ?? Messages.s());
-                insertCommand.Parameters.AddWithValue(Messages.alx(), listing.Status ?? Messages.s());
+                insertCommand.Parameters.AddWithValue(Messages.alx(), listing.Status() ?? Messages.s());
                 insertCommand.Parameters.AddWithValue(Messages.arX(), listing.Condition ?? Messages.s());
                 insertCommand.Parameters.AddWithValue(Messages.Cb(), listing.Seller ?? Messages.s());
                 insertCommand.Parameters.AddWithValue(Messages.di(), source ?? Messages.s());
@@ -343,7 +343,7 @@ namespace Reporting2
                     if (productKeys.Contains(entry.Name ?? Messages.s()))
                         candidates.Add(new MatchCandidate
                         {
-                            Ids = new[] { entry.Id },
+                            Ids = new long[] { entry.Id },
                             Code = entry.Name,
                             Unit = Messages.s(),
                             Region = Reconciler.ResolveAccountPair(entry, company).Item2,

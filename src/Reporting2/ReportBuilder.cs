@@ -71,13 +71,13 @@ public static class ReportBuilder
 				string text = $"{Resources.Messages.FirstOutcomePrefix()}{FirstPeriod.Allocated()}{Resources.Messages.OutcomeOf()}{FirstPeriod.Unallocated()}{Resources.Messages.OutcomeSuffix()}";
 				// The failed count is appended only when above zero; otherwise the blank resource
 				// string is added.
-				lines.Add(text + ((FirstPeriod.Failed() > 0) ? $"{Resources.Messages.FailedPrefix()}{FirstPeriod.Failed()}{Resources.Messages.FailedSuffix()}" : Resources.Messages.Blank()));
+				lines.Add(text + ((FirstPeriod.Failed > 0) ? $"{Resources.Messages.FailedPrefix()}{FirstPeriod.Failed}{Resources.Messages.FailedSuffix()}" : Resources.Messages.Blank()));
 			}
 			lines.Add($"{Resources.Messages.DuplicateCountLabel()}{DuplicateCount}");
 			if (SecondPeriod != null)
 			{
 				string text2 = $"{Resources.Messages.SecondOutcomePrefix()}{SecondPeriod.Allocated()}{Resources.Messages.OutcomeOf()}{SecondPeriod.Unallocated()}{Resources.Messages.OutcomeSuffix()}";
-				lines.Add(text2 + ((SecondPeriod.Failed() > 0) ? $"{Resources.Messages.FailedPrefix()}{SecondPeriod.Failed()}{Resources.Messages.FailedSuffix()}" : Resources.Messages.Blank()));
+				lines.Add(text2 + ((SecondPeriod.Failed > 0) ? $"{Resources.Messages.FailedPrefix()}{SecondPeriod.Failed}{Resources.Messages.FailedSuffix()}" : Resources.Messages.Blank()));
 			}
 			// The stock line needs stage 7, because BatchStart and BatchEnd are set only after the
 			// stock import finishes.
@@ -172,7 +172,7 @@ public static class ReportBuilder
 			// with the same name, ignoring case, has a code; blank names fall back to the unnamed
 			// label, and names are trimmed and deduplicated ignoring case.
 			List<string> missingParties = bills
-				.Where(bill => string.IsNullOrWhiteSpace(bill.PartyCode()) && string.IsNullOrWhiteSpace(profile.Parties().FirstOrDefault(party => string.Equals(party.Name(), bill.PartyName(), StringComparison.OrdinalIgnoreCase))?.PartyCode()))
+				.Where(bill => string.IsNullOrWhiteSpace(bill.PartyCode()) && string.IsNullOrWhiteSpace(profile.Parties().FirstOrDefault(party => string.Equals(party.Name, bill.PartyName(), StringComparison.OrdinalIgnoreCase))?.PartyCode()))
 				.Select(bill => (!string.IsNullOrWhiteSpace(bill.PartyName())) ? bill.PartyName().Trim() : Resources.Messages.UnnamedParty())
 				.Distinct(StringComparer.OrdinalIgnoreCase)
 				.ToList();
@@ -249,10 +249,10 @@ public static class ReportBuilder
 			}
 			// Keys are saved both before and after allocation, so the store holds the pending
 			// state during the run and the results afterwards.
-			LedgerStore.SaveBillKeys(company, allocated);
+			LedgerStore.SaveLedgers(company, allocated);
 			result.FirstPeriod = BillAllocator.AllocateVouchers(company, allocated, ForwardProgress(3, Resources.Messages.StepAllocateBills()), cancellation, previousStatus);
 			result.Warnings.AddRange(result.FirstPeriod.Warnings());
-			LedgerStore.SaveBillKeys(company, allocated);
+			LedgerStore.SaveLedgers(company, allocated);
 			// A cancelled outcome throws only if the token itself was cancelled; otherwise the run
 			// goes on to the summary check.
 			if (result.FirstPeriod.WasCancelled())
@@ -309,9 +309,9 @@ public static class ReportBuilder
 			{
 				RecordStore.ApplyStatus(item4, RecordStore.MatchStatus.Pending);
 			}
-			LedgerStore.SaveBillKeys(company, items);
+			LedgerStore.SaveBillItems(company, items);
 			result.SecondPeriod = BillRepository.AllocateItems(company, items, ForwardProgress(6, Resources.Messages.StepAllocateItems()), cancellation, itemKeys);
-			LedgerStore.SaveBillKeys(company, items);
+			LedgerStore.SaveBillItems(company, items);
 			if (result.SecondPeriod.WasCancelled())
 			{
 				cancellation.ThrowIfCancellationRequested();

@@ -291,12 +291,12 @@ namespace Reporting2
                 // For example, Start 1 Apr and End 15 Mar give 15 Mar; Pivot 30 Jun and Stamp 31
                 // May give 30 Jun.
                 PeriodBounds dates = ResolveDateRanges(sFilePath, result.SCoutDisplay, result.STranslInDisplay, rolls.GetLastRunTimes());
-                result.DLateEntryRangeStart = dates.Start();
-                result.DLateEntryRangeEnd = dates.Pivot();
-                result.DTranslationRangeStart = dates.End();
-                result.DTranslationRangeEnd = dates.Stamp();
-                result.DCombinedDateRangeStart = dates.Start() <= dates.End() ? dates.Start() : dates.End();
-                result.DCombinedRangeEnd = dates.Stamp() >= dates.Pivot() ? dates.Stamp() : dates.Pivot();
+                result.DLateEntryRangeStart = dates.Start;
+                result.DLateEntryRangeEnd = dates.Pivot;
+                result.DTranslationRangeStart = dates.End;
+                result.DTranslationRangeEnd = dates.Stamp;
+                result.DCombinedDateRangeStart = dates.Start <= dates.End ? dates.Start : dates.End;
+                result.DCombinedRangeEnd = dates.Stamp >= dates.Pivot ? dates.Stamp : dates.Pivot;
 
                 // Blank names are skipped, and duplicates are removed ignoring case, so one
                 // company used on both sides yields at most one alert.
@@ -483,12 +483,12 @@ namespace Reporting2
                 // Bounds come from stored settings, not from fresh dates, and the start is moved
                 // back one day as in BuildReport. The alias map is null here.
                 PeriodBounds dates = DateRanges.ResolveBounds(sFilePath, sOut, sIn);
-                DateTime dtRangeStart = dates.Start() <= dates.End()
-                                      ? dates.Start().AddDays(-1)
-                                      : dates.End().AddDays(-1);
-                DateTime dtRangeEnd = dates.Stamp() >= dates.Pivot()
-                                      ? dates.Stamp()
-                                      : dates.Pivot();
+                DateTime dtRangeStart = dates.Start <= dates.End
+                                      ? dates.Start.AddDays(-1)
+                                      : dates.End.AddDays(-1);
+                DateTime dtRangeEnd = dates.Stamp >= dates.Pivot
+                                      ? dates.Stamp
+                                      : dates.Pivot;
 
                 return SettingsResolver.LoadMergedSettings(
                            sFilePath,

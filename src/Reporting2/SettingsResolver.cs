@@ -54,8 +54,8 @@ namespace Reporting2 {
 		RecordCodec.Document selectedProfileRaw = RecordCodec.LoadRecord(company ?? GetCurrentCompany(), name.Trim());
 		if (selectedProfileRaw != null)
 		{
-			item = selectedProfileRaw.Title();
-			flag = selectedProfileRaw.IsLocked();
+			item = selectedProfileRaw.Title;
+			flag = selectedProfileRaw.IsLocked;
 		}
 		else
 		{

@@ -31,6 +31,13 @@ using Fragment = Reconciliation.Reconciler.Fragment;
 using Messages = Resources.Messages;
 using Page = Reconciliation.Reconciler.Page;
 using Word2 = Reconciliation.Reconciler.Word2;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Digests;
+using Org.BouncyCastle.Crypto.Encodings;
+using Org.BouncyCastle.Crypto.Engines;
+using Org.BouncyCastle.Crypto.Modes;
+using Org.BouncyCastle.Crypto.Parameters;
+using PemReader = Org.BouncyCastle.OpenSsl.PemReader;
 
 namespace Reporting2
 {
@@ -650,9 +657,7 @@ namespace Reporting2
             name ??= Messages.s();
             if (name.StartsWith(Messages.FL(), StringComparison.Ordinal) && int.TryParse(name.Substring(8), out int codePage))
             {
-                // The code-pages provider is registered before use, so Encoding.GetEncoding can
-                // resolve non-Unicode code pages.
-                Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+                // net48 holds the non-Unicode code pages itself, so no provider is registered.
                 try
                 {
                     // An unknown or unsupported code page falls through to the prefix checks below
@@ -1543,7 +1548,7 @@ namespace Reporting2
         private static void WriteFinite(Utf8JsonWriter writer, double value)
         {
             // NaN and infinities are written as 0, since JSON has no literal for them.
-            writer.WriteNumberValue(double.IsFinite(value) ? value : 0d);
+            writer.WriteNumberValue(!double.IsNaN(value) && !double.IsInfinity(value) ? value : 0d);
         }
 
         internal static List<Page> ParseTables(byte[] data)
@@ -1806,7 +1811,7 @@ namespace Reporting2
             using var compressed = new MemoryStream();
             // leaveOpen keeps the MemoryStream usable. The GZipStream must be disposed first, at
             // the end of this using, so its final block is written before ToArray.
-            using (var stream = new GZipStream(compressed, CompressionLevel.SmallestSize, true))
+            using (var stream = new GZipStream(compressed, CompressionLevel.Optimal, true))
                 stream.Write(data, 0, data.Length);
             return compressed.ToArray();
         }
@@ -1819,18 +1824,21 @@ namespace Reporting2
             byte[] nonce = RandomNumberGenerator.GetBytes(12);
             byte[] tag = new byte[16];
             byte[] cipher = new byte[data.Length];
-            // The 16 passed here is the tag size in bytes and must match the tag buffer.
-            using (var aes = new AesGcm(key, 16))
-                aes.Encrypt(nonce, data, cipher, tag, AdditionalData);
+            // net48 has no AES-GCM: BouncyCastle's, with a 128-bit tag that it appends to the
+            // ciphertext and that is split off into the tag buffer.
+            var aes = new GcmBlockCipher(new AesEngine());
+            aes.Init(true, new AeadParameters(new KeyParameter(key), 128, nonce, AdditionalData));
+            byte[] sealedData = new byte[aes.GetOutputSize(data.Length)];
+            aes.DoFinal(sealedData, aes.ProcessBytes(data, 0, data.Length, sealedData, 0));
+            Array.Copy(sealedData, 0, cipher, 0, cipher.Length);
+            Array.Copy(sealedData, cipher.Length, tag, 0, tag.Length);
 
-            byte[] wrapped;
-            using (var rsa = RSA.Create())
-            {
-                rsa.ImportFromPem(Messages.aWy());
-                // Only the 32-byte AES key is RSA-encrypted, with OAEP SHA-256 padding. The data
-                // itself is sealed by AES-GCM.
-                wrapped = rsa.Encrypt(key, RSAEncryptionPadding.OaepSHA256);
-            }
+            // Only the 32-byte AES key is RSA-encrypted, with OAEP SHA-256 padding (SHA-256 for
+            // MGF1 too), which net48's RSA lacks, as it lacks reading a PEM key. The data itself
+            // is sealed by AES-GCM.
+            var rsa = new OaepEncoding(new RsaEngine(), new Sha256Digest());
+            rsa.Init(true, (AsymmetricKeyParameter)new PemReader(new StringReader(Messages.aWy())).ReadObject());
+            byte[] wrapped = rsa.ProcessBlock(key, 0, key.Length);
 
             // The plain key is wiped as soon as it is wrapped. Only the RSA-encrypted copy leaves
             // the method.
