@@ -125,7 +125,6 @@ namespace Reporting2
         public double CentralTax() => centralTax;
         public double StateTax() => stateTax;
         public bool HasCess() => fee > 0;
-        public double Total { get => total; set => total = value; }
         public string Group { get => category; set => category = value; }
         public string Narration { get => narration; set => narration = value; }
         public string Memo { get => memo; set => memo = value; }
@@ -142,16 +141,18 @@ namespace Reporting2
         // No caller sets an exemption on a bill line.
         public bool IsExempt() => isExempt;
         public string Ledger { get; set; }
-        public string PeriodText { get; set; }
-        public string ItemReference { get; set; }
-        public double EntryValue { get; set; }
-        public double LineValue { get; set; }
-        public double Share { get; set; }
-        public double Adjustment { get; set; }
-        public double Balance { get; set; }
-        public double Paid { get; set; }
-        public double BillTotal { get; set; }
+        // The names the bill generator sets each line through; the saved and posted line reads the same fields.
+        public string PeriodText { get => displayDate; set => displayDate = value; }
+        public string ItemReference { get => code; set => code = value; }
+        public double EntryValue { get => quantity; set => quantity = value; }
+        public double LineValue { get => net; set => net = value; }
+        public double Share { get => amount; set => amount = value; }
+        public double Adjustment { get => stateTax; set => stateTax = value; }
+        public double Total { get => centralTax; set => centralTax = value; }
+        public double Balance { get => fee; set => fee = value; }
+        public double Paid { get => eighth; set => eighth = value; }
+        public double BillTotal { get => total; set => total = value; }
         public string Remarks { get; set; }
-        public string VoucherNumber { get; set; }
+        public string VoucherNumber { get => second; set => second = value; }
     }
 }

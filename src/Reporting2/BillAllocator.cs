@@ -548,9 +548,9 @@ namespace Reporting2
         private const string PostingSource = "Sales bills";
 
         /// <summary>
-        /// Posts the bills that are not pushed yet to the accounting package, one voucher per
-        /// group of lines, 50 vouchers a request, and sets each bill's status from what the
-        /// package then holds. Bills of vouchers that were not sent get their earlier status back
+        /// Checks the bills that are not pushed yet, posts them to the accounting package, one
+        /// voucher per group of lines, 50 vouchers a request, and sets each bill's status from what
+        /// the package then holds. Bills of vouchers that were not sent get their earlier status back
         /// after a cancel, else Processed. Cancellation is checked between requests.
         /// </summary>
         public static BillOutcome AllocateVouchers(string company, List<Bill> bills, IProgress<TaskModels.ProgressReport> progress, CancellationToken cancellation, Dictionary<Bill, string> previousStatus)
@@ -561,7 +561,13 @@ namespace Reporting2
             bills = bills ?? new List<Bill>();
             PageUpdater updater = new PageUpdater { outcome = outcome, overrides = previousStatus, indexes = new Dictionary<CartLine, int>() };
             updater.excluded = new HashSet<Bill>(bills.Where(bill => RecordStore.IsPushedValue(bill.StatusText())));
-            List<CartLine> lines = GroupVouchersByLedger(bills.Where(updater.IsIncluded).ToList());
+            List<Bill> toPost = bills.Where(updater.IsIncluded).ToList();
+            // The checks throw with the offending items named, before anything is sent.
+            AssignCodes(company, toPost);
+            EnsureCodesAssigned(toPost);
+            EnsureCessLedger(toPost, company);
+            ValidateRanges(toPost, company);
+            List<CartLine> lines = GroupVouchersByLedger(toPost);
             if (lines.Count == 0) return outcome;
             (DateTime from, DateTime to) = RecordStore.GetDateRange(lines.Select(line => line.GroupName ?? Resources.Messages.s()));
             HashSet<string> knownKeys = RecordStore.LoadKeys(company, from, to);

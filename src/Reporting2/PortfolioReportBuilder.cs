@@ -291,7 +291,7 @@ namespace Reporting2
                 payment.PayerName = src.Name;
                 payment.Amount = src.Quantity;
                 payment.Total = src.Amount;
-                payment.Deposit = src.Reconciled;
+                payment.IsPaid = src.Reconciled;
                 payment.Surcharge = src.Commission;
                 list.Add(payment);
             }

@@ -172,7 +172,7 @@ public static class ReportBuilder
 			// with the same name, ignoring case, has a code; blank names fall back to the unnamed
 			// label, and names are trimmed and deduplicated ignoring case.
 			List<string> missingParties = bills
-				.Where(bill => string.IsNullOrWhiteSpace(bill.PartyCode()) && string.IsNullOrWhiteSpace(profile.Parties().FirstOrDefault(party => string.Equals(party.Name, bill.PartyName(), StringComparison.OrdinalIgnoreCase))?.PartyCode()))
+				.Where(bill => string.IsNullOrWhiteSpace(bill.PartyCode()) && string.IsNullOrWhiteSpace(profile.Parties().FirstOrDefault(party => string.Equals(party.Name, bill.PartyName(), StringComparison.OrdinalIgnoreCase))?.Code()))
 				.Select(bill => (!string.IsNullOrWhiteSpace(bill.PartyName())) ? bill.PartyName().Trim() : Resources.Messages.UnnamedParty())
 				.Distinct(StringComparer.OrdinalIgnoreCase)
 				.ToList();

@@ -1734,7 +1734,7 @@ public class MainForm : Form
         if (eligible && GstLedgers.FindCessLedgerName(profile.A()).Length == 0)
         {
             List<string> invalid = BillAllocator.FindInvalidItems(bills, profile.h(), profile.A());
-            if (invalid.Count > 0) issues.AppendLine(Resources.Messages.arL() + BillAllocator.A(invalid, profile.A()).Replace(Resources.Messages.atw(), Resources.Messages.If()));
+            if (invalid.Count > 0) issues.AppendLine(Resources.Messages.arL() + BillAllocator.DescribeList(invalid, profile.A()).Replace(Resources.Messages.atw(), Resources.Messages.If()));
         }
         if (string.IsNullOrWhiteSpace(profile.C())) issues.AppendLine(Resources.Messages.BkA());
         if (string.IsNullOrWhiteSpace(profile.c())) issues.AppendLine(Resources.Messages.Bka());

@@ -2459,7 +2459,7 @@ public sealed class VoucherInputForm : BridgeControl
             List<string> invalid = BillAllocator.FindInvalidItems(bills, profile.h(), profile.A());
             if (invalid.Count > 0)
             {
-                problems.AppendLine(Messages.arL() + BillAllocator.A(invalid, profile.A()).Replace(Messages.atw(), Messages.If()));
+                problems.AppendLine(Messages.arL() + BillAllocator.DescribeList(invalid, profile.A()).Replace(Messages.atw(), Messages.If()));
             }
         }
         if (string.IsNullOrWhiteSpace(profile.C()))
