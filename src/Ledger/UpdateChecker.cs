@@ -13,7 +13,6 @@ namespace Ledger;
 public static class UpdateChecker
 {
     private const string KeyManifestUrl = "UpdateManifestUrl", KeySnoozed = "UpdateSnoozedVersion";
-    private const string DefaultManifestUrl = "https://downloads.taldetor.example/setup/latest.json";
     private static readonly HttpClient Client = ServiceEndpoints.CreateHttpClient(TimeSpan.FromSeconds(30));
 
     /// <summary>The installer hash of the version last announced, or null.</summary>
@@ -23,8 +22,11 @@ public static class UpdateChecker
     {
         try
         {
+            // The manifest's address is a setting; with none set there is nothing to check.
             string url = LocalDatabase.ReadValue(KeyManifestUrl);
-            string json = await Client.GetStringAsync(string.IsNullOrWhiteSpace(url) ? DefaultManifestUrl : url);
+            if (string.IsNullOrWhiteSpace(url))
+                return;
+            string json = await Client.GetStringAsync(url);
             var (version, hash, notes) = ParseManifest(json);
             if (!IsNewer(version, LicenseInfo.GetCurrentVersion()) || hash == null)
                 return;

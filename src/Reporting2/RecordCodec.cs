@@ -33,6 +33,13 @@ public static class RecordCodec {
     public static readonly IComparer<string> NaturalOrder = Comparer<string>.Create(CompareNatural);
 
     /// <summary>
+    /// Orders items by the first key, then by the second, both in NaturalOrder.
+    /// </summary>
+    public static IEnumerable<T> A<T>(IEnumerable<T> items, Func<T, string> first, Func<T, string> second) {
+        return items.OrderBy(first, NaturalOrder).ThenBy(second, NaturalOrder);
+    }
+
+    /// <summary>
     /// Cancelled is checked before the current and retired tests, so a cancelled status wins. A
     /// blank key, no stored record or no registration all give None.
     /// </summary>

@@ -17,6 +17,7 @@ namespace Tests.WebView
     /// reachability probe, dialog replies, progress slices, date reading and the batch id list of
     /// the purchase view.
     /// </summary>
+    [Collection("PageFetcher.BaseUrl")]
     public class WebHostTests
     {
         private sealed class Sink : IProgress<TaskModels.ProgressReport>
