@@ -75,12 +75,14 @@ namespace Reporting2
             return new LookupResult { paired = true, owner = owner };
         }
 
-        // Ends the pairing here and at the relay.
-        public static void D()
+        // Ends the pairing at the relay and then here: null when it went through, else the error text.
+        public static string D()
         {
-            FileSender.PostJson("pairings/release", new JsonObject { ["owner"] = fif(), ["device"] = d() });
+            (int status, string text) = FileSender.PostJson("pairings/release", new JsonObject { ["owner"] = fif(), ["device"] = d() });
+            if (status != 200) return status == 0 ? "The relay service could not be reached." : "Release was refused (" + status + ").";
             SqliteStore.SetValue(OwnerKey, string.Empty);
             SqliteStore.SetValue(LicenceKey, string.Empty);
+            return null;
         }
     }
 }
