@@ -75,6 +75,7 @@ public static partial class StatementParser
     /// </summary>
     public static String ExtractTableText(String path)
     {
+        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
         var rows = new List<List<String>>();
         var table = ReadTable(path, true);
         if (table != null)
@@ -412,6 +413,7 @@ public static partial class StatementParser
     /// </summary>
     private static DataTable ReadTable(String path, Boolean skipOds = false, String password = null)
     {
+        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
         var kind = DetectFileKind(path);
         var extension = Path.GetExtension(path).ToLowerInvariant();
 

@@ -25,6 +25,11 @@ namespace Reconciliation
     {
         private static DataTable ReadFile(string filePath, bool skipPassword = false, string password = null)
         {
+            // Registering the code-page provider makes the legacy encodings that ExcelDataReader
+            // needs for older spreadsheet formats available on .NET; registering it again on each
+            // call is harmless.
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+
             FileKind fileKind = DetectFileType(filePath);
             string text = Path.GetExtension(filePath).ToLowerInvariant();
             try

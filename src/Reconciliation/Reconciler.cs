@@ -117,6 +117,9 @@ namespace Reconciliation
         /// </summary>
         public static string ExtractTableText(string path)
         {
+            // The code-pages provider is registered before ReadFile runs, so that legacy
+            // single-byte encodings can be decoded when the table is read.
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             List<List<string>> rows = new List<List<string>>();
 
             DataTable table = ReadFile(path, true, null);
@@ -797,6 +800,7 @@ namespace Reconciliation
             {
             }
 
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             int codePage = CultureInfo.CurrentCulture.TextInfo.ANSICodePage;
             // The system ANSI code page is used unless it is missing, UTF-8 (65001) or UTF-16
             // (1200, 1201); those fall back to Windows-1252, since this branch is only reached for

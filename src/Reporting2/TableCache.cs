@@ -657,7 +657,9 @@ namespace Reporting2
             name ??= Messages.s();
             if (name.StartsWith(Messages.FL(), StringComparison.Ordinal) && int.TryParse(name.Substring(8), out int codePage))
             {
-                // net48 holds the non-Unicode code pages itself, so no provider is registered.
+                // The code-pages provider is registered before use, so Encoding.GetEncoding can
+                // resolve non-Unicode code pages.
+                Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
                 try
                 {
                     // An unknown or unsupported code page falls through to the prefix checks below

@@ -167,9 +167,10 @@ namespace Tests.Sidebar
         [Fact]
         public void LicenceRedemptionRefusesMalformedInputBeforeAnyRequest()
         {
-            Assert.False(LicenseClient.RedeemCode("SHORT", "12345", "pc").IsValid);
-            Assert.False(LicenseClient.RedeemCode("ABC-1234", "12345", "pc").IsValid);
-            Assert.False(LicenseClient.Activate("12AB", "pc").IsActivated);
+            Assert.Equal("ProductName must be 8 characters.", LicenseClient.RedeemCode("SHORT", "12345", "pc").Message);
+            Assert.Equal("ProductName may only contain uppercase letters and digits.", LicenseClient.RedeemCode("ABC-1234", "12345", "pc").Message);
+            Assert.Equal("Invalid licence key format.", LicenseClient.RedeemCode("ABCD1234", "12a", "pc").Message);
+            Assert.Equal("Invalid licence key format.", LicenseClient.Activate("12AB", "pc").ErrorMessage);
         }
     }
 }

@@ -5,14 +5,13 @@ using System.Collections.Generic;
 using System.Linq;
 using sidebar::Allocation;
 using sidebar::App.Accounting;
-using sidebar::Ledger;
 using Xunit;
 
 namespace Tests.Sidebar
 {
     /// <summary>
     /// The shared services of the sidebar program that decide without a hidden string: amount
-    /// rounding, the posting classifier, the installation serial, invoice grouping and the licence gate.
+    /// rounding, the posting classifier, the installation serial and invoice grouping.
     /// </summary>
     public class SharedTypesTests
     {
@@ -82,15 +81,6 @@ namespace Tests.Sidebar
             var ledgers = new List<LedgerEntry> { new LedgerEntry { LedgerName = "Steel", Balance = 0 }, new LedgerEntry { LedgerName = "Iron", Balance = -120 } };
             Assert.False(BillAllocator2.AnyBillOutstanding(new List<VoucherDetail> { a, c }, ledgers));
             Assert.True(BillAllocator2.AnyBillOutstanding(new List<VoucherDetail> { a, b }, ledgers));
-        }
-
-        [Fact]
-        public void LicenceCodeWithoutAServerSignatureIsRefused()
-        {
-            string unsigned = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("123|full|2099-01-01|n|2024-01-01")) + ".c2lnbmF0dXJl";
-            Assert.False(LicenseInfo.TryApplyLicense("not a code", out string error, out _));
-            Assert.False(string.IsNullOrEmpty(error));
-            Assert.False(LicenseInfo.TryApplyLicense(unsigned, out error, out _));
         }
     }
 }

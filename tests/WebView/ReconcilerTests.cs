@@ -145,9 +145,10 @@ namespace Tests.WebView
         [Fact]
         public void PdfWithoutTextIsFlaggedForStrictRetry()
         {
-            string path = WritePdf("scan.pdf");
+            Reconciler.ReadPages(WritePdf("text.pdf", ("Date", 50, 700)));
+            Assert.False(Reconciler.StrictParsing);
 
-            Assert.ThrowsAny<Exception>(() => Reconciler.ImportTables(path, "Acme", "Bank"));
+            Reconciler.ReadPages(WritePdf("scan.pdf"));
             Assert.True(Reconciler.StrictParsing);
         }
 

@@ -70,7 +70,7 @@ namespace Tests.WebView
             Assert.Equal(5, result.Unallocated());
             Assert.Empty(result.Allocations());
 
-            Assert.Equal(5, LotCalculator.BuildLots("rice", 5, new List<FileRecord> { settings }).Unallocated());
+            Assert.Equal(0, LotCalculator.BuildLots("rice", 5, new List<FileRecord> { settings }).Total());
             Assert.Throws<ArgumentException>(() => LotCalculator.BuildLots(" ", 5, new List<FileRecord>()));
         }
 

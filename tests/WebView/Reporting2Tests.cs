@@ -21,7 +21,7 @@ namespace Tests.WebView
     public class Reporting2Tests
     {
         [Fact]
-        public void LicenceProbeGivesNoSerialWhenThePackageIsNotReached()
+        public void LicenceProbeReportsAnUnreachedPackageWithoutASerial()
         {
             string saved = PageFetcher.BaseUrl;
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -31,7 +31,9 @@ namespace Tests.WebView
             try
             {
                 PageFetcher.BaseUrl = "http://127.0.0.1:" + port;
-                Assert.False(LicenseCheck.CheckLicense().HasSerial);
+                LicenseCheck.LicenseInfo info = LicenseCheck.CheckLicense();
+                Assert.False(info.HasSerial);
+                Assert.NotEmpty(info.ErrorMessage);
             }
             finally
             {

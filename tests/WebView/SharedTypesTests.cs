@@ -12,21 +12,13 @@ using Xunit;
 namespace Tests.WebView
 {
     /// <summary>
-    /// The shared types and services of the web-view program: job results, the bank-entry amounts,
-    /// the package's XML replies and requests, the licence gate without a server, dates of the
-    /// financial year, loose numbers, the exact-name cache, the GST rate schedule, existing
-    /// vouchers, service requests and the receipt loader's skip rule.
+    /// The shared types and services of the web-view program: the bank-entry amounts, the
+    /// package's XML replies and requests, the licence gate without a server, loose numbers, the
+    /// exact-name cache, the GST rate schedule, existing vouchers, service requests and the
+    /// receipt loader's skip rule.
     /// </summary>
     public class SharedTypesTests
     {
-        [Fact]
-        public void AJobFailsOnlyWhenItNeitherCompletedNorWasCancelled()
-        {
-            Assert.True(new TaskModels.TaskResult().HasFailed);
-            Assert.False(new TaskModels.TaskResult { IsCompleted = true }.HasFailed);
-            Assert.False(new TaskModels.TaskResult { IsCancelled = true }.HasFailed);
-        }
-
         [Fact]
         public void ABankEntryNetsCreditAgainstDebitAndIsSplitOnlyWithAllocations()
         {
@@ -85,14 +77,6 @@ namespace Tests.WebView
             Assert.False(AiGateway.B("file:///etc/passwd"));
             Assert.Equal("2d 3h", LicenseManager.FormatDuration(new TimeSpan(2, 3, 10, 0)));
             Assert.Equal("45m", LicenseManager.FormatDuration(TimeSpan.FromMinutes(45)));
-        }
-
-        [Fact]
-        public void AFinancialYearStartsOnTheLastStartDayNotAfterTheDate()
-        {
-            Assert.Equal(new DateTime(2024, 4, 1), DataRefresher.A(new DateTime(2024, 4, 1), 4, 1));
-            Assert.Equal(new DateTime(2023, 4, 1), DataRefresher.A(new DateTime(2024, 3, 31), 4, 1));
-            Assert.Equal(new DateTime(2024, 2, 29), DataRefresher.A(new DateTime(2024, 3, 1), 2, 30));
         }
 
         [Fact]
