@@ -70,7 +70,10 @@ namespace Tests.WebView
             Assert.Equal(5, result.Unallocated());
             Assert.Empty(result.Allocations());
 
-            Assert.Equal(0, LotCalculator.BuildLots("rice", 5, new List<FileRecord> { settings }).Total());
+            // The key is matched case-sensitively: another spelling matches nothing.
+            var unmatched = LotCalculator.BuildLots("rice", 5, new List<FileRecord> { settings });
+            Assert.Equal(0, unmatched.Total());
+            Assert.Equal(5, unmatched.Unallocated());
             Assert.Throws<ArgumentException>(() => LotCalculator.BuildLots(" ", 5, new List<FileRecord>()));
         }
 
