@@ -1,11 +1,11 @@
 /*
  * The licence server's device activation and access-code calls: start an activation and poll
- * its code, check and redeem an access code, and open a link the server hands out. Every call
- * goes through LicenseManager's server, so with no server nothing is granted.
+ * its code, check and redeem an access code, and open a link the server hands out. The maker's
+ * licence server is out of reach from here and its address is not in this repository, so no
+ * device is approved and no access is granted.
  */
 using System;
 using System.Diagnostics;
-using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 
 namespace WebHost
@@ -28,52 +28,17 @@ namespace WebHost
             public string fhd;
         }
 
-        public static async Task<LicenseActivationResult> A(string method, bool allowTrial)
-        {
-            JsonNode answer = await LicenseManager.AskAsync("device/start", new JsonObject
-            {
-                ["method"] = method,
-                ["key"] = LicenseManager.GetStoredKey(),
-                ["allowTrial"] = allowTrial
-            }).ConfigureAwait(false);
-            if (answer == null) return new LicenseActivationResult { B = "The licence server gave no answer." };
-            return new LicenseActivationResult
-            {
-                A = (bool?)answer["ok"] == true && !string.IsNullOrEmpty((string)answer["code"]),
-                B = (string)answer["message"] ?? string.Empty,
-                fhb = (string)answer["code"],
-                a = (string)answer["link"],
-                fhc = (double?)answer["expiresIn"] ?? 0
-            };
-        }
+        public static Task<LicenseActivationResult> A(string method, bool allowTrial)
+            => Task.FromResult(new LicenseActivationResult { B = LicenseManager.ServerOutOfReach });
 
-        // Neither flag set means the code is still waiting for approval.
-        public static async Task<LicenseCheckResult> A(string code)
-        {
-            JsonNode answer = await LicenseManager.AskAsync("device/poll", new JsonObject { ["code"] = code }).ConfigureAwait(false);
-            if (answer == null) return new LicenseCheckResult();
-            string key = (string)answer["key"];
-            return new LicenseCheckResult
-            {
-                a = (bool?)answer["rejected"] == true,
-                A = (bool?)answer["approved"] == true && !string.IsNullOrEmpty(key),
-                fhd = key
-            };
-        }
+        // Neither flag set means the code is still waiting for approval; with no server every
+        // code is rejected.
+        public static Task<LicenseCheckResult> A(string code) => Task.FromResult(new LicenseCheckResult { a = true });
 
-        // Whether this machine may use the assistant; null when the server gave no verdict.
-        public static async Task<bool?> a()
-        {
-            JsonNode answer = await LicenseManager.AskAsync("access", new JsonObject { ["key"] = LicenseManager.GetStoredKey() }).ConfigureAwait(false);
-            return (bool?)answer?["allowed"];
-        }
+        // Whether this machine may use the assistant; null, as no server gives a verdict.
+        public static Task<bool?> a() => Task.FromResult<bool?>(null);
 
-        public static async Task<(bool, string)> a(string code)
-        {
-            JsonNode answer = await LicenseManager.AskAsync("access/redeem", new JsonObject { ["code"] = code }).ConfigureAwait(false);
-            if (answer == null) return (false, "The licence server gave no answer.");
-            return ((bool?)answer["allowed"] == true, (string)answer["message"] ?? string.Empty);
-        }
+        public static Task<(bool, string)> a(string code) => Task.FromResult((false, LicenseManager.ServerOutOfReach));
 
         // Opens a web link in the browser; false when it is not one or cannot be opened.
         public static bool B(string link)
