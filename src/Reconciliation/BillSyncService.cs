@@ -136,7 +136,7 @@ namespace Reconciliation
 
         // The posting path for requests that are neither invoices, notices nor report rows.
         public static BillResult BuildResult(VoucherRecord record, Dictionary<string, double> amounts)
-            => record.VoucherType == Resources.Messages.Qq() ? ReportBuilder.BuildReport(record) : BillStatementBuilder.BuildBillReport(record, amounts);
+            => record.VoucherType == Resources.Messages.gX() ? ReportBuilder.BuildReport(record) : BillStatementBuilder.BuildBillReport(record, amounts);
 
         private static BillResult Post(VoucherRecord record, Dictionary<string, double> amounts)
         {

@@ -32,14 +32,14 @@ public static partial class BillAllocator
             // An exact name-and-alias match wins over a name-only match. A null records list
             // leaves record null, and every later step then falls back to bill values or zeros.
             var record = records?.FirstOrDefault(l => string.Equals(l.ItemName(), bill.ItemName, StringComparison.OrdinalIgnoreCase) && string.Equals(l.Alias, bill.Alias(), StringComparison.OrdinalIgnoreCase)) ?? records?.FirstOrDefault(l => string.Equals(l.ItemName(), bill.ItemName, StringComparison.OrdinalIgnoreCase));
-            var rate = DateFormatter.ResolveRate(bill.RateText(), record?.ClosingQuantity);
+            var rate = DateFormatter.ResolveRate(bill.RateText(), record?.DefaultRate());
             if (rate <= 0)
                 continue;
             // This first evaluation passes no code. It only decides whether the taxable or the
             // exempt class is used when the bill has no code of its own. It stays zero when there
             // is no record or the engine is disabled.
             var percent = record != null && !engine.IsDisabled() ? (engine.Evaluate((DateTime)(date ?? DateTime.Today), name, record.ItemName(), record.Alias, new FeeSchedule(record.FeePercent, record.FeeFixed), null, record.Group()).RatePercent() ?? 0d) / 100d : 0d;
-            var narration = string.IsNullOrWhiteSpace(bill.Narration) ? Messages.DefaultNarration() : bill.Narration;
+            var narration = string.IsNullOrWhiteSpace(bill.Narration) ? record?.Narration() ?? Messages.DefaultNarration() : bill.Narration;
             var code = !string.IsNullOrWhiteSpace(bill.Code())
                 ? bill.Code().Trim()
                 : CodeResolver.Resolve(percent > 0 ? taxableClass : exemptClass, name, record?.Code(), company).Value();
@@ -50,7 +50,7 @@ public static partial class BillAllocator
             percent = (flags.RatePercent() ?? 0d) / 100d;
             // A bill amount of zero or less falls back to the record amount, and a negative record
             // amount is clamped to zero.
-            var amount = bill.Amount() > 0 ? bill.Amount() : Math.Max(record?.ClosingRate ?? 0d, 0d);
+            var amount = bill.Amount() > 0 ? bill.Amount() : Math.Max(record?.Amount() ?? 0d, 0d);
             rows.Add(new BillItem
             {
                 Name = name,

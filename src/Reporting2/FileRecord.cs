@@ -62,7 +62,12 @@ namespace Reporting2
         public string Code() => HsnCode;
         public int? ReorderLevel { get; set; }
         public double ClosingQuantity { get; set; }
+        // The bill allocator's row rate is the quantity still to place, and its amount the unit price.
+        public double DefaultRate() => ClosingQuantity;
         public double ClosingRate { get; set; }
+        public double Amount() => ClosingRate;
+        // No import or store gives a stock record a narration; the bill row then takes the default one.
+        public string Narration() => null;
         public double ClosingValue { get; set; }
         public string CategoryName { get; set; }
         public bool? DiscardMaintainInventory { get; set; }

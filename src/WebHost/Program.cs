@@ -23,6 +23,7 @@ namespace WebHost
             Run(nameof(RefreshScheduler.Start), RefreshScheduler.Start);
             Run(nameof(AutoSync.Start), AutoSync.Start);
             Run(nameof(UsageReporter.Start), UsageReporter.Start);
+            Run(nameof(WebViewManager.TryInitialize), WebViewManager.TryInitialize);
 
             var form = new MainForm();
             form.Shown += (_, _) =>

@@ -2549,7 +2549,7 @@ public sealed class VoucherInputForm : BridgeControl
             return;
         }
         UpdateVoucherSettlement(exported, profile.d(), profile.e());
-        LedgerStore.SaveLedgers(company, exported);
+        LedgerStore.SaveLedgersForCompany(company, exported);
         (FindForm() as MainForm)?.RefreshOpenViews(false);
         // Vouchers are counted by BillAllocator.VoucherKey. The first bill of each group supplies
         // the total and the estimate marker, which is a case-insensitive Messages.BJn() match in
