@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using Microsoft.Data.Sqlite;
 using WebHost;
 
 namespace Reconciliation
@@ -74,7 +75,24 @@ namespace Reconciliation
 
         public static DateTime? getMinVoucherDate(string company) => a(company);
 
-        // No latest voucher date is stored for a company.
-        public static DateTime? getMaxVoucherDate(string company) => null;
+        // The latest date among the company's vouchers that CacheStore keeps, deleted ones aside;
+        // null while none is kept (the table is made with the first one).
+        public static DateTime? getMaxVoucherDate(string company)
+        {
+            try
+            {
+                using (var connection = SqliteStore.OpenConnection())
+                using (var command = connection.CreateCommand())
+                {
+                    command.CommandText = "SELECT MAX(date) FROM cache_voucher WHERE company = $company AND deleted = 0";
+                    command.Parameters.AddWithValue("$company", company ?? string.Empty);
+                    return ColumnFormatter.E(command.ExecuteScalar() as string);
+                }
+            }
+            catch (SqliteException)
+            {
+                return null;
+            }
+        }
     }
 }

@@ -107,7 +107,10 @@ namespace Reporting
                     fresh = true;
                     continue;
                 }
-                if (done.NeedsPayment || done.IsLicenseInvalid)
+                // IsLicenseInvalid is the flag DocumentService.TryApply sets once the answer's
+                // transactions are read; an answer without it (payment needed, rejected, timed out,
+                // pending or empty) is reported with its message.
+                if (done.NeedsPayment || !done.IsLicenseInvalid)
                 {
                     Notify(Messages.ReadFailedTitle(), done.ErrorMessage ?? Messages.Empty(), Messages.ErrorKind());
                     if (done.NeedsPayment)

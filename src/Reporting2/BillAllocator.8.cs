@@ -605,7 +605,8 @@ public static partial class BillAllocator
     }
 
     /// <summary>
-    /// The code a bill line is filed under: the ledger hint when there is one, else the class
+    /// The code a bill line is filed under: the ledger remembered for the item in the company
+    /// (K, as the voucher form and OrderAllocator look it up), else the ledger hint, else the class
     /// (taxable or exempt) the caller names.
     /// </summary>
     private sealed class CodeResolver
@@ -613,7 +614,7 @@ public static partial class BillAllocator
         private readonly string value;
         private CodeResolver(string value) => this.value = value;
         internal string Value() => value;
-        internal static CodeResolver Resolve(string kind, string name, string ledgerHint, string company) => new CodeResolver(FirstNonEmpty(ledgerHint, kind));
+        internal static CodeResolver Resolve(string kind, string name, string ledgerHint, string company) => new CodeResolver(FirstNonEmpty(K.A(kind, name, null, company).A(), ledgerHint, kind));
     }
 
     /// <summary>
