@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Text;
 using App.Accounting;
+using App.Strings;
 
 namespace Ledger;
 
@@ -12,7 +13,7 @@ namespace Ledger;
 public static class LicenseInfo
 {
     private const string KeyCode = "LicenseCode", KeyKind = "LicenseKind", KeyExpiry = "LicenseExpiry", KeyIssued = "LicenseIssued";
-    private const string TrialKind = "trial";
+    private static readonly string TrialKind = StringTable.TrialKind();
 
     public struct TrialStatus
     {

@@ -59,13 +59,9 @@ namespace Tests.Sidebar
         }
 
         [Fact]
-        public void InstallationSerialIsAStableNumber()
+        public void InstallationSerialMustBePlainDigits()
         {
-            var first = LicenseService.CheckLicense();
-            Assert.True(first.HasAppSerial);
-            Assert.Equal(12, first.AppSerial.Length);
-            Assert.True(LicenseService.IsNumericSerial(first.AppSerial));
-            Assert.Equal(first.AppSerial, LicenseService.CheckLicense().AppSerial);
+            Assert.True(LicenseService.IsNumericSerial(" 712345678 "));
             Assert.False(LicenseService.IsNumericSerial("12a4"));
             Assert.False(LicenseService.IsNumericSerial("  "));
         }

@@ -1,16 +1,34 @@
 using System;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
+using System.Text.RegularExpressions;
+using Ledger;
 
 namespace App.Accounting
 {
     /// <summary>
-    /// The installation's serial: a number derived from this machine and user, which the licence
-    /// server and the cloud store know the installation by. It grants nothing by itself.
+    /// The accounting package's licence serial, asked of the package at ServiceGateway.ServiceUrl:
+    /// the licence server and the cloud store know the installation by it. It grants nothing by itself.
     /// </summary>
     public static class LicenseService
     {
+        /// <summary>Request that returns the running install's licence serial and educational-mode flag.</summary>
+        private const string LicenseRequest = @"<ENVELOPE>
+  <HEADER><VERSION>1</VERSION><TALLYREQUEST>Export</TALLYREQUEST><TYPE>Collection</TYPE><ID>TU License</ID></HEADER>
+  <BODY><DESC>
+    <STATICVARIABLES>
+      <SVEXPORTFORMAT>$$SysName:XML</SVEXPORTFORMAT>
+      <SVIsSimpleCompany>No</SVIsSimpleCompany>
+    </STATICVARIABLES>
+    <TDL><TDLMESSAGE>
+      <COLLECTION NAME=""TU License"">
+        <TYPE>Company</TYPE>
+        <COMPUTE>AppSerial : $$LicenseInfo:SerialNumber</COMPUTE>
+        <COMPUTE>IsEdu : $$LicenseInfo:IsEducationalMode</COMPUTE>
+      </COLLECTION>
+    </TDLMESSAGE></TDL>
+  </DESC></BODY>
+</ENVELOPE>";
+
         public class LicenseResult
         {
             public bool HasAppSerial { get; set; }
@@ -18,21 +36,24 @@ namespace App.Accounting
             public string ErrorMessage { get; set; } = string.Empty;
         }
 
+        /// <summary>Never throws: an unreached package, or an answer without a serial, ends up in ErrorMessage.</summary>
         public static LicenseResult CheckLicense()
         {
+            var result = new LicenseResult();
             try
             {
-                string identity = Environment.MachineName + "|" + Environment.UserName;
-                byte[] hash;
-                using (SHA256 sha = SHA256.Create())
-                    hash = sha.ComputeHash(Encoding.UTF8.GetBytes(identity.ToUpperInvariant()));
-                string serial = (BitConverter.ToUInt64(hash, 0) % 1000000000000UL).ToString("D12");
-                return new LicenseResult { HasAppSerial = true, AppSerial = serial };
+                string response = ServiceGateway.SendMonitored(LicenseRequest, ServiceGateway.LongTimeout);
+                Match serial = Regex.Match(response ?? string.Empty, @"<APPSERIAL[^>]*>([^<]*)</APPSERIAL>", RegexOptions.IgnoreCase);
+                result.AppSerial = serial.Success ? serial.Groups[1].Value.Trim() : string.Empty;
+                result.HasAppSerial = result.AppSerial.Length > 0;
+                if (!result.HasAppSerial) result.ErrorMessage = "The accounting package gave no licence serial.";
             }
             catch (Exception ex)
             {
-                return new LicenseResult { ErrorMessage = ex.Message };
+                result.ErrorMessage = ex.Message;
+                ServiceGateway.LogError(nameof(CheckLicense), ex);
             }
+            return result;
         }
 
         /// <summary>True for a non-empty run of the digits 0-9 (surrounding blanks ignored).</summary>
