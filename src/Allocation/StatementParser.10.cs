@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Text;
 using App.Accounting;
 using App.Strings;
 using Ledger;
@@ -212,51 +211,30 @@ public static partial class StatementParser
     private static string VoucherKey(UsageReport record) => LedgerQueries.BuildBillKey(record.Title, record.Total, record.Tax, record.Owner);
 
     /// <summary>
-    /// The voucher XML that posts one record: a receipt (money in, Tax) credits the tagged ledger
-    /// or its split lines and debits the bank ledger (Reference); a payment does the reverse. Party
-    /// lines get their bill allocations against the party's open bills. Empty when the record
-    /// lacks a date, a ledger, a bank ledger or an amount.
+    /// The voucher that posts one record, built by Ledger.ReportBuilder.BuildReport as the receipts of
+    /// ReportBuilder.GenerateReport are: a receipt (money in, Tax) has the tagged ledger as its party and
+    /// the bank ledger (Reference) for the amount; a payment has the bank ledger as its party and the
+    /// tagged ledger, or the split lines (at most four), for the amount. Empty when the record lacks a
+    /// date, a ledger, a bank ledger or an amount, or has more split lines than that.
     /// </summary>
     private static string RenderDocument(UsageReport record, List<AccountRecord> closing, Dictionary<string, double> totals, string number, string typeName)
     {
         bool receipt = record.Tax > 0d;
         double amount = receipt ? record.Tax : record.Total;
-        if (!DateTime.TryParseExact(record.Title ?? string.Empty, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime date)
-            || string.IsNullOrWhiteSpace(record.Description) || string.IsNullOrWhiteSpace(record.Reference) || amount <= 0d)
+        List<UsageLine> lines = record.HasMultipleLines ? record.Lines : new List<UsageLine> { new UsageLine { Name = record.Description, Amount = amount } };
+        if (string.IsNullOrWhiteSpace(record.Title) || string.IsNullOrWhiteSpace(record.Description) || string.IsNullOrWhiteSpace(record.Reference)
+            || amount <= 0d || lines.Count > (receipt ? 1 : 4))
         {
             return string.Empty;
         }
-        int decimals = AmountRounding.GetDecimals(null);
-        string type = TextHelper.EncodePlaceholders(string.IsNullOrWhiteSpace(typeName) ? record.Region ?? string.Empty : typeName);
-        List<UsageLine> lines = record.HasMultipleLines ? record.Lines : new List<UsageLine> { new UsageLine { Name = record.Description, Amount = amount } };
-        var xml = new StringBuilder();
-        xml.Append("<TALLYMESSAGE><VOUCHER REMOTEID=\"").Append(TextHelper.EncodePlaceholders(VoucherKey(record)))
-            .Append("\" VCHTYPE=\"").Append(type).Append("\" ACTION=\"Create\"><DATE>").Append(date.ToString("yyyyMMdd", CultureInfo.InvariantCulture))
-            .Append("</DATE><VOUCHERTYPENAME>").Append(type).Append("</VOUCHERTYPENAME><VOUCHERNUMBER>").Append(TextHelper.EncodePlaceholders(number ?? string.Empty))
-            .Append("</VOUCHERNUMBER><NARRATION>").Append(TextHelper.EncodePlaceholders(record.Owner ?? string.Empty)).Append("</NARRATION>");
-        foreach (UsageLine line in lines)
+        string type = string.IsNullOrWhiteSpace(typeName) ? record.Region ?? string.Empty : typeName;
+        if (receipt)
         {
-            List<BillAllocation> bills = BillAllocator.BuildAllocations(line.Name, line.Amount, receipt, closing, totals, date, null, decimals);
-            AppendLedgerEntry(xml, line.Name, !receipt, line.Amount, bills, decimals);
+            return global::Ledger.ReportBuilder.BuildReport(record.Title, record.Description, type, number, amount, "", "", "", record.Reference, 0, 0, 0);
         }
-        AppendLedgerEntry(xml, record.Reference, receipt, amount, null, decimals);
-        return xml.Append("</VOUCHER></TALLYMESSAGE>").ToString();
-    }
-
-    /// <summary>One ledger line: a debit is deemed positive and carries a negative amount.</summary>
-    private static void AppendLedgerEntry(StringBuilder xml, string ledger, bool debit, double amount, List<BillAllocation> bills, int decimals)
-    {
-        string sign = debit ? "-" : string.Empty;
-        xml.Append("<ALLLEDGERENTRIES.LIST><LEDGERNAME>").Append(TextHelper.EncodePlaceholders(ledger)).Append("</LEDGERNAME><ISDEEMEDPOSITIVE>")
-            .Append(debit ? "Yes" : "No").Append("</ISDEEMEDPOSITIVE><AMOUNT>").Append(sign)
-            .Append(AmountRounding.RoundAmount(amount, decimals).ToString(CultureInfo.InvariantCulture)).Append("</AMOUNT>");
-        foreach (BillAllocation bill in bills ?? new List<BillAllocation>())
-        {
-            xml.Append("<BILLALLOCATIONS.LIST><NAME>").Append(TextHelper.EncodePlaceholders(bill.Name ?? string.Empty)).Append("</NAME><BILLTYPE>")
-                .Append(TextHelper.EncodePlaceholders(bill.BillType ?? string.Empty)).Append("</BILLTYPE><AMOUNT>").Append(sign)
-                .Append(bill.Amount.ToString(CultureInfo.InvariantCulture)).Append("</AMOUNT></BILLALLOCATIONS.LIST>");
-        }
-        xml.Append("</ALLLEDGERENTRIES.LIST>");
+        UsageLine Share(int index) => index < lines.Count ? lines[index] : new UsageLine { Name = string.Empty };
+        return global::Ledger.ReportBuilder.BuildReport(record.Title, record.Reference, type, number, amount,
+            Share(1).Name, Share(2).Name, Share(3).Name, lines[0].Name, Share(1).Amount, Share(2).Amount, Share(3).Amount);
     }
 
     /// <summary>The state ImportBatch shares with its predicates: the company, the group names, the voucher labels and each sent record's batch.</summary>
