@@ -184,7 +184,7 @@ namespace Allocation
             SyncEntries(string company, long runId = -1)
         {
             // Resolve run label before try-catch (needed for error path).
-            var (runName, runLabel) = BuildIdFilter(runId, StringTable.mW());
+            var (runName, runLabel) = ResolveRunLabels(runId, StringTable.mW());
 
             var startedAt = DateTime.UtcNow;
             try
@@ -378,6 +378,27 @@ namespace Allocation
             return string.Equals(ExtractField(text, tag), StringTable.DecodedString280(), StringComparison.OrdinalIgnoreCase);
         }
 
+
+        /// <summary>
+        /// The filter of an entries pull after <paramref name="runId"/>; both empty for a full pull.
+        /// It is the filter of the records pull (the web-view builds both pulls' filters with one
+        /// member, CacheStore.BuildQueryFragments).
+        /// </summary>
+        private static (string, string) ResolveRunLabels(long runId, string collection) => BuildIdFilter(runId, collection);
+
+        private static string WatermarkKey(string company) => "SyncWatermark:" + company;
+
+        /// <summary>The highest master id that the company's last completed sync reached; -1 before the first, which asks for a full pull.</summary>
+        public static long GetSyncWatermark(string company)
+        {
+            return long.TryParse(LocalDatabase.ReadValue(WatermarkKey(company)), NumberStyles.Integer, CultureInfo.InvariantCulture, out long watermark) ? watermark : -1L;
+        }
+
+        /// <summary>Keeps the highest master id that a completed sync reached, for the next sync's pulls.</summary>
+        public static void SaveSyncWatermark(string company, long watermark)
+        {
+            LocalDatabase.SaveValue(WatermarkKey(company), watermark.ToString(CultureInfo.InvariantCulture));
+        }
 
         /// <summary>Count all occurrences of a tag pattern.</summary>
         private static int CountMatches(string text, string tag)

@@ -7,6 +7,7 @@ using System.Threading;
 using App.Accounting;
 using App.Strings;
 using Ledger;
+using TaldeTor.Models;
 
 namespace Allocation;
 
@@ -81,6 +82,23 @@ public static class BillAllocator2
                 result.Add(line);
             }
         }
+        // As the web-view allocation does at this step, the usage is saved for the Ledger Usage panel:
+        // each party's open balance, its room with the line limit and what the invoices took, with the
+        // counts of one-line and of several-line invoices.
+        var invoices = result.GroupBy(BuildInvoiceKey, StringComparer.OrdinalIgnoreCase).ToList();
+        LedgerQueries.SaveUsageSnapshot(company, new LedgerUsageSnapshot
+        {
+            Rows = (parties ?? new List<LedgerSummary>()).Where(party => party.Total > 0 && !string.IsNullOrWhiteSpace(party.PartyName))
+                .Select(party => new LedgerUsageRow
+                {
+                    LedgerName = party.PartyName,
+                    DebitUsage = party.Total,
+                    CreditUsage = party.Total + lineLimit,
+                    TotalVch = result.Where(line => string.Equals(line.Party, party.PartyName, StringComparison.OrdinalIgnoreCase)).Sum(line => line.Tax)
+                }).ToList(),
+            TotalCount = invoices.Count(invoice => invoice.Count() == 1),
+            MaxUsage = invoices.Count(invoice => invoice.Count() > 1)
+        });
         return result;
     }
 

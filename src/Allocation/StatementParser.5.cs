@@ -194,7 +194,7 @@ namespace Allocation
                     if (cn != null)
                     {
                         h.Lines = cn;
-                        h.Description = cn.OrderByDescending(line => line.Amount).First().Name;
+                        h.Description = FormatIndexList(cn).First();
                         h.Balance = 0.95;
                         h.Label = (string)null;
                         continue;

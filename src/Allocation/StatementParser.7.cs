@@ -18,7 +18,7 @@ public static partial class StatementParser
         var builder = new ResultBuilder { Code = code };
         var result = new VoucherHeader { StartedAt = DateTime.Now, Source = StringTable.CachedString579() };
 
-        CodeExtractor.SaveMatchedCodes(builder.Code, records);
+        ResolveLocality(builder.Code, records);
 
         var pending = records
             .Where(LambdaCache.IsCompleteRecord ?? (LambdaCache.IsCompleteRecord = LambdaCache.Instance.RecordIsComplete))
@@ -272,6 +272,25 @@ public static partial class StatementParser
 
         return result;
     }
+
+    /// <summary>
+    /// Gives each record the company's own name of its voucher type: the receipt and payment kinds
+    /// that reading the statement set become the names the company uses for them.
+    /// </summary>
+    private static void ResolveLocality(string company, List<UsageReport> records)
+    {
+        string receipt = null, payment = null;
+        foreach (var record in records ?? new List<UsageReport>())
+        {
+            if (record.Region == StringTable.DecodedString112())
+                record.Region = receipt ??= VoucherLookup.DefaultReceiptName(company);
+            else if (record.Region == StringTable.CachedString430())
+                record.Region = payment ??= VoucherLookup.DefaultPaymentName(company);
+        }
+    }
+
+    /// <summary>The names of split lines, the largest amount first: the first is the ledger a split record is tagged to.</summary>
+    private static List<string> FormatIndexList(List<UsageLine> lines) => lines.OrderByDescending(line => line.Amount).Select(line => line.Name).ToList();
 
     #region 科目推定
 

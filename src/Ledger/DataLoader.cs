@@ -48,7 +48,12 @@ public static class DataLoader
         Run(7, "Summary", () =>
         {
             item.Size = LedgerQueries.GetGroupNames(item.Title).Count;
-            item.Offset = LedgerQueries.GetVouchers(item.Title).Count;
+            List<VoucherDetail> vouchers = LedgerQueries.GetVouchers(item.Title);
+            item.Offset = vouchers.Count;
+            // Cost centres: the names the vouchers' bill allocations carry in the field the store reads as
+            // their cost centre (Side, the first commit's CostCentreName); godowns: the vouchers' own.
+            item.Limit = CountNames(vouchers.SelectMany(voucher => voucher.Allocations ?? new List<TaldeTor.Models.BillAllocation>()).Select(allocation => allocation.Side));
+            item.Position = CountNames(vouchers.Select(voucher => voucher.Godown));
             item.Total = LedgerQueries.GetStockRecords(item.Title).Count;
             item.Path = GstLedgerHelper.GetCgstLedger(null) ?? string.Empty;
             item.Locale = GstLedgerHelper.GetSgstLedger(null) ?? string.Empty;
@@ -81,6 +86,9 @@ public static class DataLoader
         SettingsStore.SetSetting("LastPairFirst", first, null);
         SettingsStore.SetSetting("LastPairSecond", second, null);
     }
+
+    private static int CountNames(IEnumerable<string> names) =>
+        names.Where(name => !string.IsNullOrWhiteSpace(name)).Select(name => name.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).Count();
 
     private static void Warn(SyncItem item, string message)
     {

@@ -133,10 +133,8 @@ namespace Ledger
         public static VoucherHeader GenerateReport(string company, List<BillSummary> bills, IProgress<ProgressDialog.ProgressReport> progress,
             CancellationToken cancellationToken, Dictionary<BillSummary, string> originalKeys) =>
             BillAllocator2.PostVouchers(company, bills, bill => bill.Date + "|" + bill.Party + "|" + bill.Reference + "|" + bills.IndexOf(bill),
-                invoice => BuildReport(invoice[0].Date, invoice[0].Party, VoucherName(company, invoice[0].BillType ?? StringTable.DecodedString112()), invoice[0].Reference ?? invoice[0].VoucherNumber,
+                invoice => BuildReport(invoice[0].Date, invoice[0].Party, VoucherLookup.DefaultReceiptName(company), invoice[0].Reference ?? invoice[0].VoucherNumber,
                     invoice[0].Amount, "", "", "", invoice[0].LedgerName, 0, 0, 0),
                 (bill, status) => bill.LookupKey = status, originalKeys, progress, cancellationToken);
-
-        private static string VoucherName(string company, string kind) => VoucherLookup.ResolveVoucherName(VoucherDialog.KindDisplayName(kind), kind, company);
     }
 }

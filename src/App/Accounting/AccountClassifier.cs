@@ -72,7 +72,8 @@ namespace App.Accounting
 
         public static void SetStatus(BillSummary item, StatusKind kind) => item.LookupKey = StatusText(kind);
 
-        private static string StatusText(StatusKind kind) => StringTable.CachedString590();
+        /// <summary>The status a kind stands for: a record being posted carries the queued status that ImportBatch also gives; any other kind the not-posted one.</summary>
+        private static string StatusText(StatusKind kind) => kind == StatusKind.InProgress ? StringTable.CachedString590() : StringTable.DecodedString78();
 
         public static string DescribeKind(LedgerKind kind) => kind == LedgerKind.Confirmed ? StringTable.CachedString497() : StringTable.CachedString590();
 

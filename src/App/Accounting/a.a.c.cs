@@ -145,7 +145,7 @@ namespace App.Accounting
 
                                 changedCount += record.Version;
                                 if (record.Version > 0) needsUpload=true;
-                                var watermark = ArticleIndex.CountArticles(name);
+                                var watermark = ArticleIndex.GetSyncWatermark(name);
                                 var revision = ArticleIndex.GetRevision(name);
                                 var masters = ArticleIndex.RefreshMasters(name);
                                 if (!string.IsNullOrWhiteSpace(masters.Item3)) errors.Add(name + StringTable.MastersErrorSeparator() + masters.Item3);
@@ -166,6 +166,8 @@ namespace App.Accounting
                                 {
                                     if (entries.Item2 > 0) needsUpload = true;
                                 }
+                                if (string.IsNullOrWhiteSpace(masters.Item3) && string.IsNullOrWhiteSpace(records.Item3) && string.IsNullOrWhiteSpace(entries.Item4))
+                                    ArticleIndex.SaveSyncWatermark(name, masters.Item1);
                             }
                             if (runArticles)
                             {
