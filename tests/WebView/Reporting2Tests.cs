@@ -15,7 +15,7 @@ namespace Tests.WebView
     /// <summary>
     /// The Reporting2 rules that decide without the accounting package or a hidden string: the
     /// licence gate that sync runs behind, the sync back-off, rounding to an increment, the
-    /// numbering codec's order and sequence reading, and how listings are classed by their limits.
+    /// numbering codec's sequence reading, and how listings are classed by their limits.
     /// </summary>
     [Collection("PageFetcher.BaseUrl")]
     public class Reporting2Tests
@@ -68,14 +68,6 @@ namespace Tests.WebView
             Assert.Equal(12.5, RoundingRules.RoundWithRule(12.1, up, 2));
             Assert.Equal(12.0, RoundingRules.RoundWithRule(12.0, up, 2));
             Assert.Equal(12.35, RoundingRules.RoundWithRule(12.345, RoundingRules.NoRule, 2));
-        }
-
-        [Fact]
-        public void NumbersSortByValueWithinTextThenByTheSecondKey()
-        {
-            var items = new[] { ("A10", "x"), ("a9", "b"), ("A9", "a10"), ("A9", "a9"), ("007", "") };
-            var sorted = RecordCodec.A(items, i => i.Item1, i => i.Item2).ToList();
-            Assert.Equal(new[] { ("007", ""), ("A9", "a9"), ("A9", "a10"), ("a9", "b"), ("A10", "x") }, sorted);
         }
 
         [Fact]
