@@ -193,7 +193,8 @@ namespace Allocation
                     if (element != null)
                         result = TextHelper.GetChildText(element, StringTable.ResultField());
                 }
-                cache[cacheKey] = result;
+                if (!string.IsNullOrEmpty(result))
+                    cache[cacheKey] = result;
             }
             catch (Exception ex)
             {
