@@ -63,7 +63,7 @@ public static class GstCandidates
     {
         var result = new List<string>(names ?? new List<string>());
         if (!string.IsNullOrWhiteSpace(name) &&
-            !result.Any(existing => string.Equals(existing, name, StringComparison.OrdinalIgnoreCase)))
+            !result.Any(existing => string.Equals(existing, name.Trim(), StringComparison.OrdinalIgnoreCase)))
         {
             result.Insert(0, name.Trim());
         }
