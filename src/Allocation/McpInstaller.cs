@@ -283,6 +283,11 @@ public static class McpInstaller
             message = StringTable.GetString994() + ConfigPath;
             return false;
         }
+        catch (Exception ex)
+        {
+            message = StringTable.GetString998() + ex.Message;
+            return false;
+        }
 
         try
         {
@@ -395,7 +400,12 @@ public static class McpInstaller
             {
                 // The configured command is optional; the bundled path is still checked.
             }
-            return FindServerProcesses(command).Count > 0;
+            var found = FindServerProcesses(command);
+            foreach (var process in found)
+            {
+                process.Dispose();
+            }
+            return found.Count > 0;
         }
         catch
         {
