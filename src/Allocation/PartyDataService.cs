@@ -484,6 +484,7 @@ namespace Allocation
             catch (Exception ex)
             {
                 ServiceGateway.LogError(StringTable.PartyOutstandingFailedLog() + ab + StringTable.CachedString593(), ex);
+                throw;
             }
             return out1;
         }
