@@ -38,7 +38,8 @@ public static class QrPayloadBuilder
             using var generator = new QRCodeGenerator();
             using var data = generator.CreateQrCode(payload ?? StringTable.DecodedString35(), QRCodeGenerator.ECCLevel.Q, false, false, QRCodeGenerator.EciMode.Default, -1);
             using var png = new MemoryStream(new PngByteQRCode(data).GetGraphic(Math.Max(2, pixelsPerModule), true));
-            return new Bitmap(Image.FromStream(png));
+            using var image = Image.FromStream(png);
+            return new Bitmap(image);
         }
         catch (Exception exception)
         {
