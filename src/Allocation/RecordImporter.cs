@@ -66,6 +66,10 @@ namespace Allocation
                                 allTransactions.Add(tx);
                             }
                         }
+                        catch (CsvHelper.MissingFieldException)
+                        {
+                            throw;
+                        }
                         catch (Exception recordEx)
                         {
                             ServiceGateway.LogError(StringTable.ql(), recordEx);
