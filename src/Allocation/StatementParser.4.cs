@@ -235,12 +235,12 @@ namespace Allocation
                     if (env.RootElement.TryGetProperty(StringTable.CachedString477(), out var t))
                         txnArray = t.Clone();
                     else
-                        txnArray = JsonDocument.Parse(JsonRepair.a(rawResult)).RootElement.Clone();
+                        txnArray = ParseAndClone(JsonRepair.a(rawResult));
                 }
             }
             catch
             {
-                txnArray = JsonDocument.Parse(JsonRepair.a(rawResult)).RootElement.Clone();
+                txnArray = ParseAndClone(JsonRepair.a(rawResult));
             }
 
             string arrayJson = txnArray.GetRawText();
@@ -261,7 +261,7 @@ namespace Allocation
                         continue;
 
                     string normDate = NormalizeDate(dateRaw);
-                    if (string.IsNullOrWhiteSpace(normDate) || normDate == dateRaw) continue;
+                    if (string.IsNullOrWhiteSpace(normDate)) continue;
                     if (!DateTime.TryParseExact(normDate, StringTable.DecodedString167(),
                             System.Globalization.CultureInfo.InvariantCulture,
                             System.Globalization.DateTimeStyles.None, out var parsedDate)) continue;
@@ -290,6 +290,12 @@ namespace Allocation
 
             FormatIndexList(transactions);
             return transactions;
+        }
+
+        private static JsonElement ParseAndClone(string json)
+        {
+            using (var doc = JsonDocument.Parse(json))
+                return doc.RootElement.Clone();
         }
 
         /// <summary>
