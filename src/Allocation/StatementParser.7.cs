@@ -303,8 +303,10 @@ public static partial class StatementParser
 
         if (upper.StartsWith(StringTable.CachedString602()) || upper.StartsWith(StringTable.CachedString603()))
         {
+            if (upper.Length < 4)
+                return null;
             var separator = upper[3];
-            var rest = text[4..].TrimStart(separator);
+            var rest = text.Trim()[4..].TrimStart(separator);
             var dash = rest.IndexOf('-');
             var key = (dash > 0 ? rest[..dash] : rest).Trim();
 
