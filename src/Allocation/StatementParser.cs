@@ -40,7 +40,7 @@ public static partial class StatementParser
                 builder.AppendLine($"--- Page {page.Number} ---");
 
                 // Kelimeleri Y'ye göre sırala (yukarıdan aşağıya), sonra X'e göre (soldan sağa)
-                var words = page.GetWords().OrderBy(word => -word.BoundingBox.Bottom).ThenBy(word => word.BoundingBox.Left).ToList();
+                var words = page.GetWords().OrderBy(word => -Math.Round(word.BoundingBox.Bottom, 0)).ThenBy(word => word.BoundingBox.Left).ToList();
                 double lastLine = Double.MaxValue;
                 double lastRight = 0;
                 foreach (var word in words)
@@ -313,7 +313,7 @@ public static partial class StatementParser
     {
         String longest = "";
 
-        var matches = System.Text.RegularExpressions.Regex.Matches(text, @"\b\d{6,}\b");
+        var matches = System.Text.RegularExpressions.Regex.Matches(text, @"\b\d{" + minLength + @",}\b");
         foreach (System.Text.RegularExpressions.Match match in matches)
         {
             var value = match.Value;
