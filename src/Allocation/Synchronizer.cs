@@ -45,7 +45,7 @@ namespace Allocation
                 snapshot.FileSize(note.FileSize());
                 matched.Add(snapshot);
             }
-            result.Updated(missing.Count);
+            result.Skipped(missing.Count);
             if (missing.Count > 0)
             {
                 AccountClassifier.MarkProcessed(company, missing);
@@ -111,7 +111,7 @@ namespace Allocation
             {
                 AccountClassifier.MarkProcessed(company, confirmed);
             }
-            result.Skipped(confirmed.Count);
+            result.Updated(confirmed.Count);
             result.Failed(matched.Count - confirmed.Count);
             if (confirmed.Count > 0)
             {
