@@ -140,7 +140,7 @@ namespace App.Accounting {
             grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Date", FillWeight = 20 });
             grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Name", FillWeight = 40 });
             grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Amount", FillWeight = 20, DefaultCellStyle = { Alignment = DataGridViewContentAlignment.MiddleRight } });
-            grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Currency", FillWeight = 10 });
+            grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Cost Centre", FillWeight = 10 });
             // A null list yields an empty grid instead of an exception.
             foreach (var item in rows ?? new System.Collections.Generic.List<TaldeTor.Models.BillAllocation>()) {
                 // Amount is turned into text with two decimals and no grouping in the current
