@@ -111,13 +111,16 @@ namespace App.Accounting
                         }
                         else
                         {
-                            double val = PromptForUnitPrice(key);
-                            congTangThem[key] = val;
+                            double? val = PromptForUnitPrice(key);
+                            congTangThem[key] = val ?? 0;
 
-                            LocalDatabase.SaveValue(
-                                "CongTangThem_" + key.ToUpper(),
-                                val.ToString(
-                                    System.Globalization.CultureInfo.InvariantCulture));
+                            if (val.HasValue)
+                            {
+                                LocalDatabase.SaveValue(
+                                    "CongTangThem_" + key.ToUpper(),
+                                    val.Value.ToString(
+                                        System.Globalization.CultureInfo.InvariantCulture));
+                            }
                         }
                     }
                 }
@@ -140,13 +143,13 @@ namespace App.Accounting
             return result;
         }
 
-        private static double PromptForUnitPrice(
+        private static double? PromptForUnitPrice(
             string key)
         {
             if (Application.OpenForms.Count > 0 &&
                 Application.OpenForms[0].InvokeRequired)
             {
-                double res = 0;
+                double? res = null;
 
                 Application.OpenForms[0].Invoke(
                     new Action(() =>
@@ -160,7 +163,7 @@ namespace App.Accounting
             return PromptForUnitPrice_UI(key);
         }
 
-        private static double PromptForUnitPrice_UI(
+        private static double? PromptForUnitPrice_UI(
             string key)
         {
             using (var form = new System.Windows.Forms.Form())
@@ -243,7 +246,7 @@ namespace App.Accounting
                     return NumberParser.ToDouble(textBox.Text);
                 }
 
-                return 0;
+                return null;
             }
         }
 
@@ -1020,11 +1023,11 @@ namespace App.Accounting
                 {
                     numericPart += c;
                 }
-                else if (c == ' ' &&
+                else if ((c == ' ' || char.IsLetter(c)) &&
                          numericPart.Length > 0)
                 {
                     unitKey = rawValue
-                        .Substring(i + 1)
+                        .Substring(i)
                         .Trim();
 
                     break;
