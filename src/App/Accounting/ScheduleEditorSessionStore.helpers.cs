@@ -74,7 +74,7 @@ namespace App.Accounting
                 }
                 else if (_lastPeriod.HasValue)
                 {
-                    number = GetSequenceStart(occurrence) + _dates.Count(issued => issued >= period);
+                    number = GetSequenceStart(occurrence) + _dates.Count(issued => issued >= period && GetAdjustedDate(_item, issued) == period);
                 }
                 else
                 {
