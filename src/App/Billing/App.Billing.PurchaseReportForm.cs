@@ -232,7 +232,7 @@ namespace App.Billing
             string company = SqliteStore.GetValue(Messages.J()) ?? Messages.s();
             // Rows from another company are dropped so its list is never shown under the new
             // company while the new fetch runs.
-            if (!string.Equals(company, _company, StringComparison.Ordinal)) { _rows = null; _loadError = null; }
+            if (!string.Equals(company, _company, StringComparison.Ordinal)) { _rows = null; _loadError = null; _partyBills.Clear(); }
             _company = company;
             _available = RemoteApi.HasCredentials();
             // Without credentials nothing is loaded; the page only refreshes, and OnTimerTick
@@ -570,7 +570,7 @@ namespace App.Billing
                 }
                 Refresh();
                 // Details are filled only when _rows is the array this fetch returned.
-                if (_rows != null && ReferenceEquals(_rows, t.Result.Item1)) StartDetailFill(company, generation, _rows);
+                if (_rows != null && t.Status == TaskStatus.RanToCompletion && ReferenceEquals(_rows, t.Result.Item1)) StartDetailFill(company, generation, _rows);
             }));
         }
 
