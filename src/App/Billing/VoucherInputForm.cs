@@ -474,6 +474,7 @@ public sealed class VoucherInputForm : BridgeControl
     {
         if (disposing)
         {
+            Application.ApplicationExit -= OnApplicationExit;
             saveTimer.Stop();
             if (isDirty)
             {
