@@ -181,9 +181,8 @@ namespace Bridge
             if (msg == Messages.KindKey()
                 && para.StartsWith(Messages.PromptPrefix(), StringComparison.Ordinal))
             {
-                // The answer must split into exactly three parts, so an answer containing a colon
-                // is not delivered and its callback stays registered.
-                var parts = para.Split(':');
+                // Only the first two colons separate, so the answer itself may contain colons.
+                var parts = para.Split(new[] { ':' }, 3);
                 // Remove takes the callback out, so a repeated answer for the same id finds
                 // nothing and is ignored.
                 if (parts.Length == 3 && int.TryParse(parts[1], out int id)
