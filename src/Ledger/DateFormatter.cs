@@ -10,7 +10,7 @@ namespace Ledger
         {
             if (string.IsNullOrWhiteSpace(text)) return null;
             if (!DateTime.TryParseExact(text.Trim(), AcceptedFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsed) && !DateTime.TryParse(text.Trim(), CultureInfo.InvariantCulture, DateTimeStyles.None, out parsed)) return null;
-            return DateTime.SpecifyKind(parsed, DateTimeKind.Utc).ToLocalTime();
+            return parsed.Kind == DateTimeKind.Local ? parsed : DateTime.SpecifyKind(parsed, DateTimeKind.Utc).ToLocalTime();
         }
 
         public static string FormatDate(string text, string format = "yyyy-MM-dd HH:mm:ss")
