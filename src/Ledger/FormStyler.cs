@@ -885,6 +885,7 @@ namespace Ledger
                 dialog.ShowDialog();
             }
             dialog.Dispose();
+            iconLabel.Font.Dispose();
         }
 
         /// <summary>
