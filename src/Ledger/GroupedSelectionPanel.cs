@@ -303,7 +303,7 @@ public class GroupedSelectionPanel : UserControl
             return;
         }
 
-        if (expandedGroups.Contains(hpTag.Key))
+        if (IsExpanded(hpTag.Key))
         {
             expandedGroups.Remove(hpTag.Key);
             filterExpandedGroups.Remove(hpTag.Key);
