@@ -132,6 +132,7 @@ namespace Ledger
             var filePath = LocalDatabase.ReadValue(StringTable.DecodedString16());
             entries = LedgerQueries.GetStockRecords(filePath);
             records = LedgerQueries.GetClosingRecords(filePath);
+            if (sortColumn >= 0) SortEntries();
 
             // Сумма операций по каждому счёту с учётом знака
             var recordTotals = new System.Collections.Generic.Dictionary<string, double>(System.StringComparer.OrdinalIgnoreCase);
