@@ -34,12 +34,20 @@ namespace Ledger
         public static SqliteConnection OpenConnection()
         {
             var conn = new SqliteConnection(connectionString);
-            conn.Open();
-
-            using (var cmd = conn.CreateCommand())
+            try
             {
-                cmd.CommandText = StringTable.aol();
-                cmd.ExecuteNonQuery();
+                conn.Open();
+
+                using (var cmd = conn.CreateCommand())
+                {
+                    cmd.CommandText = StringTable.aol();
+                    cmd.ExecuteNonQuery();
+                }
+            }
+            catch
+            {
+                conn.Dispose();
+                throw;
             }
 
             return conn;
