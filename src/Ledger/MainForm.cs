@@ -965,6 +965,8 @@ namespace Ledger
         public void ShowStatusPage(string message)
         {
             isInitialized = false;
+            foreach (var cached in _panelCache.Values)
+                cached.Dispose();
             _panelCache.Clear();
             if (_startupBlocker != null)
             {
