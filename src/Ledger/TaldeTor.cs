@@ -234,7 +234,7 @@ namespace Ledger {
         foreach (var name in VoucherLookup.ListVoucherNames(scope, kind))
           combo.Items.Add(name);
         var index = combo.Items.IndexOf(VoucherLookup.ResolveVoucherName(KindDisplayName(kind), kind, scope));
-        combo.SelectedIndex = index >= 0 ? index : 0;
+        combo.SelectedIndex = index >= 0 ? index : combo.Items.Count > 0 ? 0 : -1;
         Controls.Add(combo);
         selections.Add((KindDisplayName(kind), combo));
         top += 38;
