@@ -220,6 +220,7 @@ public static partial class CacheStore
                     // Renames are collected first, inside the same transaction, so they are read
                     // from the stored rows before this import's statements touch them.
                     var renames = CollectKeyPairs(conn, tx, entryKey, entries);
+                    var applied = new List<(string Param, string Deger, int Affected)>();
 
                     using (var cmd = conn.CreateCommand())
                     {
@@ -263,15 +264,13 @@ public static partial class CacheStore
                         var oldParam = cmd.Parameters.Add(Resources.Messages.aIY(), SqliteType.Text);
                         var newParam = cmd.Parameters.Add(Resources.Messages.aIy(), SqliteType.Text);
                         // Each pair's affected row count is recorded, including 0. MarkUpdated is
-                        // called only when at least one row changed, and it runs before Commit.
+                        // called only when at least one row changed, and it runs after Commit.
                         foreach (var (oldName, newName) in renames)
                         {
                             oldParam.Value = oldName;
                             newParam.Value = newName;
                             int affected = cmd.ExecuteNonQuery();
-                            if (affected > 0)
-                                MarkUpdated(entryKey);
-                            updated.Add((oldName, newName, affected));
+                            applied.Add((oldName, newName, affected));
                         }
                     }
 
@@ -293,6 +292,9 @@ public static partial class CacheStore
                     }
 
                     tx.Commit();
+                    updated.AddRange(applied);
+                    if (applied.Any(a => a.Affected > 0))
+                        MarkUpdated(entryKey);
                 }
 
                 // Total comes from CountStoredPages, called after Commit, while Recognized is
