@@ -117,7 +117,7 @@ namespace Reconciliation
          if (string.IsNullOrWhiteSpace(key) || !value.HasValue)
             return;
 
-            SqliteStore.SetValue(BuildStorageKey(key, company), value.Value.ToString(Messages.Bs()));
+            SqliteStore.SetValue(BuildStorageKey(key, company), value.Value.ToString(Messages.Bs(), CultureInfo.InvariantCulture));
       }
 
         /// <summary>
@@ -161,14 +161,14 @@ namespace Reconciliation
 
             // SetSetting gets no company here, so these go to the active company's scoped keys.
             // The combined start is the earlier of the two sides, and every end is today.
-            SettingStore.SetSetting(Messages.agk(), snapshotFrom.ToString(Messages.Bs()));
-            SettingStore.SetSetting(Messages.agL(), today.ToString(Messages.Bs()));
-            SettingStore.SetSetting(Messages.agl(), currentFrom.ToString(Messages.Bs()));
-            SettingStore.SetSetting(Messages.agM(), today.ToString(Messages.Bs()));
-            SettingStore.SetSetting(Messages.agm(), snapshotFrom <= currentFrom ? snapshotFrom.ToString(Messages.Bs()) : currentFrom.ToString(Messages.Bs()));
-            SettingStore.SetSetting(Messages.agN(), today.ToString(Messages.Bs()));
-            SettingStore.SetSetting(Messages.agn(), storedSnapshotFrom?.ToString(Messages.Bs()) ?? Messages.s());
-            SettingStore.SetSetting(Messages.agO(), storedCurrentFrom?.ToString(Messages.Bs()) ?? Messages.s());
+            SettingStore.SetSetting(Messages.agk(), snapshotFrom.ToString(Messages.Bs(), CultureInfo.InvariantCulture));
+            SettingStore.SetSetting(Messages.agL(), today.ToString(Messages.Bs(), CultureInfo.InvariantCulture));
+            SettingStore.SetSetting(Messages.agl(), currentFrom.ToString(Messages.Bs(), CultureInfo.InvariantCulture));
+            SettingStore.SetSetting(Messages.agM(), today.ToString(Messages.Bs(), CultureInfo.InvariantCulture));
+            SettingStore.SetSetting(Messages.agm(), snapshotFrom <= currentFrom ? snapshotFrom.ToString(Messages.Bs(), CultureInfo.InvariantCulture) : currentFrom.ToString(Messages.Bs(), CultureInfo.InvariantCulture));
+            SettingStore.SetSetting(Messages.agN(), today.ToString(Messages.Bs(), CultureInfo.InvariantCulture));
+            SettingStore.SetSetting(Messages.agn(), storedSnapshotFrom?.ToString(Messages.Bs(), CultureInfo.InvariantCulture) ?? Messages.s());
+            SettingStore.SetSetting(Messages.agO(), storedCurrentFrom?.ToString(Messages.Bs(), CultureInfo.InvariantCulture) ?? Messages.s());
 
             // Only dates actually found are written back, because StoreDate skips null values.
             StoreDate(snapshotCompany, storedSnapshotFrom, company);
@@ -202,9 +202,9 @@ namespace Reconciliation
             {
                if (!row.Value.HasValue)
                   continue;
-               if (!string.IsNullOrWhiteSpace(snapshotCompany) && row.Name.Equals(snapshotCompany.Trim(), StringComparison.OrdinalIgnoreCase))
+               if (!string.IsNullOrWhiteSpace(snapshotCompany) && row.Name.Trim().Equals(snapshotCompany.Trim(), StringComparison.OrdinalIgnoreCase))
                   stored[snapshotCompany] = row.Value;
-               else if (!string.IsNullOrWhiteSpace(currentCompany) && row.Name.Equals(currentCompany.Trim(), StringComparison.OrdinalIgnoreCase))
+               else if (!string.IsNullOrWhiteSpace(currentCompany) && row.Name.Trim().Equals(currentCompany.Trim(), StringComparison.OrdinalIgnoreCase))
                   stored[currentCompany] = row.Value;
             }
          }
