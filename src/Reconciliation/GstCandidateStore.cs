@@ -79,7 +79,7 @@ public static class GstCandidateStore
     public static List<string> AddUniqueFirst(List<string> names, string expectedName)
     {
         List<string> result = new(names ?? new List<string>());
-        if (!string.IsNullOrWhiteSpace(expectedName) && !result.Any(name => string.Equals(name, expectedName, StringComparison.OrdinalIgnoreCase)))
+        if (!string.IsNullOrWhiteSpace(expectedName) && !result.Any(name => string.Equals(name, expectedName.Trim(), StringComparison.OrdinalIgnoreCase)))
             result.Insert(0, expectedName.Trim());
         return result;
     }
