@@ -2471,7 +2471,7 @@ namespace Reconciliation
                     string targetName = Compact(bill.C());
                     // Bills whose compacted text is under 20 characters are not tried in this
                     // pass.
-                    if (targetName.Length < 20) continue;
+                    if (targetName.Length < 20) { shortNameCandidates.Add(bill); continue; }
 
                     string partyKey = NormalizeKey(bill.e());
                     // FirstOrDefault on a tuple list returns a default tuple when nothing fits, so
