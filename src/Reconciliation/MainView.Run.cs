@@ -630,11 +630,25 @@ namespace Reconciliation
                     if (!string.IsNullOrEmpty(text8))
                     {
                         result.Messages2.Add(Messages.oj() + text8);
+                        if (flag6 && pending)
+                        {
+                            lock (PendingRanges)
+                            {
+                                PendingRanges.Add(company);
+                            }
+                        }
                     }
                 }
                 catch (RetryExhaustedException)
                 {
                     result.Messages2.Add(Messages.oK());
+                    if (flag6 && pending)
+                    {
+                        lock (PendingRanges)
+                        {
+                            PendingRanges.Add(company);
+                        }
+                    }
                 }
                 cancellationToken.ThrowIfCancellationRequested();
             }
