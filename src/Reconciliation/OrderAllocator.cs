@@ -244,7 +244,7 @@ public static class OrderAllocator
             leftover.c(0d);
             leftover.d(0d);
             leftover.E(0d);
-            leftover.e(0d);
+            leftover.e(Round(remaining * bill.E()));
             leftover.D(bill.j());
             leftover.d(bill.K());
             leftover.E(bill.k());
