@@ -40,7 +40,8 @@ public static class QrPayloadBuilder
             using QRCodeGenerator gen = new();
             using QRCodeData data = gen.CreateQrCode(payload ?? Resources.Messages.EmptyValue(), QRCodeGenerator.ECCLevel.Q, false, false, QRCodeGenerator.EciMode.Default, -1);
             using MemoryStream ms = new(new PngByteQRCode(data).GetGraphic(Math.Max(2, pixelsPerModule), true));
-            return new System.Drawing.Bitmap(System.Drawing.Image.FromStream(ms));
+            using System.Drawing.Image decoded = System.Drawing.Image.FromStream(ms);
+            return new System.Drawing.Bitmap(decoded);
         }
         catch (Exception ex) { PageFetcher.LogError(Resources.Messages.QrGenerationTask(), ex); return null!; }
     }
