@@ -31,8 +31,8 @@ namespace Reconciliation
                     // key test keeps key rows out as both donors and targets.
                     if (HasOverlap(groups[i]) && !HasFlaggedBay(groups[i]) && !MatchesKey(groups[i]))
                     {
-                        // The scans give up at a key row. In that case the index ends on a row
-                        // with no flagged bay, so the distance below becomes double.MaxValue.
+                        // The scans give up at a key row. In that case the distance on that side
+                        // below becomes double.MaxValue.
                         int above = i - 1;
                         int below = i + 1;
 
@@ -52,8 +52,8 @@ namespace Reconciliation
                         // The subtraction order makes both distances non-negative when Total falls
                         // as the index rises. double.MaxValue stands for no flagged row found on
                         // that side.
-                        double distanceAbove = above >= 0 && HasFlaggedBay(groups[above]) ? groups[above].Total - groups[i].Total : double.MaxValue;
-                        double distanceBelow = below < groups.Count && HasFlaggedBay(groups[below]) ? groups[i].Total - groups[below].Total : double.MaxValue;
+                        double distanceAbove = above >= 0 && HasFlaggedBay(groups[above]) && !MatchesKey(groups[above]) ? groups[above].Total - groups[i].Total : double.MaxValue;
+                        double distanceBelow = below < groups.Count && HasFlaggedBay(groups[below]) && !MatchesKey(groups[below]) ? groups[i].Total - groups[below].Total : double.MaxValue;
 
                         // Nothing moves on an exact tie. This includes the case where neither side
                         // found a flagged row and both distances are double.MaxValue.
