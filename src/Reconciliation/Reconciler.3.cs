@@ -516,7 +516,10 @@ namespace Reconciliation
                     builder.Context.SplitGroups(builder.Groups);
                     builder.Indices = Enumerable.Range(0, builder.Groups.Count).Where(builder.IsAlignedIndex).ToList();
                     if (builder.Indices.Count == 0)
+                    {
+                        carryOver = null;
                         continue;
+                    }
 
                     // Spacing is measured between non-isolated rows from the first anchor to the
                     // last. Gaps of 0.5 or less are ignored, and the rest are rounded to 0.1.
