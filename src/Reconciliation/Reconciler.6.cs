@@ -747,13 +747,15 @@ public static partial class Reconciler
             else
             {
                 string bm = CompletionService.ExtractJson(bh);
-                bi = JsonDocument.Parse(bm).RootElement.Clone();
+                using JsonDocument bo = JsonDocument.Parse(bm);
+                bi = bo.RootElement.Clone();
             }
         }
         catch
         {
             string bn = CompletionService.ExtractJson(bh);
-            bi = JsonDocument.Parse(bn).RootElement.Clone();
+            using JsonDocument bo = JsonDocument.Parse(bn);
+            bi = bo.RootElement.Clone();
         }
 
         string bj = bi.GetRawText();
@@ -776,10 +778,9 @@ public static partial class Reconciler
                 if (Regex.IsMatch(bo.Trim(), Resources.Messages.InvalidDatePattern())) continue;
 
                 string bu = NormalizeDate(bo);
-                // A row is kept only when NormalizeDate returns non-blank text that differs from
-                // the raw date, and that text parses in the resource date format with a year from
-                // 2000 to 2035.
-                if (string.IsNullOrWhiteSpace(bu) || bu == bo) continue;
+                // A row is kept only when NormalizeDate returns non-blank text that parses in the
+                // resource date format with a year from 2000 to 2035.
+                if (string.IsNullOrWhiteSpace(bu)) continue;
 
                 bool bv = DateTime.TryParseExact(bu, Resources.Messages.DateFormat(),
                     CultureInfo.InvariantCulture, DateTimeStyles.None,
