@@ -235,7 +235,6 @@ namespace Reconciliation
                     // Messages.BU() format and its year falls between 2000 and 2035; this drops
                     // balance lines, totals and wrapped narration rows.
                     bool isDate = !string.IsNullOrWhiteSpace(normalized)
-                        && normalized != raw
                         && DateTime.TryParseExact(normalized, Messages.BU(), CultureInfo.InvariantCulture, DateTimeStyles.None, out date)
                         && date.Year >= 2000
                         && date.Year <= 2035;
