@@ -43,7 +43,7 @@ namespace Reconciliation
                     using var command = connection.CreateCommand();
                     // The number placed into the query text is 20 when the group is non-empty and
                     // 60 otherwise.
-                    command.CommandText = $"{Resources.Messages.aAr()}{(group.Length > 0 ? 20 : 60)}{Resources.Messages.aAS()}";
+                    command.CommandText = $"{Resources.Messages.aAr()}{(group?.Length > 0 ? 20 : 60)}{Resources.Messages.aAS()}";
                     command.Parameters.AddWithValue(Resources.Messages.RF(), companyId);
                     command.Parameters.AddWithValue(Resources.Messages.Sb(), group ?? Resources.Messages.s());
                     var entries = new List<(string Key, string Text, List<(string Name, double Value)> Items)>();
