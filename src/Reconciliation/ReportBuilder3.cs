@@ -1150,7 +1150,7 @@ namespace Reconciliation
         internal sealed class LookupResult
         {
             /// <summary>
-            /// Every flag stays false when the database lookup fails or finds no row.
+            /// Every flag stays false when the database lookup finds no row.
             /// </summary>
             public bool Exists, IsActive, IsRenamed, IsRetired;
             public string CanonicalName = Messages.s();
@@ -1229,9 +1229,10 @@ namespace Reconciliation
                 }
                 catch (Exception ex)
                 {
-                    // On failure only the error is logged. Exists and CanonicalName still come
-                    // from the name set, and the flags stay false.
+                    // On failure the error is logged and passed on, so no result is returned
+                    // with unread flags.
                     PageFetcher.LogError(Messages.Bip(), ex);
+                    throw;
                 }
                 return result;
             }
