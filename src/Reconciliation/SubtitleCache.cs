@@ -185,9 +185,9 @@ public static class SubtitleCache
                 string? matched = account.Length > 0 && knownLedgers!.Contains(account)
                     ? knownLedgers.First(x => string.Equals(x, account, StringComparison.OrdinalIgnoreCase))
                     : null;
-                // This counter counts rows whose account matched a known ledger; the total is
+                // This counter counts rows whose account did not match a known ledger; the total is
                 // reported in the result comment.
-                if (matched is not null)
+                if (account.Length > 0 && matched is null)
                     mismatches++;
                 LedgerEntry entry = new();
                 entry.SetCompany(company);
@@ -554,7 +554,7 @@ public static class SubtitleCache
             if (firstMessage.Length > 160)
                 firstMessage = firstMessage.Substring(0, 157).TrimEnd() + "...";
             result.Comment = (overrideNote is not null ? overrideNote + "  " : string.Empty)
-                             + imported + " voucher(s) imported into ledger " + fileName + " from parsed PDF."
+                             + imported + " voucher(s) imported into ledger " + ledger + " from " + fileName
                              + (skipped > 0 ? ", " + skipped + " vouchers skipped as duplicates" : string.Empty)
                              + (localDuplicates > 0 ? ", " + localDuplicates + " local duplicates skipped" : string.Empty)
                              + "."
