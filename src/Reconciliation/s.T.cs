@@ -469,9 +469,14 @@ namespace Reconciliation
                         // With a voucher of 1500.00 and items of 1000.00 and 300.00, the remainder
                         // is 200.00. It becomes a Messages.nw() bill named partyName, or a
                         // Messages.cf() allocation with no name when partyName is empty. A
-                        // remainder not above the tolerance, including a negative one, adds
-                        // nothing.
+                        // remainder within the tolerance adds nothing, and one below minus the
+                        // tolerance rejects the record.
                         double remainder = DecimalSettings.RoundAmount(voucherAmount - allocated, decimalPlaces);
+                        if (remainder < -tolerance)
+                        {
+                            errorMessage = "Bill allocations for " + ledgerName + " exceed the voucher amount of " + voucherAmount.ToString(Messages.bD(), CultureInfo.InvariantCulture) + ".";
+                            return null;
+                        }
                         if (remainder > tolerance)
                         {
                             BillAllocation remainderAllocation = new BillAllocation();
@@ -667,11 +672,11 @@ namespace Reconciliation
             // A blank voucher number or reference leaves its element out entirely rather than
             // writing an empty one.
             string numberXml = string.IsNullOrWhiteSpace(voucherNumber) ? Messages.s() : Messages.hq() + ColumnFormatter.EscapeXml(voucherNumber) + Messages.hR();
-            string referenceDateXml = referenceDate.HasValue ? Messages.uE() + referenceDate.Value.ToString(Messages.BU()) + Messages.ue() : Messages.s();
+            string referenceDateXml = referenceDate.HasValue ? Messages.uE() + referenceDate.Value.ToString(Messages.BU(), CultureInfo.InvariantCulture) + Messages.ue() : Messages.s();
             string referenceXml = string.IsNullOrWhiteSpace(reference) ? Messages.s() : Messages.QV() + ColumnFormatter.EscapeXml(reference.Trim()) + Messages.Qv();
 
             return Messages.hT() + escapedType
-                + Messages.ht() + voucherDate.ToString(Messages.BU())
+                + Messages.ht() + voucherDate.ToString(Messages.BU(), CultureInfo.InvariantCulture)
                 + Messages.uF() + referenceDateXml
                 + Messages.uf() + ColumnFormatter.EscapeXml(narration ?? Messages.s())
                 + Messages.hu() + escapedType
