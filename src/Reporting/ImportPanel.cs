@@ -831,14 +831,14 @@ namespace Reporting
         }
 
         /// <summary>
-        /// While includeHidden is true, entries with an excluded marker never match. A blank search
+        /// While includeHidden is false, entries with an excluded marker never match. A blank search
         /// matches everything else. Otherwise the description or the label is checked by text, and
         /// then, if the search parses as an amount, the debit or credit is checked.
         /// </summary>
         private bool MatchesSearch(LedgerEntry entry)
         {
             string marker = entry.Marker() ?? Messages.Empty();
-            if (includeHidden && IsExcludedKey(marker))
+            if (!includeHidden && IsExcludedKey(marker))
                 return false;
 
             string search = lastSource.Trim();
