@@ -1403,6 +1403,7 @@ public sealed class ListenerForm : BridgeControl
         }
         catch (OperationCanceledException)
         {
+            _busySince = default;
             UpdateSummary();
             return false;
         }
@@ -1425,7 +1426,7 @@ public sealed class ListenerForm : BridgeControl
     {
         if (!busy)
             AutoSync.ReleaseLock();
-        if (busy && !_waitingForLock)
+        if (busy && _busySince == default)
             _busySince = DateTime.UtcNow;
         if (!busy)
             _busySince = default;
@@ -1529,7 +1530,7 @@ public sealed class ListenerForm : BridgeControl
                     failedPeriods += failed.Count;
                     // Only the first line of the first failure's Note goes into the summary, with
                     // its trailing dots trimmed.
-                    notes.Add(target.Name + Messages.Bxo() + CacheStore.JoinPeriodLabels(failed) + Messages.iE() + failed[0].Note.Split('\n')[0].TrimEnd('.') + Messages.Ou());
+                    notes.Add(target.Name + Messages.Bxo() + CacheStore.JoinPeriodLabels(failed) + Messages.iE() + (failed[0].Note ?? Messages.s()).Split('\n')[0].TrimEnd('.') + Messages.Ou());
                 }
                 doneMonths += target.Months;
                 rowsSeen += targetSeen;
