@@ -74,6 +74,7 @@ public sealed class UsagePanel : BridgeControl
     /// failed forced build is retried on later checks.
     /// </summary>
     private bool forceRefresh;
+    private int forceRequest;
     private DateTime lastOverviewTime = DateTime.MinValue;
     private string currentCompany = Resources.Messages.s();
     private string? overviewJson;
@@ -310,6 +311,7 @@ public sealed class UsagePanel : BridgeControl
         // Cleared again by either posted delegate, but only if the company is still current.
         isLoading = true;
         Refresh();
+        int num = forceRequest;
         Task.Run(delegate
         {
             try
@@ -335,7 +337,12 @@ public sealed class UsagePanel : BridgeControl
                         // tuple was read before the build started, so data written during the
                         // build still shows as a change on the next check.
                         lastMarks = tuple;
-                        forceRefresh = false;
+                        forceRefresh = num != forceRequest;
+                    }
+
+                    if (num != forceRequest)
+                    {
+                        lastReportTime = DateTime.MinValue;
                     }
                 });
             }
@@ -370,6 +377,7 @@ public sealed class UsagePanel : BridgeControl
             // A MinValue time passes every age threshold, including the 20-second one.
             lastReportTime = DateTime.MinValue;
             forceRefresh = true;
+            forceRequest++;
             // When hidden, forceRefresh stays set, so the first visible timer check rebuilds.
             if (Visible)
             {
