@@ -95,7 +95,7 @@ public static partial class BillAllocator
         {
             // On a miss ledgerCode stays null, and CodeResolver receives no ledger hint for that
             // bill.
-            codes.TryGetValue(bill.Name().Trim(), out string ledgerCode);
+            codes.TryGetValue((bill.Name() ?? Messages.Empty()).Trim(), out string ledgerCode);
             bill.SetClassification(CodeResolver.Resolve(bill.Classification(), bill.Name(), ledgerCode, company).Value());
         }
     }
