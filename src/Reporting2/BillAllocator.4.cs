@@ -372,6 +372,7 @@ namespace Reporting2
                     }
                 }
                 if(freeDate == null){
+                    counter--;
                     billTotal = 0.0;
                     return false;
                 }
