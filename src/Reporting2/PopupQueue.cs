@@ -42,6 +42,11 @@ public static class PopupQueue {
     /// Set to 1 while a Refresh is running and 0 otherwise, and changed only through Interlocked.
     /// </summary>
     private static int refreshing;
+    /// <summary>
+    /// Counts events dropped from the front of the log by the cap since the last Refresh loaded
+    /// it, and is read and changed only under Sync.
+    /// </summary>
+    private static int trimmedEvents;
     public sealed class PopupEntry {
         public long Key;
         public string Url = Resources.Messages.s(), Title = Resources.Messages.s(), Label = Resources.Messages.s(), Campaign = Resources.Messages.s();
@@ -67,6 +72,7 @@ public static class PopupQueue {
             JsonArray events;
             lock (Sync) {
                 events = LoadEvents();
+                trimmedEvents = 0;
             }
             // Records how many events were sent, so that only those are dropped afterwards and
             // events appended during the request are kept.
@@ -123,7 +129,7 @@ public static class PopupQueue {
                 JsonArray remaining = new();
                 // If 5 events were sent and 2 were appended while waiting, current holds 7 and
                 // indices 5 and 6 are kept.
-                for (int index = reported; index < current.Count; index++) {
+                for (int index = Math.Max(0, reported - trimmedEvents); index < current.Count; index++) {
                     remaining.Add(current[index]?.DeepClone());
                 }
                 WebHost.SqliteStore.SetValue(Resources.Messages.arI(), remaining.ToJsonString());
@@ -255,6 +261,7 @@ public static class PopupQueue {
         // Caps the log at 40 events by dropping the oldest one before appending.
         if (events.Count >= 40) {
             events.RemoveAt(0);
+            trimmedEvents++;
         }
         events.Add(new JsonObject {
             [Resources.Messages.am()] = entry.Key,
