@@ -1120,12 +1120,12 @@ namespace Reporting2
         }
 
         /// <summary>
-        /// Stock summary request for from to to; the dates use the BU() format in the current
+        /// Stock summary request for from to to; the dates use the BU() format in the invariant
         /// culture.
         /// </summary>
         private static string BuildStockSummaryRequest(string company, DateTime from, DateTime to)
         {
-            return Resources.Messages.akP() + ColumnFormatter.C(company) + Resources.Messages.JC() + from.ToString(Resources.Messages.BU()) + Resources.Messages.Jc() + to.ToString(Resources.Messages.BU()) + Resources.Messages.ayM();
+            return Resources.Messages.akP() + ColumnFormatter.C(company) + Resources.Messages.JC() + from.ToString(Resources.Messages.BU(), CultureInfo.InvariantCulture) + Resources.Messages.Jc() + to.ToString(Resources.Messages.BU(), CultureInfo.InvariantCulture) + Resources.Messages.ayM();
         }
 
         /// <summary>
@@ -1133,7 +1133,7 @@ namespace Reporting2
         /// </summary>
         private static string BuildBatchRequest(string company, DateTime date)
         {
-            return Resources.Messages.aym() + ColumnFormatter.C(company) + Resources.Messages.JC() + date.ToString(Resources.Messages.BU()) + Resources.Messages.Jc() + date.ToString(Resources.Messages.BU()) + Resources.Messages.ayN();
+            return Resources.Messages.aym() + ColumnFormatter.C(company) + Resources.Messages.JC() + date.ToString(Resources.Messages.BU(), CultureInfo.InvariantCulture) + Resources.Messages.Jc() + date.ToString(Resources.Messages.BU(), CultureInfo.InvariantCulture) + Resources.Messages.ayN();
         }
 
         /// <summary>
