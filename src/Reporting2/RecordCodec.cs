@@ -818,12 +818,12 @@ public static class RecordCodec {
             // In the same period under the same revision object, the number continues from the
             // last one. After moving periods, the number is recounted from the base, plus the
             // stored occurrences from the new floor up to the date, plus this session's earlier
-            // issues on or after the floor. The first call of the session gets its start from
+            // issues that fall in the same period. The first call of the session gets its start from
             // StartNumber.
             if (currentFloor.HasValue && currentFloor.Value == floor && ReferenceEquals(currentRevision, revision)) {
                 number = currentNumber + 1;
             } else if (currentFloor.HasValue) {
-                number = BaseSequence(revision) + CountOccurrences(floor, date) + issuedDates.Count(d => d >= floor);
+                number = BaseSequence(revision) + CountOccurrences(floor, date) + issuedDates.Count(d => ResolveDate(registration!, d) == floor);
             } else {
                 number = StartNumber(floor, revision, date);
             }
