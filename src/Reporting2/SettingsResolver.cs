@@ -193,7 +193,7 @@ namespace Reporting2 {
 
 	private static string BuildRequestXml(string source, string firstKey, string secondKey, string startText, string endText)
 	{
-		return $"{Messages.aoF()}{ColumnFormatter.C(source)}{Messages.aof()}{ColumnFormatter.C(firstKey)}{Messages.aoG()}{ColumnFormatter.C(secondKey)}{Messages.aog()}{startText}{Messages.alf()}{endText}{Messages.aoH()}";
+		return $"{Messages.aoF()}{ColumnFormatter.C(source)}{Messages.aof()}{ColumnFormatter.C(firstKey)}{Messages.aoG()}{ColumnFormatter.C(secondKey)}{Messages.aog()}{ColumnFormatter.C(startText)}{Messages.alf()}{ColumnFormatter.C(endText)}{Messages.aoH()}";
 	}
 
 	private static Dictionary<string, string> ParseResponse(string response)
