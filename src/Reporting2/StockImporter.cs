@@ -377,7 +377,7 @@ public static class StockImporter
 				GstApplicable = ColumnFormatter.ChildText(item2, "Stock.DebugMessage019".GetLocalization()),
 				GstTaxability = ColumnFormatter.ChildText(item2, "Stock.DebugMessage020".GetLocalization()),
 				HsnCode = text4,
-				ReorderLevel = (reorderLevelByStockName.TryGetValue(text4, out var value2) ? new int?(value2) : null),
+				ReorderLevel = (reorderLevelByStockName.TryGetValue(text2, out var value2) ? new int?(value2) : null),
 				ClosingQuantity = ParseQuantity(text),
 				ClosingRate = ParseQuantity(ColumnFormatter.ChildText(item2, "Stock.DebugMessage074".GetLocalization())),
 				ClosingValue = ParseQuantity(ColumnFormatter.ChildText(item2, "Stock.DebugMessage075".GetLocalization())),
