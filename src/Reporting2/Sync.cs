@@ -369,10 +369,11 @@ namespace Reporting2
             }
             catch
             {
+                return new global::System.Collections.Generic.HashSet<global::System.String>(names, global::System.StringComparer.OrdinalIgnoreCase);
             }
 
             // Any exception from LedgerStore is swallowed. Whatever names were gathered before it,
-            // possibly none, are then cached for the full lifetime like a normal result.
+            // possibly none, are then returned without being cached.
             lock (cacheLock)
             {
                 cachedCompany = key;
