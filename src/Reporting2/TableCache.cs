@@ -321,6 +321,9 @@ namespace Reporting2
                 if (payload.Length > MaxInputBytes)
                     payload = EncryptPayload(Compress(SerializePages(masked, summary, source, level, seed, difference ?? Messages.avo(), false)));
 
+                if (payload.Length > MaxInputBytes)
+                    throw new InvalidOperationException(Messages.avP());
+
                 // On this route SkippedRows carries the page count and RowCount carries the total
                 // word count.
                 return new PackedResult
