@@ -119,9 +119,9 @@ public static class DateParser
             return null;
         }
 
-        // Whatever kind the parse produced, the value is relabelled UTC and converted to local
-        // time; on a machine at UTC+5:30 a parsed 10:00 becomes 15:30.
-        return System.DateTime.SpecifyKind(result, System.DateTimeKind.Utc)
+        // A value the parse already made local is kept; any other is relabelled UTC and converted
+        // to local time; on a machine at UTC+5:30 a parsed 10:00 becomes 15:30.
+        return result.Kind == System.DateTimeKind.Local ? result : System.DateTime.SpecifyKind(result, System.DateTimeKind.Utc)
             .ToLocalTime();
     }
 
