@@ -857,6 +857,7 @@ public class MainForm : Form
         // Puts the window back into pre-startup mode: ShowView again routes to pairing, and the
         // emptied cache makes later views get built again.
         startupCompleted = false;
+        foreach (Control control in views.Values) control.Dispose();
         views.Clear();
         pairingPanel ??= new PairingPanel(StartPairing);
         // Puts the panel into its error state with the given message before it is shown.
