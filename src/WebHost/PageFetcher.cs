@@ -313,6 +313,7 @@ public static class PageFetcher
                 System.Net.Http.StringContent content = new(request, System.Text.Encoding.Unicode, Resources.Messages.BHp());
                 using System.Threading.CancellationTokenSource cts = new(timeout);
                 System.Net.Http.HttpResponseMessage httpResponseMessage = httpClient.PostAsync(BaseUrl, content, cts.Token).Result;
+                httpResponseMessage.EnsureSuccessStatusCode();
                 byte[] buf = httpResponseMessage.Content.ReadAsByteArrayAsync(cts.Token).Result;
                 // The reply is decoded as UTF-16 when the BHQ header equals the Ef value or the
                 // charset contains the BHq text; otherwise as UTF-8.
