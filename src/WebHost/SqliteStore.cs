@@ -58,13 +58,18 @@ namespace WebHost {
 		/// </summary>
 		public static SqliteConnection OpenConnection() {
 			SqliteConnection connection = new SqliteConnection(connectionString);
-			connection.Open();
+			try {
+				connection.Open();
 
-			// The setup command is disposed at once, but its effect stays with the open connection
-			// it ran on.
-			using (SqliteCommand command = connection.CreateCommand()) {
-				command.CommandText = Resources.Messages.BfJ();
-				command.ExecuteNonQuery();
+				// The setup command is disposed at once, but its effect stays with the open connection
+				// it ran on.
+				using (SqliteCommand command = connection.CreateCommand()) {
+					command.CommandText = Resources.Messages.BfJ();
+					command.ExecuteNonQuery();
+				}
+			} catch {
+				connection.Dispose();
+				throw;
 			}
 
 			return connection;
