@@ -162,7 +162,7 @@ namespace Allocation {
                     StateTax = 0.0,
                     Penalty = 0.0,
                     Interest = 0.0,
-                    Tax = 0.0,
+                    Tax = RoundMoney(remaining * detail.Price),
                     Currency = detail.Currency,
                     Unit = detail.Unit,
                     Godown = detail.Godown,
