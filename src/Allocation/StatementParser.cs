@@ -125,7 +125,7 @@ public static partial class StatementParser
                     {
                         var raw = row[instructionColumn];
                         var normalized = NormalizeDate(raw);
-                        if (!string.IsNullOrWhiteSpace(normalized) && normalized != raw && DateTime.TryParseExact(normalized, "dd/MM/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime date) && date.Year >= 2000 && date.Year <= 2035)
+                        if (!string.IsNullOrWhiteSpace(normalized) && DateTime.TryParseExact(normalized, "dd/MM/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime date) && date.Year >= 2000 && date.Year <= 2035)
                         {
                             output.AppendLine(String.Join("|", row));
                             dataRowCount++;
