@@ -520,8 +520,12 @@ public static partial class Reconciler
         // "X-Y" only "X" is looked up, while a dash at position 0 keeps the whole text.
         if (key.StartsWith(Messages.Iz()) || key.StartsWith(Messages.iA()))
         {
+            if (key.Length < 4)
+            {
+                return null;
+            }
             char separator = key[3];
-            string text = value.Substring(4).TrimStart(separator);
+            string text = value.Trim().Substring(4).TrimStart(separator);
             int dash = text.IndexOf('-');
             string code = ((dash > 0) ? text.Substring(0, dash) : text).Trim();
             if (CanonicalMap.TryGetValue(code, out var mapped))
