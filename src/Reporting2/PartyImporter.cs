@@ -576,7 +576,7 @@ namespace Reporting2
         {
             var bills = new List<Transaction>();
             // The request sits outside the try, so a failed request for one ledger propagates and
-            // ends the whole import. Parse errors inside the try only drop that ledger's bills.
+            // ends the whole import. A parse error inside the try is logged and ends it too.
             var request = Messages.apd() + ColumnFormatter.C(company) + Messages.api() + ColumnFormatter.C(ledger) + Messages.apJ();
             var response = PageFetcher.GetPage(request);
 
@@ -615,7 +615,7 @@ namespace Reporting2
                     }
                 }
             }
-            catch (Exception ex) { PageFetcher.LogError(Messages.apj() + ledger + Messages.Go(), ex); }
+            catch (Exception ex) { PageFetcher.LogError(Messages.apj() + ledger + Messages.Go(), ex); throw; }
             return bills;
         }
 
