@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using sidebar::Allocation;
 using sidebar::App.Accounting;
 using UglyToad.PdfPig.Content;
@@ -75,6 +76,22 @@ namespace Tests.Sidebar
             Assert.Equal(12.35, RoundingHelper.ApplyRounding(12.345, new RoundingHelper.RoundingRule("nearest", 0, true), 2));
             Assert.Equal(15, RoundingHelper.ApplyRounding(12.6, new RoundingHelper.RoundingRule("nearest", 5, true), 2));
             Assert.Equal(10, RoundingHelper.ApplyRounding(12.4, new RoundingHelper.RoundingRule("nearest", 5, true), 2));
+        }
+
+        [Fact]
+        public void MergedDetailRowsCarryTheAmountsOfEveryRow()
+        {
+            var rows = new List<VoucherDetail>
+            {
+                new VoucherDetail { Tag = "K1", LedgerName = "Sales", LineQuantity = 2, LineAmount = 20, CentralTax = 1, StateTax = 1, Tax = 22 },
+                new VoucherDetail { Tag = "K1", LedgerName = "Sales", LineQuantity = 3, LineAmount = 30, CentralTax = 1.5, StateTax = 1.5, Tax = 33 }
+            };
+
+            var merged = (List<VoucherDetail>)typeof(OrderAllocator).GetMethod("MergeByKey", BindingFlags.NonPublic | BindingFlags.Static)!
+                .Invoke(null, new object[] { rows });
+
+            VoucherDetail row = Assert.Single(merged);
+            Assert.Equal((5d, 50d, 2.5, 2.5, 55d), (row.LineQuantity, row.LineAmount, row.CentralTax, row.StateTax, row.Tax));
         }
 
         // Periods.
