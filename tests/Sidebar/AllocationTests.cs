@@ -94,6 +94,14 @@ namespace Tests.Sidebar
             Assert.Equal((5d, 50d, 2.5, 2.5, 55d), (row.LineQuantity, row.LineAmount, row.CentralTax, row.StateTax, row.Tax));
         }
 
+        // GST ledger candidates.
+
+        [Fact]
+        public void AddingAPaddedNameThatIsAlreadyListedKeepsOneCopy()
+        {
+            Assert.Equal(new[] { "CGST Payable", "SGST Payable" }, GstCandidates.AddCandidate(new List<string> { "CGST Payable", "SGST Payable" }, " cgst payable "));
+        }
+
         // Periods.
 
         [Fact]
