@@ -187,6 +187,27 @@ namespace Tests.Sidebar
             }
         }
 
+        [Fact]
+        public void PdfWordsOfOneLineWithSlightlyDifferentBaselinesReadLeftToRight()
+        {
+            var builder = new PdfDocumentBuilder();
+            PdfPageBuilder page = builder.AddPage(PageSize.A4);
+            PdfDocumentBuilder.AddedFont font = builder.AddStandard14Font(Standard14Font.Helvetica);
+            page.AddText("Amount", 10, new PdfPoint(400, 700.3), font);
+            page.AddText("Date", 10, new PdfPoint(50, 699.8), font);
+            string path = Path.Combine(Path.GetTempPath(), "allocation-" + Guid.NewGuid().ToString("N") + ".pdf");
+            File.WriteAllBytes(path, builder.Build());
+            try
+            {
+                string[] lines = StatementParser.ExtractPdfText(path).Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                Assert.Equal(new[] { "--- Page 1 ---", "Date\tAmount" }, lines);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
         // Licence: nothing is granted without the server.
 
         [Fact]
