@@ -387,6 +387,7 @@ namespace Reconciliation
                     // Only entries the resolver reports as mismatched become changes. Each change
                     // is a pair of an old value and its replacement.
                     List<(string Narration, string Linked)> changes = (skipChanges ? [] : entries.Where(resolver.HasMismatch).Select(resolver.ResolvePair).ToList());
+                    List<(string VType, string ManualPrefix, string AutoPrefix, int Count)> applied = [];
                     if (changes.Count > 0)
                     {
                         int[] counts = new int[changes.Count];
@@ -421,14 +422,7 @@ namespace Reconciliation
 
                         for (int i = 0; i < changes.Count; i++)
                         {
-                            summaries.Add((factory.leftKey, changes[i].Narration, changes[i].Linked, counts[i]));
-                        }
-
-                        // The company is marked updated only when at least one row really changed,
-                        // not merely because changes were detected.
-                        if (counts.Any(count => count > 0))
-                        {
-                            MarkUpdated(company);
+                            applied.Add((factory.leftKey, changes[i].Narration, changes[i].Linked, counts[i]));
                         }
                     }
 
@@ -456,6 +450,13 @@ namespace Reconciliation
                     // The commit comes before RenameReferences, which works on the connection
                     // without this transaction.
                     transaction.Commit();
+                    // The changes are reported, and the company marked updated when at least one
+                    // row really changed, only once they are committed.
+                    summaries.AddRange(applied);
+                    if (applied.Any(change => change.Count > 0))
+                    {
+                        MarkUpdated(company);
+                    }
                     if (RenameReferences(connection, company, factory.leftKey, rule.Meta, new NameResolver(entries.Select(factory.CreateKeyPair))) > 0)
                     {
                         MarkUpdated(company);
