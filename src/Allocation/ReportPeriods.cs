@@ -77,7 +77,7 @@ public static class ReportPeriods
     public static void SaveStoredDate(string entry, DateTime? date, string company = null)
     {
         if (string.IsNullOrWhiteSpace(entry) || !date.HasValue) return;
-        LocalDatabase.SaveValue(StoredDateKey(entry, company), date.Value.ToString(StringTable.DecodedString106()));
+        LocalDatabase.SaveValue(StoredDateKey(entry, company), date.Value.ToString(StringTable.DecodedString106(), System.Globalization.CultureInfo.InvariantCulture));
     }
 
     public static PeriodPair LoadPeriodRange(string company, string firstEntry, string secondEntry)
@@ -111,19 +111,19 @@ public static class ReportPeriods
                 secondStart = ClampDate(company, today);
             }
 
-            SettingsStore.SetSetting(StringTable.FirstStartKey(), firstStart.ToString(StringTable.DecodedString106()), null);
-            SettingsStore.SetSetting(StringTable.FirstEndKey(), today.ToString(StringTable.DecodedString106()), null);
-            SettingsStore.SetSetting(StringTable.SecondStartKey(), secondStart.ToString(StringTable.DecodedString106()), null);
-            SettingsStore.SetSetting(StringTable.SecondEndKey(), today.ToString(StringTable.DecodedString106()), null);
+            SettingsStore.SetSetting(StringTable.FirstStartKey(), firstStart.ToString(StringTable.DecodedString106(), System.Globalization.CultureInfo.InvariantCulture), null);
+            SettingsStore.SetSetting(StringTable.FirstEndKey(), today.ToString(StringTable.DecodedString106(), System.Globalization.CultureInfo.InvariantCulture), null);
+            SettingsStore.SetSetting(StringTable.SecondStartKey(), secondStart.ToString(StringTable.DecodedString106(), System.Globalization.CultureInfo.InvariantCulture), null);
+            SettingsStore.SetSetting(StringTable.SecondEndKey(), today.ToString(StringTable.DecodedString106(), System.Globalization.CultureInfo.InvariantCulture), null);
             SettingsStore.SetSetting(StringTable.RangeStartKey(),
-                firstStart <= secondStart ? firstStart.ToString(StringTable.DecodedString106()) : secondStart.ToString(StringTable.DecodedString106()),
+                firstStart <= secondStart ? firstStart.ToString(StringTable.DecodedString106(), System.Globalization.CultureInfo.InvariantCulture) : secondStart.ToString(StringTable.DecodedString106(), System.Globalization.CultureInfo.InvariantCulture),
                 null);
-            SettingsStore.SetSetting(StringTable.RangeEndKey(), today.ToString(StringTable.DecodedString106()), null);
+            SettingsStore.SetSetting(StringTable.RangeEndKey(), today.ToString(StringTable.DecodedString106(), System.Globalization.CultureInfo.InvariantCulture), null);
             SettingsStore.SetSetting(StringTable.FirstEntryDateKey(),
-                (firstDate.HasValue ? firstDate.GetValueOrDefault().ToString(StringTable.DecodedString106()) : null) ?? "",
+                (firstDate.HasValue ? firstDate.GetValueOrDefault().ToString(StringTable.DecodedString106(), System.Globalization.CultureInfo.InvariantCulture) : null) ?? "",
                 null);
             SettingsStore.SetSetting(StringTable.SecondEntryDateKey(),
-                (secondDate.HasValue ? secondDate.GetValueOrDefault().ToString(StringTable.DecodedString106()) : null) ?? "",
+                (secondDate.HasValue ? secondDate.GetValueOrDefault().ToString(StringTable.DecodedString106(), System.Globalization.CultureInfo.InvariantCulture) : null) ?? "",
                 null);
             SaveStoredDate(firstEntry, firstDate, company);
             SaveStoredDate(secondEntry, secondDate, company);
@@ -145,9 +145,9 @@ public static class ReportPeriods
             foreach ((string, string, DateTime?, string) entry in entries)
             {
                 if (!entry.Item3.HasValue) continue;
-                if (!string.IsNullOrWhiteSpace(firstEntry) && entry.Item1.Equals(firstEntry.Trim(), StringComparison.OrdinalIgnoreCase))
+                if (!string.IsNullOrWhiteSpace(firstEntry) && entry.Item1.Trim().Equals(firstEntry.Trim(), StringComparison.OrdinalIgnoreCase))
                     values[firstEntry] = entry.Item3;
-                else if (!string.IsNullOrWhiteSpace(secondEntry) && entry.Item1.Equals(secondEntry.Trim(), StringComparison.OrdinalIgnoreCase))
+                else if (!string.IsNullOrWhiteSpace(secondEntry) && entry.Item1.Trim().Equals(secondEntry.Trim(), StringComparison.OrdinalIgnoreCase))
                     values[secondEntry] = entry.Item3;
             }
         }
