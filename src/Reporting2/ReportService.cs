@@ -519,9 +519,9 @@ namespace Reporting2
             state.Today = DateTime.Today;
             // These three settings are set to today up front, so they hold today even when the
             // fallback path below is taken.
-            SettingStore.SetSetting(Messages.agL(), state.Today.ToString(Messages.Bs()), (string?)null);
-            SettingStore.SetSetting(Messages.agM(), state.Today.ToString(Messages.Bs()), (string?)null);
-            SettingStore.SetSetting(Messages.agN(), state.Today.ToString(Messages.Bs()), (string?)null);
+            SettingStore.SetSetting(Messages.agL(), state.Today.ToString(Messages.Bs(), System.Globalization.CultureInfo.InvariantCulture), (string?)null);
+            SettingStore.SetSetting(Messages.agM(), state.Today.ToString(Messages.Bs(), System.Globalization.CultureInfo.InvariantCulture), (string?)null);
+            SettingStore.SetSetting(Messages.agN(), state.Today.ToString(Messages.Bs(), System.Globalization.CultureInfo.InvariantCulture), (string?)null);
 
             // Each call returns the clamped date used for bounds and, through out, the raw newest
             // date, if any; a null return means the stored setting is not blank.
@@ -537,14 +537,14 @@ namespace Reporting2
 
                 // The settings saved are each side's start, today as end, the earlier of the two
                 // starts, and the raw newest dates, with Messages.s() when unknown.
-                SettingStore.SetSetting(Messages.agk(), dtOutVal.ToString(Messages.Bs()), (string?)null);
-                SettingStore.SetSetting(Messages.agL(), state.Today.ToString(Messages.Bs()), (string?)null);
-                SettingStore.SetSetting(Messages.agl(), dtInVal.ToString(Messages.Bs()), (string?)null);
-                SettingStore.SetSetting(Messages.agM(), state.Today.ToString(Messages.Bs()), (string?)null);
-                SettingStore.SetSetting(Messages.agm(), (dtOutVal <= dtInVal ? dtOutVal : dtInVal).ToString(Messages.Bs()), (string?)null);
-                SettingStore.SetSetting(Messages.agN(), state.Today.ToString(Messages.Bs()), (string?)null);
-                SettingStore.SetSetting(Messages.agn(), outNewest.HasValue ? outNewest.GetValueOrDefault().ToString(Messages.Bs()) : Messages.s(), (string?)null);
-                SettingStore.SetSetting(Messages.agO(), inNewest.HasValue ? inNewest.GetValueOrDefault().ToString(Messages.Bs()) : Messages.s(), (string?)null);
+                SettingStore.SetSetting(Messages.agk(), dtOutVal.ToString(Messages.Bs(), System.Globalization.CultureInfo.InvariantCulture), (string?)null);
+                SettingStore.SetSetting(Messages.agL(), state.Today.ToString(Messages.Bs(), System.Globalization.CultureInfo.InvariantCulture), (string?)null);
+                SettingStore.SetSetting(Messages.agl(), dtInVal.ToString(Messages.Bs(), System.Globalization.CultureInfo.InvariantCulture), (string?)null);
+                SettingStore.SetSetting(Messages.agM(), state.Today.ToString(Messages.Bs(), System.Globalization.CultureInfo.InvariantCulture), (string?)null);
+                SettingStore.SetSetting(Messages.agm(), (dtOutVal <= dtInVal ? dtOutVal : dtInVal).ToString(Messages.Bs(), System.Globalization.CultureInfo.InvariantCulture), (string?)null);
+                SettingStore.SetSetting(Messages.agN(), state.Today.ToString(Messages.Bs(), System.Globalization.CultureInfo.InvariantCulture), (string?)null);
+                SettingStore.SetSetting(Messages.agn(), outNewest.HasValue ? outNewest.GetValueOrDefault().ToString(Messages.Bs(), System.Globalization.CultureInfo.InvariantCulture) : Messages.s(), (string?)null);
+                SettingStore.SetSetting(Messages.agO(), inNewest.HasValue ? inNewest.GetValueOrDefault().ToString(Messages.Bs(), System.Globalization.CultureInfo.InvariantCulture) : Messages.s(), (string?)null);
 
                 // A company's date is stored only when its raw newest date came from the
                 // dictionary; otherwise its stored date is removed.
