@@ -303,8 +303,9 @@ public static class OrderAllocator
 
     /// <summary>
     /// Null bills are dropped and the rest are grouped by BuildKey, compared ordinally. The first
-    /// bill of a group supplies every field. The quantity is its n() when positive, else the sum of
-    /// d(); bills of 2, 3 and 5 give 10. The key is stored through G().
+    /// bill of a group supplies every field but the amounts, which are summed over the group. The
+    /// quantity is its n() when positive, else the sum of d(); bills of 2, 3 and 5 give 10. The
+    /// key is stored through G().
     /// </summary>
     private static List<Bill> MergeBills(List<Bill> bills)
     {
@@ -326,13 +327,13 @@ public static class OrderAllocator
             copy.B(first.e());
             copy.A(first.F());
             copy.a(first.f());
-            copy.b(first.G());
-            copy.C(first.g());
-            copy.c(first.H());
-            copy.D(first.h());
-            copy.d(first.I());
-            copy.E(first.i());
-            copy.e(first.J());
+            copy.b(group.Sum(static bill => bill.G()));
+            copy.C(group.Sum(static bill => bill.g()));
+            copy.c(group.Sum(static bill => bill.H()));
+            copy.D(group.Sum(static bill => bill.h()));
+            copy.d(group.Sum(static bill => bill.I()));
+            copy.E(group.Sum(static bill => bill.i()));
+            copy.e(group.Sum(static bill => bill.J()));
             copy.D(first.j());
             copy.d(first.K());
             copy.E(first.k());
