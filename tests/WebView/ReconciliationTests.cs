@@ -3,10 +3,12 @@ extern alias webview;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using webview::Reconciliation;
 using webview::Reporting2;
 using Xunit;
 using BillAllocator = webview::Reconciliation.BillAllocator;
+using LedgerEntry = webview::WebHost.LedgerEntry;
 
 namespace Tests.WebView
 {
@@ -108,6 +110,51 @@ namespace Tests.WebView
             Assert.Equal("a b", resolver.Resolve("ledger", "a b"));
             Assert.Equal("sales account", resolver.Resolve("ledger", "sales account"));
             Assert.Equal("Sales Account", resolver.Resolve("party", "SALES  account."));
+        }
+
+        [Fact]
+        public void ExpectedNameWithSpacesIsNotAddedTwice()
+        {
+            var names = new List<string> { "Output CGST", "Output SGST" };
+            Assert.Equal(names, GstCandidateStore.AddUniqueFirst(names, " output sgst "));
+            Assert.Equal(new[] { "IGST", "Output CGST", "Output SGST" }, GstCandidateStore.AddUniqueFirst(names, " IGST "));
+        }
+
+        [Fact]
+        public void BillWithAShortNameIsMatchedByItsLetters()
+        {
+            // The recorded key's name and the bill's text differ only in a digit; both compact to
+            // under 20 characters, so only the letters-only pass can pair them.
+            var bill = new LedgerEntry();
+            bill.hbz("Acme");
+            bill.A(100d);
+            bill.b("Blue River Trade 7");
+            var matcher = typeof(LedgerStore).GetNestedType("BillMatcher", BindingFlags.NonPublic)!;
+            object instance = Activator.CreateInstance(matcher, new object[] { new[] { "Acme|100|0|Blue River Trade" }, null, true })!;
+            var matched = (List<LedgerEntry>)matcher.GetMethod("FilterMatchedBills")!.Invoke(instance, new object[] { new List<LedgerEntry> { bill } })!;
+            Assert.Equal(new[] { bill }, matched);
+        }
+
+        [Fact]
+        public void MergedBillsKeepEveryBillsAmounts()
+        {
+            Bill Line(double quantity, double amount, double tax, double total)
+            {
+                var bill = new Bill();
+                bill.c("Rice");
+                bill.A(quantity);
+                bill.b(amount);
+                bill.C(tax);
+                bill.c(tax);
+                bill.e(total);
+                return bill;
+            }
+
+            var merged = (List<Bill>)typeof(OrderAllocator).GetMethod("MergeBills", BindingFlags.NonPublic | BindingFlags.Static)!
+                .Invoke(null, new object[] { new List<Bill> { Line(2, 100, 5, 110), Line(3, 150, 7.5, 165) } })!;
+            var one = Assert.Single(merged);
+            Assert.Equal(5, one.d());
+            Assert.Equal(new[] { 250d, 12.5, 12.5, 275 }, new[] { one.G(), one.g(), one.H(), one.J() });
         }
 
         [Fact]
