@@ -132,6 +132,7 @@ namespace Ledger
                     using (var cancellation = new CancellationTokenSource(timeout))
                     {
                         var response = httpClient.PostAsync(ServiceUrl, content, cancellation.Token).Result;
+                        response.EnsureSuccessStatusCode();
                         var body = response.Content.ReadAsByteArrayAsync(cancellation.Token).Result;
                         var isUnicode = string.Equals(GetHeaderValue(response, StringTable.apv()), StringTable.DecodedString280(), StringComparison.OrdinalIgnoreCase) || !((response.Content.Headers.ContentType?.CharSet ?? StringTable.DecodedString35()).IndexOf(StringTable.apW(), StringComparison.OrdinalIgnoreCase) < 0);
                         return (isUnicode ? Encoding.Unicode : Encoding.UTF8).GetString(body);
