@@ -147,9 +147,9 @@ namespace Allocation
                 + StringTable.qq()
                 + TextHelper.EncodePlaceholders(secondKey)
                 + StringTable.qR()
-                + firstValue
+                + TextHelper.EncodePlaceholders(firstValue)
                 + StringTable.QN()
-                + secondValue
+                + TextHelper.EncodePlaceholders(secondValue)
                 + StringTable.qr();
         }
 
