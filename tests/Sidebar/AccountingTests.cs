@@ -2,6 +2,7 @@ extern alias sidebar;
 
 using System;
 using System.Drawing;
+using System.Reflection;
 using sidebar::App.Accounting;
 using Xunit;
 
@@ -57,6 +58,28 @@ namespace Tests.Sidebar
             ScheduleStore.Occurrence readOccurrence = Assert.Single(readItem.Occurrences);
             Assert.Equal(("month", 2, new DateTime(2024, 4, 30), 41),
                 (readOccurrence.Text, readOccurrence.Sequence, readOccurrence.Steps[0].Date, readOccurrence.Steps[0].Amount));
+        }
+
+        [Fact]
+        public void VoucherNumberReturningToAnEarlierPeriodContinuesThatPeriodsCount()
+        {
+            // Each occurrence keeps one numbering from its start; February begins a new one.
+            var item = new ScheduleStore.ScheduleItem();
+            item.Occurrences.Add(new ScheduleStore.Occurrence { Date = new DateTime(2024, 1, 1), Text = "once" });
+            item.Occurrences.Add(new ScheduleStore.Occurrence { Date = new DateTime(2024, 2, 1), Text = "once" });
+            var formatter = new ScheduleStore.IdentifierFormatter(item, 1, "", null);
+
+            Assert.Equal("1", formatter.Format(new DateTime(2024, 1, 10)));
+            Assert.Equal("1", formatter.Format(new DateTime(2024, 2, 10)));
+            Assert.Equal("2", formatter.Format(new DateTime(2024, 1, 20)));
+        }
+
+        [Fact]
+        public void QuantityWithTheUnitWrittenRightAfterTheNumberKeepsItsUnit()
+        {
+            var args = new object[] { "5kg", null, null };
+            typeof(ReportBuilder).GetMethod("ParseNumberWithUnit", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args);
+            Assert.Equal((5d, "kg"), ((double)args[1], (string)args[2]));
         }
     }
 }
