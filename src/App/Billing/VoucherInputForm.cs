@@ -1377,12 +1377,12 @@ public sealed class VoucherInputForm : BridgeControl
         // Combined bounds covering both ranges, persisted alongside the four individual dates.
         DateTime earliest = primaryFrom < secondaryFrom ? primaryFrom : secondaryFrom;
         DateTime latest = primaryTo > secondaryTo ? primaryTo : secondaryTo;
-        SettingStore.SetSetting(Messages.agk(), primaryFrom.ToString(Messages.Bs()), null);
-        SettingStore.SetSetting(Messages.agL(), primaryTo.ToString(Messages.Bs()), null);
-        SettingStore.SetSetting(Messages.agl(), secondaryFrom.ToString(Messages.Bs()), null);
-        SettingStore.SetSetting(Messages.agM(), secondaryTo.ToString(Messages.Bs()), null);
-        SettingStore.SetSetting(Messages.agm(), earliest.ToString(Messages.Bs()), null);
-        SettingStore.SetSetting(Messages.agN(), latest.ToString(Messages.Bs()), null);
+        SettingStore.SetSetting(Messages.agk(), primaryFrom.ToString(Messages.Bs(), CultureInfo.InvariantCulture), null);
+        SettingStore.SetSetting(Messages.agL(), primaryTo.ToString(Messages.Bs(), CultureInfo.InvariantCulture), null);
+        SettingStore.SetSetting(Messages.agl(), secondaryFrom.ToString(Messages.Bs(), CultureInfo.InvariantCulture), null);
+        SettingStore.SetSetting(Messages.agM(), secondaryTo.ToString(Messages.Bs(), CultureInfo.InvariantCulture), null);
+        SettingStore.SetSetting(Messages.agm(), earliest.ToString(Messages.Bs(), CultureInfo.InvariantCulture), null);
+        SettingStore.SetSetting(Messages.agN(), latest.ToString(Messages.Bs(), CultureInfo.InvariantCulture), null);
     }
 
     /// <summary>
