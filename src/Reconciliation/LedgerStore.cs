@@ -1866,21 +1866,26 @@ namespace Reconciliation
 
         /// <summary>
         /// Drops characters that XML 1.0 does not allow: controls other than tab, line feed and
-        /// carriage return, every surrogate code unit, and U+FFFE and U+FFFF. Surrogate pairs are
-        /// dropped too, so characters outside the Basic Multilingual Plane, such as emoji,
-        /// disappear from names.
+        /// carriage return, lone surrogate code units, and U+FFFE and U+FFFF. A whole surrogate
+        /// pair is kept, so characters outside the Basic Multilingual Plane, such as emoji, stay.
         /// </summary>
         private static string StripInvalidXmlChars(string text)
         {
             if (string.IsNullOrEmpty(text)) return text;
 
             var sb = new StringBuilder(text.Length);
-            foreach (char c in text)
+            for (int i = 0; i < text.Length; i++)
             {
+                char c = text[i];
                 if (c == '\t' || c == '\n' || c == '\r'
                     || (c >= ' ' && c <= '\uD7FF') || (c >= '\uE000' && c <= '\uFFFD'))
                 {
                     sb.Append(c);
+                }
+                else if (char.IsHighSurrogate(c) && i + 1 < text.Length && char.IsLowSurrogate(text[i + 1]))
+                {
+                    sb.Append(c).Append(text[i + 1]);
+                    i++;
                 }
             }
             return sb.ToString();
