@@ -129,7 +129,7 @@ public static partial class BillAllocator
                 // value.
                 if (bill.m().HasValue)
                 {
-                    report.builder.AppendLine($"{Resources.Messages.aVI()}{bill.m().Value.ToString(Resources.Messages.BU())}{Resources.Messages.aVi()}");
+                    report.builder.AppendLine($"{Resources.Messages.aVI()}{bill.m().Value.ToString(Resources.Messages.BU(), CultureInfo.InvariantCulture)}{Resources.Messages.aVi()}");
                 }
                 report.builder.AppendLine($"{Resources.Messages.aVJ()}{reference}{Resources.Messages.aVj()}");
                 report.builder.AppendLine($"{Resources.Messages.xN()}{Reconciliation.DecimalSettings.FormatInvariant(bill.G())}{Resources.Messages.Ro()}");
