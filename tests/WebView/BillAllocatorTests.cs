@@ -94,6 +94,34 @@ namespace Tests.WebView
         }
 
         [Fact]
+        public void VoucherWithNoFreeDayLeavesTheBillCounterAsItWas()
+        {
+            // One day's window, and the party already has a bill on that day: with unique dates
+            // the voucher finds no free day and is refused.
+            var day = new DateTime(2024, 4, 10);
+            Type itemType = typeof(BillAllocator).GetNestedType("BillItem", BindingFlags.NonPublic)!;
+            Type recordType = typeof(BillAllocator).GetNestedType("BillRecord", BindingFlags.NonPublic)!;
+            object item = Activator.CreateInstance(itemType)!;
+            itemType.GetProperty("Name")!.SetValue(item, "Tea");
+            itemType.GetProperty("Amount")!.SetValue(item, 10d);
+            var lines = (System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(itemType))!;
+            lines.Add(item);
+            object booked = Activator.CreateInstance(recordType)!;
+            recordType.GetProperty("Date")!.SetValue(booked, day);
+            recordType.GetProperty("Party")!.SetValue(booked, "Acme");
+            var records = (System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(recordType))!;
+            records.Add(booked);
+            object[] args =
+            {
+                false, false, false, "Acme", 100d, day, 1, day, 1, "first", "second", "INR", lines, new int[0], new[] { 0 }, new double[0], new[] { 5d },
+                new List<Transaction>(), new Dictionary<string, double>(), records, true, false, 0, 0d, 0d, null
+            };
+            Assert.False((bool)Call("TryAllocate", args));
+            Assert.Equal(0, args[22]);
+            Assert.Single(records);
+        }
+
+        [Fact]
         public void OnlyPeriodsBeforeLastFiscalYearAreFlaggedAsOld()
         {
             Assert.Null(BillAllocator.FormatFiscalYear(default));
