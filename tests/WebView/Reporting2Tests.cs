@@ -21,6 +21,29 @@ namespace Tests.WebView
     public class Reporting2Tests
     {
         [Fact]
+        public void StockRequestDatesDoNotFollowTheMachinesCulture()
+        {
+            var culture = (System.Globalization.CultureInfo)System.Globalization.CultureInfo.InvariantCulture.Clone();
+            culture.DateTimeFormat.DateSeparator = ".";
+            culture.DateTimeFormat.TimeSeparator = ".";
+            var saved = System.Threading.Thread.CurrentThread.CurrentCulture;
+            var from = new DateTime(2024, 4, 1);
+            var to = new DateTime(2024, 4, 30);
+            try
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+                string request = (string)typeof(PortfolioReportBuilder).GetMethod("BuildStockSummaryRequest", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!
+                    .Invoke(null, new object[] { "Acme", from, to });
+                Assert.Contains(from.ToString(Messages.BU(), System.Globalization.CultureInfo.InvariantCulture), request);
+                Assert.Contains(to.ToString(Messages.BU(), System.Globalization.CultureInfo.InvariantCulture), request);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = saved;
+            }
+        }
+
+        [Fact]
         public void LicenceProbeReportsAnUnreachedPackageWithoutASerial()
         {
             string saved = PageFetcher.BaseUrl;
