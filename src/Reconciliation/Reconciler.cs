@@ -60,7 +60,7 @@ namespace Reconciliation
                     // Sorted by the two LambdaCache keys so that the line-grouping loop below
                     // meets words row by row; the loop depends on this order.
                     List<Word> words = page.GetWords()
-                        .OrderBy(LambdaCache.Instance.GetNegatedWordBottom)
+                        .OrderBy(LambdaCache.Instance.GetRoundedNegatedWordBottom)
                         .ThenBy(LambdaCache.Instance.GetWordLeft)
                         .ToList();
 
