@@ -143,6 +143,16 @@ namespace Tests.WebView
         }
 
         [Fact]
+        public void PdfWordsOfOneLineStayLeftToRightOnSlightlyDifferentBaselines()
+        {
+            string path = WritePdf("baselines.pdf", ("Date", 50, 700), ("Amount", 300, 700.3));
+
+            List<string> lines = Reconciler.ExtractPdfText(path).Split('\n').Select(line => line.Trim('\r')).ToList();
+
+            Assert.Contains("Date\tAmount", lines);
+        }
+
+        [Fact]
         public void PdfWithoutTextIsFlaggedForStrictRetry()
         {
             Reconciler.ReadPages(WritePdf("text.pdf", ("Date", 50, 700)));
