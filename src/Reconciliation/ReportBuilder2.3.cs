@@ -42,11 +42,11 @@ namespace Reconciliation
             output.Append(Messages.XO()).Append(CleanLabel(doc.Number)).Append(Messages.Xo())
                 .Append(writer.Signed ? Messages.Xp() : Messages.XP()).Append(Messages.XQ());
             // The issue date is written twice with the same format string.
-            output.Append(Messages.Xq()).Append(doc.IssueDate.ToString(Messages.BU())).Append(Messages.XR())
-                .Append(doc.IssueDate.ToString(Messages.BU())).Append(Messages.Xr());
+            output.Append(Messages.Xq()).Append(doc.IssueDate.ToString(Messages.BU(), CultureInfo.InvariantCulture)).Append(Messages.XR())
+                .Append(doc.IssueDate.ToString(Messages.BU(), CultureInfo.InvariantCulture)).Append(Messages.Xr());
             if (!isSimple)
             {
-                output.Append(Messages.XS()).Append(doc.DueDate.ToString(Messages.BU())).Append(Messages.Xs());
+                output.Append(Messages.XS()).Append(doc.DueDate.ToString(Messages.BU(), CultureInfo.InvariantCulture)).Append(Messages.Xs());
             }
             // Only non-simple documents get the labels, the primary footers and the owner. A null
             // Labels list counts as empty. Footers is read whenever Primary is set.
@@ -107,7 +107,7 @@ namespace Reconciliation
                     // value is skipped without error.
                     if (DateTime.TryParseExact(doc.Report.Phone, Messages.Bs(), CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime referenceDate))
                     {
-                        output.Append(Messages.xd()).Append(referenceDate.ToString(Messages.BU())).Append(Messages.xE());
+                        output.Append(Messages.xd()).Append(referenceDate.ToString(Messages.BU(), CultureInfo.InvariantCulture)).Append(Messages.xE());
                     }
                 }
             }
