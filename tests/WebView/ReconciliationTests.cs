@@ -166,5 +166,40 @@ namespace Tests.WebView
             Assert.Equal(3, DecimalSettings.RoundAmount(2.5, -1));
             Assert.Equal(0.005, DecimalSettings.RoundingTolerance(2), 10);
         }
+
+        private static string UnderDottedCulture(Func<string> build)
+        {
+            var culture = (System.Globalization.CultureInfo)System.Globalization.CultureInfo.InvariantCulture.Clone();
+            culture.DateTimeFormat.DateSeparator = ".";
+            culture.DateTimeFormat.TimeSeparator = ".";
+            var saved = System.Threading.Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+                return build();
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = saved;
+            }
+        }
+
+        [Fact]
+        public void JournalImportTextWritesItsDateInTheInvariantCulture()
+        {
+            var date = new DateTime(2024, 4, 1);
+            string text = UnderDottedCulture(() => webview::Reconciliation.ReportBuilder.BuildReportText("J1", date, "", "Cash", "Bank", 100, "Journal"));
+            Assert.Contains(date.ToString(webview::Resources.Messages.BU(), System.Globalization.CultureInfo.InvariantCulture), text);
+        }
+
+        [Fact]
+        public void VoucherXmlWritesItsDatesInTheInvariantCulture()
+        {
+            var voucherDate = new DateTime(2024, 4, 1);
+            var referenceDate = new DateTime(2024, 3, 28);
+            string xml = UnderDottedCulture(() => BillStatementBuilder.BuildVoucherXml("Payment", voucherDate, "P1", "Rent", "Bank", 100, "April rent", null, null, "", "R1", referenceDate));
+            Assert.Contains(voucherDate.ToString(webview::Resources.Messages.BU(), System.Globalization.CultureInfo.InvariantCulture), xml);
+            Assert.Contains(referenceDate.ToString(webview::Resources.Messages.BU(), System.Globalization.CultureInfo.InvariantCulture), xml);
+        }
     }
 }
