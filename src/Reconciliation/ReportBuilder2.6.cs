@@ -156,9 +156,9 @@ namespace Reconciliation
             string response;
             // Both range ends use the same date format string as the request range passed below.
             filter = Resources.Messages.aAu()
-                   + from.ToString(Resources.Messages.BB())
+                   + from.ToString(Resources.Messages.BB(), CultureInfo.InvariantCulture)
                    + Resources.Messages.aAV()
-                   + to.ToString(Resources.Messages.BB())
+                   + to.ToString(Resources.Messages.BB(), CultureInfo.InvariantCulture)
                    + Resources.Messages.aAv()
                    + filterName
                    + Resources.Messages.bg();
