@@ -48,10 +48,10 @@ namespace App.Accounting
                     .AddDays(-1);
 
                 string fromDate =
-                    firstDayOfMonth.ToString("yyyyMMdd");
+                    firstDayOfMonth.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
 
                 string toDate =
-                    lastDayOfMonth.ToString("yyyyMMdd");
+                    lastDayOfMonth.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
 
                 var n11Data = GetDataFromXmlFiles(
                     soDangKy,
@@ -757,9 +757,9 @@ namespace App.Accounting
             return StringTable.VoucherXmlStart() +
                 encodedType +
                 StringTable.VoucherXmlDate() +
-                date.ToString("yyyyMMdd") +
+                date.ToString("yyyyMMdd", CultureInfo.InvariantCulture) +
                 StringTable.VoucherXmlEffectiveDate() +
-                date.ToString("yyyyMMdd") +
+                date.ToString("yyyyMMdd", CultureInfo.InvariantCulture) +
                 StringTable.VoucherXmlNumber() +
                 TextHelper.EncodePlaceholders(voucherNumber) +
                 StringTable.VoucherXmlType() +
