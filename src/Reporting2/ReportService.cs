@@ -325,8 +325,8 @@ namespace Reporting2
                 // window.
                 dtRangeStartDay = dtRangeStartDay.AddDays(-1);
 
-                string dailyDateRangeStart = dtRangeStartDay.ToString(Messages.BU());
-                string dailyDateRangeEnd = result.DCombinedRangeEnd.ToString(Messages.BU());
+                string dailyDateRangeStart = dtRangeStartDay.ToString(Messages.BU(), System.Globalization.CultureInfo.InvariantCulture);
+                string dailyDateRangeEnd = result.DCombinedRangeEnd.ToString(Messages.BU(), System.Globalization.CultureInfo.InvariantCulture);
 
                 // Expense balances for both resolved companies.
                 Dictionary<string, string> expenseBalances = SettingsResolver.LoadMergedSettings(sFilePath, result.SCoutDisplay, result.STranslInDisplay, dailyDateRangeStart, dailyDateRangeEnd, rolls?.GetAliasMap());
@@ -494,8 +494,8 @@ namespace Reporting2
                            sFilePath,
                            sOut,
                            sIn,
-                           dtRangeStart.ToString(Messages.BU()),
-                           dtRangeEnd.ToString(Messages.BU()),
+                           dtRangeStart.ToString(Messages.BU(), System.Globalization.CultureInfo.InvariantCulture),
+                           dtRangeEnd.ToString(Messages.BU(), System.Globalization.CultureInfo.InvariantCulture),
                            null);
             }
             catch (Exception exception)
