@@ -530,14 +530,14 @@ namespace Reconciliation
             {
                 if (DateTime.TryParseExact(text, format, CultureInfo.InvariantCulture, DateTimeStyles.None, out var result))
                 {
-                    return result.ToString(Resources.Messages.BU());
+                    return result.ToString(Resources.Messages.BU(), CultureInfo.InvariantCulture);
                 }
             }
             // The general parse uses the current culture, unlike the exact formats. Text that
             // fails both is returned cleaned but unchanged.
             if (DateTime.TryParse(text, out var general))
             {
-                return general.ToString(Resources.Messages.BU());
+                return general.ToString(Resources.Messages.BU(), CultureInfo.InvariantCulture);
             }
             return text;
         }
