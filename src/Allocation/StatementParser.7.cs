@@ -467,11 +467,11 @@ public static partial class StatementParser
                     out var exact
                 )
             )
-                return exact.ToString(StringTable.DecodedString167());
+                return exact.ToString(StringTable.DecodedString167(), System.Globalization.CultureInfo.InvariantCulture);
         }
 
         if (DateTime.TryParse(text, out var parsed))
-            return parsed.ToString(StringTable.DecodedString167());
+            return parsed.ToString(StringTable.DecodedString167(), System.Globalization.CultureInfo.InvariantCulture);
 
         return text;
     }
