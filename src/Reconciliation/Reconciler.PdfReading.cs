@@ -154,14 +154,14 @@ namespace Reconciliation
             using (pdfDocument)
             {
                 List<Page> pages = new List<Page>();
-                foreach (UglyToad.PdfPig.Content.Page page2 in pdfDocument.GetPages())
+                foreach (UglyToad.PdfPig.Content.Page pdfPage in pdfDocument.GetPages())
                 {
-                    PdfRectangle bounds = page2.CropBox.Bounds;
+                    PdfRectangle bounds = pdfPage.CropBox.Bounds;
                     Page page = new Page
                     {
                         Box = new BoundingBox(bounds.Left, bounds.Bottom, bounds.Right, bounds.Top, bounds.Width, bounds.Height)
                     };
-                    foreach (Word word in page2.GetWords())
+                    foreach (Word word in pdfPage.GetWords())
                     {
                         PdfRectangle boundingBox = word.BoundingBox;
                         Word2 pdfWord = new Word2
@@ -195,7 +195,7 @@ namespace Reconciliation
 
                     // Paths with no bounding rectangle are skipped, so Boxes holds only measurable
                     // vector shapes.
-                    foreach (PdfPath path in page2.ExperimentalAccess.Paths)
+                    foreach (PdfPath path in pdfPage.ExperimentalAccess.Paths)
                     {
                         PdfRectangle? boundingRectangle = path.GetBoundingRectangle();
                         if (boundingRectangle.HasValue)
@@ -207,7 +207,7 @@ namespace Reconciliation
 
                     // The page's crop-box edges are passed so that image coverage is measured
                     // against the visible area only.
-                    page.IsRotated = HasImageCoverage(page2, bounds.Left, bounds.Bottom, bounds.Right, bounds.Top);
+                    page.IsRotated = HasImageCoverage(pdfPage, bounds.Left, bounds.Bottom, bounds.Right, bounds.Top);
                     pages.Add(page);
                 }
 
@@ -241,9 +241,9 @@ namespace Reconciliation
             {
                 // Negative widths or heights clamp to zero, and a page with zero area is reported
                 // as not covered.
-                double num = Math.Max(0.0, maxX - minX) * Math.Max(0.0, maxY - minY);
-                double num2 = 0.0;
-                if (num <= 0.0)
+                double pageArea = Math.Max(0.0, maxX - minX) * Math.Max(0.0, maxY - minY);
+                double imageArea = 0.0;
+                if (pageArea <= 0.0)
                 {
                     return false;
                 }
@@ -253,17 +253,17 @@ namespace Reconciliation
                     PdfRectangle bounds = image.Bounds;
                     // Only each image's intersection with the page box counts. Overlapping images
                     // are each counted in full, so the sum can exceed the page area.
-                    double num3 = Math.Min(maxX, bounds.Right) - Math.Max(minX, bounds.Left);
-                    double num4 = Math.Min(maxY, bounds.Top) - Math.Max(minY, bounds.Bottom);
-                    if (num3 > 0.0 && num4 > 0.0)
+                    double overlapWidth = Math.Min(maxX, bounds.Right) - Math.Max(minX, bounds.Left);
+                    double overlapHeight = Math.Min(maxY, bounds.Top) - Math.Max(minY, bounds.Bottom);
+                    if (overlapWidth > 0.0 && overlapHeight > 0.0)
                     {
-                        num2 += num3 * num4;
+                        imageArea += overlapWidth * overlapHeight;
                     }
                 }
 
                 // The threshold is 60 percent of the page area. For a 600×800 page (480000), a
                 // single 600×500 image (300000) passes because the threshold is 288000.
-                return num2 >= num * 0.6;
+                return imageArea >= pageArea * 0.6;
             }
             catch
             {

@@ -594,7 +594,7 @@ public static partial class Reconciler
             // Debit comes from the debit-header column, Credit from the credit-header column,
             // Balance from the balance column and Reference from the reference-header column; Type
             // is credit whenever Credit is positive.
-            LedgerEntry cm2 = new LedgerEntry
+            LedgerEntry entry = new LedgerEntry
             {
                 Account = bb,
                 Date = cj,
@@ -609,11 +609,11 @@ public static partial class Reconciler
                 Origin = Resources.Messages.DefaultOrigin(),
             };
 
-            bf.Add(cm2);
+            bf.Add(entry);
             if (ce)
-                bk.Add(cm2);
+                bk.Add(entry);
             if (ci)
-                bl.Add(cm2);
+                bl.Add(entry);
             bh = bo;
         }
 

@@ -374,8 +374,8 @@ namespace Reconciliation
             {
                 bool headerMatch = Regex.IsMatch(words[i].Text, Resources.Messages.HeaderPrefixPattern()) && NumericPattern.IsMatch(words[i + 1].Text);
                 Weight weight;
-                bool headerMatch2 = NumericPattern.IsMatch(words[i].Text.TrimEnd('.')) && Regex.IsMatch(words[i + 1].Text, Resources.Messages.HeaderSuffixPattern());
-                if (headerMatch || headerMatch2)
+                bool suffixHeaderMatch = NumericPattern.IsMatch(words[i].Text.TrimEnd('.')) && Regex.IsMatch(words[i + 1].Text, Resources.Messages.HeaderSuffixPattern());
+                if (headerMatch || suffixHeaderMatch)
                 {
                     // The tolerance for adjacency is 0.6 of the first word's CenterY, never below
                     // 2.5. The same weight is passed by ref to both adjacency checks.
