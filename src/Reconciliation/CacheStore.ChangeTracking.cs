@@ -385,11 +385,11 @@ namespace Reconciliation
                     return criteria;
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
                 criteria.Keyword = Messages.ah();
-                criteria.Category = ex2.Message;
-                PageFetcher.LogError(Messages.aLZ(), ex2);
+                criteria.Category = ex.Message;
+                PageFetcher.LogError(Messages.aLZ(), ex);
             }
             finally
             {

@@ -140,19 +140,19 @@ namespace Reconciliation
             try { var aj = ColumnFormatter.b(PageFetcher.GetPage(af)); var al = new HashSet<string>(StringComparer.OrdinalIgnoreCase); foreach (XmlElement an in ColumnFormatter.A(aj, "//COLLECTION[contains(@NAME,'List of Stock Items')]")) { if (!string.Equals(ColumnFormatter.c(ColumnFormatter.A(an, "FILTER") ?? "").Trim(), "No", StringComparison.OrdinalIgnoreCase)) continue; al.Add(ColumnFormatter.A(an)); } return al; }
             catch (Exception ex) { PageFetcher.LogError("Excel POS GST rate lookup failed", ex); return null; }
         }
-        internal static List<(string Ledger, double Amount)> AllocateAmounts(IEnumerable<Transaction> ae, string af, DateTime ag, double ah, int ai)
+        internal static List<(string Ledger, double Amount)> AllocateAmounts(IEnumerable<Transaction> postings, string name, DateTime cutoff, double amount, int decimals)
         {
-            var aj = new PostingEligibility() { Name = af, Cutoff = ag };
-            var ak = new List<(string, double)>(); double al = ah;
+            var eligibility = new PostingEligibility() { Name = name, Cutoff = cutoff };
+            var allocations = new List<(string, double)>(); double remaining = amount;
             // A null source counts as empty. Eligibility is decided by PostingEligibility with the
             // given name and cutoff.
-            var ah2 = (ae ?? Enumerable.Empty<Transaction>()).Where(aj.IsEligible).OrderBy(Predicates.Shared.ParseDateOrMax).ThenBy(Predicates.Shared.XText, StringComparer.OrdinalIgnoreCase);
+            var ordered = (postings ?? Enumerable.Empty<Transaction>()).Where(eligibility.IsEligible).OrderBy(Predicates.Shared.ParseDateOrMax).ThenBy(Predicates.Shared.XText, StringComparer.OrdinalIgnoreCase);
             // Greedy fill: each posting takes the smaller of its absolute value and what remains,
-            // rounded to ai decimals. The loop stops once 0.004 or less remains. Example: 150 over
+            // rounded to the given decimals. The loop stops once 0.004 or less remains. Example: 150 over
             // postings of 100 and 80 gives 100 and 50. If the postings fall short, the rest stays
             // unallocated.
-            foreach (var j in ah2) { if (al <= .004) break; var ao = DecimalSettings.RoundAmount(Math.Min(Math.Abs(j.C()), al), ai); ak.Add((j.B().Trim(), ao)); al = DecimalSettings.RoundAmount(al - ao, ai); }
-            return ak;
+            foreach (var posting in ordered) { if (remaining <= .004) break; var share = DecimalSettings.RoundAmount(Math.Min(Math.Abs(posting.C()), remaining), decimals); allocations.Add((posting.B().Trim(), share)); remaining = DecimalSettings.RoundAmount(remaining - share, decimals); }
+            return allocations;
         }
         private static List<(string Ledger, double Amount)> SumGroupedTotals(List<ChargeLine> ae, List<Adjustment> af)
         { var ag = new GroupTotaler() { Rate = ae.Sum(Predicates.Shared.LineBaseValue), Base = af.Where(v => v.IsPercent).Sum(v => v.Amount) }; return ae.GroupBy(Predicates.Shared.LineIdentifier, StringComparer.OrdinalIgnoreCase).Select(ag.SumGroup).ToList(); }

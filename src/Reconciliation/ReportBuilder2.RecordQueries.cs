@@ -466,9 +466,9 @@ public static partial class ReportBuilder2
                         aliasCommand.CommandText = Resources.Messages.zU();
                         aliasCommand.Parameters.AddWithValue(Resources.Messages.RF(), company);
                         aliasCommand.Parameters.AddWithValue(Resources.Messages.SK(), alias.Trim());
-                        if (aliasCommand.ExecuteScalar() is string name2 && name2.Length > 0)
+                        if (aliasCommand.ExecuteScalar() is string aliasName && aliasName.Length > 0)
                         {
-                            return (name2, true);
+                            return (aliasName, true);
                         }
                     }
                 }
