@@ -290,227 +290,227 @@ public static partial class Reconciler
 
     // Extract transactions from a 2D DataTable.
     private static List<LedgerEntry> ParseSheet(
-        DataTable ba,
-        string bb,
-        string bc,
-        bool bd = false)
+        DataTable table,
+        string account,
+        string source,
+        bool allowOffset = false)
     {
-        // Entries come back in row order, with bb as each entry's Account and bc as its Source.
-        // When bd is true, rows whose last non-blank cell lies right of the header's last column
+        // Entries come back in row order, with account as each entry's Account and source as its Source.
+        // When allowOffset is true, rows whose last non-blank cell lies right of the header's last column
         // are read with an offset. An empty list is returned when no complete header appears in
         // the first 40 rows.
-        RowScanner be = new RowScanner();
-        be.Table = ba;
+        RowScanner scanner = new RowScanner();
+        scanner.Table = table;
 
-        List<LedgerEntry> bf = new List<LedgerEntry>();
-        be.RowCount = be.Table.Rows.Count;
-        be.Total = be.Table.Columns.Count;
-        be.ColumnMap = null;
-        int bg = -1;
+        List<LedgerEntry> entries = new List<LedgerEntry>();
+        scanner.RowCount = scanner.Table.Rows.Count;
+        scanner.Total = scanner.Table.Columns.Count;
+        scanner.ColumnMap = null;
+        int headerRow = -1;
 
-        for (int bo = 0; bo < Math.Min(40, be.RowCount); bo++)
+        for (int rowIndex = 0; rowIndex < Math.Min(40, scanner.RowCount); rowIndex++)
         {
-            ColumnMap bp = DetectColumns(be.Table, bo);
-            if (bp.IsComplete())
+            ColumnMap columns = DetectColumns(scanner.Table, rowIndex);
+            if (columns.IsComplete())
             {
-                be.ColumnMap = bp;
-                bg = bo;
+                scanner.ColumnMap = columns;
+                headerRow = rowIndex;
                 break;
             }
         }
 
-        if (be.ColumnMap == null)
+        if (scanner.ColumnMap == null)
         {
-            return bf;
+            return entries;
         }
 
-        if (bg + 1 < be.RowCount)
+        if (headerRow + 1 < scanner.RowCount)
         {
             // When either the debit-header or credit-header role is missing, the header may span
             // two rows: if the next row has some text and no numeric cell, the two rows are joined
             // cell by cell into a one-row clone and detected again.
-            if (be.ColumnMap.DescriptionColumn < 0 || be.ColumnMap.DebitColumn < 0)
+            if (scanner.ColumnMap.DescriptionColumn < 0 || scanner.ColumnMap.DebitColumn < 0)
             {
-                RowReader bq = new RowReader();
-                bq.Row = be.Table.Rows[bg + 1];
-                List<string> br = Enumerable.Range(0, be.Total)
-                    .Select(bq.ReadCell)
+                RowReader nextRow = new RowReader();
+                nextRow.Row = scanner.Table.Rows[headerRow + 1];
+                List<string> nextCells = Enumerable.Range(0, scanner.Total)
+                    .Select(nextRow.ReadCell)
                     .ToList();
-                bool bs = br.Any(HasStringLength);
-                bool bt = br.All(IsNotNumeric);
-                if (bs && bt)
+                bool hasText = nextCells.Any(HasStringLength);
+                bool noNumbers = nextCells.All(IsNotNumeric);
+                if (hasText && noNumbers)
                 {
-                    DataTable bu = be.Table.Clone();
-                    DataRow bv = bu.NewRow();
-                    for (int bx = 0; bx < be.Total; bx++)
+                    DataTable mergedTable = scanner.Table.Clone();
+                    DataRow mergedRow = mergedTable.NewRow();
+                    for (int column = 0; column < scanner.Total; column++)
                     {
-                        bv[bx] = (object)(ToInvariantString(be.Table.Rows[bg][bx]).Trim() + Resources.Messages.Space() + br[bx]).Trim();
+                        mergedRow[column] = (object)(ToInvariantString(scanner.Table.Rows[headerRow][column]).Trim() + Resources.Messages.Space() + nextCells[column]).Trim();
                     }
-                    bu.Rows.Add(bv);
-                    ColumnMap bw = DetectColumns(bu, 0);
+                    mergedTable.Rows.Add(mergedRow);
+                    ColumnMap mergedColumns = DetectColumns(mergedTable, 0);
                     // The merged header is accepted only if it is complete and now has both the
-                    // debit-header and credit-header columns; bg then moves down one row so data
+                    // debit-header and credit-header columns; headerRow then moves down one row so data
                     // reading starts after the second header line.
-                    if (bw.IsComplete() && bw.DescriptionColumn >= 0 && bw.DebitColumn >= 0)
+                    if (mergedColumns.IsComplete() && mergedColumns.DescriptionColumn >= 0 && mergedColumns.DebitColumn >= 0)
                     {
-                        be.ColumnMap = bw;
-                        bg++;
+                        scanner.ColumnMap = mergedColumns;
+                        headerRow++;
                     }
                 }
             }
         }
 
-        be.ColumnMap.DateColumn = PickAmountColumn(be.Table, bg, be.ColumnMap);
+        scanner.ColumnMap.DateColumn = PickAmountColumn(scanner.Table, headerRow, scanner.ColumnMap);
 
-        // bh holds the index of the last row that created or extended an entry, so bh == bo - 1
-        // means the previous row was consumed and the current row may continue it; bi and bj hold
-        // a description waiting to be prefixed to the entry on row bj.
-        int bh = -1;
-        string bi = null;
-        int bj = -1;
-        // bk collects entries read from a negative debit-header or credit-header cell, and bl
-        // collects entries whose direction was only guessed from an unsigned single amount. bm and
-        // bn count explicitly positive and negative single amounts seen when no type column
+        // lastUsedRow holds the index of the last row that created or extended an entry, so lastUsedRow == rowIndex - 1
+        // means the previous row was consumed and the current row may continue it; heldPrefix and heldPrefixRow hold
+        // a description waiting to be prefixed to the entry on row heldPrefixRow.
+        int lastUsedRow = -1;
+        string heldPrefix = null;
+        int heldPrefixRow = -1;
+        // negativeCellEntries collects entries read from a negative debit-header or credit-header cell, and guessedEntries
+        // collects entries whose direction was only guessed from an unsigned single amount. positiveSigns and
+        // negativeSigns count explicitly positive and negative single amounts seen when no type column
         // exists.
-        HashSet<LedgerEntry> bk = new HashSet<LedgerEntry>();
-        HashSet<LedgerEntry> bl = new HashSet<LedgerEntry>();
-        int bm = 0;
-        int bn = 0;
-        for (int bo = bg + 1; bo < be.RowCount; bo++)
+        HashSet<LedgerEntry> negativeCellEntries = new HashSet<LedgerEntry>();
+        HashSet<LedgerEntry> guessedEntries = new HashSet<LedgerEntry>();
+        int positiveSigns = 0;
+        int negativeSigns = 0;
+        for (int rowIndex = headerRow + 1; rowIndex < scanner.RowCount; rowIndex++)
         {
-            CellReader bx = new CellReader();
-            bx.Scanner = be;
-            bx.Row = bx.Scanner.Table.Rows[bo];
-            bx.Offset = 0;
+            CellReader cells = new CellReader();
+            cells.Scanner = scanner;
+            cells.Row = cells.Scanner.Table.Rows[rowIndex];
+            cells.Offset = 0;
 
-            if (bd)
+            if (allowOffset)
             {
-                int bp = -1;
-                for (int bq = bx.Scanner.Total - 1; bq >= 0; bq--)
+                int lastFilled = -1;
+                for (int column = cells.Scanner.Total - 1; column >= 0; column--)
                 {
-                    if (ToInvariantString(bx.Row[bq]).Trim().Length > 0)
+                    if (ToInvariantString(cells.Row[column]).Trim().Length > 0)
                     {
-                        bp = bq;
+                        lastFilled = column;
                         break;
                     }
                 }
                 // With offset mode on, a row wider than the header gets the difference as its
                 // offset, and its description is joined from offset + 1 cells starting at the
                 // description column.
-                if (bp > bx.Scanner.ColumnMap.TypeColumn)
-                    bx.Offset = bp - bx.Scanner.ColumnMap.TypeColumn;
+                if (lastFilled > cells.Scanner.ColumnMap.TypeColumn)
+                    cells.Offset = lastFilled - cells.Scanner.ColumnMap.TypeColumn;
             }
 
-            object by = bx.GetValue(bx.Scanner.ColumnMap.DateColumn);
-            string bz = ToInvariantString(by).Trim();
-            string ca = bx.Offset == 0
-                ? ToInvariantString(bx.GetValue(bx.Scanner.ColumnMap.AmountColumn))
-                : string.Join(Resources.Messages.CellSeparator(), Enumerable.Range(bx.Scanner.ColumnMap.AmountColumn, bx.Offset + 1)
-                                               .Select(bx.GetText));
-            ca = Regex.Replace(ca, Resources.Messages.WhitespacePattern(), Resources.Messages.Space()).Trim();
+            object dateValue = cells.GetValue(cells.Scanner.ColumnMap.DateColumn);
+            string dateText = ToInvariantString(dateValue).Trim();
+            string description = cells.Offset == 0
+                ? ToInvariantString(cells.GetValue(cells.Scanner.ColumnMap.AmountColumn))
+                : string.Join(Resources.Messages.CellSeparator(), Enumerable.Range(cells.Scanner.ColumnMap.AmountColumn, cells.Offset + 1)
+                                               .Select(cells.GetText));
+            description = Regex.Replace(description, Resources.Messages.WhitespacePattern(), Resources.Messages.Space()).Trim();
 
-            if (string.IsNullOrWhiteSpace(bz) && string.IsNullOrWhiteSpace(ca))
+            if (string.IsNullOrWhiteSpace(dateText) && string.IsNullOrWhiteSpace(description))
             {
                 // A row with no date and no description can only extend the previous entry's
                 // reference. That requires a consumed previous row, a reference-header column, no
                 // offset, every cell passing IsContinuationCell and reference text matching the
                 // continuation pattern.
-                if (bh == bo - 1 &&
-                    bf.Count > 0 &&
-                    bx.Scanner.ColumnMap.BalanceColumn >= 0 &&
-                    bx.Offset == 0)
+                if (lastUsedRow == rowIndex - 1 &&
+                    entries.Count > 0 &&
+                    cells.Scanner.ColumnMap.BalanceColumn >= 0 &&
+                    cells.Offset == 0)
                 {
-                    string cp = ToInvariantString(bx.Row[bx.Scanner.ColumnMap.BalanceColumn]).Trim();
-                    if (Enumerable.Range(0, bx.Scanner.Total).All(bx.IsBalanceOrEmpty) &&
-                        Regex.IsMatch(cp, Resources.Messages.ReferenceContinuationPattern()))
+                    string referenceText = ToInvariantString(cells.Row[cells.Scanner.ColumnMap.BalanceColumn]).Trim();
+                    if (Enumerable.Range(0, cells.Scanner.Total).All(cells.IsBalanceOrEmpty) &&
+                        Regex.IsMatch(referenceText, Resources.Messages.ReferenceContinuationPattern()))
                     {
-                        bf[bf.Count - 1].Reference = bf[bf.Count - 1].Reference + cp;
-                        bh = bo;
+                        entries[entries.Count - 1].Reference = entries[entries.Count - 1].Reference + referenceText;
+                        lastUsedRow = rowIndex;
                     }
                 }
                 continue;
             }
 
-            double dh = bx.Scanner.ColumnMap.DescriptionColumn >= 0
-                ? ParseAmount(ToInvariantString(bx.GetValue(bx.Scanner.ColumnMap.DescriptionColumn)))
+            double signedDebit = cells.Scanner.ColumnMap.DescriptionColumn >= 0
+                ? ParseAmount(ToInvariantString(cells.GetValue(cells.Scanner.ColumnMap.DescriptionColumn)))
                 : 0.0;
-            double dr = bx.Scanner.ColumnMap.DebitColumn >= 0
-                ? ParseAmount(ToInvariantString(bx.GetValue(bx.Scanner.ColumnMap.DebitColumn)))
+            double signedCredit = cells.Scanner.ColumnMap.DebitColumn >= 0
+                ? ParseAmount(ToInvariantString(cells.GetValue(cells.Scanner.ColumnMap.DebitColumn)))
                 : 0.0;
-            double cc = Math.Abs(dh);
-            double cd = Math.Abs(dr);
-            // ce is taken before Math.Abs drops the sign, so entries that had a negative debit or
+            double debit = Math.Abs(signedDebit);
+            double credit = Math.Abs(signedCredit);
+            // hadNegativeCell is taken before Math.Abs drops the sign, so entries that had a negative debit or
             // credit cell can be reconsidered in ApplySignCorrections.
-            bool ce = dh < 0.0 || dr < 0.0;
-            double cf = 0.0;
+            bool hadNegativeCell = signedDebit < 0.0 || signedCredit < 0.0;
+            double balance = 0.0;
 
-            string cg = bx.Scanner.ColumnMap.CreditColumn >= 0 ? ToInvariantString(bx.GetValue(bx.Scanner.ColumnMap.CreditColumn)).Trim() : Resources.Messages.Empty();
-            if (cg.Length > 0)
+            string balanceText = cells.Scanner.ColumnMap.CreditColumn >= 0 ? ToInvariantString(cells.GetValue(cells.Scanner.ColumnMap.CreditColumn)).Trim() : Resources.Messages.Empty();
+            if (balanceText.Length > 0)
             {
                 // An explicit negative sign makes the balance negative. An unsigned balance is
                 // also made negative when the type column sits directly right of the balance
                 // column, no single amount column exists and that type cell classifies as
                 // negative.
-                cf = ParseAmountWithSign(cg, out int cq);
-                if (cq < 0)
-                    cf = -Math.Abs(cf);
-                else if (cq == 0 && bx.Scanner.ColumnMap.CategoryColumn == bx.Scanner.ColumnMap.CreditColumn + 1 && bx.Scanner.ColumnMap.ReferenceColumn < 0 &&
-                         ClassifySign(ToInvariantString(bx.GetValue(bx.Scanner.ColumnMap.CategoryColumn))) < 0)
-                    cf = -Math.Abs(cf);
+                balance = ParseAmountWithSign(balanceText, out int balanceSign);
+                if (balanceSign < 0)
+                    balance = -Math.Abs(balance);
+                else if (balanceSign == 0 && cells.Scanner.ColumnMap.CategoryColumn == cells.Scanner.ColumnMap.CreditColumn + 1 && cells.Scanner.ColumnMap.ReferenceColumn < 0 &&
+                         ClassifySign(ToInvariantString(cells.GetValue(cells.Scanner.ColumnMap.CategoryColumn))) < 0)
+                    balance = -Math.Abs(balance);
             }
 
-            string ch = bx.Scanner.ColumnMap.BalanceColumn >= 0
-                ? ToInvariantString(bx.GetValue(bx.Scanner.ColumnMap.BalanceColumn)).Trim()
+            string reference = cells.Scanner.ColumnMap.BalanceColumn >= 0
+                ? ToInvariantString(cells.GetValue(cells.Scanner.ColumnMap.BalanceColumn)).Trim()
                 : Resources.Messages.Empty();
 
-            bool ci = false;
+            bool directionGuessed = false;
             // The single signed amount column is read only when neither debit nor credit produced
             // a value.
-            if (bx.Scanner.ColumnMap.ReferenceColumn >= 0 && cc == 0.0 && cd == 0.0)
+            if (cells.Scanner.ColumnMap.ReferenceColumn >= 0 && debit == 0.0 && credit == 0.0)
             {
-                double cr = ParseAmountWithSign(ToInvariantString(bx.GetValue(bx.Scanner.ColumnMap.ReferenceColumn)), out int cs);
-                if (cr != 0.0)
+                double signedAmount = ParseAmountWithSign(ToInvariantString(cells.GetValue(cells.Scanner.ColumnMap.ReferenceColumn)), out int amountSign);
+                if (signedAmount != 0.0)
                 {
                     // Direction comes from the type cell first, then from the amount's own sign.
                     // When both give 0, the entry becomes a debit if the amount is negative or a
-                    // type column exists, and otherwise a credit recorded in bl as guessed.
-                    int ct = bx.Scanner.ColumnMap.CategoryColumn >= 0
-                        ? ClassifySign(ToInvariantString(bx.GetValue(bx.Scanner.ColumnMap.CategoryColumn)))
+                    // type column exists, and otherwise a credit recorded in guessedEntries as guessed.
+                    int direction = cells.Scanner.ColumnMap.CategoryColumn >= 0
+                        ? ClassifySign(ToInvariantString(cells.GetValue(cells.Scanner.ColumnMap.CategoryColumn)))
                         : 0;
-                    if (ct == 0) ct = cs;
-                    if (bx.Scanner.ColumnMap.CategoryColumn < 0 && cs > 0) bm++;
-                    if (bx.Scanner.ColumnMap.CategoryColumn < 0 && cs < 0) bn++;
+                    if (direction == 0) direction = amountSign;
+                    if (cells.Scanner.ColumnMap.CategoryColumn < 0 && amountSign > 0) positiveSigns++;
+                    if (cells.Scanner.ColumnMap.CategoryColumn < 0 && amountSign < 0) negativeSigns++;
 
-                    if (ct == 0 && bx.Scanner.ColumnMap.CategoryColumn < 0 && cr > 0.0) ci = true;
-                    if (ct == 0) ct = cr < 0.0 || bx.Scanner.ColumnMap.CategoryColumn >= 0 ? -1 : 1;
-                    if (ct < 0) cc = Math.Abs(cr);
-                    else cd = Math.Abs(cr);
+                    if (direction == 0 && cells.Scanner.ColumnMap.CategoryColumn < 0 && signedAmount > 0.0) directionGuessed = true;
+                    if (direction == 0) direction = signedAmount < 0.0 || cells.Scanner.ColumnMap.CategoryColumn >= 0 ? -1 : 1;
+                    if (direction < 0) debit = Math.Abs(signedAmount);
+                    else credit = Math.Abs(signedAmount);
                 }
             }
 
             // Rows without any amount never create an entry: they either complete the previous
             // entry's date or carry description text.
-            if (cc == 0.0 && cd == 0.0)
+            if (debit == 0.0 && credit == 0.0)
             {
                 // When no balance text is present and the previous row was consumed, a partial
                 // date is appended to the previous entry's date if that date is not yet full,
                 // first without and then with a space. Success also updates DateKey and appends
                 // any description.
-                if (bh == bo - 1 && bf.Count > 0 && cg.Length == 0 &&
-                    Regex.IsMatch(bz, Resources.Messages.PartialDatePattern()))
+                if (lastUsedRow == rowIndex - 1 && entries.Count > 0 && balanceText.Length == 0 &&
+                    Regex.IsMatch(dateText, Resources.Messages.PartialDatePattern()))
                 {
-                    if (!Regex.IsMatch(bf[bf.Count - 1].Date ?? Resources.Messages.Empty(), Resources.Messages.FullDatePattern()))
+                    if (!Regex.IsMatch(entries[entries.Count - 1].Date ?? Resources.Messages.Empty(), Resources.Messages.FullDatePattern()))
                     {
-                        string cu = NormalizeDate(bf[bf.Count - 1].Date + bz);
-                        if (!Regex.IsMatch(cu, Resources.Messages.FullDatePattern()))
-                            cu = NormalizeDate(bf[bf.Count - 1].Date + Resources.Messages.Space() + bz);
-                        if (Regex.IsMatch(cu, Resources.Messages.FullDatePattern()))
+                        string joinedDate = NormalizeDate(entries[entries.Count - 1].Date + dateText);
+                        if (!Regex.IsMatch(joinedDate, Resources.Messages.FullDatePattern()))
+                            joinedDate = NormalizeDate(entries[entries.Count - 1].Date + Resources.Messages.Space() + dateText);
+                        if (Regex.IsMatch(joinedDate, Resources.Messages.FullDatePattern()))
                         {
-                            bf[bf.Count - 1].Date = cu;
-                            bf[bf.Count - 1].DateKey = ReformatDate(cu);
-                            if (ca.Length > 0)
-                                bf[bf.Count - 1].Description = (bf[bf.Count - 1].Description + Resources.Messages.Space() + ca).Trim();
-                            bh = bo;
+                            entries[entries.Count - 1].Date = joinedDate;
+                            entries[entries.Count - 1].DateKey = ReformatDate(joinedDate);
+                            if (description.Length > 0)
+                                entries[entries.Count - 1].Description = (entries[entries.Count - 1].Description + Resources.Messages.Space() + description).Trim();
+                            lastUsedRow = rowIndex;
                             continue;
                         }
                     }
@@ -519,127 +519,127 @@ public static partial class Reconciler
                 // A description-only row is held as a prefix when the next row is a data row, or
                 // else appended to the previous entry if that entry came from the row just above.
                 // Summary labels and rows that carry a balance add nothing.
-                if (bz.Length == 0 && ca.Length > 0 &&
-                    cg.Length == 0 && !IsSummaryLabel(ca))
+                if (dateText.Length == 0 && description.Length > 0 &&
+                    balanceText.Length == 0 && !IsSummaryLabel(description))
                 {
-                    if (bx.Scanner.IsDetailRow(bo + 1))
+                    if (cells.Scanner.IsDetailRow(rowIndex + 1))
                     {
-                        bi = ca;
-                        bj = bo + 1;
+                        heldPrefix = description;
+                        heldPrefixRow = rowIndex + 1;
                     }
-                    else if (bh == bo - 1)
+                    else if (lastUsedRow == rowIndex - 1)
                     {
-                        bf[bf.Count - 1].Description = (bf[bf.Count - 1].Description + Resources.Messages.Space() + ca).Trim();
-                        bh = bo;
+                        entries[entries.Count - 1].Description = (entries[entries.Count - 1].Description + Resources.Messages.Space() + description).Trim();
+                        lastUsedRow = rowIndex;
                     }
                 }
                 continue;
             }
 
             // A row with both a debit and a credit value is skipped rather than guessed.
-            if (cc > 0.0 && cd > 0.0)
+            if (debit > 0.0 && credit > 0.0)
                 continue;
 
-            string dp = ca.Trim().ToUpperInvariant();
+            string upperDescription = description.Trim().ToUpperInvariant();
             // A percentage line whose amount equals the balance within half a cent is skipped.
-            if (PercentRegex.IsMatch(dp) && Math.Abs(Math.Max(cc, cd) - Math.Abs(cf)) < 0.005)
+            if (PercentRegex.IsMatch(upperDescription) && Math.Abs(Math.Max(debit, credit) - Math.Abs(balance)) < 0.005)
                 continue;
 
-            string cj;
-            if (by is DateTime ck)
+            string date;
+            if (dateValue is DateTime cellDate)
             {
-                cj = ck.ToString(Resources.Messages.DateFormat());
+                date = cellDate.ToString(Resources.Messages.DateFormat());
             }
-            else if (by is double cl && cl > 20000.0 && cl < 80000.0)
+            else if (dateValue is double serial && serial > 20000.0 && serial < 80000.0)
             {
-                cj = DateTime.FromOADate(cl).ToString(Resources.Messages.DateFormat());
+                date = DateTime.FromOADate(serial).ToString(Resources.Messages.DateFormat());
             }
-            else if (Regex.IsMatch(bz, Resources.Messages.DigitsPattern()))
+            else if (Regex.IsMatch(dateText, Resources.Messages.DigitsPattern()))
             {
-                int cv = int.Parse(bz);
-                cj = cv > 20000 && cv < 80000
-                    ? DateTime.FromOADate(cv).ToString(Resources.Messages.DateFormat())
-                    : NormalizeDate(bz);
+                int serialNumber = int.Parse(dateText);
+                date = serialNumber > 20000 && serialNumber < 80000
+                    ? DateTime.FromOADate(serialNumber).ToString(Resources.Messages.DateFormat())
+                    : NormalizeDate(dateText);
             }
             else
             {
-                cj = NormalizeDate(bz);
+                date = NormalizeDate(dateText);
             }
 
             // An undated row with a balance inherits the previous entry's full date when the
             // balances chain either way within 0.011. For example, previous balance 100.00 with
             // this debit 30.00 and balance 70.00 gives 100 + 0 - 30 - 70 = 0.
-            if (bz.Length == 0 && !(by is DateTime) &&
-                !Regex.IsMatch(cj, Resources.Messages.FullDatePattern()) && cg.Length > 0 &&
-                ca.Length > 0 && !IsSummaryLabel(ca) && bh == bo - 1 && bf.Count > 0)
+            if (dateText.Length == 0 && !(dateValue is DateTime) &&
+                !Regex.IsMatch(date, Resources.Messages.FullDatePattern()) && balanceText.Length > 0 &&
+                description.Length > 0 && !IsSummaryLabel(description) && lastUsedRow == rowIndex - 1 && entries.Count > 0)
             {
-                LedgerEntry cm = bf[bf.Count - 1];
-                if (Regex.IsMatch(cm.Date ?? Resources.Messages.Empty(), Resources.Messages.FullDatePattern()) &&
-                    (Math.Abs(cm.Balance + cd - cc - cf) < 0.011 ||
-                     Math.Abs(cf + cm.Credit - cm.Debit - cm.Balance) < 0.011))
+                LedgerEntry previous = entries[entries.Count - 1];
+                if (Regex.IsMatch(previous.Date ?? Resources.Messages.Empty(), Resources.Messages.FullDatePattern()) &&
+                    (Math.Abs(previous.Balance + credit - debit - balance) < 0.011 ||
+                     Math.Abs(balance + previous.Credit - previous.Debit - previous.Balance) < 0.011))
                 {
-                    cj = cm.Date;
+                    date = previous.Date;
                 }
             }
 
             // The held prefix is used only by the row it was held for and is cleared after any
             // entry row, so it is never carried past an intervening row.
-            if (bj == bo && bi != null)
+            if (heldPrefixRow == rowIndex && heldPrefix != null)
             {
-                ca = (bi + Resources.Messages.Space() + ca).Trim();
+                description = (heldPrefix + Resources.Messages.Space() + description).Trim();
             }
-            bi = null;
-            bj = -1;
+            heldPrefix = null;
+            heldPrefixRow = -1;
 
             // Debit comes from the debit-header column, Credit from the credit-header column,
             // Balance from the balance column and Reference from the reference-header column; Type
             // is credit whenever Credit is positive.
             LedgerEntry entry = new LedgerEntry
             {
-                Account = bb,
-                Date = cj,
-                DateKey = ReformatDate(cj),
-                Description = ca,
-                Debit = cc,
-                Credit = cd,
-                Balance = cf,
-                Reference = ch,
-                Source = bc,
-                Type = cd > 0.0 ? Resources.Messages.CreditType() : Resources.Messages.DebitType(),
+                Account = account,
+                Date = date,
+                DateKey = ReformatDate(date),
+                Description = description,
+                Debit = debit,
+                Credit = credit,
+                Balance = balance,
+                Reference = reference,
+                Source = source,
+                Type = credit > 0.0 ? Resources.Messages.CreditType() : Resources.Messages.DebitType(),
                 Origin = Resources.Messages.DefaultOrigin(),
             };
 
-            bf.Add(entry);
-            if (ce)
-                bk.Add(entry);
-            if (ci)
-                bl.Add(entry);
-            bh = bo;
+            entries.Add(entry);
+            if (hadNegativeCell)
+                negativeCellEntries.Add(entry);
+            if (directionGuessed)
+                guessedEntries.Add(entry);
+            lastUsedRow = rowIndex;
         }
 
         // When any entry passes HasCompactDate, every entry that passes IsAmountNotBlank is
         // removed before sign correction.
-        if (bf.Any(HasCompactDate))
-            bf.RemoveAll(IsAmountNotBlank);
+        if (entries.Any(HasCompactDate))
+            entries.RemoveAll(IsAmountNotBlank);
 
         // Negative-cell entries are corrected under the size limit in ApplySignCorrections;
         // guessed entries are corrected with that limit lifted.
-        if (bk.Count > 0) ApplySignCorrections(bf, bk);
-        if (bl.Count > 0) ApplySignCorrections(bf, bl, true);
+        if (negativeCellEntries.Count > 0) ApplySignCorrections(entries, negativeCellEntries);
+        if (guessedEntries.Count > 0) ApplySignCorrections(entries, guessedEntries, true);
         // If guessed entries exist, only positive signed amounts were seen and every entry passes
         // IsZeroAmount, all guessed entries are swapped outright.
-        if (bl.Count > 0 && bm > 0 && bn == 0)
+        if (guessedEntries.Count > 0 && positiveSigns > 0 && negativeSigns == 0)
         {
-            if (bf.All(IsZeroAmount))
+            if (entries.All(IsZeroAmount))
             {
-                foreach (LedgerEntry ct in bf.Where(bl.Contains))
+                foreach (LedgerEntry swapped in entries.Where(guessedEntries.Contains))
                 {
-                    (ct.Debit, ct.Credit) = (ct.Credit, ct.Debit);
-                    ct.Type = ct.Credit > 0.0 ? Resources.Messages.CreditType() : Resources.Messages.DebitType();
+                    (swapped.Debit, swapped.Credit) = (swapped.Credit, swapped.Debit);
+                    swapped.Type = swapped.Credit > 0.0 ? Resources.Messages.CreditType() : Resources.Messages.DebitType();
                 }
             }
         }
-        return bf;
+        return entries;
     }
 
     // Balance-driven direction fixing for paired Debit+Credit entries.
