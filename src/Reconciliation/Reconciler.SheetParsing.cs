@@ -643,58 +643,58 @@ public static partial class Reconciler
     }
 
     // Balance-driven direction fixing for paired Debit+Credit entries.
-    private static void ApplySignCorrections(List<LedgerEntry> ba, HashSet<LedgerEntry> bb, bool bc = false)
+    private static void ApplySignCorrections(List<LedgerEntry> entries, HashSet<LedgerEntry> flagged, bool liftLimit = false)
     {
-        SeenSet bd = default;
-        bd.Items = bb;
-        // Without bc, nothing changes when the flagged set covers more than half the list; lists
+        SeenSet seen = default;
+        seen.Items = flagged;
+        // Without liftLimit, nothing changes when the flagged set covers more than half the list; lists
         // under two entries are always left alone.
-        if (ba.Count < 2 || !bc && bd.Items.Count * 2 > ba.Count)
+        if (entries.Count < 2 || !liftLimit && seen.Items.Count * 2 > entries.Count)
         {
             return;
         }
 
-        int be = 0;
-        int bf = 0;
-        // be counts transitions where the earlier balance matches the later entry, and bf counts
+        int forwardMatches = 0;
+        int backwardMatches = 0;
+        // forwardMatches counts transitions where the earlier balance matches the later entry, and backwardMatches counts
         // those where the later balance matches the earlier entry; both go through the SeenSet
         // passed by reference.
-        for (int bi = 1; bi < ba.Count; bi++)
+        for (int index = 1; index < entries.Count; index++)
         {
-            if (MatchesWithTolerance(ba[bi - 1].Balance, ba[bi], ref bd))
+            if (MatchesWithTolerance(entries[index - 1].Balance, entries[index], ref seen))
             {
-                be++;
+                forwardMatches++;
             }
-            if (MatchesWithTolerance(ba[bi].Balance, ba[bi - 1], ref bd))
+            if (MatchesWithTolerance(entries[index].Balance, entries[index - 1], ref seen))
             {
-                bf++;
+                backwardMatches++;
             }
         }
 
-        int bg = ba.Count - 1;
+        int transitions = entries.Count - 1;
         // One direction must fit at least 80% of transitions: with 11 entries there are 10
         // transitions, so a best count of 7 stops here and 8 proceeds.
-        if (Math.Max(be, bf) < bg * 0.8)
+        if (Math.Max(forwardMatches, backwardMatches) < transitions * 0.8)
         {
             return;
         }
 
-        bool bh = bf > be;
+        bool reversed = backwardMatches > forwardMatches;
 
-        for (int bi = 0; bi < ba.Count; bi++)
+        for (int index = 0; index < entries.Count; index++)
         {
-            LedgerEntry bk = ba[bi];
-            if (!bd.Items.Contains(bk)) continue;
+            LedgerEntry entry = entries[index];
+            if (!seen.Items.Contains(entry)) continue;
             // Each flagged entry is checked against its neighbour's balance: the next entry when
             // the list runs in reverse, the previous one otherwise. An end entry without that
             // neighbour is left alone.
-            int bl = bh ? bi + 1 : bi - 1;
-            if (bl < 0 || bl >= ba.Count) continue;
-            double bm = ba[bl].Balance;
+            int neighbour = reversed ? index + 1 : index - 1;
+            if (neighbour < 0 || neighbour >= entries.Count) continue;
+            double neighbourBalance = entries[neighbour].Balance;
             // The swap happens only when IsOffsetFromRight holds and IsOffsetFromLeft does not.
-            if (IsOffsetFromLeft(bm, bk) || !IsOffsetFromRight(bm, bk)) continue;
-            (bk.Debit, bk.Credit) = (bk.Credit, bk.Debit);
-            bk.Type = bk.Credit > 0.0 ? Resources.Messages.CreditType() : Resources.Messages.DebitType();
+            if (IsOffsetFromLeft(neighbourBalance, entry) || !IsOffsetFromRight(neighbourBalance, entry)) continue;
+            (entry.Debit, entry.Credit) = (entry.Credit, entry.Debit);
+            entry.Type = entry.Credit > 0.0 ? Resources.Messages.CreditType() : Resources.Messages.DebitType();
         }
     }
 
