@@ -27,30 +27,30 @@ public static partial class Reconciler
 {
     /// <summary>
     /// Swaps Debit and Credit on entries that break the dominant balance alignment, returns how
-    /// many were swapped, and adds one summary note to bb when bb is not null. It does nothing with
+    /// many were swapped, and adds one summary note to notes when notes is not null. It does nothing with
     /// fewer than three entries or when under 80% of entries pass IsLargeAmount.
     /// CountAlignedColumns runs once in each walk direction on the same Selection. The direction
     /// whose larger count is higher wins, and ties keep the forward walk.
     /// </summary>
-    internal static int CorrectAmountSigns(List<LedgerEntry> ba, List<string> bb)
+    internal static int CorrectAmountSigns(List<LedgerEntry> entries, List<string> notes)
     {
-        Selection bc = default;
-        bc.Items = ba;
-        if (bc.Items == null || bc.Items.Count < 3)
+        Selection selection = default;
+        selection.Items = entries;
+        if (selection.Items == null || selection.Items.Count < 3)
         {
             return 0;
         }
-        if (bc.Items.Count(IsLargeAmount) < bc.Items.Count * 0.8)
+        if (selection.Items.Count(IsLargeAmount) < selection.Items.Count * 0.8)
         {
             return 0;
         }
 
-        (int correctCount, int reversedCount) fwd = CountAlignedColumns(false, ref bc);
-        (int correctCount, int reversedCount) rev = CountAlignedColumns(true, ref bc);
+        (int correctCount, int reversedCount) fwd = CountAlignedColumns(false, ref selection);
+        (int correctCount, int reversedCount) rev = CountAlignedColumns(true, ref selection);
 
         bool useRev = Math.Max(rev.correctCount, rev.reversedCount) > Math.Max(fwd.correctCount, fwd.reversedCount);
         (int correctCount, int reversedCount) best = useRev ? rev : fwd;
-        int maxTransitions = bc.Items.Count - 1;
+        int maxTransitions = selection.Items.Count - 1;
         // creditFirst records which of the two edge alignments is the majority; a transition is
         // flagged only when exactly one edge test holds and it is the minority one.
         bool creditFirst = best.correctCount >= best.reversedCount;
@@ -63,12 +63,12 @@ public static partial class Reconciler
         }
 
         List<string> holdoutReasons = new();
-        for (int i = 1; i < bc.Items.Count; i++)
+        for (int i = 1; i < selection.Items.Count; i++)
         {
             // In the forward walk prev is the later item and curr the earlier one; in the reverse
             // walk they follow list order, so the entry that gets swapped is always prev.
-            LedgerEntry prev = useRev ? bc.Items[i - 1] : bc.Items[i];
-            LedgerEntry curr = useRev ? bc.Items[i] : bc.Items[i - 1];
+            LedgerEntry prev = useRev ? selection.Items[i - 1] : selection.Items[i];
+            LedgerEntry curr = useRev ? selection.Items[i] : selection.Items[i - 1];
             bool currIsCorrect = IsSameLeftEdge(curr, prev);
             bool currIsReversed = IsSameRightEdge(curr, prev);
 
@@ -103,7 +103,7 @@ public static partial class Reconciler
         {
             // One reason is shown with a singular label; several are shown as a count followed by
             // at most the first five, with a suffix when more were left out.
-            bb?.Add(
+            notes?.Add(
                 Resources.Messages.HoldoutNotePrefix() +
                 (holdoutReasons.Count == 1
                     ? Resources.Messages.HoldoutSingleLabel() + holdoutReasons[0]
@@ -118,15 +118,15 @@ public static partial class Reconciler
     }
 
     // Returns the index of the header row within the first 40 rows, or -1 if not found.
-    internal static int FindHeaderRow(DataTable ba)
+    internal static int FindHeaderRow(DataTable table)
     {
         // The first row whose detected map is complete wins, so an earlier partial match never
         // blocks a later full header.
-        for (int bb = 0; bb < Math.Min(40, ba.Rows.Count); bb++)
+        for (int rowIndex = 0; rowIndex < Math.Min(40, table.Rows.Count); rowIndex++)
         {
-            if (DetectColumns(ba, bb).IsComplete())
+            if (DetectColumns(table, rowIndex).IsComplete())
             {
-                return bb;
+                return rowIndex;
             }
         }
         return -1;
@@ -246,46 +246,46 @@ public static partial class Reconciler
 
     // Keeps the detected column if it scores, else picks the best-scoring non-role column
     // (score at least 3); falls back to the detected column.
-    private static int PickAmountColumn(DataTable ba, int bb, ColumnMap bc)
+    private static int PickAmountColumn(DataTable table, int headerRow, ColumnMap columns)
     {
-        // bd is passed by reference to CountDateValues, which scores how many values below header
-        // row bb in a given column it accepts.
-        TableCursor bd = new();
-        bd.RowIndex = bb;
-        bd.Table = ba;
+        // cursor is passed by reference to CountDateValues, which scores how many values below header
+        // row headerRow in a given column it accepts.
+        TableCursor cursor = new();
+        cursor.RowIndex = headerRow;
+        cursor.Table = table;
 
         // The returned index is stored as DateColumn; the detected date column is kept whenever it
         // scores above zero.
-        if (bc.DateColumn >= 0 && CountDateValues(bc.DateColumn, ref bd) > 0)
-            return bc.DateColumn;
+        if (columns.DateColumn >= 0 && CountDateValues(columns.DateColumn, ref cursor) > 0)
+            return columns.DateColumn;
 
         // Scan non-role columns for the highest score.
-        int bf = bc.DateColumn;
-        int bg = 0;
+        int bestColumn = columns.DateColumn;
+        int bestScore = 0;
 
-        for (int bh = 0; bh < bd.Table.Columns.Count; bh++)
+        for (int column = 0; column < cursor.Table.Columns.Count; column++)
         {
             // Columns already holding any other role are never considered, so this choice cannot
             // take over an amount, description or balance column.
-            if (bh == bc.AmountColumn || bh == bc.DescriptionColumn || bh == bc.DebitColumn || bh == bc.CreditColumn || bh == bc.ReferenceColumn)
+            if (column == columns.AmountColumn || column == columns.DescriptionColumn || column == columns.DebitColumn || column == columns.CreditColumn || column == columns.ReferenceColumn)
                 continue;
-            int bi = CountDateValues(bh, ref bd);
-            if (bi > bg)
+            int score = CountDateValues(column, ref cursor);
+            if (score > bestScore)
             {
-                bf = bh;
-                bg = bi;
+                bestColumn = column;
+                bestScore = score;
             }
         }
 
         // A replacement needs a score of at least 3; with a best score of 2 the detected column,
         // possibly -1, is returned.
-        return bg >= 3 ? bf : bc.DateColumn;
+        return bestScore >= 3 ? bestColumn : columns.DateColumn;
     }
 
-    private static bool IsSummaryLabel(string ba)
+    private static bool IsSummaryLabel(string label)
     {
         // Null is treated as empty and the text is upper-cased before JoinPattern is tested.
-        return JoinPattern.IsMatch((ba ?? Resources.Messages.Empty()).ToUpperInvariant());
+        return JoinPattern.IsMatch((label ?? Resources.Messages.Empty()).ToUpperInvariant());
     }
 
     // Extract transactions from a 2D DataTable.
