@@ -10,9 +10,9 @@ using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 
-public static class b
+public static class AuthorListJson
 {
-    public static List<Author> A(string json)
+    public static List<Author> Parse(string json)
     {
         if (string.IsNullOrWhiteSpace(json)) return null;
         try
@@ -37,11 +37,9 @@ public static class b
         }
     }
 
-    public static string A(List<Author> allocations)
+    public static string Serialize(List<Author> allocations)
     {
         if (allocations == null || allocations.Count == 0) return null;
         return JsonSerializer.Serialize(allocations.Select(author => new object[] { author.A() ?? "", author.a(), author.hcd() }));
     }
-
-    public static string a(List<Author> allocations) => A(allocations);
 }

@@ -1031,8 +1031,8 @@ namespace Reconciliation
                 bill.g(r[Messages.bZ()]?.ToString() ?? Messages.Bw());
                 bill.H(r[Messages.bz()]?.ToString() ?? Messages.s());
                 // The as cast turns NULL or non-text values into null before the call to
-                // WebHost.b.A.
-                bill.A(WebHost.b.A(r[Messages.Di()] as string));
+                // WebHost.AuthorListJson.Parse.
+                bill.A(WebHost.AuthorListJson.Parse(r[Messages.Di()] as string));
                 bill.d(r[Messages.DJ()] as string);
                 bill.E(r[Messages.Dj()] as string);
                 bill.e(r[Messages.DK()] as string);
@@ -1078,9 +1078,9 @@ namespace Reconciliation
                 insert.Parameters.AddWithValue(Messages.Ds(), bill.j() ?? Messages.s());
                 insert.Parameters.AddWithValue(Messages.DT(), bill.K() ?? Messages.Bw());
                 insert.Parameters.AddWithValue(Messages.Dt(), bill.k() ?? Messages.s());
-                // A null result from WebHost.b.A is stored as SQL NULL, and so is a blank H(). The
+                // A null result from WebHost.AuthorListJson.Serialize is stored as SQL NULL, and so is a blank H(). The
                 // four texts added by AddOptionalParameters follow the same blank-to-NULL rule.
-                insert.Parameters.AddWithValue(Messages.DU(), (object)WebHost.b.A(bill.L()) ?? DBNull.Value);
+                insert.Parameters.AddWithValue(Messages.DU(), (object)WebHost.AuthorListJson.Serialize(bill.L()) ?? DBNull.Value);
                 insert.Parameters.AddWithValue(Messages.Du(), !string.IsNullOrWhiteSpace(bill.H()) ? bill.H() : DBNull.Value);
                 AddOptionalParameters(insert, bill);
                 insert.ExecuteNonQuery();
@@ -1366,12 +1366,12 @@ namespace Reconciliation
             {
                 bill.g(Messages.dc());
                 // A link applies only when its first value is non-blank. Its allocations are
-                // copied only when WebHost.b.A returns more than one entry, so a single allocation
+                // copied only when WebHost.AuthorListJson.Parse returns more than one entry, so a single allocation
                 // leaves the bill's own list as it was.
                 if (string.IsNullOrWhiteSpace(bill.F()) && links.TryGetValue(key, out var link) && !string.IsNullOrWhiteSpace(link.Item1))
                 {
                     bill.D(link.Item1);
-                    var allocations = WebHost.b.A(link.Item2);
+                    var allocations = WebHost.AuthorListJson.Parse(link.Item2);
                     if (allocations != null && allocations.Count > 1) bill.A(allocations);
                 }
             }
@@ -1568,7 +1568,7 @@ namespace Reconciliation
         /// <summary>
         /// Runs the Messages.df() statement once per bill in a single transaction. It binds the
         /// party-prefixed label from BuildBillLabel, F(), and, only when l() is true, the
-        /// WebHost.b.A result for L(); otherwise it binds Messages.s().
+        /// WebHost.AuthorListJson.Serialize result for L(); otherwise it binds Messages.s().
         /// </summary>
         public static void SaveBillKeys(string companyId, IEnumerable<LedgerEntry> bills)
         {
@@ -1582,7 +1582,7 @@ namespace Reconciliation
                 cmd.Parameters.AddWithValue(Messages.cv(), companyId ?? Messages.s());
                 cmd.Parameters.AddWithValue(Messages.dG(), key);
                 cmd.Parameters.AddWithValue(Messages.dg(), bill.F() ?? Messages.s());
-                cmd.Parameters.AddWithValue(Messages.Dz(), bill.l() ? WebHost.b.A(bill.L()) : Messages.s());
+                cmd.Parameters.AddWithValue(Messages.Dz(), bill.l() ? WebHost.AuthorListJson.Serialize(bill.L()) : Messages.s());
                 cmd.ExecuteNonQuery();
             }
             tx.Commit();
@@ -1679,13 +1679,13 @@ namespace Reconciliation
         }
 
         /// <summary>
-        /// Serializes the allocations first through WebHost.b.a, and writes nothing when the id or
+        /// Serializes the allocations first through WebHost.AuthorListJson.Serialize, and writes nothing when the id or
         /// key is blank or that result is null. Here a null reference is stored as Messages.s(),
         /// whereas SaveBillLink stores it as SQL NULL.
         /// </summary>
         public static void SaveAllocations(string companyId, string key, string reference, List<Author> allocations)
         {
-            string serialized = WebHost.b.a(allocations);
+            string serialized = WebHost.AuthorListJson.Serialize(allocations);
             if (string.IsNullOrWhiteSpace(companyId) || string.IsNullOrWhiteSpace(key) || serialized == null) return;
 
             using var conn = SqliteStore.OpenConnection();
@@ -1716,7 +1716,7 @@ namespace Reconciliation
         }
 
         /// <summary>
-        /// Rows whose column 2 is NULL, or gives null from WebHost.b.A, are skipped, so such
+        /// Rows whose column 2 is NULL, or gives null from WebHost.AuthorListJson.Parse, are skipped, so such
         /// entries never appear in the result.
         /// </summary>
         public static List<CatalogEntry> LoadLedgerAllocations(string companyId)
@@ -1731,7 +1731,7 @@ namespace Reconciliation
             using var r = cmd.ExecuteReader();
             while (r.Read())
             {
-                var allocations = WebHost.b.A(r.IsDBNull(2) ? null : r.GetString(2));
+                var allocations = WebHost.AuthorListJson.Parse(r.IsDBNull(2) ? null : r.GetString(2));
                 if (allocations == null) continue;
 
                 var entry = new CatalogEntry();
