@@ -174,14 +174,14 @@ public static partial class CacheStore
             var raw = m.Groups[Resources.Messages.aIQ()].Value;
             double adet = 0;
             var em = ExtractTagContent(raw, Resources.Messages.aIq());
-            // adet starts at 0, and NumberConverter.A is only called when the tag has text.
-            if (em.Length > 0) NumberConverter.A(em, out adet);
+            // adet starts at 0, and NumberConverter.TryParseLoose is only called when the tag has text.
+            if (em.Length > 0) NumberConverter.TryParseLoose(em, out adet);
 
             double birim = 0;
             var bp = ExtractTagContent(raw, Resources.Messages.aIR());
-            // birimVar is true only when the tag has text and NumberConverter.A returns true. With
+            // birimVar is true only when the tag has text and NumberConverter.TryParseLoose returns true. With
             // an empty tag, && skips the call and birim stays 0.
-            bool birimVar = bp.Length > 0 && NumberConverter.A(bp, out birim);
+            bool birimVar = bp.Length > 0 && NumberConverter.TryParseLoose(bp, out birim);
 
             products.Add((sku, adet, birim, birimVar));
         }

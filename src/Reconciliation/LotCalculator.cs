@@ -208,7 +208,7 @@ namespace Reconciliation
             text = (text ?? Resources.Messages.s()).Trim().Replace(Resources.Messages.Eg(), Resources.Messages.s());
             var hasMarker = text.Contains(Resources.Messages.wQ());
             text = text.Replace(Resources.Messages.wQ(), Resources.Messages.s());
-            if (!NumberConverter.A(text, out var value)) return 0;
+            if (!NumberConverter.TryParseLoose(text, out var value)) return 0;
             return hasMarker ? value / 100d : value;
         }
 
@@ -218,17 +218,17 @@ namespace Reconciliation
         private static double ParseQuantity(string text)
         {
             // The whole text is tried first. Only when that fails is the part before the first '/'
-            // handed to the one-argument NumberConverter.A.
+            // handed to the NumberConverter.ParseLoose.
             text = text?.Trim();
             if (string.IsNullOrEmpty(text)) return 0;
             
             // 直接嘗試解析（已是純數字）
-            if (NumberConverter.A(text, out var result))
+            if (NumberConverter.TryParseLoose(text, out var result))
                 return result;
 
             // 處理 "XX/YY" 格式（例如 "18/R"）
             var slash = text.IndexOf('/');
-            return NumberConverter.A(slash >= 0 ? text.Substring(0, slash) : text);
+            return NumberConverter.ParseLoose(slash >= 0 ? text.Substring(0, slash) : text);
         }
 
         /// <summary>

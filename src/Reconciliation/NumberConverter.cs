@@ -8,7 +8,7 @@ namespace Reconciliation
 {
     public static class NumberConverter
     {
-        public static bool A(string text, out double value)
+        public static bool TryParseLoose(string text, out double value)
         {
             value = 0;
             string clean = (text ?? string.Empty).Replace(",", string.Empty).Replace(" ", string.Empty).Trim();
@@ -19,9 +19,7 @@ namespace Reconciliation
             return true;
         }
 
-        public static double A(string text) => A(text, out double value) ? value : 0;
-        public static bool TryParseLoose(string text, out double value) => A(text, out value);
-        public static double ParseLoose(string text) => A(text);
+        public static double ParseLoose(string text) => TryParseLoose(text, out double value) ? value : 0;
 
         public static double ToDouble(object value)
         {
@@ -32,7 +30,7 @@ namespace Reconciliation
                 case int i: return i;
                 case long l: return l;
                 case decimal m: return (double)m;
-                default: return A(value.ToString());
+                default: return ParseLoose(value.ToString());
             }
         }
     }

@@ -57,7 +57,7 @@ namespace Reporting2
                     Location = ColumnFormatter.CleanText(ColumnFormatter.A(voucher, "DATE")),
                     status = cancelled ? "Cancelled" : string.Empty,
                     Seller = ColumnFormatter.CleanText(ColumnFormatter.A(voucher, "PARTYLEDGERNAME")),
-                    Price = NumberConverter.A(amount, out double price) ? Math.Abs(price) : (double?)null,
+                    Price = NumberConverter.TryParseLoose(amount, out double price) ? Math.Abs(price) : (double?)null,
                     IsFeatured = string.Equals(ColumnFormatter.CleanText(ColumnFormatter.A(voucher, "ISOPTIONAL")), "Yes", StringComparison.OrdinalIgnoreCase)
                 });
             }

@@ -652,6 +652,6 @@ namespace Reporting2
         /// they all parse numbers the same way.
         /// </summary>
         static double ParseAmount(string text) =>
-            NumberConverter.A(text);
+            NumberConverter.ParseLoose(text);
     }
 }

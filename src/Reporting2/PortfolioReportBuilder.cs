@@ -941,7 +941,7 @@ namespace Reporting2
 
         private static double ParseNumber(string text)
         {
-            return NumberConverter.A(text);
+            return NumberConverter.ParseLoose(text);
         }
 
         /// <summary>

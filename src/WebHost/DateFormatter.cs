@@ -28,6 +28,6 @@ namespace WebHost
 
         // A rate written in the text, else the fallback, else 0.
         public static double ResolveRate(string text, double? fallback)
-            => Reconciliation.NumberConverter.A(text, out double rate) ? rate : fallback ?? 0;
+            => Reconciliation.NumberConverter.TryParseLoose(text, out double rate) ? rate : fallback ?? 0;
     }
 }

@@ -82,9 +82,9 @@ namespace Tests.WebView
         [Fact]
         public void LooseNumbersAndTheirTextForms()
         {
-            Assert.True(NumberConverter.A("(1,234.50)", out double value));
+            Assert.True(NumberConverter.TryParseLoose("(1,234.50)", out double value));
             Assert.Equal(-1234.5, value);
-            Assert.Equal(0, NumberConverter.A("n/a"));
+            Assert.Equal(0, NumberConverter.ParseLoose("n/a"));
             Assert.Equal(0.3, DateFormatter.A(0.1 + 0.2));
             Assert.Equal("1234.5", DateFormatter.B(1234.5));
             Assert.Equal(3d, DateFormatter.A(2.5, 0));

@@ -2775,9 +2775,9 @@ public sealed class VoucherInputForm : BridgeControl
             {
                 string batch = item.GetProperty(Messages.Bqv()).GetString() ?? Messages.s();
                 JsonElement property = item.GetProperty(Messages.BTz());
-                // An amount may arrive as a number or as text read through NumberConverter.A, and
+                // An amount may arrive as a number or as text read through NumberConverter.ParseLoose, and
                 // is rounded to the report's decimals.
-                double amount = (property.ValueKind == JsonValueKind.Number) ? property.GetDouble() : NumberConverter.A(property.GetString());
+                double amount = (property.ValueKind == JsonValueKind.Number) ? property.GetDouble() : NumberConverter.ParseLoose(property.GetString());
                 paid[batch] = DateFormatter.A(amount, activeReport.Decimals);
             }
         }
