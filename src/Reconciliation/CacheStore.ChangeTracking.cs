@@ -191,12 +191,12 @@ namespace Reconciliation
         }
 
         /// <summary>
-        /// The default window is one year from the year start that DataRefresher.A gives for today,
+        /// The default window is one year from the year start that DataRefresher.GetRangeStart gives for today,
         /// ending the day before the next year start.
         /// </summary>
         internal static (DateTime From, DateTime To) GetDateWindow(string company)
         {
-            DateTime yearStart = DataRefresher.A(DateTime.Today, company);
+            DateTime yearStart = DataRefresher.GetRangeStart(DateTime.Today, company);
             DateTime start = yearStart;
             DateTime end = yearStart.AddYears(1).AddDays(-1.0);
 

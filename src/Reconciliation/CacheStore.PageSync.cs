@@ -349,13 +349,13 @@ public static partial class CacheStore
             // The range end starts at the last-modified date or today, is raised to today if
             // earlier, and is then capped at limit. The cap wins when the two conflict.
             var end = GetLastModified(key) ?? today;
-            var limit = DataRefresher.a(end, key);
+            var limit = DataRefresher.GetRangeEnd(end, key);
             if (today > end) end = today;
             if (end > limit) end = limit;
             // The earliest month is one year before the value returned for limit. A stored floor
             // can move it later but never earlier.
-            var earliest = DataRefresher.A(limit, key).AddYears(-1);
-            var floor = DataRefresher.a(key);
+            var earliest = DataRefresher.GetRangeStart(limit, key).AddYears(-1);
+            var floor = DataRefresher.getMinVoucherDate(key);
             if (floor.HasValue && floor.Value > earliest) earliest = floor.Value;
             // An explicit from is honoured only when it is later than earliest, so callers cannot
             // reach back past that bound.
@@ -380,7 +380,7 @@ public static partial class CacheStore
             {
                 var next = month.AddMonths(1);
                 var monthEnd = next.AddDays(-1.0);
-                var monthStart = DataRefresher.A(monthEnd, key);
+                var monthStart = DataRefresher.GetRangeStart(monthEnd, key);
                 var rows = FetchRecords(key, Resources.Messages.aJz(), monthStart, monthEnd, null);
                 // If the first fetch returns nothing, the month is skipped: no other types are
                 // fetched, nothing is deleted, and Processed does not grow.

@@ -16,7 +16,7 @@ namespace Reconciliation
         private const string KeyPrefix = "company_dates.";
         private static readonly Dictionary<string, (DateTime? BooksFrom, DateTime? StartingFrom)> Cache = new Dictionary<string, (DateTime?, DateTime?)>(StringComparer.OrdinalIgnoreCase);
 
-        public static void A(string company, string booksFrom, string startingFrom)
+        public static void StoreDates(string company, string booksFrom, string startingFrom)
         {
             if (string.IsNullOrWhiteSpace(company)) return;
             DateTime? books = ColumnFormatter.E(booksFrom);
@@ -44,36 +44,28 @@ namespace Reconciliation
             lock (Cache) Cache.Clear();
         }
 
-        public static void A() => Reset();
         public static void NotifyChanged() => Reset();
 
         // The start of the financial year, beginning on the given month and day, that holds date.
-        public static DateTime A(DateTime date, int month, int day)
+        public static DateTime FiscalYearStart(DateTime date, int month, int day)
         {
             var start = new DateTime(date.Year, month, Math.Min(day, DateTime.DaysInMonth(date.Year, month)));
             return date.Date >= start ? start : start.AddYears(-1);
         }
 
-        public static DateTime FiscalYearStart(DateTime date, int month, int day) => A(date, month, day);
-
-        public static DateTime A(DateTime date, string company)
+        public static DateTime GetRangeStart(DateTime date, string company)
         {
             DateTime? starting = Dates(company).StartingFrom;
-            return starting.HasValue ? A(date, starting.Value.Month, starting.Value.Day) : A(date, 4, 1);
+            return starting.HasValue ? FiscalYearStart(date, starting.Value.Month, starting.Value.Day) : FiscalYearStart(date, 4, 1);
         }
 
-        public static DateTime GetRangeStart(DateTime date, string company) => A(date, company);
-        public static DateTime GetPeriodStart(DateTime date, string company) => A(date, company);
+        public static DateTime GetPeriodStart(DateTime date, string company) => GetRangeStart(date, company);
 
         // The last day of the company's financial year that holds date.
-        public static DateTime a(DateTime date, string company) => A(date, company).AddYears(1).AddDays(-1);
-
-        public static DateTime GetRangeEnd(DateTime date, string company) => a(date, company);
+        public static DateTime GetRangeEnd(DateTime date, string company) => GetRangeStart(date, company).AddYears(1).AddDays(-1);
 
         // The day the company's books begin, when known.
-        public static DateTime? a(string company) => Dates(company).BooksFrom;
-
-        public static DateTime? getMinVoucherDate(string company) => a(company);
+        public static DateTime? getMinVoucherDate(string company) => Dates(company).BooksFrom;
 
         // The latest date among the company's vouchers that CacheStore keeps, deleted ones aside;
         // null while none is kept (the table is made with the first one).

@@ -87,14 +87,14 @@ namespace Reconciliation
       }
 
       /// <summary>
-      /// Uses the later of DataRefresher.A's result and the date from DataRefresher.a, both taken as dates,
+      /// Uses the later of DataRefresher.GetRangeStart's result and the date from DataRefresher.getMinVoucherDate, both taken as dates,
       /// but never returns a day after today.
       /// </summary>
       public static DateTime ClampDate(string company, DateTime today)
       {
          today = today.Date;
-         DateTime monthFloor = DataRefresher.A(today, company);
-         DateTime? retention = DataRefresher.a(company);
+         DateTime monthFloor = DataRefresher.GetRangeStart(today, company);
+         DateTime? retention = DataRefresher.getMinVoucherDate(company);
          if (retention.HasValue && retention.Value.Date > monthFloor)
             monthFloor = retention.Value.Date;
          return monthFloor <= today ? monthFloor : today;

@@ -114,10 +114,10 @@ namespace Reconciliation
                 if (decimals.HasValue) DecimalSettings.SetDecimals(company, decimals.Value);
 
                 // The loop body ends with break, so only the first element returned by
-                // ColumnFormatter.A is passed to DataRefresher.A.
+                // ColumnFormatter.A is passed to DataRefresher.StoreDates.
                 foreach (var element in ColumnFormatter.A(companyDoc, Resources.Messages.jC()))
                 {
-                    DataRefresher.A(company, ColumnFormatter.A(element, Resources.Messages.aHO()), ColumnFormatter.A(element, Resources.Messages.aHo()));
+                    DataRefresher.StoreDates(company, ColumnFormatter.A(element, Resources.Messages.aHO()), ColumnFormatter.A(element, Resources.Messages.aHo()));
                     break;
                 }
 
@@ -508,13 +508,13 @@ namespace Reconciliation
 
         /// <summary>
         /// Finds the history entry with the highest number that fits the record's title pattern and
-        /// stores it as the reference. The window runs from the date DataRefresher.A returns for the
+        /// stores it as the reference. The window runs from the date DataRefresher.GetRangeStart returns for the
         /// record's date up to that date.
         /// </summary>
         private static void UpdateReferenceFromPattern(string company, string name, RecordCodec.Document record)
         {
             var end = record.Date!.Value.Date;
-            var start = DataRefresher.A(end, company);
+            var start = DataRefresher.GetRangeStart(end, company);
             var history = FetchDocument(BuildHistoryQuery(company, name, start, end), Resources.Messages.aNs(), out var error);
 
             if (history == null)

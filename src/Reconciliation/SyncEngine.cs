@@ -365,7 +365,7 @@ namespace Reconciliation
                 // Per-record progress maps into the 0.45 to 0.75 band. For example, record 5 of 10
                 // gives 0.45 + 0.3 * 5 / 10 = 0.6. Math.Max avoids dividing by zero when the total
                 // is 0.
-                list = CacheStore.FetchVouchersInRange(company, EntryStore.c(company), DataRefresher.a(DateTime.Today, company), (index, total, record) => reportProgress(0.45 + 0.3 * index / Math.Max(1, total)), cancellationToken);
+                list = CacheStore.FetchVouchersInRange(company, EntryStore.c(company), DataRefresher.GetRangeEnd(DateTime.Today, company), (index, total, record) => reportProgress(0.45 + 0.3 * index / Math.Max(1, total)), cancellationToken);
                 if (status.Item1 && CacheStore.CountByKey(company) > status.Item3)
                 {
                     CacheStore.ResetKey(company);
@@ -558,9 +558,9 @@ namespace Reconciliation
                 bool flag3 = !options.SkipDownload && (flag2 || SqliteStore.GetValue(RangeKey(company)) != Messages.nt());
                 if (flag3)
                 {
-                    // The cut-off date is computed by DataRefresher.A from the date three months before
+                    // The cut-off date is computed by DataRefresher.GetRangeStart from the date three months before
                     // today.
-                    CacheStore.DropEntriesForDate(company, DataRefresher.A(DateTime.Today.AddMonths(-3), company));
+                    CacheStore.DropEntriesForDate(company, DataRefresher.GetRangeStart(DateTime.Today.AddMonths(-3), company));
                 }
                 result.DownloadCount = CacheStore.DrainEntries(company).Count;
                 // Once the store has no entries left after a drop, RangeKey is set to

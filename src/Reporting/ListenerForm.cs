@@ -413,8 +413,8 @@ public sealed class ListenerForm : BridgeControl
     private static string DescribeEntry(WatchedEntry entry)
     {
         // A stored b() of DateTime.MinValue means no start date is set, so a default from
-        // DataRefresher.A based on today is shown instead.
-        DateTime from = entry.b() == DateTime.MinValue ? DataRefresher.A(DateTime.Today, entry.A()) : entry.b();
+        // DataRefresher.GetRangeStart based on today is shown instead.
+        DateTime from = entry.b() == DateTime.MinValue ? DataRefresher.GetRangeStart(DateTime.Today, entry.A()) : entry.b();
         string span = !entry.c()
             ? Messages.BoX()
             : entry.a().ToString(Messages.m()) + Messages.Bns();
@@ -475,9 +475,9 @@ public sealed class ListenerForm : BridgeControl
         _addStatusIsError = false;
         _fromBooksStart = true;
         _fromDateTouched = false;
-        // Default start date used before any company is known, taken from DataRefresher.A with the
+        // Default start date used before any company is known, taken from DataRefresher.FiscalYearStart with the
         // arguments 4 and 1.
-        _fromDate = FormatTimestamp(DataRefresher.A(DateTime.Today, 4, 1));
+        _fromDate = FormatTimestamp(DataRefresher.FiscalYearStart(DateTime.Today, 4, 1));
         ShowAddDialog(true, false);
         Task.Run(LoadCompanyList);
     }
@@ -491,7 +491,7 @@ public sealed class ListenerForm : BridgeControl
         string firstCompany = _pendingCompanies != null && _pendingCompanies.Count > 0 ? _pendingCompanies[0] : null;
         // The books start is looked up only for the first listed company, and only while
         // start-from-books is on.
-        DateTime? booksStart = _fromBooksStart && firstCompany != null ? DataRefresher.a(firstCompany) : null;
+        DateTime? booksStart = _fromBooksStart && firstCompany != null ? DataRefresher.getMinVoucherDate(firstCompany) : null;
         if (_fromBooksStart && booksStart.HasValue)
         {
             // When the books start is known, it replaces the date field and forces that field to
@@ -554,7 +554,7 @@ public sealed class ListenerForm : BridgeControl
                 List<string> selected = reader.B(Messages.BeU());
                 DateTime? picked = reader.b(Messages.Qm());
                 // A cleared date field falls back to the same default the dialog opened with.
-                DateTime from = picked ?? DataRefresher.A(DateTime.Today, 4, 1);
+                DateTime from = picked ?? DataRefresher.FiscalYearStart(DateTime.Today, 4, 1);
                 bool fromBooks = reader.a(Messages.BPj());
                 // Nothing is saved or synced when no company is ticked.
                 if (selected.Count == 0)
@@ -583,7 +583,7 @@ public sealed class ListenerForm : BridgeControl
                     // company, unless the user already typed a date. The dialog is then rebuilt so
                     // that the hint and date follow the box.
                     if (!_fromBooksStart && !_fromDateTouched && firstCompany != null)
-                        _fromDate = FormatTimestamp(DataRefresher.A(DateTime.Today, firstCompany));
+                        _fromDate = FormatTimestamp(DataRefresher.GetRangeStart(DateTime.Today, firstCompany));
                     ShowAddDialog(true, false);
                 }
             });
@@ -610,8 +610,8 @@ public sealed class ListenerForm : BridgeControl
     private void ShowEditDialog(WatchedEntry entry, bool refreshDate)
     {
         int year = DateTime.Today.Year;
-        DateTime from = entry.b() == DateTime.MinValue ? DataRefresher.A(DateTime.Today, entry.A()) : entry.b();
-        DateTime? booksStart = DataRefresher.a(entry.A());
+        DateTime from = entry.b() == DateTime.MinValue ? DataRefresher.GetRangeStart(DateTime.Today, entry.A()) : entry.b();
+        DateTime? booksStart = DataRefresher.getMinVoucherDate(entry.A());
         if (_editFromBooks && booksStart.HasValue)
             from = booksStart.Value;
         string dateHint = _editFromBooks
@@ -1686,7 +1686,7 @@ public sealed class ListenerForm : BridgeControl
             }
             else if (EntryStore.d(name))
             {
-                DateTime to = DataRefresher.a(DateTime.Today, name);
+                DateTime to = DataRefresher.GetRangeEnd(DateTime.Today, name);
                 DateTime from = since ?? EntryStore.c(name);
                 // A start after the computed end aborts every target, not just this one, after
                 // posting both dates.
@@ -2669,7 +2669,7 @@ public sealed class ListenerForm : BridgeControl
             // The date follows the first offered company unless the user has already edited it.
             bool refreshDate = !_fromDateTouched && _pendingCompanies.Count > 0;
             if (refreshDate)
-                _fromDate = FormatTimestamp(DataRefresher.A(DateTime.Today, _pendingCompanies[0]));
+                _fromDate = FormatTimestamp(DataRefresher.GetRangeStart(DateTime.Today, _pendingCompanies[0]));
             ShowAddDialog(refreshDate, true);
         });
     }

@@ -76,8 +76,8 @@ namespace Reporting2
         public static DateTime c(string name)
         {
             WatchedEntry entry = a().FirstOrDefault(e => string.Equals(e.Name, name, StringComparison.OrdinalIgnoreCase));
-            if (entry != null && entry.FromBooks && DataRefresher.a(name).HasValue) return DataRefresher.a(name).Value;
-            return entry != null && entry.From != DateTime.MinValue ? entry.From : DataRefresher.A(DateTime.Today, name);
+            if (entry != null && entry.FromBooks && DataRefresher.getMinVoucherDate(name).HasValue) return DataRefresher.getMinVoucherDate(name).Value;
+            return entry != null && entry.From != DateTime.MinValue ? entry.From : DataRefresher.GetRangeStart(DateTime.Today, name);
         }
 
         public static bool d(string name) => a().Any(e => e.Enabled && string.Equals(e.Name, name, StringComparison.OrdinalIgnoreCase));

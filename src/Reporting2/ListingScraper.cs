@@ -73,7 +73,7 @@ namespace Reporting2
             string number = (reference ?? string.Empty).Trim();
             if (number.Length == 0) return null;
             DateTime today = DateTime.Today;
-            return FetchListings(company, DataRefresher.A(today, company), today)
+            return FetchListings(company, DataRefresher.GetRangeStart(today, company), today)
                 .FirstOrDefault(l => string.Equals(l.Reference(), number, StringComparison.OrdinalIgnoreCase));
         }
 

@@ -200,10 +200,10 @@ namespace Reporting2
                 return emptyResult;
             }
 
-            // full_end ends the fetched window and every computed series; DataRefresher.a receives
+            // full_end ends the fetched window and every computed series; DataRefresher.GetRangeEnd receives
             // the later of to and today. Series that run longer than the report are cut to its day
             // count afterwards.
-            var full_end = DataRefresher.a(to > DateTime.Today ? to : DateTime.Today, company);
+            var full_end = DataRefresher.GetRangeEnd(to > DateTime.Today ? to : DateTime.Today, company);
             if (progress != null)
                 progress(Resources.Messages.aYX());
 

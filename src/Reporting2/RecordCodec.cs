@@ -797,12 +797,12 @@ public static class RecordCodec {
 
         public string NextNumber(DateTime date) {
             if (!IsLinked) {
-                // Applies when the pattern holds a year range and DataRefresher.A yields a later
+                // Applies when the pattern holds a year range and DataRefresher.GetRangeStart yields a later
                 // year than BaseYear. That year gets its own count starting at 1, and Format
                 // rewrites the year range. Otherwise the running nextSequence is used, as for
                 // patterns without a year.
                 if (pattern.BaseYear.HasValue) {
-                    int year = DataRefresher.A(date, company).Year;
+                    int year = DataRefresher.GetRangeStart(date, company).Year;
                     if (year > pattern.BaseYear.Value) {
                         int sequence = yearCounters.TryGetValue(year, out int stored) ? stored : 1;
                         yearCounters[year] = sequence + 1;

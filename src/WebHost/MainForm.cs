@@ -1357,7 +1357,7 @@ public class MainForm : Form
                     if (removed.Count > 0 && added.Count > 0) reminders = ReminderRegistry.A();
                     if (added.Count > 0)
                     {
-                        try { DataRefresher.A(); } catch { }
+                        try { DataRefresher.Reset(); } catch { }
                     }
                 }
                 // A refresh is requested while unsettled or when any new name appears, at most
