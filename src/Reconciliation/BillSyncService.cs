@@ -154,7 +154,7 @@ namespace Reconciliation
 
         // The voucher type name the record asks for, checked against the company's types; an
         // unknown name rejects the result and gives null.
-        public static string A(VoucherRecord record, string voucherType, string company, BillResult result, bool remember)
+        public static string ResolveVoucherType(VoucherRecord record, string voucherType, string company, BillResult result, bool remember)
         {
             string name = VoucherLookup.TryResolveAccount(GetVoucherNumber(record), voucherType, company, out string error, out List<string> choices, remember);
             if (error == null) return name;
@@ -163,10 +163,7 @@ namespace Reconciliation
         }
 
         public static string EnsureVoucherNumber(VoucherRecord record, string voucherType, string company, BillResult result, bool remember)
-            => A(record, voucherType, company, result, remember);
-
-        public static string ResolveVoucherType(VoucherRecord record, string voucherType, string company, BillResult result, bool remember)
-            => A(record, voucherType, company, result, remember);
+            => ResolveVoucherType(record, voucherType, company, result, remember);
 
         // The next number the voucher type's numbering gives for the date.
         public static string ResolveVoucherNumber(string company, string voucherTypeName, DateTime date, bool keepCurrent)

@@ -673,9 +673,9 @@ namespace Reconciliation
         var noticeType = BillSyncService.GetVoucherNumber(record).Length > 0 ? Resources.Messages.s() : matched != null ? ReadField(matched, Resources.Messages.sT()) : Resources.Messages.s();
         if (noticeType.Length == 0)
         {
-          // An empty type is resolved through BillSyncService.A. A null answer returns the result
+          // An empty type is resolved through BillSyncService.ResolveVoucherType. A null answer returns the result
           // without any computation.
-          noticeType = BillSyncService.A(record, Resources.Messages.Bv(), company, result, true);
+          noticeType = BillSyncService.ResolveVoucherType(record, Resources.Messages.Bv(), company, result, true);
           if (noticeType == null) return result;
         }
         var noticeReference = Resources.Messages.s();
@@ -925,7 +925,7 @@ namespace Reconciliation
       // The filed record's number serves as the notice type unless the voucher already has a
       // number. Type and reference are then resolved the same way as in Allocate.
       var noticeType = BillSyncService.GetVoucherNumber(record).Length > 0 ? Resources.Messages.s() : filed.InvoiceNumber;
-      if (noticeType.Length == 0) { noticeType = BillSyncService.A(record, Resources.Messages.Bv(), company, result, true); if (noticeType == null) return result; }
+      if (noticeType.Length == 0) { noticeType = BillSyncService.ResolveVoucherType(record, Resources.Messages.Bv(), company, result, true); if (noticeType == null) return result; }
       var noticeReference = Resources.Messages.s();
       if (global::Reporting2.RecordCodec.ResolveStatus(company, noticeType) == global::Reporting2.RecordCodec.ResolutionKind.Incomplete) { noticeReference = BillSyncService.ResolveVoucherNumber(company, noticeType, noticeDate, false); if (noticeReference == null) return BillSyncService.MarkSkipped(result); }
 
