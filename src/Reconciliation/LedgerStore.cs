@@ -1842,7 +1842,7 @@ namespace Reconciliation
         /// collected name translations. A response containing the Messages.ds() marker is logged
         /// and dropped, and an empty or unreadable response also returns 0 without deleting
         /// anything. The count returned is the number parsed, which can exceed the rows saved
-        /// because SaveLedgerDetails skips details with a blank B().
+        /// because SaveLedgerDetails skips details with a blank Name().
         /// </summary>
         public static int ImportLedgerXml(string companyId)
         {
@@ -1933,44 +1933,44 @@ namespace Reconciliation
                     if (string.IsNullOrWhiteSpace(trimmed)) continue;
 
                     var detail = new ColumnDefinition();
-                    detail.A(companyId);
-                    detail.a(ColumnFormatter.c(trimmed));
-                    detail.B(ChildValue(element, Messages.dV()));
-                    detail.b(ColumnFormatter.c(ChildValue(element, Messages.dv())));
-                    detail.C(ColumnFormatter.c(ChildValue(element, Messages.dW())));
-                    detail.c(ChildValue(element, Messages.dw()));
-                    detail.D(ChildValue(element, Messages.dX()));
-                    detail.g(ChildValue(element, Messages.dx()));
-                    detail.d(ChildValue(element, Messages.dY()));
-                    detail.H(ChildValue(element, Messages.dy()));
-                    detail.E(ChildValue(element, Messages.dZ()));
-                    detail.I(ChildValue(element, Messages.dz()));
-                    detail.i(ChildValue(element, Messages.EA()));
-                    detail.h(ChildValue(element, Messages.Ea()));
-                    detail.e(ChildValue(element, Messages.EB()));
-                    detail.f(ChildValue(element, Messages.Eb()));
-                    detail.F(ColumnFormatter.c(ChildValue(element, Messages.EC())));
-                    detail.J(ChildValue(element, Messages.Ec()));
-                    detail.j(ChildValue(element, Messages.ED()));
-                    detail.K(ChildValue(element, Messages.Ed()));
-                    detail.k(ChildValue(element, Messages.EE()));
-                    detail.L(ChildValue(element, Messages.Ee()));
+                    detail.SetCompany(companyId);
+                    detail.SetName(ColumnFormatter.c(trimmed));
+                    detail.SetText2(ChildValue(element, Messages.dV()));
+                    detail.SetText3(ColumnFormatter.c(ChildValue(element, Messages.dv())));
+                    detail.SetNote(ColumnFormatter.c(ChildValue(element, Messages.dW())));
+                    detail.SetText5(ChildValue(element, Messages.dw()));
+                    detail.SetText6(ChildValue(element, Messages.dX()));
+                    detail.SetText13(ChildValue(element, Messages.dx()));
+                    detail.SetGroup(ChildValue(element, Messages.dY()));
+                    detail.SetText14(ChildValue(element, Messages.dy()));
+                    detail.SetText8(ChildValue(element, Messages.dZ()));
+                    detail.SetText16(ChildValue(element, Messages.dz()));
+                    detail.SetText17(ChildValue(element, Messages.EA()));
+                    detail.SetText15(ChildValue(element, Messages.Ea()));
+                    detail.SetText9(ChildValue(element, Messages.EB()));
+                    detail.SetText11(ChildValue(element, Messages.Eb()));
+                    detail.SetText10(ColumnFormatter.c(ChildValue(element, Messages.EC())));
+                    detail.SetText18(ChildValue(element, Messages.Ec()));
+                    detail.SetText19(ChildValue(element, Messages.ED()));
+                    detail.SetText20(ChildValue(element, Messages.Ed()));
+                    detail.SetText21(ChildValue(element, Messages.EE()));
+                    detail.SetText22(ChildValue(element, Messages.Ee()));
                     // The flag is a trimmed, case-insensitive equality with Messages.Ef(); a
                     // missing child compares as Messages.s().
-                    detail.A(ChildValue(element, Messages.EF()).Equals(Messages.Ef(), StringComparison.OrdinalIgnoreCase));
-                    detail.G(stamp);
+                    detail.SetExcluded(ChildValue(element, Messages.EF()).Equals(Messages.Ef(), StringComparison.OrdinalIgnoreCase));
+                    detail.SetFormat(stamp);
                     // Every Messages.Eg() occurrence is removed before the invariant-culture
                     // parse. When parsing fails, the amount is not set and keeps the object's
                     // default.
                     if (double.TryParse(ChildValue(element, Messages.EG()).Replace(Messages.Eg(), Messages.s()),
                             NumberStyles.Any, CultureInfo.InvariantCulture, out var amount))
                     {
-                        detail.A(amount);
+                        detail.SetAmount(amount);
                     }
                     result.Add(detail);
-                    // The translation pair is keyed by B() and uses the untrimmed name passed
+                    // The translation pair is keyed by Name() and uses the untrimmed name passed
                     // through ColumnFormatter.D.
-                    exact?.Add((detail.B(), ColumnFormatter.D(name)));
+                    exact?.Add((detail.Name(), ColumnFormatter.D(name)));
                 }
             }
             catch (Exception ex)
@@ -2033,27 +2033,27 @@ namespace Reconciliation
 
             foreach (var detail in details)
             {
-                // Details with a blank B() are skipped, since B() is bound as the key parameter.
-                if (string.IsNullOrWhiteSpace(detail.B())) continue;
+                // Details with a blank Name() are skipped, since Name() is bound as the key parameter.
+                if (string.IsNullOrWhiteSpace(detail.Name())) continue;
 
                 companyParam.Value = companyId;
-                keyParam.Value = detail.B();
+                keyParam.Value = detail.Name();
                 var values = new[]
                 {
-                    detail.b(), detail.C(), detail.D(), detail.d(),
-                    detail.I(), detail.E(), detail.i(), detail.e(),
-                    detail.j(), detail.K(), detail.J(), detail.k(),
-                    detail.L(), detail.l(), detail.M(), detail.m(),
-                    detail.F(), detail.f(), detail.G()
+                    detail.Text2(), detail.Text3(), detail.Text5(), detail.Text6(),
+                    detail.Text13(), detail.Group(), detail.Text14(), detail.Text8(),
+                    detail.Text16(), detail.Text17(), detail.Text15(), detail.Text18(),
+                    detail.Text19(), detail.Text20(), detail.Text21(), detail.Text22(),
+                    detail.Text9(), detail.Text10(), detail.Text11()
                 };
                 for (int i = 0; i < textParams.Length; i++)
                 {
                     textParams[i].Value = values[i] ?? Messages.s();
                 }
-                amountParam.Value = detail.g();
-                flagParam.Value = detail.H() ? 1 : 0;
-                markerParam.Value = detail.h();
-                noteParam.Value = detail.c() ?? Messages.s();
+                amountParam.Value = detail.Amount();
+                flagParam.Value = detail.IsExcluded() ? 1 : 0;
+                markerParam.Value = detail.Format();
+                noteParam.Value = detail.Note() ?? Messages.s();
                 insert.ExecuteNonQuery();
             }
             tx.Commit();
@@ -2205,22 +2205,22 @@ namespace Reconciliation
             while (r.Read())
             {
                 var detail = new ColumnDefinition();
-                detail.A(r.GetInt32(0));
-                detail.A(companyId);
-                detail.a(r.GetString(1));
-                detail.B(r[2]?.ToString());
-                detail.b(r[3]?.ToString());
-                detail.c(r[4]?.ToString());
-                detail.D(r[5]?.ToString());
-                detail.d(r[6]?.ToString());
-                detail.E(r[7]?.ToString());
-                detail.e(r[8]?.ToString());
-                detail.F(r[9]?.ToString());
-                detail.f(r[10]?.ToString());
-                detail.A(r.IsDBNull(11) ? 0d : r.GetDouble(11));
-                detail.A(!r.IsDBNull(12) && r.GetInt32(12) != 0);
-                detail.G(r[13]?.ToString());
-                detail.C(r[14]?.ToString());
+                detail.SetId(r.GetInt32(0));
+                detail.SetCompany(companyId);
+                detail.SetName(r.GetString(1));
+                detail.SetText2(r[2]?.ToString());
+                detail.SetText3(r[3]?.ToString());
+                detail.SetText5(r[4]?.ToString());
+                detail.SetText6(r[5]?.ToString());
+                detail.SetGroup(r[6]?.ToString());
+                detail.SetText8(r[7]?.ToString());
+                detail.SetText9(r[8]?.ToString());
+                detail.SetText10(r[9]?.ToString());
+                detail.SetText11(r[10]?.ToString());
+                detail.SetAmount(r.IsDBNull(11) ? 0d : r.GetDouble(11));
+                detail.SetExcluded(!r.IsDBNull(12) && r.GetInt32(12) != 0);
+                detail.SetFormat(r[13]?.ToString());
+                detail.SetNote(r[14]?.ToString());
                 result.Add(detail);
             }
             return result;

@@ -54,7 +54,7 @@ namespace Reporting
                 string columnGroup = LedgerStore.NormalizeGroupValue(
                     LedgerStore.LoadLedgerDetails(ledgerName)
                                .FirstOrDefault(nameFilter.NameMatches)?
-                               .E());
+                               .Group());
 
                 // IsHeader is true only when both groups are non-empty and differ ignoring case.
                 // For example, "Sales" against "sales" gives false, while "Sales" against
