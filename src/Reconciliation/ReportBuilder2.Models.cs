@@ -108,7 +108,6 @@ namespace Reconciliation
             public Dictionary<string, string> Tokens { get; } = new(StringComparer.OrdinalIgnoreCase);
             public Dictionary<string, string> Lookup { get; } = new(StringComparer.OrdinalIgnoreCase);
             public Dictionary<string, string> CategoryMap => Mappings;
-            public Dictionary<string, string> dst => Mappings;
             public string Phone { get; set; } = "";
             public double Width { get; set; }
             public double Height { get; set; }
