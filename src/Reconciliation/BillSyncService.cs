@@ -162,9 +162,6 @@ namespace Reconciliation
             return null;
         }
 
-        public static string EnsureVoucherNumber(VoucherRecord record, string voucherType, string company, BillResult result, bool remember)
-            => ResolveVoucherType(record, voucherType, company, result, remember);
-
         // The next number the voucher type's numbering gives for the date.
         public static string ResolveVoucherNumber(string company, string voucherTypeName, DateTime date, bool keepCurrent)
             => RecordCodec.CreateNumbering(company, voucherTypeName, null).NextNumber(date);

@@ -50,8 +50,8 @@ namespace Reconciliation
                 // The source ledger is checked before the target. Each one must be among the names
                 // and also have a page in PageStore.
                 foreach (string ledger in new[] { sourceLedger, targetLedger }) { if (!ledgerNames.Contains(ledger)) return BillSyncService.MarkRejected(result, Resources.Messages.pF() + ledger + Resources.Messages.Qp()); if (!global::Reporting2.PageStore.ContainsPage(company, ledger)) return BillSyncService.MarkRejected(result, Resources.Messages.pF() + ledger + Resources.Messages.QQ()); }
-                string voucherNumber = BillSyncService.EnsureVoucherNumber(record, Resources.Messages.Qq(), company, result, true);
-                // A null number returns the result as EnsureVoucherNumber left it, because that
+                string voucherNumber = BillSyncService.ResolveVoucherType(record, Resources.Messages.Qq(), company, result, true);
+                // A null number returns the result as ResolveVoucherType left it, because that
                 // call also receives the result.
                 if (voucherNumber == null) return result; result.DueDateText = voucherNumber;
                 // Both date bounds are the due date, so only that single day's listings are
