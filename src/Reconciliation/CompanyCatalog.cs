@@ -111,8 +111,7 @@ public static class CompanyCatalog
             return CachedNames;
         }
 
-        IReadOnlyList<string> names = FetchCompanyNames(timeout);
-        return names;
+        return FetchCompanyNames(timeout);
     }
 
     /// <summary>

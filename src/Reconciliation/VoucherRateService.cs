@@ -138,7 +138,7 @@ namespace Reconciliation
                 }
                 // With 3 matching and 2 other, 3 >= 0.6 × 5 = 3, so this passes; with no rated
                 // records it is false.
-                return matching >= 1 && (double)matching >= 0.6 * (double)(matching + other);
+                return matching >= 1 && matching >= 0.6 * (matching + other);
             }
             catch (Exception ex)
             {
