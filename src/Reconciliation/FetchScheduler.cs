@@ -49,7 +49,7 @@ namespace Reconciliation
          DateTime? stored = ReadConfiguredEnd(company);
          // A configured end only takes effect when it is before today.
          DateTime today = stored.HasValue && stored.Value < DateTime.Today ? stored.Value : DateTime.Today;
-         DateTime daemonFrom = today.AddDays(-90);
+         DateTime daemonFrom = today.AddDays(-LookbackDays);
          DateTime chunkFrom = expired || daemonFrom < calendar.from ? calendar.from : daemonFrom;
          return (chunkFrom, calendar.to, tallyReachbackExpired: expired);
       }

@@ -328,7 +328,7 @@ namespace Reconciliation
                 // A missing or unreadable last-check time reads as DateTime.MinValue. The age is
                 // then huge, so a company that was never checked is always due.
                 TimeSpan timeSpan = DateTime.UtcNow - ReadTime(LastCheckKey(company));
-                flag2 = timeSpan.TotalHours >= 168.0;
+                flag2 = timeSpan.TotalHours >= RecheckIntervalHours;
             }
             reportProgress(0.05);
             long num2 = CacheStore.GetRecordCount(company);
