@@ -62,8 +62,8 @@ namespace Reconciliation
         /// </summary>
         public static bool IsStale(string company)
         {
-            string str = CacheStore.ResolveSlug(company);
-            return !string.Equals(str, SqliteStore.GetValue(SentSlugKey(company)) ?? Messages.s(), StringComparison.Ordinal);
+            string slug = CacheStore.ResolveSlug(company);
+            return !string.Equals(slug, SqliteStore.GetValue(SentSlugKey(company)) ?? Messages.s(), StringComparison.Ordinal);
         }
 
         public const string AlreadySentNotice = "being sent to your phone already";
@@ -130,22 +130,22 @@ namespace Reconciliation
                 error = Messages.OO();
                 return null;
             }
-            // flag records whether QueryCount moved during the refresh, and feeds Skipped below.
+            // queryCountMoved records whether QueryCount moved during the refresh, and feeds Skipped below.
             SyncResult result = new SyncResult();
-            bool flag = false;
+            bool queryCountMoved = false;
             long? stored = GetStoredMark(company);
             // With no stored mark, stored is null and this lifted comparison is true, so the first
             // call for a company always refreshes.
             if (stored != marks.Value.Item2)
             {
-                long num2 = CacheStore.GetRecordCount(company);
-                long num3 = CacheStore.QueryTotal(company);
-                long num4 = CacheStore.QueryCount(company);
+                long recordCount = CacheStore.GetRecordCount(company);
+                long totalCount = CacheStore.QueryTotal(company);
+                long queryCount = CacheStore.QueryCount(company);
                 // Refuses to sync when the source's mark is below the stored mark, or below the
                 // largest of the three local counts. For example, with a mark of 100 and counts of
                 // 80, 120 and 90, the maximum is 120, which exceeds 100, so the call fails. A null
                 // stored mark makes the first comparison false.
-                if (marks.Value.Item2 < stored || marks.Value.Item2 < Math.Max(num2, Math.Max(num3, num4)))
+                if (marks.Value.Item2 < stored || marks.Value.Item2 < Math.Max(recordCount, Math.Max(totalCount, queryCount)))
                 {
                     error = Messages.Oo();
                     return null;
@@ -153,7 +153,7 @@ namespace Reconciliation
                 // Not forced. The final argument enables the orphan check. A missing onStatus is
                 // replaced with a no-op, because RefreshSources invokes its reporter
                 // unconditionally.
-                if (!RefreshSources(company, false, num2, num3, result, onStatus ?? (_ => { }), CancellationToken.None, true))
+                if (!RefreshSources(company, false, recordCount, totalCount, result, onStatus ?? (_ => { }), CancellationToken.None, true))
                 {
                     error = Messages.OP() + result.Messages2.FirstOrDefault();
                     return null;
@@ -162,31 +162,31 @@ namespace Reconciliation
                 // the next call.
                 StoreMark(company, marks.Value.Item2);
                 result.Fresh = true;
-                flag = CacheStore.QueryCount(company) != num4;
+                queryCountMoved = CacheStore.QueryCount(company) != queryCount;
                 onStatus?.Invoke(Messages.Op());
                 // NeedsRefresh is true when any of the three counts taken before the refresh has
                 // changed.
-                result.NeedsRefresh = CacheStore.GetRecordCount(company) != num2 || CacheStore.QueryTotal(company) != num3 || CacheStore.QueryCount(company) != num4;
+                result.NeedsRefresh = CacheStore.GetRecordCount(company) != recordCount || CacheStore.QueryTotal(company) != totalCount || CacheStore.QueryCount(company) != queryCount;
             }
             // Uses the first mark from the source. A null list means FetchMissingRecords failed,
             // and its error passes straight out through the out parameter.
-            List<RecordDetails> list = CacheStore.FetchMissingRecords(company, start, end, marks.Value.Item1, out error);
-            if (list == null)
+            List<RecordDetails> missing = CacheStore.FetchMissingRecords(company, start, end, marks.Value.Item1, out error);
+            if (missing == null)
                 return null;
-            result.ItemCount = list.Count;
-            result.Details.AddRange(list.Select(record => record.Title));
-            List<string> list2 = CacheStore.DrainEntries(company);
-            result.DownloadCount = list2.Count;
+            result.ItemCount = missing.Count;
+            result.Details.AddRange(missing.Select(record => record.Title));
+            List<string> drained = CacheStore.DrainEntries(company);
+            result.DownloadCount = drained.Count;
             // Drained entry names are appended only when no record title already matches them,
             // ignoring case.
-            result.Details.AddRange(list2.Except(result.Details, StringComparer.OrdinalIgnoreCase).ToList());
+            result.Details.AddRange(drained.Except(result.Details, StringComparer.OrdinalIgnoreCase).ToList());
             // Skipped is false only when a refresh ran in this call and either a page had entries
             // (Failed) or QueryCount changed.
-            result.Skipped = !(result.Fresh && (result.Failed || flag));
+            result.Skipped = !(result.Fresh && (result.Failed || queryCountMoved));
             // When any fetched record carries payments, the stored statistics value is overwritten
             // with Messages.nU(). That is the same value StatisticsChanged and ImportStockData use
             // when nothing is stored.
-            if (list.Any(record => record.Payments.Count > 0))
+            if (missing.Any(record => record.Payments.Count > 0))
             {
                 SqliteStore.SetValue(StatisticsKey(company), Messages.nU());
             }
@@ -194,10 +194,10 @@ namespace Reconciliation
             // the company to PendingRanges, rather than running it here.
             if (result.NeedsRefresh)
             {
-                var (_, _, _, str) = CacheStore.ResolveEntry(company);
-                if (!string.IsNullOrEmpty(str))
+                var (_, _, _, entryError) = CacheStore.ResolveEntry(company);
+                if (!string.IsNullOrEmpty(entryError))
                 {
-                    result.Messages2.Add(str);
+                    result.Messages2.Add(entryError);
                 }
                 lock (PendingRanges)
                 {
@@ -218,16 +218,16 @@ namespace Reconciliation
         {
             SyncResult result = new SyncResult();
             ImportStockData(company, false, result, onStatus ?? (_ => { }), CancellationToken.None);
-            DateTime? dateTime = CacheStore.TakeOldestDate(company);
-            bool flag = CacheStore.Exists(company);
-            if (dateTime.HasValue || !flag)
+            DateTime? oldestDate = CacheStore.TakeOldestDate(company);
+            bool cacheExists = CacheStore.Exists(company);
+            if (oldestDate.HasValue || !cacheExists)
             {
                 bool synced;
                 try
                 {
                     // A missing cache passes null as the reference even if a date was taken;
                     // otherwise the oldest date is used.
-                    DateTime? reference = (flag ? dateTime : ((DateTime?)null));
+                    DateTime? reference = (cacheExists ? oldestDate : ((DateTime?)null));
                     // A non-empty third item is an error text. Like RetryExhaustedException, it
                     // counts as a failed sync.
                     synced = string.IsNullOrEmpty(CacheStore.SyncRangeByMonth(company, reference).Item3);
@@ -320,35 +320,35 @@ namespace Reconciliation
             {
                 return result;
             }
-            // flag forces the source refresh. flag2 means a recheck is due.
-            bool flag = options.ForceRefresh || options.AllowNetwork;
-            bool flag2 = result.Updated || options.ForceRefresh;
-            if (!flag2 && !options.SkipDownload)
+            // forceRefresh forces the source refresh. recheckDue means a recheck is due.
+            bool forceRefresh = options.ForceRefresh || options.AllowNetwork;
+            bool recheckDue = result.Updated || options.ForceRefresh;
+            if (!recheckDue && !options.SkipDownload)
             {
                 // A missing or unreadable last-check time reads as DateTime.MinValue. The age is
                 // then huge, so a company that was never checked is always due.
-                TimeSpan timeSpan = DateTime.UtcNow - ReadTime(LastCheckKey(company));
-                flag2 = timeSpan.TotalHours >= RecheckIntervalHours;
+                TimeSpan sinceLastCheck = DateTime.UtcNow - ReadTime(LastCheckKey(company));
+                recheckDue = sinceLastCheck.TotalHours >= RecheckIntervalHours;
             }
             reportProgress(0.05);
-            long num2 = CacheStore.GetRecordCount(company);
-            long num3 = CacheStore.QueryTotal(company);
-            long num4 = CacheStore.QueryCount(company);
+            long recordCount = CacheStore.GetRecordCount(company);
+            long totalCount = CacheStore.QueryTotal(company);
+            long queryCount = CacheStore.QueryCount(company);
             (long, long)? marks = CompanyCatalog.GetCompanyMarks(company);
             // The refresh is forced when either flag is set. The orphan check runs only when the
             // data was not updated. The mark is saved only if the refresh added no messages and
             // the source returned marks.
-            if (RefreshSources(company, flag || flag2, num2, num3, result, reportStatus, cancellationToken, !result.Updated) && marks.HasValue)
+            if (RefreshSources(company, forceRefresh || recheckDue, recordCount, totalCount, result, reportStatus, cancellationToken, !result.Updated) && marks.HasValue)
             {
                 StoreMark(company, marks.Value.Item2);
             }
             // NeedsRefresh compares the three counts taken before the refresh. Later it triggers
             // ResolveEntry and the full range resync.
-            result.NeedsRefresh = CacheStore.GetRecordCount(company) != num2 || CacheStore.QueryTotal(company) != num3 || CacheStore.QueryCount(company) != num4;
+            result.NeedsRefresh = CacheStore.GetRecordCount(company) != recordCount || CacheStore.QueryTotal(company) != totalCount || CacheStore.QueryCount(company) != queryCount;
             cancellationToken.ThrowIfCancellationRequested();
             reportProgress(0.45);
-            List<ReportRecord> list;
-            List<ReportRecord> list2;
+            List<ReportRecord> reloaded;
+            List<ReportRecord> unsavedPeriods;
             // changed tracks whether any step below altered cached data. It gates entry
             // resolution, forced stock import and the range resync.
             bool changed;
@@ -365,21 +365,21 @@ namespace Reconciliation
                 // Per-record progress maps into the 0.45 to 0.75 band. For example, record 5 of 10
                 // gives 0.45 + 0.3 * 5 / 10 = 0.6. Math.Max avoids dividing by zero when the total
                 // is 0.
-                list = CacheStore.FetchVouchersInRange(company, EntryStore.c(company), DataRefresher.GetRangeEnd(DateTime.Today, company), (index, total, record) => reportProgress(0.45 + 0.3 * index / Math.Max(1, total)), cancellationToken);
+                reloaded = CacheStore.FetchVouchersInRange(company, EntryStore.c(company), DataRefresher.GetRangeEnd(DateTime.Today, company), (index, total, record) => reportProgress(0.45 + 0.3 * index / Math.Max(1, total)), cancellationToken);
                 if (status.Item1 && CacheStore.CountByKey(company) > status.Item3)
                 {
                     CacheStore.ResetKey(company);
                 }
                 // Records whose Label differs from Messages.ar() are treated as failed. They are
                 // reported together with the first line of the first one's note.
-                List<ReportRecord> failed = list.Where(record => record.Label != Messages.ar()).ToList();
-                result.ItemCount = list.Sum(record => record.Quantity);
+                List<ReportRecord> failed = reloaded.Where(record => record.Label != Messages.ar()).ToList();
+                result.ItemCount = reloaded.Sum(record => record.Quantity);
                 result.Notes.Add(Messages.Ot());
                 if (failed.Count > 0)
                 {
                     result.Messages2.Add(Messages.OU() + CacheStore.JoinPeriodLabels(failed) + Messages.iE() + FirstLine(failed[0].Note) + Messages.Ou());
                 }
-                list2 = CacheStore.SelectUnsavedPeriods(company, failed);
+                unsavedPeriods = CacheStore.SelectUnsavedPeriods(company, failed);
                 // The check time and the setting are recorded only when every period loaded, so a
                 // partial reload stays due for a recheck.
                 if (failed.Count == 0)
@@ -395,19 +395,19 @@ namespace Reconciliation
             else
             {
                 // The status wording depends on whether a recheck is due.
-                reportStatus(flag2 ? (Messages.OW() + company + Messages.Ow()) : (Messages.OW() + company + Messages.GO()));
+                reportStatus(recheckDue ? (Messages.OW() + company + Messages.Ow()) : (Messages.OW() + company + Messages.GO()));
                 // Loads history, checking the source when a recheck is due and otherwise honouring
                 // options.CacheDuration. A FilePath equal to Messages.ar() is treated as success
                 // below.
-                DatabaseInfo info = CacheStore.LoadHistory(company, flag2, options.CacheDuration);
-                if (flag2 && info.FilePath == Messages.ar())
+                DatabaseInfo info = CacheStore.LoadHistory(company, recheckDue, options.CacheDuration);
+                if (recheckDue && info.FilePath == Messages.ar())
                 {
                     WriteTime(LastCheckKey(company), DateTime.UtcNow);
                 }
                 // A failed recheck that was not forced falls back to loaded data. Setting the
                 // check time 144 hours back leaves the 168-hour threshold crossed again after 24
                 // more hours, so the next recheck comes a day later instead of a week later.
-                if (info.FilePath != Messages.ar() && flag2 && !options.ForceRefresh)
+                if (info.FilePath != Messages.ar() && recheckDue && !options.ForceRefresh)
                 {
                     result.Messages2.Add(Messages.OX() + FirstLine(info.JournalMode) + Messages.Ox());
                     string checkKey = LastCheckKey(company);
@@ -441,7 +441,7 @@ namespace Reconciliation
                 {
                     result.Notes.Add(Messages.Oy() + CacheStore.JoinPeriodLabels(info.Constraints) + Messages.Gg() + info.Constraints.Sum(record => record.Quantity).ToString(Messages.m()) + Messages.OZ());
                 }
-                list2 = CacheStore.SelectUnsavedPeriods(company, info.Suggestions);
+                unsavedPeriods = CacheStore.SelectUnsavedPeriods(company, info.Suggestions);
                 if (info.Suggestions.Count > 0)
                 {
                     result.Messages2.Add(Messages.Oz() + CacheStore.JoinPeriodLabels(info.Suggestions) + Messages.iE() + FirstLine(info.Suggestions[0].Note));
@@ -453,14 +453,14 @@ namespace Reconciliation
                     reportStatus(Messages.oA() + company + Messages.oa());
                     // Only months that loaded, with Label equal to Messages.ar(), mark a change.
                     // Failed months are reported and added to the unsaved periods.
-                    List<ReportRecord> list3 = CacheStore.FetchRecentMonths(company, cancellationToken);
-                    List<ReportRecord> list4 = list3.Where(record => record.Label != Messages.ar()).ToList();
-                    if (list4.Count > 0)
+                    List<ReportRecord> recentMonths = CacheStore.FetchRecentMonths(company, cancellationToken);
+                    List<ReportRecord> failedMonths = recentMonths.Where(record => record.Label != Messages.ar()).ToList();
+                    if (failedMonths.Count > 0)
                     {
-                        result.Messages2.Add(Messages.OU() + CacheStore.JoinPeriodLabels(list4) + Messages.oB() + FirstLine(list4[0].Note) + Messages.ob());
+                        result.Messages2.Add(Messages.OU() + CacheStore.JoinPeriodLabels(failedMonths) + Messages.oB() + FirstLine(failedMonths[0].Note) + Messages.ob());
                     }
-                    list2.AddRange(CacheStore.SelectUnsavedPeriods(company, list4));
-                    if (list3.Any(record => record.Label == Messages.ar()))
+                    unsavedPeriods.AddRange(CacheStore.SelectUnsavedPeriods(company, failedMonths));
+                    if (recentMonths.Any(record => record.Label == Messages.ar()))
                     {
                         changed = true;
                     }
@@ -507,12 +507,12 @@ namespace Reconciliation
                     // SchemaVersion.
                     result.Bytes = criteria.ErrorCount + criteria.RetryCount;
                     result.Notes.Add(result.Bytes.ToString() + Messages.oG() + ((criteria.Results.Count != 1) ? Messages.og() : Messages.oH()) + Messages.Gg() + CacheStore.JoinPeriodLabels(criteria.Results) + Messages.oh());
-                    List<ReportRecord> list5 = criteria.Results.Where(record => record.Label != Messages.ar()).ToList();
-                    if (list5.Count > 0)
+                    List<ReportRecord> failedResults = criteria.Results.Where(record => record.Label != Messages.ar()).ToList();
+                    if (failedResults.Count > 0)
                     {
-                        result.Messages2.Add(Messages.oI() + CacheStore.JoinPeriodLabels(list5) + Messages.iE() + FirstLine(list5[0].Note) + Messages.Ou());
+                        result.Messages2.Add(Messages.oI() + CacheStore.JoinPeriodLabels(failedResults) + Messages.iE() + FirstLine(failedResults[0].Note) + Messages.Ou());
                     }
-                    list2.AddRange(CacheStore.SelectUnsavedPeriods(company, list5));
+                    unsavedPeriods.AddRange(CacheStore.SelectUnsavedPeriods(company, failedResults));
                     changed = true;
                 }
             }
@@ -555,8 +555,8 @@ namespace Reconciliation
             {
                 // Old entries are dropped when a recheck is due, or when RangeKey does not yet
                 // hold Messages.nt(). The drop is skipped under SkipDownload.
-                bool flag3 = !options.SkipDownload && (flag2 || SqliteStore.GetValue(RangeKey(company)) != Messages.nt());
-                if (flag3)
+                bool dropOldEntries = !options.SkipDownload && (recheckDue || SqliteStore.GetValue(RangeKey(company)) != Messages.nt());
+                if (dropOldEntries)
                 {
                     // The cut-off date is computed by DataRefresher.GetRangeStart from the date three months before
                     // today.
@@ -565,7 +565,7 @@ namespace Reconciliation
                 result.DownloadCount = CacheStore.DrainEntries(company).Count;
                 // Once the store has no entries left after a drop, RangeKey is set to
                 // Messages.nt(). Later drops then happen only on a due recheck.
-                if (flag3 && !CacheStore.HasEntries(company))
+                if (dropOldEntries && !CacheStore.HasEntries(company))
                 {
                     SqliteStore.SetValue(RangeKey(company), Messages.nt());
                 }
@@ -580,17 +580,17 @@ namespace Reconciliation
             {
                 reportProgress(0.75);
                 reportStatus(Messages.oJ() + company + Messages.GO());
-                var (_, _, _, item3) = CacheStore.ResolveEntry(company);
-                if (!string.IsNullOrEmpty(item3))
+                var (_, _, _, resolveError) = CacheStore.ResolveEntry(company);
+                if (!string.IsNullOrEmpty(resolveError))
                 {
-                    result.Messages2.Add(item3);
+                    result.Messages2.Add(resolveError);
                 }
             }
             reportProgress(0.8);
             // Passing changed forces the stock import to skip its early exit.
             ImportStockData(company, changed, result, reportStatus, cancellationToken);
             cancellationToken.ThrowIfCancellationRequested();
-            bool flag4 = CacheStore.Exists(company);
+            bool cacheExists = CacheStore.Exists(company);
             bool pending;
             lock (PendingRanges)
             {
@@ -598,39 +598,39 @@ namespace Reconciliation
             }
             // The range resync is needed after any change, for a cache that does not exist yet, or
             // when a resync is pending and downloads are allowed.
-            bool flag5 = changed || result.NeedsRefresh || options.AllowNetwork || !flag4 || (pending && !options.SkipDownload);
-            if (flag5)
+            bool resyncNeeded = changed || result.NeedsRefresh || options.AllowNetwork || !cacheExists || (pending && !options.SkipDownload);
+            if (resyncNeeded)
             {
                 reportProgress(0.83);
-                DateTime? dateTime = CacheStore.TakeOldestDate(company);
-                // flag6 selects a full resync, passing a null reference, over an incremental one
+                DateTime? oldestDate = CacheStore.TakeOldestDate(company);
+                // fullResync selects a full resync, passing a null reference, over an incremental one
                 // from the oldest date.
-                bool flag6 = (result.Updated || result.NeedsRefresh || options.AllowNetwork || !flag4) || pending;
+                bool fullResync = (result.Updated || result.NeedsRefresh || options.AllowNetwork || !cacheExists) || pending;
                 lock (PendingRanges)
                 {
                     // With SkipDownload and an existing cache, the full resync is deferred. The
                     // company is recorded as pending and an incremental resync runs now. Otherwise
                     // a full resync clears the pending mark.
-                    if (flag6 && options.SkipDownload && flag4)
+                    if (fullResync && options.SkipDownload && cacheExists)
                     {
                         PendingRanges.Add(company);
-                        flag6 = false;
+                        fullResync = false;
                     }
-                    else if (flag6)
+                    else if (fullResync)
                     {
                         PendingRanges.Remove(company);
                     }
                 }
                 // An incremental resync starts from the oldest taken date, or from today when none
                 // is available.
-                DateTime? dateTime2 = (flag6 ? null : new DateTime?(dateTime ?? DateTime.Today));
+                DateTime? resyncFrom = (fullResync ? null : new DateTime?(oldestDate ?? DateTime.Today));
                 try
                 {
-                    var (_, _, text8) = CacheStore.SyncRangeByMonth(company, dateTime2);
-                    if (!string.IsNullOrEmpty(text8))
+                    var (_, _, resyncError) = CacheStore.SyncRangeByMonth(company, resyncFrom);
+                    if (!string.IsNullOrEmpty(resyncError))
                     {
-                        result.Messages2.Add(Messages.oj() + text8);
-                        if (flag6 && pending)
+                        result.Messages2.Add(Messages.oj() + resyncError);
+                        if (fullResync && pending)
                         {
                             lock (PendingRanges)
                             {
@@ -642,7 +642,7 @@ namespace Reconciliation
                 catch (RetryExhaustedException)
                 {
                     result.Messages2.Add(Messages.oK());
-                    if (flag6 && pending)
+                    if (fullResync && pending)
                     {
                         lock (PendingRanges)
                         {
@@ -655,7 +655,7 @@ namespace Reconciliation
             // There is something to send when Bytes is positive or the current slug differs from
             // the last sent one.
             result.Completed = result.Bytes > 0 || !string.Equals(CacheStore.ResolveSlug(company), SqliteStore.GetValue(SentSlugKey(company)) ?? Messages.s(), StringComparison.Ordinal);
-            result.Stale = list2.Count > 0;
+            result.Stale = unsavedPeriods.Count > 0;
             // Each early return below still reports progress 1.0, so the caller's progress reaches
             // the end.
             if (!result.Completed || !options.VerifyHashes)
@@ -665,9 +665,9 @@ namespace Reconciliation
             }
             // Periods that were never saved block the upload. They are listed in one message and
             // the upload is skipped.
-            if (list2.Count > 0)
+            if (unsavedPeriods.Count > 0)
             {
-                result.Messages2.Add(Messages.ok() + CacheStore.JoinPeriodLabels(list2) + Messages.oL());
+                result.Messages2.Add(Messages.ok() + CacheStore.JoinPeriodLabels(unsavedPeriods) + Messages.oL());
                 reportProgress(1.0);
                 return result;
             }
@@ -717,65 +717,65 @@ namespace Reconciliation
             // The starting message count is the baseline for the return value at the end.
             int count = result.Messages2.Count;
             report.Invoke(Messages.on());
-            var (_, _, item) = CacheStore.ImportPage(company);
-            if (!string.IsNullOrEmpty(item))
+            var (_, _, pageError) = CacheStore.ImportPage(company);
+            if (!string.IsNullOrEmpty(pageError))
             {
-                result.Messages2.Add(Messages.oO() + item);
+                result.Messages2.Add(Messages.oO() + pageError);
             }
-            // flag means the page import changed QueryTotal.
-            bool flag = CacheStore.QueryTotal(company) != totalCount;
+            // totalChanged means the page import changed QueryTotal.
+            bool totalChanged = CacheStore.QueryTotal(company) != totalCount;
             // A forced run, or a changed total, passes -1 to ImportSite and IndexPages instead of
             // the prior record count.
-            long sinceCount = (force || flag) ? (-1L) : recordCount;
+            long sinceCount = (force || totalChanged) ? (-1L) : recordCount;
             report.Invoke(Messages.oo());
-            var (_, _, item2) = CacheStore.ImportSite(company, default(DateTime?), default(DateTime?), sinceCount);
-            if (!string.IsNullOrEmpty(item2))
+            var (_, _, siteError) = CacheStore.ImportSite(company, default(DateTime?), default(DateTime?), sinceCount);
+            if (!string.IsNullOrEmpty(siteError))
             {
-                result.Messages2.Add(Messages.oP() + item2);
+                result.Messages2.Add(Messages.oP() + siteError);
             }
-            // flag2 means the site import changed the record count.
-            bool flag2 = CacheStore.GetRecordCount(company) != recordCount;
+            // recordCountChanged means the site import changed the record count.
+            bool recordCountChanged = CacheStore.GetRecordCount(company) != recordCount;
             cancellationToken.ThrowIfCancellationRequested();
             report.Invoke(Messages.op());
-            var tuple = CacheStore.ImportEntries(company);
-            if (!string.IsNullOrEmpty(tuple.Item4))
+            var entries = CacheStore.ImportEntries(company);
+            if (!string.IsNullOrEmpty(entries.Item4))
             {
-                result.Messages2.Add(Messages.oQ() + tuple.Item4);
+                result.Messages2.Add(Messages.oQ() + entries.Item4);
             }
             // Any entry triple with a positive count sets Failed and adds a note naming both
             // strings and the count.
-            if (tuple.Item5.Any(x => x.Item3 > 0))
+            if (entries.Item5.Any(x => x.Item3 > 0))
             {
                 result.Failed = true;
             }
-            foreach ((string first, string second, int entryCount) in tuple.Item5.Where(x => x.Item3 > 0))
+            foreach ((string first, string second, int entryCount) in entries.Item5.Where(x => x.Item3 > 0))
             {
                 result.Notes.Add(Messages.oq() + first + Messages.oR() + second + Messages.Gg() + entryCount + Messages.@or());
             }
-            var list = new List<(string, string, string, int)>();
+            var scannedSections = new List<(string, string, string, int)>();
             // The section scan runs only when forced, after a count change, or when the stored
             // statistics differ from the source.
-            bool flag3 = StatisticsChanged(company);
-            if (force || flag || flag2 || flag3)
+            bool statisticsChanged = StatisticsChanged(company);
+            if (force || totalChanged || recordCountChanged || statisticsChanged)
             {
                 report.Invoke(Messages.oS());
-                var tuple3 = CacheStore.ScanSections(company);
-                if (!string.IsNullOrEmpty(tuple3.Item3))
+                var sections = CacheStore.ScanSections(company);
+                if (!string.IsNullOrEmpty(sections.Item3))
                 {
-                    result.Messages2.Add(Messages.os() + tuple3.Item3);
+                    result.Messages2.Add(Messages.os() + sections.Item3);
                 }
-                list = tuple3.Item1;
-                if (tuple3.Item1.Count > 0)
+                scannedSections = sections.Item1;
+                if (sections.Item1.Count > 0)
                 {
                     result.Failed = true;
                 }
-                foreach ((string kind, string first, string second, int sectionCount) in tuple3.Item1)
+                foreach ((string kind, string first, string second, int sectionCount) in sections.Item1)
                 {
                     result.Notes.Add(Messages.oT() + ((kind == Messages.ot()) ? Messages.oU() : kind) + Messages.t() + first + Messages.oR() + second + Messages.Gg() + sectionCount + Messages.ou());
                 }
                 // Orphans are described only when the caller asked for the check. A description
                 // sets Truncated, so that message is not counted against success.
-                string orphans = checkOrphans ? CacheStore.DescribeOrphans(tuple3.Item2) : null;
+                string orphans = checkOrphans ? CacheStore.DescribeOrphans(sections.Item2) : null;
                 if (orphans != null)
                 {
                     result.Truncated = true;
@@ -784,20 +784,20 @@ namespace Reconciliation
             }
             // Renames cover the entry pairs, labelled with Messages.bo(), together with any
             // scanned sections under their own kinds.
-            foreach (string item4 in PageRenamer.RenamePages(company, tuple.Item5.Select(x => (Messages.bo(), x.Item1, x.Item2)).Concat(list.Select(x => (x.Item1, x.Item2, x.Item3)))))
+            foreach (string renamed in PageRenamer.RenamePages(company, entries.Item5.Select(x => (Messages.bo(), x.Item1, x.Item2)).Concat(scannedSections.Select(x => (x.Item1, x.Item2, x.Item3)))))
             {
-                result.Notes.Add(Messages.oV() + item4);
+                result.Notes.Add(Messages.oV() + renamed);
             }
             cancellationToken.ThrowIfCancellationRequested();
             report.Invoke(Messages.ov());
-            var (_, _, _, text22) = CacheStore.IndexPages(company, sinceCount);
-            if (!string.IsNullOrEmpty(text22))
+            var (_, _, _, indexError) = CacheStore.IndexPages(company, sinceCount);
+            if (!string.IsNullOrEmpty(indexError))
             {
-                result.Messages2.Add(Messages.oW() + text22);
+                result.Messages2.Add(Messages.oW() + indexError);
             }
             // The ledger XML is reimported only when forced or after a count change. A failure is
             // logged and reported, not thrown.
-            if (force || flag || flag2)
+            if (force || totalChanged || recordCountChanged)
             {
                 report.Invoke(Messages.ow());
                 try
@@ -861,32 +861,32 @@ namespace Reconciliation
         private static void ImportStockData(string company, bool force, SyncResult result, Action<string> report, CancellationToken cancellationToken)
         {
             long.TryParse(SqliteStore.GetValue(StatisticsKey(company)) ?? Messages.nU(), out var storedCount);
-            long num = 0L;
-            bool flag = false;
+            long latestCount = 0L;
+            bool statisticsRead = false;
             if (!force && storedCount != 0 && !HasStockRows(company))
             {
                 report.Invoke(Messages.oy());
-                var (current, _, text4) = CacheStore.GetStatistics(company);
-                if (string.IsNullOrEmpty(text4))
+                var (current, _, error) = CacheStore.GetStatistics(company);
+                if (string.IsNullOrEmpty(error))
                 {
-                    num = current;
-                    flag = true;
-                    if (num == storedCount)
+                    latestCount = current;
+                    statisticsRead = true;
+                    if (latestCount == storedCount)
                         return;
                 }
             }
             report.Invoke(Messages.oZ());
-            var (imported, _, text5) = CacheStore.ImportObservations(company);
-            if (!string.IsNullOrEmpty(text5))
+            var (imported, _, observationError) = CacheStore.ImportObservations(company);
+            if (!string.IsNullOrEmpty(observationError))
             {
-                result.Messages2.Add(Messages.oz() + text5);
+                result.Messages2.Add(Messages.oz() + observationError);
             }
             try
             {
-                var list = StockImporter.ImportStock(company, null, cancellationToken, true);
+                var stock = StockImporter.ImportStock(company, null, cancellationToken, true);
                 // An empty list, when observations were imported or stored data exists, adds the
                 // Messages.PA() note. A null list adds nothing.
-                if (list != null && list.Count == 0 && (imported > 0 || CacheStore.HasCachedData(company)))
+                if (stock != null && stock.Count == 0 && (imported > 0 || CacheStore.HasCachedData(company)))
                 {
                     result.Notes.Add(Messages.PA());
                 }
@@ -902,19 +902,19 @@ namespace Reconciliation
             }
             // Statistics are read again only if they were not already read cleanly above, or when
             // forced.
-            if (!flag || force)
+            if (!statisticsRead || force)
             {
-                var (latest, _, text6) = CacheStore.GetStatistics(company);
-                if (string.IsNullOrEmpty(text6))
+                var (latest, _, latestError) = CacheStore.GetStatistics(company);
+                if (string.IsNullOrEmpty(latestError))
                 {
-                    num = latest;
+                    latestCount = latest;
                 }
             }
             // Zero is never stored, which keeps StatisticsChanged and this method's skip test from
             // treating a failed read as a match.
-            if (num != 0L)
+            if (latestCount != 0L)
             {
-                SqliteStore.SetValue(StatisticsKey(company), num.ToString(CultureInfo.InvariantCulture));
+                SqliteStore.SetValue(StatisticsKey(company), latestCount.ToString(CultureInfo.InvariantCulture));
             }
         }
 
