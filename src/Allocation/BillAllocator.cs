@@ -33,7 +33,7 @@ public static class BillAllocator
         {
             var key = BuildKey(partyName, bill);
             double alreadyAllocated = allocated.TryGetValue(key, out var existing) ? existing : 0;
-            double open = AmountRounding.RoundAmount(bill.C() - alreadyAllocated, precision);
+            double open = AmountRounding.RoundAmount(bill.Amount - alreadyAllocated, precision);
             if (open <= threshold)
                 continue;
 
@@ -59,7 +59,7 @@ public static class BillAllocator
             allocated[key] = alreadyAllocated + applied;
             var allocation = new BillAllocation();
             allocation.A(IsPlaceholderBill(bill) ? StringTable.GetString947() : StringTable.GetString946());
-            allocation.a(IsPlaceholderBill(bill) ? StringTable.DecodedString35() : bill.B());
+            allocation.a(IsPlaceholderBill(bill) ? StringTable.DecodedString35() : bill.LedgerName);
             allocation.A(applied);
             allocation.B(billSide);
             allocations.Add(allocation);
@@ -82,20 +82,20 @@ public static class BillAllocator
     public static double TotalAllocated(string partyName, IEnumerable<AccountRecord>? bills, DateTime? cutoffDate, int decimals = 2)
     {
         double threshold = AmountRounding.HalfUnitFor(decimals);
-        return AmountRounding.RoundAmount(FilterBills(partyName, bills, cutoffDate, threshold).Sum(bill => string.Equals(bill.Notes, StringTable.DecodedString350(), StringComparison.OrdinalIgnoreCase) ? bill.C() : -bill.C()), decimals);
+        return AmountRounding.RoundAmount(FilterBills(partyName, bills, cutoffDate, threshold).Sum(bill => string.Equals(bill.Notes, StringTable.DecodedString350(), StringComparison.OrdinalIgnoreCase) ? bill.Amount : -bill.Amount), decimals);
     }
 
     private static IEnumerable<AccountRecord> FilterBills(string partyName, IEnumerable<AccountRecord>? bills, DateTime? cutoffDate, double minimumAmount)
     {
         return (bills ?? Enumerable.Empty<AccountRecord>())
             .Where(bill => bill != null
-                && string.Equals(bill.a(), partyName, StringComparison.OrdinalIgnoreCase)
-                && !string.IsNullOrWhiteSpace(bill.B())
-                && !string.Equals(bill.B(), StringTable.aKG(), StringComparison.OrdinalIgnoreCase)
-                && bill.C() > minimumAmount
+                && string.Equals(bill.PartyName, partyName, StringComparison.OrdinalIgnoreCase)
+                && !string.IsNullOrWhiteSpace(bill.LedgerName)
+                && !string.Equals(bill.LedgerName, StringTable.aKG(), StringComparison.OrdinalIgnoreCase)
+                && bill.Amount > minimumAmount
                 && !IsAfterCutoff(bill, cutoffDate))
-            .OrderBy(bill => ParseDateOrMax(bill.b()))
-            .ThenBy(bill => bill.B(), StringComparer.OrdinalIgnoreCase)
+            .OrderBy(bill => ParseDateOrMax(bill.GroupName))
+            .ThenBy(bill => bill.LedgerName, StringComparer.OrdinalIgnoreCase)
             .ToList();
     }
 
@@ -108,7 +108,7 @@ public static class BillAllocator
     {
         if (!cutoffDate.HasValue)
             return false;
-        if (TryParseDate(bill.b(), out DateTime billDate))
+        if (TryParseDate(bill.GroupName, out DateTime billDate))
             return billDate.Date > cutoffDate.Value.Date;
         return false;
     }
@@ -116,7 +116,7 @@ public static class BillAllocator
     private static bool IsPlaceholderBill(AccountRecord bill)
     {
         return string.Equals(bill.Category, StringTable.GetString947(), StringComparison.OrdinalIgnoreCase) ||
-               string.Equals(bill.B(), StringTable.GetString947(), StringComparison.OrdinalIgnoreCase);
+               string.Equals(bill.LedgerName, StringTable.GetString947(), StringComparison.OrdinalIgnoreCase);
     }
 
     private static string BuildKey(string partyName, AccountRecord bill)
@@ -124,11 +124,11 @@ public static class BillAllocator
         return string.Join(StringTable.CachedString498(), new[]
         {
             partyName ?? StringTable.DecodedString35(),
-            bill.B() ?? StringTable.DecodedString35(),
+            bill.LedgerName ?? StringTable.DecodedString35(),
             bill.Category ?? StringTable.DecodedString35(),
             bill.Notes ?? StringTable.DecodedString35(),
-            bill.b() ?? StringTable.DecodedString35(),
-            bill.C().ToString(StringTable.GetString949(), CultureInfo.InvariantCulture)
+            bill.GroupName ?? StringTable.DecodedString35(),
+            bill.Amount.ToString(StringTable.GetString949(), CultureInfo.InvariantCulture)
         });
     }
 

@@ -24,13 +24,13 @@ namespace Allocation
                 var filterKeys = new HashSet<string>(filters.Select(LambdaCache.Instance.PartyKeyOf), StringComparer.OrdinalIgnoreCase);
                 foreach (var account in accounts)
                 {
-                    if (account.C() <= 0) continue;
-                    if (!filterKeys.Contains(account.a() ?? StringTable.DecodedString35())) continue;
+                    if (account.Amount <= 0) continue;
+                    if (!filterKeys.Contains(account.PartyName ?? StringTable.DecodedString35())) continue;
                     var bucket = string.Equals(account.Notes, StringTable.DecodedString350(), StringComparison.OrdinalIgnoreCase) ? primaryByAmount
                            : string.Equals(account.Notes, StringTable.CachedString354(), StringComparison.OrdinalIgnoreCase) ? secondaryByAmount
                            : null;
                     if (bucket == null) continue;
-                    var amountKey = (long)Math.Round(account.C() * 100);
+                    var amountKey = (long)Math.Round(account.Amount * 100);
                     if (!bucket.TryGetValue(amountKey, out var list)) { list = new List<AccountRecord>(); bucket[amountKey] = list; }
                     list.Add(account);
                 }

@@ -181,7 +181,7 @@ namespace Allocation
             var blank = groups.Count(static m => m.All(static a1 => AccountClassifier.IsPosted(a1.LookupKey)));
             var conflicting = groups.Count(static m => !m.All(static a1 => AccountClassifier.IsPosted(a1.LookupKey)) && m.Any(static a1 => AccountClassifier.IsFailed(a1.LookupKey)));
             var remaining = groups.Count - blank - conflicting;
-            if (remaining == 0 && conflicting == 0) if (company == null || company.c() == 0) return null;
+            if (remaining == 0 && conflicting == 0) if (company == null || company.ErrorCount == 0) return null;
             var samples = (company?.Tags ?? new List<string>()).Take(3).ToList();
             string[] parts = new string[8];
             parts[0] = StringTable.vl();
@@ -232,14 +232,14 @@ namespace Allocation
                 };
                 if (Company != null)
                 {
-                    lines.Add(StringTable.aqU() + Company.b() + StringTable.aqu() + Company.c() + StringTable.aqV()
-                        + (Company.d() <= 0 ? StringTable.DecodedString35() : StringTable.CachedString433() + Company.d() + StringTable.aqv()));
+                    lines.Add(StringTable.aqU() + Company.AlteredCount + StringTable.aqu() + Company.ErrorCount + StringTable.aqV()
+                        + (Company.ExceptionCount <= 0 ? StringTable.DecodedString35() : StringTable.CachedString433() + Company.ExceptionCount + StringTable.aqv()));
                 }
                 lines.Add(StringTable.aqW() + ErrorCount);
                 if (ComparisonCompany != null)
                 {
-                    lines.Add(StringTable.aqw() + ComparisonCompany.b() + StringTable.aqu() + ComparisonCompany.c() + StringTable.aqV()
-                        + (ComparisonCompany.d() <= 0 ? StringTable.DecodedString35() : StringTable.CachedString433() + ComparisonCompany.d() + StringTable.aqv()));
+                    lines.Add(StringTable.aqw() + ComparisonCompany.AlteredCount + StringTable.aqu() + ComparisonCompany.ErrorCount + StringTable.aqV()
+                        + (ComparisonCompany.ExceptionCount <= 0 ? StringTable.DecodedString35() : StringTable.CachedString433() + ComparisonCompany.ExceptionCount + StringTable.aqv()));
                 }
                 if (StepIndex >= PageSizeLimit)
                 {

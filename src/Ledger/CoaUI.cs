@@ -87,21 +87,21 @@ namespace Ledger
 
             foreach (var v in vouchers)
             {
-                double exp = RoundToTen(ComputeAmount(v.B(), v.b(), v.C(), v.Balances, simRate, salesRate, defectRate, patterns));
-                double inc = RoundToTen(ComputeAmount(v.c(), v.D(), v.d(), v.Totals, simRate, salesRate, defectRate, patterns));
+                double exp = RoundToTen(ComputeAmount(v.OpeningValue, v.InwardValue, v.OutwardValue, v.Balances, simRate, salesRate, defectRate, patterns));
+                double inc = RoundToTen(ComputeAmount(v.ClosingValue, v.OpeningQuantity, v.ClosingQuantity, v.Totals, simRate, salesRate, defectRate, patterns));
 
                 // A leg is only listed when its amount is positive.
                 if (exp > 0)
                 {
-                    string highlightStr = BuildDescription(StringTable.abE(), v.B(), v.b(), v.C(), v.Balances);
-                    grid.Rows.Add(v.a(), StringTable.CachedString430(), schExp, exp.ToString(StringTable.aeQ()), StringTable.GetString944(), highlightStr);
-                    grid.Rows.Add(v.a(), StringTable.CachedString430(), payable, (-exp).ToString(StringTable.aeQ()), StringTable.GetString945(), highlightStr);
+                    string highlightStr = BuildDescription(StringTable.abE(), v.OpeningValue, v.InwardValue, v.OutwardValue, v.Balances);
+                    grid.Rows.Add(v.ItemName, StringTable.CachedString430(), schExp, exp.ToString(StringTable.aeQ()), StringTable.GetString944(), highlightStr);
+                    grid.Rows.Add(v.ItemName, StringTable.CachedString430(), payable, (-exp).ToString(StringTable.aeQ()), StringTable.GetString945(), highlightStr);
                 }
                 if (inc > 0)
                 {
-                    string highlightStr = BuildDescription(StringTable.abe(), v.c(), v.D(), v.d(), v.Totals);
-                    grid.Rows.Add(v.a(), StringTable.CachedString430(), schInc, inc.ToString(StringTable.aeQ()), StringTable.GetString944(), highlightStr);
-                    grid.Rows.Add(v.a(), StringTable.CachedString430(), receivable, (-inc).ToString(StringTable.aeQ()), StringTable.GetString945(), highlightStr);
+                    string highlightStr = BuildDescription(StringTable.abe(), v.ClosingValue, v.OpeningQuantity, v.ClosingQuantity, v.Totals);
+                    grid.Rows.Add(v.ItemName, StringTable.CachedString430(), schInc, inc.ToString(StringTable.aeQ()), StringTable.GetString944(), highlightStr);
+                    grid.Rows.Add(v.ItemName, StringTable.CachedString430(), receivable, (-inc).ToString(StringTable.aeQ()), StringTable.GetString945(), highlightStr);
                 }
             }
         }

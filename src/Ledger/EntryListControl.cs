@@ -208,13 +208,13 @@ public class EntryListControl : UserControl
 			((ListControl)groupCombo).SelectedIndex = 0;
 		}
 		ledgerSuggestions = LedgerQueries.GetBillReferences(companyDbKey)
-			.Where((LedgerEntry entry) => !string.IsNullOrWhiteSpace(entry.a()))
-			.Select((LedgerEntry entry) => entry.a())
+			.Where((LedgerEntry entry) => !string.IsNullOrWhiteSpace(entry.LedgerName))
+			.Select((LedgerEntry entry) => entry.LedgerName)
 			.Distinct()
 			.ToList();
 		stockSuggestions = LedgerQueries.GetStockRecords(companyDbKey)
-			.Where((LedgerSummary entry) => !string.IsNullOrWhiteSpace(entry.a()))
-			.Select((LedgerSummary entry) => entry.a())
+			.Where((LedgerSummary entry) => !string.IsNullOrWhiteSpace(entry.PartyName))
+			.Select((LedgerSummary entry) => entry.PartyName)
 			.Distinct()
 			.ToList();
 	}
@@ -291,9 +291,9 @@ public class EntryListControl : UserControl
 		{
 			return;
 		}
-		bool flag = summary.c() == 0 && summary.d() == 0 && !summary.Locked;
+		bool flag = summary.ErrorCount == 0 && summary.ExceptionCount == 0 && !summary.Locked;
 		string caption = (summary.Locked ? StringTable.aFr() : (flag ? StringTable.akQ() : StringTable.aFq()));
-		string text = string.Concat(summary.Locked ? $"{StringTable.aFp()}{summary.Weight}{StringTable.CachedString384()}{summary.Position}{StringTable.alD()}{StringTable.akR()}" : StringTable.DecodedString35(), $"{StringTable.akr()}{summary.B()}{StringTable.akS()}{summary.b()}{StringTable.ald()}{summary.C()}{StringTable.aks()}{summary.c()}{StringTable.alE()}{summary.D()}", (alreadyExact > 0) ? (StringTable.akT() + alreadyExact + StringTable.ale()) : StringTable.DecodedString35(), (summary.d() > 0) ? (StringTable.vn() + summary.d() + StringTable.alF() + StringTable.aku()) : StringTable.DecodedString35(), (summary.c() > 0) ? StringTable.alf() : StringTable.DecodedString35(), string.Concat(summary.Tags.Select((string msg) => StringTable.vn() + msg)));
+		string text = string.Concat(summary.Locked ? $"{StringTable.aFp()}{summary.Weight}{StringTable.CachedString384()}{summary.Position}{StringTable.alD()}{StringTable.akR()}" : StringTable.DecodedString35(), $"{StringTable.akr()}{summary.CreatedCount}{StringTable.akS()}{summary.AlteredCount}{StringTable.ald()}{summary.SkippedCount}{StringTable.aks()}{summary.ErrorCount}{StringTable.alE()}{summary.IgnoredCount}", (alreadyExact > 0) ? (StringTable.akT() + alreadyExact + StringTable.ale()) : StringTable.DecodedString35(), (summary.ExceptionCount > 0) ? (StringTable.vn() + summary.ExceptionCount + StringTable.alF() + StringTable.aku()) : StringTable.DecodedString35(), (summary.ErrorCount > 0) ? StringTable.alf() : StringTable.DecodedString35(), string.Concat(summary.Tags.Select((string msg) => StringTable.vn() + msg)));
 		FormStyler.ShowMessageDialog(caption, text, flag, false);
 	}
 
@@ -354,7 +354,7 @@ public class EntryListControl : UserControl
 	/// </summary>
 	private List<VoucherDetail> GetEntries()
 	{
-		return entries.Where((VoucherDetail bill) => !string.IsNullOrWhiteSpace(bill.b())).ToList();
+		return entries.Where((VoucherDetail bill) => !string.IsNullOrWhiteSpace(bill.VoucherType)).ToList();
 	}
 
 	/// <summary>
@@ -384,8 +384,8 @@ public class EntryListControl : UserControl
 	{
 		List<VoucherDetail> source = GetVisibleEntries();
 		int num = source.Select((VoucherDetail bill) => GetEntryKey(bill)).Distinct<string>(StringComparer.OrdinalIgnoreCase).Count();
-		double num2 = source.GroupBy((VoucherDetail bill) => GetEntryKey(bill), StringComparer.OrdinalIgnoreCase).Sum((IGrouping<string, VoucherDetail> group) => group.Sum((VoucherDetail bill) => bill.G() + bill.g() + bill.dms() + bill.Interest));
-		List<string> list = source.GroupBy((VoucherDetail bill) => bill.C() ?? StringTable.rl(), StringComparer.OrdinalIgnoreCase).OrderBy((IGrouping<string, VoucherDetail> group) => group.Key).Select((IGrouping<string, VoucherDetail> group) => $"{group.Key}{StringTable.CachedString583()}{group.Select((VoucherDetail bill) => GetEntryKey(bill)).Distinct(StringComparer.OrdinalIgnoreCase).Count()}").ToList();
+		double num2 = source.GroupBy((VoucherDetail bill) => GetEntryKey(bill), StringComparer.OrdinalIgnoreCase).Sum((IGrouping<string, VoucherDetail> group) => group.Sum((VoucherDetail bill) => bill.Discount + bill.Freight + bill.Penalty + bill.Interest));
+		List<string> list = source.GroupBy((VoucherDetail bill) => bill.VoucherNumber ?? StringTable.rl(), StringComparer.OrdinalIgnoreCase).OrderBy((IGrouping<string, VoucherDetail> group) => group.Key).Select((IGrouping<string, VoucherDetail> group) => $"{group.Key}{StringTable.CachedString583()}{group.Select((VoucherDetail bill) => GetEntryKey(bill)).Distinct(StringComparer.OrdinalIgnoreCase).Count()}").ToList();
 		string text = ((list.Count <= 0) ? StringTable.DecodedString35() : (StringTable.alL() + string.Join(StringTable.alL(), list)));
 		footerLabel.Text = StringTable.DecodedString19() + num + StringTable.all() + source.Count + StringTable.alM() + num2.ToString(StringTable.aeQ()) + text;
 	}
@@ -452,16 +452,16 @@ public class EntryListControl : UserControl
 		grid.Rows.Clear();
 		foreach (IGrouping<string, VoucherDetail> item in GetVisibleEntries()
 			.GroupBy((VoucherDetail bill) => GetEntryKey(bill), StringComparer.OrdinalIgnoreCase)
-			.OrderBy((IGrouping<string, VoucherDetail> g) => ParseSortDate(g.FirstOrDefault()?.B()))
+			.OrderBy((IGrouping<string, VoucherDetail> g) => ParseSortDate(g.FirstOrDefault()?.DisplayDate))
 			.ThenBy((IGrouping<string, VoucherDetail> g) => g.FirstOrDefault()?.Unit))
 		{
 			VoucherDetail h2 = item.First();
-			double valueOrDefault = item.Sum((VoucherDetail bill) => bill.G());
-			double num = item.Sum((VoucherDetail bill) => bill.g());
-			double num2 = item.Sum((VoucherDetail bill) => bill.dms());
+			double valueOrDefault = item.Sum((VoucherDetail bill) => bill.Discount);
+			double num = item.Sum((VoucherDetail bill) => bill.Freight);
+			double num2 = item.Sum((VoucherDetail bill) => bill.Penalty);
 			double num3 = item.Sum((VoucherDetail bill) => bill.Interest);
 			double num4 = valueOrDefault + num + num2 + num3;
-			int index = grid.Rows.Add(h2.B(), h2.C(), h2.Unit, h2.b(), GetDefaultGroupLabel(), $"{item.Count()}{StringTable.alm()}", StringTable.DecodedString35(), StringTable.DecodedString35(), (valueOrDefault == 0.0) ? StringTable.DecodedString35() : valueOrDefault.ToString(StringTable.aeQ()), (num == 0.0) ? StringTable.DecodedString35() : num.ToString(StringTable.aeQ()), (num2 == 0.0) ? StringTable.DecodedString35() : num2.ToString(StringTable.aeQ()), (num3 == 0.0) ? StringTable.DecodedString35() : num3.ToString(StringTable.aeQ()), (num4 == 0.0) ? StringTable.DecodedString35() : num4.ToString(StringTable.aeQ()), h2.LookupKey);
+			int index = grid.Rows.Add(h2.DisplayDate, h2.VoucherNumber, h2.Unit, h2.VoucherType, GetDefaultGroupLabel(), $"{item.Count()}{StringTable.alm()}", StringTable.DecodedString35(), StringTable.DecodedString35(), (valueOrDefault == 0.0) ? StringTable.DecodedString35() : valueOrDefault.ToString(StringTable.aeQ()), (num == 0.0) ? StringTable.DecodedString35() : num.ToString(StringTable.aeQ()), (num2 == 0.0) ? StringTable.DecodedString35() : num2.ToString(StringTable.aeQ()), (num3 == 0.0) ? StringTable.DecodedString35() : num3.ToString(StringTable.aeQ()), (num4 == 0.0) ? StringTable.DecodedString35() : num4.ToString(StringTable.aeQ()), h2.LookupKey);
 			DataGridViewRow dataGridViewRow = grid.Rows[index];
 			dataGridViewRow.Tag = new RowTag
 			{
@@ -484,12 +484,12 @@ public class EntryListControl : UserControl
 		List<VoucherDetail> list = GetEntries();
 		if (!string.IsNullOrWhiteSpace(category) && !string.Equals(category, StringTable.aLx(), StringComparison.OrdinalIgnoreCase))
 		{
-			list = list.Where((VoucherDetail bill) => string.Equals(bill.C(), category, StringComparison.OrdinalIgnoreCase)).ToList();
+			list = list.Where((VoucherDetail bill) => string.Equals(bill.VoucherNumber, category, StringComparison.OrdinalIgnoreCase)).ToList();
 		}
 		string? text = searchBox?.Text?.Trim();
 		if (!string.IsNullOrWhiteSpace(text))
 		{
-			HashSet<string> billKeys = list.Where((VoucherDetail bill) => TextNormalizer.ContainsNormalized(bill.b(), text) || TextNormalizer.ContainsNormalized(bill.Unit, text) || TextNormalizer.ContainsNormalized(bill.D(), text) || TextNormalizer.ContainsNormalized(bill.C(), text) || TextNormalizer.ContainsNormalized(bill.B(), text) || TextNormalizer.ContainsNormalized(bill.c(), text) || TextNormalizer.ContainsNormalized(bill.Batch, text) || TextNormalizer.ContainsNormalized(bill.Currency, text) || TextNormalizer.ContainsNormalized(bill.LookupKey, text)).Select((VoucherDetail bill) => GetEntryKey(bill)).ToHashSet(StringComparer.OrdinalIgnoreCase);
+			HashSet<string> billKeys = list.Where((VoucherDetail bill) => TextNormalizer.ContainsNormalized(bill.VoucherType, text) || TextNormalizer.ContainsNormalized(bill.Unit, text) || TextNormalizer.ContainsNormalized(bill.LedgerName, text) || TextNormalizer.ContainsNormalized(bill.VoucherNumber, text) || TextNormalizer.ContainsNormalized(bill.DisplayDate, text) || TextNormalizer.ContainsNormalized(bill.TaxRate, text) || TextNormalizer.ContainsNormalized(bill.Batch, text) || TextNormalizer.ContainsNormalized(bill.Currency, text) || TextNormalizer.ContainsNormalized(bill.LookupKey, text)).Select((VoucherDetail bill) => GetEntryKey(bill)).ToHashSet(StringComparer.OrdinalIgnoreCase);
 			list = list.Where((VoucherDetail bill) => billKeys.Contains(GetEntryKey(bill))).ToList();
 		}
 		return list;
@@ -549,7 +549,7 @@ public class EntryListControl : UserControl
 		{
 			return bill.Tag;
 		}
-		return string.Join(StringTable.DecodedString222(), bill.Unit ?? StringTable.DecodedString35(), bill.a() ?? StringTable.DecodedString35(), bill.b() ?? StringTable.DecodedString35(), bill.C() ?? StringTable.DecodedString35());
+		return string.Join(StringTable.DecodedString222(), bill.Unit ?? StringTable.DecodedString35(), bill.Date ?? StringTable.DecodedString35(), bill.VoucherType ?? StringTable.DecodedString35(), bill.VoucherNumber ?? StringTable.DecodedString35());
 	}
 
 	/// <summary>

@@ -221,8 +221,8 @@ namespace Ledger
                 grid.Rows.Clear();
                 foreach (TrialBalance row in rows)
                 {
-                    row.D(RoundToTens(SumWithRates(row.B(), row.b(), row.C(), row.Balances, rates)));
-                    row.d(RoundToTens(SumWithRates(row.c(), row.D(), row.d(), row.Totals, rates)));
+                    row.Rate = RoundToTens(SumWithRates(row.OpeningValue, row.InwardValue, row.OutwardValue, row.Balances, rates));
+                    row.Tax = RoundToTens(SumWithRates(row.ClosingValue, row.OpeningQuantity, row.ClosingQuantity, row.Totals, rates));
                     AddRow(row, currencies);
                 }
             }
@@ -248,18 +248,18 @@ namespace Ledger
             DataGridViewRow gridRow = new DataGridViewRow();
             gridRow.CreateCells(grid);
             int index = 0;
-            gridRow.Cells[index++].Value = row.a();
-            gridRow.Cells[index++].Value = FormatCell(row.B());
-            gridRow.Cells[index++].Value = FormatCell(row.b());
-            gridRow.Cells[index++].Value = FormatCell(row.C());
+            gridRow.Cells[index++].Value = row.ItemName;
+            gridRow.Cells[index++].Value = FormatCell(row.OpeningValue);
+            gridRow.Cells[index++].Value = FormatCell(row.InwardValue);
+            gridRow.Cells[index++].Value = FormatCell(row.OutwardValue);
             foreach (string currency in currencies)
             {
                 gridRow.Cells[index++].Value = row.Balances.TryGetValue(currency, out double amount) ? FormatCell(amount) : StringTable.DecodedString35();
             }
             gridRow.Cells[index++].Value = FormatTotal(row.Rate);
-            gridRow.Cells[index++].Value = FormatCell(row.c());
-            gridRow.Cells[index++].Value = FormatCell(row.D());
-            gridRow.Cells[index++].Value = FormatCell(row.d());
+            gridRow.Cells[index++].Value = FormatCell(row.ClosingValue);
+            gridRow.Cells[index++].Value = FormatCell(row.OpeningQuantity);
+            gridRow.Cells[index++].Value = FormatCell(row.ClosingQuantity);
             foreach (string currency in currencies)
             {
                 gridRow.Cells[index++].Value = row.Totals.TryGetValue(currency, out double amount) ? FormatCell(amount) : StringTable.DecodedString35();
@@ -398,7 +398,7 @@ namespace Ledger
             {
                 return;
             }
-            var statusByName = activeItems.GroupBy(item => item.a() ?? StringTable.DecodedString35())
+            var statusByName = activeItems.GroupBy(item => item.ItemName ?? StringTable.DecodedString35())
                 .ToDictionary(g => g.Key, g => g.First().Currency, StringComparer.Ordinal);
             foreach (DataGridViewRow row in grid.Rows)
             {
@@ -417,11 +417,11 @@ namespace Ledger
 
             LedgerQueries.SaveValuations(scenario, ReadRows());
 
-            bool clean = header.c() == 0 && header.d() == 0;
+            bool clean = header.ErrorCount == 0 && header.ExceptionCount == 0;
             FormStyler.ShowMessageDialog(clean ? StringTable.akQ() : StringTable.aFq(),
-                $"{StringTable.akr()}{header.B()}{StringTable.akS()}{header.b()}{StringTable.aks()}{header.c()}"
-                + (header.d() > 0
-                    ? $"{StringTable.vn()}{header.d()}{StringTable.aoG()}{StringTable.aku()}" : StringTable.DecodedString35()),
+                $"{StringTable.akr()}{header.CreatedCount}{StringTable.akS()}{header.AlteredCount}{StringTable.aks()}{header.ErrorCount}"
+                + (header.ExceptionCount > 0
+                    ? $"{StringTable.vn()}{header.ExceptionCount}{StringTable.aoG()}{StringTable.aku()}" : StringTable.DecodedString35()),
                 clean, false);
         }
 
@@ -475,14 +475,14 @@ namespace Ledger
                     continue;
                 }
                 TrialBalance balance = new TrialBalance();
-                balance.A(row.Cells[StringTable.DecodedString53()].Value?.ToString() ?? StringTable.DecodedString35());
-                balance.A(ReadAbsolute(row.Cells[StringTable.DecodedString148()].Value));
-                balance.a(ReadAbsolute(row.Cells[StringTable.DecodedString149()].Value));
-                balance.B(ReadAbsolute(row.Cells[StringTable.DecodedString150()].Value));
-                balance.b(ReadAbsolute(row.Cells[StringTable.DecodedString151()].Value));
-                balance.C(ReadAbsolute(row.Cells[StringTable.DecodedString152()].Value));
-                balance.c(ReadAbsolute(row.Cells[StringTable.DecodedString153()].Value));
-                balance.a(row.Cells[StringTable.DecodedString77()].Value?.ToString() ?? StringTable.DecodedString78());
+                balance.ItemName = row.Cells[StringTable.DecodedString53()].Value?.ToString() ?? StringTable.DecodedString35();
+                balance.OpeningValue = ReadAbsolute(row.Cells[StringTable.DecodedString148()].Value);
+                balance.InwardValue = ReadAbsolute(row.Cells[StringTable.DecodedString149()].Value);
+                balance.OutwardValue = ReadAbsolute(row.Cells[StringTable.DecodedString150()].Value);
+                balance.ClosingValue = ReadAbsolute(row.Cells[StringTable.DecodedString151()].Value);
+                balance.OpeningQuantity = ReadAbsolute(row.Cells[StringTable.DecodedString152()].Value);
+                balance.ClosingQuantity = ReadAbsolute(row.Cells[StringTable.DecodedString153()].Value);
+                balance.Currency = row.Cells[StringTable.DecodedString77()].Value?.ToString() ?? StringTable.DecodedString78();
                 foreach (DataGridViewColumn column in grid.Columns)
                 {
                     if (column.Tag?.ToString() != StringTable.aOs())

@@ -68,18 +68,18 @@ public class SummaryView : UserControl
         var week = ReportPeriods.GetSavedPeriod();
 
         int syncW = upload
-            .Where(u => !string.IsNullOrWhiteSpace(u.a()))
-            .Select(u => u.a().Trim())
+            .Where(u => !string.IsNullOrWhiteSpace(u.LedgerName))
+            .Select(u => u.LedgerName.Trim())
             .Distinct(System.StringComparer.OrdinalIgnoreCase)
             .Count();
 
-        int backupW = backups.Count(b => string.Equals(b.b(), StringTable.ajy(), System.StringComparison.OrdinalIgnoreCase));
+        int backupW = backups.Count(b => string.Equals(b.Status, StringTable.ajy(), System.StringComparison.OrdinalIgnoreCase));
 
         int failW = sync
-            .Where(s => !string.IsNullOrWhiteSpace(s.b()))
+            .Where(s => !string.IsNullOrWhiteSpace(s.VoucherType))
             .Select(s =>
                 string.IsNullOrWhiteSpace(s.Tag)
-                    ? string.Join(StringTable.DecodedString222(), [s.Unit ?? StringTable.DecodedString35(), s.a() ?? StringTable.DecodedString35(), s.b() ?? StringTable.DecodedString35(), s.C() ?? StringTable.DecodedString35()])
+                    ? string.Join(StringTable.DecodedString222(), [s.Unit ?? StringTable.DecodedString35(), s.Date ?? StringTable.DecodedString35(), s.VoucherType ?? StringTable.DecodedString35(), s.VoucherNumber ?? StringTable.DecodedString35()])
                     : s.Tag)
             .Distinct(System.StringComparer.OrdinalIgnoreCase)
             .Count();

@@ -12,10 +12,5 @@ namespace App.Accounting
         public double Amount { get; set; }
         public string Category { get; set; }
         public string Notes { get; set; }
-
-        public string a() => PartyName;
-        public string B() => LedgerName;
-        public string b() => GroupName;
-        public double C() => Amount;
     }
 }

@@ -231,7 +231,7 @@ public sealed class ActivationForm : Form
         try
         {
             all = CompanyImporter.LoadCachedItems()
-                .Select(company => company.A())
+                .Select(company => company.Name)
                 .Where(name => !string.IsNullOrWhiteSpace(name))
                 .ToList();
         }

@@ -37,7 +37,5 @@ namespace App.Accounting
         public string TypeCode { get; set; }
         public string MethodCode { get; set; }
         public string LookupKey { get; set; }
-
-        public string a() => LedgerName;
     }
 }

@@ -7,7 +7,5 @@ namespace App.Accounting
     {
         public string Name { get; set; }
         public string Guid { get; set; }
-
-        public string A() => Name;
     }
 }

@@ -14,8 +14,5 @@ namespace App.Accounting
         public double UnitPrice { get; set; }
         public double Total { get; set; }
         public string Status { get; set; }
-
-        public string a() => PartyName;
-        public string b() => Status;
     }
 }

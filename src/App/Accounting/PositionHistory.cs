@@ -742,8 +742,8 @@ namespace App.Accounting
       )
       {
          System.Collections.Generic.List<string> symbols = (details ?? System.Linq.Enumerable.Empty<VoucherDetail>())
-            .Where(detail => detail != null && detail.d() > 0 && detail.LookupKey != App.Strings.StringTable.lI())
-            .Select(detail => detail.D())
+            .Where(detail => detail != null && detail.LineQuantity > 0 && detail.LookupKey != App.Strings.StringTable.lI())
+            .Select(detail => detail.LedgerName)
             .Distinct(System.StringComparer.OrdinalIgnoreCase)
             .ToList();
          System.DateTime startDate = request.CreatedOn < request.ExpiresOn ? request.CreatedOn : request.ExpiresOn;

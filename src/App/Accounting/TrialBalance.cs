@@ -22,23 +22,5 @@ namespace App.Accounting
         public Dictionary<string, double> Balances { get; set; } = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
         public Dictionary<string, double> Totals { get; set; } = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
         public string Currency { get; set; }
-
-        public string a() => ItemName;
-        public void A(string name) => ItemName = name;
-        public double B() => OpeningValue;
-        public void A(double value) => OpeningValue = value;
-        public double b() => InwardValue;
-        public void a(double value) => InwardValue = value;
-        public double C() => OutwardValue;
-        public void B(double value) => OutwardValue = value;
-        public double c() => ClosingValue;
-        public void b(double value) => ClosingValue = value;
-        public double D() => OpeningQuantity;
-        public void C(double value) => OpeningQuantity = value;
-        public double d() => ClosingQuantity;
-        public void c(double value) => ClosingQuantity = value;
-        public void a(string currency) => Currency = currency;
-        public void D(double total) => Rate = total;
-        public void d(double total) => Tax = total;
     }
 }

@@ -117,16 +117,5 @@ namespace App.Accounting
         public double LineAmount { get; set; }
         public double CentralTax { get; set; }
         public double StateTax { get; set; }
-
-        public string? a() => Date;
-        public string? B() => DisplayDate;
-        public string? b() => VoucherType;
-        public string? C() => VoucherNumber;
-        public string? c() => TaxRate;
-        public string? D() => LedgerName;
-        public double d() => LineQuantity;
-        public double G() => Discount;
-        public double g() => Freight;
-        public double dms() => Penalty;
     }
 }

@@ -31,12 +31,5 @@ namespace App.Accounting
         public int Weight { get; set; }
         public int Position { get; set; }
         public List<string> Tags { get; set; } = new List<string>();
-
-        public int B() => CreatedCount;
-        public int b() => AlteredCount;
-        public int C() => SkippedCount;
-        public int c() => ErrorCount;
-        public int D() => IgnoredCount;
-        public int d() => ExceptionCount;
     }
 }
