@@ -21,7 +21,7 @@ public static class JsonRepair
     private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(120) };
 
     /// <summary>Sends the prompt to the local model server and returns the reply text.</summary>
-    public static string A(string model, string prompt, CancellationToken cancellationToken, bool jsonReply, int maxTokens)
+    public static string SendLocalPrompt(string model, string prompt, CancellationToken cancellationToken, bool jsonReply, int maxTokens)
     {
         string url = LocalDatabase.ReadValue(LocalModelUrlKey);
         var body = new System.Collections.Generic.Dictionary<string, object>
@@ -45,7 +45,7 @@ public static class JsonRepair
     }
 
     /// <summary>The outermost JSON array in <paramref name="text"/>, or an empty array when it holds none.</summary>
-    public static string a(string text)
+    public static string ExtractJsonArray(string text)
     {
         int start = (text ?? string.Empty).IndexOf('[');
         int end = (text ?? string.Empty).LastIndexOf(']');

@@ -223,7 +223,7 @@ namespace Allocation
             if (LanguageModelClient.IsCloudProvider())
                 rawResult = LanguageModelClient.SendPrompt(LanguageModelClient.GetApiKey() != StringTable.DecodedString35() ? model : model, userPrompt, ct);
             else
-                rawResult = JsonRepair.A(model, userPrompt, ct, true, 2048);
+                rawResult = JsonRepair.SendLocalPrompt(model, userPrompt, ct, true, 2048);
 
             // The reply is either an object holding the transactions array or text
             // from which the array is extracted.
@@ -235,12 +235,12 @@ namespace Allocation
                     if (env.RootElement.TryGetProperty(StringTable.CachedString477(), out var t))
                         txnArray = t.Clone();
                     else
-                        txnArray = ParseAndClone(JsonRepair.a(rawResult));
+                        txnArray = ParseAndClone(JsonRepair.ExtractJsonArray(rawResult));
                 }
             }
             catch
             {
-                txnArray = ParseAndClone(JsonRepair.a(rawResult));
+                txnArray = ParseAndClone(JsonRepair.ExtractJsonArray(rawResult));
             }
 
             string arrayJson = txnArray.GetRawText();

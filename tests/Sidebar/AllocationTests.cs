@@ -131,8 +131,8 @@ namespace Tests.Sidebar
         [Fact]
         public void ModelReplyArrayIsCutOutOfTheSurroundingText()
         {
-            Assert.Equal("[{\"a\":[1,2]}]", JsonRepair.a("Here you are:\n```json\n[{\"a\":[1,2]}]\n```"));
-            Assert.Equal("[]", JsonRepair.a("no transactions found"));
+            Assert.Equal("[{\"a\":[1,2]}]", JsonRepair.ExtractJsonArray("Here you are:\n```json\n[{\"a\":[1,2]}]\n```"));
+            Assert.Equal("[]", JsonRepair.ExtractJsonArray("no transactions found"));
         }
 
         [Fact]
