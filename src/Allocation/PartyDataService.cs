@@ -26,19 +26,19 @@ namespace Allocation
         /// <summary>Fetch everything for one company and store it. The
         /// optional cancellation token stops a run between sub-steps so
         /// the user can abort a slow fetch without waiting it out.</summary>
-        public static bool FetchParty(string? aa, IProgress<ProgressDialog.ProgressReport>? ab = null, System.Threading.CancellationToken ac = default)
-            => TryFetchParty(aa, out _, ab, ac);
+        public static bool FetchParty(string? company, IProgress<ProgressDialog.ProgressReport>? progress = null, System.Threading.CancellationToken cancellationToken = default)
+            => TryFetchParty(company, out _, progress, cancellationToken);
 
-        public static bool TryFetchParty(string? aa, out string? ab, IProgress<ProgressDialog.ProgressReport>? ac = null, System.Threading.CancellationToken ad = default)
+        public static bool TryFetchParty(string? company, out string? error, IProgress<ProgressDialog.ProgressReport>? progress = null, System.Threading.CancellationToken cancellationToken = default)
         {
-            ab = null;
-            if (string.IsNullOrWhiteSpace(aa)) { ab = StringTable.MissingCompanyMessage(); return false; }
+            error = null;
+            if (string.IsNullOrWhiteSpace(company)) { error = StringTable.MissingCompanyMessage(); return false; }
 
             try
             {
-                ac?.Report(new ProgressDialog.ProgressReport { Completed = 1, Total = TotalSteps, StatusText = StringTable.FetchStep1Message() });
-                ad.ThrowIfCancellationRequested();
-                var aliases = MappingLoader.LoadMappings(aa);
+                progress?.Report(new ProgressDialog.ProgressReport { Completed = 1, Total = TotalSteps, StatusText = StringTable.FetchStep1Message() });
+                cancellationToken.ThrowIfCancellationRequested();
+                var aliases = MappingLoader.LoadMappings(company);
 
                 // Report names may be mapped to other names for this company.
                 string ResolveAlias(string name)
@@ -47,34 +47,34 @@ namespace Allocation
                     return v;
                 }
 
-                var gst = LoadGstMap(aa);
+                var gst = LoadGstMap(company);
 
-                ac?.Report(new ProgressDialog.ProgressReport { Completed = 2, Total = TotalSteps, StatusText = StringTable.FetchStep2Message() });
-                ad.ThrowIfCancellationRequested();
-                var lines = FetchVoucherLines(aa, StringTable.CachedString604(), ResolveAlias(StringTable.CachedString604()), gst);
+                progress?.Report(new ProgressDialog.ProgressReport { Completed = 2, Total = TotalSteps, StatusText = StringTable.FetchStep2Message() });
+                cancellationToken.ThrowIfCancellationRequested();
+                var lines = FetchVoucherLines(company, StringTable.CachedString604(), ResolveAlias(StringTable.CachedString604()), gst);
 
-                ac?.Report(new ProgressDialog.ProgressReport { Completed = 3, Total = TotalSteps, StatusText = StringTable.FetchStep3Message() });
-                ad.ThrowIfCancellationRequested();
-                lines.AddRange(FetchVoucherLines(aa, StringTable.SecondReportName(), ResolveAlias(StringTable.SecondReportName()), gst));
+                progress?.Report(new ProgressDialog.ProgressReport { Completed = 3, Total = TotalSteps, StatusText = StringTable.FetchStep3Message() });
+                cancellationToken.ThrowIfCancellationRequested();
+                lines.AddRange(FetchVoucherLines(company, StringTable.SecondReportName(), ResolveAlias(StringTable.SecondReportName()), gst));
 
-                ac?.Report(new ProgressDialog.ProgressReport { Completed = 4, Total = TotalSteps, StatusText = StringTable.FetchStep4Message(), DetailText = StringTable.FetchStep4Detail() });
-                ad.ThrowIfCancellationRequested();
-                var heads = FetchOutstandings(aa, lines, ac, ad);
+                progress?.Report(new ProgressDialog.ProgressReport { Completed = 4, Total = TotalSteps, StatusText = StringTable.FetchStep4Message(), DetailText = StringTable.FetchStep4Detail() });
+                cancellationToken.ThrowIfCancellationRequested();
+                var heads = FetchOutstandings(company, lines, progress, cancellationToken);
 
-                ad.ThrowIfCancellationRequested();
-                SaveRows(aa, lines, heads);
+                cancellationToken.ThrowIfCancellationRequested();
+                SaveRows(company, lines, heads);
 
-                MarkFetched(aa);
+                MarkFetched(company);
                 return true;
             }
             catch (OperationCanceledException)
             {
                 throw;
             }
-            catch (Exception ae)
+            catch (Exception ex)
             {
-                ServiceGateway.LogError(StringTable.FetchFailedLog(), ae);
-                ab = ae.Message;
+                ServiceGateway.LogError(StringTable.FetchFailedLog(), ex);
+                error = ex.Message;
                 return false;
             }
         }
@@ -83,64 +83,64 @@ namespace Allocation
         // SAVE
         // ==========================================================
 
-        private static void SaveRows(string aa, List<LedgerSummary> ab, List<AccountRecord> ac)
+        private static void SaveRows(string company, List<LedgerSummary> lines, List<AccountRecord> outstandings)
         {
-            using (SqliteConnection ad = LocalDatabase.OpenConnection())
-            using (SqliteTransaction ae = ad.BeginTransaction())
-            using (SqliteCommand af = ad.CreateCommand())
+            using (SqliteConnection connection = LocalDatabase.OpenConnection())
+            using (SqliteTransaction transaction = connection.BeginTransaction())
+            using (SqliteCommand command = connection.CreateCommand())
             {
-                af.Transaction = ae;
+                command.Transaction = transaction;
 
-                af.CommandText = StringTable.DeleteCompanyRowsSql();
-                af.Parameters.AddWithValue(StringTable.DecodedString44(), aa);
-                af.ExecuteNonQuery();
+                command.CommandText = StringTable.DeleteCompanyRowsSql();
+                command.Parameters.AddWithValue(StringTable.DecodedString44(), company);
+                command.ExecuteNonQuery();
 
-                af.CommandText = StringTable.CleanupRowsSql();
-                af.ExecuteNonQuery();
+                command.CommandText = StringTable.CleanupRowsSql();
+                command.ExecuteNonQuery();
 
-                af.CommandText = StringTable.InsertLineSql();
-                foreach (LedgerSummary ag in ab)
+                command.CommandText = StringTable.InsertLineSql();
+                foreach (LedgerSummary line in lines)
                 {
-                    af.Parameters.Clear();
-                    af.Parameters.AddWithValue(StringTable.DecodedString44(), aa);
-                    af.Parameters.AddWithValue(StringTable.PartyParam(), ag.PartyName ?? StringTable.DecodedString35());
-                    af.Parameters.AddWithValue(StringTable.SourceParam(),  ag.Source ?? StringTable.DecodedString35());
-                    af.Parameters.AddWithValue(StringTable.StateParam(),  ag.State ?? StringTable.DecodedString35());
-                    af.Parameters.AddWithValue(StringTable.DecodedString305(),  ag.Gstin ?? StringTable.DecodedString35());
-                    af.Parameters.AddWithValue(StringTable.QuantityParam(),  ag.Quantity);
-                    af.Parameters.AddWithValue(StringTable.UnitPriceParam(),       ag.UnitPrice);
-                    af.Parameters.AddWithValue(StringTable.DecodedString306(),  ag.Total);
-                    af.ExecuteNonQuery();
+                    command.Parameters.Clear();
+                    command.Parameters.AddWithValue(StringTable.DecodedString44(), company);
+                    command.Parameters.AddWithValue(StringTable.PartyParam(), line.PartyName ?? StringTable.DecodedString35());
+                    command.Parameters.AddWithValue(StringTable.SourceParam(),  line.Source ?? StringTable.DecodedString35());
+                    command.Parameters.AddWithValue(StringTable.StateParam(),  line.State ?? StringTable.DecodedString35());
+                    command.Parameters.AddWithValue(StringTable.DecodedString305(),  line.Gstin ?? StringTable.DecodedString35());
+                    command.Parameters.AddWithValue(StringTable.QuantityParam(),  line.Quantity);
+                    command.Parameters.AddWithValue(StringTable.UnitPriceParam(),       line.UnitPrice);
+                    command.Parameters.AddWithValue(StringTable.DecodedString306(),  line.Total);
+                    command.ExecuteNonQuery();
                 }
 
-                af.CommandText = StringTable.InsertOutstandingSql();
-                foreach (AccountRecord ah in ac)
+                command.CommandText = StringTable.InsertOutstandingSql();
+                foreach (AccountRecord outstanding in outstandings)
                 {
-                    af.Parameters.Clear();
-                    af.Parameters.AddWithValue(StringTable.DecodedString44(), aa);
-                    af.Parameters.AddWithValue(StringTable.DecodedString83(),  ah.PartyName ?? StringTable.DecodedString35());
-                    af.Parameters.AddWithValue(StringTable.LedgerNameParam(),         ah.LedgerName ?? StringTable.DecodedString35());
-                    af.Parameters.AddWithValue(StringTable.DecodedString82(),        ah.GroupName ?? StringTable.DecodedString35());
-                    af.Parameters.AddWithValue(StringTable.AmountParam(),       ah.Amount);
-                    af.Parameters.AddWithValue(StringTable.DecodedString46(),       ah.Category ?? StringTable.DecodedString35());
-                    af.Parameters.AddWithValue(StringTable.NotesParam(),  ah.Notes ?? StringTable.DecodedString35());
-                    af.ExecuteNonQuery();
+                    command.Parameters.Clear();
+                    command.Parameters.AddWithValue(StringTable.DecodedString44(), company);
+                    command.Parameters.AddWithValue(StringTable.DecodedString83(),  outstanding.PartyName ?? StringTable.DecodedString35());
+                    command.Parameters.AddWithValue(StringTable.LedgerNameParam(),         outstanding.LedgerName ?? StringTable.DecodedString35());
+                    command.Parameters.AddWithValue(StringTable.DecodedString82(),        outstanding.GroupName ?? StringTable.DecodedString35());
+                    command.Parameters.AddWithValue(StringTable.AmountParam(),       outstanding.Amount);
+                    command.Parameters.AddWithValue(StringTable.DecodedString46(),       outstanding.Category ?? StringTable.DecodedString35());
+                    command.Parameters.AddWithValue(StringTable.NotesParam(),  outstanding.Notes ?? StringTable.DecodedString35());
+                    command.ExecuteNonQuery();
                 }
 
-                ae.Commit();
+                transaction.Commit();
             }
         }
 
-        private static void MarkFetched(string aa)
+        private static void MarkFetched(string company)
         {
             try
             {
-                LocalDatabase.SaveValue(StringTable.FetchedAtKey() + aa,
+                LocalDatabase.SaveValue(StringTable.FetchedAtKey() + company,
                     DateTime.UtcNow.ToString(StringTable.TimestampFormat(), System.Globalization.CultureInfo.InvariantCulture));
             }
-            catch (Exception ab)
+            catch (Exception ex)
             {
-                ServiceGateway.LogError(StringTable.MarkFetchedFailedLog(), ab);
+                ServiceGateway.LogError(StringTable.MarkFetchedFailedLog(), ex);
             }
         }
 
@@ -153,43 +153,43 @@ namespace Allocation
 
         /// <summary>Clears the company's fetch timestamp so the next
         /// request fetches again.</summary>
-        public static void ResetFetchedAt(string? aa)
+        public static void ResetFetchedAt(string? company)
         {
-            if (string.IsNullOrWhiteSpace(aa)) return;
-            try { LocalDatabase.SaveValue(StringTable.FetchedAtKey() + aa, StringTable.DecodedString35()); }
-            catch (Exception ab)
-            { ServiceGateway.LogError(StringTable.ResetFetchedFailedLog(), ab); }
+            if (string.IsNullOrWhiteSpace(company)) return;
+            try { LocalDatabase.SaveValue(StringTable.FetchedAtKey() + company, StringTable.DecodedString35()); }
+            catch (Exception ex)
+            { ServiceGateway.LogError(StringTable.ResetFetchedFailedLog(), ex); }
         }
 
         /// <summary>When the company's party data was last downloaded
         /// (UTC), or null if unknown.</summary>
-        public static DateTime? GetFetchedAt(string? aa)
+        public static DateTime? GetFetchedAt(string? company)
         {
-            if (string.IsNullOrWhiteSpace(aa)) return null;
+            if (string.IsNullOrWhiteSpace(company)) return null;
             try
             {
-                string ab = LocalDatabase.ReadValue(StringTable.FetchedAtKey() + aa);
-                if (string.IsNullOrWhiteSpace(ab)) return null;
-                return DateTime.TryParse(ab, System.Globalization.CultureInfo.InvariantCulture,
-                    System.Globalization.DateTimeStyles.RoundtripKind, out var ac)
-                    ? ac.ToUniversalTime() : null;
+                string stored = LocalDatabase.ReadValue(StringTable.FetchedAtKey() + company);
+                if (string.IsNullOrWhiteSpace(stored)) return null;
+                return DateTime.TryParse(stored, System.Globalization.CultureInfo.InvariantCulture,
+                    System.Globalization.DateTimeStyles.RoundtripKind, out var fetchedAt)
+                    ? fetchedAt.ToUniversalTime() : null;
             }
-            catch (Exception ad)
+            catch (Exception ex)
             {
-                ServiceGateway.LogError(StringTable.ReadFetchedFailedLog(), ad);
+                ServiceGateway.LogError(StringTable.ReadFetchedFailedLog(), ex);
                 return null;
             }
         }
 
         /// <summary>Fetch now, but only if the company's data is missing
         /// or older than the TTL. True when data is available afterwards.</summary>
-        public static bool FetchIfStale(string? aa, TimeSpan ab, IProgress<ProgressDialog.ProgressReport>? ac = null, System.Threading.CancellationToken ad = default)
+        public static bool FetchIfStale(string? company, TimeSpan maxAge, IProgress<ProgressDialog.ProgressReport>? progress = null, System.Threading.CancellationToken cancellationToken = default)
         {
-            if (string.IsNullOrWhiteSpace(aa)) return true;
-            var ae = GetFetchedAt(aa);
-            if (ae.HasValue && DateTime.UtcNow - ae.Value < ab)
+            if (string.IsNullOrWhiteSpace(company)) return true;
+            var fetchedAt = GetFetchedAt(company);
+            if (fetchedAt.HasValue && DateTime.UtcNow - fetchedAt.Value < maxAge)
                 return true;
-            return FetchParty(aa, ac, ad);
+            return FetchParty(company, progress, cancellationToken);
         }
 
         // ==========================================================
@@ -200,12 +200,12 @@ namespace Allocation
         /// Builds a map of party ledger name → (state, GSTIN) from the
         /// ledger masters.
         /// </summary>
-        private static Dictionary<string, (string state, string gstin)> LoadGstMap(string? aa)
+        private static Dictionary<string, (string state, string gstin)> LoadGstMap(string? company)
         {
             var gst = new Dictionary<string, (string, string)>(StringComparer.OrdinalIgnoreCase);
 
             string req = ServiceGateway.SendWithDefaultTimeout(StringTable.GstRequestStart()
-                         + TextHelper.EncodePlaceholders(aa)
+                         + TextHelper.EncodePlaceholders(company)
                          + StringTable.GstRequestEnd());
 
             try
@@ -224,9 +224,9 @@ namespace Allocation
                                 gstin == StringTable.BlankSentinel() ? StringTable.DecodedString35() : gstin);
                 }
             }
-            catch (Exception ae)
+            catch (Exception ex)
             {
-                ServiceGateway.LogError(StringTable.GstMapFailedLog(), ae);
+                ServiceGateway.LogError(StringTable.GstMapFailedLog(), ex);
             }
             return gst;
         }
@@ -236,23 +236,23 @@ namespace Allocation
         // ==========================================================
 
         private static List<LedgerSummary> FetchVoucherLines(
-            string aa,
-            string ab,
-            string? ac,
+            string company,
+            string source,
+            string? reportName,
             Dictionary<string, (string state, string gstin)> gst)
         {
             string rep = ServiceGateway.SendWithDefaultTimeout(
                 StringTable.VoucherRequestStart()
-                + TextHelper.EncodePlaceholders(aa)
+                + TextHelper.EncodePlaceholders(company)
                 + StringTable.VoucherRequestMiddle()
-                + TextHelper.EncodePlaceholders(ac)
+                + TextHelper.EncodePlaceholders(reportName)
                 + StringTable.VoucherRequestEnd());
 
             // Defensive: if Tally returned an XML error envelope instead of data,
             // detect it and surface the message rather than silently saving 0 rows.
             string? earlyError = TextHelper.ExtractBetween(rep ?? StringTable.DecodedString35(), StringTable.ErrorTag());
             if (earlyError != null)
-                throw new Exception(StringTable.TallyErrorPrefix() + ac + StringTable.TallyErrorSeparator() + earlyError.Trim());
+                throw new Exception(StringTable.TallyErrorPrefix() + reportName + StringTable.TallyErrorSeparator() + earlyError.Trim());
 
             rep = rep ?? StringTable.DecodedString35();
 
@@ -298,7 +298,7 @@ namespace Allocation
                         double cr = Math.Abs(ParseAmount(bal));
                         double diff = cr - dr;
 
-                        out1.Add(new LedgerSummary { PartyName = party, Source = ab, State = state, Gstin = gstin, Quantity = dr, UnitPrice = cr, Total = diff });
+                        out1.Add(new LedgerSummary { PartyName = party, Source = source, State = state, Gstin = gstin, Quantity = dr, UnitPrice = cr, Total = diff });
                         added = true;
                         refNo=bal = party = gstin = state = StringTable.DecodedString35();
                     }
@@ -315,19 +315,19 @@ namespace Allocation
         // fails or yields nothing, each party is requested on its own.
         // ----------------------------------------------------------
         private static List<AccountRecord> FetchOutstandings(
-            string aa, List<LedgerSummary> ab,
-            IProgress<ProgressDialog.ProgressReport>? ac = null,
-            System.Threading.CancellationToken ad = default)
+            string company, List<LedgerSummary> lines,
+            IProgress<ProgressDialog.ProgressReport>? progress = null,
+            System.Threading.CancellationToken cancellationToken = default)
         {
-            var ae = new HashSet<string>(
-                ab.Select(ai => ai.PartyName)
-                  .Where(bv => !string.IsNullOrWhiteSpace(bv)),
+            var parties = new HashSet<string>(
+                lines.Select(line => line.PartyName)
+                  .Where(name => !string.IsNullOrWhiteSpace(name)),
                 StringComparer.OrdinalIgnoreCase);
-            if (ae.Count == 0) return new List<AccountRecord>();
+            if (parties.Count == 0) return new List<AccountRecord>();
 
-            ad.ThrowIfCancellationRequested();
+            cancellationToken.ThrowIfCancellationRequested();
             string req = StringTable.OutstandingRequestStart()
-                         + TextHelper.EncodePlaceholders(aa)
+                         + TextHelper.EncodePlaceholders(company)
                          + StringTable.OutstandingRequestEnd();
 
             string rep;
@@ -339,54 +339,54 @@ namespace Allocation
             {
                 ServiceGateway.LogError(StringTable.OutstandingRequestFailedLog(), ex);
                 // Fall back to per-party requests below on total failure
-                return FetchOutstandingsPerParty(aa, ae, ac, ad);
+                return FetchOutstandingsPerParty(company, parties, progress, cancellationToken);
             }
 
-            ac?.Report(new ProgressDialog.ProgressReport
+            progress?.Report(new ProgressDialog.ProgressReport
             {
                 Completed = TotalSteps, Total = TotalSteps,
                 StatusText = StringTable.FetchStep4Message(),
-                DetailText  = StringTable.PartyCountPrefix() + ae.Count + StringTable.PartyCountSuffix()
+                DetailText  = StringTable.PartyCountPrefix() + parties.Count + StringTable.PartyCountSuffix()
             });
 
-            var parsed = ParseOutstandings(rep, ae, ad);
+            var parsed = ParseOutstandings(rep, parties, cancellationToken);
             return parsed.Count > 0
                 ? parsed
-                : FetchOutstandingsPerParty(aa, ae, ac, ad);
+                : FetchOutstandingsPerParty(company, parties, progress, cancellationToken);
         }
 
         /// <summary>One request per party, used when the combined request
         /// fails or yields nothing.</summary>
         private static List<AccountRecord> FetchOutstandingsPerParty(
-            string aa, HashSet<string> ab,
-            IProgress<ProgressDialog.ProgressReport>? ac,
-            System.Threading.CancellationToken ad)
+            string company, HashSet<string> parties,
+            IProgress<ProgressDialog.ProgressReport>? progress,
+            System.Threading.CancellationToken cancellationToken)
         {
             var out1 = new List<AccountRecord>();
-            var v = ab.ToList();
+            var v = parties.ToList();
             for (int i = 0; i < v.Count; i++)
             {
-                ad.ThrowIfCancellationRequested();
-                ac?.Report(new ProgressDialog.ProgressReport
+                cancellationToken.ThrowIfCancellationRequested();
+                progress?.Report(new ProgressDialog.ProgressReport
                 {
                     Completed = TotalSteps,
                     Total = TotalSteps,
                     StatusText = StringTable.FetchStep4Message(),
                     DetailText = StringTable.DecodedString19() + v[i] + StringTable.PartyProgressSeparator() + (i + 1) + StringTable.CachedString384() + v.Count + StringTable.CachedString593()
                 });
-                out1.AddRange(FetchPartyOutstandings(aa, v[i]));
+                out1.AddRange(FetchPartyOutstandings(company, v[i]));
             }
             return out1;
         }
 
         private static List<AccountRecord> ParseOutstandings(
-            string aa, HashSet<string> ab,
-            System.Threading.CancellationToken ac)
+            string xml, HashSet<string> parties,
+            System.Threading.CancellationToken cancellationToken)
         {
             var out1 = new List<AccountRecord>();
 
             var doc = new XmlDocument { XmlResolver = null };
-            try { doc.LoadXml(aa); }
+            try { doc.LoadXml(xml); }
             catch (XmlException ex)
             {
                 ServiceGateway.LogError(StringTable.OutstandingParseFailedLog(), ex);
@@ -397,11 +397,11 @@ namespace Allocation
 
             foreach (XmlNode ledger in ledgerNodes)
             {
-                ac.ThrowIfCancellationRequested();
+                cancellationToken.ThrowIfCancellationRequested();
                 string name     = StringTable.DecodedString35();
                 string parent   = StringTable.DecodedString35();
                 string amount   = StringTable.DecodedString35();
-                string gstNumber = StringTable.DecodedString35();
+                string partyName = StringTable.DecodedString35();
 
                 foreach (XmlNode child in ledger.ChildNodes)
                 {
@@ -410,10 +410,10 @@ namespace Allocation
                     if      (childName == StringTable.DecodedString258())      name     = (child.InnerText ?? StringTable.DecodedString35()).Trim();
                     else if (childName == StringTable.ParentTag())     parent   = (child.InnerText ?? StringTable.DecodedString35()).Trim();
                     else if (childName == StringTable.AmountTag())     amount   = (child.InnerText ?? StringTable.DecodedString35()).Trim();
-                    else if (childName == StringTable.DecodedString260()) gstNumber = (child.InnerText ?? StringTable.DecodedString35()).Trim();
+                    else if (childName == StringTable.DecodedString260()) partyName = (child.InnerText ?? StringTable.DecodedString35()).Trim();
                 }
 
-                if (gstNumber.Length == 0 || !ab.Contains(gstNumber)) continue;
+                if (partyName.Length == 0 || !parties.Contains(partyName)) continue;
 
                 if (string.IsNullOrEmpty(name)) name = StringTable.GetString947();
 
@@ -425,7 +425,7 @@ namespace Allocation
 
                 out1.Add(new AccountRecord
                 {
-                    PartyName  = gstNumber,
+                    PartyName  = partyName,
                     LedgerName  = name,
                     GroupName   = parent,
                     Amount  = Math.Abs(amtSigned),
@@ -440,13 +440,13 @@ namespace Allocation
         /// Requests the outstanding ledgers of one party and turns each
         /// non-zero ledger into a row.
         /// </summary>
-        private static List<AccountRecord> FetchPartyOutstandings(string aa, string ab)
+        private static List<AccountRecord> FetchPartyOutstandings(string company, string party)
         {
             var out1 = new List<AccountRecord>();
             string req = StringTable.OutstandingRequestStart()
-                         + TextHelper.EncodePlaceholders(aa)
+                         + TextHelper.EncodePlaceholders(company)
                          + StringTable.PartyRequestMiddle()
-                         + TextHelper.EncodePlaceholders(ab)
+                         + TextHelper.EncodePlaceholders(party)
                          + StringTable.PartyRequestEnd();
             string rep = ServiceGateway.SendWithDefaultTimeout(req);
 
@@ -475,7 +475,7 @@ namespace Allocation
                     string side = amtSigned > 0 ? StringTable.CachedString354() : StringTable.DecodedString350();
                     out1.Add(new AccountRecord
                     {
-                        PartyName = ab, LedgerName = name, GroupName = parent,
+                        PartyName = party, LedgerName = name, GroupName = parent,
                         Amount = Math.Abs(amtSigned),
                         Category = t, Notes = side
                     });
@@ -483,7 +483,7 @@ namespace Allocation
             }
             catch (Exception ex)
             {
-                ServiceGateway.LogError(StringTable.PartyOutstandingFailedLog() + ab + StringTable.CachedString593(), ex);
+                ServiceGateway.LogError(StringTable.PartyOutstandingFailedLog() + party + StringTable.CachedString593(), ex);
                 throw;
             }
             return out1;
@@ -491,11 +491,11 @@ namespace Allocation
 
         // ---------- small general helpers ----------
 
-        private static string ExtractTagValue(string aa) {
-            int openIdx  = aa.IndexOf('>');
-            int closeIdx = aa.LastIndexOf('<');
+        private static string ExtractTagValue(string line) {
+            int openIdx  = line.IndexOf('>');
+            int closeIdx = line.LastIndexOf('<');
             if (openIdx < 0 || closeIdx <= openIdx) return StringTable.DecodedString35();
-            return aa.Substring(openIdx + 1, closeIdx - openIdx - 1).Trim()
+            return line.Substring(openIdx + 1, closeIdx - openIdx - 1).Trim()
                 .Replace(StringTable.EscapedText1(), StringTable.PlainText1()).Replace(StringTable.EscapedText2(), StringTable.PlainText2())
                 .Replace(StringTable.EscapedText3(), StringTable.PlainText3()).Replace(StringTable.EscapedText4(), StringTable.CachedString370())
                 .Replace(StringTable.EscapedText5(), StringTable.GetString1014());
@@ -504,20 +504,20 @@ namespace Allocation
         /// <summary>Strips control characters from a state or GSTIN value.
         /// An empty result, or one containing the address marker, falls
         /// back to the blank sentinel the rest of the importer expects.</summary>
-        private static string CleanState(string aa)
+        private static string CleanState(string value)
         {
-            if (string.IsNullOrEmpty(aa)) return StringTable.BlankSentinel();
-            var cb = new System.Text.StringBuilder();
-            foreach (char ch in aa)
-                if (ch >= 0x20) cb.Append(ch);
-            string v = cb.ToString().Trim();
+            if (string.IsNullOrEmpty(value)) return StringTable.BlankSentinel();
+            var builder = new System.Text.StringBuilder();
+            foreach (char ch in value)
+                if (ch >= 0x20) builder.Append(ch);
+            string v = builder.ToString().Trim();
             if (string.IsNullOrEmpty(v)) return StringTable.BlankSentinel();
             if (v.ToLower().Contains(StringTable.DecodedString332())) return StringTable.BlankSentinel();
             return v;
         }
 
-        private static double ParseAmount(string aa) {
-            return NumberParser.ParseDouble(aa);
+        private static double ParseAmount(string text) {
+            return NumberParser.ParseDouble(text);
         }
 
     }
