@@ -373,12 +373,12 @@ public static partial class StatementParser
 		}
 		dataTable.Rows.Add(headers.Select((string d) => d).ToArray());
 		IEnumerable<List<Group>> enumerable = pages.SelectMany((List<List<Group>> d) => d);
-		foreach (List<Group> item2 in enumerable)
+		foreach (List<Group> row in enumerable)
 		{
 			string[] array = new string[headers.Count];
-			foreach (Group item3 in item2)
+			foreach (Group group in row)
 			{
-				foreach (Cell cell in item3.items)
+				foreach (Cell cell in group.items)
 				{
 					int num = columnOf(cell);
 					if (num >= 0)
@@ -530,12 +530,12 @@ public static partial class StatementParser
 							AddToIndex(holder.Item.byPrefix, part, obj);
 						}
 					}
-					string[] array2 = new string[2] { obj.normalized, obj.compact };
-					foreach (string text2 in array2)
+					string[] codeKeys = new string[2] { obj.normalized, obj.compact };
+					foreach (string codeKey in codeKeys)
 					{
-						if (text2.Length >= 10)
+						if (codeKey.Length >= 10)
 						{
-							AddToIndex(holder.Item.byCode, text2.Substring(0, 4), obj);
+							AddToIndex(holder.Item.byCode, codeKey.Substring(0, 4), obj);
 						}
 					}
 					holder.Item.count++;

@@ -118,8 +118,8 @@ public class BillAllocationForm : Form {
             HeaderText = StringTable.CostCentreHeader(),
             FillWeight = 10f
         });
-        foreach (BillAllocation item2 in details.SelectMany((VoucherDetail detail) => detail.Allocations ?? new List<BillAllocation>())) {
-            dataGridView2.Rows.Add(item2.BillType, item2.Name, item2.Amount.ToString(StringTable.AmountFormat()), item2.Side);
+        foreach (BillAllocation allocation in details.SelectMany((VoucherDetail detail) => detail.Allocations ?? new List<BillAllocation>())) {
+            dataGridView2.Rows.Add(allocation.BillType, allocation.Name, allocation.Amount.ToString(StringTable.AmountFormat()), allocation.Side);
         }
 
         Label label2 = BuildSectionLabel(StringTable.AllocationsCaption());

@@ -199,10 +199,10 @@ public class EntryListControl : UserControl
 		}
 		groupNames.Clear();
 		groupNames.AddRange(list.Where((string name) => !string.IsNullOrWhiteSpace(name)).Distinct(StringComparer.OrdinalIgnoreCase));
-		List<string> list2 = new List<string> { StringTable.aLx() };
-		list2.AddRange(groupNames);
+		List<string> groupOptions = new List<string> { StringTable.aLx() };
+		groupOptions.AddRange(groupNames);
 		((ListControl)groupCombo).DataSource = null;
-		((ListControl)groupCombo).DataSource = list2;
+		((ListControl)groupCombo).DataSource = groupOptions;
 		if (groupCombo.Items.Count > 0 && ((ListControl)groupCombo).SelectedIndex < 0)
 		{
 			((ListControl)groupCombo).SelectedIndex = 0;
@@ -383,11 +383,11 @@ public class EntryListControl : UserControl
 	private void UpdateFooter()
 	{
 		List<VoucherDetail> source = GetVisibleEntries();
-		int num = source.Select((VoucherDetail bill) => GetEntryKey(bill)).Distinct<string>(StringComparer.OrdinalIgnoreCase).Count();
-		double num2 = source.GroupBy((VoucherDetail bill) => GetEntryKey(bill), StringComparer.OrdinalIgnoreCase).Sum((IGrouping<string, VoucherDetail> group) => group.Sum((VoucherDetail bill) => bill.Discount + bill.Freight + bill.Penalty + bill.Interest));
+		int billCount = source.Select((VoucherDetail bill) => GetEntryKey(bill)).Distinct<string>(StringComparer.OrdinalIgnoreCase).Count();
+		double totalAmount = source.GroupBy((VoucherDetail bill) => GetEntryKey(bill), StringComparer.OrdinalIgnoreCase).Sum((IGrouping<string, VoucherDetail> group) => group.Sum((VoucherDetail bill) => bill.Discount + bill.Freight + bill.Penalty + bill.Interest));
 		List<string> list = source.GroupBy((VoucherDetail bill) => bill.VoucherNumber ?? StringTable.rl(), StringComparer.OrdinalIgnoreCase).OrderBy((IGrouping<string, VoucherDetail> group) => group.Key).Select((IGrouping<string, VoucherDetail> group) => $"{group.Key}{StringTable.CachedString583()}{group.Select((VoucherDetail bill) => GetEntryKey(bill)).Distinct(StringComparer.OrdinalIgnoreCase).Count()}").ToList();
 		string text = ((list.Count <= 0) ? StringTable.DecodedString35() : (StringTable.alL() + string.Join(StringTable.alL(), list)));
-		footerLabel.Text = StringTable.DecodedString19() + num + StringTable.all() + source.Count + StringTable.alM() + num2.ToString(StringTable.aeQ()) + text;
+		footerLabel.Text = StringTable.DecodedString19() + billCount + StringTable.all() + source.Count + StringTable.alM() + totalAmount.ToString(StringTable.aeQ()) + text;
 	}
 
 	/// <summary>
@@ -455,23 +455,23 @@ public class EntryListControl : UserControl
 			.OrderBy((IGrouping<string, VoucherDetail> g) => ParseSortDate(g.FirstOrDefault()?.DisplayDate))
 			.ThenBy((IGrouping<string, VoucherDetail> g) => g.FirstOrDefault()?.Unit))
 		{
-			VoucherDetail h2 = item.First();
-			double valueOrDefault = item.Sum((VoucherDetail bill) => bill.Discount);
-			double num = item.Sum((VoucherDetail bill) => bill.Freight);
-			double num2 = item.Sum((VoucherDetail bill) => bill.Penalty);
-			double num3 = item.Sum((VoucherDetail bill) => bill.Interest);
-			double num4 = valueOrDefault + num + num2 + num3;
-			int index = grid.Rows.Add(h2.DisplayDate, h2.VoucherNumber, h2.Unit, h2.VoucherType, GetDefaultGroupLabel(), $"{item.Count()}{StringTable.alm()}", StringTable.DecodedString35(), StringTable.DecodedString35(), (valueOrDefault == 0.0) ? StringTable.DecodedString35() : valueOrDefault.ToString(StringTable.aeQ()), (num == 0.0) ? StringTable.DecodedString35() : num.ToString(StringTable.aeQ()), (num2 == 0.0) ? StringTable.DecodedString35() : num2.ToString(StringTable.aeQ()), (num3 == 0.0) ? StringTable.DecodedString35() : num3.ToString(StringTable.aeQ()), (num4 == 0.0) ? StringTable.DecodedString35() : num4.ToString(StringTable.aeQ()), h2.LookupKey);
+			VoucherDetail first = item.First();
+			double discount = item.Sum((VoucherDetail bill) => bill.Discount);
+			double freight = item.Sum((VoucherDetail bill) => bill.Freight);
+			double penalty = item.Sum((VoucherDetail bill) => bill.Penalty);
+			double interest = item.Sum((VoucherDetail bill) => bill.Interest);
+			double total = discount + freight + penalty + interest;
+			int index = grid.Rows.Add(first.DisplayDate, first.VoucherNumber, first.Unit, first.VoucherType, GetDefaultGroupLabel(), $"{item.Count()}{StringTable.alm()}", StringTable.DecodedString35(), StringTable.DecodedString35(), (discount == 0.0) ? StringTable.DecodedString35() : discount.ToString(StringTable.aeQ()), (freight == 0.0) ? StringTable.DecodedString35() : freight.ToString(StringTable.aeQ()), (penalty == 0.0) ? StringTable.DecodedString35() : penalty.ToString(StringTable.aeQ()), (interest == 0.0) ? StringTable.DecodedString35() : interest.ToString(StringTable.aeQ()), (total == 0.0) ? StringTable.DecodedString35() : total.ToString(StringTable.aeQ()), first.LookupKey);
 			DataGridViewRow dataGridViewRow = grid.Rows[index];
 			dataGridViewRow.Tag = new RowTag
 			{
 				IsGroup = true,
 				GroupKey = item.Key,
-				Entry = h2
+				Entry = first
 			};
 			((DataGridViewBand)dataGridViewRow).DefaultCellStyle.BackColor = FormStyler.SandColor;
 			((DataGridViewBand)dataGridViewRow).DefaultCellStyle.Font = groupRowFont;
-			ColorStatusCell(dataGridViewRow, h2.LookupKey);
+			ColorStatusCell(dataGridViewRow, first.LookupKey);
 		}
 	}
 

@@ -61,7 +61,7 @@ public class ExportDialog : Form
             ForeColor = FormStyler.TextColor,
             Bounds = new Rectangle(24, 18, 496, 26)
         };
-        int num = Math.Min(200, Math.Max(44, TextRenderer.MeasureText(message, FormStyler.BodyFont, new Size(476, 9999), TextFormatFlags.WordBreak).Height + 12));
+        int messageHeight = Math.Min(200, Math.Max(44, TextRenderer.MeasureText(message, FormStyler.BodyFont, new Size(476, 9999), TextFormatFlags.WordBreak).Height + 12));
         TextBox textBox = new TextBox
         {
             Text = message.Replace(StringTable.LineBreakVariant(), StringTable.CachedString489()).Replace(StringTable.CachedString489(), Environment.NewLine),
@@ -71,13 +71,13 @@ public class ExportDialog : Form
             BackColor = FormStyler.GridBackground,
             ForeColor = FormStyler.SubtextColor,
             Font = FormStyler.BodyFont,
-            ScrollBars = (num >= 200 ? ScrollBars.Vertical : ScrollBars.None),
-            Bounds = new Rectangle(24, 52, 496, num),
+            ScrollBars = (messageHeight >= 200 ? ScrollBars.Vertical : ScrollBars.None),
+            Bounds = new Rectangle(24, 52, 496, messageHeight),
             TabStop = false
         };
-        int num2 = 52 + num + 16;
+        int top = 52 + messageHeight + 16;
         Panel panel = new Panel();
-        panel.Bounds = new Rectangle(24, num2, 496, 196);
+        panel.Bounds = new Rectangle(24, top, 496, 196);
         panel.BackColor = FormStyler.WhiteColor;
         panel.Paint += delegate(object s, PaintEventArgs e)
         {
@@ -115,8 +115,8 @@ public class ExportDialog : Form
             Bounds = new Rectangle(14, 146, 468, 44)
         };
         panel.Controls.Add(statusLabel);
-        num2 += panel.Height + 16;
-        Button button = (verifyButton = CreateButton(StringTable.VerifyButtonText(), FormStyler.ButtonColor, Color.White, new Rectangle(24, num2, 200, 36)));
+        top += panel.Height + 16;
+        Button button = (verifyButton = CreateButton(StringTable.VerifyButtonText(), FormStyler.ButtonColor, Color.White, new Rectangle(24, top, 200, 36)));
         verifyButton.FlatAppearance.BorderSize = 0;
         verifyButton.MouseEnter += delegate
         {
@@ -133,17 +133,17 @@ public class ExportDialog : Form
         {
             StartExport(verify: true);
         };
-        Button button2 = (saveButton = CreateButton(StringTable.SaveButtonText(), FormStyler.SandColor, FormStyler.SubtextColor, new Rectangle(236, num2, 140, 36)));
+        Button button2 = (saveButton = CreateButton(StringTable.SaveButtonText(), FormStyler.SandColor, FormStyler.SubtextColor, new Rectangle(236, top, 140, 36)));
         saveButton.Click += delegate
         {
             StartExport(verify: false);
         };
-        Button button3 = (closeButton = CreateButton(StringTable.CloseButtonText(), FormStyler.SandColor, FormStyler.SubtextColor, new Rectangle(430, num2, 90, 36)));
+        Button button3 = (closeButton = CreateButton(StringTable.CloseButtonText(), FormStyler.SandColor, FormStyler.SubtextColor, new Rectangle(430, top, 90, 36)));
         closeButton.Click += delegate
         {
             Close();
         };
-        base.ClientSize = new Size(544, num2 + 36 + 20);
+        base.ClientSize = new Size(544, top + 36 + 20);
         FormStyler.ClampFormToScreen(this);
         base.AcceptButton = closeButton;
         base.CancelButton = closeButton;
