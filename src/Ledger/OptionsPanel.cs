@@ -31,9 +31,9 @@ namespace Ledger
             var ledgerPanel = FormStyler.CreateCardPanel(StringTable.alQ(), 920, 350);
             _nudVat=AddNumber(ledgerPanel,StringTable.alq(),GetDecimal(StringTable.DecodedString8(),49000),0);
             _nudCeiling=AddNumber(ledgerPanel,StringTable.alR(),GetDecimal(StringTable.Wa(),2500),1);
-            _txtHeavenScale=AddTextBox(ledgerPanel,StringTable.alr(),LedgerQueries.ResolveDefaultGroup(null),2);
-            _nudHeavenRateBefore=AddNumber(ledgerPanel,StringTable.alS(),GetDecimal(StringTable.TV(),1),3);
-            _nudHeavenRateOnward=AddNumber(ledgerPanel,StringTable.als(),GetDecimal(StringTable.Tv(),2),4);
+            _txtDefaultGroup=AddTextBox(ledgerPanel,StringTable.alr(),LedgerQueries.ResolveDefaultGroup(null),2);
+            _nudRateBefore=AddNumber(ledgerPanel,StringTable.alS(),GetDecimal(StringTable.TV(),1),3);
+            _nudRateOnward=AddNumber(ledgerPanel,StringTable.als(),GetDecimal(StringTable.Tv(),2),4);
             string primaryLedger = CashLedger.GetPrimaryLedger(null);
             _cmbTimeZone=AddGroupCombo(ledgerPanel,StringTable.Xm(),primaryLedger,5,CashLedger.LedgerSources);
             _nudDocRetry=AddNumber(ledgerPanel,StringTable.alT(),(decimal)BillAllocator2.ReadPercentSetting(null),6);_nudDocRetry.DecimalPlaces=0;_nudDocRetry.Maximum=100;
@@ -50,17 +50,17 @@ namespace Ledger
             _assetOwnerCombo=AddListCombo(gstPanel,StringTable.Xn(),GstLedgerHelper.GetSgstLedger(null),1,GstCandidates.LoadSecondCandidates(null));
             _liabilityOwnerCombo=AddListCombo(gstPanel,StringTable.XO(),GstLedgerHelper.GetRoundOffLedger(null),2,GstCandidates.LoadThirdCandidates(null));
             var importButton=CreateButton(StringTable.alv(), new Point(620, 48), OnImportClicked, FormStyler.ButtonColor);importButton.Width=160;gstPanel.Controls.Add(importButton);
-            _heavenPanel = FormStyler.CreateCardPanel(StringTable.alW(), 920, 300);
-            _heavenEnabledCheck=new CheckBox{Text=StringTable.alw(),Location=new Point(24,48),AutoSize=true,ForeColor=FormStyler.TextColor,Font=FormStyler.BodyFont,Checked=WageSettings.IsWagesEnabled(null)};_heavenEnabledCheck.CheckedChanged+=OnHeavenEnabledChanged;_heavenPanel.Controls.Add(_heavenEnabledCheck);
-            int rh = _heavenPanel.Controls.Count;
-            _thtBand1 = AddNumber(_heavenPanel, StringTable.alX(), GetDecimal(StringTable.aKJ(), 3), 1);
-            _thtBand2 = AddNumber(_heavenPanel, StringTable.alx(), GetDecimal(StringTable.aKj(), 6), 2);
-            _thtMinAmount = AddNumber(_heavenPanel, StringTable.alY(), GetDecimal(StringTable.aKK(), 1), 3);
-            _cmbHeavenAccount=AddGroupCombo(_heavenPanel,StringTable.aly(),WageAccounts.FindWageName(StringTable.XI(),StringTable.DecodedString35(),null),4,_wageAccountGroups);
-            _cmbHeavenPayAccount=AddGroupCombo(_heavenPanel,StringTable.alZ(),WageAccounts.FindWageName(StringTable.XJ(),StringTable.DecodedString35(),null),5,_wageAccountGroups);
-            _heavenPanel.Controls.Add(new Label{Text=StringTable.alz(),Location=new Point(24,244),Width=560,ForeColor=FormStyler.DisabledTextColor,Font=FormStyler.CaptionFont});
-            for (int hw = rh; hw < _heavenPanel.Controls.Count; hw++) _heavenUiControls.Add(_heavenPanel.Controls[hw]);
-            UpdateHeavenPanel();
+            _wagesPanel = FormStyler.CreateCardPanel(StringTable.alW(), 920, 300);
+            _wagesEnabledCheck=new CheckBox{Text=StringTable.alw(),Location=new Point(24,48),AutoSize=true,ForeColor=FormStyler.TextColor,Font=FormStyler.BodyFont,Checked=WageSettings.IsWagesEnabled(null)};_wagesEnabledCheck.CheckedChanged+=OnWagesEnabledChanged;_wagesPanel.Controls.Add(_wagesEnabledCheck);
+            int rh = _wagesPanel.Controls.Count;
+            _thtBand1 = AddNumber(_wagesPanel, StringTable.alX(), GetDecimal(StringTable.aKJ(), 3), 1);
+            _thtBand2 = AddNumber(_wagesPanel, StringTable.alx(), GetDecimal(StringTable.aKj(), 6), 2);
+            _thtMinAmount = AddNumber(_wagesPanel, StringTable.alY(), GetDecimal(StringTable.aKK(), 1), 3);
+            _cmbWageAccount=AddGroupCombo(_wagesPanel,StringTable.aly(),WageAccounts.FindWageName(StringTable.XI(),StringTable.DecodedString35(),null),4,_wageAccountGroups);
+            _cmbWagePayAccount=AddGroupCombo(_wagesPanel,StringTable.alZ(),WageAccounts.FindWageName(StringTable.XJ(),StringTable.DecodedString35(),null),5,_wageAccountGroups);
+            _wagesPanel.Controls.Add(new Label{Text=StringTable.alz(),Location=new Point(24,244),Width=560,ForeColor=FormStyler.DisabledTextColor,Font=FormStyler.CaptionFont});
+            for (int hw = rh; hw < _wagesPanel.Controls.Count; hw++) _wagesUiControls.Add(_wagesPanel.Controls[hw]);
+            UpdateWagesPanel();
             var togglePanel = FormStyler.CreateCardPanel(StringTable.aMA(), 920, 150);
             _watchFolderCheck=new CheckBox{Text=StringTable.aMa(), Location=new Point(24,48), AutoSize=true, ForeColor=FormStyler.TextColor, Font=FormStyler.BodyFont, Checked=AutoSyncScheduler.Enabled};
             togglePanel.Controls.Add(_watchFolderCheck);
@@ -89,7 +89,7 @@ namespace Ledger
             flow.Controls.Add(gstPanel);
             flow.Controls.Add(voucherPanel);
             if (PlatformInfo.AlwaysFalse()) flow.Controls.Add(mcpPanel);
-            flow.Controls.Add(_heavenPanel);
+            flow.Controls.Add(_wagesPanel);
             flow.Controls.Add(togglePanel);
             flow.Controls.Add(saveButton);
             scroll.Controls.Add(flow);
@@ -186,14 +186,14 @@ namespace Ledger
 
         public void ReloadSettings(){
             UpdateLicenseStatus();
-            foreach(var item in _watchOwnerCombos){var cb=item.Combo;var gs=item.Groups;if(cb==_cmbTimeZone)RefillGroupCombo(cb,gs,CashLedger.GetPrimaryLedger(null));else{string key=cb==_cmbHeavenAccount?StringTable.XI():StringTable.XJ();RefillGroupCombo(cb,gs,WageAccounts.FindWageName(key,StringTable.DecodedString35(),null));}}
+            foreach(var item in _watchOwnerCombos){var cb=item.Combo;var gs=item.Groups;if(cb==_cmbTimeZone)RefillGroupCombo(cb,gs,CashLedger.GetPrimaryLedger(null));else{string key=cb==_cmbWageAccount?StringTable.XI():StringTable.XJ();RefillGroupCombo(cb,gs,WageAccounts.FindWageName(key,StringTable.DecodedString35(),null));}}
             RefillListCombo(_accountOwnerCombo,GstCandidates.LoadFirstCandidates(null),GstLedgerHelper.GetCgstLedger(null));RefillListCombo(_assetOwnerCombo,GstCandidates.LoadSecondCandidates(null),GstLedgerHelper.GetSgstLedger(null));RefillListCombo(_liabilityOwnerCombo,GstCandidates.LoadThirdCandidates(null),GstLedgerHelper.GetRoundOffLedger(null));
             foreach(var pair in _pdfMappingCombos){var key=pair.Kind;var cb=pair.Combo;string csv=LocalDatabase.ReadValue(StringTable.DecodedString16())??StringTable.DecodedString35();RefillListCombo(cb,VoucherLookup.ListVoucherNames(csv,key),VoucherLookup.ResolveVoucherName(VoucherDialog.KindDisplayName(key),key,csv));}
-            _txtHeavenScale.Text=LedgerQueries.ResolveDefaultGroup(null);LoadNumber(_nudVat,StringTable.DecodedString8(),49000);LoadNumber(_nudCeiling,StringTable.Wa(),2500);LoadNumber(_nudHeavenRateBefore,StringTable.TV(),1);LoadNumber(_nudHeavenRateOnward,StringTable.Tv(),2);LoadNumber(_nudDocRetry,StringTable.Wk(),50);LoadNumber(_thtBand1,StringTable.aKJ(),3);LoadNumber(_thtBand2,StringTable.aKj(),6);LoadNumber(_thtMinAmount,StringTable.aKK(),1);
+            _txtDefaultGroup.Text=LedgerQueries.ResolveDefaultGroup(null);LoadNumber(_nudVat,StringTable.DecodedString8(),49000);LoadNumber(_nudCeiling,StringTable.Wa(),2500);LoadNumber(_nudRateBefore,StringTable.TV(),1);LoadNumber(_nudRateOnward,StringTable.Tv(),2);LoadNumber(_nudDocRetry,StringTable.Wk(),50);LoadNumber(_thtBand1,StringTable.aKJ(),3);LoadNumber(_thtBand2,StringTable.aKj(),6);LoadNumber(_thtMinAmount,StringTable.aKK(),1);
             _suppressDirtyEvents=true;
-            try{_heavenEnabledCheck.Checked=WageSettings.IsWagesEnabled(null);_chkCod.Checked=BillAllocator2.IsTraceEnabled(null);}
+            try{_wagesEnabledCheck.Checked=WageSettings.IsWagesEnabled(null);_chkCod.Checked=BillAllocator2.IsTraceEnabled(null);}
             finally{_suppressDirtyEvents=false;}
-            UpdateHeavenPanel();CaptureOriginalValues();
+            UpdateWagesPanel();CaptureOriginalValues();
         }
 
         private void UpdateMcpStatus()
@@ -205,10 +205,10 @@ namespace Ledger
             _btnMcpRemove.Visible=canRemove;_btnMcpRemove.Enabled=canRemove;
         }
 
-        private void UpdateHeavenPanel(){
-            if(_heavenPanel==null)return;bool visible=_heavenEnabledCheck.Checked;
-            foreach(var c in _heavenUiControls)c.Visible=visible;
-            _heavenPanel.Height=visible?ExpandedPanelHeight:CollapsedPanelHeight;_heavenPanel.Invalidate();
+        private void UpdateWagesPanel(){
+            if(_wagesPanel==null)return;bool visible=_wagesEnabledCheck.Checked;
+            foreach(var c in _wagesUiControls)c.Visible=visible;
+            _wagesPanel.Height=visible?ExpandedPanelHeight:CollapsedPanelHeight;_wagesPanel.Invalidate();
         }
 
         private void LoadNumber(NumericUpDown n, string v, decimal d)
@@ -248,17 +248,17 @@ namespace Ledger
 
         public void SaveSettings(bool v)
         {
-            if(_heavenEnabledCheck!=null&&_heavenEnabledCheck.Checked!=WageSettings.IsWagesEnabled(null))WageSettings.SetWagesEnabled(_heavenEnabledCheck.Checked,null);
+            if(_wagesEnabledCheck!=null&&_wagesEnabledCheck.Checked!=WageSettings.IsWagesEnabled(null))WageSettings.SetWagesEnabled(_wagesEnabledCheck.Checked,null);
             if(_chkCod!=null&&_chkCod.Checked!=BillAllocator2.IsTraceEnabled(null))BillAllocator2.SetTraceEnabled(_chkCod.Checked,null);
             if(_watchFolderCheck!=null&&_watchFolderCheck.Checked!=AutoSyncScheduler.Enabled)AutoSyncScheduler.Enabled=_watchFolderCheck.Checked;
             SecureSettings.SavePrimaryValue(_txtCp.Text.Trim());ServiceGateway.ServiceUrl=SecureSettings.LoadPrimaryValue();SVal(StringTable.DecodedString8(),_nudVat.Value.ToString(CultureInfo.InvariantCulture));SVal(StringTable.Wa(),_nudCeiling.Value.ToString(CultureInfo.InvariantCulture));
             if(_cmbTimeZone!=null)CashLedger.SetLedger(_cmbTimeZone.Text,null);
             SaveV(StringTable.qJ(),_accountOwnerCombo);SaveV(StringTable.qj(),_assetOwnerCombo);SaveV(StringTable.qK(),_liabilityOwnerCombo);
             foreach(var pair in _pdfMappingCombos){string k=pair.Kind;ComboBox c=pair.Combo;string cp=LocalDatabase.ReadValue(StringTable.DecodedString16())??StringTable.DecodedString35();string dk=VoucherDialog.KindDisplayName(k);string chosen=(c.Text??StringTable.DecodedString35()).Trim();string oldValue;bool meaningfulChange=_comboDirty==null||!_comboDirty.TryGetValue(c,out oldValue)||oldValue!=GetControlValue(c);bool protectExisting=SettingsStore.GetSetting(dk,StringTable.DecodedString35(),cp).Trim().Length>0;if(meaningfulChange||protectExisting){if(VoucherLookup.ListVoucherNames(cp,k).Exists(n=>n.Equals(chosen,StringComparison.OrdinalIgnoreCase)))SettingsStore.SetSetting(dk,chosen,cp);}}
-            string ctag=_txtHeavenScale.Text.Trim();string cpk=LocalDatabase.ReadValue(StringTable.DecodedString16())??StringTable.DecodedString35();string aggregateName=TextHelper.DecodePlaceholders(LocalDatabase.ReadValue(StringTable.aMg()+cpk.Trim())??LocalDatabase.ReadValue(StringTable.DecodedString169())??StringTable.DecodedString35()).Trim();
+            string ctag=_txtDefaultGroup.Text.Trim();string cpk=LocalDatabase.ReadValue(StringTable.DecodedString16())??StringTable.DecodedString35();string aggregateName=TextHelper.DecodePlaceholders(LocalDatabase.ReadValue(StringTable.aMg()+cpk.Trim())??LocalDatabase.ReadValue(StringTable.DecodedString169())??StringTable.DecodedString35()).Trim();
             if(ctag.Length==0||string.Equals(ctag,aggregateName,StringComparison.OrdinalIgnoreCase))LedgerQueries.SavePreferredGroup(StringTable.DecodedString35(),cpk);else LedgerQueries.SavePreferredGroup(ctag,cpk);
-            SVal(StringTable.TV(),_nudHeavenRateBefore.Value.ToString(CultureInfo.InvariantCulture));SVal(StringTable.Tv(),_nudHeavenRateOnward.Value.ToString(CultureInfo.InvariantCulture));SVal(StringTable.Wk(),_nudDocRetry.Value.ToString(StringTable.nL(),CultureInfo.InvariantCulture));SVal(StringTable.aKJ(),_thtBand1.Value.ToString(CultureInfo.InvariantCulture));SVal(StringTable.aKj(),_thtBand2.Value.ToString(CultureInfo.InvariantCulture));SVal(StringTable.aKK(),_thtMinAmount.Value.ToString(CultureInfo.InvariantCulture));
-            WageAccounts.StoreWageName(StringTable.XI(),_cmbHeavenAccount.Text.Trim(),null);WageAccounts.StoreWageName(StringTable.XJ(),_cmbHeavenPayAccount.Text.Trim(),null);CaptureOriginalValues();
+            SVal(StringTable.TV(),_nudRateBefore.Value.ToString(CultureInfo.InvariantCulture));SVal(StringTable.Tv(),_nudRateOnward.Value.ToString(CultureInfo.InvariantCulture));SVal(StringTable.Wk(),_nudDocRetry.Value.ToString(StringTable.nL(),CultureInfo.InvariantCulture));SVal(StringTable.aKJ(),_thtBand1.Value.ToString(CultureInfo.InvariantCulture));SVal(StringTable.aKj(),_thtBand2.Value.ToString(CultureInfo.InvariantCulture));SVal(StringTable.aKK(),_thtMinAmount.Value.ToString(CultureInfo.InvariantCulture));
+            WageAccounts.StoreWageName(StringTable.XI(),_cmbWageAccount.Text.Trim(),null);WageAccounts.StoreWageName(StringTable.XJ(),_cmbWagePayAccount.Text.Trim(),null);CaptureOriginalValues();
             if(v)FormStyler.ShowMessageDialog(StringTable.aMH(),StringTable.aMh(),true,false);
         }
 
@@ -296,7 +296,7 @@ namespace Ledger
         {
             _suppressDirtyEvents=true;
             try{ReloadSettings();_txtCp.Text=SecureSettings.LoadPrimaryValue();if(_watchFolderCheck!=null)_watchFolderCheck.Checked=AutoSyncScheduler.Enabled;}
-            finally{_suppressDirtyEvents=false;}UpdateHeavenPanel();
+            finally{_suppressDirtyEvents=false;}UpdateWagesPanel();
             CaptureOriginalValues();
         }
 
@@ -356,7 +356,7 @@ namespace Ledger
                         if(MessageBox.Show(question,StringTable.aJj(),MessageBoxButtons.YesNo,MessageBoxIcon.Question)==DialogResult.No)LedgerQueries.SavePreferredGroup(StringTable.DecodedString35(),csv);
                     }
                     RefillListCombo(_accountOwnerCombo,GstCandidates.LoadFirstCandidates(null),GstLedgerHelper.GetCgstLedger(null));RefillListCombo(_assetOwnerCombo,GstCandidates.LoadSecondCandidates(null),GstLedgerHelper.GetSgstLedger(null));RefillListCombo(_liabilityOwnerCombo,GstCandidates.LoadThirdCandidates(null),GstLedgerHelper.GetRoundOffLedger(null));
-                    _txtHeavenScale.Text=LedgerQueries.ResolveDefaultGroup(null);toast=StringTable.aJq()+_txtHeavenScale.Text;
+                    _txtDefaultGroup.Text=LedgerQueries.ResolveDefaultGroup(null);toast=StringTable.aJq()+_txtDefaultGroup.Text;
                 }
                 RefillListCombo(_accountOwnerCombo,inf.IncludedLedgers,acc);RefillListCombo(_assetOwnerCombo,inf.ExcludedLedgers,ast);RefillListCombo(_liabilityOwnerCombo,inf.IncludedTaxCodes,lia);
                 string title=StringTable.aMM();
@@ -365,7 +365,7 @@ namespace Ledger
             catch(Exception ex){MessageBox.Show(StringTable.aMo()+ex.Message,StringTable.CachedString582(),MessageBoxButtons.OK,MessageBoxIcon.Error);}
         }
 
-        private void OnHeavenEnabledChanged(object s,EventArgs e) {if(!_suppressDirtyEvents)UpdateHeavenPanel();}
+        private void OnWagesEnabledChanged(object s,EventArgs e) {if(!_suppressDirtyEvents)UpdateWagesPanel();}
         private void OnSaveClicked(object s,EventArgs e) {SaveWithNotice();}
         private void OnMcpSetupClicked(object s,EventArgs e){bool ok=McpInstaller.TryLaunchSetup(out string m);FormStyler.ShowMessageDialog(ok?StringTable.aMp():StringTable.aMP(),m,ok,false);UpdateMcpStatus();}
 
@@ -388,15 +388,15 @@ namespace Ledger
         private readonly TextBox _txtCp;
         private readonly NumericUpDown _nudVat;
         private readonly NumericUpDown _nudCeiling;
-        private readonly TextBox _txtHeavenScale;
-        private readonly NumericUpDown _nudHeavenRateBefore;
-        private readonly NumericUpDown _nudHeavenRateOnward;
+        private readonly TextBox _txtDefaultGroup;
+        private readonly NumericUpDown _nudRateBefore;
+        private readonly NumericUpDown _nudRateOnward;
         private readonly NumericUpDown _thtBand1;
         private readonly NumericUpDown _thtBand2;
         private readonly NumericUpDown _thtMinAmount;
-        private readonly ComboBox _cmbHeavenAccount, _cmbHeavenPayAccount;
-        private readonly CheckBox _heavenEnabledCheck;
-        private readonly Panel _heavenPanel;
+        private readonly ComboBox _cmbWageAccount, _cmbWagePayAccount;
+        private readonly CheckBox _wagesEnabledCheck;
+        private readonly Panel _wagesPanel;
         private bool _suppressDirtyEvents;
         private CheckBox _chkCod;
         private NumericUpDown _nudDocRetry;
@@ -413,7 +413,7 @@ namespace Ledger
         private ComboBox _accountOwnerCombo, _assetOwnerCombo, _liabilityOwnerCombo;
         private Label _mcpStatusLabel;
         private Button _btnMcpSetup, _btnMcpRemove;
-        private readonly List<Control> _heavenUiControls = new List<Control>();
+        private readonly List<Control> _wagesUiControls = new List<Control>();
         private readonly List<(string Kind, ComboBox Combo)> _pdfMappingCombos = new List<(string Kind, ComboBox Combo)>();
         private readonly List<(ComboBox Combo, string[] Groups)> _watchOwnerCombos = new List<(ComboBox Combo, string[] Groups)>();
         private readonly Dictionary<ComboBox, List<string>> _comboSourceValues = new Dictionary<ComboBox, List<string>>();
