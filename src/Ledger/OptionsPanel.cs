@@ -129,11 +129,11 @@ namespace Ledger
             if((ActiveControl is TextBoxBase || ActiveControl is NumericUpDown || ActiveControl is ComboBox)) _activationCatcher?.Focus();
         }
 
-        private static void SaveV(string cs, ComboBox cb)
+        private static void SaveLedgerName(string key, ComboBox combo)
         {
-            string x=cb?.Text??StringTable.DecodedString35();
-            var v=x.Trim();
-            if(v.Length>0) GstLedgerHelper.SetLedgerName(cs,v,null);
+            string text=combo?.Text??StringTable.DecodedString35();
+            var name=text.Trim();
+            if(name.Length>0) GstLedgerHelper.SetLedgerName(key,name,null);
         }
 
         private void RefillListCombo(ComboBox c, List<string> cs, string csv)
@@ -251,13 +251,13 @@ namespace Ledger
             if(_wagesEnabledCheck!=null&&_wagesEnabledCheck.Checked!=WageSettings.IsWagesEnabled(null))WageSettings.SetWagesEnabled(_wagesEnabledCheck.Checked,null);
             if(_chkCod!=null&&_chkCod.Checked!=BillAllocator2.IsTraceEnabled(null))BillAllocator2.SetTraceEnabled(_chkCod.Checked,null);
             if(_watchFolderCheck!=null&&_watchFolderCheck.Checked!=AutoSyncScheduler.Enabled)AutoSyncScheduler.Enabled=_watchFolderCheck.Checked;
-            SecureSettings.SavePrimaryValue(_txtCp.Text.Trim());ServiceGateway.ServiceUrl=SecureSettings.LoadPrimaryValue();SVal(StringTable.DecodedString8(),_nudVat.Value.ToString(CultureInfo.InvariantCulture));SVal(StringTable.Wa(),_nudCeiling.Value.ToString(CultureInfo.InvariantCulture));
+            SecureSettings.SavePrimaryValue(_txtCp.Text.Trim());ServiceGateway.ServiceUrl=SecureSettings.LoadPrimaryValue();SaveSetting(StringTable.DecodedString8(),_nudVat.Value.ToString(CultureInfo.InvariantCulture));SaveSetting(StringTable.Wa(),_nudCeiling.Value.ToString(CultureInfo.InvariantCulture));
             if(_cmbTimeZone!=null)CashLedger.SetLedger(_cmbTimeZone.Text,null);
-            SaveV(StringTable.qJ(),_accountOwnerCombo);SaveV(StringTable.qj(),_assetOwnerCombo);SaveV(StringTable.qK(),_liabilityOwnerCombo);
+            SaveLedgerName(StringTable.qJ(),_accountOwnerCombo);SaveLedgerName(StringTable.qj(),_assetOwnerCombo);SaveLedgerName(StringTable.qK(),_liabilityOwnerCombo);
             foreach(var pair in _pdfMappingCombos){string k=pair.Kind;ComboBox c=pair.Combo;string cp=LocalDatabase.ReadValue(StringTable.DecodedString16())??StringTable.DecodedString35();string dk=VoucherDialog.KindDisplayName(k);string chosen=(c.Text??StringTable.DecodedString35()).Trim();string oldValue;bool meaningfulChange=_comboDirty==null||!_comboDirty.TryGetValue(c,out oldValue)||oldValue!=GetControlValue(c);bool protectExisting=SettingsStore.GetSetting(dk,StringTable.DecodedString35(),cp).Trim().Length>0;if(meaningfulChange||protectExisting){if(VoucherLookup.ListVoucherNames(cp,k).Exists(n=>n.Equals(chosen,StringComparison.OrdinalIgnoreCase)))SettingsStore.SetSetting(dk,chosen,cp);}}
             string ctag=_txtDefaultGroup.Text.Trim();string cpk=LocalDatabase.ReadValue(StringTable.DecodedString16())??StringTable.DecodedString35();string aggregateName=TextHelper.DecodePlaceholders(LocalDatabase.ReadValue(StringTable.aMg()+cpk.Trim())??LocalDatabase.ReadValue(StringTable.DecodedString169())??StringTable.DecodedString35()).Trim();
             if(ctag.Length==0||string.Equals(ctag,aggregateName,StringComparison.OrdinalIgnoreCase))LedgerQueries.SavePreferredGroup(StringTable.DecodedString35(),cpk);else LedgerQueries.SavePreferredGroup(ctag,cpk);
-            SVal(StringTable.TV(),_nudRateBefore.Value.ToString(CultureInfo.InvariantCulture));SVal(StringTable.Tv(),_nudRateOnward.Value.ToString(CultureInfo.InvariantCulture));SVal(StringTable.Wk(),_nudDocRetry.Value.ToString(StringTable.nL(),CultureInfo.InvariantCulture));SVal(StringTable.aKJ(),_thtBand1.Value.ToString(CultureInfo.InvariantCulture));SVal(StringTable.aKj(),_thtBand2.Value.ToString(CultureInfo.InvariantCulture));SVal(StringTable.aKK(),_thtMinAmount.Value.ToString(CultureInfo.InvariantCulture));
+            SaveSetting(StringTable.TV(),_nudRateBefore.Value.ToString(CultureInfo.InvariantCulture));SaveSetting(StringTable.Tv(),_nudRateOnward.Value.ToString(CultureInfo.InvariantCulture));SaveSetting(StringTable.Wk(),_nudDocRetry.Value.ToString(StringTable.nL(),CultureInfo.InvariantCulture));SaveSetting(StringTable.aKJ(),_thtBand1.Value.ToString(CultureInfo.InvariantCulture));SaveSetting(StringTable.aKj(),_thtBand2.Value.ToString(CultureInfo.InvariantCulture));SaveSetting(StringTable.aKK(),_thtMinAmount.Value.ToString(CultureInfo.InvariantCulture));
             WageAccounts.StoreWageName(StringTable.XI(),_cmbWageAccount.Text.Trim(),null);WageAccounts.StoreWageName(StringTable.XJ(),_cmbWagePayAccount.Text.Trim(),null);CaptureOriginalValues();
             if(v)FormStyler.ShowMessageDialog(StringTable.aMH(),StringTable.aMh(),true,false);
         }
@@ -313,7 +313,7 @@ namespace Ledger
 
         private decimal GetDecimal(string n, decimal d) {return SettingsStore.GetDecimalSetting(n,d,null);}
 
-        private void SVal(string n, string v) {SettingsStore.SetSetting(n,v,null);}
+        private void SaveSetting(string key, string value) {SettingsStore.SetSetting(key,value,null);}
 
         private void OnActivateClicked(object s, EventArgs e)
         {
