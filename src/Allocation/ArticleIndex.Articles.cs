@@ -143,15 +143,15 @@ namespace Allocation
 
                 var invoices = ParseVouchers(xml, companyName);
                 result.Version = invoices.Count;
-                result.RetryCount = invoices.Sum(LambdaCache.Instance.CountRItems);
-                result.BatchId = invoices.Sum(LambdaCache.Instance.CountTItems);
-                result.Flags = invoices.Sum(LambdaCache.Instance.CountSItems);
-                result.UpdatedTicks = invoices.Count == 0 ? result.CreatedTicks : Math.Max(result.CreatedTicks, invoices.Max(LambdaCache.Instance.LengthBItems));
+                result.RetryCount = invoices.Sum(LambdaCache.Instance.CountMetrics);
+                result.BatchId = invoices.Sum(LambdaCache.Instance.CountReferences);
+                result.Flags = invoices.Sum(LambdaCache.Instance.CountRows);
+                result.UpdatedTicks = invoices.Count == 0 ? result.CreatedTicks : Math.Max(result.CreatedTicks, invoices.Max(LambdaCache.Instance.TotalBytesOf));
 
                 if (invoices.Count > 0)
                 {
                     SaveArticles(companyName, invoices);
-                    result.Tags.AddRange(invoices.Select(LambdaCache.Instance.TextA));
+                    result.Tags.AddRange(invoices.Select(LambdaCache.Instance.TitleOf));
                 }
 
                 ReindexAndCount(companyName);
@@ -311,10 +311,10 @@ namespace Allocation
             }
         }
 
-        private static void SaveArticles(string bia, List<DocumentRecord> fn)
+        private static void SaveArticles(string companyName, List<DocumentRecord> records)
         {
-            SaveArticles(bia, fn.Select(LambdaCache.Instance.TextB).ToList());
-            SaveDocumentGraph(bia, fn);
+            SaveArticles(companyName, records.Select(LambdaCache.Instance.TitleOf).ToList());
+            SaveDocumentGraph(companyName, records);
         }
 
         private static void SaveArticles(string companyName, List<string> keys)
@@ -362,7 +362,7 @@ namespace Allocation
             using (var conn = LocalDatabase.OpenConnection())
             using (var tx = conn.BeginTransaction())
             {
-                var keys = records.Select(LambdaCache.Instance.TextC).Where(LambdaCache.Instance.IsNotEmpty).ToList();
+                var keys = records.Select(LambdaCache.Instance.TitleOf).Where(LambdaCache.Instance.IsNotEmpty).ToList();
                 for (var start = 0; start < keys.Count; start += 200)
                 {
                     var chunk = keys.GetRange(start, Math.Min(200, keys.Count - start));

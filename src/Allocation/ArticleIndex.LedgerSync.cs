@@ -113,7 +113,7 @@ namespace Allocation
             string company, List<ArchiveEntry> entries)
         {
             var matches = new List<(string GroupName, string LedgerName)>();
-            var knownNames = new HashSet<string>(entries.Select(LambdaCache.Instance.SelectA), StringComparer.OrdinalIgnoreCase);
+            var knownNames = new HashSet<string>(entries.Select(LambdaCache.Instance.EntryNameOf), StringComparer.OrdinalIgnoreCase);
 
             using (var command = connection.CreateCommand())
             {
@@ -288,8 +288,8 @@ namespace Allocation
                     transaction.Commit();
                 }
 
-                int nonPositiveCount = requests.Count(LambdaCache.Instance.CdaNonPositive);
-                int multipleCount = requests.Count(LambdaCache.Instance.CczAboveOne);
+                int nonPositiveCount = requests.Count(LambdaCache.Instance.HasNoWeight);
+                int multipleCount = requests.Count(LambdaCache.Instance.CameInSeveralBlocks);
                 int matchCount = CountMatches(response, StringTable.NK());
                 int requestCount = requests.Count;
                 double elapsed = ElapsedSeconds(startedAt);

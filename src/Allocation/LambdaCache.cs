@@ -31,29 +31,25 @@ public sealed class LambdaCache
 
     // ArticleIndex: masters, entry pulls and vouchers.
 
-    internal string SelectA(ArticleIndex.ArchiveEntry entry) => entry.Name;
+    internal string EntryNameOf(ArticleIndex.ArchiveEntry entry) => entry.Name;
 
     /// <summary>An entry whose weight (closing amount) is zero or below.</summary>
-    internal bool CdaNonPositive(ArticleIndex.ExportRequest request) => request.Weight <= 0d;
+    internal bool HasNoWeight(ArticleIndex.ExportRequest request) => request.Weight <= 0d;
 
     /// <summary>An entry that came in more than one block.</summary>
-    internal bool CczAboveOne(ArticleIndex.ExportRequest request) => request.Priority > 1;
+    internal bool CameInSeveralBlocks(ArticleIndex.ExportRequest request) => request.Priority > 1;
 
     internal bool IsPrintable(char value) => !char.IsControl(value);
 
-    internal int CountRItems(ArticleIndex.DocumentRecord record) => record.Metrics.Count;
+    internal int CountMetrics(ArticleIndex.DocumentRecord record) => record.Metrics.Count;
 
-    internal int CountTItems(ArticleIndex.DocumentRecord record) => record.References.Count;
+    internal int CountReferences(ArticleIndex.DocumentRecord record) => record.References.Count;
 
-    internal int CountSItems(ArticleIndex.DocumentRecord record) => record.Rows.Count;
+    internal int CountRows(ArticleIndex.DocumentRecord record) => record.Rows.Count;
 
-    internal long LengthBItems(ArticleIndex.DocumentRecord record) => record.TotalBytes;
+    internal long TotalBytesOf(ArticleIndex.DocumentRecord record) => record.TotalBytes;
 
-    internal string TextA(ArticleIndex.DocumentRecord record) => record.Title;
-
-    internal string TextB(ArticleIndex.DocumentRecord record) => record.Title;
-
-    internal string TextC(ArticleIndex.DocumentRecord record) => record.Title;
+    internal string TitleOf(ArticleIndex.DocumentRecord record) => record.Title;
 
     internal bool IsNotEmpty(string text) => !string.IsNullOrWhiteSpace(text);
 
