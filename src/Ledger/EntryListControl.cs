@@ -88,12 +88,12 @@ public class EntryListControl : UserControl
 			Location = new Point(668, 10),
 			Width = 260
 		};
-		((TextBoxBase)textBox).BorderStyle = BorderStyle.FixedSingle;
-		((Control)textBox).BackColor = FormStyler.WhiteColor;
-		((Control)textBox).ForeColor = FormStyler.TextColor;
-		((Control)textBox).Font = FormStyler.BodyFont;
+		textBox.BorderStyle = BorderStyle.FixedSingle;
+		textBox.BackColor = FormStyler.WhiteColor;
+		textBox.ForeColor = FormStyler.TextColor;
+		textBox.Font = FormStyler.BodyFont;
 		searchBox = textBox;
-		((Control)searchBox).TextChanged += OnSearchChanged;
+		searchBox.TextChanged += OnSearchChanged;
 		toolbar.Controls.Add(searchBox);
 		toolbar.Layout += delegate
 		{
@@ -103,10 +103,10 @@ public class EntryListControl : UserControl
 			}
 		};
 		Panel value = FormStyler.CreateToolbarPanel();
-		((Control)value).Controls.Add(FormStyler.CreateTertiaryButton(StringTable.aKI(), OnClearClick));
-		((Control)value).Controls.Add(FormStyler.CreateSecondaryButton(StringTable.aeE(), OnSaveClick));
+		value.Controls.Add(FormStyler.CreateTertiaryButton(StringTable.aKI(), OnClearClick));
+		value.Controls.Add(FormStyler.CreateSecondaryButton(StringTable.aeE(), OnSaveClick));
 		DataGridView dataGridView = new DataGridView();
-		((Control)dataGridView).Dock = DockStyle.Fill;
+		dataGridView.Dock = DockStyle.Fill;
 		dataGridView.ReadOnly = true;
 		dataGridView.AllowUserToAddRows = false;
 		dataGridView.AllowUserToDeleteRows = false;
@@ -134,7 +134,7 @@ public class EntryListControl : UserControl
 		grid.RowsRemoved += OnRowsRemoved;
 		grid.CellClick += OnCellClick;
 		grid.CellDoubleClick += OnCellDoubleClick;
-		((Control)grid).KeyDown += OnGridKeyDown;
+		grid.KeyDown += OnGridKeyDown;
 		suggestionHelper = new CellSuggestionHelper(grid, GetCellChoices);
 		footerLabel = FormStyler.CreateFooterLabel();
 		base.Controls.Add(grid);
