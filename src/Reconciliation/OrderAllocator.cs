@@ -124,7 +124,7 @@ public static class OrderAllocator
             // c() is used when set. Otherwise the code is built through Reporting2.K.A from C(),
             // or, when C() is blank, from 0 or ParsePercent(group.Code()) * 100; a code parsing to
             // 0.05 gives 5.
-            var code = !string.IsNullOrWhiteSpace(bill.c()) ? bill.c() : Reporting2.K.A(string.IsNullOrWhiteSpace(bill.C()) ? Reporting2.K.A(formatter.a() ? 0 : ParsePercent(group.Code()) * 100d, null) : bill.C(), bill.D(), group.Label(), null).A();
+            var code = !string.IsNullOrWhiteSpace(bill.c()) ? bill.c() : Reporting2.ItemLedgers.Find(string.IsNullOrWhiteSpace(bill.C()) ? Reporting2.ItemLedgers.VoucherTypeForRate(formatter.a() ? 0 : ParsePercent(group.Code()) * 100d, null) : bill.C(), bill.D(), group.Label(), null).Ledger();
             // The percentage is turned into a fraction. Fees are computed only when this rate is
             // positive, and otherwise stay FeeSchedule.Zero.
             var taxRate = formatter.ffx(group.Code(), group.Active(), code, group.Notes()) / 100d;

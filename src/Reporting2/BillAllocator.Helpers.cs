@@ -614,7 +614,7 @@ public static partial class BillAllocator
         private readonly string value;
         private CodeResolver(string value) => this.value = value;
         internal string Value() => value;
-        internal static CodeResolver Resolve(string kind, string name, string ledgerHint, string company) => new CodeResolver(FirstNonEmpty(K.A(kind, name, null, company).A(), ledgerHint, kind));
+        internal static CodeResolver Resolve(string kind, string name, string ledgerHint, string company) => new CodeResolver(FirstNonEmpty(ItemLedgers.Find(kind, name, null, company).Ledger(), ledgerHint, kind));
     }
 
     /// <summary>

@@ -110,7 +110,7 @@ namespace Reporting2
             // The snapshot exists before any check, so every exit path returns a snapshot instead
             // of throwing, and callers test Success.
             SyncSnapshot result = new SyncSnapshot();
-            K.A();
+            ItemLedgers.ClearCache();
 
             // A blank name returns before the try block, so it is neither logged nor reported as
             // progress.

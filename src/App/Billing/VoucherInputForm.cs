@@ -1626,7 +1626,7 @@ public sealed class VoucherInputForm : BridgeControl
         {
             return;
         }
-        K.A(item, match, null);
+        ItemLedgers.Remember(item, match, null);
         SetInfo(row, 6, null);
         SetExtra(row, 6, Messages.BTj());
         List<FileRecord> list = FindRecords(item);
@@ -1749,12 +1749,12 @@ public sealed class VoucherInputForm : BridgeControl
         }
         // A positive tax rate selects the primary company for the ledger lookup; zero selects the
         // secondary company.
-        var ledgerMatch = K.A(taxValue > 0.0 ? primaryCompany : secondaryCompany, main?.a() ?? item, category, null);
-        string ledger = ledgerMatch.A();
+        var ledgerMatch = ItemLedgers.Find(taxValue > 0.0 ? primaryCompany : secondaryCompany, main?.a() ?? item, category, null);
+        string ledger = ledgerMatch.Ledger();
         if (ledger.Length > 0)
         {
             SetCell(row, 6, ledger);
-            SetExtra(row, 6, ledgerMatch.B() ? Messages.BTk() + ledgerMatch.a() + Messages.Bz() : Messages.s());
+            SetExtra(row, 6, ledgerMatch.ViaCategory() ? Messages.BTk() + ledgerMatch.Category() + Messages.Bz() : Messages.s());
             SetInfo(row, 6, null);
         }
         else
@@ -3358,7 +3358,7 @@ public sealed class VoucherInputForm : BridgeControl
             string company = (!(ParseNumber((tax ?? Messages.s()).Replace(Messages.wQ(), Messages.s())) > 0.0) || ValueFormatter.ffx(SqliteStore.GetValue(Messages.J()) ?? Messages.s()).a())
                 ? secondaryCompany
                 : primaryCompany;
-            ledgerName = K.A(company, name, category, null).A();
+            ledgerName = ItemLedgers.Find(company, name, category, null).Ledger();
         }
         else
         {

@@ -9,7 +9,7 @@ using WebHost;
 
 namespace Reporting2
 {
-    public static class K
+    public static class ItemLedgers
     {
         private const string KeyPrefix = "item_ledger.";
         private static readonly Dictionary<string, string> Cache = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -27,9 +27,9 @@ namespace Reporting2
                 this.category = category ?? string.Empty;
             }
 
-            public string A() => ledger;
-            public bool B() => viaCategory;
-            public string a() => category;
+            public string Ledger() => ledger;
+            public bool ViaCategory() => viaCategory;
+            public string Category() => category;
         }
 
         private static string Key(string company, string name)
@@ -46,7 +46,7 @@ namespace Reporting2
             }
         }
 
-        public static void A(string item, string ledger, string company)
+        public static void Remember(string item, string ledger, string company)
         {
             if (string.IsNullOrWhiteSpace(item) || string.IsNullOrWhiteSpace(ledger)) return;
             string key = Key(company, item);
@@ -55,7 +55,7 @@ namespace Reporting2
         }
 
         // The item's own ledger, else its category's; an empty match when neither is known.
-        public static Match A(string voucherType, string item, string category, string company)
+        public static Match Find(string voucherType, string item, string category, string company)
         {
             string ledger = Stored(company, item);
             if (ledger != null) return new Match(ledger, false, null);
@@ -64,14 +64,14 @@ namespace Reporting2
         }
 
         // A taxed rate takes the first voucher type, an untaxed one the second.
-        public static string A(double ratePercent, string company)
+        public static string VoucherTypeForRate(double ratePercent, string company)
         {
             string name = string.IsNullOrWhiteSpace(company) ? SqliteStore.GetValue(Resources.Messages.J()) ?? string.Empty : company;
             return ratePercent > 0 ? ItemLookup.A(name, Resources.Messages.agH(), Resources.Messages.aeV()) : ItemLookup.A(name, Resources.Messages.agh(), Resources.Messages.aeu());
         }
 
         // Forgets what was read, so edits made elsewhere are seen.
-        public static void A()
+        public static void ClearCache()
         {
             lock (Cache) Cache.Clear();
         }
