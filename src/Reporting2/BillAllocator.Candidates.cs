@@ -69,10 +69,10 @@ namespace Reporting2
             // spin when nothing fits.
             int failures = 0;
             while (candidate.Maximum < target) {
-                // A window stays usable while it has indexes and AllPositive of its amounts is
+                // A window stays usable while it has indexes and NonePositive of its amounts is
                 // false; with neither usable the loop stops.
-                bool firstOpen = firstIndexes.Length != 0 && !AllPositive(firstAmounts);
-                bool secondOpen = secondIndexes.Length != 0 && !AllPositive(secondAmounts);
+                bool firstOpen = firstIndexes.Length != 0 && !NonePositive(firstAmounts);
+                bool secondOpen = secondIndexes.Length != 0 && !NonePositive(secondAmounts);
                 if (!firstOpen && !secondOpen) {
                     break;
                 }
@@ -273,8 +273,8 @@ namespace Reporting2
                 while (amount > threshold + RoundToDefaultDigits()) {
                     // The day's window membership decides which index sets may take the amount, as
                     // written here.
-                    bool secondaryOpen = inFirst && secondaryIndexes.Length != 0 && !AllPositive(secondaryAmounts);
-                    bool primaryOpen = inSecond && primaryIndexes.Length != 0 && !AllPositive(primaryAmounts);
+                    bool secondaryOpen = inFirst && secondaryIndexes.Length != 0 && !NonePositive(secondaryAmounts);
+                    bool primaryOpen = inSecond && primaryIndexes.Length != 0 && !NonePositive(primaryAmounts);
                     if (!secondaryOpen && !primaryOpen) {
                         break;
                     }

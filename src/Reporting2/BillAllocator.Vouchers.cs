@@ -618,7 +618,7 @@ namespace Reporting2
             return bills;
         }
 
-        private static bool AllPositive(double[] values)
+        private static bool NonePositive(double[] values)
         {
             return values.All(new Func<double, bool>(DelegateCache.NonPositivePredicate ??= new Func<double, bool>(DelegateCache.Instance.IsZeroOrNegative)));
         }

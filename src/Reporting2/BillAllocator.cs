@@ -184,9 +184,9 @@ namespace Reporting2
             RateParameters cashCandidate = context.Candidates.FirstOrDefault(context.NameMatches);
             if (cashCandidate != null)
             {
-                // The cash candidate runs only when AllPositive is false for either shared amount
+                // The cash candidate runs only when NonePositive is false for either shared amount
                 // array, judged after all earlier fill calls.
-                if (!AllPositive(settledAmounts) || !AllPositive(openAmounts))
+                if (!NonePositive(settledAmounts) || !NonePositive(openAmounts))
                 {
                     FillCandidate(cashCandidate, amountLimit, fromDate, context.SecondaryDate, expandedFrom, context.PrimaryDate, primaryVoucherType, secondaryVoucherType, formatLabel, context.Lines, settledIndexes, openIndexes, settledAmounts, openAmounts, transactions, usedAmounts, records, false, ref recordCount, true, mixExempt, 0d);
                 }
