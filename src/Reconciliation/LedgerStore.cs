@@ -263,38 +263,38 @@ namespace Reconciliation
                 // yields null, the formatted field gets Messages.s() instead of failing.
                 string date = r[Messages.bN()]?.ToString();
                 var bill = new Bill();
-                bill.A(Convert.ToInt32(r[Messages.bn()]));
-                bill.A(date);
-                bill.a(ColumnFormatter.E(date)?.ToString(Messages.BB()) ?? Messages.s());
-                bill.B(r[Messages.bO()]?.ToString());
-                bill.b(r[Messages.bo()]?.ToString());
-                bill.C(r[Messages.bP()]?.ToString());
-                bill.c(r[Messages.bp()]?.ToString());
-                bill.A(Convert.ToDouble(r[Messages.bQ()]));
-                bill.a(Convert.ToDouble(r[Messages.bq()]));
-                bill.b(Convert.ToDouble(r[Messages.bR()]));
-                bill.C(Convert.ToDouble(r[Messages.br()]));
-                bill.c(Convert.ToDouble(r[Messages.bS()]));
-                bill.D(Convert.ToDouble(r[Messages.bs()]));
-                bill.d(Convert.ToDouble(r[Messages.bT()]));
-                bill.E(Convert.ToDouble(r[Messages.bt()]));
-                bill.e(Convert.ToDouble(r[Messages.bU()]));
-                bill.D(r[Messages.bu()]?.ToString());
+                bill.SetId(Convert.ToInt32(r[Messages.bn()]));
+                bill.DateText = date;
+                bill.PeriodText = ColumnFormatter.E(date)?.ToString(Messages.BB()) ?? Messages.s();
+                bill.VoucherNumber = r[Messages.bO()]?.ToString();
+                bill.Party = r[Messages.bo()]?.ToString();
+                bill.SetClassification(r[Messages.bP()]?.ToString());
+                bill.ItemName = r[Messages.bp()]?.ToString();
+                bill.EntryValue = Convert.ToDouble(r[Messages.bQ()]);
+                bill.UnitAmount = Convert.ToDouble(r[Messages.bq()]);
+                bill.Share = Convert.ToDouble(r[Messages.bR()]);
+                bill.SetCentralTax(Convert.ToDouble(r[Messages.br()]));
+                bill.SetStateTax(Convert.ToDouble(r[Messages.bS()]));
+                bill.SetCess(Convert.ToDouble(r[Messages.bs()]));
+                bill.SetTaxAmount(Convert.ToDouble(r[Messages.bT()]));
+                bill.Paid = Convert.ToDouble(r[Messages.bt()]);
+                bill.BillTotal = Convert.ToDouble(r[Messages.bU()]);
+                bill.SetPartyCode(r[Messages.bu()]?.ToString());
                 bill.d(r[Messages.bV()]?.ToString());
-                bill.E(r[Messages.bv()]?.ToString());
-                bill.e(r[Messages.bW()]?.ToString());
-                bill.F(r[Messages.bw()]?.ToString());
+                bill.Group = r[Messages.bv()]?.ToString();
+                bill.SetRateText(r[Messages.bW()]?.ToString());
+                bill.Narration = r[Messages.bw()]?.ToString();
                 // The stored timestamp is accepted in any of the three formats TryParseStoredDate
                 // knows. Text in any other format, or NULL, leaves the value null rather than
                 // throwing.
-                bill.A(TryParseStoredDate(r[Messages.bX()]?.ToString(), out var stored) ? stored : (DateTime?)null);
-                bill.G(r[Messages.bx()]?.ToString());
-                bill.F(Convert.ToDouble(r[Messages.bY()]));
+                bill.ItemDate = TryParseStoredDate(r[Messages.bX()]?.ToString(), out var stored) ? stored : (DateTime?)null;
+                bill.SetGroupKey(r[Messages.bx()]?.ToString());
+                bill.LineValue = Convert.ToDouble(r[Messages.bY()]);
                 // Allocations are stored as JSON. ParseAllocations turns bad or empty text into an
                 // empty list, so a damaged column does not stop the load.
-                bill.A(ParseAllocations(r[Messages.by()]?.ToString()));
-                bill.g(r[Messages.bZ()]?.ToString() ?? Messages.Bw());
-                bill.H(r[Messages.bz()]?.ToString());
+                bill.Allocations = ParseAllocations(r[Messages.by()]?.ToString());
+                bill.Status = r[Messages.bZ()]?.ToString() ?? Messages.Bw();
+                bill.StatusNote = r[Messages.bz()]?.ToString();
                 result.Add(bill);
             }
             return result;
@@ -321,40 +321,40 @@ namespace Reconciliation
                 using var insert = conn.CreateCommand();
                 insert.CommandText = Messages.Ca();
                 insert.Parameters.AddWithValue(Messages.bJ(), companyId);
-                insert.Parameters.AddWithValue(Messages.CB(), bill.a() ?? Messages.s());
-                insert.Parameters.AddWithValue(Messages.Cb(), bill.b() ?? Messages.s());
-                insert.Parameters.AddWithValue(Messages.CC(), bill.C() ?? Messages.s());
-                insert.Parameters.AddWithValue(Messages.Cc(), bill.c() ?? Messages.s());
-                insert.Parameters.AddWithValue(Messages.CD(), bill.D() ?? Messages.s());
-                insert.Parameters.AddWithValue(Messages.Cd(), bill.d());
-                insert.Parameters.AddWithValue(Messages.CE(), bill.E());
-                insert.Parameters.AddWithValue(Messages.Ce(), bill.G());
-                insert.Parameters.AddWithValue(Messages.CF(), bill.g());
-                insert.Parameters.AddWithValue(Messages.Cf(), bill.H());
-                insert.Parameters.AddWithValue(Messages.CG(), bill.h());
-                insert.Parameters.AddWithValue(Messages.Cg(), bill.I());
-                insert.Parameters.AddWithValue(Messages.CH(), bill.i());
-                insert.Parameters.AddWithValue(Messages.Ch(), bill.J());
-                insert.Parameters.AddWithValue(Messages.CI(), bill.j() ?? Messages.s());
+                insert.Parameters.AddWithValue(Messages.CB(), bill.DateText ?? Messages.s());
+                insert.Parameters.AddWithValue(Messages.Cb(), bill.Alias() ?? Messages.s());
+                insert.Parameters.AddWithValue(Messages.CC(), bill.PartyName() ?? Messages.s());
+                insert.Parameters.AddWithValue(Messages.Cc(), bill.Code() ?? Messages.s());
+                insert.Parameters.AddWithValue(Messages.CD(), bill.Name() ?? Messages.s());
+                insert.Parameters.AddWithValue(Messages.Cd(), bill.EntryValue);
+                insert.Parameters.AddWithValue(Messages.CE(), bill.UnitAmount);
+                insert.Parameters.AddWithValue(Messages.Ce(), bill.Amount());
+                insert.Parameters.AddWithValue(Messages.CF(), bill.CentralTax());
+                insert.Parameters.AddWithValue(Messages.Cf(), bill.StateTax());
+                insert.Parameters.AddWithValue(Messages.CG(), bill.Cess());
+                insert.Parameters.AddWithValue(Messages.Cg(), bill.TaxAmount());
+                insert.Parameters.AddWithValue(Messages.CH(), bill.Paid);
+                insert.Parameters.AddWithValue(Messages.Ch(), bill.BillTotal);
+                insert.Parameters.AddWithValue(Messages.CI(), bill.PartyCode() ?? Messages.s());
                 insert.Parameters.AddWithValue(Messages.Ci(), bill.K() ?? Messages.s());
-                insert.Parameters.AddWithValue(Messages.CJ(), bill.k() ?? Messages.s());
-                insert.Parameters.AddWithValue(Messages.Cj(), bill.L() ?? Messages.s());
-                insert.Parameters.AddWithValue(Messages.CK(), bill.N() ?? Messages.s());
+                insert.Parameters.AddWithValue(Messages.CJ(), bill.Group ?? Messages.s());
+                insert.Parameters.AddWithValue(Messages.Cj(), bill.RateText() ?? Messages.s());
+                insert.Parameters.AddWithValue(Messages.CK(), bill.GroupKey() ?? Messages.s());
                 // Falls back to d() when n() is zero or negative. For example, n() = 0 and d() =
                 // 250 stores 250.
-                insert.Parameters.AddWithValue(Messages.Ck(), bill.n() > 0d ? bill.n() : bill.d());
+                insert.Parameters.AddWithValue(Messages.Ck(), bill.LineValue > 0d ? bill.LineValue : bill.EntryValue);
                 // SerializeAllocations writes Messages.s() for a null or empty list.
                 // ParseAllocations reads back anything that is not a non-empty JSON array of rows
                 // with at least two entries as an empty list.
-                insert.Parameters.AddWithValue(Messages.CL(), SerializeAllocations(bill.O()));
-                insert.Parameters.AddWithValue(Messages.Cl(), bill.o() ?? Messages.Bw());
-                insert.Parameters.AddWithValue(Messages.CM(), bill.P() ?? Messages.s());
-                insert.Parameters.AddWithValue(Messages.Cm(), bill.l() ?? Messages.s());
+                insert.Parameters.AddWithValue(Messages.CL(), SerializeAllocations(bill.Allocations));
+                insert.Parameters.AddWithValue(Messages.Cl(), bill.StatusText() ?? Messages.Bw());
+                insert.Parameters.AddWithValue(Messages.CM(), bill.StatusNote ?? Messages.s());
+                insert.Parameters.AddWithValue(Messages.Cm(), bill.Narration ?? Messages.s());
                 // The nullable timestamp is written in the Messages.Bs() format with invariant
                 // culture, one of the formats TryParseStoredDate accepts on load. A missing value
                 // is stored as SQL NULL rather than as text.
                 insert.Parameters.AddWithValue(Messages.CN(),
-                    (object)bill.m()?.ToString(Messages.Bs(), CultureInfo.InvariantCulture) ?? DBNull.Value);
+                    (object)bill.Date()?.ToString(Messages.Bs(), CultureInfo.InvariantCulture) ?? DBNull.Value);
                 insert.ExecuteNonQuery();
             }
             tx.Commit();

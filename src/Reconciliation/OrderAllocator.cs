@@ -105,17 +105,17 @@ public static class OrderAllocator
         // case-insensitively. Within one D(), bills with a memo come first, so they claim their
         // matching lines before unrestricted bills consume them. OrderBy is stable, so the
         // original order holds otherwise.
-        if (merged.Any(static bill => !string.IsNullOrWhiteSpace(bill.M())))
+        if (merged.Any(static bill => !string.IsNullOrWhiteSpace(bill.Memo)))
         {
             var ranks = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             foreach (var bill in merged)
-                ranks.TryAdd(bill.D() ?? Resources.Messages.s(), ranks.Count);
-            merged = merged.OrderBy(bill => ranks[bill.D() ?? Resources.Messages.s()]).ThenBy(static bill => string.IsNullOrWhiteSpace(bill.M()) ? 1 : 0).ToList();
+                ranks.TryAdd(bill.Name() ?? Resources.Messages.s(), ranks.Count);
+            merged = merged.OrderBy(bill => ranks[bill.Name() ?? Resources.Messages.s()]).ThenBy(static bill => string.IsNullOrWhiteSpace(bill.Memo) ? 1 : 0).ToList();
         }
 
         foreach (var bill in merged)
         {
-            if (string.IsNullOrWhiteSpace(bill.D()) || bill.d() <= 0 || !groups.TryGetValue(bill.D(), out var group) || group.Entries().Count == 0)
+            if (string.IsNullOrWhiteSpace(bill.Name()) || bill.EntryValue <= 0 || !groups.TryGetValue(bill.Name(), out var group) || group.Entries().Count == 0)
             {
                 result.Add(bill);
                 continue;
@@ -124,7 +124,7 @@ public static class OrderAllocator
             // c() is used when set. Otherwise the code is built through Reporting2.K.A from C(),
             // or, when C() is blank, from 0 or ParsePercent(group.Code()) * 100; a code parsing to
             // 0.05 gives 5.
-            var code = !string.IsNullOrWhiteSpace(bill.c()) ? bill.c() : Reporting2.ItemLedgers.Find(string.IsNullOrWhiteSpace(bill.C()) ? Reporting2.ItemLedgers.VoucherTypeForRate(formatter.a() ? 0 : ParsePercent(group.Code()) * 100d, null) : bill.C(), bill.D(), group.Label(), null).Ledger();
+            var code = !string.IsNullOrWhiteSpace(bill.Code()) ? bill.Code() : Reporting2.ItemLedgers.Find(string.IsNullOrWhiteSpace(bill.PartyName()) ? Reporting2.ItemLedgers.VoucherTypeForRate(formatter.a() ? 0 : ParsePercent(group.Code()) * 100d, null) : bill.PartyName(), bill.Name(), group.Label(), null).Ledger();
             // The percentage is turned into a fraction. Fees are computed only when this rate is
             // positive, and otherwise stay FeeSchedule.Zero.
             var taxRate = formatter.ffx(group.Code(), group.Active(), code, group.Notes()) / 100d;
@@ -132,11 +132,11 @@ public static class OrderAllocator
             var totalRate = taxRate + fees.Percent / 100d;
             // The bill's own e() is used as a percentage when F() is set or e() is positive; e() =
             // 20 gives 0.2. Otherwise the markup comes from RateSettings.GetPercent.
-            var markup = bill.F() || bill.e() > 0 ? bill.e() / 100d : RateSettings.GetPercent(taxRate);
+            var markup = bill.HasTaxPercent() || bill.TaxPercent() > 0 ? bill.TaxPercent() / 100d : RateSettings.GetPercent(taxRate);
             // When a memo is set, only lines whose trimmed I() equals it, ignoring case, can be
             // drawn.
-            var memo = string.IsNullOrWhiteSpace(bill.M()) ? null : bill.M().Trim();
-            var remaining = bill.d();
+            var memo = string.IsNullOrWhiteSpace(bill.Memo) ? null : bill.Memo.Trim();
+            var remaining = bill.EntryValue;
             foreach (var line in group.Entries())
             {
                 // The 0.0001 tolerance absorbs floating-point residue left by repeated
@@ -155,8 +155,8 @@ public static class OrderAllocator
                 double price;
                 // Price priority: the bill's fixed E() when f() is set, then the rate parsed from
                 // the line's i(), then the line's unit fee, else 0.
-                if (bill.f() && bill.E() > 0)
-                    price = bill.E();
+                if (bill.IsDiscounted() && bill.UnitAmount > 0)
+                    price = bill.UnitAmount;
                 else if (rate > 0)
                 {
                     var rateMarkup = markup;
@@ -191,34 +191,34 @@ public static class OrderAllocator
                 // quantity, price, tax and fee from this line, and records the line's i(), J() and
                 // I(), so each output traces back to one record.
                 var entry = new Bill();
-                entry.A(bill.a());
-                entry.a(bill.B());
-                entry.B(bill.b());
-                entry.b(bill.C());
-                entry.C(code);
-                entry.c(bill.D());
-                entry.A(quantity);
-                entry.a(price);
-                entry.a(bill.f() && bill.E() > 0);
-                entry.b(amount);
-                entry.C(tax);
-                entry.c(tax);
-                entry.D(fee);
-                entry.d(0d);
-                entry.E(0d);
-                entry.e(Round(amount + tax + tax + fee));
-                entry.D(bill.j());
+                entry.DateText = bill.DateText;
+                entry.PeriodText = bill.PeriodText;
+                entry.VoucherNumber = bill.Alias();
+                entry.Party = bill.PartyName();
+                entry.SetClassification(code);
+                entry.ItemName = bill.Name();
+                entry.EntryValue = quantity;
+                entry.UnitAmount = price;
+                entry.SetDiscounted(bill.IsDiscounted() && bill.UnitAmount > 0);
+                entry.Share = amount;
+                entry.SetCentralTax(tax);
+                entry.SetStateTax(tax);
+                entry.SetCess(fee);
+                entry.SetTaxAmount(0d);
+                entry.Paid = 0d;
+                entry.BillTotal = Round(amount + tax + tax + fee);
+                entry.SetPartyCode(bill.PartyCode());
                 entry.d(bill.K());
-                entry.E(!string.IsNullOrWhiteSpace(group.Category()) ? group.Category() : bill.k());
-                entry.e(line.Item().i());
-                entry.A(line.Item().J());
-                entry.F(line.Item().I());
-                entry.f(memo);
-                entry.G(bill.N());
-                entry.F(bill.n() > 0 ? bill.n() : bill.d());
-                entry.g(bill.o());
-                entry.H(bill.P());
-                entry.A(bill.O());
+                entry.Group = !string.IsNullOrWhiteSpace(group.Category()) ? group.Category() : bill.Group;
+                entry.SetRateText(line.Item().i());
+                entry.ItemDate = line.Item().J();
+                entry.Narration = line.Item().I();
+                entry.Memo = memo;
+                entry.SetGroupKey(bill.GroupKey());
+                entry.LineValue = bill.LineValue > 0 ? bill.LineValue : bill.EntryValue;
+                entry.Status = bill.StatusText();
+                entry.StatusNote = bill.StatusNote;
+                entry.Allocations = bill.Allocations;
                 result.Add(entry);
                 // Decrementing the shared line is what lets later bills in the same call see
                 // reduced stock.
@@ -231,31 +231,31 @@ public static class OrderAllocator
             if (remaining <= 0.0001)
                 continue;
             var leftover = new Bill();
-            leftover.A(bill.a());
-            leftover.a(bill.B());
-            leftover.B(bill.b());
-            leftover.b(bill.C());
-            leftover.C(bill.c());
-            leftover.c(bill.D());
-            leftover.A(remaining);
-            leftover.a(bill.E());
-            leftover.b(Round(remaining * bill.E()));
-            leftover.C(0d);
-            leftover.c(0d);
-            leftover.d(0d);
-            leftover.E(0d);
-            leftover.e(Round(remaining * bill.E()));
-            leftover.D(bill.j());
+            leftover.DateText = bill.DateText;
+            leftover.PeriodText = bill.PeriodText;
+            leftover.VoucherNumber = bill.Alias();
+            leftover.Party = bill.PartyName();
+            leftover.SetClassification(bill.Code());
+            leftover.ItemName = bill.Name();
+            leftover.EntryValue = remaining;
+            leftover.UnitAmount = bill.UnitAmount;
+            leftover.Share = Round(remaining * bill.UnitAmount);
+            leftover.SetCentralTax(0d);
+            leftover.SetStateTax(0d);
+            leftover.SetTaxAmount(0d);
+            leftover.Paid = 0d;
+            leftover.BillTotal = Round(remaining * bill.UnitAmount);
+            leftover.SetPartyCode(bill.PartyCode());
             leftover.d(bill.K());
-            leftover.E(bill.k());
-            leftover.e(bill.L());
-            leftover.F(memo ?? bill.l());
-            leftover.f(memo);
-            leftover.G(bill.N());
-            leftover.F(bill.n() > 0 ? bill.n() : bill.d());
-            leftover.g(Resources.Messages.aHj());
-            leftover.H(Resources.Messages.aHK() + DateFormatter.a(remaining) + Resources.Messages.t() + group.Category() + (memo != null ? Resources.Messages.qj() + memo : Resources.Messages.s()));
-            leftover.A(bill.O());
+            leftover.Group = bill.Group;
+            leftover.SetRateText(bill.RateText());
+            leftover.Narration = memo ?? bill.Narration;
+            leftover.Memo = memo;
+            leftover.SetGroupKey(bill.GroupKey());
+            leftover.LineValue = bill.LineValue > 0 ? bill.LineValue : bill.EntryValue;
+            leftover.Status = Resources.Messages.aHj();
+            leftover.StatusNote = Resources.Messages.aHK() + DateFormatter.a(remaining) + Resources.Messages.t() + group.Category() + (memo != null ? Resources.Messages.qj() + memo : Resources.Messages.s());
+            leftover.Allocations = bill.Allocations;
             result.Add(leftover);
         }
 
@@ -313,38 +313,38 @@ public static class OrderAllocator
         foreach (var group in bills.Where(static bill => bill != null).GroupBy(BuildKey, StringComparer.Ordinal))
         {
             var first = group.First();
-            var quantity = first.n() > 0 ? first.n() : group.Sum(static bill => bill.d());
+            var quantity = first.LineValue > 0 ? first.LineValue : group.Sum(static bill => bill.EntryValue);
             var copy = new Bill();
-            copy.A(first.A());
-            copy.A(first.a());
-            copy.a(first.B());
-            copy.B(first.b());
-            copy.b(first.C());
-            copy.C(first.c());
-            copy.c(first.D());
-            copy.A(quantity);
-            copy.a(first.E());
-            copy.B(first.e());
-            copy.A(first.F());
-            copy.a(first.f());
-            copy.b(group.Sum(static bill => bill.G()));
-            copy.C(group.Sum(static bill => bill.g()));
-            copy.c(group.Sum(static bill => bill.H()));
-            copy.D(group.Sum(static bill => bill.h()));
-            copy.d(group.Sum(static bill => bill.I()));
-            copy.E(group.Sum(static bill => bill.i()));
-            copy.e(group.Sum(static bill => bill.J()));
-            copy.D(first.j());
+            copy.SetId(first.Id());
+            copy.DateText = first.DateText;
+            copy.PeriodText = first.PeriodText;
+            copy.VoucherNumber = first.Alias();
+            copy.Party = first.PartyName();
+            copy.SetClassification(first.Code());
+            copy.ItemName = first.Name();
+            copy.EntryValue = quantity;
+            copy.UnitAmount = first.UnitAmount;
+            copy.SetTaxPercent(first.TaxPercent());
+            copy.SetHasTaxPercent(first.HasTaxPercent());
+            copy.SetDiscounted(first.IsDiscounted());
+            copy.Share = group.Sum(static bill => bill.Amount());
+            copy.SetCentralTax(group.Sum(static bill => bill.CentralTax()));
+            copy.SetStateTax(group.Sum(static bill => bill.StateTax()));
+            copy.SetCess(group.Sum(static bill => bill.Cess()));
+            copy.SetTaxAmount(group.Sum(static bill => bill.TaxAmount()));
+            copy.Paid = group.Sum(static bill => bill.Paid);
+            copy.BillTotal = group.Sum(static bill => bill.BillTotal);
+            copy.SetPartyCode(first.PartyCode());
             copy.d(first.K());
-            copy.E(first.k());
-            copy.e(first.L());
-            copy.F(first.l());
-            copy.f(first.M());
-            copy.G(group.Key);
-            copy.F(quantity);
-            copy.g(first.o());
-            copy.H(first.P());
-            copy.A(first.O());
+            copy.Group = first.Group;
+            copy.SetRateText(first.RateText());
+            copy.Narration = first.Narration;
+            copy.Memo = first.Memo;
+            copy.SetGroupKey(group.Key);
+            copy.LineValue = quantity;
+            copy.Status = first.StatusText();
+            copy.StatusNote = first.StatusNote;
+            copy.Allocations = first.Allocations;
             merged.Add(copy);
         }
 
@@ -358,11 +358,11 @@ public static class OrderAllocator
     /// </summary>
     private static string BuildKey(Bill bill)
     {
-        if (!string.IsNullOrWhiteSpace(bill.N()))
-            return bill.N();
-        var key = string.Join(Resources.Messages.dB(), bill.a() ?? Resources.Messages.s(), bill.B() ?? Resources.Messages.s(), bill.b() ?? Resources.Messages.s(), bill.C() ?? Resources.Messages.s(), bill.c() ?? Resources.Messages.s(), bill.D() ?? Resources.Messages.s(), bill.j() ?? Resources.Messages.s(), bill.K() ?? Resources.Messages.s());
-        if (!string.IsNullOrWhiteSpace(bill.M()))
-            key = key + Resources.Messages.aHL() + bill.M().Trim().ToUpperInvariant();
+        if (!string.IsNullOrWhiteSpace(bill.GroupKey()))
+            return bill.GroupKey();
+        var key = string.Join(Resources.Messages.dB(), bill.DateText ?? Resources.Messages.s(), bill.PeriodText ?? Resources.Messages.s(), bill.Alias() ?? Resources.Messages.s(), bill.PartyName() ?? Resources.Messages.s(), bill.Code() ?? Resources.Messages.s(), bill.Name() ?? Resources.Messages.s(), bill.PartyCode() ?? Resources.Messages.s(), bill.K() ?? Resources.Messages.s());
+        if (!string.IsNullOrWhiteSpace(bill.Memo))
+            key = key + Resources.Messages.aHL() + bill.Memo.Trim().ToUpperInvariant();
         using var sha = SHA256.Create();
         return Convert.ToHexString(sha.ComputeHash(Encoding.UTF8.GetBytes(key)));
     }

@@ -581,9 +581,9 @@ public sealed class UsagePanel : BridgeControl
     {
         // Bills with a nonblank b() are grouped by N(). When N() is blank, the key joins K, a, b
         // and C with dB. Each group counts once.
-        var list = l.Where((Bill x) => !string.IsNullOrWhiteSpace(x.b())).GroupBy((Bill x) => string.IsNullOrWhiteSpace(x.N())
-            ? string.Join(Resources.Messages.dB(), x.K() ?? Resources.Messages.s(), x.a() ?? Resources.Messages.s(), x.b() ?? Resources.Messages.s(), x.C() ?? Resources.Messages.s())
-            : x.N(), StringComparer.OrdinalIgnoreCase).ToList();
+        var list = l.Where((Bill x) => !string.IsNullOrWhiteSpace(x.Alias())).GroupBy((Bill x) => string.IsNullOrWhiteSpace(x.GroupKey())
+            ? string.Join(Resources.Messages.dB(), x.K() ?? Resources.Messages.s(), x.DateText ?? Resources.Messages.s(), x.Alias() ?? Resources.Messages.s(), x.PartyName() ?? Resources.Messages.s())
+            : x.GroupKey(), StringComparer.OrdinalIgnoreCase).ToList();
         int num = 0;
         int num2 = 0;
         int num3 = 0;
@@ -591,8 +591,8 @@ public sealed class UsagePanel : BridgeControl
         int num5 = 0;
         foreach (var item in list)
         {
-            bool flag = item.All((Bill x) => RecordStore.IsPushedValue(x.o()));
-            bool flag2 = item.Any((Bill x) => RecordStore.IsPushedValue(x.o()));
+            bool flag = item.All((Bill x) => RecordStore.IsPushedValue(x.StatusText()));
+            bool flag2 = item.Any((Bill x) => RecordStore.IsPushedValue(x.StatusText()));
             // Bucket order: all pushed goes to rS; some pushed or any error goes to BOM; any IN
             // goes to BM; any aHj goes to BOl; anything else goes to azp. Example: three bills
             // with two pushed count once in BOM.
@@ -600,15 +600,15 @@ public sealed class UsagePanel : BridgeControl
             {
                 num5++;
             }
-            else if (flag2 || item.Any((Bill x) => RecordStore.IsErrorValue(x.o())))
+            else if (flag2 || item.Any((Bill x) => RecordStore.IsErrorValue(x.StatusText())))
             {
                 num4++;
             }
-            else if (item.Any((Bill x) => IsValue(x.o(), Resources.Messages.IN())))
+            else if (item.Any((Bill x) => IsValue(x.StatusText(), Resources.Messages.IN())))
             {
                 num3++;
             }
-            else if (item.Any((Bill x) => IsValue(x.o(), Resources.Messages.aHj())))
+            else if (item.Any((Bill x) => IsValue(x.StatusText(), Resources.Messages.aHj())))
             {
                 num2++;
             }
@@ -713,7 +713,7 @@ public sealed class UsagePanel : BridgeControl
     {
         // Counts bills that have a nonblank b() and are not pushed; the card is left out entirely
         // when the count is zero.
-        int num = l.Count((Bill x) => !RecordStore.IsPushedValue(x.o()) && !string.IsNullOrWhiteSpace(x.b()));
+        int num = l.Count((Bill x) => !RecordStore.IsPushedValue(x.StatusText()) && !string.IsNullOrWhiteSpace(x.Alias()));
         if (num != 0)
         {
             WriteHealthCard(k, Resources.Messages.BFE(), Resources.Messages.BOo(), Resources.Messages.BFE(), Resources.Messages.s(), (Resources.Messages.BOP(), num));

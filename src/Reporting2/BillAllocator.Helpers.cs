@@ -336,7 +336,7 @@ public static partial class BillAllocator
         /// Null values on either side are replaced by Resources.Messages.s() before the
         /// case-insensitive comparison.
         /// </summary>
-        internal bool MatchesVoucher(FileRecord record) => string.Equals(record.a(), LedgerName, StringComparison.OrdinalIgnoreCase) && string.Equals(record.i() ?? Resources.Messages.s(), Voucher.L() ?? Resources.Messages.s(), StringComparison.OrdinalIgnoreCase);
+        internal bool MatchesVoucher(FileRecord record) => string.Equals(record.a(), LedgerName, StringComparison.OrdinalIgnoreCase) && string.Equals(record.i() ?? Resources.Messages.s(), Voucher.RateText() ?? Resources.Messages.s(), StringComparison.OrdinalIgnoreCase);
         internal bool MatchesName(FileRecord record) => string.Equals(record.a(), LedgerName, StringComparison.OrdinalIgnoreCase);
     }
     /// <summary>
@@ -575,8 +575,8 @@ public static partial class BillAllocator
             line.GroupName = group.Key.GetSecond();
             line.ItemName = group.Key.GetThird();
             line.Narration = group.Key.GetFourth();
-            line.Reference = group.First().j();
-            line.Category = group.First().c();
+            line.Reference = group.First().PartyCode();
+            line.Category = group.First().Code();
             line.Currency = Source;
             line.Subgroup = Narration;
             line.Remarks = Party;
@@ -599,7 +599,7 @@ public static partial class BillAllocator
         public string? Key, Suffix;
         public Func<Bill, double>? Amount;
         public Func<(double? Paras, Bill Line), double>? Weight;
-        internal (double? Paras, Bill Line) ToKeyedItem(Bill bill) => (Rates.ComputeRatePercent(bill.G(), bill.H() + bill.g(), 2), bill);
+        internal (double? Paras, Bill Line) ToKeyedItem(Bill bill) => (Rates.ComputeRatePercent(bill.Amount(), bill.StateTax() + bill.CentralTax(), 2), bill);
         internal string BuildKey((double? Paras, Bill Line) x) => BillAllocator.FirstNonEmpty(new[] { Rates!.FindLedgerNameByRate(Key, x.Paras), Suffix });
         internal (string Key, double Qty, double Val) Summarize(IGrouping<string, (double? Paras, Bill Line)> g) => (g.Key, g.Sum(Weight ?? (Weight = AmountOf)), g.Min(DelegateCache.Instance.NextRandomIndex));
     }
@@ -698,13 +698,13 @@ public static partial class BillAllocator
         internal BillAllocation CopyAllocation(BillAllocation allocation) => new BillAllocation { BillType = allocation.BillType, Name = allocation.Name, Amount = allocation.Amount, Side = allocation.Side };
 
         // Bills as voucher lines: the key is the voucher number, date, party and voucher type.
-        internal global::Reconciliation.Quad<string, string, string, string> BuildKeyedVoucherRow(Bill bill) => new global::Reconciliation.Quad<string, string, string, string>(bill.b(), bill.a(), bill.C(), bill.M());
-        internal string SelectVoucherNameOnly(Bill bill) => bill.D();
-        internal IEnumerable<BillAllocation> SelectAllocations(Bill bill) => bill.O() ?? new List<BillAllocation>();
-        internal double SelectAmountNetCopy(Bill bill) => bill.g();
-        internal double SelectAmountGrossCopy(Bill bill) => bill.H();
-        internal double SelectAmountDiscount(Bill bill) => bill.h();
-        internal double SelectAmountTax(Bill bill) => bill.I();
-        internal double SelectAmountRoundOff(Bill bill) => bill.i();
+        internal global::Reconciliation.Quad<string, string, string, string> BuildKeyedVoucherRow(Bill bill) => new global::Reconciliation.Quad<string, string, string, string>(bill.Alias(), bill.DateText, bill.PartyName(), bill.Memo);
+        internal string SelectVoucherNameOnly(Bill bill) => bill.Name();
+        internal IEnumerable<BillAllocation> SelectAllocations(Bill bill) => bill.Allocations ?? new List<BillAllocation>();
+        internal double SelectAmountNetCopy(Bill bill) => bill.CentralTax();
+        internal double SelectAmountGrossCopy(Bill bill) => bill.StateTax();
+        internal double SelectAmountDiscount(Bill bill) => bill.Cess();
+        internal double SelectAmountTax(Bill bill) => bill.TaxAmount();
+        internal double SelectAmountRoundOff(Bill bill) => bill.Paid;
     }
 }

@@ -49,7 +49,7 @@ public static partial class BillAllocator
         groupName = report.line.GroupName ?? DateTime.Today.ToString(Resources.Messages.BU(), CultureInfo.InvariantCulture);
         // First() cannot throw here because the guard above already rejected an empty voucher
         // list.
-        firstAmount = report.line.Vouchers.First().J();
+        firstAmount = report.line.Vouchers.First().BillTotal;
         // Tax, discount and round-off totals are summed once over all vouchers and reused by the
         // closing steps below.
         taxTotal = report.line.Vouchers.Sum(DelegateCache.Instance.SelectAmountTax);
@@ -108,43 +108,43 @@ public static partial class BillAllocator
         {
             // A voucher with a blank k() gets a fixed label, which is then reused in both date
             // lines of its block.
-            string label = (string.IsNullOrWhiteSpace(bill.k()) ? Resources.Messages.aUZ() : bill.k());
+            string label = (string.IsNullOrWhiteSpace(bill.Group) ? Resources.Messages.aUZ() : bill.Group);
             report.builder.AppendLine(Resources.Messages.aVD());
-            report.builder.AppendLine($"{Resources.Messages.xh()}{WebHost.ColumnFormatter.C(bill.D())}{Resources.Messages.aVd()}");
+            report.builder.AppendLine($"{Resources.Messages.xh()}{WebHost.ColumnFormatter.C(bill.Name())}{Resources.Messages.aVd()}");
             report.builder.AppendLine(Resources.Messages.asV());
-            report.builder.AppendLine($"{Resources.Messages.xi()}{bill.E().ToString(Resources.Messages.db(), CultureInfo.InvariantCulture)}{Resources.Messages.gr()}{WebHost.ColumnFormatter.C(label)}{Resources.Messages.aVE()}");
-            report.builder.AppendLine($"{Resources.Messages.xZ()}{Reconciliation.DecimalSettings.FormatInvariant(bill.G())}{Resources.Messages.Ro()}");
-            report.builder.AppendLine($"{Resources.Messages.xj()}{WebHost.DateFormatter.B(bill.d())}{Resources.Messages.t()}{WebHost.ColumnFormatter.C(label)}{Resources.Messages.aVe()}");
-            report.builder.AppendLine($"{Resources.Messages.aVF()}{WebHost.DateFormatter.B(bill.d())}{Resources.Messages.t()}{WebHost.ColumnFormatter.C(label)}{Resources.Messages.aVf()}");
+            report.builder.AppendLine($"{Resources.Messages.xi()}{bill.UnitAmount.ToString(Resources.Messages.db(), CultureInfo.InvariantCulture)}{Resources.Messages.gr()}{WebHost.ColumnFormatter.C(label)}{Resources.Messages.aVE()}");
+            report.builder.AppendLine($"{Resources.Messages.xZ()}{Reconciliation.DecimalSettings.FormatInvariant(bill.Amount())}{Resources.Messages.Ro()}");
+            report.builder.AppendLine($"{Resources.Messages.xj()}{WebHost.DateFormatter.B(bill.EntryValue)}{Resources.Messages.t()}{WebHost.ColumnFormatter.C(label)}{Resources.Messages.aVe()}");
+            report.builder.AppendLine($"{Resources.Messages.aVF()}{WebHost.DateFormatter.B(bill.EntryValue)}{Resources.Messages.t()}{WebHost.ColumnFormatter.C(label)}{Resources.Messages.aVf()}");
             // The reference sub-block is written only when L() is not blank; its reference text
             // comes from FirstNonEmpty over l() and a fixed fallback.
-            if (!string.IsNullOrWhiteSpace(bill.L()))
+            if (!string.IsNullOrWhiteSpace(bill.RateText()))
             {
                 string reference = global::WebHost.ColumnFormatter.C(FirstNonEmpty(new string[2]
-                { bill.l(), Resources.Messages.Wp() }));
+                { bill.Narration, Resources.Messages.Wp() }));
                 report.builder.AppendLine(Resources.Messages.aVG());
                 report.builder.AppendLine($"{Resources.Messages.xl()}{reference}{Resources.Messages.aVg()}");
-                report.builder.AppendLine($"{Resources.Messages.aVH()}{WebHost.ColumnFormatter.C(bill.L())}{Resources.Messages.aVh()}");
+                report.builder.AppendLine($"{Resources.Messages.aVH()}{WebHost.ColumnFormatter.C(bill.RateText())}{Resources.Messages.aVh()}");
                 // The m() line is optional inside the sub-block and is skipped when m() has no
                 // value.
-                if (bill.m().HasValue)
+                if (bill.Date().HasValue)
                 {
-                    report.builder.AppendLine($"{Resources.Messages.aVI()}{bill.m().Value.ToString(Resources.Messages.BU(), CultureInfo.InvariantCulture)}{Resources.Messages.aVi()}");
+                    report.builder.AppendLine($"{Resources.Messages.aVI()}{bill.Date().Value.ToString(Resources.Messages.BU(), CultureInfo.InvariantCulture)}{Resources.Messages.aVi()}");
                 }
                 report.builder.AppendLine($"{Resources.Messages.aVJ()}{reference}{Resources.Messages.aVj()}");
-                report.builder.AppendLine($"{Resources.Messages.xN()}{Reconciliation.DecimalSettings.FormatInvariant(bill.G())}{Resources.Messages.Ro()}");
-                report.builder.AppendLine($"{Resources.Messages.aVK()}{WebHost.DateFormatter.B(bill.d())}{Resources.Messages.t()}{WebHost.ColumnFormatter.C(label)}{Resources.Messages.aVe()}");
-                report.builder.AppendLine($"{Resources.Messages.aVk()}{WebHost.DateFormatter.B(bill.d())}{Resources.Messages.t()}{WebHost.ColumnFormatter.C(label)}{Resources.Messages.aVf()}");
+                report.builder.AppendLine($"{Resources.Messages.xN()}{Reconciliation.DecimalSettings.FormatInvariant(bill.Amount())}{Resources.Messages.Ro()}");
+                report.builder.AppendLine($"{Resources.Messages.aVK()}{WebHost.DateFormatter.B(bill.EntryValue)}{Resources.Messages.t()}{WebHost.ColumnFormatter.C(label)}{Resources.Messages.aVe()}");
+                report.builder.AppendLine($"{Resources.Messages.aVk()}{WebHost.DateFormatter.B(bill.EntryValue)}{Resources.Messages.t()}{WebHost.ColumnFormatter.C(label)}{Resources.Messages.aVf()}");
                 report.builder.AppendLine(Resources.Messages.aVL());
             }
             report.builder.AppendLine(Resources.Messages.aVl());
             // The account for each voucher comes from FirstNonEmpty over the voucher's c() and the
             // line's Category().
             string account = FirstNonEmpty(new string[2]
-            { bill.c(), report.line.Category });
+            { bill.Code(), report.line.Category });
             report.builder.AppendLine($"{Resources.Messages.xT()}{WebHost.ColumnFormatter.C(account)}{Resources.Messages.asu()}");
             report.builder.AppendLine(Resources.Messages.aTA());
-            report.builder.AppendLine($"{Resources.Messages.xN()}{Reconciliation.DecimalSettings.FormatInvariant(bill.G())}{Resources.Messages.Ro()}");
+            report.builder.AppendLine($"{Resources.Messages.xN()}{Reconciliation.DecimalSettings.FormatInvariant(bill.Amount())}{Resources.Messages.Ro()}");
             report.builder.AppendLine(Resources.Messages.aVM());
             report.builder.AppendLine(Resources.Messages.aVm());
         }

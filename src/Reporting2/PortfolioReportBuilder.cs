@@ -1068,8 +1068,8 @@ namespace Reporting2
         public static ValuationReport BuildFromRequest(ProfileDetails request, IEnumerable<Bill> bills, Action<string> progress = null, CancellationToken cancellationToken = default(CancellationToken))
         {
             var list = (bills ?? Enumerable.Empty<Bill>())
-                        .Where(c => c != null && c.d() > 0.0 && c.o() != Resources.Messages.aHj())
-                        .Select(c => c.D())
+                        .Where(c => c != null && c.EntryValue > 0.0 && c.StatusText() != Resources.Messages.aHj())
+                        .Select(c => c.Name())
                         .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             var qgw = request.D() < request.E() ? request.D() : request.E();
             var adj = request.d() > request.e() ? request.d() : request.e();

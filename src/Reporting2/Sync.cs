@@ -52,10 +52,10 @@ namespace Reporting2
             {
                 if (this.outcome.E() && this.overrides != null && this.overrides.TryGetValue(bill, out var value))
                 {
-                    bill.g(global::System.String.IsNullOrWhiteSpace(value) ? Messages.Bw() : value);
-                    if (!global::Reporting2.RecordStore.IsErrorValue(bill.o()))
+                    bill.Status = global::System.String.IsNullOrWhiteSpace(value) ? Messages.Bw() : value;
+                    if (!global::Reporting2.RecordStore.IsErrorValue(bill.StatusText()))
                     {
-                        bill.H(Messages.s());
+                        bill.StatusNote = Messages.s();
                         return;
                     }
                 }
@@ -105,7 +105,7 @@ namespace Reporting2
                 // than zero.
                 if (line.Vouchers.Count > 0)
                 {
-                    value = new global::System.Double?(global::System.Math.Abs(line.Vouchers[0].J()));
+                    value = new global::System.Double?(global::System.Math.Abs(line.Vouchers[0].BillTotal));
                 }
                 else
                 {

@@ -1706,12 +1706,12 @@ public class MainForm : Form
                 Bill bill = bills[index];
                 // Labels are numbered from one: the third bill, at index 2, is labelled 3 together
                 // with its D() text, or ef when that is null.
-                string label = Resources.Messages.BKT() + (index + 1) + Resources.Messages.Gg() + (bill.D() ?? Resources.Messages.ef()) + Resources.Messages.Go();
-                if (string.IsNullOrWhiteSpace(bill.D())) billIssues.AppendLine(Resources.Messages.BKt() + (index + 1) + Resources.Messages.BKU());
+                string label = Resources.Messages.BKT() + (index + 1) + Resources.Messages.Gg() + (bill.Name() ?? Resources.Messages.ef()) + Resources.Messages.Go();
+                if (string.IsNullOrWhiteSpace(bill.Name())) billIssues.AppendLine(Resources.Messages.BKt() + (index + 1) + Resources.Messages.BKU());
                 // Zero or negative values of d() or E() are each reported for that bill.
-                if (bill.d() <= 0.0) billIssues.AppendLine(Resources.Messages.BKu() + label + Resources.Messages.BKV());
-                if (bill.E() <= 0.0) billIssues.AppendLine(Resources.Messages.BKu() + label + Resources.Messages.BKv());
-                if (string.IsNullOrWhiteSpace(bill.c())) billIssues.AppendLine(Resources.Messages.BKu() + label + Resources.Messages.BKW());
+                if (bill.EntryValue <= 0.0) billIssues.AppendLine(Resources.Messages.BKu() + label + Resources.Messages.BKV());
+                if (bill.UnitAmount <= 0.0) billIssues.AppendLine(Resources.Messages.BKu() + label + Resources.Messages.BKv());
+                if (string.IsNullOrWhiteSpace(bill.Code())) billIssues.AppendLine(Resources.Messages.BKu() + label + Resources.Messages.BKW());
             }
             if (billIssues.Length > 0) issues.AppendLine(Resources.Messages.BKw() + billIssues.ToString().TrimEnd());
         }

@@ -20,9 +20,9 @@ namespace Tests.WebView
         {
             var bill = new Bill { ItemName = item, Narration = narration };
             // A code of its own keeps the row off the code lookup.
-            bill.C("1006");
-            bill.e(rateText);
-            bill.b(amount);
+            bill.SetClassification("1006");
+            bill.SetRateText(rateText);
+            bill.Share = amount;
             return bill;
         }
 

@@ -141,20 +141,20 @@ namespace Tests.WebView
             Bill Line(double quantity, double amount, double tax, double total)
             {
                 var bill = new Bill();
-                bill.c("Rice");
-                bill.A(quantity);
-                bill.b(amount);
-                bill.C(tax);
-                bill.c(tax);
-                bill.e(total);
+                bill.ItemName = "Rice";
+                bill.EntryValue = quantity;
+                bill.Share = amount;
+                bill.SetCentralTax(tax);
+                bill.SetStateTax(tax);
+                bill.BillTotal = total;
                 return bill;
             }
 
             var merged = (List<Bill>)typeof(OrderAllocator).GetMethod("MergeBills", BindingFlags.NonPublic | BindingFlags.Static)!
                 .Invoke(null, new object[] { new List<Bill> { Line(2, 100, 5, 110), Line(3, 150, 7.5, 165) } })!;
             var one = Assert.Single(merged);
-            Assert.Equal(5, one.d());
-            Assert.Equal(new[] { 250d, 12.5, 12.5, 275 }, new[] { one.G(), one.g(), one.H(), one.J() });
+            Assert.Equal(5, one.EntryValue);
+            Assert.Equal(new[] { 250d, 12.5, 12.5, 275 }, new[] { one.Amount(), one.CentralTax(), one.StateTax(), one.BillTotal });
         }
 
         [Fact]

@@ -47,7 +47,7 @@ public sealed class BillExporter : Bridge.BridgeControl
     {
         // Bills with a blank b() are left out of grouping, totals and the bulk job, but
         // GetGroupBills still returns them.
-        return bills.Where(v => !string.IsNullOrWhiteSpace(v.b())).ToList();
+        return bills.Where(v => !string.IsNullOrWhiteSpace(v.Alias())).ToList();
     }
 
     private System.Collections.Generic.IEnumerable<System.Linq.IGrouping<string, Reporting2.Bill>> GetGroups()
@@ -56,7 +56,7 @@ public sealed class BillExporter : Bridge.BridgeControl
         // unreadable text, so such groups go last, and ties fall back to K() of the first bill.
         return GetActiveBills()
             .GroupBy(v => GetPartyKey(v), System.StringComparer.OrdinalIgnoreCase)
-            .OrderBy(g => ParseDate(g.FirstOrDefault()?.B()))
+            .OrderBy(g => ParseDate(g.FirstOrDefault()?.PeriodText))
             .ThenBy(g => g.FirstOrDefault()?.K());
     }
 
@@ -72,22 +72,22 @@ public sealed class BillExporter : Bridge.BridgeControl
         foreach (var group in GetGroups())
         {
             var first = group.First();
-            var taxable = group.Sum(v => v.G());
-            var igst = group.Sum(v => v.g());
-            var cgst = group.Sum(v => v.H());
-            var sgst = group.Sum(v => v.h());
-            var cess = group.Sum(v => v.i());
-            var rawGstin = first.o() ?? Resources.Messages.s();
+            var taxable = group.Sum(v => v.Amount());
+            var igst = group.Sum(v => v.CentralTax());
+            var cgst = group.Sum(v => v.StateTax());
+            var sgst = group.Sum(v => v.Cess());
+            var cess = group.Sum(v => v.Paid);
+            var rawGstin = first.StatusText() ?? Resources.Messages.s();
             writer.WriteStartObject();
             // The index is written before Add, so it equals the list position: the first group
             // gets 0, the second 1.
             writer.WriteNumber(Resources.Messages.BE(), groupKeys.Count);
             groupKeys.Add(group.Key);
-            writer.WriteString(Resources.Messages.aWX(), first.B() ?? Resources.Messages.s());
-            writer.WriteString(Resources.Messages.BRJ(), ParseDate(first.B()).ToString(Resources.Messages.BU()));
-            writer.WriteString(Resources.Messages.Oc(), first.C() ?? Resources.Messages.s());
+            writer.WriteString(Resources.Messages.aWX(), first.PeriodText ?? Resources.Messages.s());
+            writer.WriteString(Resources.Messages.BRJ(), ParseDate(first.PeriodText).ToString(Resources.Messages.BU()));
+            writer.WriteString(Resources.Messages.Oc(), first.PartyName() ?? Resources.Messages.s());
             writer.WriteString(Resources.Messages.qd(), first.K() ?? Resources.Messages.s());
-            writer.WriteString(Resources.Messages.BBT(), first.b() ?? Resources.Messages.s());
+            writer.WriteString(Resources.Messages.BBT(), first.Alias() ?? Resources.Messages.s());
             writer.WriteString(Resources.Messages.BlN(), inputKey ?? Resources.Messages.s());
             writer.WriteNumber(Resources.Messages.aIp(), group.Count());
             writer.WriteString(Resources.Messages.BRj(), FormatNonZeroAmount(taxable));
@@ -108,21 +108,21 @@ public sealed class BillExporter : Bridge.BridgeControl
             writer.WriteString(Resources.Messages.BRD(), Reporting2.RecordStore.IsPushedValue(rawGstin) ? Resources.Messages.ar() : Reporting2.RecordStore.IsErrorValue(rawGstin) ? Resources.Messages.BOM() : string.Equals(rawGstin, Resources.Messages.IN(), System.StringComparison.OrdinalIgnoreCase) || string.Equals(rawGstin, Resources.Messages.aHj(), System.StringComparison.OrdinalIgnoreCase) ? Resources.Messages.BEk() : Resources.Messages.s());
             // Takes the first non-blank P() in the group, so a bill whose P() is blank never hides
             // a later one that has it.
-            writer.WriteString(Resources.Messages.Blx(), group.Select(v => v.P()).FirstOrDefault(n => !string.IsNullOrWhiteSpace(n)) ?? Resources.Messages.s());
+            writer.WriteString(Resources.Messages.Blx(), group.Select(v => v.StatusNote).FirstOrDefault(n => !string.IsNullOrWhiteSpace(n)) ?? Resources.Messages.s());
 
             writer.WriteStartArray(Resources.Messages.vH());
             foreach (var line in group)
             {
                 writer.WriteStartObject();
-                writer.WriteString(Resources.Messages.aoZ(), line.D() ?? Resources.Messages.s());
-                writer.WriteString(Resources.Messages.aIQ(), line.L() ?? Resources.Messages.s());
+                writer.WriteString(Resources.Messages.aoZ(), line.Name() ?? Resources.Messages.s());
+                writer.WriteString(Resources.Messages.aIQ(), line.RateText() ?? Resources.Messages.s());
                 // d() is formatted in the current culture, and k() is appended after a t()
                 // separator only when it is not blank.
-                writer.WriteString(Resources.Messages.BRL(), line.d().ToString(Resources.Messages.aBL(), System.Globalization.CultureInfo.CurrentCulture) + (string.IsNullOrWhiteSpace(line.k()) ? Resources.Messages.s() : Resources.Messages.t() + line.k()));
+                writer.WriteString(Resources.Messages.BRL(), line.EntryValue.ToString(Resources.Messages.aBL(), System.Globalization.CultureInfo.CurrentCulture) + (string.IsNullOrWhiteSpace(line.Group) ? Resources.Messages.s() : Resources.Messages.t() + line.Group));
                 // A zero E() is written as the s() value rather than a formatted zero.
-                writer.WriteString(Resources.Messages.bl(), line.E() == 0 ? Resources.Messages.s() : line.E().ToString(Resources.Messages.bD(), System.Globalization.CultureInfo.CurrentCulture));
-                writer.WriteString(Resources.Messages.aJn(), FormatNonZeroAmount(line.G()));
-                writer.WriteString(Resources.Messages.BBO(), line.c() ?? Resources.Messages.s());
+                writer.WriteString(Resources.Messages.bl(), line.UnitAmount == 0 ? Resources.Messages.s() : line.UnitAmount.ToString(Resources.Messages.bD(), System.Globalization.CultureInfo.CurrentCulture));
+                writer.WriteString(Resources.Messages.aJn(), FormatNonZeroAmount(line.Amount()));
+                writer.WriteString(Resources.Messages.BBO(), line.Code() ?? Resources.Messages.s());
                 writer.WriteEndObject();
             }
             writer.WriteEndArray();
@@ -185,7 +185,7 @@ public sealed class BillExporter : Bridge.BridgeControl
     {
         // The extra numeric column appears only when some bill has h() above zero; the row builder
         // below uses the same flag so cells stay aligned with the headers.
-        var forwardCharge = group.Any(v => v.h() > 0);
+        var forwardCharge = group.Any(v => v.Cess() > 0);
         var first = group[0];
         var fields = new System.Collections.Generic.List<object>
         {
@@ -197,13 +197,13 @@ public sealed class BillExporter : Bridge.BridgeControl
         fields.Add(BuildOptions(Resources.Messages.BRn(), number: true));
         // Cell order must match the fields list: nine fixed cells, the optional h() cell, then
         // i().
-        var rows = group.Select(v => new System.Collections.Generic.List<string> { v.D() ?? Resources.Messages.s(), v.c() ?? Resources.Messages.s(), v.L() ?? Resources.Messages.s(), v.l() ?? Resources.Messages.s(), WebHost.DateFormatter.a(v.d()), v.E().ToString(Resources.Messages.bD()), FormatAmount(v.G()), FormatAmount(v.g()), FormatAmount(v.H()) }
-            .Concat(forwardCharge ? new[] { FormatAmount(v.h()) } : System.Array.Empty<string>()).Concat(new[] { FormatAmount(v.i()) }).ToList()).ToList();
+        var rows = group.Select(v => new System.Collections.Generic.List<string> { v.Name() ?? Resources.Messages.s(), v.Code() ?? Resources.Messages.s(), v.RateText() ?? Resources.Messages.s(), v.Narration ?? Resources.Messages.s(), WebHost.DateFormatter.a(v.EntryValue), v.UnitAmount.ToString(Resources.Messages.bD()), FormatAmount(v.Amount()), FormatAmount(v.CentralTax()), FormatAmount(v.StateTax()) }
+            .Concat(forwardCharge ? new[] { FormatAmount(v.Cess()) } : System.Array.Empty<string>()).Concat(new[] { FormatAmount(v.Paid) }).ToList()).ToList();
         // Bills whose O() is null add no rows; each allocation becomes four cells matching the
         // four headers below.
-        var allocations = group.SelectMany(v => v.O() ?? new System.Collections.Generic.List<TaldeTor.Models.BillAllocation>())
+        var allocations = group.SelectMany(v => v.Allocations ?? new System.Collections.Generic.List<TaldeTor.Models.BillAllocation>())
             .Select(v => new[] { v.A() ?? Resources.Messages.s(), v.a() ?? Resources.Messages.s(), FormatAmount(v.B()), v.b() ?? Resources.Messages.s() }).ToList();
-        var request = new MessageBuilder((first.C() + Resources.Messages.t() + first.K()).Trim(), first.b() + Resources.Messages.aPG() + first.B(), true)
+        var request = new MessageBuilder((first.PartyName() + Resources.Messages.t() + first.K()).Trim(), first.Alias() + Resources.Messages.aPG() + first.PeriodText, true)
             .A(Resources.Messages.avx(), Resources.Messages.vH(), (Resources.Messages.BG(), Resources.Messages.BRO()), (Resources.Messages.aqO(), fields), (Resources.Messages.acW(), rows));
         // Without allocations a plain message section is added instead of an empty table.
         if (allocations.Count > 0) request.A(Resources.Messages.avx(), Resources.Messages.qD(), (Resources.Messages.BG(), Resources.Messages.BRo()), (Resources.Messages.aqO(), new System.Collections.Generic.List<object> { BuildOptions(Resources.Messages.BRg()), BuildOptions(Resources.Messages.BRH()), BuildOptions(Resources.Messages.bR(), number: true), BuildOptions(Resources.Messages.BRh(), multiline: true) }), (Resources.Messages.acW(), allocations));
@@ -265,7 +265,7 @@ public sealed class BillExporter : Bridge.BridgeControl
         }
         // Each bill's o() is captured before ApplyStatus marks it Pending, and the map is handed
         // to AllocateVouchers.
-        var byInvoice = eligible.ToDictionary(v => v, v => v.o());
+        var byInvoice = eligible.ToDictionary(v => v, v => v.StatusText());
         foreach (var item in eligible) Reporting2.RecordStore.ApplyStatus(item, Reporting2.RecordStore.MatchStatus.Pending);
         // Saved and redrawn before the job so the Pending marks show during the run, and again
         // afterwards to show the results.
@@ -307,8 +307,8 @@ public sealed class BillExporter : Bridge.BridgeControl
         skipped = 0;
         foreach (var group in source.GroupBy(v => Reporting2.BillAllocator.VoucherKey(v), System.StringComparer.OrdinalIgnoreCase))
         {
-            if (group.All(v => Reporting2.RecordStore.IsPushedValue(v.o()))) { skipped++; continue; }
-            if (group.Any(v => Reporting2.RecordStore.IsPushedValue(v.o()) || Reporting2.RecordStore.IsErrorValue(v.o()))) flagged.AddRange(group); else valid.AddRange(group);
+            if (group.All(v => Reporting2.RecordStore.IsPushedValue(v.StatusText()))) { skipped++; continue; }
+            if (group.Any(v => Reporting2.RecordStore.IsPushedValue(v.StatusText()) || Reporting2.RecordStore.IsErrorValue(v.StatusText()))) flagged.AddRange(group); else valid.AddRange(group);
         }
         return valid;
     }
@@ -323,18 +323,18 @@ public sealed class BillExporter : Bridge.BridgeControl
     private async void ConfirmAndReset(System.Collections.Generic.List<System.Collections.Generic.List<Reporting2.Bill>> groups)
     {
         // Eligibility is judged by the first bill of each group only.
-        var batches = groups.Where(v => IsFlaggedValue(v[0].o())).ToList();
+        var batches = groups.Where(v => IsFlaggedValue(v[0].StatusText())).ToList();
         if (batches.Count == 0) return;
         // Counts groups that contain a pushed or error bill; if none do, the groups matched only
         // by IN are reset without a prompt.
-        var flaggedCount = batches.Count(b => b.Any(v => Reporting2.RecordStore.IsPushedValue(v.o()) || Reporting2.RecordStore.IsErrorValue(v.o())));
+        var flaggedCount = batches.Count(b => b.Any(v => Reporting2.RecordStore.IsPushedValue(v.StatusText()) || Reporting2.RecordStore.IsErrorValue(v.StatusText())));
         if (flaggedCount > 0
             && await PromptAsync(Resources.Messages.ByJ(), $"{flaggedCount}{Resources.Messages.ByR()}" + Resources.Messages.Byr(), Resources.Messages.Bwq(), null, Resources.Messages.BFs(), true) != Resources.Messages.ar()) return;
         foreach (var line in batches.SelectMany(v => v))
         {
             // Every bill in the chosen groups gets Bw through g() and the s() value through H().
-            line.g(Resources.Messages.Bw());
-            line.H(Resources.Messages.s());
+            line.Status = Resources.Messages.Bw();
+            line.StatusNote = Resources.Messages.s();
         }
         SaveAndRefresh();
     }
@@ -343,14 +343,14 @@ public sealed class BillExporter : Bridge.BridgeControl
     {
         // Groups whose first bill is pushed are excluded; the rest are reset after one
         // confirmation showing their count.
-        var batches = groups.Where(v => !Reporting2.RecordStore.IsPushedValue(v[0].o())).ToList();
+        var batches = groups.Where(v => !Reporting2.RecordStore.IsPushedValue(v[0].StatusText())).ToList();
         if (batches.Count == 0) return;
         var choice = await PromptAsync($"{Resources.Messages.BwR()}{batches.Count}{Resources.Messages.ByS()}", Resources.Messages.Bys(), Resources.Messages.Bws(), null, Resources.Messages.BFs(), false);
         if (choice != Resources.Messages.ar()) return;
         foreach (var line in batches.SelectMany(v => v))
         {
-            line.g(Resources.Messages.gu());
-            line.H(Resources.Messages.s());
+            line.Status = Resources.Messages.gu();
+            line.StatusNote = Resources.Messages.s();
         }
         SaveAndRefresh();
     }
@@ -368,8 +368,8 @@ public sealed class BillExporter : Bridge.BridgeControl
         // A non-blank N() is the key; otherwise K, a, b and C are joined with dB, null parts
         // becoming the s() value, so bills sharing those four values share a group.
         if (bill == null) return string.Empty;
-        if (!string.IsNullOrWhiteSpace(bill.N())) return bill.N();
-        return string.Join(Resources.Messages.dB(), bill.K() ?? Resources.Messages.s(), bill.a() ?? Resources.Messages.s(), bill.b() ?? Resources.Messages.s(), bill.C() ?? Resources.Messages.s());
+        if (!string.IsNullOrWhiteSpace(bill.GroupKey())) return bill.GroupKey();
+        return string.Join(Resources.Messages.dB(), bill.K() ?? Resources.Messages.s(), bill.DateText ?? Resources.Messages.s(), bill.Alias() ?? Resources.Messages.s(), bill.PartyName() ?? Resources.Messages.s());
     }
 
     private static System.DateTime ParseDate(string? text)

@@ -1553,14 +1553,14 @@ public sealed class VoucherInputForm : BridgeControl
         List<Bill> current = BuildBills();
         // Pairing by index covers only the shorter of the two lists.
         int count = Math.Min(current.Count, allocatedBills.Count);
-        Dictionary<string, string> ledgerByItem = current.Where(b => !string.IsNullOrWhiteSpace(b.D()) && !string.IsNullOrWhiteSpace(b.c()))
-            .GroupBy(b => b.D().Trim(), StringComparer.OrdinalIgnoreCase)
-            .ToDictionary(g => g.Key, g => g.First().c().Trim(), StringComparer.OrdinalIgnoreCase);
+        Dictionary<string, string> ledgerByItem = current.Where(b => !string.IsNullOrWhiteSpace(b.Name()) && !string.IsNullOrWhiteSpace(b.Code()))
+            .GroupBy(b => b.Name().Trim(), StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => g.First().Code().Trim(), StringComparer.OrdinalIgnoreCase);
         foreach (Bill bill in allocatedBills)
         {
-            if (bill?.D() != null && ledgerByItem.TryGetValue(bill.D().Trim(), out var ledger))
+            if (bill?.Name() != null && ledgerByItem.TryGetValue(bill.Name().Trim(), out var ledger))
             {
-                bill.C(ledger);
+                bill.SetClassification(ledger);
             }
         }
         int digits = DecimalSettings.GetDecimals(null);
@@ -1569,23 +1569,23 @@ public sealed class VoucherInputForm : BridgeControl
             Bill bill = allocatedBills[i];
             // An index pair whose D() values differ, trimmed and ignoring case, is skipped rather
             // than searched for elsewhere.
-            if (string.Equals(current[i].D()?.Trim(), bill.D()?.Trim(), StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(current[i].Name()?.Trim(), bill.Name()?.Trim(), StringComparison.OrdinalIgnoreCase))
             {
-                ApplyQuantity(bill, current[i].E());
-                bill.a(current[i].f());
+                ApplyQuantity(bill, current[i].UnitAmount);
+                bill.SetDiscounted(current[i].IsDiscounted());
             }
         }
         // The first discounted bill with a positive E() for each D() overrides the quantity of
         // every allocated bill with that D() and marks it as discounted.
-        Dictionary<string, double> discountedQuantities = current.Where(b => b.f() && b.E() > 0.0 && !string.IsNullOrWhiteSpace(b.D()))
-            .GroupBy(b => b.D().Trim(), StringComparer.OrdinalIgnoreCase)
-            .ToDictionary(g => g.Key, g => g.First().E(), StringComparer.OrdinalIgnoreCase);
+        Dictionary<string, double> discountedQuantities = current.Where(b => b.IsDiscounted() && b.UnitAmount > 0.0 && !string.IsNullOrWhiteSpace(b.Name()))
+            .GroupBy(b => b.Name().Trim(), StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => g.First().UnitAmount, StringComparer.OrdinalIgnoreCase);
         foreach (Bill bill in allocatedBills)
         {
-            if (bill?.D() != null && discountedQuantities.TryGetValue(bill.D().Trim(), out var quantity))
+            if (bill?.Name() != null && discountedQuantities.TryGetValue(bill.Name().Trim(), out var quantity))
             {
                 ApplyQuantity(bill, quantity);
-                bill.a(true);
+                bill.SetDiscounted(true);
             }
         }
 
@@ -1595,16 +1595,16 @@ public sealed class VoucherInputForm : BridgeControl
         // amount is 200 × 0.18 / 2 = 18.
         void ApplyQuantity(Bill bill, double quantity)
         {
-            if (quantity <= 0.0 || Math.Abs(quantity - bill.E()) < 0.0001)
+            if (quantity <= 0.0 || Math.Abs(quantity - bill.UnitAmount) < 0.0001)
             {
                 return;
             }
-            double ratio = (bill.G() > 0.0 && bill.g() > 0.0) ? (bill.g() / bill.G() * 2.0) : 0.0;
-            bill.a(quantity);
-            bill.b(DecimalSettings.RoundAmount(bill.d() * quantity, digits));
-            double half = (ratio > 0.0) ? DecimalSettings.RoundAmount(bill.G() * ratio / 2.0, digits) : 0.0;
-            bill.C(half);
-            bill.c(half);
+            double ratio = (bill.Amount() > 0.0 && bill.CentralTax() > 0.0) ? (bill.CentralTax() / bill.Amount() * 2.0) : 0.0;
+            bill.UnitAmount = quantity;
+            bill.Share = DecimalSettings.RoundAmount(bill.EntryValue * quantity, digits);
+            double half = (ratio > 0.0) ? DecimalSettings.RoundAmount(bill.Amount() * ratio / 2.0, digits) : 0.0;
+            bill.SetCentralTax(half);
+            bill.SetStateTax(half);
         }
     }
 
@@ -2230,9 +2230,9 @@ public sealed class VoucherInputForm : BridgeControl
         // The ledger, locked markup and discounted price lookups read the current lines, so they
         // must run before lines is replaced below.
         Dictionary<string, string> ledgerByItem = BuildBills()
-            .Where(b => !string.IsNullOrWhiteSpace(b.D()) && !string.IsNullOrWhiteSpace(b.c()))
-            .GroupBy(b => b.D().Trim(), StringComparer.OrdinalIgnoreCase)
-            .ToDictionary(g => g.Key, g => g.First().c().Trim(), StringComparer.OrdinalIgnoreCase);
+            .Where(b => !string.IsNullOrWhiteSpace(b.Name()) && !string.IsNullOrWhiteSpace(b.Code()))
+            .GroupBy(b => b.Name().Trim(), StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => g.First().Code().Trim(), StringComparer.OrdinalIgnoreCase);
         Dictionary<string, double?> lockedMarkups = list.Select(a => a.Item1 ?? Messages.s())
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToDictionary(k => k, k => FindLockedMarkup(k), StringComparer.OrdinalIgnoreCase);
@@ -2396,20 +2396,20 @@ public sealed class VoucherInputForm : BridgeControl
                 Bill bill = bills[i];
                 // Labels are one-based row numbers with the bill's D() in the Messages.Gg()/Go()
                 // wrapper, or Messages.ef() when D() is null.
-                string label = Messages.BKT() + (i + 1) + Messages.Gg() + (bill.D() ?? Messages.ef()) + Messages.Go();
-                if (string.IsNullOrWhiteSpace(bill.D()))
+                string label = Messages.BKT() + (i + 1) + Messages.Gg() + (bill.Name() ?? Messages.ef()) + Messages.Go();
+                if (string.IsNullOrWhiteSpace(bill.Name()))
                 {
                     lineProblems.AppendLine(Messages.BKt() + (i + 1) + Messages.BKU());
                 }
-                if (bill.d() <= 0.0)
+                if (bill.EntryValue <= 0.0)
                 {
                     lineProblems.AppendLine(Messages.BKu() + label + Messages.BKV());
                 }
-                if (bill.E() <= 0.0)
+                if (bill.UnitAmount <= 0.0)
                 {
                     lineProblems.AppendLine(Messages.BKu() + label + Messages.BKv());
                 }
-                if (string.IsNullOrWhiteSpace(bill.c()))
+                if (string.IsNullOrWhiteSpace(bill.Code()))
                 {
                     lineProblems.AppendLine(Messages.BKu() + label + Messages.BKW());
                 }
@@ -2557,8 +2557,8 @@ public sealed class VoucherInputForm : BridgeControl
         // its C().
         List<IGrouping<string, Bill>> groups = exported.GroupBy(BillAllocator.VoucherKey, StringComparer.OrdinalIgnoreCase).ToList();
         int voucherCount = groups.Count;
-        double total = groups.Sum(g => g.First().J());
-        int estimatedCount = groups.Count(g => g.First().C() != null && g.First().C().IndexOf(Messages.BJn(), StringComparison.OrdinalIgnoreCase) >= 0);
+        double total = groups.Sum(g => g.First().BillTotal);
+        int estimatedCount = groups.Count(g => g.First().PartyName() != null && g.First().PartyName().IndexOf(Messages.BJn(), StringComparison.OrdinalIgnoreCase) >= 0);
         // The result counts as clean only with no warnings and a valuation; a missing valuation
         // adds its own note to the message.
         bool clean = warnings.Count == 0 && valuation != null;
@@ -2583,8 +2583,8 @@ public sealed class VoucherInputForm : BridgeControl
         }
         // Groups case-insensitively, so bills naming an item in different cases settle the same
         // lines.
-        Dictionary<string, double> settled = bills.GroupBy(b => b.D() ?? Messages.s(), StringComparer.OrdinalIgnoreCase)
-            .ToDictionary(g => g.Key, g => g.Sum(b => b.d()), StringComparer.OrdinalIgnoreCase);
+        Dictionary<string, double> settled = bills.GroupBy(b => b.Name() ?? Messages.s(), StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => g.Sum(b => b.EntryValue), StringComparer.OrdinalIgnoreCase);
         for (int i = 0; i < lines.Count; i++)
         {
             string item = ResolveItemName(GetCell(i, 0));
@@ -3225,27 +3225,27 @@ public sealed class VoucherInputForm : BridgeControl
             }
             double? markup = ParsePercent(CellOf(line, 8));
             Bill bill = new Bill();
-            bill.A(ColumnFormatter.A(DateTime.Today));
-            bill.a(DateTime.Today.ToString(Messages.BB()));
-            bill.c(item);
-            bill.e(CellOf(line, 2));
+            bill.DateText = ColumnFormatter.A(DateTime.Today);
+            bill.PeriodText = DateTime.Today.ToString(Messages.BB());
+            bill.ItemName = item;
+            bill.SetRateText(CellOf(line, 2));
             DateTime? batchDate = DateTime.TryParseExact(CellOf(line, 9), Messages.BB(), CultureInfo.InvariantCulture, DateTimeStyles.None, out var result) ? result : null;
-            bill.A(batchDate);
-            bill.A(GetQuantity(line));
-            bill.a(ParseNumber(CellOf(line, 5)));
-            bill.a(line.IsDiscounted);
+            bill.ItemDate = batchDate;
+            bill.EntryValue = GetQuantity(line);
+            bill.UnitAmount = ParseNumber(CellOf(line, 5));
+            bill.SetDiscounted(line.IsDiscounted);
             // The markup is passed only for price-locked lines; unlocked lines send 0 and a false
             // lock.
-            bill.B(line.IsPriceLocked ? markup.GetValueOrDefault() : 0.0);
-            bill.A(line.IsPriceLocked && markup.HasValue);
-            bill.C(CellOf(line, 6));
-            bill.E(CellOf(line, 7));
-            bill.f(GetNote(line));
-            bill.b(primaryCompany);
-            bill.g(Messages.Bw());
+            bill.SetTaxPercent(line.IsPriceLocked ? markup.GetValueOrDefault() : 0.0);
+            bill.SetHasTaxPercent(line.IsPriceLocked && markup.HasValue);
+            bill.SetClassification(CellOf(line, 6));
+            bill.Group = CellOf(line, 7);
+            bill.Memo = GetNote(line);
+            bill.Party = primaryCompany;
+            bill.Status = Messages.Bw();
             list.Add(bill);
         }
-        return list.Where(b => b.d() > 0.0).ToList();
+        return list.Where(b => b.EntryValue > 0.0).ToList();
     }
 
     /// <summary>
