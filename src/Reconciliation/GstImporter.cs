@@ -1047,7 +1047,7 @@ namespace Reconciliation
         /// A null balance, or one whose e() is true, gives false without reading settings.
         /// Otherwise the result depends on HasEnabledRate with b().
         /// </summary>
-        public static bool IsEnabledFor(AccountBalance? balance, string company) => balance != null && !balance.e() && HasEnabledRate(balance.b(), company);
+        public static bool IsEnabledFor(AccountBalance? balance, string company) => balance != null && !balance.IsInternal() && HasEnabledRate(balance.StockItem(), company);
 
         /// <summary>
         /// Stores the company name, a history text and a fee text as settings. It then collects

@@ -378,19 +378,19 @@ namespace Reconciliation
             {
                 string date = r[Messages.bN()]?.ToString();
                 var item = new BillItem();
-                item.A(Convert.ToInt32(r[Messages.bn()]));
-                item.A(date);
-                item.a(ColumnFormatter.E(date)?.ToString(Messages.BB()) ?? Messages.s());
-                item.B(r[Messages.bO()]?.ToString());
-                item.b(r[Messages.bo()]?.ToString());
-                item.C(r[Messages.CO()]?.ToString());
-                item.A(Convert.ToDouble(r[Messages.bR()]));
-                item.c(r[Messages.bV()]?.ToString());
+                item.SetId(Convert.ToInt32(r[Messages.bn()]));
+                item.SetDate(date);
+                item.SetDisplayDate(ColumnFormatter.E(date)?.ToString(Messages.BB()) ?? Messages.s());
+                item.SetCreditName(r[Messages.bO()]?.ToString());
+                item.SetVoucherType(r[Messages.bo()]?.ToString());
+                item.SetDebitName(r[Messages.CO()]?.ToString());
+                item.SetAmount(Convert.ToDouble(r[Messages.bR()]));
+                item.SetNarration(r[Messages.bV()]?.ToString());
                 item.D(r[Messages.bu()]?.ToString());
                 item.d(r[Messages.Co()]?.ToString());
-                item.A(ParseAllocations(r[Messages.by()]?.ToString()));
-                item.E(r[Messages.bZ()]?.ToString() ?? Messages.Bw());
-                item.e(r[Messages.bz()]?.ToString());
+                item.SetAllocations(ParseAllocations(r[Messages.by()]?.ToString()));
+                item.Status = r[Messages.bZ()]?.ToString() ?? Messages.Bw();
+                item.StatusNote = r[Messages.bz()]?.ToString();
                 result.Add(item);
             }
             return result;
@@ -415,22 +415,22 @@ namespace Reconciliation
                 using var insert = conn.CreateCommand();
                 insert.CommandText = Messages.Cp();
                 insert.Parameters.AddWithValue(Messages.bJ(), companyId);
-                insert.Parameters.AddWithValue(Messages.CB(), item.a() ?? Messages.s());
-                insert.Parameters.AddWithValue(Messages.Cb(), item.b() ?? Messages.s());
+                insert.Parameters.AddWithValue(Messages.CB(), item.Date() ?? Messages.s());
+                insert.Parameters.AddWithValue(Messages.Cb(), item.CreditName() ?? Messages.s());
                 // This column defaults to Messages.BW(), not the Messages.s() used for the other
                 // missing strings.
-                insert.Parameters.AddWithValue(Messages.CC(), item.C() ?? Messages.BW());
+                insert.Parameters.AddWithValue(Messages.CC(), item.VoucherType() ?? Messages.BW());
                 // A blank account is replaced by whatever CashAccounts.SelectAccount(null)
                 // returns. A given account is trimmed first, so ' Cash ' is stored as 'Cash'.
                 insert.Parameters.AddWithValue(Messages.CQ(),
-                    string.IsNullOrWhiteSpace(item.c()) ? CashAccounts.SelectAccount(null) : item.c().Trim());
-                insert.Parameters.AddWithValue(Messages.Ce(), item.D());
-                insert.Parameters.AddWithValue(Messages.Ci(), item.d() ?? Messages.s());
+                    string.IsNullOrWhiteSpace(item.DebitName()) ? CashAccounts.SelectAccount(null) : item.DebitName().Trim());
+                insert.Parameters.AddWithValue(Messages.Ce(), item.Amount());
+                insert.Parameters.AddWithValue(Messages.Ci(), item.Narration() ?? Messages.s());
                 insert.Parameters.AddWithValue(Messages.CI(), item.E() ?? Messages.s());
                 insert.Parameters.AddWithValue(Messages.Cq(), item.e() ?? Messages.s());
-                insert.Parameters.AddWithValue(Messages.CL(), SerializeAllocations(item.F()));
-                insert.Parameters.AddWithValue(Messages.Cl(), item.f() ?? Messages.Bw());
-                insert.Parameters.AddWithValue(Messages.CM(), item.G() ?? Messages.s());
+                insert.Parameters.AddWithValue(Messages.CL(), SerializeAllocations(item.Allocations()));
+                insert.Parameters.AddWithValue(Messages.Cl(), item.Status ?? Messages.Bw());
+                insert.Parameters.AddWithValue(Messages.CM(), item.StatusNote ?? Messages.s());
                 insert.ExecuteNonQuery();
             }
             tx.Commit();
@@ -529,16 +529,16 @@ namespace Reconciliation
             while (r.Read())
             {
                 var balance = new AccountBalance();
-                balance.A(Convert.ToInt32(r[Messages.bn()]));
-                balance.A(r[Messages.Cz()]?.ToString());
-                balance.a(r[Messages.Cs()]?.ToString());
-                balance.B(r[Messages.cA()]?.ToString());
-                balance.b(r[Messages.ca()]?.ToString());
-                balance.A(Convert.ToDouble(r[Messages.cB()]));
-                balance.a(Convert.ToDouble(r[Messages.cb()]));
-                balance.B(Convert.ToDouble(r[Messages.CV()]));
-                balance.C(r[Messages.cC()]?.ToString());
-                balance.A(Convert.ToInt32(r[Messages.cc()]) != 0);
+                balance.SetId(Convert.ToInt32(r[Messages.bn()]));
+                balance.SetName(r[Messages.Cz()]?.ToString());
+                balance.SetGroup(r[Messages.Cs()]?.ToString());
+                balance.SetStockItem(r[Messages.cA()]?.ToString());
+                balance.SetUnit(r[Messages.ca()]?.ToString());
+                balance.SetDebit(Convert.ToDouble(r[Messages.cB()]));
+                balance.SetCredit(Convert.ToDouble(r[Messages.cb()]));
+                balance.SetDueAmount(Convert.ToDouble(r[Messages.CV()]));
+                balance.SetNote(r[Messages.cC()]?.ToString());
+                balance.SetInternal(Convert.ToInt32(r[Messages.cc()]) != 0);
                 result.Add(balance);
             }
             return result;
@@ -561,13 +561,13 @@ namespace Reconciliation
             while (r.Read())
             {
                 var transaction = new Transaction();
-                transaction.A(Convert.ToInt32(r[Messages.bn()]));
-                transaction.A(r[Messages.bO()]?.ToString());
-                transaction.a(r[Messages.bV()]?.ToString());
-                transaction.B(r[Messages.cd()]?.ToString());
-                transaction.A(Convert.ToDouble(r[Messages.bR()]));
-                transaction.b(r[Messages.cE()]?.ToString());
-                transaction.C(r[Messages.ce()]?.ToString());
+                transaction.SetId(Convert.ToInt32(r[Messages.bn()]));
+                transaction.SetLedgerName(r[Messages.bO()]?.ToString());
+                transaction.SetBillName(r[Messages.bV()]?.ToString());
+                transaction.SetDate(r[Messages.cd()]?.ToString());
+                transaction.SetAmount(Convert.ToDouble(r[Messages.bR()]));
+                transaction.SetRefType(r[Messages.cE()]?.ToString());
+                transaction.SetSide(r[Messages.ce()]?.ToString());
                 result.Add(transaction);
             }
             return result;
@@ -594,18 +594,18 @@ namespace Reconciliation
             {
                 // Transactions without a key cannot be tied to a balance and are left out of every
                 // total.
-                if (string.IsNullOrWhiteSpace(transaction.a())) continue;
-                bool isCredit = string.Equals(transaction.D(), Messages.cF(), StringComparison.OrdinalIgnoreCase);
-                totals[transaction.a()] = (totals.TryGetValue(transaction.a(), out var total) ? total : 0d)
-                    + (isCredit ? transaction.C() : -transaction.C());
+                if (string.IsNullOrWhiteSpace(transaction.GetLedgerName())) continue;
+                bool isCredit = string.Equals(transaction.GetSide(), Messages.cF(), StringComparison.OrdinalIgnoreCase);
+                totals[transaction.GetLedgerName()] = (totals.TryGetValue(transaction.GetLedgerName(), out var total) ? total : 0d)
+                    + (isCredit ? transaction.GetAmount() : -transaction.GetAmount());
             }
 
             foreach (var balance in balances)
             {
-                if (string.IsNullOrWhiteSpace(balance.a())) continue;
+                if (string.IsNullOrWhiteSpace(balance.Name)) continue;
                 // A balance with no matching transactions uses a total of 0, so its whole amount
                 // becomes the remainder.
-                double remaining = Math.Round(balance.d() - (totals.TryGetValue(balance.a(), out var settled) ? settled : 0d), 2);
+                double remaining = Math.Round(balance.DueAmount - (totals.TryGetValue(balance.Name, out var settled) ? settled : 0d), 2);
                 // Remainders of 0.005 or less add nothing, including negative ones. For example, a
                 // balance of 100 with 99.996 settled rounds to 0.00 and is skipped.
                 if (remaining <= 0.005) continue;
@@ -613,12 +613,12 @@ namespace Reconciliation
                 // The appended entry takes the balance's a() and the rounded remainder, with
                 // Messages.s(), Messages.cf() and Messages.cF() in its other fields.
                 var opening = new Transaction();
-                opening.A(balance.a());
-                opening.a(Messages.cf());
-                opening.B(Messages.s());
-                opening.A(remaining);
-                opening.b(Messages.cf());
-                opening.C(Messages.cF());
+                opening.SetLedgerName(balance.Name);
+                opening.SetBillName(Messages.cf());
+                opening.SetDate(Messages.s());
+                opening.SetAmount(remaining);
+                opening.SetRefType(Messages.cf());
+                opening.SetSide(Messages.cF());
                 result.Add(opening);
             }
             return result;

@@ -281,7 +281,7 @@ namespace Reconciliation
             internal string GetTransactionName(Reporting2.Transaction transaction) {
                 // Projects a() of a Reporting2.Transaction, for use as a selector such as a
                 // grouping or lookup key.
-                return transaction.a();
+                return transaction.GetLedgerName();
             }
 
             internal bool IsLongEnough5(string word) {
@@ -1195,12 +1195,12 @@ namespace Reconciliation
                 // True when either date text is null or empty, or when the transaction's b() is
                 // not ordinally greater than Address.B(). Ordinal comparison orders dates
                 // correctly only when both use the same zero-padded, largest-unit-first layout.
-                return string.IsNullOrEmpty(Address.B()) || string.IsNullOrEmpty(transaction.b()) || !(string.CompareOrdinal(transaction.b(), Address.B()) > 0);
+                return string.IsNullOrEmpty(Address.B()) || string.IsNullOrEmpty(transaction.Date) || !(string.CompareOrdinal(transaction.Date, Address.B()) > 0);
             }
 
             internal bool MatchesName(Reporting2.Transaction transaction) {
                 // Compares only Names[0], ignoring case, so Names must hold at least one item.
-                return string.Equals(transaction.a(), Names[0], StringComparison.OrdinalIgnoreCase);
+                return string.Equals(transaction.GetLedgerName(), Names[0], StringComparison.OrdinalIgnoreCase);
             }
         }
 

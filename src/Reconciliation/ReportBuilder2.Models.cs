@@ -718,8 +718,8 @@ namespace Reconciliation
 
             internal string SourceCitation(InvoiceItem line) => line.Status + "=" + (line.Total > 0 ? line.Total : Math.Round(line.Amount * line.Rate, 2)).ToString("0.00", CultureInfo.InvariantCulture);
             internal bool HasUnnamedSourceRef(InvoiceItem line) => line.Code.Length == 0 && line.Summary != null;
-            internal DateTime ParseDateOrMax(Transaction transaction) => ParseDate(transaction.b()) ?? DateTime.MaxValue;
-            internal string XText(Transaction transaction) => transaction.B() ?? "";
+            internal DateTime ParseDateOrMax(Transaction transaction) => ParseDate(transaction.Date) ?? DateTime.MaxValue;
+            internal string XText(Transaction transaction) => transaction.GetBillName() ?? "";
 
             internal bool FieldIsPresent(ChargeCode field) => field != null;
             internal bool IsFieldLabelled(ChargeCode field) => !string.IsNullOrWhiteSpace(field.Detail);

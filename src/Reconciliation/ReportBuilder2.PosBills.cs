@@ -151,7 +151,7 @@ namespace Reconciliation
             // rounded to the given decimals. The loop stops once 0.004 or less remains. Example: 150 over
             // postings of 100 and 80 gives 100 and 50. If the postings fall short, the rest stays
             // unallocated.
-            foreach (var posting in ordered) { if (remaining <= .004) break; var share = DecimalSettings.RoundAmount(Math.Min(Math.Abs(posting.C()), remaining), decimals); allocations.Add((posting.B().Trim(), share)); remaining = DecimalSettings.RoundAmount(remaining - share, decimals); }
+            foreach (var posting in ordered) { if (remaining <= .004) break; var share = DecimalSettings.RoundAmount(Math.Min(Math.Abs(posting.GetAmount()), remaining), decimals); allocations.Add((posting.GetBillName().Trim(), share)); remaining = DecimalSettings.RoundAmount(remaining - share, decimals); }
             return allocations;
         }
         private static List<(string Ledger, double Amount)> SumGroupedTotals(List<ChargeLine> ae, List<Adjustment> af)

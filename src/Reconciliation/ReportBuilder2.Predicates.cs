@@ -193,12 +193,12 @@ namespace Reconciliation
                     // either side is replaced by Resources.Messages.s()), D() equals eO(), B() is
                     // not blank and neither c() nor trimmed B() is one of the excluded values, and
                     // the absolute amount exceeds 0.004, so 0.003 counts as zero and is rejected.
-                    if (string.Equals((transaction.a() ?? Resources.Messages.s()).Trim(), (Name ?? Resources.Messages.s()).Trim(), StringComparison.OrdinalIgnoreCase) && string.Equals(transaction.D(), Resources.Messages.eO(), StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(transaction.B()) && !string.Equals(transaction.c(), Resources.Messages.cf(), StringComparison.OrdinalIgnoreCase) && !string.Equals(transaction.B().Trim(), Resources.Messages.cf(), StringComparison.OrdinalIgnoreCase) && !string.Equals(transaction.B().Trim(), Resources.Messages.BIJ(), StringComparison.OrdinalIgnoreCase) && Math.Abs(transaction.C()) > 0.004)
+                    if (string.Equals((transaction.GetLedgerName() ?? Resources.Messages.s()).Trim(), (Name ?? Resources.Messages.s()).Trim(), StringComparison.OrdinalIgnoreCase) && string.Equals(transaction.GetSide(), Resources.Messages.eO(), StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(transaction.GetBillName()) && !string.Equals(transaction.RefType, Resources.Messages.cf(), StringComparison.OrdinalIgnoreCase) && !string.Equals(transaction.GetBillName().Trim(), Resources.Messages.cf(), StringComparison.OrdinalIgnoreCase) && !string.Equals(transaction.GetBillName().Trim(), Resources.Messages.BIJ(), StringComparison.OrdinalIgnoreCase) && Math.Abs(transaction.GetAmount()) > 0.004)
                     {
                         DateTime date;
                         // When the date text cannot be parsed the transaction is still eligible;
                         // only a parsed date later than the cutoff rejects it.
-                        DateTime? parsed = ReportBuilder2.ParseDate(transaction.b());
+                        DateTime? parsed = ReportBuilder2.ParseDate(transaction.Date);
                         if (parsed.HasValue)
                         {
                             date = parsed.GetValueOrDefault();

@@ -38,15 +38,15 @@ protected override void Build()
 string path = SqliteStore.GetValue(Messages.J());
 // The result replaces items completely, so selections made against the earlier list no longer line
 // up.
-items = RecordCodec.A<BillItem>(LedgerStore.LoadBillRecords(path), (BillItem item) => item.a(), (BillItem item) => item.d()).ToList();
+items = RecordCodec.A<BillItem>(LedgerStore.LoadBillRecords(path), (BillItem item) => item.Date(), (BillItem item) => item.Narration()).ToList();
 string text = CashAccounts.SelectAccount(path);
 foreach (BillItem item in items)
 {
 // Only items whose f() value equals the Bw message, ignoring case, receive the account text
 // through C(); all others are left as they are.
-if (string.Equals(item.f(), Messages.Bw(), StringComparison.OrdinalIgnoreCase))
+if (string.Equals(item.Status, Messages.Bw(), StringComparison.OrdinalIgnoreCase))
 {
-item.C(text);
+item.SetDebitName(text);
 }
 }
 }
@@ -77,16 +77,16 @@ writer.WriteStartArray(Messages.acW());
 for (int i = 0; i < items.Count; i++)
 {
 BillItem w = items[i];
-string text = w.f() ?? Messages.s();
+string text = w.Status ?? Messages.s();
 writer.WriteStartObject();
 // This index is the value SelectItems later parses back, so it must stay the item's position in
 // items.
 writer.WriteNumber(Messages.aoZ(), i);
-writer.WriteString(Messages.aWX(), w.B() ?? Messages.s());
-writer.WriteString(Messages.BBT(), w.b() ?? Messages.s());
-writer.WriteString(Messages.aIQ(), w.c() ?? Messages.s());
-writer.WriteString(Messages.aJn(), FormatAmount(w.D()));
-writer.WriteString(Messages.qd(), w.d() ?? Messages.s());
+writer.WriteString(Messages.aWX(), w.DisplayDate() ?? Messages.s());
+writer.WriteString(Messages.BBT(), w.CreditName() ?? Messages.s());
+writer.WriteString(Messages.aIQ(), w.DebitName() ?? Messages.s());
+writer.WriteString(Messages.aJn(), FormatAmount(w.Amount()));
+writer.WriteString(Messages.qd(), w.Narration() ?? Messages.s());
 writer.WriteString(Messages.aIp(), w.E() ?? Messages.s());
 writer.WriteString(Messages.BRc(), w.e() ?? Messages.s());
 writer.WriteString(Messages.BlN(), text);
@@ -94,14 +94,14 @@ writer.WriteString(Messages.BlN(), text);
 // over a case-insensitive match with IN; anything else gets the s() text.
 writer.WriteString(Messages.BRD(), RecordStore.IsPushedValue(text) ? Messages.ar() : (RecordStore.IsErrorValue(text) ? Messages.BOM() : (string.Equals(text, Messages.IN(), StringComparison.OrdinalIgnoreCase) ? Messages.BEk() : Messages.s())));
 // A null F() list is written as a count of 0.
-writer.WriteNumber(Messages.BRd(), w.F()?.Count ?? 0);
+writer.WriteNumber(Messages.BRd(), w.Allocations()?.Count ?? 0);
 writer.WriteEndObject();
 }
 writer.WriteEndArray();
 // The total covers only the bills PrepareBills keeps, and PrepareBills calls b with BW on every
 // item, so writing state also changes the items. Unlike FormatAmount, zero is written as a number
 // here, and no culture is passed, so the thread's current culture is used.
-double total = PrepareBills().Sum((BillItem item) => item.D());
+double total = PrepareBills().Sum((BillItem item) => item.Amount());
 writer.WriteString(Messages.Vz(), total.ToString(Messages.bI() + DecimalSettings.GetDecimals(null).ToString()));
 }
 
@@ -186,9 +186,9 @@ private System.Collections.Generic.List<BillItem> PrepareBills()
 {
 foreach (BillItem item in items)
 {
-item.b(Messages.BW());
+item.SetVoucherType(Messages.BW());
 }
-return items.Where((BillItem item) => !string.IsNullOrWhiteSpace(item.b())).ToList();
+return items.Where((BillItem item) => !string.IsNullOrWhiteSpace(item.CreditName())).ToList();
 }
 
 private void SaveBills(string path)
@@ -199,7 +199,7 @@ LedgerStore.SaveBillItems(path, PrepareBills());
 
 private void ShowAllocations(BillItem bill)
 {
-System.Collections.Generic.List<TaldeTor.Models.BillAllocation> list = bill.F() ?? new System.Collections.Generic.List<TaldeTor.Models.BillAllocation>();
+System.Collections.Generic.List<TaldeTor.Models.BillAllocation> list = bill.Allocations() ?? new System.Collections.Generic.List<TaldeTor.Models.BillAllocation>();
 // A null or empty allocation list posts a message and returns instead of opening an empty view.
 if (list.Count == 0)
 {
@@ -218,7 +218,7 @@ DecimalSettings.FormatAmount(allocation.B(), null),
 allocation.b() ?? Messages.s()
 };
 }).ToList();
-Subscribe(Messages.qD(), new BridgeControl.MessageBuilder(Messages.BRf(), $"{bill.b()}{Messages.aPG()}{bill.B()}{Messages.BRG()}{FormatAmount(bill.D())}", true).A(Messages.avx(), Messages.Oc(), new (string, object)[2]
+Subscribe(Messages.qD(), new BridgeControl.MessageBuilder(Messages.BRf(), $"{bill.CreditName()}{Messages.aPG()}{bill.DisplayDate()}{Messages.BRG()}{FormatAmount(bill.Amount())}", true).A(Messages.avx(), Messages.Oc(), new (string, object)[2]
 {
 (Messages.aqO(), new object[4]
 {
@@ -268,9 +268,9 @@ SetActive(false);
 /// </summary>
 private static System.Collections.Generic.List<BillItem> SplitByStatus(System.Collections.Generic.List<BillItem> bills, out int pushedCount, out System.Collections.Generic.List<BillItem> failed)
 {
-pushedCount = bills.Count((BillItem item) => RecordStore.IsPushedValue(item.f()));
-failed = bills.Where((BillItem item) => RecordStore.IsErrorValue(item.f())).ToList();
-System.Collections.Generic.List<BillItem> result = bills.Where((BillItem item) => !RecordStore.IsPushedValue(item.f()) && !RecordStore.IsErrorValue(item.f())).ToList();
+pushedCount = bills.Count((BillItem item) => RecordStore.IsPushedValue(item.Status));
+failed = bills.Where((BillItem item) => RecordStore.IsErrorValue(item.Status)).ToList();
+System.Collections.Generic.List<BillItem> result = bills.Where((BillItem item) => !RecordStore.IsPushedValue(item.Status) && !RecordStore.IsErrorValue(item.Status)).ToList();
 return result;
 }
 
@@ -323,7 +323,7 @@ System.Collections.Generic.List<string> warnings = new System.Collections.Generi
 System.Collections.Generic.List<BillItem> list = BillRepository.A(path, profile.D(), profile.d(), profile.F(), profile.I(), profile.i(), warnings, folder);
 items = list.ToList();
 Refresh();
-double total = list.Sum((BillItem item) => item.D());
+double total = list.Sum((BillItem item) => item.Amount());
 // The title and last argument depend on whether warnings is empty, and any warnings are joined
 // onto the count and total.
 Notify((warnings.Count == 0) ? Messages.BYV() : Messages.BYu(), $"{Messages.BYv()}{list.Count}{Messages.BYW()}{total.ToString(Messages.bI() + DecimalSettings.GetDecimals(null).ToString())}" + ((warnings.Count <= 0) ? Messages.s() : (Messages.BYw() + string.Join(Messages.BKf(), warnings))), (warnings.Count == 0) ? Messages.ar() : Messages.BdP());
@@ -379,7 +379,7 @@ return;
 }
 // Records each bill's f() value before it is overwritten with the pending status, and passes it to
 // the job.
-System.Collections.Generic.Dictionary<BillItem, string> originalStatusByBill = collection.ToDictionary((BillItem item) => item, (BillItem item) => item.f());
+System.Collections.Generic.Dictionary<BillItem, string> originalStatusByBill = collection.ToDictionary((BillItem item) => item, (BillItem item) => item.Status);
 foreach (BillItem item in collection)
 {
 RecordStore.ApplyStatus(item, RecordStore.MatchStatus.Pending);
@@ -426,7 +426,7 @@ private async void MarkBills(System.Collections.Generic.List<BillItem> selected,
 {
 // Strict mode keeps bills that are not pushed; otherwise only bills passing IsHandledStatus are
 // kept. Bills with a blank b() are excluded in both modes.
-System.Collections.Generic.List<BillItem> list = selected.Where((BillItem item) => !string.IsNullOrWhiteSpace(item.b())).Where((BillItem item) => strict ? !RecordStore.IsPushedValue(item.f()) : IsHandledStatus(item.f())).ToList();
+System.Collections.Generic.List<BillItem> list = selected.Where((BillItem item) => !string.IsNullOrWhiteSpace(item.CreditName())).Where((BillItem item) => strict ? !RecordStore.IsPushedValue(item.Status) : IsHandledStatus(item.Status)).ToList();
 if (list.Count == 0)
 {
 return;
@@ -443,7 +443,7 @@ else
 {
 // Non-strict mode asks for confirmation only when some bills are pushed or errored; bills that
 // only match IN are changed without a prompt.
-int num = list.Count((BillItem item) => RecordStore.IsPushedValue(item.f()) || RecordStore.IsErrorValue(item.f()));
+int num = list.Count((BillItem item) => RecordStore.IsPushedValue(item.Status) || RecordStore.IsErrorValue(item.Status));
 int num2 = ((num > 0) ? 1 : 0);
 if (num2 != 0)
 {
@@ -456,7 +456,7 @@ return;
 }
 foreach (BillItem item in list)
 {
-item.E(strict ? Messages.gu() : Messages.Bw());
+item.Status = strict ? Messages.gu() : Messages.Bw();
 }
 string text3 = SqliteStore.GetValue(Messages.J());
 // Without a stored path the changes stay in memory only, but the view is still refreshed.

@@ -140,12 +140,12 @@ namespace Reporting
         private static ProgressReport LoadStatement(string company, string party, DateTime from, DateTime to, CancellationToken token)
         {
             AccountBalance balance = LedgerStore.LoadOpeningBalances(company)
-                .FirstOrDefault(row => Reconciler.SameTextIgnoreCase(row.a(), party));
+                .FirstOrDefault(row => Reconciler.SameTextIgnoreCase(row.Name, party));
             return new ProgressReport
             {
                 Records = FetchRecords(company, party, from, to, token),
-                OpeningBalance = balance?.c(),
-                ClosingBalance = balance?.D(),
+                OpeningBalance = balance?.Debit(),
+                ClosingBalance = balance?.Credit(),
             };
         }
 

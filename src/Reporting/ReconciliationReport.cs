@@ -62,27 +62,27 @@ namespace Reporting
             // Transactions with a blank a() are dropped because they cannot match a balance;
             // grouping and the dictionary use the same case-insensitive comparer as the lookups
             // below.
-            transactionsByKey = LedgerStore.LoadPendingBills(asm).Where(x => !string.IsNullOrWhiteSpace(x.a())).GroupBy(x => x.a(), StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.ToList(), StringComparer.OrdinalIgnoreCase);
+            transactionsByKey = LedgerStore.LoadPendingBills(asm).Where(x => !string.IsNullOrWhiteSpace(x.GetLedgerName())).GroupBy(x => x.GetLedgerName(), StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.ToList(), StringComparer.OrdinalIgnoreCase);
             // Rebuilt from scratch on each Build, so differences from an earlier build do not
             // linger.
             adjustments = new(StringComparer.OrdinalIgnoreCase);
             foreach (AccountBalance balance in balances)
             {
                 double posted = 0;
-                if (transactionsByKey.TryGetValue(balance.a() ?? Resources.Messages.s(), out List<Transaction> entries))
+                if (transactionsByKey.TryGetValue(balance.Name ?? Resources.Messages.s(), out List<Transaction> entries))
                 {
                     foreach (Transaction entry in entries)
                     {
                         // Entries that IsDebit accepts add C(); all others subtract it.
-                        posted += IsDebit(entry) ? entry.C() : -entry.C();
+                        posted += IsDebit(entry) ? entry.GetAmount() : -entry.GetAmount();
                     }
                 }
                 // With d() 100, one accepted entry of 60 and one other entry of 10, posted is 50
                 // and the difference of 50 is stored; a difference within 0.005 of zero counts as
                 // none.
-                double num = balance.d() - posted;
+                double num = balance.DueAmount - posted;
                 if (Math.Abs(num) > 0.005)
-                    adjustments[balance.a() ?? Resources.Messages.s()] = num;
+                    adjustments[balance.Name ?? Resources.Messages.s()] = num;
             }
         }
 
@@ -90,7 +90,7 @@ namespace Reporting
         {
             // This case-insensitive match is the only rule that sets an entry's sign, both in
             // Build and in WriteState.
-            return string.Equals(entry.D(), Resources.Messages.cF(), StringComparison.OrdinalIgnoreCase);
+            return string.Equals(entry.GetSide(), Resources.Messages.cF(), StringComparison.OrdinalIgnoreCase);
         }
 
         protected override void WriteState(Utf8JsonWriter writer)
@@ -102,40 +102,40 @@ namespace Reporting
             foreach (AccountBalance balance in balances)
             {
                 writer.WriteStartObject();
-                writer.WriteString(Resources.Messages.aIp(), balance.a() ?? Resources.Messages.s());
-                writer.WriteString(Resources.Messages.Bqv(), balance.B() ?? Resources.Messages.s());
+                writer.WriteString(Resources.Messages.aIp(), balance.Name ?? Resources.Messages.s());
+                writer.WriteString(Resources.Messages.Bqv(), balance.Group() ?? Resources.Messages.s());
                 // Amounts within 0.005 of zero are written as exactly 0 here and as s() in the
                 // text fields below, so tiny residues never show as values.
-                writer.WriteNumber(Resources.Messages.BlL(), Math.Abs(balance.c()) > 0.005 ? balance.c() : 0);
-                writer.WriteNumber(Resources.Messages.Bll(), Math.Abs(balance.D()) > 0.005 ? balance.D() : 0);
-                writer.WriteString(Resources.Messages.UQ(), Math.Abs(balance.c()) > 0.005 ? FormatAmount(balance.c()) : Resources.Messages.s());
-                writer.WriteString(Resources.Messages.Uq(), Math.Abs(balance.D()) > 0.005 ? FormatAmount(balance.D()) : Resources.Messages.s());
-                writer.WriteString(Resources.Messages.BlX(), balance.b() ?? Resources.Messages.aBO());
-                writer.WriteBoolean(Resources.Messages.BqW(), string.Equals(balance.b(), Resources.Messages.Va(), StringComparison.OrdinalIgnoreCase));
+                writer.WriteNumber(Resources.Messages.BlL(), Math.Abs(balance.Debit()) > 0.005 ? balance.Debit() : 0);
+                writer.WriteNumber(Resources.Messages.Bll(), Math.Abs(balance.Credit()) > 0.005 ? balance.Credit() : 0);
+                writer.WriteString(Resources.Messages.UQ(), Math.Abs(balance.Debit()) > 0.005 ? FormatAmount(balance.Debit()) : Resources.Messages.s());
+                writer.WriteString(Resources.Messages.Uq(), Math.Abs(balance.Credit()) > 0.005 ? FormatAmount(balance.Credit()) : Resources.Messages.s());
+                writer.WriteString(Resources.Messages.BlX(), balance.StockItem() ?? Resources.Messages.aBO());
+                writer.WriteBoolean(Resources.Messages.BqW(), string.Equals(balance.StockItem(), Resources.Messages.Va(), StringComparison.OrdinalIgnoreCase));
                 writer.WriteStartArray(Resources.Messages.qD());
                 // A balance with no transactions still gets an empty array.
-                if (transactionsByKey.TryGetValue(balance.a() ?? Resources.Messages.s(), out List<Transaction> listAjs))
+                if (transactionsByKey.TryGetValue(balance.Name ?? Resources.Messages.s(), out List<Transaction> listAjs))
                 {
                     foreach (Transaction entry in listAjs)
                     {
                         writer.WriteStartObject();
-                        writer.WriteString(Resources.Messages.aIQ(), entry.B() ?? Resources.Messages.s());
-                        writer.WriteString(Resources.Messages.aWX(), FormatDate(entry.b()));
-                        writer.WriteString(Resources.Messages.aJn(), FormatAmount(entry.C()));
+                        writer.WriteString(Resources.Messages.aIQ(), entry.GetBillName() ?? Resources.Messages.s());
+                        writer.WriteString(Resources.Messages.aWX(), FormatDate(entry.Date));
+                        writer.WriteString(Resources.Messages.aJn(), FormatAmount(entry.GetAmount()));
                         writer.WriteString(Resources.Messages.BY(), IsDebit(entry) ? Resources.Messages.nv() : Resources.Messages.nV());
                         writer.WriteEndObject();
                     }
                 }
                 writer.WriteEndArray();
-                bool applied = adjustments.TryGetValue(balance.a() ?? Resources.Messages.s(), out var adjustment);
+                bool applied = adjustments.TryGetValue(balance.Name ?? Resources.Messages.s(), out var adjustment);
                 // The adjustment is written as a magnitude, and the next field carries its side:
                 // nv() when positive, otherwise nV().
                 writer.WriteString(Resources.Messages.Bqw(), applied ? FormatAmount(Math.Abs(adjustment)) : Resources.Messages.s());
                 writer.WriteString(Resources.Messages.BqX(), adjustment > 0 ? Resources.Messages.nv() : Resources.Messages.nV());
 
-                writer.WriteString(Resources.Messages.sg(), FormatAmount(Math.Abs(balance.d())));
+                writer.WriteString(Resources.Messages.sg(), FormatAmount(Math.Abs(balance.DueAmount)));
                 // The balance side has three cases, and an exact zero gets BqY().
-                writer.WriteString(Resources.Messages.Bqx(), balance.d() > 0 ? Resources.Messages.nv() : (balance.d() < 0 ? Resources.Messages.nV() : Resources.Messages.BqY()));
+                writer.WriteString(Resources.Messages.Bqx(), balance.DueAmount > 0 ? Resources.Messages.nv() : (balance.DueAmount < 0 ? Resources.Messages.nV() : Resources.Messages.BqY()));
                 writer.WriteEndObject();
             }
             writer.WriteEndArray();

@@ -506,7 +506,7 @@ public sealed class UsagePanel : BridgeControl
         List<AccountBalance> list = LedgerStore.LoadOpeningBalances(k);
         // Counts opening balances whose b() equals Va, ignoring case; a count above zero raises an
         // alert below.
-        int staleCount = list.Count((AccountBalance x) => string.Equals(x.b(), Resources.Messages.Va(), StringComparison.OrdinalIgnoreCase));
+        int staleCount = list.Count((AccountBalance x) => string.Equals(x.StockItem(), Resources.Messages.Va(), StringComparison.OrdinalIgnoreCase));
         // Distinct voucher names, trimmed and ignoring case; blank names are ignored.
         int distinctNames = LedgerStore.LoadVoucherRecords(k).Where((FileRecord x) => !string.IsNullOrWhiteSpace(x.a())).Select((FileRecord x) => x.a().Trim())
             .Distinct(StringComparer.OrdinalIgnoreCase)
@@ -631,15 +631,15 @@ public sealed class UsagePanel : BridgeControl
         {
             // Each item falls in exactly one bucket, tested in order: pushed, error, IN, then
             // everything else.
-            if (RecordStore.IsPushedValue(item.f()))
+            if (RecordStore.IsPushedValue(item.Status))
             {
                 num4++;
             }
-            else if (RecordStore.IsErrorValue(item.f()))
+            else if (RecordStore.IsErrorValue(item.Status))
             {
                 num3++;
             }
-            else if (IsValue(item.f(), Resources.Messages.IN()))
+            else if (IsValue(item.Status, Resources.Messages.IN()))
             {
                 num2++;
             }

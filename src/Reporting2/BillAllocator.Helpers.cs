@@ -382,7 +382,7 @@ public static partial class BillAllocator
         /// A balance is eligible only with a positive D(), enabled for Source, a non-blank name and
         /// selection under Category and Allowed.
         /// </summary>
-        internal bool IsEligible(AccountBalance balance) => balance.D() > 0 && global::Reconciliation.GstImporter.IsEnabledFor(balance, Source) && !string.IsNullOrWhiteSpace(balance.a()) && global::Reconciliation.VoucherSettings.IsNameSelected(balance.a(), Category, Allowed);
+        internal bool IsEligible(AccountBalance balance) => balance.Credit() > 0 && global::Reconciliation.GstImporter.IsEnabledFor(balance, Source) && !string.IsNullOrWhiteSpace(balance.Name) && global::Reconciliation.VoucherSettings.IsNameSelected(balance.Name, Category, Allowed);
         /// <summary>
         /// Minimum is D() plus Offset, so D() 100 with Offset -5 gives 95; Maximum always starts at
         /// 0.
@@ -390,9 +390,9 @@ public static partial class BillAllocator
         internal RateParameters ToLineItem(AccountBalance balance)
         {
             var parameters = new RateParameters();
-            parameters.Key = balance.a();
-            parameters.Ratio = balance.D();
-            parameters.Minimum = balance.D() + Offset;
+            parameters.Key = balance.Name;
+            parameters.Ratio = balance.Credit();
+            parameters.Minimum = balance.Credit() + Offset;
             parameters.Maximum = 0;
             return parameters;
         }
@@ -559,7 +559,7 @@ public static partial class BillAllocator
     /// The name must match, B() must be non-blank and different from Resources.Messages.BIJ(), and
     /// C() must be strictly greater than BillAllocator.RoundToDefaultDigits().
     /// </summary>
-    private sealed class GroupNameFilter { public string? GroupName; internal bool MatchesGroup(Transaction transaction) => string.Equals(transaction.a(), GroupName, StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(transaction.B()) && !string.Equals(transaction.B(), Resources.Messages.BIJ(), StringComparison.OrdinalIgnoreCase) && transaction.C() > BillAllocator.RoundToDefaultDigits(); }
+    private sealed class GroupNameFilter { public string? GroupName; internal bool MatchesGroup(Transaction transaction) => string.Equals(transaction.GetLedgerName(), GroupName, StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(transaction.GetBillName()) && !string.Equals(transaction.GetBillName(), Resources.Messages.BIJ(), StringComparison.OrdinalIgnoreCase) && transaction.GetAmount() > BillAllocator.RoundToDefaultDigits(); }
     private sealed class SummaryBuilder
     {
         public string? Source, Narration, Party, Place, Reference;
@@ -686,11 +686,11 @@ public static partial class BillAllocator
         internal bool IsZeroOrNegative(double value) => value <= 0d;
 
         internal string SelectBillLabel(Transaction transaction) => transaction.BillName;
-        internal bool IsSettled(Transaction transaction) => transaction.C() <= 0.005;
+        internal bool IsSettled(Transaction transaction) => transaction.GetAmount() <= 0.005;
         internal Transaction CopyBill(Transaction transaction)
         {
             var copy = new Transaction();
-            copy.A(transaction.a()); copy.a(transaction.B()); copy.B(transaction.b()); copy.A(transaction.C()); copy.b(transaction.c()); copy.C(transaction.D());
+            copy.SetLedgerName(transaction.GetLedgerName()); copy.SetBillName(transaction.GetBillName()); copy.SetDate(transaction.Date); copy.SetAmount(transaction.GetAmount()); copy.SetRefType(transaction.RefType); copy.SetSide(transaction.GetSide());
             return copy;
         }
         // The placeholder bill of a new reference takes the voucher number as its name.

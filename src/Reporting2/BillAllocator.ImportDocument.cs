@@ -329,17 +329,17 @@ public static partial class BillAllocator
         remaining = amount;
         // The filter compares B() to party with ==, which is ordinal and case-sensitive, and
         // ToList takes a snapshot before the list is changed.
-        foreach (Transaction bill in bills.Where((Transaction candidate) => candidate.B() == party).ToList())
+        foreach (Transaction bill in bills.Where((Transaction candidate) => candidate.GetBillName() == party).ToList())
         {
             // A bill whose D() matches one message value case-insensitively goes to the adding
             // side; every other bill consumes.
-            side = (string.Equals(bill.D(), Resources.Messages.eO(), StringComparison.OrdinalIgnoreCase) ? Resources.Messages.nv() : Resources.Messages.nV());
+            side = (string.Equals(bill.GetSide(), Resources.Messages.eO(), StringComparison.OrdinalIgnoreCase) ? Resources.Messages.nv() : Resources.Messages.nV());
             if (side == Resources.Messages.nV())
             {
                 // The applied part is capped by what remains: with 100 remaining and bills whose
                 // C() values are 60 and 70, the first takes 60 and leaves 40, and the second takes
                 // 40 and is set to 30.
-                double applied = RoundWithDigits(Math.Min(bill.C(), remaining));
+                double applied = RoundWithDigits(Math.Min(bill.GetAmount(), remaining));
                 // Once remaining is 0.005 or less, later consuming bills produce no entry and are
                 // left unchanged.
                 if (!(applied <= 0.005))
@@ -348,12 +348,12 @@ public static partial class BillAllocator
                     // A is called twice with different argument types: first with the type text,
                     // chosen from B() matching one message value case-insensitively, then with the
                     // amount.
-                    settled.A(string.Equals(bill.B(), Resources.Messages.cf(), StringComparison.OrdinalIgnoreCase) ? Resources.Messages.cf() : Resources.Messages.nW());
-                    settled.a(bill.B());
+                    settled.A(string.Equals(bill.GetBillName(), Resources.Messages.cf(), StringComparison.OrdinalIgnoreCase) ? Resources.Messages.cf() : Resources.Messages.nW());
+                    settled.a(bill.GetBillName());
                     settled.A(applied);
                     settled.B(Resources.Messages.nV());
                     result.Add(settled);
-                    bill.A(RoundWithDigits(bill.C() - applied));
+                    bill.SetAmount(RoundWithDigits(bill.GetAmount() - applied));
                     remaining = RoundWithDigits(remaining - applied);
                 }
 
@@ -363,13 +363,13 @@ public static partial class BillAllocator
             // Bills on the adding side are always taken in full, raise the remaining amount by
             // C(), and are set to zero.
             opened = new BillAllocation();
-            opened.A(string.Equals(bill.B(), Resources.Messages.cf(), StringComparison.OrdinalIgnoreCase) ? Resources.Messages.cf() : Resources.Messages.nW());
-            opened.a(bill.B());
-            opened.A(bill.C());
+            opened.A(string.Equals(bill.GetBillName(), Resources.Messages.cf(), StringComparison.OrdinalIgnoreCase) ? Resources.Messages.cf() : Resources.Messages.nW());
+            opened.a(bill.GetBillName());
+            opened.A(bill.GetAmount());
             opened.B(Resources.Messages.nv());
             result.Add(opened);
-            remaining = RoundWithDigits(remaining + bill.C());
-            bill.A(0.0);
+            remaining = RoundWithDigits(remaining + bill.GetAmount());
+            bill.SetAmount(0.0);
         }
 
         // Removal happens after the loop, on the list the caller passed in, for every bill matched

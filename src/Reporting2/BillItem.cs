@@ -23,31 +23,27 @@ namespace Reporting2
         private string status;
         private string note;
 
-        public void A(int value) => id = value;
-        public string a() => date;
-        public void A(string value) => date = value;
-        public string B() => displayDate;
-        public void a(string value) => displayDate = value;
-        public string b() => first;
-        public void B(string value) => first = value;
-        public string C() => second;
-        public void b(string value) => second = value;
-        public string c() => account;
-        public void C(string value) => account = value;
-        public double D() => amount;
-        public void A(double value) => amount = value;
-        public string d() => third;
-        public void c(string value) => third = value;
+        public void SetId(int value) => id = value;
+        public string Date() => date;
+        public void SetDate(string value) => date = value;
+        public string DisplayDate() => displayDate;
+        public void SetDisplayDate(string value) => displayDate = value;
+        public string CreditName() => first;
+        public void SetCreditName(string value) => first = value;
+        public string VoucherType() => second;
+        public void SetVoucherType(string value) => second = value;
+        public string DebitName() => account;
+        public void SetDebitName(string value) => account = value;
+        public double Amount() => amount;
+        public void SetAmount(double value) => amount = value;
+        public string Narration() => third;
+        public void SetNarration(string value) => third = value;
         public string E() => fourth;
         public void D(string value) => fourth = value;
         public string e() => fifth;
         public void d(string value) => fifth = value;
-        public List<BillAllocation> F() => allocations;
-        public void A(List<BillAllocation> value) => allocations = value;
-        public string f() => status;
-        public void E(string value) => status = value;
-        public string G() => note;
-        public void e(string value) => note = value;
+        public List<BillAllocation> Allocations() => allocations;
+        public void SetAllocations(List<BillAllocation> value) => allocations = value;
 
         public string ItemKey() => status;
         public string Status { get => status; set => status = value; }

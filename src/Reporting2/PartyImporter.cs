@@ -133,15 +133,15 @@ namespace Reporting2
                 command.Parameters.AddWithValue(Messages.bJ(), company);
                 // Null strings are replaced with Messages.s(), so no string column receives a null
                 // parameter.
-                command.Parameters.AddWithValue(Messages.aPo(), data.a() ?? Messages.s());
-                command.Parameters.AddWithValue(Messages.aPP(), data.B() ?? Messages.s());
-                command.Parameters.AddWithValue(Messages.aPp(), data.b() ?? Messages.s());
-                command.Parameters.AddWithValue(Messages.ES(), data.C() ?? Messages.s());
-                command.Parameters.AddWithValue(Messages.aPQ(), data.c());
-                command.Parameters.AddWithValue(Messages.aPq(), data.D());
-                command.Parameters.AddWithValue(Messages.Es(), data.d());
+                command.Parameters.AddWithValue(Messages.aPo(), data.Name ?? Messages.s());
+                command.Parameters.AddWithValue(Messages.aPP(), data.Group() ?? Messages.s());
+                command.Parameters.AddWithValue(Messages.aPp(), data.StockItem() ?? Messages.s());
+                command.Parameters.AddWithValue(Messages.ES(), data.Unit() ?? Messages.s());
+                command.Parameters.AddWithValue(Messages.aPQ(), data.Debit());
+                command.Parameters.AddWithValue(Messages.aPq(), data.Credit());
+                command.Parameters.AddWithValue(Messages.Es(), data.DueAmount);
                 // The boolean is written as 1 or 0 for SQLite's integer storage.
-                command.Parameters.AddWithValue(Messages.aPR(), data.e() ? 1 : 0);
+                command.Parameters.AddWithValue(Messages.aPR(), data.IsInternal() ? 1 : 0);
                 command.ExecuteNonQuery();
             }
 
@@ -150,12 +150,12 @@ namespace Reporting2
             {
                 command.Parameters.Clear();
                 command.Parameters.AddWithValue(Messages.bJ(), company);
-                command.Parameters.AddWithValue(Messages.Cb(), bill.a() ?? Messages.s());
-                command.Parameters.AddWithValue(Messages.aPS(), bill.B() ?? Messages.s());
-                command.Parameters.AddWithValue(Messages.CB(), bill.b() ?? Messages.s());
-                command.Parameters.AddWithValue(Messages.ajy(), bill.C());
-                command.Parameters.AddWithValue(Messages.bK(), bill.c() ?? Messages.s());
-                command.Parameters.AddWithValue(Messages.aPs(), bill.D() ?? Messages.s());
+                command.Parameters.AddWithValue(Messages.Cb(), bill.GetLedgerName() ?? Messages.s());
+                command.Parameters.AddWithValue(Messages.aPS(), bill.GetBillName() ?? Messages.s());
+                command.Parameters.AddWithValue(Messages.CB(), bill.Date ?? Messages.s());
+                command.Parameters.AddWithValue(Messages.ajy(), bill.GetAmount());
+                command.Parameters.AddWithValue(Messages.bK(), bill.RefType ?? Messages.s());
+                command.Parameters.AddWithValue(Messages.aPs(), bill.GetSide() ?? Messages.s());
                 command.ExecuteNonQuery();
             }
 
@@ -347,14 +347,14 @@ namespace Reporting2
                 double debit = amount < 0 ? -amount : 0;
                 double credit = amount > 0 ? amount : 0;
                 var balance = new AccountBalance();
-                balance.A(name);
-                balance.a(group);
-                balance.B(stockitem);
-                balance.b(unit);
-                balance.A(debit);
-                balance.a(credit);
-                balance.B(credit - debit);
-                balance.A(isInternal);
+                balance.SetName(name);
+                balance.SetGroup(group);
+                balance.SetStockItem(stockitem);
+                balance.SetUnit(unit);
+                balance.SetDebit(debit);
+                balance.SetCredit(credit);
+                balance.SetDueAmount(credit - debit);
+                balance.SetInternal(isInternal);
                 balances.Add(balance);
             }
             return balances;
@@ -422,14 +422,14 @@ namespace Reporting2
                     double change = closingAmount - openingAmount;
 
                     var balance = new AccountBalance();
-                    balance.A(name);
-                    balance.a(group);
-                    balance.B(stockitem);
-                    balance.b(unit);
-                    balance.A(openingAmount);
-                    balance.a(closingAmount);
-                    balance.B(change);
-                    balance.A(isInternal);
+                    balance.SetName(name);
+                    balance.SetGroup(group);
+                    balance.SetStockItem(stockitem);
+                    balance.SetUnit(unit);
+                    balance.SetDebit(openingAmount);
+                    balance.SetCredit(closingAmount);
+                    balance.SetDueAmount(change);
+                    balance.SetInternal(isInternal);
                     balances.Add(balance);
                     // All carried fields are cleared, so values from one ledger never leak into
                     // the next.
@@ -444,7 +444,7 @@ namespace Reporting2
         {
             // The set keeps each balance's non-blank a() value and ignores case. Duplicates across
             // the two groups collapse into one entry.
-            var ledgers = new HashSet<string>(balances.Select(balance => balance.a()).Where(s => !string.IsNullOrWhiteSpace(s)), StringComparer.OrdinalIgnoreCase);
+            var ledgers = new HashSet<string>(balances.Select(balance => balance.Name).Where(s => !string.IsNullOrWhiteSpace(s)), StringComparer.OrdinalIgnoreCase);
             // With no ledgers there is nothing to match, so no request is sent.
             if (ledgers.Count == 0) return new List<Transaction>();
             cancellationToken.ThrowIfCancellationRequested();
@@ -560,12 +560,12 @@ namespace Reporting2
                     // absolute value. For example, -75 is stored as 75 with side Messages.eO().
                     var side = amount > 0 ? Messages.cF() : Messages.eO();
                     var bill = new Transaction();
-                    bill.A(ledger);
-                    bill.a(type);
-                    bill.B(reference);
-                    bill.A(Math.Abs(amount));
-                    bill.b(kind);
-                    bill.C(side);
+                    bill.SetLedgerName(ledger);
+                    bill.SetBillName(type);
+                    bill.SetDate(reference);
+                    bill.SetAmount(Math.Abs(amount));
+                    bill.SetRefType(kind);
+                    bill.SetSide(side);
                     bills.Add(bill);
                 }
             }
@@ -605,12 +605,12 @@ namespace Reporting2
                         var kind = type.ToLower() == Messages.apI() ? Messages.cf() : Messages.nW();
                         var side = amount > 0 ? Messages.cF() : Messages.eO();
                         var bill = new Transaction();
-                        bill.A(ledger);
-                        bill.a(type);
-                        bill.B(reference);
-                        bill.A(Math.Abs(amount));
-                        bill.b(kind);
-                        bill.C(side);
+                        bill.SetLedgerName(ledger);
+                        bill.SetBillName(type);
+                        bill.SetDate(reference);
+                        bill.SetAmount(Math.Abs(amount));
+                        bill.SetRefType(kind);
+                        bill.SetSide(side);
                         bills.Add(bill);
                     }
                 }

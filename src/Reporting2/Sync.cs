@@ -128,7 +128,7 @@ namespace Reporting2
             /// OrdinalIgnoreCase treats 'Rent' and 'RENT' as equal. Two nulls are also equal, so a
             /// null a() matches when name is null too.
             /// </summary>
-            internal global::System.Boolean Matches(Transaction transaction) => global::System.String.Equals(transaction.a(), this.name, global::System.StringComparison.OrdinalIgnoreCase);
+            internal global::System.Boolean Matches(Transaction transaction) => global::System.String.Equals(transaction.GetLedgerName(), this.name, global::System.StringComparison.OrdinalIgnoreCase);
         }
 
         private sealed class PageRenderer

@@ -14,19 +14,13 @@ namespace Reporting2
         private string kind;
         private string side;
 
-        public void A(int value) => id = value;
-        public string a() => ledger;
-        public void A(string value) => ledger = value;
-        public string B() => name;
-        public void a(string value) => name = value;
-        public string b() => date;
-        public void B(string value) => date = value;
-        public double C() => amount;
-        public void A(double value) => amount = value;
-        public string c() => kind;
-        public void b(string value) => kind = value;
-        public string D() => side;
-        public void C(string value) => side = value;
+        public void SetId(int value) => id = value;
+        public void SetLedgerName(string value) => ledger = value;
+        public void SetBillName(string value) => name = value;
+        public void SetDate(string value) => date = value;
+        public void SetAmount(double value) => amount = value;
+        public void SetRefType(string value) => kind = value;
+        public void SetSide(string value) => side = value;
 
         public string PartyLedger => ledger;
         public string PartyName => ledger;

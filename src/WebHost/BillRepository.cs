@@ -38,34 +38,34 @@ namespace WebHost
         public static List<BillItem> LoadItems(string company, DateTime from, DateTime to, double limit, List<AccountBalance> balances, List<Transaction> pending, List<string> warnings, DateTime? lastSync)
         {
             DateTime start = lastSync.HasValue && lastSync.Value.Date >= from.Date ? lastSync.Value.Date.AddDays(1) : from.Date;
-            var parties = new HashSet<string>((balances ?? new List<AccountBalance>()).Select(b => b.a()).Where(n => !string.IsNullOrWhiteSpace(n)), StringComparer.OrdinalIgnoreCase);
+            var parties = new HashSet<string>((balances ?? new List<AccountBalance>()).Select(b => b.Name).Where(n => !string.IsNullOrWhiteSpace(n)), StringComparer.OrdinalIgnoreCase);
             string receiptType = VoucherLookup.ReceiptAccountName(company);
             string account = CashAccounts.SelectAccount(company);
             var items = new List<BillItem>();
             foreach (Transaction bill in LedgerStore.ReconcileBills(pending, balances))
             {
-                if (bill.D() != Resources.Messages.eO() || !parties.Contains(bill.a() ?? string.Empty) || bill.C() <= 0) continue;
-                DateTime? date = ColumnFormatter.E(bill.b());
+                if (bill.GetSide() != Resources.Messages.eO() || !parties.Contains(bill.GetLedgerName() ?? string.Empty) || bill.GetAmount() <= 0) continue;
+                DateTime? date = ColumnFormatter.E(bill.Date);
                 if (!date.HasValue)
                 {
-                    warnings?.Add((bill.a() ?? string.Empty) + ": " + (bill.B() ?? string.Empty));
+                    warnings?.Add((bill.GetLedgerName() ?? string.Empty) + ": " + (bill.GetBillName() ?? string.Empty));
                     continue;
                 }
                 if (date.Value < start || date.Value > to.Date) continue;
-                double amount = limit > 0 ? Math.Min(bill.C(), limit) : bill.C();
+                double amount = limit > 0 ? Math.Min(bill.GetAmount(), limit) : bill.GetAmount();
                 var item = new BillItem();
-                item.A(ColumnFormatter.A(date.Value));
-                item.a(date.Value.ToString(Resources.Messages.BB(), CultureInfo.InvariantCulture));
-                item.B(bill.a());
-                item.b(receiptType);
-                item.C(account);
-                item.A(amount);
-                item.c(bill.B());
+                item.SetDate(ColumnFormatter.A(date.Value));
+                item.SetDisplayDate(date.Value.ToString(Resources.Messages.BB(), CultureInfo.InvariantCulture));
+                item.SetCreditName(bill.GetLedgerName());
+                item.SetVoucherType(receiptType);
+                item.SetDebitName(account);
+                item.SetAmount(amount);
+                item.SetNarration(bill.GetBillName());
                 var allocation = new BillAllocation();
                 allocation.A(Resources.Messages.nW());
-                allocation.a(bill.B());
+                allocation.a(bill.GetBillName());
                 allocation.A(amount);
-                item.A(new List<BillAllocation> { allocation });
+                item.SetAllocations(new List<BillAllocation> { allocation });
                 RecordStore.ApplyStatus(item, RecordStore.MatchStatus.Pending);
                 items.Add(item);
             }
@@ -83,7 +83,7 @@ namespace WebHost
             var outcome = new BillOutcome();
             outcome.hau(DateTime.Now);
             outcome.hau(company);
-            List<BillItem> toPost = (items ?? new List<BillItem>()).Where(i => !RecordStore.IsPushedValue(i.f())).ToList();
+            List<BillItem> toPost = (items ?? new List<BillItem>()).Where(i => !RecordStore.IsPushedValue(i.Status)).ToList();
             outcome.d(toPost.Count);
             for (int index = 0; index < toPost.Count; index++)
             {
@@ -93,12 +93,12 @@ namespace WebHost
                     break;
                 }
                 BillItem item = toPost[index];
-                progress?.Report(new TaskModels.ProgressReport { Current = index + 1, Total = toPost.Count, Message = item.b() });
+                progress?.Report(new TaskModels.ProgressReport { Current = index + 1, Total = toPost.Count, Message = item.CreditName() });
                 outcome.hau(outcome.B() + 1);
                 try
                 {
-                    DateTime date = ColumnFormatter.E(item.a()) ?? DateTime.Today;
-                    string xml = BillStatementBuilder.BuildVoucherXml(item.C(), date, string.Empty, item.c(), item.b(), item.D(), item.d() ?? string.Empty, new List<BillAllocation>(), item.F() ?? new List<BillAllocation>());
+                    DateTime date = ColumnFormatter.E(item.Date()) ?? DateTime.Today;
+                    string xml = BillStatementBuilder.BuildVoucherXml(item.VoucherType(), date, string.Empty, item.DebitName(), item.CreditName(), item.Amount(), item.Narration() ?? string.Empty, new List<BillAllocation>(), item.Allocations() ?? new List<BillAllocation>());
                     (int created, int altered, int errors, int exceptions) = ColumnFormatter.e(PageFetcher.GetPage(ColumnFormatter.B(company, xml)));
                     outcome.a(outcome.b() + created);
                     outcome.B(outcome.C() + altered);
@@ -106,7 +106,7 @@ namespace WebHost
                     outcome.C(outcome.D() + exceptions);
                     bool posted = created + altered > 0 && errors == 0;
                     RecordStore.ApplyStatus(item, posted ? RecordStore.MatchStatus.Pushed : RecordStore.MatchStatus.Processed);
-                    if (!posted) outcome.G().Add(item.b());
+                    if (!posted) outcome.G().Add(item.CreditName());
                 }
                 catch (PageFetcher.RetryExhaustedException)
                 {
@@ -118,7 +118,7 @@ namespace WebHost
                     PageFetcher.LogError("Posting a receipt item failed", ex);
                     RecordStore.ApplyStatus(item, RecordStore.MatchStatus.Processed);
                     outcome.b(outcome.c() + 1);
-                    outcome.f().Add(item.b() + ": " + ex.Message);
+                    outcome.f().Add(item.CreditName() + ": " + ex.Message);
                 }
                 outcome.D(index + 1);
             }

@@ -61,11 +61,11 @@ namespace Tests.WebView
         private static Transaction Bill(string party, string name, double amount)
         {
             var bill = new Transaction();
-            bill.A(party);
-            bill.a(name);
-            bill.A(amount);
-            bill.b("Agst Ref");
-            bill.C("Dr");
+            bill.SetLedgerName(party);
+            bill.SetBillName(name);
+            bill.SetAmount(amount);
+            bill.SetRefType("Agst Ref");
+            bill.SetSide("Dr");
             return bill;
         }
 

@@ -22,10 +22,10 @@ namespace Tests.WebView
         private static Transaction Bill(string party, string name, string date, double amount)
         {
             var bill = new Transaction();
-            bill.A(party);
-            bill.a(name);
-            bill.B(date);
-            bill.A(amount);
+            bill.SetLedgerName(party);
+            bill.SetBillName(name);
+            bill.SetDate(date);
+            bill.SetAmount(amount);
             return bill;
         }
 

@@ -1009,18 +1009,18 @@ namespace App.Billing
             // Bills are filtered to this party ignoring case, bills whose B() is blank are
             // dropped, and the rest are sorted by b().
             var pending = (LedgerStore.LoadPendingBills(company) ?? new List<Transaction>())
-                .Where(b => string.Equals(b.a(), party, StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(b.B()))
-                .OrderBy(b => b.b() ?? Messages.s());
+                .Where(b => string.Equals(b.GetLedgerName(), party, StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(b.GetBillName()))
+                .OrderBy(b => b.Date ?? Messages.s());
             foreach (Transaction bill in pending)
             {
                 // D() matching one of two values picks one of two side labels; anything else gets
                 // Messages.s().
-                string side = string.Equals(bill.D(), Messages.eO(), StringComparison.OrdinalIgnoreCase) ? Messages.nV()
-                    : string.Equals(bill.D(), Messages.cF(), StringComparison.OrdinalIgnoreCase) ? Messages.nv()
+                string side = string.Equals(bill.GetSide(), Messages.eO(), StringComparison.OrdinalIgnoreCase) ? Messages.nV()
+                    : string.Equals(bill.GetSide(), Messages.cF(), StringComparison.OrdinalIgnoreCase) ? Messages.nv()
                     : Messages.s();
                 // The amount is made positive and rounded to two places, so -1234.567 becomes
                 // 1234.57.
-                bills.Add(new JsonArray(bill.B().Trim(), bill.b() ?? Messages.s(), Math.Round(Math.Abs(bill.C()), 2), side));
+                bills.Add(new JsonArray(bill.GetBillName().Trim(), bill.Date ?? Messages.s(), Math.Round(Math.Abs(bill.GetAmount()), 2), side));
             }
             return bills;
         }

@@ -152,7 +152,7 @@ public sealed class PaymentTermsPanel : BridgeControl
             // Names are trimmed here so that later case-insensitive comparisons with trimmed,
             // typed names match.
             debtorOutstandings = VoucherSettings.GetSortedVouchers(company)
-                .Select(balance => (balance.a().Trim(), balance.D()))
+                .Select(balance => (balance.Name.Trim(), balance.Credit()))
                 .ToList();
         }
         catch
