@@ -454,14 +454,14 @@ namespace Reconciliation
             while (r.Read())
             {
                 var record = new FileRecord();
-                record.A(r.GetString(0));
-                record.a(r.IsDBNull(1) ? Messages.s() : r.GetString(1));
-                record.B(r.IsDBNull(2) ? Messages.s() : r.GetString(2));
-                record.b(r.IsDBNull(3) ? Messages.s() : r.GetString(3));
-                record.C(r.IsDBNull(4) ? Messages.s() : r.GetString(4));
-                record.c(r.IsDBNull(5) ? Messages.s() : r.GetString(5));
-                record.D(r.IsDBNull(6) ? Messages.s() : r.GetString(6));
-                record.d(r.IsDBNull(7) ? Messages.s() : r.GetString(7));
+                record.Name = r.GetString(0);
+                record.Parent = r.IsDBNull(1) ? Messages.s() : r.GetString(1);
+                record.Alias = r.IsDBNull(2) ? Messages.s() : r.GetString(2);
+                record.BaseUnitSymbol = r.IsDBNull(3) ? Messages.s() : r.GetString(3);
+                record.GstApplicable = r.IsDBNull(4) ? Messages.s() : r.GetString(4);
+                record.GstTaxability = r.IsDBNull(5) ? Messages.s() : r.GetString(5);
+                record.HsnCode = r.IsDBNull(6) ? Messages.s() : r.GetString(6);
+                record.CategoryName = r.IsDBNull(7) ? Messages.s() : r.GetString(7);
                 result.Add(record);
             }
             return result;
@@ -485,28 +485,28 @@ namespace Reconciliation
             while (r.Read())
             {
                 var record = new FileRecord();
-                record.A(Convert.ToInt32(r[Messages.bn()]));
-                record.A(r[Messages.bp()]?.ToString());
-                record.a(r[Messages.CS()]?.ToString());
-                record.B(r[Messages.Cs()]?.ToString());
-                record.b(r[Messages.CT()]?.ToString());
-                record.C(r[Messages.bP()]?.ToString());
-                record.c(r[Messages.Ct()]?.ToString());
-                record.D(r[Messages.CU()]?.ToString());
-                record.A(!(r[Messages.Cu()] is DBNull) ? Convert.ToInt32(r[Messages.Cu()]) : (int?)null);
-                record.A(Convert.ToDouble(r[Messages.CV()]));
-                record.a(Convert.ToDouble(r[Messages.Cv()]));
-                record.B(Convert.ToDouble(r[Messages.CW()]));
-                record.d(r[Messages.Cw()]?.ToString());
-                record.A(!(r[Messages.CX()] is DBNull) ? Convert.ToInt32(r[Messages.CX()]) != 0 : (bool?)null);
-                record.b(Convert.ToDouble(r[Messages.Cx()]));
-                record.C(Convert.ToDouble(r[Messages.CY()]));
-                record.E(r[Messages.bv()]?.ToString());
-                record.e(r[Messages.bW()]?.ToString());
+                record.SetId(Convert.ToInt32(r[Messages.bn()]));
+                record.Name = r[Messages.bp()]?.ToString();
+                record.Parent = r[Messages.CS()]?.ToString();
+                record.Alias = r[Messages.Cs()]?.ToString();
+                record.BaseUnitSymbol = r[Messages.CT()]?.ToString();
+                record.GstApplicable = r[Messages.bP()]?.ToString();
+                record.GstTaxability = r[Messages.Ct()]?.ToString();
+                record.HsnCode = r[Messages.CU()]?.ToString();
+                record.ReorderLevel = !(r[Messages.Cu()] is DBNull) ? Convert.ToInt32(r[Messages.Cu()]) : (int?)null;
+                record.ClosingQuantity = Convert.ToDouble(r[Messages.CV()]);
+                record.ClosingRate = Convert.ToDouble(r[Messages.Cv()]);
+                record.ClosingValue = Convert.ToDouble(r[Messages.CW()]);
+                record.CategoryName = r[Messages.Cw()]?.ToString();
+                record.DiscardMaintainInventory = !(r[Messages.CX()] is DBNull) ? Convert.ToInt32(r[Messages.CX()]) != 0 : (bool?)null;
+                record.FeePercent = Convert.ToDouble(r[Messages.Cx()]);
+                record.FeeFixed = Convert.ToDouble(r[Messages.CY()]);
+                record.InventoryValuesAffected = r[Messages.bv()]?.ToString();
+                record.IsBatchWiseOn = r[Messages.bW()]?.ToString();
                 // Both timestamps go through TryParseStoredDate, so text that is not in one of its
                 // three formats becomes null.
-                record.A(TryParseStoredDate(r[Messages.bX()]?.ToString(), out var first) ? first : (DateTime?)null);
-                record.a(TryParseStoredDate(r[Messages.Cy()]?.ToString(), out var second) ? second : (DateTime?)null);
+                record.BatchDate = TryParseStoredDate(r[Messages.bX()]?.ToString(), out var first) ? first : (DateTime?)null;
+                record.SetSyncedAt(TryParseStoredDate(r[Messages.Cy()]?.ToString(), out var second) ? second : (DateTime?)null);
                 result.Add(record);
             }
             return result;

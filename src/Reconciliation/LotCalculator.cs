@@ -38,7 +38,7 @@ namespace Reconciliation
             double taxRate = 0;
 
             // 找出所有該產品的批次
-            var matching = records.Where(record => record.a() == productKey).ToList();
+            var matching = records.Where(record => record.Name == productKey).ToList();
 
             // The key match uses string ==, so it is ordinal and case-sensitive. With no match,
             // the whole request is unallocated and Total stays 0.
@@ -53,25 +53,25 @@ namespace Reconciliation
             // time.
             foreach (var record in matching)
             {
-                if (string.IsNullOrEmpty(record.i()))
+                if (string.IsNullOrEmpty(record.IsBatchWiseOn))
                 {
-                    market = record.I() ?? Resources.Messages.Wp();
-                    account = record.d() ?? Resources.Messages.s();
+                    market = record.InventoryValuesAffected ?? Resources.Messages.Wp();
+                    account = record.HsnCode ?? Resources.Messages.s();
                     rateText = Resources.Messages.aHM();
-                    total += record.e();
+                    total += record.ClosingQuantity;
                 }
-                else if (record.e() > 0)
+                else if (record.ClosingQuantity > 0)
                 {
-                    var unitPrice = record.F();
+                    var unitPrice = record.ClosingRate;
                     lots.Add(new LotEntry
                     {
-                        date = record.J() ?? DateTime.MinValue,
-                        lotId = record.i(),
-                        quantity = record.e(),
+                        date = record.BatchDate ?? DateTime.MinValue,
+                        lotId = record.IsBatchWiseOn,
+                        quantity = record.ClosingQuantity,
                         price = unitPrice,
-                        quantityText = record.e().ToString()
+                        quantityText = record.ClosingQuantity.ToString()
                     });
-                    total += record.e();
+                    total += record.ClosingQuantity;
                 }
             }
 

@@ -44,47 +44,47 @@ public static class OrderAllocator
 
         foreach (var record in records)
         {
-            if (string.IsNullOrWhiteSpace(record.a()))
+            if (string.IsNullOrWhiteSpace(record.Name))
                 continue;
-            if (!groups.TryGetValue(record.a(), out var group))
+            if (!groups.TryGetValue(record.Name, out var group))
             {
                 group = new AllocationGroup();
-                groups[record.a()] = group;
+                groups[record.Name] = group;
             }
 
             // A settings record. A later one for the same key overwrites the earlier one, but a
             // blank label, category or code keeps the earlier value, while Active, Terms, Notes
             // and Balance are always replaced.
-            if (string.IsNullOrWhiteSpace(record.i()))
+            if (string.IsNullOrWhiteSpace(record.IsBatchWiseOn))
             {
-                if (!string.IsNullOrWhiteSpace(record.c()))
-                    group.Label(record.c());
-                if (!string.IsNullOrWhiteSpace(record.d()))
-                    group.Category(record.d());
-                if (!string.IsNullOrWhiteSpace(record.G()))
-                    group.Code(record.G());
-                group.Active(record.g());
-                group.Terms(new FeeSchedule(record.H(), record.h()));
-                group.Notes(record.b() ?? Resources.Messages.s());
-                group.Balance(record.e());
+                if (!string.IsNullOrWhiteSpace(record.GstApplicable))
+                    group.Label(record.GstApplicable);
+                if (!string.IsNullOrWhiteSpace(record.HsnCode))
+                    group.Category(record.HsnCode);
+                if (!string.IsNullOrWhiteSpace(record.CategoryName))
+                    group.Code(record.CategoryName);
+                group.Active(record.DiscardMaintainInventory);
+                group.Terms(new FeeSchedule(record.FeePercent, record.FeeFixed));
+                group.Notes(record.Alias ?? Resources.Messages.s());
+                group.Balance(record.ClosingQuantity);
                 continue;
             }
 
             // Non-positive quantities are skipped, so the e() > 0 test below always holds.
-            if (record.e() <= 0)
+            if (record.ClosingQuantity <= 0)
                 continue;
 
             double unitFee;
             // The unit fee is |f()| / e() rounded to 2 places. For example, f() = -25 and e() = 4
             // give 6.25.
-            if (record.e() > 0 && Math.Abs(record.f()) > 0)
-                unitFee = Math.Round(Math.Abs(record.f()) / record.e(), 2);
+            if (record.ClosingQuantity > 0 && Math.Abs(record.ClosingValue) > 0)
+                unitFee = Math.Round(Math.Abs(record.ClosingValue) / record.ClosingQuantity, 2);
             else
-                unitFee = useRates ? VoucherRateService.ParseRate(record.i()) : 0;
+                unitFee = useRates ? VoucherRateService.ParseRate(record.IsBatchWiseOn) : 0;
 
             var line = new AllocationLine();
             line.Item(record);
-            line.Remaining(record.e());
+            line.Remaining(record.ClosingQuantity);
             line.Fee(unitFee);
             group.Entries().Add(line);
         }
@@ -95,10 +95,10 @@ public static class OrderAllocator
         foreach (var group in groups.Values)
             group.Entries().Sort(static (left, right) =>
             {
-                var leftDate = left.Item().J() ?? new DateTime(1900, 1, 1);
-                var rightDate = right.Item().J() ?? new DateTime(1900, 1, 1);
+                var leftDate = left.Item().BatchDate ?? new DateTime(1900, 1, 1);
+                var rightDate = right.Item().BatchDate ?? new DateTime(1900, 1, 1);
                 var order = leftDate.CompareTo(rightDate);
-                return order == 0 ? string.Compare(left.Item().i(), right.Item().i(), StringComparison.Ordinal) : order;
+                return order == 0 ? string.Compare(left.Item().IsBatchWiseOn, right.Item().IsBatchWiseOn, StringComparison.Ordinal) : order;
             });
 
         // When any bill carries a memo, bills are regrouped by the first-seen order of D(),
@@ -145,13 +145,13 @@ public static class OrderAllocator
                     break;
                 if (line.Remaining() <= 0.0001)
                     continue;
-                if (memo != null && !string.Equals(line.Item().I()?.Trim(), memo, StringComparison.OrdinalIgnoreCase))
+                if (memo != null && !string.Equals(line.Item().InventoryValuesAffected?.Trim(), memo, StringComparison.OrdinalIgnoreCase))
                     continue;
 
                 // For example, a line with 3 left and a bill needing 5 gives 3 here, and the
                 // remaining 2 moves on to the next line.
                 var quantity = Math.Min(line.Remaining(), remaining);
-                var rate = useRates ? VoucherRateService.ParseRate(line.Item().i()) : 0;
+                var rate = useRates ? VoucherRateService.ParseRate(line.Item().IsBatchWiseOn) : 0;
                 double price;
                 // Price priority: the bill's fixed E() when f() is set, then the rate parsed from
                 // the line's i(), then the line's unit fee, else 0.
@@ -210,9 +210,9 @@ public static class OrderAllocator
                 entry.SetPartyCode(bill.PartyCode());
                 entry.d(bill.K());
                 entry.Group = !string.IsNullOrWhiteSpace(group.Category()) ? group.Category() : bill.Group;
-                entry.SetRateText(line.Item().i());
-                entry.ItemDate = line.Item().J();
-                entry.Narration = line.Item().I();
+                entry.SetRateText(line.Item().IsBatchWiseOn);
+                entry.ItemDate = line.Item().BatchDate;
+                entry.Narration = line.Item().InventoryValuesAffected;
                 entry.Memo = memo;
                 entry.SetGroupKey(bill.GroupKey());
                 entry.LineValue = bill.LineValue > 0 ? bill.LineValue : bill.EntryValue;

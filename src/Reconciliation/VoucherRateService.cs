@@ -117,12 +117,12 @@ namespace Reconciliation
                 {
                     // A record counts toward neither tally if its record.i() text is blank, its
                     // record.F() is not positive, or ParseRate returns 0 for it.
-                    if (!string.IsNullOrWhiteSpace(record.i()) && !(record.F() <= 0d))
+                    if (!string.IsNullOrWhiteSpace(record.IsBatchWiseOn) && !(record.ClosingRate <= 0d))
                     {
-                        double rate = ParseRate(record.i());
+                        double rate = ParseRate(record.IsBatchWiseOn);
                         if (!(rate <= 0d))
                         {
-                            double ratio = rate / record.F();
+                            double ratio = rate / record.ClosingRate;
                             // A rate of 9 against a record.F() of 10 gives 0.9 and matches; 14
                             // against 10 gives 1.4 and counts as other.
                             if (ratio >= 0.7 && ratio <= 1.3)

@@ -508,7 +508,7 @@ public sealed class UsagePanel : BridgeControl
         // alert below.
         int staleCount = list.Count((AccountBalance x) => string.Equals(x.StockItem(), Resources.Messages.Va(), StringComparison.OrdinalIgnoreCase));
         // Distinct voucher names, trimmed and ignoring case; blank names are ignored.
-        int distinctNames = LedgerStore.LoadVoucherRecords(k).Where((FileRecord x) => !string.IsNullOrWhiteSpace(x.a())).Select((FileRecord x) => x.a().Trim())
+        int distinctNames = LedgerStore.LoadVoucherRecords(k).Where((FileRecord x) => !string.IsNullOrWhiteSpace(x.Name)).Select((FileRecord x) => x.Name.Trim())
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .Count();
         DateTime? lastSeen = PartyImporter.ReadFetchedAt(k);

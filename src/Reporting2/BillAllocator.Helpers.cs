@@ -124,7 +124,7 @@ public static partial class BillAllocator
     private sealed class PartyNameFilter
     {
         public string? PartyName;
-        internal bool MatchesParty(FileRecord record) => string.Equals(record.a(), PartyName, StringComparison.OrdinalIgnoreCase);
+        internal bool MatchesParty(FileRecord record) => string.Equals(record.Name, PartyName, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
@@ -336,14 +336,14 @@ public static partial class BillAllocator
         /// Null values on either side are replaced by Resources.Messages.s() before the
         /// case-insensitive comparison.
         /// </summary>
-        internal bool MatchesVoucher(FileRecord record) => string.Equals(record.a(), LedgerName, StringComparison.OrdinalIgnoreCase) && string.Equals(record.i() ?? Resources.Messages.s(), Voucher.RateText() ?? Resources.Messages.s(), StringComparison.OrdinalIgnoreCase);
-        internal bool MatchesName(FileRecord record) => string.Equals(record.a(), LedgerName, StringComparison.OrdinalIgnoreCase);
+        internal bool MatchesVoucher(FileRecord record) => string.Equals(record.Name, LedgerName, StringComparison.OrdinalIgnoreCase) && string.Equals(record.IsBatchWiseOn ?? Resources.Messages.s(), Voucher.RateText() ?? Resources.Messages.s(), StringComparison.OrdinalIgnoreCase);
+        internal bool MatchesName(FileRecord record) => string.Equals(record.Name, LedgerName, StringComparison.OrdinalIgnoreCase);
     }
     /// <summary>
     /// The record name is trimmed, with null replaced by the fallback, and compared with
     /// TrimmedName ignoring case.
     /// </summary>
-    private sealed class TrimmedNameMatcher { public string TrimmedName; internal bool MatchesTrimmedName(FileRecord record) => string.Equals((record.a() ?? Resources.Messages.s()).Trim(), TrimmedName, StringComparison.OrdinalIgnoreCase); }
+    private sealed class TrimmedNameMatcher { public string TrimmedName; internal bool MatchesTrimmedName(FileRecord record) => string.Equals((record.Name ?? Resources.Messages.s()).Trim(), TrimmedName, StringComparison.OrdinalIgnoreCase); }
     private sealed class RateHolder { public global::Reconciliation.RateCalculator.GstRateTable Rates; }
     /// <summary>
     /// True when the table returns an empty ledger name for this name at Rate.
@@ -355,9 +355,9 @@ public static partial class BillAllocator
         /// <summary>
         /// Also requires the record's i() to be null or empty.
         /// </summary>
-        internal bool MatchesOpenEntry(FileRecord record) => string.Equals((record.a() ?? Resources.Messages.s()).Trim(), Name, StringComparison.OrdinalIgnoreCase) && string.IsNullOrEmpty(record.i());
-        internal bool MatchesName(FileRecord record) => string.Equals((record.a() ?? Resources.Messages.s()).Trim(), Name, StringComparison.OrdinalIgnoreCase);
-        internal global::Reconciliation.LedgerFlags Evaluate(DateTime date, ref PageInfo info) => info.formatter.ffx(date, Name, Entry?.G(), Entry?.g(), Calendar, Group, Entry?.b());
+        internal bool MatchesOpenEntry(FileRecord record) => string.Equals((record.Name ?? Resources.Messages.s()).Trim(), Name, StringComparison.OrdinalIgnoreCase) && string.IsNullOrEmpty(record.IsBatchWiseOn);
+        internal bool MatchesName(FileRecord record) => string.Equals((record.Name ?? Resources.Messages.s()).Trim(), Name, StringComparison.OrdinalIgnoreCase);
+        internal global::Reconciliation.LedgerFlags Evaluate(DateTime date, ref PageInfo info) => info.formatter.ffx(date, Name, Entry?.CategoryName, Entry?.DiscardMaintainInventory, Calendar, Group, Entry?.Alias);
         /// <summary>
         /// Tries info.date first and then each date in info.dates in order. The name is added
         /// once, to the first date whose flags are accepted, and that date's list is created if
@@ -372,7 +372,7 @@ public static partial class BillAllocator
     private sealed class LedgerNameMatcher
     {
         public string? Key;
-        internal bool MatchesKey(FileRecord record) => string.Equals((record.a() ?? Resources.Messages.s()).Trim(), Key, StringComparison.OrdinalIgnoreCase);
+        internal bool MatchesKey(FileRecord record) => string.Equals((record.Name ?? Resources.Messages.s()).Trim(), Key, StringComparison.OrdinalIgnoreCase);
     }
     private sealed class CandidateFactory
     {

@@ -406,12 +406,12 @@ public static partial class BillAllocator
     /// </summary>
     private static double ParseRate(FileRecord record)
     {
-        if (string.IsNullOrWhiteSpace(record.G()))
+        if (string.IsNullOrWhiteSpace(record.CategoryName))
         {
             return 0.0;
         }
         double result;
-        if (!double.TryParse(record.G().Replace(Resources.Messages.wQ(), Resources.Messages.s()).Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out result))
+        if (!double.TryParse(record.CategoryName.Replace(Resources.Messages.wQ(), Resources.Messages.s()).Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out result))
         {
             return 0.0;
         }

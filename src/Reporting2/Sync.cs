@@ -233,7 +233,7 @@ namespace Reporting2
             /// compare. name is used as given, so a name with leading or trailing whitespace never
             /// matches.
             /// </summary>
-            internal global::System.Boolean Matches(FileRecord record) => global::System.String.Equals((record.a() ?? Messages.s()).Trim(), this.name, global::System.StringComparison.OrdinalIgnoreCase);
+            internal global::System.Boolean Matches(FileRecord record) => global::System.String.Equals((record.Name ?? Messages.s()).Trim(), this.name, global::System.StringComparison.OrdinalIgnoreCase);
         }
 
         private struct PageSnapshot

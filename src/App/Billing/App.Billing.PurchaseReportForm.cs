@@ -341,8 +341,8 @@ namespace App.Billing
                 // sorted by item name.
                 result.Purchases = DistinctByItem((LedgerStore.LoadVoucherRecords(company) ?? new List<FileRecord>())
                     .Concat(LedgerStore.LoadGroupRecords(company) ?? new List<FileRecord>())
-                    .Where(r => !string.IsNullOrWhiteSpace(r.a()))
-                    .Select(r => new PurchaseRow(r.a().Trim(), (r.d() ?? Messages.s()).Trim(), Messages.s(), (r.D() ?? Messages.s()).Trim(), (r.G() ?? Messages.s()).Trim())));
+                    .Where(r => !string.IsNullOrWhiteSpace(r.Name))
+                    .Select(r => new PurchaseRow(r.Name.Trim(), (r.HsnCode ?? Messages.s()).Trim(), Messages.s(), (r.GstTaxability ?? Messages.s()).Trim(), (r.CategoryName ?? Messages.s()).Trim())));
                 result.ItemNames = (LedgerStore.LoadSecondaryNames(company) ?? new List<string>()).OrderBy(n => n, StringComparer.OrdinalIgnoreCase).ToList();
                 result.Parties = LedgerStore.LoadReferenceNames(company) ?? new List<string>();
                 // Each voucher type is looked up separately; a failure for one is logged and

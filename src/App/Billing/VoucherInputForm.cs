@@ -699,7 +699,7 @@ public sealed class VoucherInputForm : BridgeControl
                     // Item1 holds the distinct non-blank i() values of the item's records. Item2
                     // holds the group names from GetBatchTotals, the same names ApplyNote accepts
                     // in cell 13.
-                    choices[name] = (FindRecords(name).Where(r => !string.IsNullOrWhiteSpace(r.i())).Select(r => r.i()).Distinct().ToList(),
+                    choices[name] = (FindRecords(name).Where(r => !string.IsNullOrWhiteSpace(r.IsBatchWiseOn)).Select(r => r.IsBatchWiseOn).Distinct().ToList(),
                         GetBatchTotals(name).Select(g => g.Item1).ToList());
                 }
                 itemCount++;
@@ -1040,7 +1040,7 @@ public sealed class VoucherInputForm : BridgeControl
         UpdatePeriodLabel();
         // The item catalog is every non-blank a() and B() of the records, deduplicated and sorted
         // case-insensitively, so it offers both spellings that FindRecords matches.
-        itemNames = records.SelectMany(r => new[] { r.a(), r.B() })
+        itemNames = records.SelectMany(r => new[] { r.Name, r.Parent })
             .Where(n => !string.IsNullOrWhiteSpace(n))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .OrderBy(n => n, StringComparer.OrdinalIgnoreCase)
@@ -1632,13 +1632,13 @@ public sealed class VoucherInputForm : BridgeControl
         List<FileRecord> list = FindRecords(item);
         // Prefers a record with blank i(), otherwise the first record. The flag falls back to the
         // first record that has one. Cell 11 changes only when the resolved rate is non-blank.
-        FileRecord record = list.FirstOrDefault(r => string.IsNullOrWhiteSpace(r.i())) ?? list.FirstOrDefault();
+        FileRecord record = list.FirstOrDefault(r => string.IsNullOrWhiteSpace(r.IsBatchWiseOn)) ?? list.FirstOrDefault();
         if (record == null)
         {
             return;
         }
-        bool? flag = record.g() ?? list.Select(r => r.g()).FirstOrDefault(v => v.HasValue);
-        string value = ResolveTaxRate(record.G() ?? Messages.s(), flag, match, record.b());
+        bool? flag = record.DiscardMaintainInventory ?? list.Select(r => r.DiscardMaintainInventory).FirstOrDefault(v => v.HasValue);
+        string value = ResolveTaxRate(record.CategoryName ?? Messages.s(), flag, match, record.Alias);
         if (!string.IsNullOrWhiteSpace(value))
         {
             SetCell(row, 11, value);
@@ -1712,34 +1712,34 @@ public sealed class VoucherInputForm : BridgeControl
         SetExtra(row, 0, null);
         // The record with blank i() is treated as the item's main entry. The rest are ordered by
         // J(), with a missing J() sorting first, then by i().
-        FileRecord main = list.FirstOrDefault(r => string.IsNullOrWhiteSpace(r.i()));
-        List<FileRecord> batches = list.Where(r => !string.IsNullOrWhiteSpace(r.i()))
-            .OrderBy(r => r.J() ?? DateTime.MinValue)
-            .ThenBy(r => r.i())
+        FileRecord main = list.FirstOrDefault(r => string.IsNullOrWhiteSpace(r.IsBatchWiseOn));
+        List<FileRecord> batches = list.Where(r => !string.IsNullOrWhiteSpace(r.IsBatchWiseOn))
+            .OrderBy(r => r.BatchDate ?? DateTime.MinValue)
+            .ThenBy(r => r.IsBatchWiseOn)
             .ToList();
         // Replaces the typed name with the main record's a() spelling when the two differ only as
         // a case-insensitive match or when the text matched through B().
-        if (main != null && !string.Equals(item, main.a(), StringComparison.OrdinalIgnoreCase))
+        if (main != null && !string.Equals(item, main.Name, StringComparison.OrdinalIgnoreCase))
         {
-            SetCell(row, 0, main.a());
+            SetCell(row, 0, main.Name);
         }
         // Stock falls back from the main record's e(), to the sum over the other records, to the
         // largest e() of all. Main 0 with others at 4 and 6 gives 10.
-        double stock = main?.e() ?? 0.0;
+        double stock = main?.ClosingQuantity ?? 0.0;
         if (stock <= 0.0)
         {
-            stock = batches.Sum(r => r.e());
+            stock = batches.Sum(r => r.ClosingQuantity);
         }
         if (stock <= 0.0 && list.Count > 0)
         {
-            stock = list.Max(r => r.e());
+            stock = list.Max(r => r.ClosingQuantity);
         }
         if (stock > 0.0)
         {
             SetCell(row, 1, FormatQuantity(item, stock));
         }
-        string tax = main?.G() ?? batches.FirstOrDefault(r => !string.IsNullOrWhiteSpace(r.G()))?.G() ?? Messages.s();
-        string category = new[] { main?.c() }.Concat(batches.Select(r => r.c())).FirstOrDefault(v => !string.IsNullOrWhiteSpace(v)) ?? Messages.s();
+        string tax = main?.CategoryName ?? batches.FirstOrDefault(r => !string.IsNullOrWhiteSpace(r.CategoryName))?.CategoryName ?? Messages.s();
+        string category = new[] { main?.GstApplicable }.Concat(batches.Select(r => r.GstApplicable)).FirstOrDefault(v => !string.IsNullOrWhiteSpace(v)) ?? Messages.s();
         // Messages.wQ() is stripped before parsing, and the parsed rate is forced to 0 when
         // engine.a() holds. That zero routes the K.A lookup to the secondary company.
         double taxValue = ParseNumber((tax ?? Messages.s()).Replace(Messages.wQ(), Messages.s()));
@@ -1749,7 +1749,7 @@ public sealed class VoucherInputForm : BridgeControl
         }
         // A positive tax rate selects the primary company for the ledger lookup; zero selects the
         // secondary company.
-        var ledgerMatch = ItemLedgers.Find(taxValue > 0.0 ? primaryCompany : secondaryCompany, main?.a() ?? item, category, null);
+        var ledgerMatch = ItemLedgers.Find(taxValue > 0.0 ? primaryCompany : secondaryCompany, main?.Name ?? item, category, null);
         string ledger = ledgerMatch.Ledger();
         if (ledger.Length > 0)
         {
@@ -1762,13 +1762,13 @@ public sealed class VoucherInputForm : BridgeControl
             SetExtra(row, 6, Messages.BTL());
             SetInfo(row, 6, Messages.BdP());
         }
-        string unit = main?.d() ?? batches.FirstOrDefault(r => !string.IsNullOrWhiteSpace(r.d()))?.d() ?? Messages.s();
+        string unit = main?.HsnCode ?? batches.FirstOrDefault(r => !string.IsNullOrWhiteSpace(r.HsnCode))?.HsnCode ?? Messages.s();
         if (!string.IsNullOrWhiteSpace(unit))
         {
             SetCell(row, 7, unit);
         }
-        bool? flag = main?.g() ?? batches.Select(r => r.g()).FirstOrDefault(v => v.HasValue);
-        string bank = main?.b() ?? batches.FirstOrDefault()?.b();
+        bool? flag = main?.DiscardMaintainInventory ?? batches.Select(r => r.DiscardMaintainInventory).FirstOrDefault(v => v.HasValue);
+        string bank = main?.Alias ?? batches.FirstOrDefault()?.Alias;
         // The tax is resolved again with the ledger chosen above, and that result drives the
         // default markup.
         tax = ResolveTaxRate(tax, flag, ledger, bank);
@@ -1781,7 +1781,7 @@ public sealed class VoucherInputForm : BridgeControl
         // rate. The line is locked only when such a markup was found.
         if (!IsPriceLocked(row))
         {
-            double? locked = FindLockedMarkup(main?.a() ?? item);
+            double? locked = FindLockedMarkup(main?.Name ?? item);
             SetCell(row, 8, FormatPercent(locked ?? DefaultMarkup(taxValue / 100.0)));
             SetPriceLocked(row, locked.HasValue);
         }
@@ -1789,7 +1789,7 @@ public sealed class VoucherInputForm : BridgeControl
         // recalculates the price. Otherwise the price is computed without a batch.
         if (batches.Count == 1)
         {
-            SetCell(row, 2, batches[0].i());
+            SetCell(row, 2, batches[0].IsBatchWiseOn);
             ApplyBatch(row);
         }
         else
@@ -1798,7 +1798,7 @@ public sealed class VoucherInputForm : BridgeControl
         }
         // A discounted price on another line of the same item overrides the computed price, and
         // the markup is then derived from it.
-        double? price = FindDiscountedPrice(main?.a() ?? item);
+        double? price = FindDiscountedPrice(main?.Name ?? item);
         if (price.HasValue)
         {
             SetCell(row, 5, price.Value.ToString(Messages.bD()));
@@ -1824,7 +1824,7 @@ public sealed class VoucherInputForm : BridgeControl
             RecalculatePrice(row);
             return;
         }
-        FileRecord record = FindRecords(item).FirstOrDefault(r => string.Equals(r.i(), code, StringComparison.OrdinalIgnoreCase));
+        FileRecord record = FindRecords(item).FirstOrDefault(r => string.Equals(r.IsBatchWiseOn, code, StringComparison.OrdinalIgnoreCase));
         if (record == null)
         {
             SetCell(row, 12, Messages.BTl());
@@ -1839,17 +1839,17 @@ public sealed class VoucherInputForm : BridgeControl
             SetCell(row, 12, Messages.s());
             SetDetail(row, 12, null);
         }
-        if (record.e() > 0.0)
+        if (record.ClosingQuantity > 0.0)
         {
-            SetCell(row, 3, DateFormatter.a(record.e(), record.E()));
+            SetCell(row, 3, DateFormatter.a(record.ClosingQuantity, record.ReorderLevel));
         }
-        if (record.J().HasValue)
+        if (record.BatchDate.HasValue)
         {
-            SetCell(row, 9, record.J().Value.ToString(Messages.BB()));
+            SetCell(row, 9, record.BatchDate.Value.ToString(Messages.BB()));
         }
-        if (string.IsNullOrWhiteSpace(GetCell(row, 11)) && !string.IsNullOrWhiteSpace(record.G()))
+        if (string.IsNullOrWhiteSpace(GetCell(row, 11)) && !string.IsNullOrWhiteSpace(record.CategoryName))
         {
-            SetCell(row, 11, ResolveTaxRate(record.G(), record.g(), GetCell(row, 6).Trim(), record.b()));
+            SetCell(row, 11, ResolveTaxRate(record.CategoryName, record.DiscardMaintainInventory, GetCell(row, 6).Trim(), record.Alias));
         }
         RecalculatePrice(row);
     }
@@ -1862,9 +1862,9 @@ public sealed class VoucherInputForm : BridgeControl
     private List<(string, double)> GetBatchTotals(string item)
     {
         return FindRecords(item)
-            .Where(r => !HasNoCode(r) && r.e() > 0.0 && !string.IsNullOrWhiteSpace(r.I()))
-            .GroupBy(r => r.I().Trim(), StringComparer.OrdinalIgnoreCase)
-            .Select(g => (g.First().I().Trim(), DateFormatter.A(g.Sum(r => r.e()))))
+            .Where(r => !HasNoCode(r) && r.ClosingQuantity > 0.0 && !string.IsNullOrWhiteSpace(r.InventoryValuesAffected))
+            .GroupBy(r => r.InventoryValuesAffected.Trim(), StringComparer.OrdinalIgnoreCase)
+            .Select(g => (g.First().InventoryValuesAffected.Trim(), DateFormatter.A(g.Sum(r => r.ClosingQuantity))))
             .OrderBy(g => g.Item1, StringComparer.OrdinalIgnoreCase)
             .ToList();
     }
@@ -2155,10 +2155,10 @@ public sealed class VoucherInputForm : BridgeControl
         double cost = GetRate(code);
         if (cost <= 0.0)
         {
-            FileRecord record = FindRecords(item).FirstOrDefault(r => string.IsNullOrWhiteSpace(code) || string.Equals(r.i(), code, StringComparison.OrdinalIgnoreCase));
-            if (record != null && record.F() > 0.0)
+            FileRecord record = FindRecords(item).FirstOrDefault(r => string.IsNullOrWhiteSpace(code) || string.Equals(r.IsBatchWiseOn, code, StringComparison.OrdinalIgnoreCase));
+            if (record != null && record.ClosingRate > 0.0)
             {
-                cost = record.F();
+                cost = record.ClosingRate;
             }
         }
         return cost;
@@ -3011,7 +3011,7 @@ public sealed class VoucherInputForm : BridgeControl
                 // A remembered batch is restored only when it differs from the auto-selected one
                 // and exactly one record has that code.
                 if (batch.Length > 0 && !string.Equals(GetCell(i, 2).Trim(), batch, StringComparison.OrdinalIgnoreCase)
-                    && FindRecords(GetCell(i, 0)).Count(r => string.Equals((r.i() ?? Messages.s()).Trim(), batch, StringComparison.OrdinalIgnoreCase)) == 1)
+                    && FindRecords(GetCell(i, 0)).Count(r => string.Equals((r.IsBatchWiseOn ?? Messages.s()).Trim(), batch, StringComparison.OrdinalIgnoreCase)) == 1)
                 {
                     SetCell(i, 2, batch);
                     ApplyBatch(i);
@@ -3340,16 +3340,16 @@ public sealed class VoucherInputForm : BridgeControl
         List<ReportRow> list = new List<ReportRow>();
         List<FileRecord> list2 = FindRecords(item);
         FileRecord main = list2.FirstOrDefault(HasNoCode);
-        List<FileRecord> batches = list2.Where(r => !HasNoCode(r) && r.e() > 0.0)
-            .Where(r => owner == null || string.Equals(r.I()?.Trim(), owner, StringComparison.OrdinalIgnoreCase))
-            .OrderBy(r => r.J() ?? new DateTime(1900, 1, 1))
-            .ThenBy(r => r.i(), StringComparer.Ordinal)
+        List<FileRecord> batches = list2.Where(r => !HasNoCode(r) && r.ClosingQuantity > 0.0)
+            .Where(r => owner == null || string.Equals(r.InventoryValuesAffected?.Trim(), owner, StringComparison.OrdinalIgnoreCase))
+            .OrderBy(r => r.BatchDate ?? new DateTime(1900, 1, 1))
+            .ThenBy(r => r.IsBatchWiseOn, StringComparer.Ordinal)
             .ToList();
         string ownerSuffix = (owner != null) ? (Messages.qj() + owner) : Messages.s();
-        string name = main?.a() ?? list2.FirstOrDefault()?.a() ?? item;
-        string unit = main?.d() ?? batches.FirstOrDefault(r => !string.IsNullOrWhiteSpace(r.d()))?.d() ?? Messages.s();
-        string tax = main?.G() ?? batches.FirstOrDefault(r => !string.IsNullOrWhiteSpace(r.G()))?.G() ?? Messages.aHM();
-        string category = list2.Select(r => r.c()).FirstOrDefault(v => !string.IsNullOrWhiteSpace(v)) ?? Messages.s();
+        string name = main?.Name ?? list2.FirstOrDefault()?.Name ?? item;
+        string unit = main?.HsnCode ?? batches.FirstOrDefault(r => !string.IsNullOrWhiteSpace(r.HsnCode))?.HsnCode ?? Messages.s();
+        string tax = main?.CategoryName ?? batches.FirstOrDefault(r => !string.IsNullOrWhiteSpace(r.CategoryName))?.CategoryName ?? Messages.aHM();
+        string category = list2.Select(r => r.GstApplicable).FirstOrDefault(v => !string.IsNullOrWhiteSpace(v)) ?? Messages.s();
         string ledgerName;
         if (string.IsNullOrWhiteSpace(ledger))
         {
@@ -3365,12 +3365,12 @@ public sealed class VoucherInputForm : BridgeControl
             ledgerName = ledger.Trim();
         }
         ValueFormatter engine = ValueFormatter.ffx(SqliteStore.GetValue(Messages.J()) ?? Messages.s());
-        bool? flag = main?.g() ?? batches.Select(r => r.g()).FirstOrDefault(v => v.HasValue);
-        string bank = main?.b() ?? batches.FirstOrDefault()?.b();
+        bool? flag = main?.DiscardMaintainInventory ?? batches.Select(r => r.DiscardMaintainInventory).FirstOrDefault(v => v.HasValue);
+        string bank = main?.Alias ?? batches.FirstOrDefault()?.Alias;
         tax = ResolveTaxRate(tax, flag, ledgerName, bank);
-        double stock = main?.e() ?? batches.Sum(r => r.e());
+        double stock = main?.ClosingQuantity ?? batches.Sum(r => r.ClosingQuantity);
         double remaining = quantity;
-        int? decimals = list2.Select(r => r.E()).FirstOrDefault(v => v.HasValue);
+        int? decimals = list2.Select(r => r.ReorderLevel).FirstOrDefault(v => v.HasValue);
         for (int i = 0; i < batches.Count && remaining > 0.0001; i++)
         {
             FileRecord batch = batches[i];
@@ -3381,9 +3381,9 @@ public sealed class VoucherInputForm : BridgeControl
             {
                 continue;
             }
-            double rate = engine.ffx(batch.G(), batch.g() ?? flag, ledgerName, batch.b() ?? bank) / 100.0;
-            double batchRate = GetRate(batch.i());
-            double cost = (batchRate > 0.0) ? batchRate : batch.F();
+            double rate = engine.ffx(batch.CategoryName, batch.DiscardMaintainInventory ?? flag, ledgerName, batch.Alias ?? bank) / 100.0;
+            double batchRate = GetRate(batch.IsBatchWiseOn);
+            double cost = (batchRate > 0.0) ? batchRate : batch.ClosingRate;
             double markupValue = markup ?? DefaultMarkup(rate);
             double gross = cost * (1.0 + markupValue / 100.0);
             double net = (rate == 0.0) ? OrderAllocator.RoundToTick(gross) : Math.Round(OrderAllocator.RoundToTick(gross * (1.0 + rate)) / (1.0 + rate), 2);
@@ -3399,21 +3399,21 @@ public sealed class VoucherInputForm : BridgeControl
             {
                 Account = name,
                 Total = (stock > 0.0) ? DateFormatter.a(stock, decimals) : Messages.s(),
-                Code = batch.i(),
-                Description = (batch.e() > 0.0) ? (DateFormatter.a(batch.e(), decimals) + Messages.t() + unit).Trim() : Messages.s(),
+                Code = batch.IsBatchWiseOn,
+                Description = (batch.ClosingQuantity > 0.0) ? (DateFormatter.a(batch.ClosingQuantity, decimals) + Messages.t() + unit).Trim() : Messages.s(),
                 Paid = DateFormatter.a(take, decimals),
                 Amount = (net > 0.0) ? net.ToString(Messages.bD()) : Messages.s(),
                 Category = ledgerName,
                 Bank = unit,
                 DiscountRate = markupText,
-                Date = batch.J()?.ToString(Messages.BB()) ?? Messages.s(),
+                Date = batch.BatchDate?.ToString(Messages.BB()) ?? Messages.s(),
                 Remaining = (list.Count == 0) ? DateFormatter.a(quantity, decimals) : Messages.s(),
                 Rate = tax,
                 Flag = Messages.s(),
                 Kind = Messages.ar(),
                 AppliedAmount = take,
                 Owner = owner ?? Messages.s(),
-                Reference = batch.I() ?? Messages.s()
+                Reference = batch.InventoryValuesAffected ?? Messages.s()
             });
             // Records how much was taken from this record, so later allocations in the same run
             // see less remaining.
@@ -3460,7 +3460,7 @@ public sealed class VoucherInputForm : BridgeControl
 
         double RemainingOf(FileRecord record)
         {
-            return DateFormatter.A(record.e() - (used.TryGetValue(record, out var done) ? done : 0.0));
+            return DateFormatter.A(record.ClosingQuantity - (used.TryGetValue(record, out var done) ? done : 0.0));
         }
     }
 
@@ -3474,12 +3474,12 @@ public sealed class VoucherInputForm : BridgeControl
         {
             return new List<FileRecord>();
         }
-        return records.Where(r => string.Equals(r.a(), name, StringComparison.OrdinalIgnoreCase) || string.Equals(r.B(), name, StringComparison.OrdinalIgnoreCase)).ToList();
+        return records.Where(r => string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase) || string.Equals(r.Parent, name, StringComparison.OrdinalIgnoreCase)).ToList();
     }
 
     private int? GetItemDecimals(string item)
     {
-        return FindRecords(item).Select(r => r.E()).FirstOrDefault(v => v.HasValue);
+        return FindRecords(item).Select(r => r.ReorderLevel).FirstOrDefault(v => v.HasValue);
     }
 
     private string FormatQuantity(string item, double quantity)
@@ -3525,12 +3525,12 @@ public sealed class VoucherInputForm : BridgeControl
     /// </summary>
     private string ResolveItemName(string name)
     {
-        return FindRecords(name).Select(r => r.a()).FirstOrDefault(n => !string.IsNullOrWhiteSpace(n)) ?? name;
+        return FindRecords(name).Select(r => r.Name).FirstOrDefault(n => !string.IsNullOrWhiteSpace(n)) ?? name;
     }
 
     private static bool HasNoCode(FileRecord record)
     {
-        return string.IsNullOrWhiteSpace(record?.i());
+        return string.IsNullOrWhiteSpace(record?.IsBatchWiseOn);
     }
 
     /// <summary>
