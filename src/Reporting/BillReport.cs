@@ -458,11 +458,11 @@ foreach (BillItem item in list)
 {
 item.Status = strict ? Messages.gu() : Messages.Bw();
 }
-string text3 = SqliteStore.GetValue(Messages.J());
+string storedKey = SqliteStore.GetValue(Messages.J());
 // Without a stored path the changes stay in memory only, but the view is still refreshed.
-if (!string.IsNullOrWhiteSpace(text3))
+if (!string.IsNullOrWhiteSpace(storedKey))
 {
-SaveBills(text3);
+SaveBills(storedKey);
 }
 Refresh();
 }

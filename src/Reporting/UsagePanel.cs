@@ -434,8 +434,8 @@ public sealed class UsagePanel : BridgeControl
             .ToList();
         // Split by sign, so zero amounts fall into neither list. Example: amounts -100.5, 40 and 0
         // give BXf 100.5, BXG 40 and both counts 1.
-        List<ReportService2.ReportLine> list2 = list.Where((ReportService2.ReportLine c) => c.Amount < 0.0).ToList();
-        List<ReportService2.ReportLine> list3 = list.Where((ReportService2.ReportLine c) => c.Amount > 0.0).ToList();
+        List<ReportService2.ReportLine> negativeLines = list.Where((ReportService2.ReportLine c) => c.Amount < 0.0).ToList();
+        List<ReportService2.ReportLine> positiveLines = list.Where((ReportService2.ReportLine c) => c.Amount > 0.0).ToList();
         return JsonRoot(delegate(Utf8JsonWriter d)
         {
             d.WriteString(Resources.Messages.Oc(), Resources.Messages.dK());
@@ -447,10 +447,10 @@ public sealed class UsagePanel : BridgeControl
             // results carry just status, message and time.
             if (l.Status == Resources.Messages.azp())
             {
-                d.WriteNumber(Resources.Messages.BXf(), Math.Round(list2.Sum((ReportService2.ReportLine c) => 0.0 - c.Amount), 2));
-                d.WriteNumber(Resources.Messages.BXG(), Math.Round(list3.Sum((ReportService2.ReportLine c) => c.Amount), 2));
-                d.WriteNumber(Resources.Messages.BXg(), list2.Count);
-                d.WriteNumber(Resources.Messages.BXH(), list3.Count);
+                d.WriteNumber(Resources.Messages.BXf(), Math.Round(negativeLines.Sum((ReportService2.ReportLine c) => 0.0 - c.Amount), 2));
+                d.WriteNumber(Resources.Messages.BXG(), Math.Round(positiveLines.Sum((ReportService2.ReportLine c) => c.Amount), 2));
+                d.WriteNumber(Resources.Messages.BXg(), negativeLines.Count);
+                d.WriteNumber(Resources.Messages.BXH(), positiveLines.Count);
                 d.WriteStartArray(Resources.Messages.BXh());
                 // Assets, liabilities and equity lines are sorted ascending by raw amount, then
                 // written with the sign flipped and rounded to two places.
@@ -591,16 +591,16 @@ public sealed class UsagePanel : BridgeControl
         int num5 = 0;
         foreach (var item in list)
         {
-            bool flag = item.All((Bill x) => RecordStore.IsPushedValue(x.StatusText()));
-            bool flag2 = item.Any((Bill x) => RecordStore.IsPushedValue(x.StatusText()));
+            bool allPushed = item.All((Bill x) => RecordStore.IsPushedValue(x.StatusText()));
+            bool anyPushed = item.Any((Bill x) => RecordStore.IsPushedValue(x.StatusText()));
             // Bucket order: all pushed goes to rS; some pushed or any error goes to BOM; any IN
             // goes to BM; any aHj goes to BOl; anything else goes to azp. Example: three bills
             // with two pushed count once in BOM.
-            if (flag)
+            if (allPushed)
             {
                 num5++;
             }
-            else if (flag2 || item.Any((Bill x) => RecordStore.IsErrorValue(x.StatusText())))
+            else if (anyPushed || item.Any((Bill x) => RecordStore.IsErrorValue(x.StatusText())))
             {
                 num4++;
             }

@@ -1142,9 +1142,9 @@ namespace Reporting2
         /// </summary>
         private static string BuildVoucherRequest(string company, DateTime from, DateTime to)
         {
-            var text = from.ToString(Resources.Messages.BB(), CultureInfo.InvariantCulture);
-            var text2 = to.ToString(Resources.Messages.BB(), CultureInfo.InvariantCulture);
-            return Resources.Messages.ayn() + ColumnFormatter.C(company) + Resources.Messages.JC() + text + Resources.Messages.Jc() + text2 + Resources.Messages.ayO() + text + Resources.Messages.JF() + text2 + Resources.Messages.Jf();
+            var fromText = from.ToString(Resources.Messages.BB(), CultureInfo.InvariantCulture);
+            var toText = to.ToString(Resources.Messages.BB(), CultureInfo.InvariantCulture);
+            return Resources.Messages.ayn() + ColumnFormatter.C(company) + Resources.Messages.JC() + fromText + Resources.Messages.Jc() + toText + Resources.Messages.ayO() + fromText + Resources.Messages.JF() + toText + Resources.Messages.Jf();
         }
 
         /// <summary>

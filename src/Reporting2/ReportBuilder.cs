@@ -243,9 +243,9 @@ public static class ReportBuilder
 			// Each bill's status is saved before all are reset to Pending, and the saved values
 			// are handed to the voucher allocator.
 			Dictionary<Bill, string> previousStatus = allocated.ToDictionary((Bill bill) => bill, (Bill bill) => bill.StatusText());
-			foreach (Bill item2 in allocated)
+			foreach (Bill bill in allocated)
 			{
-				RecordStore.ApplyStatus(item2, RecordStore.MatchStatus.Pending);
+				RecordStore.ApplyStatus(bill, RecordStore.MatchStatus.Pending);
 			}
 			// Keys are saved both before and after allocation, so the store holds the pending
 			// state during the run and the results afterwards.
@@ -294,9 +294,9 @@ public static class ReportBuilder
 			{
 				items = BillRepository.LoadItems(company, profile.StartDate(), profile.EndDate(), profile.FirstRate(), balances, pending, itemWarnings, lastSync);
 			}
-			foreach (string item3 in itemWarnings)
+			foreach (string warning in itemWarnings)
 			{
-				result.Warnings.Add(Resources.Messages.ItemWarningPrefix() + item3);
+				result.Warnings.Add(Resources.Messages.ItemWarningPrefix() + warning);
 			}
 			// Set from the loaded item count, which is 0 when loading was skipped.
 			result.DuplicateCount = items.Count;
@@ -305,9 +305,9 @@ public static class ReportBuilder
 			// Uses the same pattern as stage 3: item keys are saved before the Pending reset and
 			// handed to the item allocator.
 			Dictionary<BillItem, string> itemKeys = items.ToDictionary((BillItem item) => item, (BillItem item) => item.ItemKey());
-			foreach (BillItem item4 in items)
+			foreach (BillItem item in items)
 			{
-				RecordStore.ApplyStatus(item4, RecordStore.MatchStatus.Pending);
+				RecordStore.ApplyStatus(item, RecordStore.MatchStatus.Pending);
 			}
 			LedgerStore.SaveBillItems(company, items);
 			result.SecondPeriod = BillRepository.AllocateItems(company, items, ForwardProgress(6, Resources.Messages.StepAllocateItems()), cancellation, itemKeys);

@@ -257,14 +257,14 @@ public static class StockImporter
 				// Fetched only when at least one item needs multi-record history, which saves a
 				// server round trip in the common case.
 				XmlDocument godownXmlDocument = LoadXmlDocument(BuildGodownRequest(companyName), "Stock.DebugMessage057".GetLocalization());
-				foreach (XmlElement item2 in ColumnFormatter.Elements(godownXmlDocument, "Stock.DebugMessage116".GetLocalization()))
+				foreach (XmlElement godownElement in ColumnFormatter.Elements(godownXmlDocument, "Stock.DebugMessage116".GetLocalization()))
 				{
-					string text2 = ColumnFormatter.ChildText(item2);
-					if (text2.Length > 0)
+					string godownName = ColumnFormatter.ChildText(godownElement);
+					if (godownName.Length > 0)
 					{
 						// Replaces entries for every named element in this report, including
 						// entries already set from the single-record path above.
-						dictionary[text2] = HistoryReader.ParseRecords(item2);
+						dictionary[godownName] = HistoryReader.ParseRecords(godownElement);
 					}
 				}
 			}
@@ -355,34 +355,34 @@ public static class StockImporter
 			value.Add(item);
 		}
 		List<FileRecord> list = new List<FileRecord>();
-		foreach (XmlElement item2 in ColumnFormatter.Elements(stockDoc, "Stock.DebugMessage116".GetLocalization()))
+		foreach (XmlElement stockElement in ColumnFormatter.Elements(stockDoc, "Stock.DebugMessage116".GetLocalization()))
 		{
-			string text = NormalizeStockValueType(ColumnFormatter.ChildText(item2, "Stock.DebugMessage073".GetLocalization()));
+			string closingQuantityText = NormalizeStockValueType(ColumnFormatter.ChildText(stockElement, "Stock.DebugMessage073".GetLocalization()));
 			// Only elements with a nonzero parsed value are kept; zero, blank and unparseable
 			// values drop the item and all its batch rows.
-			if (!IsTrackedStockValueType(text))
+			if (!IsTrackedStockValueType(closingQuantityText))
 			{
 				continue;
 			}
-			string text2 = ColumnFormatter.ChildText(item2);
-			string text3 = ColumnFormatter.ChildText(item2, "Stock.DebugMessage017".GetLocalization());
-			string text4 = ColumnFormatter.ChildText(item2, "Stock.DebugMessage021".GetLocalization());
-			FeeSchedule feeSchedule = FeeSchedule.Create(ColumnFormatter.ChildText(item2, "Stock.DebugMessage045".GetLocalization()), ColumnFormatter.ChildText(item2, "Stock.DebugMessage046".GetLocalization()), ColumnFormatter.ChildText(item2, "Stock.DebugMessage047".GetLocalization()));
+			string stockName = ColumnFormatter.ChildText(stockElement);
+			string categoryText = ColumnFormatter.ChildText(stockElement, "Stock.DebugMessage017".GetLocalization());
+			string hsnCode = ColumnFormatter.ChildText(stockElement, "Stock.DebugMessage021".GetLocalization());
+			FeeSchedule feeSchedule = FeeSchedule.Create(ColumnFormatter.ChildText(stockElement, "Stock.DebugMessage045".GetLocalization()), ColumnFormatter.ChildText(stockElement, "Stock.DebugMessage046".GetLocalization()), ColumnFormatter.ChildText(stockElement, "Stock.DebugMessage047".GetLocalization()));
 			FileRecord stockItem = new FileRecord
 			{
-				Name = text2,
-				Parent = ColumnFormatter.ChildText(item2, "Stock.DebugMessage016".GetLocalization()),
-				Alias = ColumnFormatter.ChildText(item2, "Stock.DebugMessage015".GetLocalization()),
-				BaseUnitSymbol = ColumnFormatter.ChildText(item2, "Stock.DebugMessage025".GetLocalization()),
-				GstApplicable = ColumnFormatter.ChildText(item2, "Stock.DebugMessage019".GetLocalization()),
-				GstTaxability = ColumnFormatter.ChildText(item2, "Stock.DebugMessage020".GetLocalization()),
-				HsnCode = text4,
-				ReorderLevel = (reorderLevelByStockName.TryGetValue(text2, out var value2) ? new int?(value2) : null),
-				ClosingQuantity = ParseQuantity(text),
-				ClosingRate = ParseQuantity(ColumnFormatter.ChildText(item2, "Stock.DebugMessage074".GetLocalization())),
-				ClosingValue = ParseQuantity(ColumnFormatter.ChildText(item2, "Stock.DebugMessage075".GetLocalization())),
-				CategoryName = (string.IsNullOrWhiteSpace(text3) ? "Stock.DebugMessage018".GetLocalization() : text3.Replace("Stock.DebugMessage002".GetLocalization(), "Stock.DebugMessage030".GetLocalization()).Replace("Stock.DebugMessage014".GetLocalization(), "Stock.DebugMessage030".GetLocalization()).Trim()),
-				DiscardMaintainInventory = ParseBooleanLoose(ColumnFormatter.ChildText(item2, "Stock.DebugMessage076".GetLocalization())),
+				Name = stockName,
+				Parent = ColumnFormatter.ChildText(stockElement, "Stock.DebugMessage016".GetLocalization()),
+				Alias = ColumnFormatter.ChildText(stockElement, "Stock.DebugMessage015".GetLocalization()),
+				BaseUnitSymbol = ColumnFormatter.ChildText(stockElement, "Stock.DebugMessage025".GetLocalization()),
+				GstApplicable = ColumnFormatter.ChildText(stockElement, "Stock.DebugMessage019".GetLocalization()),
+				GstTaxability = ColumnFormatter.ChildText(stockElement, "Stock.DebugMessage020".GetLocalization()),
+				HsnCode = hsnCode,
+				ReorderLevel = (reorderLevelByStockName.TryGetValue(stockName, out var reorderLevel) ? new int?(reorderLevel) : null),
+				ClosingQuantity = ParseQuantity(closingQuantityText),
+				ClosingRate = ParseQuantity(ColumnFormatter.ChildText(stockElement, "Stock.DebugMessage074".GetLocalization())),
+				ClosingValue = ParseQuantity(ColumnFormatter.ChildText(stockElement, "Stock.DebugMessage075".GetLocalization())),
+				CategoryName = (string.IsNullOrWhiteSpace(categoryText) ? "Stock.DebugMessage018".GetLocalization() : categoryText.Replace("Stock.DebugMessage002".GetLocalization(), "Stock.DebugMessage030".GetLocalization()).Replace("Stock.DebugMessage014".GetLocalization(), "Stock.DebugMessage030".GetLocalization()).Trim()),
+				DiscardMaintainInventory = ParseBooleanLoose(ColumnFormatter.ChildText(stockElement, "Stock.DebugMessage076".GetLocalization())),
 				FeePercent = feeSchedule.Percent,
 				FeeFixed = feeSchedule.Fixed,
 				InventoryValuesAffected = "Stock.DebugMessage030".GetLocalization(),
@@ -390,18 +390,18 @@ public static class StockImporter
 			};
 			list.Add(stockItem);
 			// Items with no matching query rows produce only their single item row.
-			if (!dictionary.TryGetValue(text2, out var value3))
+			if (!dictionary.TryGetValue(stockName, out var batchElements))
 			{
 				continue;
 			}
-			foreach (XmlElement item3 in value3)
+			foreach (XmlElement batchElement in batchElements)
 			{
-				string text5 = NormalizeStockValueType(ColumnFormatter.ChildText(item3, "Stock.DebugMessage073".GetLocalization()));
+				string text5 = NormalizeStockValueType(ColumnFormatter.ChildText(batchElement, "Stock.DebugMessage073".GetLocalization()));
 				if (IsTrackedStockValueType(text5))
 				{
 					list.Add(new FileRecord
 					{
-						Name = text2,
+						Name = stockName,
 						Parent = stockItem.Parent,
 						Alias = stockItem.Alias,
 						BaseUnitSymbol = stockItem.BaseUnitSymbol,
@@ -410,15 +410,15 @@ public static class StockImporter
 						HsnCode = stockItem.HsnCode,
 						ReorderLevel = stockItem.ReorderLevel,
 						ClosingQuantity = ParseQuantity(text5),
-						ClosingRate = ParseQuantity(ColumnFormatter.ChildText(item3, "Stock.DebugMessage074".GetLocalization())),
-						ClosingValue = ParseQuantity(ColumnFormatter.ChildText(item3, "Stock.DebugMessage075".GetLocalization())),
+						ClosingRate = ParseQuantity(ColumnFormatter.ChildText(batchElement, "Stock.DebugMessage074".GetLocalization())),
+						ClosingValue = ParseQuantity(ColumnFormatter.ChildText(batchElement, "Stock.DebugMessage075".GetLocalization())),
 						CategoryName = stockItem.CategoryName,
 						DiscardMaintainInventory = stockItem.DiscardMaintainInventory,
 						FeePercent = stockItem.FeePercent,
 						FeeFixed = stockItem.FeeFixed,
-						InventoryValuesAffected = item3.GetAttribute("Stock.DebugMessage086".GetLocalization()).Trim(),
-						IsBatchWiseOn = ColumnFormatter.ChildText(item3, "Stock.DebugMessage127".GetLocalization()),
-						BatchDate = TryParseTallyDate(ColumnFormatter.ChildText(item3, "Stock.DebugMessage128".GetLocalization()))
+						InventoryValuesAffected = batchElement.GetAttribute("Stock.DebugMessage086".GetLocalization()).Trim(),
+						IsBatchWiseOn = ColumnFormatter.ChildText(batchElement, "Stock.DebugMessage127".GetLocalization()),
+						BatchDate = TryParseTallyDate(ColumnFormatter.ChildText(batchElement, "Stock.DebugMessage128".GetLocalization()))
 					});
 				}
 			}
