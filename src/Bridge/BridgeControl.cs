@@ -31,7 +31,7 @@ namespace Bridge
     /// Subclasses supply page state (WriteState), handle ordinary page messages (OnMessage) and
     /// rebuild their data (Build); the base class keeps all host, job and dialog bookkeeping.
     /// </summary>
-    public abstract class BridgeControl : UserControl, IWebPanel, M
+    public abstract class BridgeControl : UserControl, IWebPanel, IRefreshableView
     {
         /// <summary>
         /// Null when the host could not be created; every method that posts checks this first and
@@ -623,8 +623,8 @@ namespace Bridge
             Refresh();
         }
 
-        // The main window refreshes its views through M.
-        void M.A() => Tick();
+        // The main window refreshes its views through IRefreshableView.
+        void IRefreshableView.RefreshView() => Tick();
 
         /// <summary>
         /// Hides Control.Refresh, so calls made through this type run OnRefresh and queue a host

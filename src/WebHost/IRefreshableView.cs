@@ -4,7 +4,7 @@
  */
 namespace WebHost;
 
-public interface M
+public interface IRefreshableView
 {
-    void A();
+    void RefreshView();
 }

@@ -1461,7 +1461,7 @@ public class MainForm : Form
             try
             {
                 if (control is VoucherInputForm vouchers) vouchers.SwitchVoucher();
-                else if (control is M m) m.A();
+                else if (control is IRefreshableView view) view.RefreshView();
             }
             catch (Exception ex)
             {
@@ -1487,7 +1487,7 @@ public class MainForm : Form
                     if (includeVouchers) vouchers.HasPending();
                     continue;
                 }
-                if (control is M m) m.A();
+                if (control is IRefreshableView view) view.RefreshView();
             }
             catch (Exception ex)
             {
