@@ -305,11 +305,11 @@ if (!(await ApplyClassesAsync(path, new string[] { Messages.BW() })) || !(await 
 {
 return;
 }
-ProfileDetails profile = ItemLookup.A(path);
+ProfileDetails profile = ItemLookup.LoadProfile(path);
 System.DateTime? folder = BillRepository.A(path);
 // When this returns text, the user is asked, and any reply except ar stops the fetch. Accepting
 // clears the date so the repository call receives null.
-string text = BillRepository.A(folder, profile.d());
+string text = BillRepository.A(folder, profile.EndDate());
 if (text != null)
 {
 string text2 = await PromptAsync(Messages.BkF(), text, Messages.Bkf(), null, Messages.BkG(), true);
@@ -320,7 +320,7 @@ return;
 folder = null;
 }
 System.Collections.Generic.List<string> warnings = new System.Collections.Generic.List<string>();
-System.Collections.Generic.List<BillItem> list = BillRepository.A(path, profile.D(), profile.d(), profile.F(), profile.I(), profile.i(), warnings, folder);
+System.Collections.Generic.List<BillItem> list = BillRepository.A(path, profile.StartDate(), profile.EndDate(), profile.FirstRate(), profile.Items(), profile.ItemOverrides(), warnings, folder);
 items = list.ToList();
 Refresh();
 double total = list.Sum((BillItem item) => item.Amount());

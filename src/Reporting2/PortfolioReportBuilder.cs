@@ -1071,9 +1071,9 @@ namespace Reporting2
                         .Where(c => c != null && c.EntryValue > 0.0 && c.StatusText() != Resources.Messages.aHj())
                         .Select(c => c.Name())
                         .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-            var qgw = request.D() < request.E() ? request.D() : request.E();
-            var adj = request.d() > request.e() ? request.d() : request.e();
-            return BuildValuationReport(request.A(), list, qgw, adj, progress, cancellationToken);
+            var qgw = request.StartDate() < request.CompareStartDate() ? request.StartDate() : request.CompareStartDate();
+            var adj = request.EndDate() > request.CompareEndDate() ? request.EndDate() : request.CompareEndDate();
+            return BuildValuationReport(request.CompanyName(), list, qgw, adj, progress, cancellationToken);
         }
 
         /// <summary>

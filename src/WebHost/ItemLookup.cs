@@ -15,7 +15,7 @@ namespace WebHost
         public static string A(string company, string settingKey, string defaultName)
             => VoucherLookup.ResolveAccountName(settingKey, defaultName, company);
 
-        public static ProfileDetails A(string company)
+        public static ProfileDetails LoadProfile(string company)
         {
             DateRanges.PeriodBounds bounds = DateRanges.ReadSavedBounds();
             string firstAccount = A(company, Messages.agH(), Messages.aeV());
@@ -44,7 +44,5 @@ namespace WebHost
                 itemOverrides = LedgerStore.LoadPendingBills(company),
             };
         }
-
-        public static ProfileDetails LoadProfile(string company) => A(company);
     }
 }

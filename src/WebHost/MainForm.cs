@@ -1692,7 +1692,7 @@ public class MainForm : Form
         }
         vouchers.RecalculateAll();
         List<Bill> bills = GetContactList();
-        ProfileDetails profile = ItemLookup.A(company);
+        ProfileDetails profile = ItemLookup.LoadProfile(company);
         // Every problem found is collected, so the user sees the full list in one message instead
         // of fixing issues one at a time.
         var issues = new StringBuilder();
@@ -1715,46 +1715,46 @@ public class MainForm : Form
             }
             if (billIssues.Length > 0) issues.AppendLine(Resources.Messages.BKw() + billIssues.ToString().TrimEnd());
         }
-        if (profile.h().Count == 0) issues.AppendLine(Resources.Messages.BKX());
-        if (!SettingsResolver.HasChanged(profile.g(), profile.C(), Resources.Messages.ati(), company)) issues.AppendLine(Resources.Messages.BKx());
-        if (!SettingsResolver.HasChanged(profile.H(), profile.c(), Resources.Messages.atJ(), company)) issues.AppendLine(Resources.Messages.BKY());
+        if (profile.Parties().Count == 0) issues.AppendLine(Resources.Messages.BKX());
+        if (!SettingsResolver.HasChanged(profile.FirstAccountSetting(), profile.FirstAccount(), Resources.Messages.ati(), company)) issues.AppendLine(Resources.Messages.BKx());
+        if (!SettingsResolver.HasChanged(profile.SecondAccountSetting(), profile.SecondAccount(), Resources.Messages.atJ(), company)) issues.AppendLine(Resources.Messages.BKY());
         // The ledger, warning and invalid-item checks below apply only when some bill has an
         // eligible item.
-        bool eligible = BillAllocator.HasEligibleItem(bills, profile.h(), profile.A());
-        RateCalculator.GstRateTable rates = RateCalculator.CreateRateTable(profile.A(), profile.a(), profile.B());
+        bool eligible = BillAllocator.HasEligibleItem(bills, profile.Parties(), profile.CompanyName());
+        RateCalculator.GstRateTable rates = RateCalculator.CreateRateTable(profile.CompanyName(), profile.FirstLedger(), profile.SecondLedger());
         // A blank ledger name in the profile is fine as long as the rate table already holds that
         // ledger.
-        if (eligible && string.IsNullOrWhiteSpace(profile.a()) && !rates.ContainsLedger(Resources.Messages.ix())) issues.AppendLine(Resources.Messages.BKy());
-        if (eligible && string.IsNullOrWhiteSpace(profile.B()) && !rates.ContainsLedger(Resources.Messages.lv())) issues.AppendLine(Resources.Messages.BKZ());
+        if (eligible && string.IsNullOrWhiteSpace(profile.FirstLedger()) && !rates.ContainsLedger(Resources.Messages.ix())) issues.AppendLine(Resources.Messages.BKy());
+        if (eligible && string.IsNullOrWhiteSpace(profile.SecondLedger()) && !rates.ContainsLedger(Resources.Messages.lv())) issues.AppendLine(Resources.Messages.BKZ());
         if (eligible)
         {
-            string warnings = BillAllocator.BuildWarningReport(bills, profile.h(), profile.A());
+            string warnings = BillAllocator.BuildWarningReport(bills, profile.Parties(), profile.CompanyName());
             if (warnings.Length > 0) issues.AppendLine(Resources.Messages.arL() + warnings.Replace(Resources.Messages.atw(), Resources.Messages.If()));
         }
-        if (string.IsNullOrWhiteSpace(profile.b()) && GstCandidateStore.IsCandidateSetValid(profile.A())) issues.AppendLine(Resources.Messages.BKz());
-        if (eligible && GstLedgers.FindCessLedgerName(profile.A()).Length == 0)
+        if (string.IsNullOrWhiteSpace(profile.ThirdLedger()) && GstCandidateStore.IsCandidateSetValid(profile.CompanyName())) issues.AppendLine(Resources.Messages.BKz());
+        if (eligible && GstLedgers.FindCessLedgerName(profile.CompanyName()).Length == 0)
         {
-            List<string> invalid = BillAllocator.FindInvalidItems(bills, profile.h(), profile.A());
-            if (invalid.Count > 0) issues.AppendLine(Resources.Messages.arL() + BillAllocator.DescribeList(invalid, profile.A()).Replace(Resources.Messages.atw(), Resources.Messages.If()));
+            List<string> invalid = BillAllocator.FindInvalidItems(bills, profile.Parties(), profile.CompanyName());
+            if (invalid.Count > 0) issues.AppendLine(Resources.Messages.arL() + BillAllocator.DescribeList(invalid, profile.CompanyName()).Replace(Resources.Messages.atw(), Resources.Messages.If()));
         }
-        if (string.IsNullOrWhiteSpace(profile.C())) issues.AppendLine(Resources.Messages.BkA());
-        if (string.IsNullOrWhiteSpace(profile.c())) issues.AppendLine(Resources.Messages.Bka());
+        if (string.IsNullOrWhiteSpace(profile.FirstAccount())) issues.AppendLine(Resources.Messages.BkA());
+        if (string.IsNullOrWhiteSpace(profile.SecondAccount())) issues.AppendLine(Resources.Messages.Bka());
         // A missing start or end date is one issue, and a start after the end is another. The
         // second pair is checked only when both dates are set.
-        if (profile.D() == default(DateTime) || profile.d() == default(DateTime)) issues.AppendLine(Resources.Messages.BkB());
-        else if (profile.D() > profile.d())
+        if (profile.StartDate() == default(DateTime) || profile.EndDate() == default(DateTime)) issues.AppendLine(Resources.Messages.BkB());
+        else if (profile.StartDate() > profile.EndDate())
         {
-            issues.AppendLine(Resources.Messages.Bkb() + profile.D().ToString(Resources.Messages.BB()) + Resources.Messages.BkC() + profile.d().ToString(Resources.Messages.BB()) + Resources.Messages.oh());
+            issues.AppendLine(Resources.Messages.Bkb() + profile.StartDate().ToString(Resources.Messages.BB()) + Resources.Messages.BkC() + profile.EndDate().ToString(Resources.Messages.BB()) + Resources.Messages.oh());
         }
-        if (profile.E() != default(DateTime) && profile.e() != default(DateTime) && profile.E() > profile.e())
+        if (profile.CompareStartDate() != default(DateTime) && profile.CompareEndDate() != default(DateTime) && profile.CompareStartDate() > profile.CompareEndDate())
         {
-            issues.AppendLine(Resources.Messages.Bkc() + profile.E().ToString(Resources.Messages.BB()) + Resources.Messages.BkC() + profile.e().ToString(Resources.Messages.BB()) + Resources.Messages.oh());
+            issues.AppendLine(Resources.Messages.Bkc() + profile.CompareStartDate().ToString(Resources.Messages.BB()) + Resources.Messages.BkC() + profile.CompareEndDate().ToString(Resources.Messages.BB()) + Resources.Messages.oh());
         }
         // The range spans both date pairs. For example, D = 1 April and E = 15 March give from =
         // 15 March; an unset e is the default date, so to stays at d.
-        DateTime from = (profile.E() != default(DateTime) && profile.E() < profile.D()) ? profile.E() : profile.D();
-        DateTime to = (profile.e() > profile.d()) ? profile.e() : profile.d();
-        foreach (string issue in BillAllocator.CollectIssues(bills, profile.h(), profile.A(), from, to))
+        DateTime from = (profile.CompareStartDate() != default(DateTime) && profile.CompareStartDate() < profile.StartDate()) ? profile.CompareStartDate() : profile.StartDate();
+        DateTime to = (profile.CompareEndDate() > profile.EndDate()) ? profile.CompareEndDate() : profile.EndDate();
+        foreach (string issue in BillAllocator.CollectIssues(bills, profile.Parties(), profile.CompanyName(), from, to))
         {
             issues.AppendLine(Resources.Messages.arL() + issue);
         }
@@ -1775,7 +1775,7 @@ public class MainForm : Form
             }
         }
         bool useFallback = false;
-        string? overlap = BillRepository.A(BillRepository.A(company), profile.d());
+        string? overlap = BillRepository.A(BillRepository.A(company), profile.EndDate());
         // An overlap the user accepts switches the report to its fallback mode instead of
         // stopping.
         if (overlap != null)
@@ -1819,8 +1819,8 @@ public class MainForm : Form
                 }
                 // The profile is read again so settlement uses the current dates, not the ones
                 // checked before the prompts.
-                ProfileDetails details = ItemLookup.A(company);
-                vouchers.UpdateVoucherSettlement(report.Vouchers, details.d(), details.e());
+                ProfileDetails details = ItemLookup.LoadProfile(company);
+                vouchers.UpdateVoucherSettlement(report.Vouchers, details.EndDate(), details.CompareEndDate());
                 RefreshOpenViews(false);
                 bridge.SendMessage(Resources.Messages.Bjq(), report.Summarize(), Resources.Messages.ar());
             });

@@ -30,25 +30,6 @@ namespace WebHost
         internal List<AccountBalance> items = new List<AccountBalance>();
         internal List<Transaction> itemOverrides = new List<Transaction>();
 
-        public string A() => company;
-        public string a() => firstLedger;
-        public string B() => secondLedger;
-        public string b() => thirdLedger;
-        public string C() => firstAccount;
-        public string c() => secondAccount;
-        public DateTime D() => startDate;
-        public DateTime d() => endDate;
-        public DateTime E() => compareStartDate;
-        public DateTime e() => compareEndDate;
-        public double F() => firstRate;
-        public double f() => secondRate;
-        public string G() => mode;
-        public string g() => firstAccountSetting;
-        public string H() => secondAccountSetting;
-        public List<FileRecord> h() => parties;
-        public List<AccountBalance> I() => items;
-        public List<Transaction> i() => itemOverrides;
-
         public string CompanyName() => company;
         public string FirstLedger() => firstLedger;
         public string SecondLedger() => secondLedger;

@@ -2378,7 +2378,7 @@ public sealed class VoucherInputForm : BridgeControl
             Notify(Messages.BKr(), Messages.BZl(), Messages.BdP());
             return;
         }
-        ProfileDetails profile = ItemLookup.A(company);
+        ProfileDetails profile = ItemLookup.LoadProfile(company);
         StringBuilder problems = new StringBuilder();
         // Marks lines lacking price or ledger before the checks, so the grid highlights what the
         // problem list reports.
@@ -2419,77 +2419,77 @@ public sealed class VoucherInputForm : BridgeControl
                 problems.AppendLine(Messages.BZM() + lineProblems.ToString().TrimEnd());
             }
         }
-        if (profile.h().Count == 0)
+        if (profile.Parties().Count == 0)
         {
             problems.AppendLine(Messages.BKX());
         }
-        if (!SettingsResolver.HasChanged(profile.g(), profile.C(), Messages.ati(), profile.A()))
+        if (!SettingsResolver.HasChanged(profile.FirstAccountSetting(), profile.FirstAccount(), Messages.ati(), profile.CompanyName()))
         {
             problems.AppendLine(Messages.BZm());
         }
-        if (!SettingsResolver.HasChanged(profile.H(), profile.c(), Messages.atJ(), profile.A()))
+        if (!SettingsResolver.HasChanged(profile.SecondAccountSetting(), profile.SecondAccount(), Messages.atJ(), profile.CompanyName()))
         {
             problems.AppendLine(Messages.BZN());
         }
         // The tax-specific checks below apply only when BillAllocator.HasEligibleItem finds a
         // qualifying bill.
-        bool hasTaxedItems = BillAllocator.HasEligibleItem(bills, profile.h(), profile.A());
-        RateCalculator.GstRateTable rates = RateCalculator.CreateRateTable(profile.A(), profile.a(), profile.B());
-        if (hasTaxedItems && string.IsNullOrWhiteSpace(profile.a()) && !rates.ContainsLedger(Messages.ix()))
+        bool hasTaxedItems = BillAllocator.HasEligibleItem(bills, profile.Parties(), profile.CompanyName());
+        RateCalculator.GstRateTable rates = RateCalculator.CreateRateTable(profile.CompanyName(), profile.FirstLedger(), profile.SecondLedger());
+        if (hasTaxedItems && string.IsNullOrWhiteSpace(profile.FirstLedger()) && !rates.ContainsLedger(Messages.ix()))
         {
             problems.AppendLine(Messages.BKy());
         }
-        if (hasTaxedItems && string.IsNullOrWhiteSpace(profile.B()) && !rates.ContainsLedger(Messages.lv()))
+        if (hasTaxedItems && string.IsNullOrWhiteSpace(profile.SecondLedger()) && !rates.ContainsLedger(Messages.lv()))
         {
             problems.AppendLine(Messages.BKZ());
         }
         if (hasTaxedItems)
         {
-            string report = BillAllocator.BuildWarningReport(bills, profile.h(), profile.A());
+            string report = BillAllocator.BuildWarningReport(bills, profile.Parties(), profile.CompanyName());
             if (report.Length > 0)
             {
                 problems.AppendLine(Messages.arL() + report.Replace(Messages.atw(), Messages.If()));
             }
         }
-        if (string.IsNullOrWhiteSpace(profile.b()) && GstCandidateStore.IsCandidateSetValid(profile.A()))
+        if (string.IsNullOrWhiteSpace(profile.ThirdLedger()) && GstCandidateStore.IsCandidateSetValid(profile.CompanyName()))
         {
             problems.AppendLine(Messages.BKz());
         }
-        if (hasTaxedItems && GstLedgers.FindCessLedgerName(profile.A()).Length == 0)
+        if (hasTaxedItems && GstLedgers.FindCessLedgerName(profile.CompanyName()).Length == 0)
         {
-            List<string> invalid = BillAllocator.FindInvalidItems(bills, profile.h(), profile.A());
+            List<string> invalid = BillAllocator.FindInvalidItems(bills, profile.Parties(), profile.CompanyName());
             if (invalid.Count > 0)
             {
-                problems.AppendLine(Messages.arL() + BillAllocator.DescribeList(invalid, profile.A()).Replace(Messages.atw(), Messages.If()));
+                problems.AppendLine(Messages.arL() + BillAllocator.DescribeList(invalid, profile.CompanyName()).Replace(Messages.atw(), Messages.If()));
             }
         }
-        if (string.IsNullOrWhiteSpace(profile.C()))
+        if (string.IsNullOrWhiteSpace(profile.FirstAccount()))
         {
             problems.AppendLine(Messages.BZn());
         }
-        if (string.IsNullOrWhiteSpace(profile.c()))
+        if (string.IsNullOrWhiteSpace(profile.SecondAccount()))
         {
             problems.AppendLine(Messages.BZO());
         }
         // Unset D() or d() values are reported together; otherwise D() must not come after d().
         // The E()/e() pair is checked only when both are set.
-        if (profile.D() == default(DateTime) || profile.d() == default(DateTime))
+        if (profile.StartDate() == default(DateTime) || profile.EndDate() == default(DateTime))
         {
             problems.AppendLine(Messages.BZo());
         }
-        else if (profile.D() > profile.d())
+        else if (profile.StartDate() > profile.EndDate())
         {
-            problems.AppendLine(Messages.Bkb() + profile.D().ToString(Messages.BB()) + Messages.BkC() + profile.d().ToString(Messages.BB()) + Messages.oh());
+            problems.AppendLine(Messages.Bkb() + profile.StartDate().ToString(Messages.BB()) + Messages.BkC() + profile.EndDate().ToString(Messages.BB()) + Messages.oh());
         }
-        if (profile.E() != default(DateTime) && profile.e() != default(DateTime) && profile.E() > profile.e())
+        if (profile.CompareStartDate() != default(DateTime) && profile.CompareEndDate() != default(DateTime) && profile.CompareStartDate() > profile.CompareEndDate())
         {
-            problems.AppendLine(Messages.Bkc() + profile.E().ToString(Messages.BB()) + Messages.BkC() + profile.e().ToString(Messages.BB()) + Messages.oh());
+            problems.AppendLine(Messages.Bkc() + profile.CompareStartDate().ToString(Messages.BB()) + Messages.BkC() + profile.CompareEndDate().ToString(Messages.BB()) + Messages.oh());
         }
         // The checking period starts at the earlier of E(), when set, and D(), and ends at the
         // later of e() and d().
-        DateTime periodStart = (profile.E() != default(DateTime) && profile.E() < profile.D()) ? profile.E() : profile.D();
-        DateTime periodEnd = (profile.e() > profile.d()) ? profile.e() : profile.d();
-        foreach (string issue in BillAllocator.CollectIssues(bills, profile.h(), profile.A(), periodStart, periodEnd))
+        DateTime periodStart = (profile.CompareStartDate() != default(DateTime) && profile.CompareStartDate() < profile.StartDate()) ? profile.CompareStartDate() : profile.StartDate();
+        DateTime periodEnd = (profile.CompareEndDate() > profile.EndDate()) ? profile.CompareEndDate() : profile.EndDate();
+        foreach (string issue in BillAllocator.CollectIssues(bills, profile.Parties(), profile.CompanyName(), periodStart, periodEnd))
         {
             problems.AppendLine(Messages.arL() + issue);
         }
@@ -2512,18 +2512,18 @@ public sealed class VoucherInputForm : BridgeControl
         }
         // The profile is read again after confirmation, so the job uses settings as they are at
         // this point.
-        profile = ItemLookup.A(company);
+        profile = ItemLookup.LoadProfile(company);
         (PortfolioReportBuilder.ValuationReport valuation, bool resolved) = await ResolveAsync(profile, allocatedBills);
         if (!resolved)
         {
             return;
         }
         Dictionary<string, List<UsageReport.UsageEntry>> usage = null;
-        if (VoucherSettings.GetExcludedNames(profile.A()).Count > 0)
+        if (VoucherSettings.GetExcludedNames(profile.CompanyName()).Count > 0)
         {
             // Usage data is built only when excluded names exist. Cancelling stops quietly; a
             // failure or a result of an unexpected type stops with an error.
-            var usageResult = await StartJobAsync(Messages.BZp(), 0, (progress, token) => UsageReport.BuildUsageReport(profile.A(), periodStart, periodEnd, token));
+            var usageResult = await StartJobAsync(Messages.BZp(), 0, (progress, token) => UsageReport.BuildUsageReport(profile.CompanyName(), periodStart, periodEnd, token));
             if (usageResult.IsCancelled)
             {
                 return;
@@ -2539,7 +2539,7 @@ public sealed class VoucherInputForm : BridgeControl
         // Captures the bill list before starting the job, so the job works on the list as
         // allocated at this point.
         List<Bill> sourceBills = allocatedBills;
-        var result = await StartJobAsync(Messages.BZR(), 0, (progress, token) => BillAllocator.Allocate(profile.A(), profile.a(), profile.B(), profile.b(), profile.C(), profile.c(), profile.D(), profile.d(), sourceBills, profile.h(), profile.I(), LedgerStore.ReconcileBills(profile.i(), profile.I()), profile.F(), profile.f(), profile.G(), profile.g(), profile.H(), profile.E(), profile.e(), valuation, warnings, usage));
+        var result = await StartJobAsync(Messages.BZR(), 0, (progress, token) => BillAllocator.Allocate(profile.CompanyName(), profile.FirstLedger(), profile.SecondLedger(), profile.ThirdLedger(), profile.FirstAccount(), profile.SecondAccount(), profile.StartDate(), profile.EndDate(), sourceBills, profile.Parties(), profile.Items(), LedgerStore.ReconcileBills(profile.ItemOverrides(), profile.Items()), profile.FirstRate(), profile.SecondRate(), profile.ModeSetting(), profile.FirstAccountSetting(), profile.SecondAccountSetting(), profile.CompareStartDate(), profile.CompareEndDate(), valuation, warnings, usage));
         if (result.IsCancelled)
         {
             return;
@@ -2549,7 +2549,7 @@ public sealed class VoucherInputForm : BridgeControl
             Notify(Messages.BZQ(), result.ErrorMessage ?? Messages.s(), Messages.BEk());
             return;
         }
-        UpdateVoucherSettlement(exported, profile.d(), profile.e());
+        UpdateVoucherSettlement(exported, profile.EndDate(), profile.CompareEndDate());
         LedgerStore.SaveLedgersForCompany(company, exported);
         (FindForm() as MainForm)?.RefreshOpenViews(false);
         // Vouchers are counted by BillAllocator.VoucherKey. The first bill of each group supplies
