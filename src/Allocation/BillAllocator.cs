@@ -58,10 +58,10 @@ public static class BillAllocator
 
             allocated[key] = alreadyAllocated + applied;
             var allocation = new BillAllocation();
-            allocation.A(IsPlaceholderBill(bill) ? StringTable.GetString947() : StringTable.GetString946());
-            allocation.a(IsPlaceholderBill(bill) ? StringTable.DecodedString35() : bill.LedgerName);
-            allocation.A(applied);
-            allocation.B(billSide);
+            allocation.SetKind(IsPlaceholderBill(bill) ? StringTable.GetString947() : StringTable.GetString946());
+            allocation.SetName(IsPlaceholderBill(bill) ? StringTable.DecodedString35() : bill.LedgerName);
+            allocation.SetAmount(applied);
+            allocation.SetSide(billSide);
             allocations.Add(allocation);
         }
 
@@ -69,10 +69,10 @@ public static class BillAllocator
         {
             bool hasReference = !string.IsNullOrWhiteSpace(referenceName);
             var allocation = new BillAllocation();
-            allocation.A(hasReference ? StringTable.GetString948() : StringTable.GetString947());
-            allocation.a(hasReference ? referenceName!.Trim() : StringTable.DecodedString35());
-            allocation.A(remaining);
-            allocation.B(side);
+            allocation.SetKind(hasReference ? StringTable.GetString948() : StringTable.GetString947());
+            allocation.SetName(hasReference ? referenceName!.Trim() : StringTable.DecodedString35());
+            allocation.SetAmount(remaining);
+            allocation.SetSide(side);
             allocations.Add(allocation);
         }
 

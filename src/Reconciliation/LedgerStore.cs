@@ -900,10 +900,10 @@ namespace Reconciliation
                     return rows.ConvertAll(row =>
                     {
                         var allocation = new TaldeTor.Models.BillAllocation();
-                        allocation.A(row.Length != 0 ? row[0] : Messages.s());
-                        allocation.a(row.Length > 1 ? row[1] : Messages.s());
-                        allocation.A(row.Length > 2 && double.TryParse(row[2], NumberStyles.Any, CultureInfo.InvariantCulture, out var amount) ? amount : 0d);
-                        allocation.B(row.Length > 3 ? row[3] : Messages.s());
+                        allocation.SetKind(row.Length != 0 ? row[0] : Messages.s());
+                        allocation.SetName(row.Length > 1 ? row[1] : Messages.s());
+                        allocation.SetAmount(row.Length > 2 && double.TryParse(row[2], NumberStyles.Any, CultureInfo.InvariantCulture, out var amount) ? amount : 0d);
+                        allocation.SetSide(row.Length > 3 ? row[3] : Messages.s());
                         return allocation;
                     });
                 }
@@ -924,10 +924,10 @@ namespace Reconciliation
             if (allocations == null || allocations.Count == 0) return Messages.s();
             return JsonSerializer.Serialize(allocations.ConvertAll(a => new string[]
             {
-                a.A() ?? Messages.s(),
-                a.a() ?? Messages.s(),
-                a.B().ToString(CultureInfo.InvariantCulture),
-                a.b() ?? Messages.s()
+                a.GetKind() ?? Messages.s(),
+                a.GetName() ?? Messages.s(),
+                a.GetAmount().ToString(CultureInfo.InvariantCulture),
+                a.GetSide() ?? Messages.s()
             }));
         }
 

@@ -41,13 +41,13 @@ namespace Reconciliation
                         // The amount gets the plus.Bd() prefix only when bf.b() equals plus.nV(),
                         // ignoring case. The per-bill path ignores Flag here, so the prefix
                         // depends on the allocation alone.
-                        string bg = string.Equals(bf.b(), plus.nV(), global::System.StringComparison.OrdinalIgnoreCase) ? plus.Bd() + DecimalSettings.FormatInvariant(bf.B()) : DecimalSettings.FormatInvariant(bf.B());
+                        string bg = string.Equals(bf.GetSide(), plus.nV(), global::System.StringComparison.OrdinalIgnoreCase) ? plus.Bd() + DecimalSettings.FormatInvariant(bf.GetAmount()) : DecimalSettings.FormatInvariant(bf.GetAmount());
                         // A blank or whitespace bf.a() falls back to this Code. Any other value
                         // goes through ColumnFormatter.C before it is written.
-                        string bh = string.IsNullOrWhiteSpace(bf.a()) ? this.Code : global::WebHost.ColumnFormatter.C(bf.a());
+                        string bh = string.IsNullOrWhiteSpace(bf.GetName()) ? this.Code : global::WebHost.ColumnFormatter.C(bf.GetName());
                         // Each segment is appended straight into the shared builder, so no temporary
                         // string is created for each allocation.
-                        bd.Append(plus.uI()).Append(bh).Append(plus.ui()).Append(bf.A()).Append(plus.uJ()).Append(this.Label).Append(plus.uj()).Append(bg).Append(plus.BIf());
+                        bd.Append(plus.uI()).Append(bh).Append(plus.ui()).Append(bf.GetKind()).Append(plus.uJ()).Append(this.Label).Append(plus.uj()).Append(bg).Append(plus.BIf());
                     }
 
                     // If the allocator returns an empty list, the result is the empty string, not

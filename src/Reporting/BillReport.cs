@@ -212,10 +212,10 @@ System.Collections.Generic.List<string[]> data = list.Select(delegate(TaldeTor.M
 // DecimalSettings.FormatAmount, not this class's FormatAmount.
 return new string[4]
 {
-allocation.A() ?? Messages.s(),
-allocation.a() ?? Messages.s(),
-DecimalSettings.FormatAmount(allocation.B(), null),
-allocation.b() ?? Messages.s()
+allocation.GetKind() ?? Messages.s(),
+allocation.GetName() ?? Messages.s(),
+DecimalSettings.FormatAmount(allocation.GetAmount(), null),
+allocation.GetSide() ?? Messages.s()
 };
 }).ToList();
 Subscribe(Messages.qD(), new BridgeControl.MessageBuilder(Messages.BRf(), $"{bill.CreditName()}{Messages.aPG()}{bill.DisplayDate()}{Messages.BRG()}{FormatAmount(bill.Amount())}", true).A(Messages.avx(), Messages.Oc(), new (string, object)[2]

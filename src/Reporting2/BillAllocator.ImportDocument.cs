@@ -280,18 +280,18 @@ public static partial class BillAllocator
         List<BillAllocation> list = allocations ?? new List<BillAllocation>();
         foreach (BillAllocation allocation in list)
         {
-            // Null entries and entries whose B() is zero or negative are skipped, so a list
+            // Null entries and entries whose GetAmount() is zero or negative are skipped, so a list
             // holding values 0 and 5 writes a single block.
-            if (allocation != null && !(allocation.B() <= 0.0))
+            if (allocation != null && !(allocation.GetAmount() <= 0.0))
             {
-                name = (string.IsNullOrWhiteSpace(allocation.a()) ? ledger : allocation.a());
-                type = (string.IsNullOrWhiteSpace(allocation.A()) ? Resources.Messages.nw() : allocation.A());
-                side = (string.Equals(allocation.b(), Resources.Messages.nV(), StringComparison.OrdinalIgnoreCase) ? Resources.Messages.Ef() : Resources.Messages.hs());
+                name = (string.IsNullOrWhiteSpace(allocation.GetName()) ? ledger : allocation.GetName());
+                type = (string.IsNullOrWhiteSpace(allocation.GetKind()) ? Resources.Messages.nw() : allocation.GetKind());
+                side = (string.Equals(allocation.GetSide(), Resources.Messages.nV(), StringComparison.OrdinalIgnoreCase) ? Resources.Messages.Ef() : Resources.Messages.hs());
                 builder.AppendLine(Resources.Messages.asY());
                 builder.AppendLine($"{Resources.Messages.YA()}{WebHost.ColumnFormatter.C(name)}{Resources.Messages.asy()}");
                 builder.AppendLine($"{Resources.Messages.asZ()}{WebHost.ColumnFormatter.C(type)}{Resources.Messages.asz()}");
                 builder.AppendLine($"{Resources.Messages.aVs()}{side}{Resources.Messages.aVn()}");
-                builder.AppendLine($"{Resources.Messages.aVT()}{Reconciliation.DecimalSettings.FormatInvariant(allocation.B())}{Resources.Messages.Ro()}");
+                builder.AppendLine($"{Resources.Messages.aVT()}{Reconciliation.DecimalSettings.FormatInvariant(allocation.GetAmount())}{Resources.Messages.Ro()}");
                 builder.AppendLine(Resources.Messages.aTa());
                 written = true;
             }
@@ -348,10 +348,10 @@ public static partial class BillAllocator
                     // A is called twice with different argument types: first with the type text,
                     // chosen from B() matching one message value case-insensitively, then with the
                     // amount.
-                    settled.A(string.Equals(bill.GetBillName(), Resources.Messages.cf(), StringComparison.OrdinalIgnoreCase) ? Resources.Messages.cf() : Resources.Messages.nW());
-                    settled.a(bill.GetBillName());
-                    settled.A(applied);
-                    settled.B(Resources.Messages.nV());
+                    settled.SetKind(string.Equals(bill.GetBillName(), Resources.Messages.cf(), StringComparison.OrdinalIgnoreCase) ? Resources.Messages.cf() : Resources.Messages.nW());
+                    settled.SetName(bill.GetBillName());
+                    settled.SetAmount(applied);
+                    settled.SetSide(Resources.Messages.nV());
                     result.Add(settled);
                     bill.SetAmount(RoundWithDigits(bill.GetAmount() - applied));
                     remaining = RoundWithDigits(remaining - applied);
@@ -363,10 +363,10 @@ public static partial class BillAllocator
             // Bills on the adding side are always taken in full, raise the remaining amount by
             // C(), and are set to zero.
             opened = new BillAllocation();
-            opened.A(string.Equals(bill.GetBillName(), Resources.Messages.cf(), StringComparison.OrdinalIgnoreCase) ? Resources.Messages.cf() : Resources.Messages.nW());
-            opened.a(bill.GetBillName());
-            opened.A(bill.GetAmount());
-            opened.B(Resources.Messages.nv());
+            opened.SetKind(string.Equals(bill.GetBillName(), Resources.Messages.cf(), StringComparison.OrdinalIgnoreCase) ? Resources.Messages.cf() : Resources.Messages.nW());
+            opened.SetName(bill.GetBillName());
+            opened.SetAmount(bill.GetAmount());
+            opened.SetSide(Resources.Messages.nv());
             result.Add(opened);
             remaining = RoundWithDigits(remaining + bill.GetAmount());
             bill.SetAmount(0.0);
@@ -380,10 +380,10 @@ public static partial class BillAllocator
             BillAllocation rest;
             rest = new BillAllocation();
             // isNew selects both the type and the side fragment of the leftover entry.
-            rest.A(isNew ? Resources.Messages.nw() : Resources.Messages.cf());
-            rest.a(fallbackName);
-            rest.A(remaining);
-            rest.B(isNew ? Resources.Messages.nV() : Resources.Messages.nv());
+            rest.SetKind(isNew ? Resources.Messages.nw() : Resources.Messages.cf());
+            rest.SetName(fallbackName);
+            rest.SetAmount(remaining);
+            rest.SetSide(isNew ? Resources.Messages.nV() : Resources.Messages.nv());
             result.Add(rest);
         }
 

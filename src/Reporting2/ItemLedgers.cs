@@ -67,7 +67,7 @@ namespace Reporting2
         public static string VoucherTypeForRate(double ratePercent, string company)
         {
             string name = string.IsNullOrWhiteSpace(company) ? SqliteStore.GetValue(Resources.Messages.J()) ?? string.Empty : company;
-            return ratePercent > 0 ? ItemLookup.A(name, Resources.Messages.agH(), Resources.Messages.aeV()) : ItemLookup.A(name, Resources.Messages.agh(), Resources.Messages.aeu());
+            return ratePercent > 0 ? ItemLookup.ResolveVoucherTypeName(name, Resources.Messages.agH(), Resources.Messages.aeV()) : ItemLookup.ResolveVoucherTypeName(name, Resources.Messages.agh(), Resources.Messages.aeu());
         }
 
         // Forgets what was read, so edits made elsewhere are seen.

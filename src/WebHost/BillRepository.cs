@@ -62,9 +62,9 @@ namespace WebHost
                 item.SetAmount(amount);
                 item.SetNarration(bill.GetBillName());
                 var allocation = new BillAllocation();
-                allocation.A(Resources.Messages.nW());
-                allocation.a(bill.GetBillName());
-                allocation.A(amount);
+                allocation.SetKind(Resources.Messages.nW());
+                allocation.SetName(bill.GetBillName());
+                allocation.SetAmount(amount);
                 item.SetAllocations(new List<BillAllocation> { allocation });
                 RecordStore.ApplyStatus(item, RecordStore.MatchStatus.Pending);
                 items.Add(item);

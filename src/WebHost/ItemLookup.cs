@@ -12,14 +12,14 @@ namespace WebHost
     {
         // The stored voucher type name for the setting, else the default or the nearest name the
         // company has.
-        public static string A(string company, string settingKey, string defaultName)
+        public static string ResolveVoucherTypeName(string company, string settingKey, string defaultName)
             => VoucherLookup.ResolveAccountName(settingKey, defaultName, company);
 
         public static ProfileDetails LoadProfile(string company)
         {
             DateRanges.PeriodBounds bounds = DateRanges.ReadSavedBounds();
-            string firstAccount = A(company, Messages.agH(), Messages.aeV());
-            string secondAccount = A(company, Messages.agh(), Messages.aeu());
+            string firstAccount = ResolveVoucherTypeName(company, Messages.agH(), Messages.aeV());
+            string secondAccount = ResolveVoucherTypeName(company, Messages.agh(), Messages.aeu());
             return new ProfileDetails
             {
                 company = company,

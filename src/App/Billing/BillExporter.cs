@@ -202,7 +202,7 @@ public sealed class BillExporter : Bridge.BridgeControl
         // Bills whose O() is null add no rows; each allocation becomes four cells matching the
         // four headers below.
         var allocations = group.SelectMany(v => v.Allocations ?? new System.Collections.Generic.List<TaldeTor.Models.BillAllocation>())
-            .Select(v => new[] { v.A() ?? Resources.Messages.s(), v.a() ?? Resources.Messages.s(), FormatAmount(v.B()), v.b() ?? Resources.Messages.s() }).ToList();
+            .Select(v => new[] { v.GetKind() ?? Resources.Messages.s(), v.GetName() ?? Resources.Messages.s(), FormatAmount(v.GetAmount()), v.GetSide() ?? Resources.Messages.s() }).ToList();
         var request = new MessageBuilder((first.PartyName() + Resources.Messages.t() + first.K()).Trim(), first.Alias() + Resources.Messages.aPG() + first.PeriodText, true)
             .A(Resources.Messages.avx(), Resources.Messages.vH(), (Resources.Messages.BG(), Resources.Messages.BRO()), (Resources.Messages.aqO(), fields), (Resources.Messages.acW(), rows));
         // Without allocations a plain message section is added instead of an empty table.

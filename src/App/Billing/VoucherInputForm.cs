@@ -1006,8 +1006,8 @@ public sealed class VoucherInputForm : BridgeControl
         DateRanges.PeriodBounds bounds = DateRanges.ReadSavedBounds();
         // The preferred names come from ItemLookup.A with each setting key and its Messages
         // default.
-        string primary = ItemLookup.A(company, Messages.agH(), Messages.aeV());
-        string secondary = ItemLookup.A(company, Messages.agh(), Messages.aeu());
+        string primary = ItemLookup.ResolveVoucherTypeName(company, Messages.agH(), Messages.aeV());
+        string secondary = ItemLookup.ResolveVoucherTypeName(company, Messages.agh(), Messages.aeu());
         // Assigning companies and dates under isSyncing stops SaveDates from persisting a state
         // where only some fields are updated; the earlier value is restored afterwards.
         bool wasSyncing = isSyncing;

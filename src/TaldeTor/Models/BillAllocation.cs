@@ -11,15 +11,6 @@ namespace TaldeTor.Models
         public double Amount { get; set; }
         public string Side { get; set; }
 
-        public string A() => BillType;
-        public void A(string kind) => BillType = kind;
-        public string a() => Name;
-        public void a(string name) => Name = name;
-        public double B() => Amount;
-        public void A(double amount) => Amount = amount;
-        public string b() => Side;
-        public void B(string side) => Side = side;
-
         public string GetKind() => BillType;
         public void SetKind(string kind) => BillType = kind;
         public string GetName() => Name;
