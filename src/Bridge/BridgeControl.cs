@@ -852,16 +852,6 @@ namespace Bridge
                 if(disabled) d[Messages.DisabledKey()]=true;
                 return d;
             }
-
-            // The short names under which the panels call the members above.
-            internal Dictionary<string, object> jqr => Values;
-            public MessageBuilder A(string key) => Instruction(key);
-            public MessageBuilder a(string key) => Paragraph(key);
-            public MessageBuilder A(string key, string title) => Emphasis(key, title);
-            public MessageBuilder A(string key, string label = null, params (string Prop, object Value)[] props) => Options(key, label, props);
-            public MessageBuilder A(string key, string label, string tone, bool retain = false, bool confirm = false, bool busy = false, string busyLabel = null, string title = null, string render = null) =>
-                Action(key, label, tone, retain, confirm, busy, busyLabel, title, render);
-            public static Dictionary<string, object> A(string nm, string title, string subtitle, bool disabled) => Columns(nm, title, subtitle, disabled);
         }
 
         // Typed view of an inbound reply body; the raw JsonElement stays
@@ -912,13 +902,6 @@ namespace Bridge
                 return DateTime.TryParseExact(GetString(key), Messages.TimestampFormat(), System.Globalization.CultureInfo.InvariantCulture,
                     System.Globalization.DateTimeStyles.None, out var value) ? (DateTime?)value : null;
             }
-
-            // The short names under which the panels call the members above.
-            public string A(string k) => GetString(k);
-            public string Get(string k) => GetString(k);
-            public bool a(string k) => GetBool(k);
-            public List<string> B(string k) => GetList(k);
-            public DateTime? b(string k) => GetDate(k);
         }
     }
 }

@@ -218,7 +218,7 @@ DecimalSettings.FormatAmount(allocation.GetAmount(), null),
 allocation.GetSide() ?? Messages.s()
 };
 }).ToList();
-Subscribe(Messages.qD(), new BridgeControl.MessageBuilder(Messages.BRf(), $"{bill.CreditName()}{Messages.aPG()}{bill.DisplayDate()}{Messages.BRG()}{FormatAmount(bill.Amount())}", true).A(Messages.avx(), Messages.Oc(), new (string, object)[2]
+Subscribe(Messages.qD(), new BridgeControl.MessageBuilder(Messages.BRf(), $"{bill.CreditName()}{Messages.aPG()}{bill.DisplayDate()}{Messages.BRG()}{FormatAmount(bill.Amount())}", true).Options(Messages.avx(), Messages.Oc(), new (string, object)[2]
 {
 (Messages.aqO(), new object[4]
 {
@@ -236,7 +236,7 @@ new System.Collections.Generic.Dictionary<string, object>
 }
 }),
 (Messages.acW(), data)
-}).A(Messages.aEA(), Messages.BEq(), Messages.Bds(), true, false, false, null, null, null), delegate
+}).Action(Messages.aEA(), Messages.BEq(), Messages.Bds(), true, false, false, null, null, null), delegate
 {
 }, null);
 }

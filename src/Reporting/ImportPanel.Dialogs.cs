@@ -260,7 +260,7 @@ public sealed partial class ImportPanel : BridgeControl
         {
             List<object> options = tagFilters.Select(DelegateCache2.Instance.BuildMessage).ToList();
             MessageBuilder request = new MessageBuilder(Resources.Messages.Buw(), fileLabel, false)
-                .A(
+                .Options(
                     Resources.Messages.BKm(),
                     Resources.Messages.QD(),
                     new (string, object)[]
@@ -269,7 +269,7 @@ public sealed partial class ImportPanel : BridgeControl
                         (Resources.Messages.BEC(), selectedOption),
                         (Resources.Messages.BHj(), Resources.Messages.BuX()),
                     })
-                .A(
+                .Options(
                     Resources.Messages.Ps(),
                     Resources.Messages.aWE(),
                     new (string, object)[]
@@ -280,19 +280,19 @@ public sealed partial class ImportPanel : BridgeControl
                     });
             if (warning != null)
             {
-                request.A(warning, Resources.Messages.BEk());
+                request.Emphasis(warning, Resources.Messages.BEk());
             }
 
-            request.A(Resources.Messages.aEA(), Resources.Messages.BFs(), Resources.Messages.BEN(), true, false, false, null, null, null)
-                .A(Resources.Messages.ar(), Resources.Messages.BFT(), Resources.Messages.Bds(), true, false, false, null, null, null);
+            request.Action(Resources.Messages.aEA(), Resources.Messages.BFs(), Resources.Messages.BEN(), true, false, false, null, null, null)
+                .Action(Resources.Messages.ar(), Resources.Messages.BFT(), Resources.Messages.Bds(), true, false, false, null, null, null);
             (string button, ResponseReader response) = await CallAsync(Resources.Messages.Buy(), request);
             if (button != Resources.Messages.ar())
             {
                 return false;
             }
 
-            selectedOption = response.Get(Resources.Messages.QD());
-            customName = response.Get(Resources.Messages.aWE()).Trim();
+            selectedOption = response.GetString(Resources.Messages.QD());
+            customName = response.GetString(Resources.Messages.aWE()).Trim();
             // A non-empty custom name overrides the option picked from the list.
             string chosenName = customName.Length > 0 ? customName : selectedOption;
             if (string.IsNullOrWhiteSpace(chosenName))
@@ -325,7 +325,7 @@ public sealed partial class ImportPanel : BridgeControl
     private async Task<string?> LoadTextAsync(string fileName, bool includeHeader)
     {
         MessageBuilder request = new MessageBuilder(Resources.Messages.Buz(), fileName + Resources.Messages.BVA(), false)
-            .A(
+            .Options(
                 Resources.Messages.Ps(),
                 Resources.Messages.BVa(),
                 new (string, object)[]
@@ -335,14 +335,14 @@ public sealed partial class ImportPanel : BridgeControl
                 });
         if (includeHeader)
         {
-            request.A(Resources.Messages.BVb(), Resources.Messages.BEk());
+            request.Emphasis(Resources.Messages.BVb(), Resources.Messages.BEk());
         }
 
-        request.A(Resources.Messages.aEA(), Resources.Messages.BFs(), Resources.Messages.BEN(), true, false, false, null, null, null)
-            .A(Resources.Messages.ar(), Resources.Messages.BVC(), Resources.Messages.Bds(), true, false, false, Resources.Messages.BVa(), null, null);
+        request.Action(Resources.Messages.aEA(), Resources.Messages.BFs(), Resources.Messages.BEN(), true, false, false, null, null, null)
+            .Action(Resources.Messages.ar(), Resources.Messages.BVC(), Resources.Messages.Bds(), true, false, false, Resources.Messages.BVa(), null, null);
         (string button, ResponseReader response) = await CallAsync(Resources.Messages.BVc(), request);
-        return button == Resources.Messages.ar() && response.Get(Resources.Messages.BVa()).Length > 0
-            ? response.Get(Resources.Messages.BVa())
+        return button == Resources.Messages.ar() && response.GetString(Resources.Messages.BVa()).Length > 0
+            ? response.GetString(Resources.Messages.BVa())
             : null;
     }
 

@@ -210,7 +210,7 @@ namespace Reporting
             while (true)
             {
                 BridgeControl.MessageBuilder emailDialog = new BridgeControl.MessageBuilder(Resources.Messages.BwT(), Resources.Messages.Bwt(), false)
-                    .A(Resources.Messages.Ps(), Resources.Messages.agu(), new (string, object)[]
+                    .Options(Resources.Messages.Ps(), Resources.Messages.agu(), new (string, object)[]
                     {
                         (Resources.Messages.BG(), Resources.Messages.aKz()),
                         (Resources.Messages.BEC(), provider.Key)
@@ -219,11 +219,11 @@ namespace Reporting
                 // first pass.
                 if (error != null)
                 {
-                    emailDialog.A(error, Resources.Messages.BEk());
+                    emailDialog.Emphasis(error, Resources.Messages.BEk());
                 }
 
-                emailDialog.A(Resources.Messages.aEA(), Resources.Messages.BFs(), Resources.Messages.BEN(), true, false, false, null, null, null)
-                    .A(Resources.Messages.ar(), Resources.Messages.BwU(), Resources.Messages.Bds(), true, false, false, Resources.Messages.agu(), null, null);
+                emailDialog.Action(Resources.Messages.aEA(), Resources.Messages.BFs(), Resources.Messages.BEN(), true, false, false, null, null, null)
+                    .Action(Resources.Messages.ar(), Resources.Messages.BwU(), Resources.Messages.Bds(), true, false, false, Resources.Messages.agu(), null, null);
 
                 // Any answer other than Resources.Messages.ar() ends sign-in with false.
                 var (emailAnswer, emailReader) = await CallAsync(Resources.Messages.Bwu(), emailDialog);
@@ -232,7 +232,7 @@ namespace Reporting
                     return false;
                 }
 
-                provider.Key = emailReader.A(Resources.Messages.agu()).Trim();
+                provider.Key = emailReader.GetString(Resources.Messages.agu()).Trim();
                 // GetName runs on the thread pool. A null result means the request worked, and a
                 // string is the error to show on the next try.
                 string requestError = await Task.Run(provider.GetName);
@@ -255,17 +255,17 @@ namespace Reporting
                 context.Source = provider;
                 BridgeControl.MessageBuilder codeDialog = new BridgeControl.MessageBuilder(Resources.Messages.BwV(),
                         Resources.Messages.Bwv() + context.Source.Key + Resources.Messages.BwW(), false)
-                    .A(Resources.Messages.Ps(), Resources.Messages.acX(), new (string, object)[]
+                    .Options(Resources.Messages.Ps(), Resources.Messages.acX(), new (string, object)[]
                     {
                         (Resources.Messages.BG(), Resources.Messages.Bww())
                     });
                 if (error != null)
                 {
-                    codeDialog.A(error, Resources.Messages.BEk());
+                    codeDialog.Emphasis(error, Resources.Messages.BEk());
                 }
 
-                codeDialog.A(Resources.Messages.aEA(), Resources.Messages.BFs(), Resources.Messages.BEN(), true, false, false, null, null, null)
-                    .A(Resources.Messages.ar(), Resources.Messages.BWU(), Resources.Messages.Bds(), true, false, false, Resources.Messages.acX(), null, null);
+                codeDialog.Action(Resources.Messages.aEA(), Resources.Messages.BFs(), Resources.Messages.BEN(), true, false, false, null, null, null)
+                    .Action(Resources.Messages.ar(), Resources.Messages.BWU(), Resources.Messages.Bds(), true, false, false, Resources.Messages.acX(), null, null);
 
                 var (codeAnswer, codeReader) = await CallAsync(Resources.Messages.BwX(), codeDialog);
                 if (codeAnswer != Resources.Messages.ar())
@@ -274,7 +274,7 @@ namespace Reporting
                 }
 
                 // Characters that are not digits are removed, so "12-34 56" is sent as "123456".
-                context.Suffix = new string(codeReader.A(Resources.Messages.acX()).Where(char.IsDigit).ToArray());
+                context.Suffix = new string(codeReader.GetString(Resources.Messages.acX()).Where(char.IsDigit).ToArray());
                 // The code check runs off the UI thread. A null result returns true, and any other
                 // result is shown and the code is asked for again.
                 string verifyError = await Task.Run(context.GetNameWithSuffix);

@@ -222,8 +222,8 @@ public sealed partial class ImportPanel : BridgeControl
             EntryCallbackState callback = new EntryCallbackState();
             callback.Loader = state;
             callback.Item = exportable[0];
-            MessageBuilder builder = new MessageBuilder(Messages.BvS(), null, false).A(Messages.BdP());
-            Subscribe(Messages.BLC(), builder.a($"{exportable.Count}{Messages.Bvs()}" + Messages.BvT()).A(Messages.aEA(), Messages.BER(), Messages.Bds(), true, false, false, null, null, null), callback.OnRefresh, null);
+            MessageBuilder builder = new MessageBuilder(Messages.BvS(), null, false).Instruction(Messages.BdP());
+            Subscribe(Messages.BLC(), builder.Paragraph($"{exportable.Count}{Messages.Bvs()}" + Messages.BvT()).Action(Messages.aEA(), Messages.BER(), Messages.Bds(), true, false, false, null, null, null), callback.OnRefresh, null);
             return;
         }
 

@@ -297,13 +297,13 @@ namespace Reporting
                 updater.Info.Unmatched.Count == 0 &&
                 Math.Abs(updater.Info.Total) < 0.005)
             {
-                report.A(Messages.ar())
-                      .a($"{Messages.BNw()}{updater.Info.EndDate.ToString(Messages.BB())}{Messages.By()}{FormatAmount(updater.Info.ClosingBalance)}{Messages.BNX()}");
+                report.Instruction(Messages.ar())
+                      .Paragraph($"{Messages.BNw()}{updater.Info.EndDate.ToString(Messages.BB())}{Messages.By()}{FormatAmount(updater.Info.ClosingBalance)}{Messages.BNX()}");
             }
 
             // The statement table is always added and has two column definitions; the second of
             // them sets the BNy key to true.
-            report.A(Messages.avx(),
+            report.Options(Messages.avx(),
                      Messages.BNx(),
                      new (string, object)[]
                      {
@@ -329,7 +329,7 @@ namespace Reporting
             // exceeds 300; for example, 450 lines show 300 rows plus a note that gives 450.
             if (updater.Info.Lines.Count > 0)
             {
-                report.A(Messages.avx(),
+                report.Options(Messages.avx(),
                          Messages.BNZ(),
                          new (string, object)[]
                          {
@@ -356,7 +356,7 @@ namespace Reporting
             // is added to it.
             if (updater.Info.Unmatched.Count > 0)
             {
-                report.A(Messages.avx(),
+                report.Options(Messages.avx(),
                          Messages.BnC(),
                          new (string, object)[]
                          {
@@ -377,8 +377,8 @@ namespace Reporting
 
             // Adds two further entries to the report after the tables; their order here is the
             // order in which they are added.
-            report.A(Messages.BnD(), Messages.Bnd(), Messages.Bds(), false, false, false, null, null, null)
-                  .A(Messages.Bdq(), Messages.BEq(), Messages.BEN(), true, false, false, null, null, null);
+            report.Action(Messages.BnD(), Messages.Bnd(), Messages.Bds(), false, false, false, null, null, null)
+                  .Action(Messages.Bdq(), Messages.BEq(), Messages.BEN(), true, false, false, null, null, null);
 
             // Subscribes only after the report is fully built, passing updater.OnUpdate as the
             // callback.

@@ -742,7 +742,7 @@ namespace Reporting
 
             internal object BuildMessage(string text)
             {
-                return BridgeControl.MessageBuilder.A(text, null, null, false);
+                return BridgeControl.MessageBuilder.Columns(text, null, null, false);
             }
 
             internal string GetTrimmedTextOrEmpty(LedgerEntry entry)

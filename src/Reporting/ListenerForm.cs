@@ -510,18 +510,18 @@ public sealed class ListenerForm : BridgeControl
         if (_pendingCompanies != null)
         {
             for (int i = 0; i < _pendingCompanies.Count; i++)
-                options.Add(MessageBuilder.A(_pendingCompanies[i], null, null, i == 0));
+                options.Add(MessageBuilder.Columns(_pendingCompanies[i], null, null, i == 0));
         }
         // The date picker bounds run from fifteen years before to one year after the current year.
         int year = DateTime.Today.Year;
         MessageBuilder dialog = new MessageBuilder(Messages.BPe(), Messages.BPF(), false)
-            .A(Messages.BPf(), Messages.BeU(), new (string, object)[]
+            .Options(Messages.BPf(), Messages.BeU(), new (string, object)[]
             {
                 (Messages.vH(), options),
                 (Messages.BEd(), listLoaded),
                 (Messages.BHj(), _pendingCompanies == null ? Messages.Boe() : Messages.BPG())
             })
-            .A(Messages.oH(), Messages.Qm(), new (string, object)[]
+            .Options(Messages.oH(), Messages.Qm(), new (string, object)[]
             {
                 (Messages.BG(), Messages.BPg()),
                 (Messages.BEC(), _fromDate),
@@ -531,7 +531,7 @@ public sealed class ListenerForm : BridgeControl
                 (Messages.BPh(), $"{year - 15}{Messages.BPI()}"),
                 (Messages.Ben(), $"{year + 1}{Messages.BPi()}")
             })
-            .A(Messages.BPJ(), Messages.BPj(), new (string, object)[]
+            .Options(Messages.BPJ(), Messages.BPj(), new (string, object)[]
             {
                 (Messages.BG(), Messages.BPK()),
                 (Messages.BAU(), _fromBooksStart),
@@ -540,10 +540,10 @@ public sealed class ListenerForm : BridgeControl
                 (Messages.BPk(), true),
                 (Messages.BOQ(), Messages.BPL())
             })
-            .A(dateHint, Messages.BkZ())
-            .A(_addStatus, _addStatusIsError ? Messages.BEk() : Messages.BkZ())
-            .A(Messages.aEA(), Messages.BFs(), Messages.BEN(), true, false, false, null, null, null)
-            .A(Messages.Bov(), Messages.BPl(), Messages.Bds(), true, _pendingCompanies == null || _pendingCompanies.Count == 0, false, Messages.BeU(), null, null);
+            .Emphasis(dateHint, Messages.BkZ())
+            .Emphasis(_addStatus, _addStatusIsError ? Messages.BEk() : Messages.BkZ())
+            .Action(Messages.aEA(), Messages.BFs(), Messages.BEN(), true, false, false, null, null, null)
+            .Action(Messages.Bov(), Messages.BPl(), Messages.Bds(), true, _pendingCompanies == null || _pendingCompanies.Count == 0, false, Messages.BeU(), null, null);
         // On confirm, every ticked company is saved with the chosen start and flag, and then all
         // of them are synced at once.
         Subscribe(Messages.Bov(), dialog,
@@ -551,11 +551,11 @@ public sealed class ListenerForm : BridgeControl
             {
                 if (button != Messages.Bov())
                     return;
-                List<string> selected = reader.B(Messages.BeU());
-                DateTime? picked = reader.b(Messages.Qm());
+                List<string> selected = reader.GetList(Messages.BeU());
+                DateTime? picked = reader.GetDate(Messages.Qm());
                 // A cleared date field falls back to the same default the dialog opened with.
                 DateTime from = picked ?? DataRefresher.FiscalYearStart(DateTime.Today, 4, 1);
-                bool fromBooks = reader.a(Messages.BPj());
+                bool fromBooks = reader.GetBool(Messages.BPj());
                 // Nothing is saved or synced when no company is ticked.
                 if (selected.Count == 0)
                     return;
@@ -574,11 +574,11 @@ public sealed class ListenerForm : BridgeControl
                 if (field == Messages.Qm())
                 {
                     _fromDateTouched = true;
-                    _fromDate = reader.A(Messages.Qm());
+                    _fromDate = reader.GetString(Messages.Qm());
                 }
                 if (field == Messages.BPj())
                 {
-                    _fromBooksStart = reader.a(Messages.BPj());
+                    _fromBooksStart = reader.GetBool(Messages.BPj());
                     // Turning start-from-books off restores a computed default for the first
                     // company, unless the user already typed a date. The dialog is then rebuilt so
                     // that the hint and date follow the box.
@@ -623,7 +623,7 @@ public sealed class ListenerForm : BridgeControl
             ? Messages.BPO()
             : entry.a().ToString(Messages.m()) + Messages.BPo();
         MessageBuilder dialog = new MessageBuilder(entry.A(), subtitle, false)
-            .A(Messages.oH(), Messages.Qm(), new (string, object)[]
+            .Options(Messages.oH(), Messages.Qm(), new (string, object)[]
             {
                 (Messages.BG(), Messages.BPg()),
                 (Messages.BEC(), FormatTimestamp(from)),
@@ -632,7 +632,7 @@ public sealed class ListenerForm : BridgeControl
                 (Messages.BPh(), $"{year - 15}{Messages.BPI()}"),
                 (Messages.Ben(), $"{year + 1}{Messages.BPi()}")
             })
-            .A(Messages.BPJ(), Messages.BPj(), new (string, object)[]
+            .Options(Messages.BPJ(), Messages.BPj(), new (string, object)[]
             {
                 (Messages.BG(), Messages.BPK()),
                 (Messages.BAU(), _editFromBooks),
@@ -641,19 +641,19 @@ public sealed class ListenerForm : BridgeControl
                 (Messages.BPk(), true),
                 (Messages.BOQ(), Messages.BPL())
             })
-            .A(dateHint, Messages.BkZ())
-            .A(Messages.BPJ(), Messages.BPP(), new (string, object)[]
+            .Emphasis(dateHint, Messages.BkZ())
+            .Options(Messages.BPJ(), Messages.BPP(), new (string, object)[]
             {
                 (Messages.BG(), Messages.BPp()),
                 (Messages.BAU(), entry.B()),
                 (Messages.BEd(), refreshDate),
                 (Messages.BOQ(), Messages.BPQ())
             })
-            .A(Messages.BPq(), null, Array.Empty<(string, object)>())
-            .a(Messages.BPR())
-            .A(Messages.BPr(), Messages.BPS(), Messages.BPs(), false, false, true, null, null, null)
-            .A(Messages.aEA(), Messages.BFs(), Messages.BEN(), true, false, false, null, null, null)
-            .A(Messages.Beo(), Messages.BeP(), Messages.Bds(), true, false, false, null, null, null);
+            .Options(Messages.BPq(), null, Array.Empty<(string, object)>())
+            .Paragraph(Messages.BPR())
+            .Action(Messages.BPr(), Messages.BPS(), Messages.BPs(), false, false, true, null, null, null)
+            .Action(Messages.aEA(), Messages.BFs(), Messages.BEN(), true, false, false, null, null, null)
+            .Action(Messages.Beo(), Messages.BeP(), Messages.Bds(), true, false, false, null, null, null);
         // Both callbacks work from _editingName and _editFromBooks rather than this entry, which
         // is why EditEntry sets those fields first.
         Subscribe(Messages.Blk(), dialog, OnEditAction, OnEditChanged);
@@ -984,7 +984,7 @@ public sealed class ListenerForm : BridgeControl
     private void ShowPairDialog(bool refresh)
     {
         MessageBuilder dialog = new MessageBuilder(Messages.Bph(), Messages.BpI(), false)
-            .A(Messages.Ps(), Messages.BG(), new (string, object)[]
+            .Options(Messages.Ps(), Messages.BG(), new (string, object)[]
             {
                 (Messages.BG(), Messages.Bpi()),
                 (Messages.BEC(), _deviceName),
@@ -992,20 +992,20 @@ public sealed class ListenerForm : BridgeControl
                 (Messages.BEd(), refresh),
                 (Messages.Bnu(), true)
             })
-            .A(Messages.BpJ() + _serialLabel, Messages.BkZ())
-            .A(Messages.BoR(), null, new (string, object)[] { (Messages.BmH(), _pairQr) })
-            .A(_pairStatus, _pairStatusIsError ? Messages.BEk() : Messages.BkZ())
-            .A(Messages.BPq(), null, Array.Empty<(string, object)>())
-            .a(Messages.Bpj())
-            .A(Messages.Ps(), Messages.acX(), new (string, object)[]
+            .Emphasis(Messages.BpJ() + _serialLabel, Messages.BkZ())
+            .Options(Messages.BoR(), null, new (string, object)[] { (Messages.BmH(), _pairQr) })
+            .Emphasis(_pairStatus, _pairStatusIsError ? Messages.BEk() : Messages.BkZ())
+            .Options(Messages.BPq(), null, Array.Empty<(string, object)>())
+            .Paragraph(Messages.Bpj())
+            .Options(Messages.Ps(), Messages.acX(), new (string, object)[]
             {
                 (Messages.Bem(), Messages.BpK()),
                 (Messages.Ben(), 8),
                 (Messages.BED(), true)
             })
-            .A(Messages.Bpk(), Messages.BkZ())
-            .A(Messages.BpL(), _verifying ? Messages.BpM() : Messages.Bpl(), Messages.BEN(), false, _verifying, true, Messages.acX(), null, null)
-            .A(Messages.aEA(), Messages.BEq(), Messages.Bds(), true, false, false, null, null, null);
+            .Emphasis(Messages.Bpk(), Messages.BkZ())
+            .Action(Messages.BpL(), _verifying ? Messages.BpM() : Messages.Bpl(), Messages.BEN(), false, _verifying, true, Messages.acX(), null, null)
+            .Action(Messages.aEA(), Messages.BEq(), Messages.Bds(), true, false, false, null, null, null);
         Subscribe(Messages.BeW(), dialog, OnPairAction, OnPairChanged);
     }
 
@@ -1192,9 +1192,9 @@ public sealed class ListenerForm : BridgeControl
             PageFetcher.LogError(Messages.Bpp(), ex);
         }
         MessageBuilder dialog = new MessageBuilder(Messages.BpQ(), Messages.Bpq(), false)
-            .A(Messages.BoR(), null, new (string, object)[] { (Messages.BmH(), qr) })
-            .A(qr == null ? Messages.BpS() : Messages.BpR() + serial + Messages.Bpr(), qr == null ? Messages.BEk() : Messages.BkZ())
-            .A(Messages.aEA(), Messages.BER(), Messages.Bds(), true, false, false, null, null, null);
+            .Options(Messages.BoR(), null, new (string, object)[] { (Messages.BmH(), qr) })
+            .Emphasis(qr == null ? Messages.BpS() : Messages.BpR() + serial + Messages.Bpr(), qr == null ? Messages.BEk() : Messages.BkZ())
+            .Action(Messages.aEA(), Messages.BER(), Messages.Bds(), true, false, false, null, null, null);
         // Closing this dialog reloads the license through OnActivationClosed.
         Subscribe(Messages.Bps(), dialog, OnActivationClosed, null);
     }
@@ -2192,9 +2192,9 @@ public sealed class ListenerForm : BridgeControl
             : failures.ToString() + (failures == 1 ? Messages.BQW() : Messages.BQv()) + Messages.BQw();
         string body = text.ToString();
         Subscribe(Messages.BMl(), new MessageBuilder(Messages.BQx() + headline, null, true)
-                .A(Messages.BQY(), null, new (string, object)[] { (Messages.Ps(), body) })
-                .A(Messages.Bor(), Messages.BEf(), Messages.BEN(), false, false, true, null, null, null)
-                .A(Messages.aEA(), Messages.BEq(), Messages.Bds(), true, false, false, null, null, null),
+                .Options(Messages.BQY(), null, new (string, object)[] { (Messages.Ps(), body) })
+                .Action(Messages.Bor(), Messages.BEf(), Messages.BEN(), false, false, true, null, null, null)
+                .Action(Messages.aEA(), Messages.BEq(), Messages.Bds(), true, false, false, null, null, null),
             (button, reader) =>
             {
                 if (button == Messages.Bor())
@@ -2230,16 +2230,16 @@ public sealed class ListenerForm : BridgeControl
         }
         string current = SqliteStore.GetValue(Messages.J()) ?? Messages.s();
         List<object> options = ready
-            .Select<WatchedEntry, object>(e => MessageBuilder.A(e.A(), null, null, string.Equals(e.A(), current, StringComparison.OrdinalIgnoreCase)))
+            .Select<WatchedEntry, object>(e => MessageBuilder.Columns(e.A(), null, null, string.Equals(e.A(), current, StringComparison.OrdinalIgnoreCase)))
             .ToList();
         Subscribe(Messages.BKm(), new MessageBuilder(Messages.BPp(), Messages.BQz(), false)
-                .A(Messages.BPf(), Messages.BeU(), new (string, object)[] { (Messages.vH(), options) })
-                .A(Messages.aEA(), Messages.BFs(), Messages.BEN(), true, false, false, null, null, null)
-                .A(Messages.ar(), Messages.BqA(), Messages.Bds(), true, false, false, Messages.BeU(), null, null),
+                .Options(Messages.BPf(), Messages.BeU(), new (string, object)[] { (Messages.vH(), options) })
+                .Action(Messages.aEA(), Messages.BFs(), Messages.BEN(), true, false, false, null, null, null)
+                .Action(Messages.ar(), Messages.BqA(), Messages.Bds(), true, false, false, Messages.BeU(), null, null),
             (button, reader) =>
             {
-                if (button == Messages.ar() && reader.B(Messages.BeU()).Count > 0)
-                    ShareCompanies(reader.B(Messages.BeU()));
+                if (button == Messages.ar() && reader.GetList(Messages.BeU()).Count > 0)
+                    ShareCompanies(reader.GetList(Messages.BeU()));
             },
             null);
     }
@@ -2409,16 +2409,16 @@ public sealed class ListenerForm : BridgeControl
         MessageBuilder dialog = new MessageBuilder(Messages.BPp(),
                 ready ? string.Join(Messages.fp(), _shareResults.Select(r => r.Item1)) : string.Join(Messages.fp(), _shareCompanies),
                 true)
-            .A(Messages.BoR(), null, new (string, object)[]
+            .Options(Messages.BoR(), null, new (string, object)[]
             {
                 (Messages.BmH(), _shareQr),
                 (Messages.BnB(), _shareUrl)
             })
-            .A(_shareSummary, Messages.BkZ())
-            .a(Messages.BqF())
-            .A(_shareStatus, _shareStatusTone)
-            .A(Messages.BPq(), null, Array.Empty<(string, object)>())
-            .A(Messages.Ps(), Messages.BEj(), new (string, object)[]
+            .Emphasis(_shareSummary, Messages.BkZ())
+            .Paragraph(Messages.BqF())
+            .Emphasis(_shareStatus, _shareStatusTone)
+            .Options(Messages.BPq(), null, Array.Empty<(string, object)>())
+            .Options(Messages.Ps(), Messages.BEj(), new (string, object)[]
             {
                 (Messages.BG(), Messages.Bqf()),
                 (Messages.BEC(), ActivationCodes.GetOrCreateActivationCode()),
@@ -2428,12 +2428,12 @@ public sealed class ListenerForm : BridgeControl
                 (Messages.BEE(), Messages.BqG()),
                 (Messages.BEF(), Messages.BEf())
             })
-            .A(Messages.BEJ(), Messages.Bqg(), Messages.BEN(), false, _server == null, true, null, null, null)
-            .A(Messages.BqH(), Messages.Bqh(), Messages.BEN(), false, false, true, null, null, null)
-            .A(Messages.BqI(), Messages.Bqi(), Messages.BEN(), false, false, false, null, null, null)
-            .A(Messages.BqJ(), Messages.Bqj(), Messages.BEN(), false, false, false, null, null, null)
-            .A(Messages.BqK(), _sending ? Messages.BqL() : Messages.Bqk(), Messages.Bds(), false, !ready || _sending, false, null, null, null)
-            .A(Messages.aEA(), Messages.BER(), Messages.BEN(), true, false, false, null, null, null);
+            .Action(Messages.BEJ(), Messages.Bqg(), Messages.BEN(), false, _server == null, true, null, null, null)
+            .Action(Messages.BqH(), Messages.Bqh(), Messages.BEN(), false, false, true, null, null, null)
+            .Action(Messages.BqI(), Messages.Bqi(), Messages.BEN(), false, false, false, null, null, null)
+            .Action(Messages.BqJ(), Messages.Bqj(), Messages.BEN(), false, false, false, null, null, null)
+            .Action(Messages.BqK(), _sending ? Messages.BqL() : Messages.Bqk(), Messages.Bds(), false, !ready || _sending, false, null, null, null)
+            .Action(Messages.aEA(), Messages.BER(), Messages.BEN(), true, false, false, null, null, null);
         Subscribe(Messages.Bql(), dialog, OnShareAction, null);
     }
 
@@ -2683,14 +2683,14 @@ public sealed class ListenerForm : BridgeControl
     {
         if (button == Messages.Beo())
         {
-            EntryStore.A(_editingName, reader.a(Messages.BPj()));
-            if (!reader.a(Messages.BPj()))
+            EntryStore.A(_editingName, reader.GetBool(Messages.BPj()));
+            if (!reader.GetBool(Messages.BPj()))
             {
-                DateTime? from = reader.b(Messages.Qm());
+                DateTime? from = reader.GetDate(Messages.Qm());
                 if (from.HasValue)
                     EntryStore.A(_editingName, from.GetValueOrDefault());
             }
-            EntryStore.a(_editingName, reader.a(Messages.BPP()));
+            EntryStore.a(_editingName, reader.GetBool(Messages.BPP()));
             LoadEntries();
             SetNotice(_editingName + Messages.BqR());
             UpdateSummary();
@@ -2707,7 +2707,7 @@ public sealed class ListenerForm : BridgeControl
     {
         if (field != Messages.BPj())
             return;
-        _editFromBooks = reader.a(Messages.BPj());
+        _editFromBooks = reader.GetBool(Messages.BPj());
         WatchedEntry entry = EntryStore.a().FirstOrDefault(IsEditing);
         if (entry != null)
             ShowEditDialog(entry, false);
@@ -2811,7 +2811,7 @@ public sealed class ListenerForm : BridgeControl
             return;
         }
         if (button == Messages.BpL())
-            ConfirmPairCode(reader.A(Messages.acX()).Trim().ToUpperInvariant(), reader.A(Messages.BG()));
+            ConfirmPairCode(reader.GetString(Messages.acX()).Trim().ToUpperInvariant(), reader.GetString(Messages.BG()));
     }
 
     /// <summary>
@@ -2822,7 +2822,7 @@ public sealed class ListenerForm : BridgeControl
     {
         if (field != Messages.BG() || _paired)
             return;
-        string device = reader.A(Messages.BG()).Trim();
+        string device = reader.GetString(Messages.BG()).Trim();
         if (device == _deviceName)
             return;
         _deviceName = device;
@@ -2893,7 +2893,7 @@ public sealed class ListenerForm : BridgeControl
         {
             try
             {
-                Clipboard.SetText(reader.A(Messages.BEj()));
+                Clipboard.SetText(reader.GetString(Messages.BEj()));
                 SetShareStatus(Messages.BqT(), Messages.BkZ());
             }
             catch
@@ -2907,11 +2907,11 @@ public sealed class ListenerForm : BridgeControl
         }
         else if (button == Messages.BqJ())
         {
-            ActivateWithKey(reader.A(Messages.BEj()).Trim());
+            ActivateWithKey(reader.GetString(Messages.BEj()).Trim());
         }
         else if (button == Messages.BqK())
         {
-            SendFiles(reader.A(Messages.BEj()).Trim());
+            SendFiles(reader.GetString(Messages.BEj()).Trim());
         }
     }
 

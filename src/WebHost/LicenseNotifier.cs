@@ -160,7 +160,7 @@ namespace WebHost
             }
             // The first row carries the fingerprint with three true options and the copy action id
             // Resources.Messages.BEe(), which OnAction matches to copy the fingerprint.
-            BridgeControl.MessageBuilder builder = new BridgeControl.MessageBuilder(text, text2, false).A(Resources.Messages.Ps(), Resources.Messages.BEB(),
+            BridgeControl.MessageBuilder builder = new BridgeControl.MessageBuilder(text, text2, false).Options(Resources.Messages.Ps(), Resources.Messages.BEB(),
                 new ValueTuple<string, object>(Resources.Messages.BG(), Resources.Messages.BEb()),
                 new ValueTuple<string, object>(Resources.Messages.BEC(), this.fingerprint),
                 new ValueTuple<string, object>(Resources.Messages.BEc(), true),
@@ -172,18 +172,18 @@ namespace WebHost
             // Added only in the idle state, before any request is pending or done.
             if (!this.completed && !this.awaitingApproval)
             {
-                builder.a(Resources.Messages.BEG());
+                builder.Paragraph(Resources.Messages.BEG());
             }
             if (this.awaitingApproval)
             {
                 // The wording depends on whether the stored-key marker started the request.
-                builder.A((string)((this.activationMethod == Resources.Messages.aZP()) ? Resources.Messages.BEH() : Resources.Messages.BEg()) + ((this.activationMethod == Resources.Messages.aZP()) ? Resources.Messages.BEI() : Resources.Messages.BEh()), Resources.Messages.ar());
+                builder.Emphasis((string)((this.activationMethod == Resources.Messages.aZP()) ? Resources.Messages.BEH() : Resources.Messages.BEg()) + ((this.activationMethod == Resources.Messages.aZP()) ? Resources.Messages.BEI() : Resources.Messages.BEh()), Resources.Messages.ar());
             }
             // The link row uses the copy action Resources.Messages.BEJ(), which OnAction handles
             // by copying activationLink.
             if (this.showLink && !this.completed)
             {
-                builder.A(Resources.Messages.Ps(), Resources.Messages.ag(), new ValueTuple<string, object>(Resources.Messages.BG(), Resources.Messages.BEi()),
+                builder.Options(Resources.Messages.Ps(), Resources.Messages.ag(), new ValueTuple<string, object>(Resources.Messages.BG(), Resources.Messages.BEi()),
                     new ValueTuple<string, object>(Resources.Messages.BEC(), this.activationLink),
                     new ValueTuple<string, object>(Resources.Messages.BEc(), true),
                     new ValueTuple<string, object>(Resources.Messages.BEd(), true),
@@ -195,13 +195,13 @@ namespace WebHost
             {
                 // The input id Resources.Messages.BEj() is the same id OnAction reads the typed
                 // key from when the submit action arrives.
-                builder.A(Resources.Messages.Ps(), Resources.Messages.BEj(), new ValueTuple<string, object>(Resources.Messages.BG(), Resources.Messages.BEK()),
+                builder.Options(Resources.Messages.Ps(), Resources.Messages.BEj(), new ValueTuple<string, object>(Resources.Messages.BG(), Resources.Messages.BEK()),
                     new ValueTuple<string, object>(Resources.Messages.BED(), true));
             }
-            builder.A(this.message, this.messageIsError ? Resources.Messages.BEk() : Resources.Messages.ar());
+            builder.Emphasis(this.message, this.messageIsError ? Resources.Messages.BEk() : Resources.Messages.ar());
             if (this.completed && this.serverNote.Length > 0)
             {
-                builder.A(this.serverNote, this.serverNoteIsWarning ? Resources.Messages.BdP() : Resources.Messages.ar());
+                builder.Emphasis(this.serverNote, this.serverNoteIsWarning ? Resources.Messages.BdP() : Resources.Messages.ar());
             }
             // Until completion, the panel shows either the key submit button or the toggle button
             // labelled by awaitingApproval. The retry and main activate buttons appear only when
@@ -210,24 +210,24 @@ namespace WebHost
             {
                 if (this.showKeyEntry)
                 {
-                    builder.A(Resources.Messages.Bdu(), Resources.Messages.BEL(), Resources.Messages.Bds(), false, false, false, Resources.Messages.BEj(), null, null);
+                    builder.Action(Resources.Messages.Bdu(), Resources.Messages.BEL(), Resources.Messages.Bds(), false, false, false, Resources.Messages.BEj(), null, null);
                 }
                 else
                 {
-                    builder.A(Resources.Messages.BEl(), this.awaitingApproval ? Resources.Messages.BEm() : Resources.Messages.BEM(), Resources.Messages.BEN(), false, false, false, null, null, null);
+                    builder.Action(Resources.Messages.BEl(), this.awaitingApproval ? Resources.Messages.BEm() : Resources.Messages.BEM(), Resources.Messages.BEN(), false, false, false, null, null, null);
                 }
                 if (!this.awaitingApproval)
                 {
                     if (this.showRetry)
                     {
-                        builder.A(Resources.Messages.BEn(), this.hasStoredKey ? Resources.Messages.BEo() : Resources.Messages.BEO(), Resources.Messages.BEN(), false, this.busy, false, null, null, null);
+                        builder.Action(Resources.Messages.BEn(), this.hasStoredKey ? Resources.Messages.BEo() : Resources.Messages.BEO(), Resources.Messages.BEN(), false, this.busy, false, null, null, null);
                     }
-                    builder.A(Resources.Messages.BAC(), this.busy ? Resources.Messages.BEQ() : (this.hasStoredKey ? Resources.Messages.BEp() : Resources.Messages.BEP()), this.showKeyEntry ? Resources.Messages.BEN() : Resources.Messages.Bds(), false, this.busy, false, null, null, null);
+                    builder.Action(Resources.Messages.BAC(), this.busy ? Resources.Messages.BEQ() : (this.hasStoredKey ? Resources.Messages.BEp() : Resources.Messages.BEP()), this.showKeyEntry ? Resources.Messages.BEN() : Resources.Messages.Bds(), false, this.busy, false, null, null, null);
                 }
             }
             // Always added last; its id Resources.Messages.aEA() is matched by the cancel branch
             // in OnAction.
-            builder.A(Resources.Messages.aEA(), this.completed ? Resources.Messages.BER() : Resources.Messages.BEq(), this.completed ? Resources.Messages.Bds() : Resources.Messages.BEN(), true, false, false, null, null, null);
+            builder.Action(Resources.Messages.aEA(), this.completed ? Resources.Messages.BER() : Resources.Messages.BEq(), this.completed ? Resources.Messages.Bds() : Resources.Messages.BEN(), true, false, false, null, null, null);
             this.panel.Subscribe(Resources.Messages.BdU(), builder, new Action<string, BridgeControl.ResponseReader>(this.OnAction), null);
         }
 
@@ -474,7 +474,7 @@ namespace WebHost
                 // The key is read from the field with id Resources.Messages.BEj().
                 // activationMethod is filled only when empty, so a method set by an earlier
                 // ActivateAsync is kept for the title Render shows after completion.
-                if (LicenseManager.TryActivateKey(outcome.A(Resources.Messages.BEj()), out error, out validUntil))
+                if (LicenseManager.TryActivateKey(outcome.GetString(Resources.Messages.BEj()), out error, out validUntil))
                 {
                     if (string.IsNullOrEmpty(this.activationMethod))
                     {

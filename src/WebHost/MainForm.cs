@@ -350,7 +350,7 @@ public class MainForm : Form
             noticeCounter++;
             // Each notice gets the key BjH plus the counter, for example BjH3 for the third one;
             // the response handler ignores every answer.
-            bridge.Subscribe(Resources.Messages.BjH() + noticeCounter.ToString(), new BridgeControl.MessageBuilder(title, null, false).A(kind).a(message).A(Resources.Messages.aEA(), Resources.Messages.aRG(), Resources.Messages.Bds(), true, false, false, null, null, null), (_, _) => { }, null);
+            bridge.Subscribe(Resources.Messages.BjH() + noticeCounter.ToString(), new BridgeControl.MessageBuilder(title, null, false).Instruction(kind).Paragraph(message).Action(Resources.Messages.aEA(), Resources.Messages.aRG(), Resources.Messages.Bds(), true, false, false, null, null, null), (_, _) => { }, null);
         }
         // On a visible form the display is posted, so it runs after the current message. Before
         // that, it waits for Shown and unhooks itself so it fires only once.
@@ -546,10 +546,10 @@ public class MainForm : Form
     void PromptAccessCode(BridgeControl bridge, string? error, string? code)
     {
         var builder = new BridgeControl.MessageBuilder(Resources.Messages.Bek(), null, false);
-        builder.a(Resources.Messages.BeL());
-        builder.A(Resources.Messages.Ps(), Resources.Messages.Bel(), (Resources.Messages.BG(), Resources.Messages.BeM()), (Resources.Messages.Bem(), Resources.Messages.BeN()), (Resources.Messages.Ben(), 20), (Resources.Messages.BEC(), code ?? Resources.Messages.s()));
-        if (!string.IsNullOrEmpty(error)) builder.A(error, Resources.Messages.BEk());
-        builder.A(Resources.Messages.aEA(), Resources.Messages.BeO(), Resources.Messages.BEN(), true, false, false, null, null, null).A(Resources.Messages.Beo(), Resources.Messages.BeP(), Resources.Messages.Bds(), false, false, false, null, null, null);
+        builder.Paragraph(Resources.Messages.BeL());
+        builder.Options(Resources.Messages.Ps(), Resources.Messages.Bel(), (Resources.Messages.BG(), Resources.Messages.BeM()), (Resources.Messages.Bem(), Resources.Messages.BeN()), (Resources.Messages.Ben(), 20), (Resources.Messages.BEC(), code ?? Resources.Messages.s()));
+        if (!string.IsNullOrEmpty(error)) builder.Emphasis(error, Resources.Messages.BEk());
+        builder.Action(Resources.Messages.aEA(), Resources.Messages.BeO(), Resources.Messages.BEN(), true, false, false, null, null, null).Action(Resources.Messages.Beo(), Resources.Messages.BeP(), Resources.Messages.Bds(), false, false, false, null, null, null);
         bridge.Subscribe(Resources.Messages.Bep(), builder, async (action, response) =>
         {
             // The aEA action just closes the form. Other actions are ignored while a submission is
@@ -558,7 +558,7 @@ public class MainForm : Form
             if (action != Resources.Messages.Beo() || submittingCode) return;
             // Input is trimmed. An empty result re-prompts with the BoB error instead of calling
             // the gateway.
-            string entered = (response.A(Resources.Messages.Bel()) ?? Resources.Messages.s()).Trim();
+            string entered = (response.GetString(Resources.Messages.Bel()) ?? Resources.Messages.s()).Trim();
             if (entered.Length == 0)
             {
                 PromptAccessCode(bridge, Resources.Messages.BoB(), Resources.Messages.s());
@@ -610,10 +610,10 @@ public class MainForm : Form
                     // offered again even if the user closes it.
                     SqliteStore.SetValue(Resources.Messages.BkI(), DateTime.UtcNow.ToString(Resources.Messages.Bs()));
                     var builder = new BridgeControl.MessageBuilder(Resources.Messages.Bki(), null, false)
-                        .A(Resources.Messages.BeU(), null, (Resources.Messages.vH(), new string[] { Resources.Messages.BkJ(), Resources.Messages.Bkj() }))
-                        .A(Resources.Messages.BkK(), Resources.Messages.ar())
-                        .A(Resources.Messages.aEA(), Resources.Messages.Bkk(), Resources.Messages.BEN(), true, false, false, null, null, null)
-                        .A(Resources.Messages.BFx(), Resources.Messages.BkL(), Resources.Messages.Bds(), true, false, false, null, null, null);
+                        .Options(Resources.Messages.BeU(), null, (Resources.Messages.vH(), new string[] { Resources.Messages.BkJ(), Resources.Messages.Bkj() }))
+                        .Emphasis(Resources.Messages.BkK(), Resources.Messages.ar())
+                        .Action(Resources.Messages.aEA(), Resources.Messages.Bkk(), Resources.Messages.BEN(), true, false, false, null, null, null)
+                        .Action(Resources.Messages.BFx(), Resources.Messages.BkL(), Resources.Messages.Bds(), true, false, false, null, null, null);
                     bridge.Subscribe(Resources.Messages.Bkl(), builder, OnPhonePromptResult, null);
                     return;
                 }
@@ -677,8 +677,8 @@ public class MainForm : Form
         }
         var current = LicenseManager.GetAppVersion();
         var builder = new BridgeControl.MessageBuilder(Resources.Messages.BEV() + version + Resources.Messages.Bet(), Resources.Messages.BeR() + current + Resources.Messages.Bz(), false);
-        if (notes != null && notes.Length != 0) builder.A(Resources.Messages.BeU(), null, (Resources.Messages.BG(), Resources.Messages.Beu()), (Resources.Messages.vH(), notes));
-        builder.a(Resources.Messages.BeV()).A(Resources.Messages.aEA(), Resources.Messages.Bev(), Resources.Messages.BEN(), true, false, false, null, null, null).A(Resources.Messages.Bdt(), Resources.Messages.BeS(), Resources.Messages.Bds(), true, false, false, null, null, null);
+        if (notes != null && notes.Length != 0) builder.Options(Resources.Messages.BeU(), null, (Resources.Messages.BG(), Resources.Messages.Beu()), (Resources.Messages.vH(), notes));
+        builder.Paragraph(Resources.Messages.BeV()).Action(Resources.Messages.aEA(), Resources.Messages.Bev(), Resources.Messages.BEN(), true, false, false, null, null, null).Action(Resources.Messages.Bdt(), Resources.Messages.BeS(), Resources.Messages.Bds(), true, false, false, null, null, null);
         bridge.Subscribe(Resources.Messages.Bdt(), builder, (action, reply) =>
         {
             // The Bdt action starts the install. Any other answer, including closing the prompt,
@@ -1009,18 +1009,18 @@ public class MainForm : Form
             if (popup is null) return;
             var builder = new BridgeControl.MessageBuilder(popup.Url, null, false);
             // These two builder settings are fixed for every popup.
-            builder.jqr[Resources.Messages.Bey()] = Resources.Messages.BeZ();
-            builder.jqr[Resources.Messages.Bez()] = Resources.Messages.BFA();
+            builder.Values[Resources.Messages.Bey()] = Resources.Messages.BeZ();
+            builder.Values[Resources.Messages.Bez()] = Resources.Messages.BFA();
             // Each parsed section of the popup's text becomes either a list element or a paragraph
             // joined with FQ.
             foreach ((bool isList, string[] lines) in PopupQueue.ParseSections(popup.Title))
             {
-                if (isList) builder.A(Resources.Messages.BeU(), null, (Resources.Messages.vH(), lines));
-                else builder.a(string.Join(Resources.Messages.FQ(), lines));
+                if (isList) builder.Options(Resources.Messages.BeU(), null, (Resources.Messages.vH(), lines));
+                else builder.Paragraph(string.Join(Resources.Messages.FQ(), lines));
             }
-            builder.A(Resources.Messages.aEA(), Resources.Messages.BEq(), Resources.Messages.BEN(), true, false, false, null, null, null);
+            builder.Action(Resources.Messages.aEA(), Resources.Messages.BEq(), Resources.Messages.BEN(), true, false, false, null, null, null);
             // A second button is added only when the popup carries a label.
-            if (popup.Label.Length > 0) builder.A(Resources.Messages.BFa(), popup.Label, Resources.Messages.Bds(), true, false, false, null, null, null);
+            if (popup.Label.Length > 0) builder.Action(Resources.Messages.BFa(), popup.Label, Resources.Messages.Bds(), true, false, false, null, null, null);
             // Recorded before the popup is subscribed, so it is counted whatever the user later
             // does.
             PopupQueue.RecordFailure(popup);
@@ -1245,8 +1245,8 @@ public class MainForm : Form
         try
         {
             var options = new List<string>(companies);
-            var (_, response) = await bridge.RequestAsync(Resources.Messages.Qz(), new BridgeControl.MessageBuilder(Resources.Messages.BjR(), Resources.Messages.Bjr(), false).A(Resources.Messages.BFq(), Resources.Messages.Qz(), (Resources.Messages.BG(), Resources.Messages.cy()), (Resources.Messages.rV(), options), (Resources.Messages.BEC(), options[0])).A(Resources.Messages.ar(), Resources.Messages.BjS(), Resources.Messages.Bds(), true, false, false, null, null, null));
-            string? chosen = response?.A(Resources.Messages.Qz());
+            var (_, response) = await bridge.RequestAsync(Resources.Messages.Qz(), new BridgeControl.MessageBuilder(Resources.Messages.BjR(), Resources.Messages.Bjr(), false).Options(Resources.Messages.BFq(), Resources.Messages.Qz(), (Resources.Messages.BG(), Resources.Messages.cy()), (Resources.Messages.rV(), options), (Resources.Messages.BEC(), options[0])).Action(Resources.Messages.ar(), Resources.Messages.BjS(), Resources.Messages.Bds(), true, false, false, null, null, null));
+            string? chosen = response?.GetString(Resources.Messages.Qz());
             // A blank answer or a name no longer in the list falls back to the first company.
             if (string.IsNullOrWhiteSpace(chosen) || !companies.Contains(chosen)) chosen = companies[0];
             // Checked again after the await, because a poll or reminder may have selected a
@@ -1548,16 +1548,16 @@ public class MainForm : Form
             var options = new List<object>();
             foreach (string name in companies)
             {
-                options.Add(BridgeControl.MessageBuilder.A(name, null, null, false));
+                options.Add(BridgeControl.MessageBuilder.Columns(name, null, null, false));
             }
-            var (action, response) = await bridge.CallAsync(Resources.Messages.Qz(), new BridgeControl.MessageBuilder(Resources.Messages.BjR(), Resources.Messages.BKM(), false).A(Resources.Messages.BKm(), Resources.Messages.Qz(), (Resources.Messages.vH(), options), (Resources.Messages.BEC(), companies[0])).A(Resources.Messages.aEA(), Resources.Messages.BFs(), Resources.Messages.BEN(), true, false, false, null, null, null).A(Resources.Messages.ar(), Resources.Messages.BKN(), Resources.Messages.Bds(), true, false, false, Resources.Messages.Qz(), null, null));
+            var (action, response) = await bridge.CallAsync(Resources.Messages.Qz(), new BridgeControl.MessageBuilder(Resources.Messages.BjR(), Resources.Messages.BKM(), false).Options(Resources.Messages.BKm(), Resources.Messages.Qz(), (Resources.Messages.vH(), options), (Resources.Messages.BEC(), companies[0])).Action(Resources.Messages.aEA(), Resources.Messages.BFs(), Resources.Messages.BEN(), true, false, false, null, null, null).Action(Resources.Messages.ar(), Resources.Messages.BKN(), Resources.Messages.Bds(), true, false, false, Resources.Messages.Qz(), null, null));
             // Any answer other than ar ends the work without syncing.
             if (action != Resources.Messages.ar())
             {
                 bridge.Complete();
                 return;
             }
-            company = response.A(Resources.Messages.Qz());
+            company = response.GetString(Resources.Messages.Qz());
             // The chosen name becomes the selection only if it is in the list. The sync below
             // still uses the name returned.
             if (companies.Contains(company)) SelectCompany(company, false);
@@ -1879,15 +1879,15 @@ public class MainForm : Form
         while (true)
         {
             var builder = new BridgeControl.MessageBuilder(Resources.Messages.BFp(), Resources.Messages.BFQ(), false)
-                .A(Resources.Messages.BFq(), Resources.Messages.SZ(), (Resources.Messages.BG(), Resources.Messages.BFR()), (Resources.Messages.rV(), first), (Resources.Messages.BEC(), firstChoice), (Resources.Messages.BEd(), true))
-                .A(Resources.Messages.BFq(), Resources.Messages.BFr(), (Resources.Messages.BG(), Resources.Messages.BFS()), (Resources.Messages.rV(), second), (Resources.Messages.BEC(), secondChoice), (Resources.Messages.BEd(), true));
-            if (error != null) builder.A(error, Resources.Messages.BEk());
-            builder.A(Resources.Messages.aEA(), Resources.Messages.BFs(), Resources.Messages.BEN(), true, false, false, null, null, null).A(Resources.Messages.ar(), Resources.Messages.BFT(), Resources.Messages.Bds(), true, false, false, null, null, null);
+                .Options(Resources.Messages.BFq(), Resources.Messages.SZ(), (Resources.Messages.BG(), Resources.Messages.BFR()), (Resources.Messages.rV(), first), (Resources.Messages.BEC(), firstChoice), (Resources.Messages.BEd(), true))
+                .Options(Resources.Messages.BFq(), Resources.Messages.BFr(), (Resources.Messages.BG(), Resources.Messages.BFS()), (Resources.Messages.rV(), second), (Resources.Messages.BEC(), secondChoice), (Resources.Messages.BEd(), true));
+            if (error != null) builder.Emphasis(error, Resources.Messages.BEk());
+            builder.Action(Resources.Messages.aEA(), Resources.Messages.BFs(), Resources.Messages.BEN(), true, false, false, null, null, null).Action(Resources.Messages.ar(), Resources.Messages.BFT(), Resources.Messages.Bds(), true, false, false, null, null, null);
             var (action, response) = bridge.SendAndWait(Resources.Messages.BFt(), builder);
             // Any answer but ar cancels and returns two Resources.Messages.s() values.
             if (action != Resources.Messages.ar()) return (Resources.Messages.s(), Resources.Messages.s());
-            firstChoice = response.A(Resources.Messages.SZ());
-            secondChoice = response.A(Resources.Messages.BFr());
+            firstChoice = response.GetString(Resources.Messages.SZ());
+            secondChoice = response.GetString(Resources.Messages.BFr());
             if (string.IsNullOrWhiteSpace(firstChoice) || string.IsNullOrWhiteSpace(secondChoice))
             {
                 error = Resources.Messages.BFU();
@@ -1912,16 +1912,16 @@ public class MainForm : Form
         while (true)
         {
             var builder = new BridgeControl.MessageBuilder(Resources.Messages.BFV(), Resources.Messages.BFv(), false)
-                .A(Resources.Messages.BFq(), Resources.Messages.HC(), (Resources.Messages.BG(), Resources.Messages.avG()), (Resources.Messages.rV(), cgst), (Resources.Messages.BEC(), cgstChoice), (Resources.Messages.BEd(), true))
-                .A(Resources.Messages.BFq(), Resources.Messages.Hc(), (Resources.Messages.BG(), Resources.Messages.BFW()), (Resources.Messages.rV(), sgst), (Resources.Messages.BEC(), sgstChoice), (Resources.Messages.BEd(), true))
-                .A(Resources.Messages.BFq(), Resources.Messages.aBT(), (Resources.Messages.BG(), Resources.Messages.avH()), (Resources.Messages.rV(), roundOff), (Resources.Messages.BEC(), roundOffChoice), (Resources.Messages.BEd(), true));
-            if (error != null) builder.A(error, Resources.Messages.BEk());
-            builder.A(Resources.Messages.aEA(), Resources.Messages.BFs(), Resources.Messages.BEN(), true, false, false, null, null, null).A(Resources.Messages.ar(), Resources.Messages.BFT(), Resources.Messages.Bds(), true, false, false, null, null, null);
+                .Options(Resources.Messages.BFq(), Resources.Messages.HC(), (Resources.Messages.BG(), Resources.Messages.avG()), (Resources.Messages.rV(), cgst), (Resources.Messages.BEC(), cgstChoice), (Resources.Messages.BEd(), true))
+                .Options(Resources.Messages.BFq(), Resources.Messages.Hc(), (Resources.Messages.BG(), Resources.Messages.BFW()), (Resources.Messages.rV(), sgst), (Resources.Messages.BEC(), sgstChoice), (Resources.Messages.BEd(), true))
+                .Options(Resources.Messages.BFq(), Resources.Messages.aBT(), (Resources.Messages.BG(), Resources.Messages.avH()), (Resources.Messages.rV(), roundOff), (Resources.Messages.BEC(), roundOffChoice), (Resources.Messages.BEd(), true));
+            if (error != null) builder.Emphasis(error, Resources.Messages.BEk());
+            builder.Action(Resources.Messages.aEA(), Resources.Messages.BFs(), Resources.Messages.BEN(), true, false, false, null, null, null).Action(Resources.Messages.ar(), Resources.Messages.BFT(), Resources.Messages.Bds(), true, false, false, null, null, null);
             var (action, response) = bridge.SendAndWait(Resources.Messages.BFw(), builder);
             if (action != Resources.Messages.ar()) return (Resources.Messages.s(), Resources.Messages.s(), Resources.Messages.s());
-            cgstChoice = response.A(Resources.Messages.HC());
-            sgstChoice = response.A(Resources.Messages.Hc());
-            roundOffChoice = response.A(Resources.Messages.aBT());
+            cgstChoice = response.GetString(Resources.Messages.HC());
+            sgstChoice = response.GetString(Resources.Messages.Hc());
+            roundOffChoice = response.GetString(Resources.Messages.aBT());
             if (!string.IsNullOrWhiteSpace(cgstChoice) && !string.IsNullOrWhiteSpace(sgstChoice) && !string.IsNullOrWhiteSpace(roundOffChoice)) break;
             error = Resources.Messages.BFX();
         }

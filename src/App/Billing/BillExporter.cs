@@ -204,11 +204,11 @@ public sealed class BillExporter : Bridge.BridgeControl
         var allocations = group.SelectMany(v => v.Allocations ?? new System.Collections.Generic.List<TaldeTor.Models.BillAllocation>())
             .Select(v => new[] { v.GetKind() ?? Resources.Messages.s(), v.GetName() ?? Resources.Messages.s(), FormatAmount(v.GetAmount()), v.GetSide() ?? Resources.Messages.s() }).ToList();
         var request = new MessageBuilder((first.PartyName() + Resources.Messages.t() + first.K()).Trim(), first.Alias() + Resources.Messages.aPG() + first.PeriodText, true)
-            .A(Resources.Messages.avx(), Resources.Messages.vH(), (Resources.Messages.BG(), Resources.Messages.BRO()), (Resources.Messages.aqO(), fields), (Resources.Messages.acW(), rows));
+            .Options(Resources.Messages.avx(), Resources.Messages.vH(), (Resources.Messages.BG(), Resources.Messages.BRO()), (Resources.Messages.aqO(), fields), (Resources.Messages.acW(), rows));
         // Without allocations a plain message section is added instead of an empty table.
-        if (allocations.Count > 0) request.A(Resources.Messages.avx(), Resources.Messages.qD(), (Resources.Messages.BG(), Resources.Messages.BRo()), (Resources.Messages.aqO(), new System.Collections.Generic.List<object> { BuildOptions(Resources.Messages.BRg()), BuildOptions(Resources.Messages.BRH()), BuildOptions(Resources.Messages.bR(), number: true), BuildOptions(Resources.Messages.BRh(), multiline: true) }), (Resources.Messages.acW(), allocations));
-        else request.A(Resources.Messages.BRP(), Resources.Messages.BkZ());
-        request.A(Resources.Messages.aEA(), Resources.Messages.BEq(), Resources.Messages.Bds(), true, false, false);
+        if (allocations.Count > 0) request.Options(Resources.Messages.avx(), Resources.Messages.qD(), (Resources.Messages.BG(), Resources.Messages.BRo()), (Resources.Messages.aqO(), new System.Collections.Generic.List<object> { BuildOptions(Resources.Messages.BRg()), BuildOptions(Resources.Messages.BRH()), BuildOptions(Resources.Messages.bR(), number: true), BuildOptions(Resources.Messages.BRh(), multiline: true) }), (Resources.Messages.acW(), allocations));
+        else request.Emphasis(Resources.Messages.BRP(), Resources.Messages.BkZ());
+        request.Action(Resources.Messages.aEA(), Resources.Messages.BEq(), Resources.Messages.Bds(), true, false, false);
         // The dialog is opened with a callback that does nothing, so no reply from it changes
         // state.
         Subscribe(Resources.Messages.BRM(), request, (_, _) => { }, null);

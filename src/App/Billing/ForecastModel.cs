@@ -281,7 +281,7 @@ namespace App.Billing {
             {
                 var id = Msg.BtT() + key;
                 var builder = new BridgeControl.MessageBuilder(id, $"{Msg.Btt()}{key}{Msg.BtU()}{Msg.Btu()}{key}{Msg.BtV()}", false)
-                    .A(Msg.Ps(), Msg.vg(), new (string, object)[] {
+                    .Options(Msg.Ps(), Msg.vg(), new (string, object)[] {
                         (Msg.BG(),  Msg.Btv() + key + Msg.BtW()),
                         (Msg.BEC(), value),
                         (Msg.Bem(), Msg.nX()),
@@ -290,15 +290,15 @@ namespace App.Billing {
                 // After a failed parse, the error text from the previous pass is shown above the
                 // input.
                 if (error != null)
-                    builder.A(error, Msg.BEk());
-                builder.A(Msg.Btw() + key + Msg.BtX(), Msg.BkZ())
-                    .A(Msg.aEA(), Msg.Btx(), Msg.BEN(), true, false, false, null, null, null)
-                    .A(Msg.ar(), Msg.BtY(), Msg.Bds(), true, false, false, Msg.vg(), null, null);
+                    builder.Emphasis(error, Msg.BEk());
+                builder.Emphasis(Msg.Btw() + key + Msg.BtX(), Msg.BkZ())
+                    .Action(Msg.aEA(), Msg.Btx(), Msg.BEN(), true, false, false, null, null, null)
+                    .Action(Msg.ar(), Msg.BtY(), Msg.Bds(), true, false, false, Msg.vg(), null, null);
 
                 var (button, reader) = SendAndWait(Msg.Bty(), builder);
                 if (button != Msg.ar()) return null;
 
-                value = reader.Get(Msg.vg()).Trim();
+                value = reader.GetString(Msg.vg()).Trim();
                 // Two substrings are removed before parsing with invariant culture; a negative
                 // result is treated as invalid and asks again.
                 if (double.TryParse(value.Replace(Msg.nr(), Msg.s()).Replace(Msg.Eg(), Msg.s()).Trim(),
