@@ -52,13 +52,13 @@ namespace Tests.WebView
         {
             var reply = new BridgeControl.ResponseReader(JsonDocument.Parse(
                 "{\"name\":\"Acme\",\"on\":true,\"off\":\"true\",\"picked\":[\"a\",1,\"b\"],\"count\":3}").RootElement.Clone());
-            Assert.Equal("Acme", reply.A("name"));
-            Assert.Equal("", reply.A("count"));
-            Assert.Equal("", reply.A("missing"));
-            Assert.True(reply.a("on"));
-            Assert.False(reply.a("off"));
-            Assert.Equal(new[] { "a", "b" }, reply.B("picked"));
-            Assert.Empty(reply.B("name"));
+            Assert.Equal("Acme", reply.GetString("name"));
+            Assert.Equal("", reply.GetString("count"));
+            Assert.Equal("", reply.GetString("missing"));
+            Assert.True(reply.GetBool("on"));
+            Assert.False(reply.GetBool("off"));
+            Assert.Equal(new[] { "a", "b" }, reply.GetList("picked"));
+            Assert.Empty(reply.GetList("name"));
         }
 
         [Fact]
