@@ -31,7 +31,7 @@ internal static class AccountSession
     private const string FollowedPairingKey = "DeskAccountFollowedPairing";
 
     /// <summary>The stored session token.</summary>
-    internal static string ReadToken() => WebHost.ActivationStore.C();
+    internal static string ReadToken() => WebHost.ActivationStore.GetToken();
 
     /// <summary>The last account email recorded on this machine.</summary>
     internal static string ReadStoredEmail() =>
@@ -100,9 +100,9 @@ internal static class AccountSession
     /// <summary>Register this device with the account. Returns true when it worked.</summary>
     internal static bool TryRegisterDevice()
     {
-        string token = WebHost.ActivationStore.b();
+        string token = WebHost.ActivationStore.GetCode();
         string serial = BillSyncService.GetCompanyName();
-        // Registration needs both the value from ActivationStore.b() and the company name sent as
+        // Registration needs both the value from ActivationStore.GetCode() and the company name sent as
         // the serial; without either, no request is made.
         if (string.IsNullOrWhiteSpace(token) || string.IsNullOrWhiteSpace(serial)) return false;
 
@@ -136,7 +136,7 @@ internal static class AccountSession
     {
         try
         {
-            string token = WebHost.ActivationStore.b();
+            string token = WebHost.ActivationStore.GetCode();
             string serial = BillSyncService.GetCompanyName();
             if (string.IsNullOrWhiteSpace(token) || string.IsNullOrWhiteSpace(serial)) return;
             string fingerprint = Fingerprint(token, serial);
@@ -313,11 +313,11 @@ internal static class AccountSession
     /// </summary>
     private static void StoreSession(string token, string email)
     {
-        WebHost.ActivationStore.C(token);
+        WebHost.ActivationStore.SetToken(token);
         if (!string.IsNullOrWhiteSpace(email)) WebHost.SqliteStore.SetValue(Resources.Messages.agT(), email.Trim());
     }
 
-    private static void ClearToken() => WebHost.ActivationStore.C(Resources.Messages.s());
+    private static void ClearToken() => WebHost.ActivationStore.SetToken(Resources.Messages.s());
 
     /// <summary>Sign out and clear the remembered account email.</summary>
     internal static void ResetAccount()

@@ -22,7 +22,7 @@ namespace Reconciliation
     {
         private const string BaseUrlKey = "sync.service_url";
         private const string DueDatesPrefix = "sync.due_dates.";
-        private static readonly HttpClient Http = HttpFactory.A(TimeSpan.FromSeconds(30));
+        private static readonly HttpClient Http = HttpFactory.Create(TimeSpan.FromSeconds(30));
         private static readonly object Gate = new object();
         private static readonly Dictionary<string, SortedSet<DateTime>> DueDates = new Dictionary<string, SortedSet<DateTime>>(StringComparer.OrdinalIgnoreCase);
         private static readonly List<VoucherRecord> RetryQueue = new List<VoucherRecord>();
@@ -371,7 +371,7 @@ namespace Reconciliation
 
         private static void Authorize(HttpRequestMessage request)
         {
-            string token = ActivationStore.C();
+            string token = ActivationStore.GetToken();
             if (!string.IsNullOrWhiteSpace(token)) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         }
 

@@ -222,8 +222,8 @@ public static class OrderAllocator
                 result.Add(entry);
                 // Decrementing the shared line is what lets later bills in the same call see
                 // reduced stock.
-                line.Remaining(DateFormatter.A(line.Remaining() - quantity));
-                remaining = DateFormatter.A(remaining - quantity);
+                line.Remaining(DateFormatter.DropNoise(line.Remaining() - quantity));
+                remaining = DateFormatter.DropNoise(remaining - quantity);
             }
 
             // The unmatched quantity becomes one extra bill priced at the source E(), with no tax
@@ -254,7 +254,7 @@ public static class OrderAllocator
             leftover.SetGroupKey(bill.GroupKey());
             leftover.LineValue = bill.LineValue > 0 ? bill.LineValue : bill.EntryValue;
             leftover.Status = Resources.Messages.aHj();
-            leftover.StatusNote = Resources.Messages.aHK() + DateFormatter.a(remaining) + Resources.Messages.t() + group.Category() + (memo != null ? Resources.Messages.qj() + memo : Resources.Messages.s());
+            leftover.StatusNote = Resources.Messages.aHK() + DateFormatter.FormatNumber(remaining) + Resources.Messages.t() + group.Category() + (memo != null ? Resources.Messages.qj() + memo : Resources.Messages.s());
             leftover.Allocations = bill.Allocations;
             result.Add(leftover);
         }

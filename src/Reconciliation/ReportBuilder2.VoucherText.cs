@@ -148,7 +148,7 @@ namespace Reconciliation
             for (int index = 0; index < writer.Lines.Count; index++)
             {
                 ChargeLine line = writer.Lines[index];
-                string priceText = DateFormatter.B(line.Price) + Messages.t() + CleanLabel(line.Name);
+                string priceText = DateFormatter.FormatInvariant(line.Price) + Messages.t() + CleanLabel(line.Name);
                 // Cost uses the invariant culture, so the decimal separator does not depend on the
                 // machine's regional settings.
                 string costText = line.Cost.ToString(Messages.bh(), CultureInfo.InvariantCulture) + Messages.gr() + CleanLabel(line.Name);

@@ -1424,10 +1424,10 @@ namespace Reconciliation
         /// <summary>Writes every prepared import request to a per-company folder (best-effort).</summary>
         private static string SaveRequests(string company, List<ReportRow> batch)
         {
-            // The folder sits next to the SqliteStore.A() file, in a subfolder named after the
+            // The folder sits next to the SqliteStore.GetDatabasePath() file, in a subfolder named after the
             // company after regex replacement. Any write failure is logged and the folder path is
             // still returned.
-            string folder = Path.Combine(Path.GetDirectoryName(SqliteStore.A()) ?? Messages.Bz(), Messages.aFv(),
+            string folder = Path.Combine(Path.GetDirectoryName(SqliteStore.GetDatabasePath()) ?? Messages.Bz(), Messages.aFv(),
                 Regex.Replace(company, Messages.aFW(), Messages.aFw()));
             try
             {

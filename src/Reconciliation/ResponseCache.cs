@@ -19,7 +19,7 @@ internal static class ResponseCache
 
     public static void Store(string company, long updateCount, string remoteId, string prefix)
     {
-        Sent[company] = (updateCount, remoteId, prefix, WebHost.ActivationStore.B());
+        Sent[company] = (updateCount, remoteId, prefix, WebHost.ActivationStore.GetAccountKey());
     }
 
     public static void Evict(string company) => Sent.TryRemove(company, out _);

@@ -263,7 +263,7 @@ namespace Reconciliation
 
         /// <summary>
         /// Reads the stored reminder value for the company. It resets the value to Messages.s()
-        /// when ReminderRegistry.a rejects it, or when the A() result of FileSender.A for the given
+        /// when ReminderRegistry.IsReminder rejects it, or when the A() result of FileSender.A for the given
         /// prefix is true. An empty value is left alone. Any exception is logged and not rethrown,
         /// so an upload that already succeeded still reports success.
         /// </summary>
@@ -271,12 +271,12 @@ namespace Reconciliation
         {
             try
             {
-                string text = SqliteStore.GetValue(ReminderRegistry.A(company));
+                string text = SqliteStore.GetValue(ReminderRegistry.GetKey(company));
                 if (!string.IsNullOrEmpty(text))
                 {
-                    if (!ReminderRegistry.a(text, company) || FileSender.A(prefix, text).A())
+                    if (!ReminderRegistry.IsReminder(text, company) || FileSender.A(prefix, text).A())
                     {
-                        SqliteStore.SetValue(ReminderRegistry.A(company), Messages.s());
+                        SqliteStore.SetValue(ReminderRegistry.GetKey(company), Messages.s());
                     }
                 }
             }
@@ -926,7 +926,7 @@ namespace Reconciliation
         /// </summary>
         public static (bool PreviousSyncFound, bool MemoryFullForCurrentDigestor, string Message) TryStoreArchive(string company, Action<string> onStatus = null)
         {
-            string text = ActivationStore.B();
+            string text = ActivationStore.GetAccountKey();
             if (string.IsNullOrWhiteSpace(text))
             {
                 return (PreviousSyncFound: false, MemoryFullForCurrentDigestor: false, Message: null);
@@ -967,7 +967,7 @@ namespace Reconciliation
                     if (percent != lastPercent)
                     {
                         lastPercent = percent;
-                        onStatus(Messages.ol() + company + Messages.BIj() + percent + Messages.BIK() + SizeFormat.A(sent) + Messages.Fs() + SizeFormat.A(total) + Messages.Go());
+                        onStatus(Messages.ol() + company + Messages.BIj() + percent + Messages.BIK() + SizeFormat.Format(sent) + Messages.Fs() + SizeFormat.Format(total) + Messages.Go());
                     }
                 }) : null;
                 TransferOutcome outcome = FileSender.A(new FileInfo(index.OutputPath), index.Prefix, company, text, onBytes);

@@ -306,10 +306,10 @@ if (!(await ApplyClassesAsync(path, new string[] { Messages.BW() })) || !(await 
 return;
 }
 ProfileDetails profile = ItemLookup.LoadProfile(path);
-System.DateTime? folder = BillRepository.A(path);
+System.DateTime? folder = BillRepository.GetLastSyncedAt(path);
 // When this returns text, the user is asked, and any reply except ar stops the fetch. Accepting
 // clears the date so the repository call receives null.
-string text = BillRepository.A(folder, profile.EndDate());
+string text = BillRepository.GetSkipReason(folder, profile.EndDate());
 if (text != null)
 {
 string text2 = await PromptAsync(Messages.BkF(), text, Messages.Bkf(), null, Messages.BkG(), true);
@@ -320,7 +320,7 @@ return;
 folder = null;
 }
 System.Collections.Generic.List<string> warnings = new System.Collections.Generic.List<string>();
-System.Collections.Generic.List<BillItem> list = BillRepository.A(path, profile.StartDate(), profile.EndDate(), profile.FirstRate(), profile.Items(), profile.ItemOverrides(), warnings, folder);
+System.Collections.Generic.List<BillItem> list = BillRepository.LoadItems(path, profile.StartDate(), profile.EndDate(), profile.FirstRate(), profile.Items(), profile.ItemOverrides(), warnings, folder);
 items = list.ToList();
 Refresh();
 double total = list.Sum((BillItem item) => item.Amount());
@@ -388,7 +388,7 @@ RecordStore.ApplyStatus(item, RecordStore.MatchStatus.Pending);
 // the job changed.
 SaveBills(path);
 Refresh();
-TaskModels.TaskResult r = await StartJobAsync(Messages.Byb(), 0, (System.IProgress<TaskModels.ProgressReport> progress, System.Threading.CancellationToken token) => BillRepository.A(path, collection, progress, token, originalStatusByBill));
+TaskModels.TaskResult r = await StartJobAsync(Messages.Byb(), 0, (System.IProgress<TaskModels.ProgressReport> progress, System.Threading.CancellationToken token) => BillRepository.AllocateItems(path, collection, progress, token, originalStatusByBill));
 SaveBills(path);
 Refresh();
 if (r.IsCancelled)

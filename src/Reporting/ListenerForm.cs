@@ -450,7 +450,7 @@ public sealed class ListenerForm : BridgeControl
         // The cached size from EntryStore.E is appended only when it is positive.
         if (bytes <= 0L)
             return text;
-        return text + Messages.Boy() + SizeFormat.A(bytes);
+        return text + Messages.Boy() + SizeFormat.Format(bytes);
     }
 
     /// <summary>
@@ -705,7 +705,7 @@ public sealed class ListenerForm : BridgeControl
         // The activation code section is shown only while CatalogStore.C() is true and
         // FileSender.B() has no value.
         _showActivationCode = !FileSender.B().HasValue && CatalogStore.C();
-        _serverAddress = ActivationStore.A();
+        _serverAddress = ActivationStore.GetServerAddress();
         string code = _activationCode;
         // When FileSender.a accepts the code and a key is stored under Messages.Rp(), FileSender.A
         // runs on a worker thread. If it returns true and the control still exists, the last-sent
@@ -865,7 +865,7 @@ public sealed class ListenerForm : BridgeControl
 
     /// <summary>
     /// Validates and stores a server address, returning false with an error message for an empty or
-    /// rejected value. On success, PageFetcher.BaseUrl is set from ActivationStore.A() and echoed
+    /// rejected value. On success, PageFetcher.BaseUrl is set from ActivationStore.GetServerAddress() and echoed
     /// into the field, so the field shows the stored form rather than the raw input.
     /// </summary>
     private bool ApplyServerAddress(string value)
@@ -879,12 +879,12 @@ public sealed class ListenerForm : BridgeControl
             SetActivationMessage(Messages.Bpf(), true);
             return false;
         }
-        if (!ActivationStore.A(address))
+        if (!ActivationStore.SetServerAddress(address))
         {
             SetActivationMessage(Messages.bg() + address + Messages.BpG(), true);
             return false;
         }
-        PageFetcher.BaseUrl = ActivationStore.A();
+        PageFetcher.BaseUrl = ActivationStore.GetServerAddress();
         _serverAddress = PageFetcher.BaseUrl;
         SetActivationMessage(Messages.Bpg(), false);
         return true;
@@ -1200,7 +1200,7 @@ public sealed class ListenerForm : BridgeControl
     }
 
     /// <summary>
-    /// Combines the serial, or the license error, with FeatureFlags.a() (Messages.Bpu() when that
+    /// Combines the serial, or the license error, with FeatureFlags.GetLabelText() (Messages.Bpu() when that
     /// is blank). The post is flagged as an error when there is no serial.
     /// </summary>
     private void ShowLicenseInfo()
@@ -1210,7 +1210,7 @@ public sealed class ListenerForm : BridgeControl
                 ? Messages.Bpt() + license.SerialNumber
                 : Messages.BpT() + (string.IsNullOrWhiteSpace(license.ErrorMessage) ? Messages.s() : license.ErrorMessage))
             + Messages.BpU()
-            + (string.IsNullOrWhiteSpace(FeatureFlags.a()) ? Messages.Bpu() : FeatureFlags.a());
+            + (string.IsNullOrWhiteSpace(FeatureFlags.GetLabelText()) ? Messages.Bpu() : FeatureFlags.GetLabelText());
         Post(Messages.BpV(), text, !license.HasSerial);
     }
 
@@ -1321,7 +1321,7 @@ public sealed class ListenerForm : BridgeControl
         _status = !latest.HasValue ? Messages.BpX() : Messages.Bpw() + FormatAgo(latest.Value) + Messages.Bz();
         _statusIsError = false;
         _detail = enabled.ToString() + (enabled == 1 ? Messages.BpY() : Messages.Bpx()) + Messages.Bpy()
-            + (totalBytes > 0L ? Messages.Boy() + SizeFormat.A(totalBytes) + Messages.BpZ() : Messages.s());
+            + (totalBytes > 0L ? Messages.Boy() + SizeFormat.Format(totalBytes) + Messages.BpZ() : Messages.s());
     }
 
     /// <summary>
@@ -1588,7 +1588,7 @@ public sealed class ListenerForm : BridgeControl
             string totals = scope + Messages.By() + rowsSeen.ToString(Messages.m()) + Messages.BxS() + rowsAdded.ToString(Messages.m())
                 + Messages.Bxs() + rowsUpdated.ToString(Messages.m()) + Messages.BxT() + seconds.ToString(Messages.BHL()) + Messages.Bxt();
             string archiveLine = archived <= 0
-                ? (string.IsNullOrWhiteSpace(ActivationStore.B()) ? Messages.Bxu() : Messages.BxU())
+                ? (string.IsNullOrWhiteSpace(ActivationStore.GetAccountKey()) ? Messages.Bxu() : Messages.BxU())
                 : archived.ToString() + Messages.Fs() + targets.Count.ToString() + Messages.BxV();
             string coverage = missing != 0
                 ? Messages.Bxv() + missing.ToString(Messages.m()) + Messages.Fs() + months.ToString(Messages.m()) + Messages.BxW() + worstRatio.ToString(Messages.bD()) + Messages.Bxw()
@@ -2337,7 +2337,7 @@ public sealed class ListenerForm : BridgeControl
                             // counts instead of describing each index.
                             long bytes = results.Sum(r => r.Item2.CompressedSize);
                             int rows = results.Sum(r => r.Item2.RowCount);
-                            _shareSummary = results.Count.ToString() + Messages.BXQ() + rows.ToString(Messages.m()) + Messages.BJi() + SizeFormat.A(bytes) + Messages.BXq();
+                            _shareSummary = results.Count.ToString() + Messages.BXQ() + rows.ToString(Messages.m()) + Messages.BJi() + SizeFormat.Format(bytes) + Messages.BXq();
                         }
                         StartFileServer();
                     }
@@ -2463,7 +2463,7 @@ public sealed class ListenerForm : BridgeControl
             ShowShareDialog(false);
             return;
         }
-        ActivationStore.B(key);
+        ActivationStore.SetAccountKey(key);
         try
         {
             FileSender.A(serial, Messages.s(), key);
@@ -2494,7 +2494,7 @@ public sealed class ListenerForm : BridgeControl
             ShowShareDialog(false);
             return;
         }
-        ActivationStore.B(key);
+        ActivationStore.SetAccountKey(key);
         _sending = true;
         SetShareStatus(Messages.Bqn(), Messages.BkZ());
         ShowShareDialog(false);
@@ -2573,14 +2573,14 @@ public sealed class ListenerForm : BridgeControl
     }
 
     /// <summary>
-    /// Opens the Messages.pY() folder beside the path from SqliteStore.A(), creating it first if
+    /// Opens the Messages.pY() folder beside the path from SqliteStore.GetDatabasePath(), creating it first if
     /// needed. Errors are only logged.
     /// </summary>
     private static void OpenExportFolder()
     {
         try
         {
-            string folder = Path.Combine(Path.GetDirectoryName(SqliteStore.A()) ?? Messages.Bz(), Messages.pY());
+            string folder = Path.Combine(Path.GetDirectoryName(SqliteStore.GetDatabasePath()) ?? Messages.Bz(), Messages.pY());
             Directory.CreateDirectory(folder);
             Process.Start(new ProcessStartInfo(folder) { UseShellExecute = true });
         }

@@ -70,7 +70,7 @@ public static partial class BillAllocator
                     // The 1e-9 stops float error from dropping a value that sits exactly on a
                     // step. For example, 12.3456 at scale 100 gives 12.34, and -5 gives 0.
                     var available = Math.Max(0, Math.Floor(series[dayIndex] * scale + 1e-9) / scale);
-                    var excess = WebHost.DateFormatter.A(group.Sum(DelegateCache.Instance.SelectPeriodAmount) - available);
+                    var excess = WebHost.DateFormatter.DropNoise(group.Sum(DelegateCache.Instance.SelectPeriodAmount) - available);
                     // When the group fits within the available balance, nothing is recorded and no
                     // line is changed.
                     if (excess <= 0) continue;
@@ -91,7 +91,7 @@ public static partial class BillAllocator
                     foreach (var line in Enumerable.Reverse(group))
                     {
                         var taken = Math.Min(line.Rate, excess);
-                        line.Rate = WebHost.DateFormatter.A(line.Rate - taken); excess = WebHost.DateFormatter.A(excess - taken); if (excess <= 0) break;
+                        line.Rate = WebHost.DateFormatter.DropNoise(line.Rate - taken); excess = WebHost.DateFormatter.DropNoise(excess - taken); if (excess <= 0) break;
                     }
                 }
             }
@@ -442,7 +442,7 @@ public static partial class BillAllocator
         /// is floored at 0 first. For example, cap 10 with selector 7 gives 7, and selector -2
         /// gives 0.
         /// </summary>
-        internal double CostOfItem((int[] Lines, double[] End, int Idx) slot) => Options?.Selector != null ? Math.Min(slot.End[slot.Idx], WebHost.DateFormatter.A(Math.Max(0, Options.Selector(LineOf(slot))))) : slot.End[slot.Idx];
+        internal double CostOfItem((int[] Lines, double[] End, int Idx) slot) => Options?.Selector != null ? Math.Min(slot.End[slot.Idx], WebHost.DateFormatter.DropNoise(Math.Max(0, Options.Selector(LineOf(slot))))) : slot.End[slot.Idx];
         /// <summary>
         /// Collects distinct names from lines that still have a positive cost, in first-seen order.
         /// A null credit keeps every line; otherwise only lines whose credit flag equals it are
@@ -475,7 +475,7 @@ public static partial class BillAllocator
         /// The slot's cost must still exceed Remaining, and the line must have no date or a date on
         /// or before Today.
         /// </summary>
-        internal bool IsDueNotAfterToday(int index) => WebHost.DateFormatter.A(CostOfItem(Indexes[index]) - Remaining[index]) > 0 && (LineOf(Indexes[index]).Date is not { } due || due.Date <= Today.Date);
+        internal bool IsDueNotAfterToday(int index) => WebHost.DateFormatter.DropNoise(CostOfItem(Indexes[index]) - Remaining[index]) > 0 && (LineOf(Indexes[index]).Date is not { } due || due.Date <= Today.Date);
         internal bool HasRemainingAndOpen(int index) => Remaining[index] > 0 && !LineOf(Indexes[index]).IsCredit;
         internal bool IsDueAfterToday(int index) => Remaining[index] > 0 && LineOf(Indexes[index]).Date is { } due && due.Date > Today.Date;
         /// <summary>
@@ -675,7 +675,7 @@ public static partial class BillAllocator
         internal bool FormatPartyAmountLine(KeyValuePair<string, double> total) => total.Value > 0d;
         internal string HasPositiveAmount(KeyValuePair<(string, string), double> total) => total.Key.Item2;
         internal string CloneValues(KeyValuePair<(string, string), double> total) => total.Key.Item2;
-        internal string FormatPartyAmountLine(KeyValuePair<(string, string), double> total) => $"{total.Key.Item2}{Resources.Messages.By()}{WebHost.DateFormatter.a(total.Value, null)}";
+        internal string FormatPartyAmountLine(KeyValuePair<(string, string), double> total) => $"{total.Key.Item2}{Resources.Messages.By()}{WebHost.DateFormatter.FormatNumber(total.Value, null)}";
         internal string CloneSeriesValues(KeyValuePair<(string, string), double> total) => FormatPartyAmountLine(total);
 
         internal bool HasSingleItem(BillRecord record) => record.Entries.Count == 1;

@@ -114,8 +114,8 @@ public static partial class BillAllocator
             report.builder.AppendLine(Resources.Messages.asV());
             report.builder.AppendLine($"{Resources.Messages.xi()}{bill.UnitAmount.ToString(Resources.Messages.db(), CultureInfo.InvariantCulture)}{Resources.Messages.gr()}{WebHost.ColumnFormatter.C(label)}{Resources.Messages.aVE()}");
             report.builder.AppendLine($"{Resources.Messages.xZ()}{Reconciliation.DecimalSettings.FormatInvariant(bill.Amount())}{Resources.Messages.Ro()}");
-            report.builder.AppendLine($"{Resources.Messages.xj()}{WebHost.DateFormatter.B(bill.EntryValue)}{Resources.Messages.t()}{WebHost.ColumnFormatter.C(label)}{Resources.Messages.aVe()}");
-            report.builder.AppendLine($"{Resources.Messages.aVF()}{WebHost.DateFormatter.B(bill.EntryValue)}{Resources.Messages.t()}{WebHost.ColumnFormatter.C(label)}{Resources.Messages.aVf()}");
+            report.builder.AppendLine($"{Resources.Messages.xj()}{WebHost.DateFormatter.FormatInvariant(bill.EntryValue)}{Resources.Messages.t()}{WebHost.ColumnFormatter.C(label)}{Resources.Messages.aVe()}");
+            report.builder.AppendLine($"{Resources.Messages.aVF()}{WebHost.DateFormatter.FormatInvariant(bill.EntryValue)}{Resources.Messages.t()}{WebHost.ColumnFormatter.C(label)}{Resources.Messages.aVf()}");
             // The reference sub-block is written only when L() is not blank; its reference text
             // comes from FirstNonEmpty over l() and a fixed fallback.
             if (!string.IsNullOrWhiteSpace(bill.RateText()))
@@ -133,8 +133,8 @@ public static partial class BillAllocator
                 }
                 report.builder.AppendLine($"{Resources.Messages.aVJ()}{reference}{Resources.Messages.aVj()}");
                 report.builder.AppendLine($"{Resources.Messages.xN()}{Reconciliation.DecimalSettings.FormatInvariant(bill.Amount())}{Resources.Messages.Ro()}");
-                report.builder.AppendLine($"{Resources.Messages.aVK()}{WebHost.DateFormatter.B(bill.EntryValue)}{Resources.Messages.t()}{WebHost.ColumnFormatter.C(label)}{Resources.Messages.aVe()}");
-                report.builder.AppendLine($"{Resources.Messages.aVk()}{WebHost.DateFormatter.B(bill.EntryValue)}{Resources.Messages.t()}{WebHost.ColumnFormatter.C(label)}{Resources.Messages.aVf()}");
+                report.builder.AppendLine($"{Resources.Messages.aVK()}{WebHost.DateFormatter.FormatInvariant(bill.EntryValue)}{Resources.Messages.t()}{WebHost.ColumnFormatter.C(label)}{Resources.Messages.aVe()}");
+                report.builder.AppendLine($"{Resources.Messages.aVk()}{WebHost.DateFormatter.FormatInvariant(bill.EntryValue)}{Resources.Messages.t()}{WebHost.ColumnFormatter.C(label)}{Resources.Messages.aVf()}");
                 report.builder.AppendLine(Resources.Messages.aVL());
             }
             report.builder.AppendLine(Resources.Messages.aVl());

@@ -93,7 +93,7 @@ namespace Reporting2
             snapshot.schedule = fee;
             snapshot.maximum = limit;
             int whole = (int)Math.Floor(quantity);
-            double fraction = DateFormatter.A(quantity - whole);
+            double fraction = DateFormatter.DropNoise(quantity - whole);
             // A quantity below one whole unit is either taken entirely, if its fraction is
             // positive and fits, or not at all.
             if (whole == 0)
@@ -148,7 +148,7 @@ namespace Reporting2
             state.schedule = fee;
             state.maximum = limit;
             int whole = (int)Math.Floor(quantity);
-            double fraction = DateFormatter.A(quantity - whole);
+            double fraction = DateFormatter.DropNoise(quantity - whole);
             if (whole == 0)
             {
                 if (!(fraction > 0d) || !FitsCostLimit(fraction, ref state))

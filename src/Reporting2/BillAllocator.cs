@@ -240,7 +240,7 @@ namespace Reporting2
                         ? Resources.Messages.s()
                         : Resources.Messages.Gg() + string.Join(Resources.Messages.fp(), details) + Resources.Messages.Go();
 
-                    debugLog.Add($"{filter.ItemName}{Resources.Messages.By()}{DateFormatter.a(amount, null)}{context.PartyLabel(filter.ItemName)}{Resources.Messages.atN()}{section}{Resources.Messages.aUW()}"
+                    debugLog.Add($"{filter.ItemName}{Resources.Messages.By()}{DateFormatter.FormatNumber(amount, null)}{context.PartyLabel(filter.ItemName)}{Resources.Messages.atN()}{section}{Resources.Messages.aUW()}"
                         + (byItem.Count > 0 ? Resources.Messages.aUX() : byBill.Count == 0 ? Resources.Messages.s() : Resources.Messages.aUw())
                         + Resources.Messages.aUx());
                 }
@@ -249,7 +249,7 @@ namespace Reporting2
                 // move to cash.
                 foreach (var (ledgerName, amount) in expenseLedgers.Where(DelegateCache.Instance.FormatPartyAmountLine).OrderBy(pair => pair.Key, StringComparer.OrdinalIgnoreCase))
                 {
-                    debugLog.Add($"{ledgerName}{Resources.Messages.By()}{DateFormatter.a(amount, null)}{context.PartyLabel(ledgerName)}{Resources.Messages.aUY()}" + Resources.Messages.aUy());
+                    debugLog.Add($"{ledgerName}{Resources.Messages.By()}{DateFormatter.FormatNumber(amount, null)}{context.PartyLabel(ledgerName)}{Resources.Messages.aUY()}" + Resources.Messages.aUy());
                 }
             }
 

@@ -19,7 +19,7 @@ namespace Reporting2
     {
         internal const string AddressKey = "relay.service_url";
         private const string SentAtKey = "relay.code_sent_at";
-        private static readonly HttpClient Http = HttpFactory.A(TimeSpan.FromMinutes(10));
+        private static readonly HttpClient Http = HttpFactory.Create(TimeSpan.FromMinutes(10));
 
         public sealed class TransferOutcome
         {

@@ -260,7 +260,7 @@ public sealed class FileServer : IDisposable
         {
             // The name is URL-escaped inside the link and separately escaped for display text, two
             // different encodings for two contexts.
-            html.Append($"{Messages.aqy()}{Token}{Messages.gr()}{Uri.EscapeDataString(file.Name)}{Messages.aqZ()}{Escape(file.Name)}{Messages.aqz()}{SizeFormat.A(file.Length)}{Messages.aPG()}{Messages.aRA()}{file.LastWriteTime:yyyy-MM-dd HH:mm}{Messages.aRB()}");
+            html.Append($"{Messages.aqy()}{Token}{Messages.gr()}{Uri.EscapeDataString(file.Name)}{Messages.aqZ()}{Escape(file.Name)}{Messages.aqz()}{SizeFormat.Format(file.Length)}{Messages.aPG()}{Messages.aRA()}{file.LastWriteTime:yyyy-MM-dd HH:mm}{Messages.aRB()}");
         }
         html.Append(Messages.aRb());
 

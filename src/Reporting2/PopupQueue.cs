@@ -36,7 +36,7 @@ public static class PopupQueue {
     /// log, so concurrent callers do not overwrite each other's updates.
     /// </summary>
     private static readonly object Sync = new();
-    private static readonly HttpClient Http = WebHost.HttpFactory.A(TimeSpan.FromSeconds(20));
+    private static readonly HttpClient Http = WebHost.HttpFactory.Create(TimeSpan.FromSeconds(20));
     private static List<PopupEntry> entries = new();
     /// <summary>
     /// Set to 1 while a Refresh is running and 0 otherwise, and changed only through Interlocked.
@@ -78,7 +78,7 @@ public static class PopupQueue {
             // events appended during the request are kept.
             int reported = events.Count;
             using var content = new StringContent(new JsonObject {
-                [Resources.Messages.ard()] = WebHost.ServerResponseParser.B(),
+                [Resources.Messages.ard()] = WebHost.ServerResponseParser.GetProductName(),
                 [Resources.Messages.aHa()] = fingerprint,
                 [Resources.Messages.arE()] = storedKey,
                 [Resources.Messages.are()] = WebHost.AppInfo.A,

@@ -398,7 +398,7 @@ namespace Reporting2
                 if (Math.Abs(veh - expected.Item1) > 0.0005 || Math.Abs(orw - expected.Item2) > 0.0005)
                 {
                     divergedItems.Add(symbol);
-                    PageFetcher.LogError(Resources.Messages.ayB(), new Exception(symbol + Resources.Messages.ayb() + DateFormatter.a(veh, default(int?)) + Resources.Messages.ez() + DateFormatter.a(orw, default(int?)) + Resources.Messages.ayC() + DateFormatter.a(expected.Item1, default(int?)) + Resources.Messages.ez() + DateFormatter.a(expected.Item2, default(int?)) + Resources.Messages.ayc()));
+                    PageFetcher.LogError(Resources.Messages.ayB(), new Exception(symbol + Resources.Messages.ayb() + DateFormatter.FormatNumber(veh, default(int?)) + Resources.Messages.ez() + DateFormatter.FormatNumber(orw, default(int?)) + Resources.Messages.ayC() + DateFormatter.FormatNumber(expected.Item1, default(int?)) + Resources.Messages.ez() + DateFormatter.FormatNumber(expected.Item2, default(int?)) + Resources.Messages.ayc()));
                 }
             }
             var series = new Dictionary<string, double[]>(StringComparer.OrdinalIgnoreCase);
@@ -553,7 +553,7 @@ namespace Reporting2
 
                     // The logged ending adds num3 back, so the log shows the value before the
                     // shift.
-                    PageFetcher.LogError(Resources.Messages.ayB(), new Exception(symbol + Resources.Messages.qj() + lot + Resources.Messages.ayF() + DateFormatter.a(array2[dayCount - 1] + num3, default(int?)) + Resources.Messages.ayf() + end.ToString(Resources.Messages.vZ()) + Resources.Messages.hl() + DateFormatter.a(closing, default(int?)) + Resources.Messages.ayG() + DateFormatter.a(num3, default(int?)) + Resources.Messages.Bz()));
+                    PageFetcher.LogError(Resources.Messages.ayB(), new Exception(symbol + Resources.Messages.qj() + lot + Resources.Messages.ayF() + DateFormatter.FormatNumber(array2[dayCount - 1] + num3, default(int?)) + Resources.Messages.ayf() + end.ToString(Resources.Messages.vZ()) + Resources.Messages.hl() + DateFormatter.FormatNumber(closing, default(int?)) + Resources.Messages.ayG() + DateFormatter.FormatNumber(num3, default(int?)) + Resources.Messages.Bz()));
                 }
 
                 result[itemLotKey] = array2;
@@ -1032,7 +1032,7 @@ namespace Reporting2
                         array[k] -= num2;
                     }
 
-                    PageFetcher.LogError(Resources.Messages.ayJ(), new Exception(key + Resources.Messages.ayj() + from.ToString(Resources.Messages.vZ()) + Resources.Messages.ayK() + DateFormatter.a(array[dayCount - 1] + num2, default(int?)) + Resources.Messages.fp() + Resources.Messages.ayk() + end.ToString(Resources.Messages.vZ()) + Resources.Messages.hl() + DateFormatter.a(value.Item2, default(int?)) + Resources.Messages.ayG() + DateFormatter.a(num2, default(int?)) + Resources.Messages.Bz()));
+                    PageFetcher.LogError(Resources.Messages.ayJ(), new Exception(key + Resources.Messages.ayj() + from.ToString(Resources.Messages.vZ()) + Resources.Messages.ayK() + DateFormatter.FormatNumber(array[dayCount - 1] + num2, default(int?)) + Resources.Messages.fp() + Resources.Messages.ayk() + end.ToString(Resources.Messages.vZ()) + Resources.Messages.hl() + DateFormatter.FormatNumber(value.Item2, default(int?)) + Resources.Messages.ayG() + DateFormatter.FormatNumber(num2, default(int?)) + Resources.Messages.Bz()));
                 }
 
                 var array2 = new double[dayCount];

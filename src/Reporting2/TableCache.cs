@@ -138,7 +138,7 @@ namespace Reporting2
         /// One client, created on first use of the class and reused by every upload instead of one
         /// per request.
         /// </summary>
-        private static readonly HttpClient Http = HttpFactory.A(TimeSpan.FromMinutes(2));
+        private static readonly HttpClient Http = HttpFactory.Create(TimeSpan.FromMinutes(2));
 
         /// <summary>
         /// True only when the stored value equals the Messages.nt() string exactly. Any other

@@ -76,7 +76,7 @@ public static class UsageReporter
     /// </summary>
     [ThreadStatic]
     public static string CurrentScope;
-    private static readonly HttpClient httpClient = HttpFactory.A(TimeSpan.FromSeconds(20));
+    private static readonly HttpClient httpClient = HttpFactory.Create(TimeSpan.FromSeconds(20));
     private static readonly Regex keyCleaner = new Regex(Messages.BBM(), RegexOptions.Compiled);
     private static readonly Regex versionPattern = new Regex(Messages.BBm(), RegexOptions.Compiled);
     /// <summary>
@@ -555,7 +555,7 @@ public static class UsageReporter
 
             using StringContent content = new StringContent(new JsonObject
             {
-                [Messages.ard()] = ServerResponseParser.B(),
+                [Messages.ard()] = ServerResponseParser.GetProductName(),
                 [Messages.aHa()] = machineFingerprint,
                 [Messages.arE()] = licenseKey,
                 [Messages.are()] = AppInfo.A,

@@ -97,7 +97,7 @@ namespace WebHost
             ShowInTaskbar = true;
             StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
 
-            BackColor = FormHelper.d;
+            BackColor = FormHelper.Background;
 
             try
             {

@@ -12,14 +12,14 @@ namespace WebHost
         private const string CodeKey = "activation.code";
 
         // The stored server address, or the package's default address when none is stored.
-        public static string A()
+        public static string GetServerAddress()
         {
             string stored = SqliteStore.GetValue(AddressKey);
             return string.IsNullOrWhiteSpace(stored) ? PageFetcher.DefaultBaseUrl : stored;
         }
 
         // Stores the address in its normal form; an address that does not normalise is refused.
-        public static bool A(string address)
+        public static bool SetServerAddress(string address)
         {
             string normalized = PageFetcher.NormalizeUrl(address);
             if (string.IsNullOrWhiteSpace(normalized)) return false;
@@ -27,17 +27,14 @@ namespace WebHost
             return true;
         }
 
-        public static string B() => SqliteStore.GetValue(ShareKey);
-        public static void B(string key) => SqliteStore.SetValue(ShareKey, (key ?? string.Empty).Trim());
-        public static string GetAccountKey() => B();
+        public static string GetAccountKey() => SqliteStore.GetValue(ShareKey);
+        public static void SetAccountKey(string key) => SqliteStore.SetValue(ShareKey, (key ?? string.Empty).Trim());
 
-        public static string C() => SqliteStore.GetValue(TokenKey);
-        public static void C(string token) => SqliteStore.SetValue(TokenKey, token ?? string.Empty);
-        public static string GetToken() => C();
-        public static string GetAccessToken() => C();
+        public static string GetToken() => SqliteStore.GetValue(TokenKey);
+        public static void SetToken(string token) => SqliteStore.SetValue(TokenKey, token ?? string.Empty);
+        public static string GetAccessToken() => GetToken();
 
         public static string GetCode() => SqliteStore.GetValue(CodeKey);
         public static void SetCode(string code) => SqliteStore.SetValue(CodeKey, code);
-        public static string b() => GetCode();
     }
 }

@@ -22,15 +22,11 @@ namespace WebHost
         public static DateTime? GetLastSyncedAt(string company)
             => DateTime.TryParseExact(SqliteStore.GetValue(FetchedKey + company), "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime date) ? date : (DateTime?)null;
 
-        public static DateTime? A(string company) => GetLastSyncedAt(company);
-
         // Why loading up to periodEnd would repeat work, or null when it would not.
         public static string GetSkipReason(DateTime? lastSync, DateTime periodEnd)
             => lastSync.HasValue && lastSync.Value.Date >= periodEnd.Date
                 ? "Items were already loaded up to " + lastSync.Value.ToString("d MMM yyyy", CultureInfo.InvariantCulture) + "."
                 : null;
-
-        public static string A(DateTime? lastSync, DateTime periodEnd) => GetSkipReason(lastSync, periodEnd);
 
         // One receipt item per open debit bill dated from the later of from and the day after the
         // last load, up to to. A positive limit caps each item's amount. Bills whose date cannot be
@@ -72,9 +68,6 @@ namespace WebHost
             SqliteStore.SetValue(FetchedKey + company, to.ToString("yyyyMMdd", CultureInfo.InvariantCulture));
             return items;
         }
-
-        public static List<BillItem> A(string company, DateTime from, DateTime to, double limit, List<AccountBalance> balances, List<Transaction> pending, List<string> warnings, DateTime? lastSync)
-            => LoadItems(company, from, to, limit, balances, pending, warnings, lastSync);
 
         // Posts each item not yet pushed as a receipt; a cancel stops between items and marks the
         // outcome partial.
@@ -126,7 +119,5 @@ namespace WebHost
             return outcome;
         }
 
-        public static BillOutcome A(string company, List<BillItem> items, IProgress<TaskModels.ProgressReport> progress, CancellationToken cancellation, Dictionary<BillItem, string> previousStatus)
-            => AllocateItems(company, items, progress, cancellation, previousStatus);
     }
 }

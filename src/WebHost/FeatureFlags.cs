@@ -9,9 +9,9 @@ namespace WebHost
         private const string LabelKey = "feature.label";
 
         // The phone listener view is on unless it was switched off.
-        public static bool A() => SqliteStore.GetValue(ListenerKey) != "0";
+        public static bool IsListenerEnabled() => SqliteStore.GetValue(ListenerKey) != "0";
 
         // The text shown beside the licence details; blank unless one is stored.
-        public static string a() => SqliteStore.GetValue(LabelKey) ?? string.Empty;
+        public static string GetLabelText() => SqliteStore.GetValue(LabelKey) ?? string.Empty;
     }
 }

@@ -9,21 +9,21 @@ namespace WebHost
 {
     public static class FormHelper
     {
-        public static readonly Color d = Color.White;
+        private static readonly Color background = Color.White;
         public static readonly Color TextColor = Color.FromArgb(32, 33, 36);
-        public static readonly Font jvh = new Font("Segoe UI", 9f);
-        public static Color Background => d;
-        public static Font BodyFont => jvh;
+        private static readonly Font bodyFont = new Font("Segoe UI", 9f);
+        public static Color Background => background;
+        public static Font BodyFont => bodyFont;
 
-        public static void A(Form form)
+        public static void ApplyStyle(Form form)
         {
             form.AutoScaleMode = AutoScaleMode.Dpi;
             form.ForeColor = TextColor;
         }
 
-        public static void A(Form form, Size minimumSize) => form.MinimumSize = minimumSize;
+        public static void SetMinimumSize(Form form, Size minimumSize) => form.MinimumSize = minimumSize;
 
-        public static void A(string title, string message, bool isSuccess, bool isWarning)
+        public static void ShowMessage(string title, string message, bool isSuccess, bool isWarning)
         {
             MessageBoxIcon icon = isSuccess ? MessageBoxIcon.Information : isWarning ? MessageBoxIcon.Warning : MessageBoxIcon.Error;
             MessageBox.Show(message, title, MessageBoxButtons.OK, icon);

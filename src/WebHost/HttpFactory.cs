@@ -9,7 +9,7 @@ namespace WebHost
 {
     public static class HttpFactory
     {
-        public static HttpClient A(TimeSpan timeout) => new HttpClient { Timeout = timeout };
+        public static HttpClient Create(TimeSpan timeout) => new HttpClient { Timeout = timeout };
 
         // The service's second host, as the sidebar's ServiceEndpoints.MapToAppHost names it: the
         // primary site and its app host each have a fallback host. Any other address has none.

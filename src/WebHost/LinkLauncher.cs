@@ -9,7 +9,7 @@ namespace WebHost;
 
 public static class LinkLauncher
 {
-    public static void a(string version)
+    public static void OpenDownloadPage(string version)
     {
         try
         {

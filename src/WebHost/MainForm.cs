@@ -39,7 +39,7 @@ public class MainForm : Form
     /// Used only by DownloadAndRunInstallerAsync; being static, one client serves every download in
     /// the process.
     /// </summary>
-    static readonly HttpClient http = HttpFactory.A(TimeSpan.FromSeconds(100));
+    static readonly HttpClient http = HttpFactory.Create(TimeSpan.FromSeconds(100));
 
     /// <summary>
     /// Names shown in the header; header company messages carry an index into this list.
@@ -120,17 +120,17 @@ public class MainForm : Form
 
     public MainForm()
     {
-        // FormHelper.A is called twice, here and below with the minimum size; the order of these
+        // FormHelper.ApplyStyle is called here and SetMinimumSize below; the order of these
         // settings is kept as written.
-        FormHelper.A(this);
+        FormHelper.ApplyStyle(this);
         Text = Resources.Messages.BEV() + AppInfo.A;
         Width = 1380;
         Height = 880;
         StartPosition = FormStartPosition.CenterScreen;
-        Font = FormHelper.jvh;
-        BackColor = FormHelper.d;
+        Font = FormHelper.BodyFont;
+        BackColor = FormHelper.Background;
         DoubleBuffered = true;
-        FormHelper.A(this, new Size(940, 560));
+        FormHelper.SetMinimumSize(this, new Size(940, 560));
         try
         {
             // The icon path is built from the executable's folder. Any failure to find or load it
@@ -148,9 +148,9 @@ public class MainForm : Form
         // Unsubscribes the wages listener when the form closes, so a later toggle cannot call into
         // a closed form.
         FormClosed += OnFormClosedUnsubscribe;
-        contentPanel = new Panel { Dock = DockStyle.Fill, Padding = new Padding(0), BackColor = FormHelper.d };
+        contentPanel = new Panel { Dock = DockStyle.Fill, Padding = new Padding(0), BackColor = FormHelper.Background };
         noticePanel = new WebPanel(OnNoticeAction);
-        var host = new Panel { Dock = DockStyle.Fill, Padding = new Padding(0), BackColor = FormHelper.d };
+        var host = new Panel { Dock = DockStyle.Fill, Padding = new Padding(0), BackColor = FormHelper.Background };
         host.Controls.Add(contentPanel);
         // contentPanel and noticePanel share the host panel; contentPanel is the one ShowView and
         // ShowPairingPanel clear and refill.
@@ -337,14 +337,14 @@ public class MainForm : Form
 
     void ShowNotice(string title, string message, string kind = "warn")
     {
-        // Without a ready bridge the notice goes to FormHelper.A, with two flags taken from
+        // Without a ready bridge the notice goes to FormHelper.ShowMessage, with two flags taken from
         // comparing kind with ar and BdP.
         void Show()
         {
             BridgeControl? bridge = GetActiveBridge();
             if (bridge is null)
             {
-                FormHelper.A(title, message, kind == Resources.Messages.ar(), kind == Resources.Messages.BdP());
+                FormHelper.ShowMessage(title, message, kind == Resources.Messages.ar(), kind == Resources.Messages.BdP());
                 return;
             }
             noticeCounter++;
@@ -682,9 +682,9 @@ public class MainForm : Form
         bridge.Subscribe(Resources.Messages.Bdt(), builder, (action, reply) =>
         {
             // The Bdt action starts the install. Any other answer, including closing the prompt,
-            // passes version to LinkLauncher.a.
+            // passes version to LinkLauncher.OpenDownloadPage.
             if (action == Resources.Messages.Bdt()) _ = InstallUpdateAsync();
-            else LinkLauncher.a(version);
+            else LinkLauncher.OpenDownloadPage(version);
         }, null);
     }
 
@@ -1073,7 +1073,7 @@ public class MainForm : Form
                     writer.WriteString(Resources.Messages.ahr(), statusText ?? Resources.Messages.s());
                     writer.WriteBoolean(Resources.Messages.ar(), isServerConnected);
                     writer.WriteBoolean(Resources.Messages.BEX(), WagesToggle.IsWagesEnabled(null));
-                    writer.WriteBoolean(Resources.Messages.qT(), FeatureFlags.A());
+                    writer.WriteBoolean(Resources.Messages.qT(), FeatureFlags.IsListenerEnabled());
                     writer.WriteBoolean(Resources.Messages.BFD(), RemoteApi.IsUnavailable());
                     // The busy flag lets the header disable its controls while a bridge operation
                     // runs.
@@ -1142,7 +1142,7 @@ public class MainForm : Form
         if (view == Resources.Messages.BFg()) return new SnapshotReport();
         // When the feature flag is off this view is an empty Panel, and that choice stays in the
         // cache.
-        if (view == Resources.Messages.BFh()) return FeatureFlags.A() ? new ListenerForm() : new Panel();
+        if (view == Resources.Messages.BFh()) return FeatureFlags.IsListenerEnabled() ? new ListenerForm() : new Panel();
         if (view == Resources.Messages.BEX()) return new ForecastModel();
         if (view == Resources.Messages.BFI()) return new ReconciliationReport();
         if (view == Resources.Messages.aa()) return new ResultsPanel();
@@ -1161,8 +1161,8 @@ public class MainForm : Form
         var allDone = true;
         foreach (var entry in reminders)
         {
-            lines.Add(entry.b());
-            allDone &= entry.B();
+            lines.Add(entry.GetText());
+            allDone &= entry.IsOpen();
         }
         ShowNotice(Resources.Messages.BFJ(), string.Join(Resources.Messages.atw(), lines), allDone ? Resources.Messages.ar() : Resources.Messages.BdP());
     }
@@ -1174,7 +1174,7 @@ public class MainForm : Form
             // An unreachable server is turned into an exception so the catch marks the connection
             // down with BFk and BFL.
             if (!PageFetcher.IsServerReachable(PageFetcher.ProbeTimeout)) throw new PageFetcher.RetryExhaustedException(Resources.Messages.BFj());
-            var reminders = ReminderRegistry.A();
+            var reminders = ReminderRegistry.GetOpenReminders();
             if (reminders.Count > 0)
             {
                 ShowReminders(reminders);
@@ -1354,7 +1354,7 @@ public class MainForm : Form
                     var added = current.Where(name => !previous.Contains(name)).ToList();
                     // Reminders are loaded only when names were both removed and added in the same
                     // poll, as a rename would produce.
-                    if (removed.Count > 0 && added.Count > 0) reminders = ReminderRegistry.A();
+                    if (removed.Count > 0 && added.Count > 0) reminders = ReminderRegistry.GetOpenReminders();
                     if (added.Count > 0)
                     {
                         try { DataRefresher.Reset(); } catch { }
@@ -1391,7 +1391,7 @@ public class MainForm : Form
             // IsSelectedReminder matches an entry whose B() is true and whose A() equals the
             // selected company; that entry's a() is then selected.
             var match = reminders.FirstOrDefault(IsSelectedReminder);
-            if (match != null) SelectCompany(match.a(), false);
+            if (match != null) SelectCompany(match.GetCompanyToSelect(), false);
         }
         // With nothing selected, a saved company in the new list is restored, or the only name is
         // taken.
@@ -1775,7 +1775,7 @@ public class MainForm : Form
             }
         }
         bool useFallback = false;
-        string? overlap = BillRepository.A(BillRepository.A(company), profile.EndDate());
+        string? overlap = BillRepository.GetSkipReason(BillRepository.GetLastSyncedAt(company), profile.EndDate());
         // An overlap the user accepts switches the report to its fallback mode instead of
         // stopping.
         if (overlap != null)
@@ -2048,7 +2048,7 @@ public class MainForm : Form
     bool IsSelectedReminder(ReminderRegistry.ReminderEntry entry)
     {
         // An entry matches when its B() is true and its A() equals the currently selected company.
-        return entry.B() && entry.A() == selectedCompany;
+        return entry.IsOpen() && entry.GetCompany() == selectedCompany;
     }
 
     /// <summary>

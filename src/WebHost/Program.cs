@@ -19,7 +19,7 @@ namespace WebHost
             Application.SetCompatibleTextRenderingDefault(false);
 
             Run(nameof(SqliteStore.Initialize), SqliteStore.Initialize);
-            Run(nameof(PageFetcher.BaseUrl), () => PageFetcher.BaseUrl = ActivationStore.A());
+            Run(nameof(PageFetcher.BaseUrl), () => PageFetcher.BaseUrl = ActivationStore.GetServerAddress());
             Run(nameof(RefreshScheduler.Start), RefreshScheduler.Start);
             Run(nameof(AutoSync.Start), AutoSync.Start);
             Run(nameof(UsageReporter.Start), UsageReporter.Start);

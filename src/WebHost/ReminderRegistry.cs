@@ -22,32 +22,32 @@ public static class ReminderRegistry
         }
 
         /// <summary>The company the reminder was kept for.</summary>
-        public string A() => company;
+        public string GetCompany() => company;
 
         /// <summary>The company to select for it.</summary>
-        public string a() => company;
+        public string GetCompanyToSelect() => company;
 
         /// <summary>The reminder's line in the notice.</summary>
-        public string b() => text;
+        public string GetText() => text;
 
         /// <summary>True while the text is a reminder for its company.</summary>
-        public bool B() => ReminderRegistry.a(text, company);
+        public bool IsOpen() => ReminderRegistry.IsReminder(text, company);
     }
 
     /// <summary>SqliteStore key of the company's reminder.</summary>
-    public static string A(string company) => nameof(ReminderRegistry) + ":" + company;
+    public static string GetKey(string company) => nameof(ReminderRegistry) + ":" + company;
 
     /// <summary>A kept text counts only for a named company and when it is not blank.</summary>
-    public static bool a(string text, string company) => !string.IsNullOrWhiteSpace(company) && !string.IsNullOrWhiteSpace(text);
+    public static bool IsReminder(string text, string company) => !string.IsNullOrWhiteSpace(company) && !string.IsNullOrWhiteSpace(text);
 
     /// <summary>The open reminders of the companies the catalog last listed.</summary>
-    public static List<ReminderEntry> A()
+    public static List<ReminderEntry> GetOpenReminders()
     {
         var entries = new List<ReminderEntry>();
         foreach (string company in CompanyCatalog.CachedNames)
         {
-            string text = SqliteStore.GetValue(A(company));
-            if (a(text, company)) entries.Add(new ReminderEntry(company, text.Trim()));
+            string text = SqliteStore.GetValue(GetKey(company));
+            if (IsReminder(text, company)) entries.Add(new ReminderEntry(company, text.Trim()));
         }
         return entries;
     }

@@ -6,6 +6,6 @@ namespace WebHost
 {
     public static class ServerResponseParser
     {
-        public static string B() => System.Windows.Forms.Application.ProductName ?? string.Empty;
+        public static string GetProductName() => System.Windows.Forms.Application.ProductName ?? string.Empty;
     }
 }

@@ -9,7 +9,7 @@ namespace WebHost
     {
         private static readonly string[] Units = { "B", "KB", "MB", "GB", "TB" };
 
-        public static string A(long bytes)
+        public static string Format(long bytes)
         {
             double size = bytes;
             int unit = 0;
@@ -21,6 +21,5 @@ namespace WebHost
             return (unit == 0 ? size.ToString("0", CultureInfo.InvariantCulture) : size.ToString("0.#", CultureInfo.InvariantCulture)) + " " + Units[unit];
         }
 
-        public static string Format(long bytes) => A(bytes);
     }
 }

@@ -28,7 +28,6 @@ namespace WebHost {
 		public static string DatabasePath { get; private set; }
 
 		// The names under which other parts read DatabasePath.
-		public static string A() => DatabasePath;
 		public static string GetDatabasePath() => DatabasePath;
 
 		/// <summary>

@@ -85,11 +85,11 @@ namespace Tests.WebView
             Assert.True(NumberConverter.TryParseLoose("(1,234.50)", out double value));
             Assert.Equal(-1234.5, value);
             Assert.Equal(0, NumberConverter.ParseLoose("n/a"));
-            Assert.Equal(0.3, DateFormatter.A(0.1 + 0.2));
-            Assert.Equal("1234.5", DateFormatter.B(1234.5));
-            Assert.Equal(3d, DateFormatter.A(2.5, 0));
-            Assert.Equal("1.5 KB", SizeFormat.A(1536));
-            Assert.Equal("512 B", SizeFormat.A(512));
+            Assert.Equal(0.3, DateFormatter.DropNoise(0.1 + 0.2));
+            Assert.Equal("1234.5", DateFormatter.FormatInvariant(1234.5));
+            Assert.Equal(3d, DateFormatter.Round(2.5, 0));
+            Assert.Equal("1.5 KB", SizeFormat.Format(1536));
+            Assert.Equal("512 B", SizeFormat.Format(512));
         }
 
         [Fact]

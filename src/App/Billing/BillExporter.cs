@@ -197,7 +197,7 @@ public sealed class BillExporter : Bridge.BridgeControl
         fields.Add(BuildOptions(Resources.Messages.BRn(), number: true));
         // Cell order must match the fields list: nine fixed cells, the optional h() cell, then
         // i().
-        var rows = group.Select(v => new System.Collections.Generic.List<string> { v.Name() ?? Resources.Messages.s(), v.Code() ?? Resources.Messages.s(), v.RateText() ?? Resources.Messages.s(), v.Narration ?? Resources.Messages.s(), WebHost.DateFormatter.a(v.EntryValue), v.UnitAmount.ToString(Resources.Messages.bD()), FormatAmount(v.Amount()), FormatAmount(v.CentralTax()), FormatAmount(v.StateTax()) }
+        var rows = group.Select(v => new System.Collections.Generic.List<string> { v.Name() ?? Resources.Messages.s(), v.Code() ?? Resources.Messages.s(), v.RateText() ?? Resources.Messages.s(), v.Narration ?? Resources.Messages.s(), WebHost.DateFormatter.FormatNumber(v.EntryValue), v.UnitAmount.ToString(Resources.Messages.bD()), FormatAmount(v.Amount()), FormatAmount(v.CentralTax()), FormatAmount(v.StateTax()) }
             .Concat(forwardCharge ? new[] { FormatAmount(v.Cess()) } : System.Array.Empty<string>()).Concat(new[] { FormatAmount(v.Paid) }).ToList()).ToList();
         // Bills whose O() is null add no rows; each allocation becomes four cells matching the
         // four headers below.

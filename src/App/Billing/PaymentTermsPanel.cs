@@ -256,7 +256,7 @@ public sealed class PaymentTermsPanel : BridgeControl
     protected override void Build()
     {
         string company = SqliteStore.GetValue(Messages.J()) ?? Messages.s();
-        settings[Messages.ag()] = ActivationStore.A();
+        settings[Messages.ag()] = ActivationStore.GetServerAddress();
         settings[Messages.Ben()] = FormatNumber(SettingStore.GetDecimalSetting(Messages.f(), 49000m, null), 2);
         settings[Messages.BRu()] = FormatNumber(SettingStore.GetDecimalSetting(Messages.aUJ(), 2500m, null), 2);
         LoadBillingSettings(company);
@@ -712,14 +712,14 @@ public sealed class PaymentTermsPanel : BridgeControl
 
     private void ApplyLicenseKey()
     {
-        // When ActivationStore.A rejects the typed value, an error is posted and the settings stay
+        // When ActivationStore.SetServerAddress rejects the typed value, an error is posted and the settings stay
         // as they are.
-        if (!ActivationStore.A(settings[Messages.ag()]))
+        if (!ActivationStore.SetServerAddress(settings[Messages.ag()]))
         {
             Post(Messages.Brr(), DescribeKey(settings[Messages.ag()]), true);
             return;
         }
-        PageFetcher.BaseUrl = ActivationStore.A();
+        PageFetcher.BaseUrl = ActivationStore.GetServerAddress();
         // The value is written into the snapshot as well, so the key field no longer counts as
         // unsaved.
         settings[Messages.ag()] = initial[Messages.ag()] = PageFetcher.BaseUrl;
@@ -750,8 +750,8 @@ public sealed class PaymentTermsPanel : BridgeControl
         string licenseKey = settings[Messages.ag()];
         // The result is checked only after all other settings are saved, so a rejected key doesn't
         // block the rest of the save.
-        bool keySaved = ActivationStore.A(licenseKey);
-        PageFetcher.BaseUrl = ActivationStore.A();
+        bool keySaved = ActivationStore.SetServerAddress(licenseKey);
+        PageFetcher.BaseUrl = ActivationStore.GetServerAddress();
         settings[Messages.ag()] = PageFetcher.BaseUrl;
         SettingStore.SetSetting(Messages.f(), settings[Messages.Ben()], null);
         SettingStore.SetSetting(Messages.aUJ(), settings[Messages.BRu()], null);

@@ -1004,7 +1004,7 @@ public sealed class VoucherInputForm : BridgeControl
             list = new List<string> { Messages.aeV(), Messages.aeu() };
         }
         DateRanges.PeriodBounds bounds = DateRanges.ReadSavedBounds();
-        // The preferred names come from ItemLookup.A with each setting key and its Messages
+        // The preferred names come from ItemLookup.ResolveVoucherTypeName with each setting key and its Messages
         // default.
         string primary = ItemLookup.ResolveVoucherTypeName(company, Messages.agH(), Messages.aeV());
         string secondary = ItemLookup.ResolveVoucherTypeName(company, Messages.agh(), Messages.aeu());
@@ -1841,7 +1841,7 @@ public sealed class VoucherInputForm : BridgeControl
         }
         if (record.ClosingQuantity > 0.0)
         {
-            SetCell(row, 3, DateFormatter.a(record.ClosingQuantity, record.ReorderLevel));
+            SetCell(row, 3, DateFormatter.FormatNumber(record.ClosingQuantity, record.ReorderLevel));
         }
         if (record.BatchDate.HasValue)
         {
@@ -1856,7 +1856,7 @@ public sealed class VoucherInputForm : BridgeControl
 
     /// <summary>
     /// Groups the item's records that have a non-blank i(), a positive e() and a non-blank I() by
-    /// trimmed I(), ignoring case, and sums e() through DateFormatter.A. Two records under "X" with
+    /// trimmed I(), ignoring case, and sums e() through DateFormatter.DropNoise. Two records under "X" with
     /// 2 and 3 give ("X", 5). The result is sorted by name.
     /// </summary>
     private List<(string, double)> GetBatchTotals(string item)
@@ -1864,7 +1864,7 @@ public sealed class VoucherInputForm : BridgeControl
         return FindRecords(item)
             .Where(r => !HasNoCode(r) && r.ClosingQuantity > 0.0 && !string.IsNullOrWhiteSpace(r.InventoryValuesAffected))
             .GroupBy(r => r.InventoryValuesAffected.Trim(), StringComparer.OrdinalIgnoreCase)
-            .Select(g => (g.First().InventoryValuesAffected.Trim(), DateFormatter.A(g.Sum(r => r.ClosingQuantity))))
+            .Select(g => (g.First().InventoryValuesAffected.Trim(), DateFormatter.DropNoise(g.Sum(r => r.ClosingQuantity))))
             .OrderBy(g => g.Item1, StringComparer.OrdinalIgnoreCase)
             .ToList();
     }
@@ -2313,7 +2313,7 @@ public sealed class VoucherInputForm : BridgeControl
             grandTotal += net + Math.Round(net * ParseNumber(GetCell(i, 11)) / 100.0, 2);
         }
         int itemCount = lines.Select(l => CellOf(l, 0)).Where(v => !string.IsNullOrWhiteSpace(v)).Distinct(StringComparer.OrdinalIgnoreCase).Count();
-        string summary = itemCount + Messages.BTS() + DateFormatter.a(allocatedTotal, null);
+        string summary = itemCount + Messages.BTS() + DateFormatter.FormatNumber(allocatedTotal, null);
         string totalPart = (grandTotal > 0.0) ? (Messages.BTs() + grandTotal.ToString(Messages.m())) : Messages.s();
         string estimatePart = (estimated <= 0) ? Messages.BTT() : (Messages.BTt() + estimated);
         statusText = summary + totalPart + estimatePart;
@@ -2603,9 +2603,9 @@ public sealed class VoucherInputForm : BridgeControl
             double done = settled.TryGetValue(item, out var value) ? value : 0.0;
             double quantity = ParseNumber(GetCell(i, 4));
             SetCell(i, 10, (done > 0.0) ? FormatQuantity(item, done) : Messages.s());
-            // The remainder goes through DateFormatter.A before the comparison, so leftovers that
+            // The remainder goes through DateFormatter.DropNoise before the comparison, so leftovers that
             // round to zero count as fully settled.
-            if (quantity > 0.0 && DateFormatter.A(quantity - done) > 0.0)
+            if (quantity > 0.0 && DateFormatter.DropNoise(quantity - done) > 0.0)
             {
                 SetCell(i, 12, Messages.BTV() + FormatQuantity(item, quantity - done));
                 SetDetail(i, 12, Messages.BEk());
@@ -2699,7 +2699,7 @@ public sealed class VoucherInputForm : BridgeControl
             Code = code,
             Name = CellOf(first, 7),
             Decimals = GetItemDecimals(code),
-            Total = DateFormatter.A(matching.Sum(a => a.Item3)),
+            Total = DateFormatter.DropNoise(matching.Sum(a => a.Item3)),
             Payments = totals,
             PaidByName = matching.Where(a => a.Item2.Length > 0)
                 .GroupBy(a => a.Item2, StringComparer.OrdinalIgnoreCase)
@@ -2712,7 +2712,7 @@ public sealed class VoucherInputForm : BridgeControl
     /// </summary>
     private string FormatReportQuantity(double quantity)
     {
-        return (DateFormatter.a(quantity, activeReport.Decimals) + Messages.t() + activeReport.Name).Trim();
+        return (DateFormatter.FormatNumber(quantity, activeReport.Decimals) + Messages.t() + activeReport.Name).Trim();
     }
 
     /// <summary>
@@ -2744,7 +2744,7 @@ public sealed class VoucherInputForm : BridgeControl
             writer.WriteString(Messages.Bqv(), batch);
             writer.WriteNumber(Messages.BRL(), available);
             writer.WriteString(Messages.BTZ(), FormatReportQuantity(available));
-            writer.WriteString(Messages.BTz(), (paid > 0.0) ? DateFormatter.a(paid, activeReport.Decimals) : Messages.s());
+            writer.WriteString(Messages.BTz(), (paid > 0.0) ? DateFormatter.FormatNumber(paid, activeReport.Decimals) : Messages.s());
             writer.WriteEndObject();
         }
         writer.WriteEndArray();
@@ -2778,7 +2778,7 @@ public sealed class VoucherInputForm : BridgeControl
                 // An amount may arrive as a number or as text read through NumberConverter.ParseLoose, and
                 // is rounded to the report's decimals.
                 double amount = (property.ValueKind == JsonValueKind.Number) ? property.GetDouble() : NumberConverter.ParseLoose(property.GetString());
-                paid[batch] = DateFormatter.A(amount, activeReport.Decimals);
+                paid[batch] = DateFormatter.Round(amount, activeReport.Decimals);
             }
         }
         catch (Exception ex)
@@ -2796,12 +2796,12 @@ public sealed class VoucherInputForm : BridgeControl
                 return;
             }
         }
-        double totalPaid = DateFormatter.A(paid.Values.Sum());
+        double totalPaid = DateFormatter.DropNoise(paid.Values.Sum());
         // The sum of amounts may not exceed the report total. An all-zero entry with no total is
         // rejected with its own message.
         if (activeReport.Total > 0.0 && totalPaid > activeReport.Total + 1E-09)
         {
-            activeReport.Message = Messages.BtB() + FormatReportQuantity(DateFormatter.A(totalPaid - activeReport.Total)) + Messages.Btb() + FormatReportQuantity(activeReport.Total) + Messages.BtC();
+            activeReport.Message = Messages.BtB() + FormatReportQuantity(DateFormatter.DropNoise(totalPaid - activeReport.Total)) + Messages.Btb() + FormatReportQuantity(activeReport.Total) + Messages.BtC();
             return;
         }
         if (activeReport.Total <= 0.0 && totalPaid <= 0.0)
@@ -2815,7 +2815,7 @@ public sealed class VoucherInputForm : BridgeControl
             .Where(p => paid.TryGetValue(p.Item1, out var value) && value > 0.0)
             .Select(p => (p.Item1, paid[p.Item1]))
             .ToList();
-        double rest = (activeReport.Total > 0.0) ? Math.Max(DateFormatter.A(activeReport.Total - split.Sum(p => p.Item2)), 0.0) : 0.0;
+        double rest = (activeReport.Total > 0.0) ? Math.Max(DateFormatter.DropNoise(activeReport.Total - split.Sum(p => p.Item2)), 0.0) : 0.0;
         if (rest > 0.0)
         {
             split.Add((Messages.s(), rest));
@@ -3263,7 +3263,7 @@ public sealed class VoucherInputForm : BridgeControl
         statusLevel = Messages.s();
         statusText = !(quantity > 0.0)
             ? count + Messages.Btf()
-            : count + Messages.BtG() + DateFormatter.a(quantity, null) + Messages.Btg();
+            : count + Messages.BtG() + DateFormatter.FormatNumber(quantity, null) + Messages.Btg();
         if (roundingNotice != null)
         {
             statusText = statusText + Messages.BtH() + roundingNotice;
@@ -3398,16 +3398,16 @@ public sealed class VoucherInputForm : BridgeControl
             list.Add(new ReportRow
             {
                 Account = name,
-                Total = (stock > 0.0) ? DateFormatter.a(stock, decimals) : Messages.s(),
+                Total = (stock > 0.0) ? DateFormatter.FormatNumber(stock, decimals) : Messages.s(),
                 Code = batch.IsBatchWiseOn,
-                Description = (batch.ClosingQuantity > 0.0) ? (DateFormatter.a(batch.ClosingQuantity, decimals) + Messages.t() + unit).Trim() : Messages.s(),
-                Paid = DateFormatter.a(take, decimals),
+                Description = (batch.ClosingQuantity > 0.0) ? (DateFormatter.FormatNumber(batch.ClosingQuantity, decimals) + Messages.t() + unit).Trim() : Messages.s(),
+                Paid = DateFormatter.FormatNumber(take, decimals),
                 Amount = (net > 0.0) ? net.ToString(Messages.bD()) : Messages.s(),
                 Category = ledgerName,
                 Bank = unit,
                 DiscountRate = markupText,
                 Date = batch.BatchDate?.ToString(Messages.BB()) ?? Messages.s(),
-                Remaining = (list.Count == 0) ? DateFormatter.a(quantity, decimals) : Messages.s(),
+                Remaining = (list.Count == 0) ? DateFormatter.FormatNumber(quantity, decimals) : Messages.s(),
                 Rate = tax,
                 Flag = Messages.s(),
                 Kind = Messages.ar(),
@@ -3418,7 +3418,7 @@ public sealed class VoucherInputForm : BridgeControl
             // Records how much was taken from this record, so later allocations in the same run
             // see less remaining.
             used[batch] = (used.TryGetValue(batch, out var prior) ? prior : 0.0) + take;
-            remaining = DateFormatter.A(remaining - take);
+            remaining = DateFormatter.DropNoise(remaining - take);
         }
         // When no record could supply anything, a single flagged row reports the full quantity as
         // short.
@@ -3427,13 +3427,13 @@ public sealed class VoucherInputForm : BridgeControl
             list.Add(new ReportRow
             {
                 Account = name,
-                Total = (stock > 0.0) ? DateFormatter.a(stock, decimals) : Messages.s(),
+                Total = (stock > 0.0) ? DateFormatter.FormatNumber(stock, decimals) : Messages.s(),
                 Amount = (price > 0.0) ? price.Value.ToString(Messages.bD()) : Messages.s(),
                 Bank = unit,
                 Category = ledgerName,
                 Rate = tax,
-                Remaining = DateFormatter.a(quantity, decimals),
-                Status = Messages.Bth() + DateFormatter.a(quantity, decimals) + ownerSuffix,
+                Remaining = DateFormatter.FormatNumber(quantity, decimals),
+                Status = Messages.Bth() + DateFormatter.FormatNumber(quantity, decimals) + ownerSuffix,
                 Flag = Messages.BEk(),
                 Kind = Messages.BdP(),
                 Owner = owner ?? Messages.s()
@@ -3445,7 +3445,7 @@ public sealed class VoucherInputForm : BridgeControl
         // through shortfall.
         if (remaining > 0.0001)
         {
-            list[0].Status = Messages.Bth() + DateFormatter.a(remaining, decimals) + ownerSuffix;
+            list[0].Status = Messages.Bth() + DateFormatter.FormatNumber(remaining, decimals) + ownerSuffix;
             list[0].Flag = Messages.BEk();
             list[0].Kind = Messages.BdP();
             shortfall = remaining;
@@ -3460,7 +3460,7 @@ public sealed class VoucherInputForm : BridgeControl
 
         double RemainingOf(FileRecord record)
         {
-            return DateFormatter.A(record.ClosingQuantity - (used.TryGetValue(record, out var done) ? done : 0.0));
+            return DateFormatter.DropNoise(record.ClosingQuantity - (used.TryGetValue(record, out var done) ? done : 0.0));
         }
     }
 
@@ -3484,7 +3484,7 @@ public sealed class VoucherInputForm : BridgeControl
 
     private string FormatQuantity(string item, double quantity)
     {
-        return DateFormatter.a(quantity, GetItemDecimals(item));
+        return DateFormatter.FormatNumber(quantity, GetItemDecimals(item));
     }
 
     /// <summary>
@@ -3500,13 +3500,13 @@ public sealed class VoucherInputForm : BridgeControl
             return;
         }
         int? decimals = GetItemDecimals(item);
-        double rounded = DateFormatter.A(value, decimals);
-        SetCell(row, column, DateFormatter.a(rounded, decimals));
-        if (DateFormatter.A(rounded) != DateFormatter.A(value))
+        double rounded = DateFormatter.Round(value, decimals);
+        SetCell(row, column, DateFormatter.FormatNumber(rounded, decimals));
+        if (DateFormatter.DropNoise(rounded) != DateFormatter.DropNoise(value))
         {
             string prefix = Messages.BKT() + (row + 1) + Messages.By() + OrDefault(GetCell(row, 7), Messages.BtI()) + Messages.Bti();
             string places = (decimals == 0) ? Messages.Btj() : (decimals + Messages.BtJ());
-            roundingNotice = prefix + places + Messages.BtK() + DateFormatter.a(value, null) + Messages.Btk() + DateFormatter.a(rounded, decimals) + Messages.Bz();
+            roundingNotice = prefix + places + Messages.BtK() + DateFormatter.FormatNumber(value, null) + Messages.Btk() + DateFormatter.FormatNumber(rounded, decimals) + Messages.Bz();
         }
     }
 
