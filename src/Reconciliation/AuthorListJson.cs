@@ -21,9 +21,9 @@ public static class AuthorListJson
             return rows?.Where(row => row.Length >= 2).Select(row =>
             {
                 var author = new Author();
-                author.A(row[0].GetString());
-                author.A(row[1].GetDouble());
-                author.A(row.Length > 2 && row[2].ValueKind == JsonValueKind.True);
+                author.Name = row[0].GetString();
+                author.Amount = row[1].GetDouble();
+                author.IsFixed = row.Length > 2 && row[2].ValueKind == JsonValueKind.True;
                 return author;
             }).ToList();
         }
@@ -40,6 +40,6 @@ public static class AuthorListJson
     public static string Serialize(List<Author> allocations)
     {
         if (allocations == null || allocations.Count == 0) return null;
-        return JsonSerializer.Serialize(allocations.Select(author => new object[] { author.A() ?? "", author.a(), author.hcd() }));
+        return JsonSerializer.Serialize(allocations.Select(author => new object[] { author.Name ?? "", author.Amount, author.IsFixed }));
     }
 }

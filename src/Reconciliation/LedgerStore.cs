@@ -1515,8 +1515,8 @@ namespace Reconciliation
                             bill.A(others.Select(x =>
                             {
                                 var allocation = new Author();
-                                allocation.A(x.party);
-                                allocation.A(x.amount);
+                                allocation.Name = x.party;
+                                allocation.Amount = x.amount;
                                 return allocation;
                             }).ToList());
                             bill.D(others.OrderByDescending(x => x.amount).First().party);

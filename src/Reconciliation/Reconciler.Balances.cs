@@ -335,8 +335,8 @@ namespace Reconciliation
             }
             var lines = new List<Author>();
             var netLine = new Author();
-            netLine.A(fields.Date);
-            netLine.A(net);
+            netLine.Name = fields.Date;
+            netLine.Amount = net;
             lines.Add(netLine);
             // In a split, the second line takes the tax minus the first half, so any remainder
             // from halving lands there. For example, 18.00 becomes 9.00 and 9.00.
@@ -344,19 +344,19 @@ namespace Reconciliation
             {
                 double half = DecimalSettings.RoundAmount(tax / 2d, decimals);
                 var firstLine = new Author();
-                firstLine.A(fields.RawReference);
-                firstLine.A(half);
+                firstLine.Name = fields.RawReference;
+                firstLine.Amount = half;
                 lines.Add(firstLine);
                 var secondLine = new Author();
-                secondLine.A(fields.Balance);
-                secondLine.A(DecimalSettings.RoundAmount(tax - half, decimals));
+                secondLine.Name = fields.Balance;
+                secondLine.Amount = DecimalSettings.RoundAmount(tax - half, decimals);
                 lines.Add(secondLine);
             }
             else
             {
                 var taxLine = new Author();
-                taxLine.A(fields.RawBalance);
-                taxLine.A(tax);
+                taxLine.Name = fields.RawBalance;
+                taxLine.Amount = tax;
                 lines.Add(taxLine);
             }
             return lines;

@@ -121,7 +121,7 @@ namespace Reconciliation
             {
                 // Returns false for any entry whose A() value is in ExcludedIds, compared with the
                 // set's own comparer.
-                return !ExcludedIds.Contains(ba.A());
+                return !ExcludedIds.Contains(ba.Name);
             }
 
             internal bool IsNotExcludedAccount(global::WebHost.LedgerEntry ba)
@@ -203,7 +203,7 @@ namespace Reconciliation
 
             internal bool MatchesEntry(global::WebHost.Author ba)
             {
-                return SameTextIgnoreCase(ba.A(), Transaction.e());
+                return SameTextIgnoreCase(ba.Name, Transaction.e());
             }
         }
 
@@ -319,7 +319,7 @@ namespace Reconciliation
             /// </summary>
             internal string FormatKey(global::WebHost.Author ba)
             {
-                return ba.A() + plus.t() + ba.a().ToString(plus.bI() + Decimals.ToString(), global::System.Globalization.CultureInfo.GetCultureInfo(plus.fE()));
+                return ba.Name + plus.t() + ba.Amount.ToString(plus.bI() + Decimals.ToString(), global::System.Globalization.CultureInfo.GetCultureInfo(plus.fE()));
             }
         }
 

@@ -318,7 +318,7 @@ namespace Reconciliation
                 if (bi == null) continue;
 
                 bh.A(bi);
-                bh.D(BuildFields(bi).A());
+                bh.D(BuildFields(bi).Name);
                 bh.b(0.95);
                 bh.d(null);
                 bh.H(null);
@@ -422,7 +422,7 @@ namespace Reconciliation
             if (bb.l())
             {
                 ba.A(bb.L().Select(LambdaCache.Instance.CopyAuthor).ToList());
-                ba.D(BuildFields(ba.L()).A());
+                ba.D(BuildFields(ba.L()).Name);
 
                 ba.b(0.95);
                 ba.d(null);

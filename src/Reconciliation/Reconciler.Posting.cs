@@ -89,8 +89,8 @@ public static partial class Reconciler
     public static BillOutcome ProcessDocuments(string accountCode, List<LedgerEntry> entries, IProgress<WebHost.TaskModels.ProgressReport> progress = null, CancellationToken cancellationToken = default)
     {
         BillOutcome created = new BillOutcome();
-        created.hau(DateTime.Now);
-        created.hau(Messages.Il());
+        created.SetStarted(DateTime.Now);
+        created.SetLabel(Messages.Il());
         BillOutcome outcome = created;
         ScorePrefixMatch(accountCode, entries);
         // Only complete entries are posted. The ordinal sort on the date text fixes which batch and
@@ -126,15 +126,15 @@ public static partial class Reconciler
             LedgerStore.DeleteBillLinks(entry.A(), Messages.IN(), note);
             // Entries settled here go into the same counter that later receives the server's error
             // counts.
-            outcome.b(outcome.c() + 1);
-            outcome.f().Add($"{entry.b()}{Messages.k()}{entry.C()}{Messages.By()}{note}");
+            outcome.Failed = outcome.Failed + 1;
+            outcome.Problems().Add($"{entry.b()}{Messages.k()}{entry.C()}{Messages.By()}{note}");
         }
         foreach (LedgerEntry entry in pending.Where(t => t.l()).ToList())
         {
             // A mismatch description takes precedence. The excluded author name is used only when
             // DescribeMismatch returns null.
             string target = DescribeMismatch(entry, decimals);
-            string knownName = ((excludedIds != null) ? entry.L().FirstOrDefault(author => excludedIds.Contains(author.A()))?.A() : null);
+            string knownName = ((excludedIds != null) ? entry.L().FirstOrDefault(author => excludedIds.Contains(author.Name))?.Name : null);
             if (target == null && knownName != null)
             {
                 target = knownName + Messages.In();
@@ -145,8 +145,8 @@ public static partial class Reconciler
                 entry.g(Messages.IN());
                 entry.H(target);
                 LedgerStore.DeleteBillLinks(entry.A(), Messages.IN(), target);
-                outcome.b(outcome.c() + 1);
-                outcome.f().Add($"{entry.b()}{Messages.k()}{entry.C()}{Messages.By()}{target}");
+                outcome.Failed = outcome.Failed + 1;
+                outcome.Problems().Add($"{entry.b()}{Messages.k()}{entry.C()}{Messages.By()}{target}");
             }
         }
         // The category map costs two server requests, so it is loaded only when entries remain.
@@ -161,8 +161,8 @@ public static partial class Reconciler
                 entry.g(Messages.IN());
                 entry.H(note);
                 LedgerStore.DeleteBillLinks(entry.A(), Messages.IN(), note);
-                outcome.b(outcome.c() + 1);
-                outcome.f().Add($"{entry.b()}{Messages.k()}{entry.C()}{Messages.By()}{note}");
+                outcome.Failed = outcome.Failed + 1;
+                outcome.Problems().Add($"{entry.b()}{Messages.k()}{entry.C()}{Messages.By()}{note}");
             }
         }
         // When everything was settled locally, no import runs and nothing is posted.
@@ -178,7 +178,7 @@ public static partial class Reconciler
             // stored.
             if (needsImport && !PartyImporter.ImportIfStale(accountCode, TimeSpan.FromMinutes(15.0), progress, cancellationToken))
             {
-                outcome.f().Add(Messages.IP());
+                outcome.Problems().Add(Messages.IP());
             }
         }
         catch (OperationCanceledException)
@@ -190,7 +190,7 @@ public static partial class Reconciler
         catch (Exception ex)
         {
             PageFetcher.LogError(Messages.Ip(), ex);
-            outcome.f().Add(Messages.IQ());
+            outcome.Problems().Add(Messages.IQ());
         }
         List<Reporting2.Transaction> transactions;
         try
@@ -267,14 +267,14 @@ public static partial class Reconciler
             entry.g(Messages.Ir());
             LedgerStore.DeleteBillLinks(entry.A(), entry.K(), Messages.IS());
         }
-        outcome.d(batchCount);
+        outcome.Total = batchCount;
         for (int batch = 0; batch < batchCount; batch++)
         {
             // The cancelled flag is set and later batches are skipped. Their entries never enter
             // countByItem, so they are restored at the end.
             if (cancellationToken.IsCancellationRequested)
             {
-                outcome.hau(true);
+                outcome.IsPartial = true;
                 break;
             }
             int first = batch * 50;
@@ -321,7 +321,7 @@ public static partial class Reconciler
                 countByItem[entry] = thresholds.Count - 1;
             }
             // Counts only the entries actually posted, not the whole batch range.
-            outcome.hau(outcome.B() + batchEntries.Count);
+            outcome.Created = outcome.Created + batchEntries.Count;
             try
             {
                 string response = PageFetcher.GetPage(requestXml);
@@ -334,19 +334,19 @@ public static partial class Reconciler
                 // The threshold's limit is created plus altered from the reply.
                 // ClassifyObservations measures the batch's entries against it.
                 threshold.SetLimit(createdCount + alteredCount);
-                outcome.a(outcome.b() + createdCount);
-                outcome.B(outcome.C() + alteredCount);
-                outcome.b(outcome.c() + errorCount);
-                outcome.C(outcome.D() + exceptionCount);
+                outcome.Added = outcome.Added + createdCount;
+                outcome.Updated = outcome.Updated + alteredCount;
+                outcome.Failed = outcome.Failed + errorCount;
+                outcome.Rejected = outcome.Rejected + exceptionCount;
                 batchExceptions[batchExceptions.Count - 1] = exceptionCount;
                 batchNames[batchNames.Count - 1].AddRange(ExtractLinkedNames(response));
                 // Names are merged into outcome.G() case-insensitively, keeping the first spelling
                 // seen.
                 foreach (string name in batchNames[batchNames.Count - 1])
                 {
-                    if (!outcome.G().Contains(name, StringComparer.OrdinalIgnoreCase))
+                    if (!outcome.FailedNames.Contains(name, StringComparer.OrdinalIgnoreCase))
                     {
-                        outcome.G().Add(name);
+                        outcome.FailedNames.Add(name);
                     }
                 }
                 log.A(batch, first + 1, last + 1, createdCount, alteredCount, errorCount, exceptionCount, null, response, requestXml);
@@ -356,12 +356,12 @@ public static partial class Reconciler
                 // On failure the whole batch counts as errors, and the limit stays unset.
                 // AllowExtra is set only when the fetcher ran out of retries.
                 threshold.SetAllowExtra(ex is PageFetcher.RetryExhaustedException);
-                outcome.b(outcome.c() + batchEntries.Count);
-                outcome.f().Add($"{Messages.IU()}{batch + 1}{Messages.By()}{ex.Message}");
+                outcome.Failed = outcome.Failed + batchEntries.Count;
+                outcome.Problems().Add($"{Messages.IU()}{batch + 1}{Messages.By()}{ex.Message}");
                 log.A(batch, first + 1, last + 1, ex.Message, null, requestXml);
             }
             // Records batches finished, whether they succeeded or failed.
-            outcome.D(batch + 1);
+            outcome.Processed = batch + 1;
         }
         log.D();
         log.A(accountCode, Messages.Il());
@@ -408,7 +408,7 @@ public static partial class Reconciler
                 entry.H(name);
                 LedgerStore.DeleteBillLinks(entry.A(), entry.K(), name);
             }
-            outcome.c(observations.Count((RecordStore.Observation t) => t.GetStatus() == RecordStore.MatchStatus.Processed));
+            outcome.Skipped = observations.Count((RecordStore.Observation t) => t.GetStatus() == RecordStore.MatchStatus.Processed);
         }
         catch (Exception ex)
         {
@@ -430,7 +430,7 @@ public static partial class Reconciler
         }
         // Clears the stored fetched time for the account whenever any record was created or
         // altered.
-        if (outcome.b() > 0 || outcome.C() > 0)
+        if (outcome.Added > 0 || outcome.Updated > 0)
         {
             PartyImporter.ClearFetchedAt(accountCode);
         }
@@ -445,7 +445,7 @@ public static partial class Reconciler
     {
         IEnumerable<string> first = new string[1] { entry.e() };
         IEnumerable<string> second = (entry.l() ? from t in entry.L()
-                                                  select t.A() : new string[1]
+                                                  select t.Name : new string[1]
         {
             entry.F()
         });

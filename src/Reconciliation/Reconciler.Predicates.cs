@@ -52,9 +52,9 @@ namespace Reconciliation
             /// </summary>
             internal Author CopyAuthor(Author author) {
                 Author copy = new Author();
-                copy.A(author.A());
-                copy.A(author.a());
-                copy.A(author.hcd());
+                copy.Name = author.Name;
+                copy.Amount = author.Amount;
+                copy.IsFixed = author.IsFixed;
                 return copy;
             }
 
@@ -328,13 +328,13 @@ namespace Reconciliation
 
             internal bool HasBlankName(Author author) {
                 // Null, empty and whitespace-only A() values all count as blank.
-                return string.IsNullOrWhiteSpace(author.A());
+                return string.IsNullOrWhiteSpace(author.Name);
             }
 
             internal string GetTrimmedName(Author author) {
                 // Calls Trim on A() directly, so a query must drop blank or null names with
                 // HasBlankName first or this throws.
-                return author.A().Trim();
+                return author.Name.Trim();
             }
 
             internal bool HasDuplicates(IGrouping<string, Author> group) {
@@ -344,21 +344,21 @@ namespace Reconciliation
             }
 
             internal double GetAmount(Author author) {
-                return author.a();
+                return author.Amount;
             }
 
             internal bool IsNotMarked(Author author) {
                 // Negation of hcd(), so IsNotMarked and IsMarked split any Author list into two
                 // disjoint parts.
-                return !author.hcd();
+                return !author.IsFixed;
             }
 
             internal bool IsMarked(Author author) {
-                return author.hcd();
+                return author.IsFixed;
             }
 
             internal double GetAmount2(Author author) {
-                return author.a();
+                return author.Amount;
             }
 
             internal bool IsLongWithDigit(string text) {
@@ -446,7 +446,7 @@ namespace Reconciliation
             }
 
             internal string GetName(Author author) {
-                return author.A();
+                return author.Name;
             }
 
             internal bool IsNotBlank(string text) {
@@ -850,7 +850,7 @@ namespace Reconciliation
 
             internal bool MatchesAddress(Author author) {
                 // Compares author.A() with e() of the stored Address using SameTextIgnoreCase.
-                return Reconciler.SameTextIgnoreCase(author.A(), Address.e());
+                return Reconciler.SameTextIgnoreCase(author.Name, Address.e());
             }
         }
 
@@ -859,7 +859,7 @@ namespace Reconciliation
             public LedgerEntry Address;
 
             internal bool Matches(Author author) {
-                return Reconciler.SameTextIgnoreCase(author.A(), Address.e());
+                return Reconciler.SameTextIgnoreCase(author.Name, Address.e());
             }
         }
 
@@ -1239,11 +1239,11 @@ namespace Reconciliation
             internal bool IsWithinLimit(Author author) {
                 // Rounds a() to Precision places with DecimalSettings.RoundAmount before the <=
                 // test, so a value just above Limit that rounds down to it still passes.
-                return DecimalSettings.RoundAmount(author.a(), Precision) <= Limit;
+                return DecimalSettings.RoundAmount(author.Amount, Precision) <= Limit;
             }
 
             internal double GetRounded(Author author) {
-                return DecimalSettings.RoundAmount(author.a(), Precision);
+                return DecimalSettings.RoundAmount(author.Amount, Precision);
             }
         }
 
@@ -1253,11 +1253,11 @@ namespace Reconciliation
             public double Limit;
 
             internal double GetRounded(Author author) {
-                return DecimalSettings.RoundAmount(author.a(), Precision);
+                return DecimalSettings.RoundAmount(author.Amount, Precision);
             }
 
             internal bool IsWithinLimit(Author author) {
-                return author.a() <= Limit;
+                return author.Amount <= Limit;
             }
         }
 
@@ -1275,7 +1275,7 @@ namespace Reconciliation
             internal (string, double) ToLabeledAmount(Author author) {
                 // Pairs A() with a() rounded to DecimalPlaces, so amounts and labels can be built
                 // into text together.
-                return (author.A(), DecimalSettings.RoundAmount(author.a(), DecimalPlaces));
+                return (author.Name, DecimalSettings.RoundAmount(author.Amount, DecimalPlaces));
             }
         }
     }

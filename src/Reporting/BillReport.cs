@@ -407,9 +407,9 @@ return;
 }
 // Full success needs c(), D() and d() all zero and E() false. The title checks E() first, and the
 // last argument falls back to BdP when no c() failures occurred.
-bool allSucceeded = outcome.c() == 0 && outcome.D() == 0 && outcome.d() == 0 && !outcome.E();
-string title = outcome.E() ? Messages.BNC() : (allSucceeded ? Messages.ByC() : Messages.BNA());
-Notify(title, string.Concat(outcome.E() ? ($"{Messages.BmT()}{outcome.e()}{Messages.Fs()}{outcome.F()}{Messages.Byc()}" + Messages.ByD()) : Messages.s(), $"{Messages.Byd()}{outcome.B()}{Messages.ByE()}{outcome.b()}{Messages.Bye()}{outcome.c()}", (outcome.D() > 0) ? $"{Messages.ByF()}{outcome.D()}{Messages.Byf()}" : Messages.s(), (pushedCount > 0) ? $"{Messages.ByG()}{pushedCount}{Messages.Byg()}" : Messages.s(), (outcome.d() > 0) ? ($"{Messages.atw()}{outcome.d()}{Messages.ByH()}" + Messages.BmZ()) : Messages.s(), (outcome.c() > 0) ? Messages.Byh() : Messages.s()), allSucceeded ? Messages.ar() : ((outcome.c() > 0) ? Messages.BEk() : Messages.BdP()));
+bool allSucceeded = outcome.Failed == 0 && outcome.Rejected == 0 && outcome.Skipped == 0 && !outcome.IsPartial;
+string title = outcome.IsPartial ? Messages.BNC() : (allSucceeded ? Messages.ByC() : Messages.BNA());
+Notify(title, string.Concat(outcome.IsPartial ? ($"{Messages.BmT()}{outcome.Processed}{Messages.Fs()}{outcome.Total}{Messages.Byc()}" + Messages.ByD()) : Messages.s(), $"{Messages.Byd()}{outcome.Created}{Messages.ByE()}{outcome.Added}{Messages.Bye()}{outcome.Failed}", (outcome.Rejected > 0) ? $"{Messages.ByF()}{outcome.Rejected}{Messages.Byf()}" : Messages.s(), (pushedCount > 0) ? $"{Messages.ByG()}{pushedCount}{Messages.Byg()}" : Messages.s(), (outcome.Skipped > 0) ? ($"{Messages.atw()}{outcome.Skipped}{Messages.ByH()}" + Messages.BmZ()) : Messages.s(), (outcome.Failed > 0) ? Messages.Byh() : Messages.s()), allSucceeded ? Messages.ar() : ((outcome.Failed > 0) ? Messages.BEk() : Messages.BdP()));
 }
 
 private static bool IsHandledStatus(string status)

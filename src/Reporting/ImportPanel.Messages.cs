@@ -457,7 +457,7 @@ public sealed partial class ImportPanel : BridgeControl
             }
 
             entry.A(lines);
-            entry.D(Reconciler.BuildFields(lines).A());
+            entry.D(Reconciler.BuildFields(lines).Name);
             entry.b(1d);
             // Allocations are saved only under a non-blank simplified C() text, keyed together
             // with j().

@@ -520,7 +520,7 @@ namespace Reporting
 
             internal string GetAuthorName(Author author)
             {
-                return author.A();
+                return author.Name;
             }
 
             internal bool IsAccountOpen(Account account)
@@ -726,7 +726,7 @@ namespace Reporting
 
             internal string GetAuthorKey(Author author)
             {
-                return author.A();
+                return author.Name;
             }
 
             internal bool HasDuplicates(IGrouping<string, Author> group)
@@ -737,7 +737,7 @@ namespace Reporting
 
             internal double GetAuthorValue(Author author)
             {
-                return author.a();
+                return author.Amount;
             }
 
             internal object BuildMessage(string text)

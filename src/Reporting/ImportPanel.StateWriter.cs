@@ -209,9 +209,9 @@ public sealed partial class ImportPanel : BridgeControl
                 foreach (Author half in item.L())
                 {
                     writer.WriteStartObject();
-                    writer.WriteString(Messages.BBO(), half.A() ?? Messages.s());
-                    writer.WriteString(Messages.aJn(), half.a().ToString(Messages.bD(), CultureInfo.InvariantCulture));
-                    writer.WriteBoolean(Messages.BlR(), half.hcd());
+                    writer.WriteString(Messages.BBO(), half.Name ?? Messages.s());
+                    writer.WriteString(Messages.aJn(), half.Amount.ToString(Messages.bD(), CultureInfo.InvariantCulture));
+                    writer.WriteBoolean(Messages.BlR(), half.IsFixed);
                     writer.WriteEndObject();
                 }
 

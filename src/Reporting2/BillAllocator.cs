@@ -556,8 +556,8 @@ namespace Reporting2
         public static BillOutcome AllocateVouchers(string company, List<Bill> bills, IProgress<TaskModels.ProgressReport> progress, CancellationToken cancellation, Dictionary<Bill, string> previousStatus)
         {
             BillOutcome outcome = new BillOutcome();
-            outcome.hau(DateTime.Now);
-            outcome.hau(company);
+            outcome.SetStarted(DateTime.Now);
+            outcome.SetLabel(company);
             bills = bills ?? new List<Bill>();
             PageUpdater updater = new PageUpdater { outcome = outcome, overrides = previousStatus, indexes = new Dictionary<CartLine, int>() };
             updater.excluded = new HashSet<Bill>(bills.Where(bill => RecordStore.IsPushedValue(bill.StatusText())));
@@ -574,12 +574,12 @@ namespace Reporting2
             List<RecordStore.Threshold> thresholds = new List<RecordStore.Threshold>();
             ImportLog log = new ImportLog(PostingSource);
             int batchCount = (lines.Count + 49) / 50;
-            outcome.d(batchCount);
+            outcome.Total = batchCount;
             for (int batch = 0; batch < batchCount; batch++)
             {
                 if (cancellation.IsCancellationRequested)
                 {
-                    outcome.hau(true);
+                    outcome.IsPartial = true;
                     break;
                 }
                 int first = batch * 50, last = Math.Min(first + 49, lines.Count - 1);
@@ -597,27 +597,27 @@ namespace Reporting2
                 }
                 if (threshold.GetCount() == 0) continue;
                 string request = ColumnFormatter.B(company, body.ToString());
-                outcome.hau(outcome.B() + threshold.GetCount());
+                outcome.Created = outcome.Created + threshold.GetCount();
                 try
                 {
                     string response = PageFetcher.GetPage(request);
                     (int created, int altered, int errors, int exceptions) = ColumnFormatter.e(response);
                     threshold.SetHasLimit(RecordStore.IsPlaceKnown(response));
                     threshold.SetLimit(created + altered);
-                    outcome.a(outcome.b() + created);
-                    outcome.B(outcome.C() + altered);
-                    outcome.b(outcome.c() + errors);
-                    outcome.C(outcome.D() + exceptions);
+                    outcome.Added = outcome.Added + created;
+                    outcome.Updated = outcome.Updated + altered;
+                    outcome.Failed = outcome.Failed + errors;
+                    outcome.Rejected = outcome.Rejected + exceptions;
                     log.Record(batch, first + 1, last + 1, created, altered, errors, exceptions, null, response, request);
                 }
                 catch (Exception ex)
                 {
                     threshold.SetAllowExtra(ex is PageFetcher.RetryExhaustedException);
-                    outcome.b(outcome.c() + threshold.GetCount());
-                    outcome.f().Add($"{batch + 1}: {ex.Message}");
+                    outcome.Failed = outcome.Failed + threshold.GetCount();
+                    outcome.Problems().Add($"{batch + 1}: {ex.Message}");
                     log.A(batch, first + 1, last + 1, ex.Message, null, request);
                 }
-                outcome.D(batch + 1);
+                outcome.Processed = batch + 1;
             }
             log.Save();
             string stamp = DateTime.Now.ToString(Resources.Messages.Iu(), System.Globalization.CultureInfo.InvariantCulture);
@@ -642,12 +642,12 @@ namespace Reporting2
                     RecordStore.ApplyStatus(bill, observations[index].GetStatus());
                 }
             }
-            outcome.c(observations.Count(observation => observation.GetStatus() == RecordStore.MatchStatus.Processed));
+            outcome.Skipped = observations.Count(observation => observation.GetStatus() == RecordStore.MatchStatus.Processed);
             foreach (Bill bill in lines.Where(line => !updater.indexes.ContainsKey(line)).SelectMany(line => line.Vouchers))
             {
                 updater.Apply(bill);
             }
-            if (outcome.b() > 0 || outcome.C() > 0)
+            if (outcome.Added > 0 || outcome.Updated > 0)
             {
                 PartyImporter.ClearFetchedAt(company);
             }

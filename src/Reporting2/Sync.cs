@@ -50,7 +50,7 @@ namespace Reporting2
             /// </summary>
             internal void Apply(Bill bill)
             {
-                if (this.outcome.E() && this.overrides != null && this.overrides.TryGetValue(bill, out var value))
+                if (this.outcome.IsPartial && this.overrides != null && this.overrides.TryGetValue(bill, out var value))
                 {
                     bill.Status = global::System.String.IsNullOrWhiteSpace(value) ? Messages.Bw() : value;
                     if (!global::Reporting2.RecordStore.IsErrorValue(bill.StatusText()))

@@ -10,13 +10,6 @@ namespace WebHost
         private double amount;
         private bool isFixed;
 
-        public string A() => name;
-        public void A(string value) => name = value;
-        public double a() => amount;
-        public void A(double value) => amount = value;
-        public bool hcd() => isFixed;
-        public void A(bool value) => isFixed = value;
-
         public string Name { get => name; set => name = value; }
         public string LedgerName => name;
         public double Amount { get => amount; set => amount = value; }

@@ -25,29 +25,8 @@ namespace WebHost
         private readonly List<string> failedNames = new List<string>();
         private readonly List<string> warnings = new List<string>();
 
-        public void hau(DateTime value) => started = value;
-        public void hau(string value) => label = value;
-        public int B() => created;
-        public void hau(int value) => created = value;
-        public int b() => added;
-        public void a(int value) => added = value;
-        public int C() => updated;
-        public void B(int value) => updated = value;
-        public int c() => failed;
-        public void b(int value) => failed = value;
-        public int D() => rejected;
-        public void C(int value) => rejected = value;
-        public int d() => skipped;
-        public void c(int value) => skipped = value;
-        public bool E() => isPartial;
-        public void hau(bool value) => isPartial = value;
-        public int e() => processed;
-        public void D(int value) => processed = value;
-        public int F() => total;
-        public void d(int value) => total = value;
-        public List<string> f() => problems;
-        public List<string> G() => failedNames;
-        public List<string> g() => warnings;
+        public void SetStarted(DateTime value) => started = value;
+        public void SetLabel(string value) => label = value;
 
         public int Created { get => created; set => created = value; }
         public int Added { get => added; set => added = value; }

@@ -74,46 +74,46 @@ namespace WebHost
         public static BillOutcome AllocateItems(string company, List<BillItem> items, IProgress<TaskModels.ProgressReport> progress, CancellationToken cancellation, Dictionary<BillItem, string> previousStatus)
         {
             var outcome = new BillOutcome();
-            outcome.hau(DateTime.Now);
-            outcome.hau(company);
+            outcome.SetStarted(DateTime.Now);
+            outcome.SetLabel(company);
             List<BillItem> toPost = (items ?? new List<BillItem>()).Where(i => !RecordStore.IsPushedValue(i.Status)).ToList();
-            outcome.d(toPost.Count);
+            outcome.Total = toPost.Count;
             for (int index = 0; index < toPost.Count; index++)
             {
                 if (cancellation.IsCancellationRequested)
                 {
-                    outcome.hau(true);
+                    outcome.IsPartial = true;
                     break;
                 }
                 BillItem item = toPost[index];
                 progress?.Report(new TaskModels.ProgressReport { Current = index + 1, Total = toPost.Count, Message = item.CreditName() });
-                outcome.hau(outcome.B() + 1);
+                outcome.Created = outcome.Created + 1;
                 try
                 {
                     DateTime date = ColumnFormatter.E(item.Date()) ?? DateTime.Today;
                     string xml = BillStatementBuilder.BuildVoucherXml(item.VoucherType(), date, string.Empty, item.DebitName(), item.CreditName(), item.Amount(), item.Narration() ?? string.Empty, new List<BillAllocation>(), item.Allocations() ?? new List<BillAllocation>());
                     (int created, int altered, int errors, int exceptions) = ColumnFormatter.e(PageFetcher.GetPage(ColumnFormatter.B(company, xml)));
-                    outcome.a(outcome.b() + created);
-                    outcome.B(outcome.C() + altered);
-                    outcome.b(outcome.c() + errors);
-                    outcome.C(outcome.D() + exceptions);
+                    outcome.Added = outcome.Added + created;
+                    outcome.Updated = outcome.Updated + altered;
+                    outcome.Failed = outcome.Failed + errors;
+                    outcome.Rejected = outcome.Rejected + exceptions;
                     bool posted = created + altered > 0 && errors == 0;
                     RecordStore.ApplyStatus(item, posted ? RecordStore.MatchStatus.Pushed : RecordStore.MatchStatus.Processed);
-                    if (!posted) outcome.G().Add(item.CreditName());
+                    if (!posted) outcome.FailedNames.Add(item.CreditName());
                 }
                 catch (PageFetcher.RetryExhaustedException)
                 {
                     if (previousStatus != null && previousStatus.TryGetValue(item, out string status)) item.Status = status;
-                    outcome.c(outcome.d() + 1);
+                    outcome.Skipped = outcome.Skipped + 1;
                 }
                 catch (Exception ex)
                 {
                     PageFetcher.LogError("Posting a receipt item failed", ex);
                     RecordStore.ApplyStatus(item, RecordStore.MatchStatus.Processed);
-                    outcome.b(outcome.c() + 1);
-                    outcome.f().Add(item.CreditName() + ": " + ex.Message);
+                    outcome.Failed = outcome.Failed + 1;
+                    outcome.Problems().Add(item.CreditName() + ": " + ex.Message);
                 }
-                outcome.D(index + 1);
+                outcome.Processed = index + 1;
             }
             LedgerStore.SaveBillItems(company, items ?? new List<BillItem>());
             return outcome;

@@ -281,18 +281,18 @@ public sealed class BillExporter : Bridge.BridgeControl
         if (bulk.Value is not WebHost.BillOutcome result) return;
         // A result with zero c(), zero d() and E() false is treated as a separate outcome and gets
         // its own title and severity.
-        var noGstRecord = result.c() == 0 && result.d() == 0 && !result.E();
-        var prefix = result.E() ? Resources.Messages.BNC() : noGstRecord ? Resources.Messages.Byn() : Resources.Messages.BNA();
+        var noGstRecord = result.Failed == 0 && result.Skipped == 0 && !result.IsPartial;
+        var prefix = result.IsPartial ? Resources.Messages.BNC() : noGstRecord ? Resources.Messages.Byn() : Resources.Messages.BNA();
         // The body joins optional parts: E() details, the five counts, skipped vouchers, d() and
         // c() notes and one line per entry of g().
         Notify(prefix, string.Concat(
-            result.E() ? $"{Resources.Messages.BmT()}{result.e()}{Resources.Messages.Fs()}{result.F()}{Resources.Messages.ByO()}" + Resources.Messages.ByD() : Resources.Messages.s(),
-            $"{Resources.Messages.Byd()}{result.B()}{Resources.Messages.ByE()}{result.b()}{Resources.Messages.Byo()}{result.C()}{Resources.Messages.Bye()}{result.c()}{Resources.Messages.ByP()}{result.D()}",
+            result.IsPartial ? $"{Resources.Messages.BmT()}{result.Processed}{Resources.Messages.Fs()}{result.Total}{Resources.Messages.ByO()}" + Resources.Messages.ByD() : Resources.Messages.s(),
+            $"{Resources.Messages.Byd()}{result.Created}{Resources.Messages.ByE()}{result.Added}{Resources.Messages.Byo()}{result.Updated}{Resources.Messages.Bye()}{result.Failed}{Resources.Messages.ByP()}{result.Rejected}",
             skipped > 0 ? $"{Resources.Messages.ByG()}{skipped}{Resources.Messages.Byp()}" : Resources.Messages.s(),
-            result.d() > 0 ? $"{Resources.Messages.atw()}{result.d()}{Resources.Messages.ByQ()}" + Resources.Messages.BmZ() : Resources.Messages.s(),
-            result.c() > 0 ? Resources.Messages.Byq() : Resources.Messages.s(),
-            string.Concat(result.g().Select(n => Resources.Messages.atw() + n))),
-            noGstRecord ? result.g().Count > 0 ? Resources.Messages.BdP() : Resources.Messages.ar() : result.c() > 0 ? Resources.Messages.BEk() : Resources.Messages.BdP());
+            result.Skipped > 0 ? $"{Resources.Messages.atw()}{result.Skipped}{Resources.Messages.ByQ()}" + Resources.Messages.BmZ() : Resources.Messages.s(),
+            result.Failed > 0 ? Resources.Messages.Byq() : Resources.Messages.s(),
+            string.Concat(result.Warnings().Select(n => Resources.Messages.atw() + n))),
+            noGstRecord ? result.Warnings().Count > 0 ? Resources.Messages.BdP() : Resources.Messages.ar() : result.Failed > 0 ? Resources.Messages.BEk() : Resources.Messages.BdP());
     }
 
     /// <summary>

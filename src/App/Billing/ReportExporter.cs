@@ -112,7 +112,7 @@ namespace App.Billing
             {
                 PageFetcher.LogError(Msg.BWJ(), ex);
                 outcome.Failed = vouchers;
-                outcome.f().Add(ex.Message);
+                outcome.Problems().Add(ex.Message);
                 status = RecordStore.StatusLabel(RecordStore.MatchStatus.Pending);
             }
             foreach (var record in posted) record.Status = status;
