@@ -183,7 +183,7 @@ namespace Reconciliation
             // Positional arrays are used instead of named properties. LoadLedgerUsage reads them
             // back by index, so the order of the four values written here must match its indices 0
             // to 3.
-            foreach (var row in snapshot.A() ?? new List<TaldeTor.Models.LedgerUsageRow>())
+            foreach (var row in snapshot.Rows ?? new List<TaldeTor.Models.LedgerUsageRow>())
             {
                 writer.WriteStartArray();
                 writer.WriteStringValue(row.LedgerName ?? Messages.s());
@@ -193,8 +193,8 @@ namespace Reconciliation
                 writer.WriteEndArray();
             }
             writer.WriteEndArray();
-            writer.WriteNumber(Messages.BY(), snapshot.a());
-            writer.WriteNumber(Messages.bM(), snapshot.B());
+            writer.WriteNumber(Messages.BY(), snapshot.TotalCount);
+            writer.WriteNumber(Messages.bM(), snapshot.MaxUsage);
             writer.WriteEndObject();
             // The writer must be flushed before the stream is read; otherwise bytes still buffered
             // in Utf8JsonWriter would be missing from the stored text.
@@ -232,13 +232,13 @@ namespace Reconciliation
                         row.DebitUsage = values.Count > 1 ? values[1].GetDouble() : 0d;
                         row.CreditUsage = values.Count > 2 ? values[2].GetDouble() : 0d;
                         row.TotalVch = values.Count > 3 ? values[3].GetDouble() : 0d;
-                        snapshot.A().Add(row);
+                        snapshot.Rows.Add(row);
                     }
                 }
                 // GetInt32 throws on a fractional or out-of-range number. That also lands in the
                 // catch and discards every row read so far.
-                if (root.TryGetProperty(Messages.BY(), out var first)) snapshot.A(first.GetInt32());
-                if (root.TryGetProperty(Messages.bM(), out var second)) snapshot.a(second.GetInt32());
+                if (root.TryGetProperty(Messages.BY(), out var first)) snapshot.TotalCount = first.GetInt32();
+                if (root.TryGetProperty(Messages.bM(), out var second)) snapshot.MaxUsage = second.GetInt32();
                 return snapshot;
             }
             catch
@@ -1735,10 +1735,10 @@ namespace Reconciliation
                 if (allocations == null) continue;
 
                 var entry = new CatalogEntry();
-                entry.A(r.GetString(0));
-                entry.a(r.IsDBNull(1) ? Messages.s() : r.GetString(1));
-                entry.A(allocations);
-                entry.B(r.IsDBNull(3) ? Messages.s() : r.GetString(3));
+                entry.SetKeywords(r.GetString(0));
+                entry.SetAccountName(r.IsDBNull(1) ? Messages.s() : r.GetString(1));
+                entry.SetSplits(allocations);
+                entry.SetExtra(r.IsDBNull(3) ? Messages.s() : r.GetString(3));
                 result.Add(entry);
             }
             return result;
@@ -2290,8 +2290,8 @@ namespace Reconciliation
             {
                 string kind = r.GetString(2).ToLowerInvariant();
                 var info = new Identified();
-                info.A(r.GetString(0));
-                info.a(r.GetString(1));
+                info.SetName(r.GetString(0));
+                info.SetAlias(r.GetString(1));
                 info.A(r.GetString(3).Trim().Length > 0 || kind.Contains(Messages.ed()) || kind.Contains(Messages.eE()));
                 info.a(Convert.ToInt32(r[4]) != 0);
                 info.B(Convert.ToInt32(r[5]) != 0);

@@ -598,7 +598,7 @@ namespace Reconciliation
         /// </summary>
         public static bool HasIdentifiedTitle(Identified ba)
         {
-            return ba != null && (ClassifyWords(EnumerateWords(ba.A()).ToList()) != null || ClassifyWords(EnumerateWords(ba.a()).ToList()) != null);
+            return ba != null && (ClassifyWords(EnumerateWords(ba.Name).ToList()) != null || ClassifyWords(EnumerateWords(ba.GetAlias()).ToList()) != null);
         }
 
         public static bool HasDerivedKey(LedgerEntry ba)

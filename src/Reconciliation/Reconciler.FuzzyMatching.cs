@@ -43,7 +43,7 @@ public static partial class Reconciler
         List<(Identified Item, int Score, bool Flag, bool Loose)> scored = new List<(Identified Item, int Score, bool Flag, bool Loose)>();
         foreach (Identified item in identified)
         {
-            if (SameTextIgnoreCase(item.A(), entry.e()))
+            if (SameTextIgnoreCase(item.Name, entry.e()))
             {
                 continue;
             }
@@ -51,11 +51,11 @@ public static partial class Reconciler
             // Both A() and a() are tried and the higher score counts; the prefix score is tried
             // only when neither text matches by name, and any score it gives marks the candidate
             // loose.
-            int score = Math.Max(ScoreNameMatch(item.A(), words, wordSet, allWords), ScoreNameMatch(item.a(), words, wordSet, allWords));
+            int score = Math.Max(ScoreNameMatch(item.Name, words, wordSet, allWords), ScoreNameMatch(item.GetAlias(), words, wordSet, allWords));
             bool loose = false;
             if (score == 0)
             {
-                score = Math.Max(ScorePrefixMatch(item.A(), words), ScorePrefixMatch(item.a(), words));
+                score = Math.Max(ScorePrefixMatch(item.Name, words), ScorePrefixMatch(item.GetAlias(), words));
                 loose = score > 0;
             }
 
@@ -84,7 +84,7 @@ public static partial class Reconciler
             // different names returns the first three names in the message and the full list for
             // the caller.
             int bestScore = flagged.Max(c => c.Score);
-            List<string> names = flagged.Where(c => c.Score == bestScore).Select(c => c.Item.A()).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            List<string> names = flagged.Where(c => c.Score == bestScore).Select(c => c.Item.Name).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             if (names.Count == 1)
             {
                 return (names[0], bestScore, null, 0, null, flagged.First(c => c.Score == bestScore).Loose);
@@ -95,7 +95,7 @@ public static partial class Reconciler
 
         (Identified Item, int Score, bool Flag, bool Loose) top = scored.OrderByDescending(c => c.Score).First();
         string kind = top.Item.b() ? Resources.Messages.ha() : Resources.Messages.hA();
-        string message = Resources.Messages.hB() + top.Item.A() + Resources.Messages.fp() + kind + Resources.Messages.hb()
+        string message = Resources.Messages.hB() + top.Item.Name + Resources.Messages.fp() + kind + Resources.Messages.hb()
             + (isCredit ? Resources.Messages.hc() : Resources.Messages.hC()) + Resources.Messages.hD();
         return (null, 0, message, top.Score, null, false);
     }
@@ -197,8 +197,8 @@ public static partial class Reconciler
         {
             foreach (Identified item in identified)
             {
-                IndexRecord(item.A(), item.A(), false, item.b(), item.C(), ref holder);
-                IndexRecord(item.A(), item.a(), false, item.b(), item.C(), ref holder);
+                IndexRecord(item.Name, item.Name, false, item.b(), item.C(), ref holder);
+                IndexRecord(item.Name, item.GetAlias(), false, item.b(), item.C(), ref holder);
             }
         }
 

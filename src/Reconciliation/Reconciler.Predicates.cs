@@ -149,7 +149,7 @@ namespace Reconciliation
 
             internal string GetPairFirst((Identified, int, bool, bool) field) {
                 // Reads A() from the Identified held in the first field.
-                return field.Item1.A();
+                return field.Item1.Name;
             }
 
             internal int GetRowInteriorCells((Identified, int, bool, bool) field) {

@@ -496,7 +496,7 @@ namespace Reconciliation
                 {
                     if (exact.Count == 1)
                     {
-                        result.A(exact[0].a());
+                        result.SetPartyName(exact[0].a());
                     }
                     return result;
                 }
@@ -506,8 +506,8 @@ namespace Reconciliation
                 {
                     // Partial matches give a note listing at most two candidates, together with
                     // result.A(true).
-                    result.A(true);
-                    result.a(Messages.eZ() + matcher.Extension + Messages.eU()
+                    result.SetFlagged(true);
+                    result.SetNote(Messages.eZ() + matcher.Extension + Messages.eU()
                         + string.Join(Messages.ez(), partial.Take(2).Select(LambdaCache.Instance.GetJoinedTokenText))
                         + Messages.FA() + matcher.City + Messages.Bz());
                     return result;
@@ -523,8 +523,8 @@ namespace Reconciliation
 
                 if (known.Count > 0)
                 {
-                    result.A(true);
-                    result.a(Messages.Fa() + matcher.Extension + Messages.FB()
+                    result.SetFlagged(true);
+                    result.SetNote(Messages.Fa() + matcher.Extension + Messages.FB()
                         + string.Join(Messages.ez(), known.Take(2))
                         + Messages.FA() + matcher.City + Messages.Bz());
                     return result;
@@ -534,7 +534,7 @@ namespace Reconciliation
                 // unlike the two branches above.
                 if (matcher.Contacts.Any(matcher.IsInCityWithCode))
                 {
-                    result.a(Messages.Fb() + matcher.City + Messages.FC() + matcher.Extension + Messages.Fc() + Messages.FD());
+                    result.SetNote(Messages.Fb() + matcher.City + Messages.FC() + matcher.Extension + Messages.Fc() + Messages.FD());
                     return result;
                 }
             }
@@ -567,7 +567,7 @@ namespace Reconciliation
                 .Select(LambdaCache.Instance.GetTokenValue)
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .FirstOrDefault(matcher.MatchesToken);
-            result.a(Messages.Fd() + text.Trim() + Messages.bg()
+            result.SetNote(Messages.Fd() + text.Trim() + Messages.bg()
                 + (otherName != null ? Messages.FE() + otherName : Messages.s())
                 + Messages.FA() + matcher.City + Messages.Bz());
             return result;

@@ -711,7 +711,7 @@ namespace Reporting
             {
                 // Splits A(), null read as s(), on single spaces and drops empty pieces, so "a  b"
                 // yields two words; tabs are not separators.
-                return (entry, (entry.A() ?? Resources.Messages.s()).Split(' ', StringSplitOptions.RemoveEmptyEntries));
+                return (entry, (entry.Keywords ?? Resources.Messages.s()).Split(' ', StringSplitOptions.RemoveEmptyEntries));
             }
 
             internal int CountWords((CatalogEntry, string[]) item)

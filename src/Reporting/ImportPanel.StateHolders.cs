@@ -277,7 +277,7 @@ namespace Reporting
 
             internal bool IsNotExcludedId(Identified info)
             {
-                return !ExcludedIds.Contains(info.A() ?? Messages.s());
+                return !ExcludedIds.Contains(info.Name ?? Messages.s());
             }
 
             internal bool TagEquals(Keyed coded)

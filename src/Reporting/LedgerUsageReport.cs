@@ -69,24 +69,24 @@ public sealed class LedgerUsageReport : BridgeControl
         // Surplus 0 and Deficit 30. Percent is Outstanding over Paid, rounded to two places, and 0
         // when Paid is zero or negative. Rows sort by largest Deficit first, then smallest
         // Surplus.
-        rows = snapshot.A()
-            .Where(row => !excluded.Contains((row.A() ?? Resources.Messages.s()).Trim()))
+        rows = snapshot.Rows
+            .Where(row => !excluded.Contains((row.LedgerName ?? Resources.Messages.s()).Trim()))
             .Select(row => new ReportRow
             {
-                Name = row.A() ?? Resources.Messages.s(),
-                Billed = row.a(),
-                Paid = row.B(),
-                Outstanding = row.b(),
-                Surplus = Math.Max(row.a() - row.b(), 0.0),
-                Deficit = row.b() > row.a() ? row.b() - row.a() : 0.0,
-                Percent = row.B() <= 0.0 ? 0.0 : Math.Round(row.b() / row.B() * 100.0, 2)
+                Name = row.LedgerName ?? Resources.Messages.s(),
+                Billed = row.DebitUsage,
+                Paid = row.CreditUsage,
+                Outstanding = row.TotalVch,
+                Surplus = Math.Max(row.DebitUsage - row.TotalVch, 0.0),
+                Deficit = row.TotalVch > row.DebitUsage ? row.TotalVch - row.DebitUsage : 0.0,
+                Percent = row.CreditUsage <= 0.0 ? 0.0 : Math.Round(row.TotalVch / row.CreditUsage * 100.0, 2)
             })
             .OrderByDescending(row => row.Deficit)
             .ThenBy(row => row.Surplus)
             .ToList();
         // Both counts come straight from the snapshot and ignore the exclusion filter.
-        usedCount = snapshot.a();
-        totalCount = snapshot.B();
+        usedCount = snapshot.TotalCount;
+        totalCount = snapshot.MaxUsage;
     }
 
     private string Format(double value)

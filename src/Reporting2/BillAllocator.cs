@@ -256,9 +256,9 @@ namespace Reporting2
             // The snapshot includes the usage candidates merged earlier, plus counts of records
             // with one item and with several items, and is saved for the company.
             LedgerUsageSnapshot snapshot = new LedgerUsageSnapshot();
-            snapshot.A(context.Candidates.Select(DelegateCache.Instance.ToLedgerUsageRow).ToList());
-            snapshot.A(records.Count(DelegateCache.Instance.HasSingleItem));
-            snapshot.a(records.Count(DelegateCache.Instance.HasMultipleItems));
+            snapshot.SetRows(context.Candidates.Select(DelegateCache.Instance.ToLedgerUsageRow).ToList());
+            snapshot.TotalCount = records.Count(DelegateCache.Instance.HasSingleItem);
+            snapshot.MaxUsage = records.Count(DelegateCache.Instance.HasMultipleItems);
             LedgerStore.SaveLedgerUsage(company, snapshot);
 
             // Numbering happens last, after every record has its final party and date.

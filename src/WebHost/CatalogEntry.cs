@@ -13,11 +13,10 @@ namespace WebHost
         private List<Author> splits;
         private string extra;
 
-        public string A() => keywords;
-        public void A(string value) => keywords = value;
-        public void a(string value) => accountName = value;
-        public void A(List<Author> value) => splits = value;
-        public void B(string value) => extra = value;
+        public void SetKeywords(string value) => keywords = value;
+        public void SetAccountName(string value) => accountName = value;
+        public void SetSplits(List<Author> value) => splits = value;
+        public void SetExtra(string value) => extra = value;
 
         public string Keywords => keywords;
         public string AccountName => accountName;

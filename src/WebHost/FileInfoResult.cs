@@ -10,9 +10,9 @@ namespace WebHost
         private string note;
         private bool flagged;
 
-        public void A(string name) => partyName = name;
-        public void a(string text) => note = text;
-        public void A(bool value) => flagged = value;
+        public void SetPartyName(string name) => partyName = name;
+        public void SetNote(string text) => note = text;
+        public void SetFlagged(bool value) => flagged = value;
 
         public string PartyName() => partyName;
         public string MatchedName() => note;

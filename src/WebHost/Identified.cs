@@ -14,10 +14,9 @@ namespace WebHost
         private bool second;
         private bool third;
 
-        public string A() => name;
-        public void A(string value) => name = value;
-        public string a() => alias;
-        public void a(string value) => alias = value;
+        public void SetName(string value) => name = value;
+        public string GetAlias() => alias;
+        public void SetAlias(string value) => alias = value;
         public void A(bool value) => first = value;
         public bool b() => second;
         public void a(bool value) => second = value;

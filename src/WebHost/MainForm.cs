@@ -1181,7 +1181,7 @@ public class MainForm : Form
             }
             companies.Clear();
             // Rebuilds the list from the catalog. A null name becomes Resources.Messages.s().
-            foreach (ProfileInfo profile in CompanyCatalog.LoadCompanyList()) companies.Add(profile.A() ?? Resources.Messages.s());
+            foreach (ProfileInfo profile in CompanyCatalog.LoadCompanyList()) companies.Add(profile.Name ?? Resources.Messages.s());
             if (companies.Count > 0)
             {
                 var saved = SqliteStore.GetValue(Resources.Messages.J());

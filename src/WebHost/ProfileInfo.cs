@@ -7,6 +7,5 @@ namespace WebHost
     {
         public string Name { get; set; }
         public string DisplayName { get; set; }
-        public string A() => Name;
     }
 }

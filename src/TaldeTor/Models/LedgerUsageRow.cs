@@ -7,13 +7,5 @@ namespace TaldeTor.Models
         public double CreditUsage { get; set; }
         public double TotalVch { get; set; }
 
-        public string A() => LedgerName;
-        public void A(string name) => LedgerName = name;
-        public double a() => DebitUsage;
-        public void A(double value) => DebitUsage = value;
-        public double B() => CreditUsage;
-        public void a(double value) => CreditUsage = value;
-        public double b() => TotalVch;
-        public void B(double value) => TotalVch = value;
     }
 }

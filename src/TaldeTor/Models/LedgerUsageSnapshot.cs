@@ -11,11 +11,6 @@ namespace TaldeTor.Models
         public int TotalCount { get; set; }
         public int MaxUsage { get; set; }
 
-        public List<LedgerUsageRow> A() => Rows;
-        public void A(List<LedgerUsageRow> rows) => Rows = rows ?? new List<LedgerUsageRow>();
-        public int a() => TotalCount;
-        public void A(int count) => TotalCount = count;
-        public int B() => MaxUsage;
-        public void a(int count) => MaxUsage = count;
+        public void SetRows(List<LedgerUsageRow> rows) => Rows = rows ?? new List<LedgerUsageRow>();
     }
 }
