@@ -1592,50 +1592,50 @@ public class MainForm : Form
             return;
         }
         var snapshot = result.Value as SyncSnapshot;
-        if (result.HasFailed || snapshot is null || !snapshot.A())
+        if (result.HasFailed || snapshot is null || !snapshot.Success)
         {
             // The snapshot's own message is preferred, then the job's error, then the generic BjQ.
-            bridge.SendMessage(Resources.Messages.BKA(), snapshot?.B() ?? result.ErrorMessage ?? Resources.Messages.BjQ(), Resources.Messages.BEk());
+            bridge.SendMessage(Resources.Messages.BKA(), snapshot?.ErrorMessage ?? result.ErrorMessage ?? Resources.Messages.BjQ(), Resources.Messages.BEk());
             return;
         }
         // The name the snapshot reports replaces the requested one for everything that follows.
-        if (!string.IsNullOrWhiteSpace(snapshot.a())) company = snapshot.a();
-        if (snapshot.c()?.Count > 0)
+        if (!string.IsNullOrWhiteSpace(snapshot.CompanyName)) company = snapshot.CompanyName;
+        if (snapshot.CompanyNames?.Count > 0)
         {
             companies.Clear();
-            companies.AddRange(snapshot.c());
+            companies.AddRange(snapshot.CompanyNames);
             // Assigned directly rather than through SelectCompany; the RefreshAllViews call below
             // refreshes the views and saves the choice. A name not in the new list falls back to
             // the first.
             selectedCompany = companies.Contains(company) ? company : companies[0];
             PushHeaderState();
         }
-        if (snapshot.n())
+        if (snapshot.BLetterheadColourFromDisk)
         {
-            string answer = await bridge.PromptAsync(Resources.Messages.BKb(), Resources.Messages.BKC() + snapshot.F() + Resources.Messages.BKc() + snapshot.N() + Resources.Messages.BKD(), Resources.Messages.BKd() + snapshot.N() + Resources.Messages.bg(), Resources.Messages.BKE() + snapshot.F() + Resources.Messages.BKe(), null, false);
+            string answer = await bridge.PromptAsync(Resources.Messages.BKb(), Resources.Messages.BKC() + snapshot.SCompanyHighlightColour + Resources.Messages.BKc() + snapshot.SSavedCompanyColourHex + Resources.Messages.BKD(), Resources.Messages.BKd() + snapshot.SSavedCompanyColourHex + Resources.Messages.bg(), Resources.Messages.BKE() + snapshot.SCompanyHighlightColour + Resources.Messages.BKe(), null, false);
             // Only the vm answer stores the setting; every other answer leaves it unchanged.
             if (answer == Resources.Messages.vm()) LedgerStore.SaveSetting(Resources.Messages.s(), company);
         }
         RefreshAllViews();
-        bool hasErrors = snapshot.J().Count > 0;
+        bool hasErrors = snapshot.ListlAlertMessages.Count > 0;
         // Both lists are joined with BKf, and the summary becomes a warning (BdP) when the J()
         // list is non-empty.
-        string text = hasErrors ? Resources.Messages.BKF() + string.Join(Resources.Messages.BKf(), snapshot.J()) + Resources.Messages.atw() : Resources.Messages.s();
-        if (snapshot.j().Count > 0) text += Resources.Messages.BKG() + string.Join(Resources.Messages.BKf(), snapshot.j()) + Resources.Messages.atw();
+        string text = hasErrors ? Resources.Messages.BKF() + string.Join(Resources.Messages.BKf(), snapshot.ListlAlertMessages) + Resources.Messages.atw() : Resources.Messages.s();
+        if (snapshot.ListlDiagnosticLines.Count > 0) text += Resources.Messages.BKG() + string.Join(Resources.Messages.BKf(), snapshot.ListlDiagnosticLines) + Resources.Messages.atw();
         bridge.SendMessage(hasErrors ? Resources.Messages.BKH() : Resources.Messages.BKg(), string.Concat(new string[]
         {
             text,
-            Resources.Messages.BKh() + snapshot.C() + Resources.Messages.FQ(),
-            Resources.Messages.BKI() + snapshot.G() + Resources.Messages.FQ(),
-            Resources.Messages.BKi() + snapshot.g() + Resources.Messages.FQ(),
-            Resources.Messages.BKJ() + snapshot.H() + Resources.Messages.FQ(),
-            Resources.Messages.BKj() + snapshot.h() + Resources.Messages.FQ(),
-            Resources.Messages.BKK() + snapshot.f() + Resources.Messages.FQ(),
-            Resources.Messages.BKk() + snapshot.I() + Resources.Messages.ez() + snapshot.ftd() + Resources.Messages.FQ(),
+            Resources.Messages.BKh() + snapshot.ILedgerImportCount + Resources.Messages.FQ(),
+            Resources.Messages.BKI() + snapshot.NInputRowCount + Resources.Messages.FQ(),
+            Resources.Messages.BKi() + snapshot.NSaleRowCount + Resources.Messages.FQ(),
+            Resources.Messages.BKJ() + snapshot.ILateEntryCount + Resources.Messages.FQ(),
+            Resources.Messages.BKj() + snapshot.NPurchaseRowCount + Resources.Messages.FQ(),
+            Resources.Messages.BKK() + snapshot.OnlyPageCount + Resources.Messages.FQ(),
+            Resources.Messages.BKk() + snapshot.SCoutDisplay + Resources.Messages.ez() + snapshot.STranslInDisplay + Resources.Messages.FQ(),
             Resources.Messages.BKL(),
-            DescribeValue(snapshot.O(), snapshot.I()),
+            DescribeValue(snapshot.SRevenueBalanceOut, snapshot.SCoutDisplay),
             Resources.Messages.ez(),
-            DescribeValue(snapshot.o(), snapshot.ftd()),
+            DescribeValue(snapshot.SRevenueBalanceIn, snapshot.STranslInDisplay),
             Resources.Messages.BKl(),
             LedgerStore.ResolveGroupName(null)
         }), hasErrors ? Resources.Messages.BdP() : Resources.Messages.ar());

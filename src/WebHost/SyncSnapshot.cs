@@ -1,6 +1,6 @@
 /*
  * What one company load gathers: ReportService.BuildReport fills it step by step, and the main
- * window reads it back through the short accessors at the end to write its summary notice.
+ * window reads it back at the end to write its summary notice.
  * The display names and the configured balances are read under other names than they are set.
  */
 using System;
@@ -48,25 +48,4 @@ public sealed class SyncSnapshot
     public int NInputRowCount { get; set; }
     public int NSaleRowCount { get; set; }
     public int NPurchaseRowCount { get; set; }
-
-    // The short names under which MainForm.ApplySyncResultAsync reads the values above.
-    public bool A() => Success;
-    public string? B() => ErrorMessage;
-    public string? a() => CompanyName;
-    public List<string>? c() => CompanyNames;
-    public bool n() => BLetterheadColourFromDisk;
-    public string F() => SCompanyHighlightColour;
-    public string? N() => SSavedCompanyColourHex;
-    public List<string> J() => ListlAlertMessages;
-    public List<string> j() => ListlDiagnosticLines;
-    public int C() => ILedgerImportCount;
-    public int G() => NInputRowCount;
-    public int g() => NSaleRowCount;
-    public int H() => ILateEntryCount;
-    public int h() => NPurchaseRowCount;
-    public int f() => OnlyPageCount;
-    public string I() => SCoutDisplay;
-    public string ftd() => STranslInDisplay;
-    public string O() => SRevenueBalanceOut;
-    public string o() => SRevenueBalanceIn;
 }
