@@ -663,19 +663,19 @@ namespace Reconciliation
             while (r.Read())
             {
                 var summary = new ForecastRecord();
-                summary.A(Convert.ToInt32(r[Messages.bn()]));
-                summary.A(r[Messages.ck()]?.ToString());
-                summary.A(Convert.ToDouble(r[Messages.cL()]));
-                summary.a(Convert.ToDouble(r[Messages.cl()]));
-                summary.B(Convert.ToDouble(r[Messages.cM()]));
-                summary.b(Convert.ToDouble(r[Messages.cm()]));
-                summary.C(Convert.ToDouble(r[Messages.cN()]));
-                summary.c(Convert.ToDouble(r[Messages.cn()]));
+                summary.SetId(Convert.ToInt32(r[Messages.bn()]));
+                summary.Name = r[Messages.ck()]?.ToString();
+                summary.PrimaryA = Convert.ToDouble(r[Messages.cL()]);
+                summary.PrimaryB = Convert.ToDouble(r[Messages.cl()]);
+                summary.PrimaryC = Convert.ToDouble(r[Messages.cM()]);
+                summary.SecondaryA = Convert.ToDouble(r[Messages.cm()]);
+                summary.SecondaryB = Convert.ToDouble(r[Messages.cN()]);
+                summary.SecondaryC = Convert.ToDouble(r[Messages.cn()]);
                 // ParseAmounts returns an empty map for blank text, the Messages.Dc() marker or
                 // invalid JSON, so these columns never fail the load.
-                summary.A(ParseAmounts(r[Messages.cO()]?.ToString()));
-                summary.a(ParseAmounts(r[Messages.co()]?.ToString()));
-                summary.a(r[Messages.bZ()]?.ToString() ?? Messages.Bw());
+                summary.SetPrimaryExtras(ParseAmounts(r[Messages.cO()]?.ToString()));
+                summary.SetSecondaryExtras(ParseAmounts(r[Messages.co()]?.ToString()));
+                summary.Status = r[Messages.bZ()]?.ToString() ?? Messages.Bw();
                 result.Add(summary);
             }
             return result;
@@ -700,16 +700,16 @@ namespace Reconciliation
                 using var insert = conn.CreateCommand();
                 insert.CommandText = Messages.cp();
                 insert.Parameters.AddWithValue(Messages.bJ(), companyId);
-                insert.Parameters.AddWithValue(Messages.cQ(), summary.a() ?? Messages.s());
-                insert.Parameters.AddWithValue(Messages.cq(), summary.B());
-                insert.Parameters.AddWithValue(Messages.cR(), summary.b());
-                insert.Parameters.AddWithValue(Messages.cr(), summary.C());
-                insert.Parameters.AddWithValue(Messages.cS(), summary.c());
-                insert.Parameters.AddWithValue(Messages.cs(), summary.D());
-                insert.Parameters.AddWithValue(Messages.cT(), summary.d());
-                insert.Parameters.AddWithValue(Messages.ct(), SerializeAmounts(summary.E()));
-                insert.Parameters.AddWithValue(Messages.cU(), SerializeAmounts(summary.e()));
-                insert.Parameters.AddWithValue(Messages.Cl(), summary.F() ?? Messages.Bw());
+                insert.Parameters.AddWithValue(Messages.cQ(), summary.Name ?? Messages.s());
+                insert.Parameters.AddWithValue(Messages.cq(), summary.PrimaryA);
+                insert.Parameters.AddWithValue(Messages.cR(), summary.PrimaryB);
+                insert.Parameters.AddWithValue(Messages.cr(), summary.PrimaryC);
+                insert.Parameters.AddWithValue(Messages.cS(), summary.SecondaryA);
+                insert.Parameters.AddWithValue(Messages.cs(), summary.SecondaryB);
+                insert.Parameters.AddWithValue(Messages.cT(), summary.SecondaryC);
+                insert.Parameters.AddWithValue(Messages.ct(), SerializeAmounts(summary.PrimaryExtras));
+                insert.Parameters.AddWithValue(Messages.cU(), SerializeAmounts(summary.SecondaryExtras));
+                insert.Parameters.AddWithValue(Messages.Cl(), summary.Status ?? Messages.Bw());
                 insert.ExecuteNonQuery();
             }
             tx.Commit();
@@ -1663,16 +1663,16 @@ namespace Reconciliation
                     !r.IsDBNull(4) && string.Equals(r.GetString(4), status, StringComparison.OrdinalIgnoreCase);
 
                 var account = new Account();
-                account.A(r.GetInt32(0));
-                account.A(r.GetString(1));
-                account.a(r.GetString(2));
-                account.B(r.IsDBNull(3) ? Messages.s() : r.GetString(3));
-                account.A(HasStatus(Messages.dk()));
-                account.a(HasStatus(Messages.dM()));
-                account.B(HasStatus(Messages.dj()));
-                account.b(HasStatus(Messages.dK()));
-                account.a(r.IsDBNull(5) ? 0 : r.GetInt32(5));
-                account.b(r.IsDBNull(6) ? Messages.s() : r.GetString(6));
+                account.SetId(r.GetInt32(0));
+                account.SetKey(r.GetString(1));
+                account.SetLedgerName(r.GetString(2));
+                account.Alias = r.IsDBNull(3) ? Messages.s() : r.GetString(3);
+                account.SetLocked(HasStatus(Messages.dk()));
+                account.SetConfirmed(HasStatus(Messages.dM()));
+                account.IsEdited = HasStatus(Messages.dj());
+                account.IsSuggested = HasStatus(Messages.dK());
+                account.SetUsageCount(r.IsDBNull(5) ? 0 : r.GetInt32(5));
+                account.SetLastUsed(r.IsDBNull(6) ? Messages.s() : r.GetString(6));
                 result.Add(account);
             }
             return result;

@@ -631,7 +631,7 @@ namespace Reconciliation
             {
                 // The category is compared ordinally with case, the name ignoring case, and the
                 // flag exactly.
-                return ba.a() == Category && global::System.String.Equals(ba.B(), this.Name, global::System.StringComparison.OrdinalIgnoreCase) && ba.D() == Flag;
+                return ba.Key == Category && global::System.String.Equals(ba.LedgerName, this.Name, global::System.StringComparison.OrdinalIgnoreCase) && ba.IsEdited == Flag;
             }
         }
 

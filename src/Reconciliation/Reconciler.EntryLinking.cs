@@ -60,7 +60,7 @@ namespace Reconciliation
                 if (!bb.TryGetValue(bf, out bg)) continue;
                 foreach (Account bi in bg)
                 {
-                    if (SameTextIgnoreCase(bi.B(), bc)) continue;
+                    if (SameTextIgnoreCase(bi.LedgerName, bc)) continue;
                     if (bd == null || IsBetterCandidate(bi, 1, bd, 1)) bd = bi;
                 }
                 if (bd != null) return bd;
@@ -81,7 +81,7 @@ namespace Reconciliation
             int bd = 0;
             foreach ((Account bf, string[] bg) in list)
             {
-                if (SameTextIgnoreCase(bf.B(), bb)) continue;
+                if (SameTextIgnoreCase(bf.LedgerName, bb)) continue;
                 if (!bg.All(ba.Contains)) continue;
                 if (bc == null || IsBetterCandidate(bf, bg.Length, bc, bd))
                 {
@@ -155,12 +155,12 @@ namespace Reconciliation
         {
             if (bb != bd) return bb > bd;
 
-            if (ba.hcv() != bc.hcv()) return ba.hcv();
+            if (ba.IsLocked != bc.IsLocked) return ba.IsLocked;
 
-            int be = string.CompareOrdinal(ba.e() ?? Messages.s(), bc.e() ?? Messages.s());
+            int be = string.CompareOrdinal(ba.LastUsed ?? Messages.s(), bc.LastUsed ?? Messages.s());
             if (be != 0) return be > 0;
 
-            return ba.E() > bc.E();
+            return ba.UsageCount > bc.UsageCount;
         }
 
         /// <summary>
@@ -578,8 +578,8 @@ namespace Reconciliation
             HashSet<string> bc = null;
             foreach (Account be in bb)
             {
-                if (!be.c()) continue;
-                string[] bf = (be.a() ?? Messages.s()).Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
+                if (!be.IsConfirmed) continue;
+                string[] bf = (be.Key ?? Messages.s()).Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
                 if (bf.Length == 0) continue;
                 bc ??= GetWordSet(ba);
                 if (bf.All(bc.Contains)) return true;

@@ -39,7 +39,7 @@ namespace Reporting
                     boe.Key = Reconciler.ToPrefixedKey(boe.Category);
                     // text2 is null when no master matches the key; null selects the other wording
                     // in the prompt.
-                    string? text2 = LedgerStore.LoadLedgerMasters(folderId).FirstOrDefault(new Func<Account, bool>(boe.MatchesKey))?.B();
+                    string? text2 = LedgerStore.LoadLedgerMasters(folderId).FirstOrDefault(new Func<Account, bool>(boe.MatchesKey))?.LedgerName;
                     // A stored link already equal to newTitle, ignoring case, means there is
                     // nothing to ask.
                     if (!string.Equals(text2, newTitle, StringComparison.OrdinalIgnoreCase))

@@ -515,7 +515,7 @@ namespace Reporting
 
             internal bool IsAccountFlagged(Account account)
             {
-                return account.D();
+                return account.IsEdited;
             }
 
             internal string GetAuthorName(Author author)
@@ -525,7 +525,7 @@ namespace Reporting
 
             internal bool IsAccountOpen(Account account)
             {
-                return !account.c();
+                return !account.IsConfirmed;
             }
 
             /// <summary>

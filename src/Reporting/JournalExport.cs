@@ -39,27 +39,27 @@ namespace Reporting
             // Every extra key from either dictionary of every record gets one rate, read once per
             // key ignoring case; an unset key rates 0, so its quantities add nothing.
             foreach (ForecastRecord item in records)
-                foreach (string key in item.E().Keys.Concat(item.e().Keys))
+                foreach (string key in item.PrimaryExtras.Keys.Concat(item.SecondaryExtras.Keys))
                     if (!extraRates.ContainsKey(key)) extraRates[key] = ReadRate(Resources.Messages.BbK() + key.ToUpper(), 0);
             journalRows.Clear();
             foreach (ForecastRecord item in records)
             {
                 // With rates 3, 6 and 1, inputs of 2, 1 and 0 give 12, which rounds to 10; a
                 // result that rounds to 0 or below adds no rows.
-                double num = RoundToTen(ComputeAmount(item.B(), item.b(), item.C(), item.E(), firstRate, secondRate, thirdRate, extraRates));
-                double num2 = RoundToTen(ComputeAmount(item.c(), item.D(), item.d(), item.e(), firstRate, secondRate, thirdRate, extraRates));
+                double num = RoundToTen(ComputeAmount(item.PrimaryA, item.PrimaryB, item.PrimaryC, item.PrimaryExtras, firstRate, secondRate, thirdRate, extraRates));
+                double num2 = RoundToTen(ComputeAmount(item.SecondaryA, item.SecondaryB, item.SecondaryC, item.SecondaryExtras, firstRate, secondRate, thirdRate, extraRates));
                 if (num > 0)
                 {
-                    var reason = BuildReason(Resources.Messages.BbU(), item.B(), item.b(), item.C(), item.E());
+                    var reason = BuildReason(Resources.Messages.BbU(), item.PrimaryA, item.PrimaryB, item.PrimaryC, item.PrimaryExtras);
                     // The two rows of a pair carry opposite amounts and opposite side markers.
-                    journalRows.Add(new[] { item.a(), Resources.Messages.Bv(), lRaw, DecimalSettings.FormatAmount(num, null), Resources.Messages.nV(), reason });
-                    journalRows.Add(new[] { item.a(), Resources.Messages.Bv(), lSrc, DecimalSettings.FormatAmount(-num, null), Resources.Messages.nv(), reason });
+                    journalRows.Add(new[] { item.Name, Resources.Messages.Bv(), lRaw, DecimalSettings.FormatAmount(num, null), Resources.Messages.nV(), reason });
+                    journalRows.Add(new[] { item.Name, Resources.Messages.Bv(), lSrc, DecimalSettings.FormatAmount(-num, null), Resources.Messages.nv(), reason });
                 }
                 if (num2 > 0)
                 {
-                    var reason = BuildReason(Resources.Messages.Bbu(), item.c(), item.D(), item.d(), item.e());
-                    journalRows.Add(new[] { item.a(), Resources.Messages.Bv(), bRaw, DecimalSettings.FormatAmount(num2, null), Resources.Messages.nV(), reason });
-                    journalRows.Add(new[] { item.a(), Resources.Messages.Bv(), bSrc, DecimalSettings.FormatAmount(-num2, null), Resources.Messages.nv(), reason });
+                    var reason = BuildReason(Resources.Messages.Bbu(), item.SecondaryA, item.SecondaryB, item.SecondaryC, item.SecondaryExtras);
+                    journalRows.Add(new[] { item.Name, Resources.Messages.Bv(), bRaw, DecimalSettings.FormatAmount(num2, null), Resources.Messages.nV(), reason });
+                    journalRows.Add(new[] { item.Name, Resources.Messages.Bv(), bSrc, DecimalSettings.FormatAmount(-num2, null), Resources.Messages.nv(), reason });
                 }
             }
         }

@@ -17,23 +17,13 @@ namespace WebHost
         private int usageCount;
         private string lastUsed;
 
-        public void A(int value) => id = value;
-        public string a() => key;
-        public void A(string value) => key = value;
-        public string B() => ledgerName;
-        public void a(string value) => ledgerName = value;
-        public void B(string value) => alias = value;
-        public bool hcv() => isLocked;
-        public void A(bool value) => isLocked = value;
-        public bool c() => isConfirmed;
-        public void a(bool value) => isConfirmed = value;
-        public bool D() => isEdited;
-        public void B(bool value) => isEdited = value;
-        public void b(bool value) => isSuggested = value;
-        public int E() => usageCount;
-        public void a(int value) => usageCount = value;
-        public string e() => lastUsed;
-        public void b(string value) => lastUsed = value;
+        public void SetId(int value) => id = value;
+        public void SetKey(string value) => key = value;
+        public void SetLedgerName(string value) => ledgerName = value;
+        public void SetLocked(bool value) => isLocked = value;
+        public void SetConfirmed(bool value) => isConfirmed = value;
+        public void SetUsageCount(int value) => usageCount = value;
+        public void SetLastUsed(string value) => lastUsed = value;
 
         public int Id => id;
         public string Key => key;

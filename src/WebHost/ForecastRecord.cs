@@ -20,27 +20,9 @@ namespace WebHost
         private Dictionary<string, double> secondaryExtras = new Dictionary<string, double>();
         private string status;
 
-        public void A(int value) => id = value;
-        public string a() => name;
-        public void A(string value) => name = value;
-        public double B() => primaryA;
-        public void A(double value) => primaryA = value;
-        public double b() => primaryB;
-        public void a(double value) => primaryB = value;
-        public double C() => primaryC;
-        public void B(double value) => primaryC = value;
-        public double c() => secondaryA;
-        public void b(double value) => secondaryA = value;
-        public double D() => secondaryB;
-        public void C(double value) => secondaryB = value;
-        public double d() => secondaryC;
-        public void c(double value) => secondaryC = value;
-        public Dictionary<string, double> E() => primaryExtras;
-        public void A(Dictionary<string, double> value) => primaryExtras = value;
-        public Dictionary<string, double> e() => secondaryExtras;
-        public void a(Dictionary<string, double> value) => secondaryExtras = value;
-        public string F() => status;
-        public void a(string value) => status = value;
+        public void SetId(int value) => id = value;
+        public void SetPrimaryExtras(Dictionary<string, double> value) => primaryExtras = value;
+        public void SetSecondaryExtras(Dictionary<string, double> value) => secondaryExtras = value;
 
         public string Name { get => name; set => name = value; }
         public double PrimaryA { get => primaryA; set => primaryA = value; }
