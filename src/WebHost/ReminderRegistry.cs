@@ -1,6 +1,6 @@
 /*
  * Reminders that a company's upload leaves open: one text per company, kept in SqliteStore under
- * the company's key. MainView.Run clears a reminder once its upload went through; the main window
+ * the company's key. SyncEngine clears a reminder once its upload went through; the main window
  * lists the open ones of the companies it knows when it loads and when a company looks renamed.
  */
 using System.Collections.Generic;
