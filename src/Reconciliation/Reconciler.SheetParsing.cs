@@ -2,7 +2,7 @@
  * Turns statement tables and model output into LedgerEntry lists, then repairs debit and credit
  * direction from running balances. ParseSheet finds the header row with DetectColumns within the
  * first 40 rows and may merge a two-line header. It then chooses the date column through
- * PickAmountColumn and walks the data rows, folding continuation rows into the previous entry.
+ * PickDateColumn and walks the data rows, folding continuation rows into the previous entry.
  * Entries whose direction came from a negative cell or was guessed from an unsigned amount are
  * collected in sets and handed to ApplySignCorrections afterwards. ExtractTransactions sends
  * statement text to a completion service, filters the returned JSON rows and runs BuildFields,
@@ -246,7 +246,7 @@ public static partial class Reconciler
 
     // Keeps the detected column if it scores, else picks the best-scoring non-role column
     // (score at least 3); falls back to the detected column.
-    private static int PickAmountColumn(DataTable table, int headerRow, ColumnMap columns)
+    private static int PickDateColumn(DataTable table, int headerRow, ColumnMap columns)
     {
         // cursor is passed by reference to CountDateValues, which scores how many values below header
         // row headerRow in a given column it accepts.
@@ -360,7 +360,7 @@ public static partial class Reconciler
             }
         }
 
-        scanner.ColumnMap.DateColumn = PickAmountColumn(scanner.Table, headerRow, scanner.ColumnMap);
+        scanner.ColumnMap.DateColumn = PickDateColumn(scanner.Table, headerRow, scanner.ColumnMap);
 
         // lastUsedRow holds the index of the last row that created or extended an entry, so lastUsedRow == rowIndex - 1
         // means the previous row was consumed and the current row may continue it; heldPrefix and heldPrefixRow hold
