@@ -60,8 +60,8 @@ public static partial class BillAllocator
         // Free text always passes through ColumnFormatter.C before insertion, while amounts go
         // through FormatInvariant, so number formatting is culture independent.
         report.builder.AppendLine($"{Resources.Messages.asT()}{WebHost.ColumnFormatter.C(report.line.Narration)}{Resources.Messages.ast()}");
-        report.builder.AppendLine($"{Resources.Messages.Xq()}{groupName}{Resources.Messages.uF()}");
-        report.builder.AppendLine($"{Resources.Messages.auS()}{groupName}{Resources.Messages.aus()}");
+        report.builder.AppendLine($"{Resources.Messages.Xq()}{WebHost.ColumnFormatter.C(groupName)}{Resources.Messages.uF()}");
+        report.builder.AppendLine($"{Resources.Messages.auS()}{WebHost.ColumnFormatter.C(groupName)}{Resources.Messages.aus()}");
         // IsExcluded selects which pair of fragments wraps the ledger name; the unit line is
         // written only on the other branch and only when Unit() is not blank.
         if (report.line.IsExcluded)

@@ -122,6 +122,19 @@ namespace Tests.WebView
         }
 
         [Fact]
+        public void ImportDocumentEscapesTheGroupNameLikeOtherText()
+        {
+            Type lineType = typeof(BillAllocator).GetNestedType("CartLine", BindingFlags.NonPublic)!;
+            object line = Activator.CreateInstance(lineType)!;
+            lineType.GetProperty("GroupName")!.SetValue(line, "R&D");
+            lineType.GetProperty("Narration")!.SetValue(line, "Sales");
+            lineType.GetProperty("Vouchers")!.SetValue(line, new List<webview::Reporting2.Bill> { new webview::Reporting2.Bill { BillTotal = 10 } });
+            string document = (string)Call("BuildReport", line);
+            Assert.Contains("R&amp;D", document);
+            Assert.DoesNotContain("R&D", document);
+        }
+
+        [Fact]
         public void OnlyPeriodsBeforeLastFiscalYearAreFlaggedAsOld()
         {
             Assert.Null(BillAllocator.FormatFiscalYear(default));
