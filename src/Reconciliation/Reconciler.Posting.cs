@@ -223,8 +223,7 @@ public static partial class Reconciler
             {
                 return null;
             }
-            rateCache.TryGetValue(key, out RecordCodec.NumberingSession session);
-            return session;
+            return new BillLookup { AccountCode = accountCode, RateCache = rateCache }.GetRate(key);
         }
 
         foreach (LedgerEntry entry in pending)
