@@ -462,8 +462,8 @@ namespace Reconciliation
 
         private static HashSet<string> ToWordSet(string text)
         {
-            // Ordinal comparison keeps the word set case-sensitive, so case differences between
-            // the two sides stop words from overlapping.
+            // EnumerateWords upper-cases every word, so the ordinal set still matches words that
+            // differ only in case.
             return new HashSet<string>(EnumerateWords(text).Where(LambdaCache.Instance.IsUsefulWord), StringComparer.Ordinal);
         }
 
